@@ -15,6 +15,42 @@ namespace TopDownActionRPG.Localization
 
         private static GameLanguage currentLanguage;
 
+        static GameLocalization()
+        {
+            Entries = new Dictionary<string, Entry>();
+            // A later registration replaces a key an earlier one set, so the order stays fixed.
+            RegisterBandits();
+            RegisterCaravans();
+            RegisterCards();
+            RegisterCattle();
+            RegisterChickens();
+            RegisterFactions();
+            RegisterFoodForecast();
+            RegisterHouseholdLiving();
+            RegisterLivestockMarket();
+            RegisterLivestockTransfers();
+            RegisterLordship();
+            RegisterMeatPreservation();
+            RegisterOpening();
+            RegisterPhysicalWork();
+            RegisterPigs();
+            RegisterPopulation();
+            RegisterPresentation();
+            RegisterPrototype();
+            RegisterResearchProgression();
+            RegisterResearchTree();
+            RegisterSaveAndArrival();
+            RegisterSlaughterPolicy();
+            RegisterTroops();
+            RegisterTurnCombat();
+            RegisterVillageChatter();
+            RegisterVillageGuide();
+            RegisterVillageLife();
+            RegisterWorldEvents();
+            RegisterWorldMap();
+            SourceKeys = BuildSourceKeys();
+        }
+
         private static void RegisterBandits()
         {
             // Texts are passed in Chinese, English, Korean order, the same order as every Entry in
