@@ -77,10 +77,15 @@ namespace TopDownActionRPG.Settlement
         Carpenter = 10,
         Gatherer = 11,
         Hunter = 12,
+        Adventurer = 13,
+        Warrior = 14,
+        Healer = 15,
+        Priest = 16,
+        None = 17,
     }
 
     /// <summary>劳动种类分组，规则可以只依赖稳定的劳动种类，而不是依赖角色。</summary>
-    public enum VillageWorkCategory { Farming, Forestry, Mining, Production, Construction, Logistics, Research }
+    public enum VillageWorkCategory { Farming, Forestry, Mining, Production, Construction, Logistics, Research, FoodProcessing, Tending }
 
     /// <summary>
     /// 可持久保存的劳动指令。这个枚举会写入存档，只能添加指令种类，不能改变现有数字。
@@ -106,6 +111,11 @@ namespace TopDownActionRPG.Settlement
         MakeClothing = 150,         // 裁缝：纺纱缝衣
         CollectSeeds = 160,         // 采集者：采集种子
         MakeFurniture = 170,        // 做家具
+        VegetationClearing = 180,
+        Guard = 190,
+        Bonding = 200,
+        BellRing = 210,
+        Sanctuary = 220,
     }
 }
 #endregion

@@ -4,7 +4,7 @@ namespace TopDownActionRPG.Settlement
 {
     public enum ResidentAgeStage { Adult, Child }
     public enum ResidentLifeState { Alive, Dead, Departed }
-    public enum ResidentServiceState { Civilian, Militia, Regular }
+    public enum ResidentServiceState { Civilian, Militia, Regular, Missing }
 
     [Serializable]
     public sealed class ResidentPopulationState

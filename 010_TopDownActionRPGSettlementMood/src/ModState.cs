@@ -7,7 +7,7 @@ namespace TopDownActionRPG.Settlement.Mood{
 /// </summary>
 [Serializable] public sealed class MoodSettings{public double baseline=50,halfLifeHours=6,miserableEfficiency=.5,lowEfficiency=.9,normalEfficiency=1,goodEfficiency=1.2,excellentEfficiency=1.5,workPerHour=-3,heavyWorkPerHour=-4,domesticWorkPerHour=-2,carryPerHour=-1,overtimePerHour=-2,hungryPerHour=-4,thirstyPerHour=-4,coldPerHour=-3,unclothedPerHour=-1,homelessPerHour=-2,missingComfortPerHour=-1,restPerHour=1.5,sleepReward=10,interruptedSleepPenalty=-8,conversationGood=7,conversationBad=-9,conversationGreat=12,argument=-15;public int historyLimit=32;}
 public enum MoodBand{Miserable,Low,Normal,Good,Excellent}
-public enum MoodWork{Ordinary,Heavy,Domestic,Carrying}
+public enum MoodWork{Ordinary,Heavy,Domestic,Carrying,Social,Learning,Spiritual}
 public enum MoodActivity{Ordinary,Resting,Sleeping}
 public enum MoodEventKind{Meal,Conversation,Sleep,InterruptedSleep,Achievement,Bereavement,NewFamilyMember,Judgment}
 /// <summary>

@@ -27,7 +27,7 @@ namespace TopDownActionRPG.Campaign
                 var resident = state.villagePopulation?.residents?.Find(r => r.residentId == residentId);
                 // A civilian is added only if alive, not in service, and not already present as a
                 // unit's resident.
-                if (resident?.population?.IsAlive == true && resident.population.service == ResidentServiceState.None && !record.participants.Any(p => p.residentId == residentId)) record.participants.Add(new CampaignBattleParticipant { unitId = "", residentId = residentId });
+                if (resident?.population?.IsAlive == true && resident.population.service == ResidentServiceState.Civilian && !record.participants.Any(p => p.residentId == residentId)) record.participants.Add(new CampaignBattleParticipant { unitId = "", residentId = residentId });
             }
             state.battles.Add(record); return record;
         }

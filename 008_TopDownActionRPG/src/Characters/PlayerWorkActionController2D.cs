@@ -87,7 +87,7 @@ namespace TopDownActionRPG.Characters
         {
             // Walk, Roll and None are not work actions. Any other action without a cost entry
             // costs 0 and plays one cycle.
-            if (action == PlayerAnimationAction.None || action == PlayerAnimationAction.Walk
+            if (action == PlayerAnimationAction.Idle || action == PlayerAnimationAction.Walk
                 || action == PlayerAnimationAction.Roll || onImpact == null
                 || !CanPerform(action))
             {

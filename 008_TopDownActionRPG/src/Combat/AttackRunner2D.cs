@@ -678,7 +678,7 @@ namespace TopDownActionRPG.Combat
 
                 var result = hurtbox.ReceiveHit(damage);
                 // Blocked hits count as accepted targets too.
-                if (result != DamageResult.Rejected)
+                if (result != DamageResult.Ignored)
                 {
                     acceptedTargetsByHit[hitIndex]++;
                 }

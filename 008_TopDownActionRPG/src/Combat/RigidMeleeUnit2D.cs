@@ -210,7 +210,7 @@ namespace TopDownActionRPG.Combat
         private void InitializeShield(RigidShieldShape shape)
         {
             shieldShape = shape;
-            if (Style != RigidWeaponStyle.Blade || shape == null) return;
+            if (Style != RigidWeaponStyle.SwordShield || shape == null) return;
             GameObject guardArea = new GameObject("Shield contact surface");
             guardArea.transform.SetParent(transform, false);
             shieldArea = guardArea.AddComponent<BoxCollider2D>();

@@ -851,7 +851,7 @@ namespace TopDownActionRPG.Combat
             unstickUntil = 0f;
             pendingBlockAt = -1f;
             observedTargetCombo = -1;
-            EngagementState = target == null ? MeleeEngagementState.Idle : MeleeEngagementState.Navigating;
+            EngagementState = target == null ? MeleeEngagementState.NoTarget : MeleeEngagementState.Navigating;
         }
 
         public void SetSteeringOffset(Vector2 offset)
@@ -902,7 +902,7 @@ namespace TopDownActionRPG.Combat
             commandedMoveDirection = Vector2.zero;
             ResetNavigationPath(cancelPendingRequest: true);
             motor?.SetMoveInput(Vector2.zero);
-            EngagementState = HasValidTarget ? MeleeEngagementState.Navigating : MeleeEngagementState.Idle;
+            EngagementState = HasValidTarget ? MeleeEngagementState.Navigating : MeleeEngagementState.NoTarget;
         }
 
         public void ConfigureCommandInterception(

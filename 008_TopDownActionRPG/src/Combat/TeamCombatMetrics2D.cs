@@ -193,7 +193,7 @@ namespace TopDownActionRPG.Combat
             // A hit landing after the director has already declared an outcome closes the window
             // at this hit. If this was also the first hit, start and end share one timestamp and
             // the duration stays 0.
-            if (director != null && director.Outcome != TeamBattleOutcome.None && measurementEndedAt < 0f)
+            if (director != null && director.Outcome != TeamBattleOutcome.InProgress && measurementEndedAt < 0f)
             {
                 measurementEndedAt = Time.time;
             }
@@ -228,7 +228,7 @@ namespace TopDownActionRPG.Combat
         {
             // The end is stamped only after first contact. An outcome reported before any hit
             // leaves the window open, so the end can never precede the start.
-            if (outcome != TeamBattleOutcome.None && firstContactAt >= 0f && measurementEndedAt < 0f)
+            if (outcome != TeamBattleOutcome.InProgress && firstContactAt >= 0f && measurementEndedAt < 0f)
             {
                 measurementEndedAt = Time.time;
             }

@@ -502,7 +502,7 @@ namespace TopDownActionRPG.Combat
             // -Vector2.left is (1, 0). For a NorthEast approach the second column sits to the east
             // of the assembly point; otherwise it sits to the west.
             Vector2 returnDirection = layout != null &&
-                                      layout.Approach == ApproachSide.NorthEast
+                                      layout.Approach == ApproachSide.Right
                 ? -Vector2.left
                 : -Vector2.right;
             // This centres the rows on the assembly point. With 3 members, rowOffset is 0.675:
@@ -561,11 +561,11 @@ namespace TopDownActionRPG.Combat
             // layout. That fixes each enemy's index and name. The index runs across all kinds, and
             // it is the index the every-third rule in SelectCampEnemyPrefab checks.
             CampMarker[] markers = layout.Markers
-                .Where(marker => marker.Kind == MarkerKind.GuardTent ||
-                                 marker.Kind == MarkerKind.PatrolPoint ||
-                                 marker.Kind == MarkerKind.CampActivity ||
-                                 marker.Kind == MarkerKind.ChiefTent ||
-                                 marker.Kind == MarkerKind.LeaderAnchor)
+                .Where(marker => marker.Kind == MarkerKind.Guard ||
+                                 marker.Kind == MarkerKind.Patrol ||
+                                 marker.Kind == MarkerKind.Idle ||
+                                 marker.Kind == MarkerKind.Leader ||
+                                 marker.Kind == MarkerKind.LeaderRetainer)
                 .OrderBy(marker => marker.Kind)
                 .ThenBy(marker => marker.Position.Y)
                 .ThenBy(marker => marker.Position.X)
@@ -577,10 +577,10 @@ namespace TopDownActionRPG.Combat
                 // CampActivity is the only filtered kind left for the default arm.
                 CampEnemyRole role = marker.Kind switch
                 {
-                    MarkerKind.GuardTent => CampEnemyRole.Guard,
-                    MarkerKind.PatrolPoint => CampEnemyRole.Patrol,
-                    MarkerKind.ChiefTent => CampEnemyRole.Boss,
-                    MarkerKind.LeaderAnchor => CampEnemyRole.LeaderRetainer,
+                    MarkerKind.Guard => CampEnemyRole.Guard,
+                    MarkerKind.Patrol => CampEnemyRole.Patrol,
+                    MarkerKind.Leader => CampEnemyRole.Boss,
+                    MarkerKind.LeaderRetainer => CampEnemyRole.LeaderRetainer,
                     _ => CampEnemyRole.CampActivity
                 };
                 GameObject prefab = SelectCampEnemyPrefab(role, index);
@@ -676,9 +676,9 @@ namespace TopDownActionRPG.Combat
         {
             return camp.Tier switch
             {
-                OrcCampTier.RiverOutpost => CampArchetype.RiverOutpost,
-                OrcCampTier.AshenCamp => CampArchetype.AshenCamp,
-                _ => CampArchetype.WarlordHold
+                OrcCampTier.RiverOutpost => CampArchetype.OpenOutpost,
+                OrcCampTier.AshenCamp => CampArchetype.Stockade,
+                _ => CampArchetype.FortifiedHold
             };
         }
 

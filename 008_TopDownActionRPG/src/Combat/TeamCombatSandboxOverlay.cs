@@ -223,7 +223,7 @@ namespace TopDownActionRPG.Combat
                     director.TotalArmorBreaks),
                 bodyStyle);
             // The outcome line appears only once the battle is decided.
-            if (director.Outcome != TeamBattleOutcome.Ongoing)
+            if (director.Outcome != TeamBattleOutcome.InProgress)
             {
                 GUILayout.Label(FormatOutcome(director.Outcome), outcomeStyle);
             }
@@ -264,7 +264,7 @@ namespace TopDownActionRPG.Combat
                 bodyStyle);
             // Shows the elapsed time while the battle runs and the report label after it ends.
             GUILayout.Label(
-                director.Outcome == TeamBattleOutcome.Ongoing
+                director.Outcome == TeamBattleOutcome.InProgress
                     ? GameLocalization.Format(
                         "battle.elapsed",
                         director.ElapsedTime)

@@ -246,7 +246,7 @@ namespace TopDownActionRPG.Commander
             if (!CanSelect) return;
             var mode = order switch
             {
-                ResourceWorkOrder.FellTimber => CommanderResourceDesignationMode.Fell,
+                ResourceWorkOrder.Fell => CommanderResourceDesignationMode.Fell,
                 ResourceWorkOrder.ClearVegetation => CommanderResourceDesignationMode.ClearVegetation,
                 ResourceWorkOrder.Mine => CommanderResourceDesignationMode.Mine,
                 ResourceWorkOrder.Gather => CommanderResourceDesignationMode.Gather,
@@ -307,7 +307,7 @@ namespace TopDownActionRPG.Commander
 
         private static ResourceWorkOrder ModeWorkOrder(CommanderResourceDesignationMode mode) => mode switch
         {
-            CommanderResourceDesignationMode.Fell => ResourceWorkOrder.FellTimber,
+            CommanderResourceDesignationMode.Fell => ResourceWorkOrder.Fell,
             CommanderResourceDesignationMode.ClearVegetation => ResourceWorkOrder.ClearVegetation,
             CommanderResourceDesignationMode.Mine => ResourceWorkOrder.Mine,
             CommanderResourceDesignationMode.Gather => ResourceWorkOrder.Gather,
@@ -1235,7 +1235,7 @@ namespace TopDownActionRPG.Commander
 
         private static string WorkOrderLocalizationKey(ResourceWorkOrder order) => order switch
         {
-            ResourceWorkOrder.FellTimber => "commander.order.fell",
+            ResourceWorkOrder.Fell => "commander.order.fell",
             ResourceWorkOrder.ClearVegetation => "commander.order.clear_vegetation",
             ResourceWorkOrder.Mine => "commander.order.mine",
             ResourceWorkOrder.Gather => "commander.order.gather",

@@ -150,7 +150,7 @@ namespace TopDownActionRPG.Commander
             caravanNotice.gameObject.SetActive(visible);
             if (!visible) return;
             var incoming = tradeController.Incoming;
-            if (incoming != null && SettlementTrade.State.phase == CaravanPhase.Away)
+            if (incoming != null && SettlementTrade.State.phase == CaravanPhase.Absent)
             {
                 // The approach flag lives on the incoming caravan, so the ten-second highlight
                 // fires once per caravan rather than once per frame or per HUD instance.
@@ -172,7 +172,7 @@ namespace TopDownActionRPG.Commander
             {
                 var state = SettlementTrade.State;
                 // Without a local visit record, the stage key falls back to Arrived.
-                string stage = GameLocalization.Get("caravan.stage." + (state.localVisit?.stage ?? CaravanVisitStage.Arrived));
+                string stage = GameLocalization.Get("caravan.stage." + (state.localVisit?.stage ?? CaravanVisitStage.WaitingForSite));
                 // During trading, fewer than 240 minutes before departure replaces the visit stage
                 // with the depart-soon text.
                 if (state.phase == CaravanPhase.Trading &&
@@ -1268,9 +1268,9 @@ namespace TopDownActionRPG.Commander
         private static readonly Color ActiveButtonColor = new(.68f, .48f, .20f);
         private readonly List<(CropDefinition, Button, TextMeshProUGUI)> planningCrops = new();
         private readonly VillageLaborRole[] workforceRoles = {
-            VillageLaborRole.Angler, VillageLaborRole.WildFoodGatherer, VillageLaborRole.Miner,
-            VillageLaborRole.OrchardWorker, VillageLaborRole.Healer,
-            VillageLaborRole.FarmManager, VillageLaborRole.FarmHand,
+            VillageLaborRole.Gatherer, VillageLaborRole.Gatherer, VillageLaborRole.Miner,
+            VillageLaborRole.Farmer, VillageLaborRole.Healer,
+            VillageLaborRole.Farmer, VillageLaborRole.Farmer,
             VillageLaborRole.Builder, VillageLaborRole.Lumberjack, VillageLaborRole.Hauler
         };
         private readonly List<Object> generatedIconAssets = new();

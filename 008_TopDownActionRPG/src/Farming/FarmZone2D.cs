@@ -75,7 +75,7 @@ namespace TopDownActionRPG.Farming
                     // a grace window of max(3, interval*2+1) seconds. An interval of 0.5 gives 2,
                     // so 3 applies; an interval of 2 gives 5.
                     bool stillParticipating = worker != null && worker.isActiveAndEnabled
-                        && worker.IsAssignedTo(VillageLaborRole.Laborer)
+                        && worker.IsAssignedTo(VillageLaborRole.Farmer)
                         && !worker.IsEveningLeisure && !worker.IsReturningHome
                         && (assigned.Contains(worker) || worker.CurrentWorkType == null
                         && Time.time - entry.Value <= Mathf.Max(3f, (worker.Definition?.WorkSearchInterval ?? 0.5f) * 2f + 1f));

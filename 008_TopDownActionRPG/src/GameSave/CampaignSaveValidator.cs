@@ -792,7 +792,7 @@ namespace TopDownActionRPG.GameSave
                     if(!Enum.IsDefined(typeof(ProductionOrderMode),o.mode))o.mode=ProductionOrderMode.Repeat;
                     // A target stock applies only to StopAtStock orders and is limited to 1..9999.
                     // Other modes store 0.
-                    o.targetStock=o.mode==ProductionOrderMode.StopAtStock?Math.Max(1,Math.Min(9999,o.targetStock)):0;
+                    o.targetStock=o.mode==ProductionOrderMode.MaintainStock?Math.Max(1,Math.Min(9999,o.targetStock)):0;
                     ProductionBatch b=o.batch;
                     if(b!=null)
                     {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using TopDownActionRPG.Simulation;
-using TopDownActionRPG.Population;
 
 namespace TopDownActionRPG.Items
 {

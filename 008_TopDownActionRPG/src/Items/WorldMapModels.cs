@@ -27,7 +27,8 @@ namespace TopDownActionRPG.WorldMap
         Inbound,
         Local,
         Returning,
-        Complete
+        Complete,
+        Lost
     }
 
     public enum BanditRaidPhase

@@ -117,9 +117,9 @@ namespace TopDownActionRPG.Presentation
                 // Takes the step and speed in world units, while PresentExternal takes rig units.
                 // The hurt flash fades over 0.16: with 0.08 left it is 0.5.
                 Actor.PresentCombat(dt, step * config.worldScale, Mathf.Max(0.1f, motor?.Velocity.magnitude ?? 1f), combat.Facing, order,
-                    combat.CurrentCombatPose(), IssuedWeapon(combat.Style == RigidWeaponStyle.Spear), combat.Style == RigidWeaponStyle.Shield && combat.ShieldEquipped ? config.issuedShield : null,
+                    combat.CurrentCombatPose(), IssuedWeapon(combat.Style == RigidWeaponStyle.Spear), combat.Style == RigidWeaponStyle.SwordShield && combat.ShieldEquipped ? config.issuedShield : null,
                     combat.IsAttacking, Mathf.Clamp01((combat.HurtUntil - Time.time) / 0.16f), combat.Health.IsDead ? 1 : 0, -1f,
-                    combat.AttackDirection, combat.Style, combat.Style == RigidWeaponStyle.Shield ? (Vector2?)combat.ShieldCenter : null,
+                    combat.AttackDirection, combat.Style, combat.Style == RigidWeaponStyle.SwordShield ? (Vector2?)combat.ShieldCenter : null,
                     proxy != null ? proxy.sortingLayerName : "Default");
                 // A raider shows the food it carries, taken from its own cargo.
                 BanditRaiderState raider = combat.Team != 1 ? null
@@ -153,10 +153,10 @@ namespace TopDownActionRPG.Presentation
                 float swingPhase = swing ? Mathf.Repeat(unit.training.sessionMinute / 5f, 1.6f) : 0f;
                 Actor.PresentCombat(dt, step * config.worldScale, Mathf.Max(0.1f, motor?.Velocity.magnitude ?? 1f),
                     facing?.FacingRight ?? true ? 1 : -1, sorter?.CurrentSortingOrder ?? 100,
-                    RigidMeleeMotion.Sample(training2h ? RigidWeaponStyle.Spear : shield ? RigidWeaponStyle.Shield : RigidWeaponStyle.Sword,
+                    RigidMeleeMotion.Sample(training2h ? RigidWeaponStyle.Spear : shield ? RigidWeaponStyle.SwordShield : RigidWeaponStyle.TwoHandSword,
                         swingPhase, swing && swingPhase < 1f),
                     IssuedWeapon(spearEquipped), shield ? config.issuedShield : null, false, 0f, 0f, -1f, default,
-                    training2h ? RigidWeaponStyle.Spear : shield ? RigidWeaponStyle.Shield : RigidWeaponStyle.Sword, default,
+                    training2h ? RigidWeaponStyle.Spear : shield ? RigidWeaponStyle.SwordShield : RigidWeaponStyle.TwoHandSword, default,
                     proxy != null ? proxy.sortingLayerName : "Default");
             }
             // Only the sprite assignment is conditional. Cargo visibility is updated on every

@@ -5,6 +5,7 @@ using TopDownActionRPG.Settlement;
 using TopDownActionRPG.WorldMap;
 using TopDownActionRPG.World;
 using UnityEngine;
+using UnityEngine.Tilemaps;
 
 namespace TopDownActionRPG.Presentation
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using TopDownActionRPG.Campaign;
 using TopDownActionRPG.Commander;
 using TopDownActionRPG.GameSave;
-using TopDownActionRPG.Labor.Core;
 using TopDownActionRPG.Localization;
 using TopDownActionRPG.Prototypes.RigMotionLab;
 using TopDownActionRPG.Settlement;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TopDownActionRPG.Settlement.Core;
 using UnityEngine;
 
 namespace TopDownActionRPG.Settlement

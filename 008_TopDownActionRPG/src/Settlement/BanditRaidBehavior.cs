@@ -72,7 +72,7 @@ namespace TopDownActionRPG.Settlement
                     if (!r.reacting) { r.reacting = true; r.combatAnchor = responseCenter; r.chaseSeconds = 0f; }
                     r.quietSeconds = 0f; r.chaseSeconds += dt;
                     bool disengage = (unit.Fighter.Feet - r.combatAnchor).sqrMagnitude > settings.pursuitRadius * settings.pursuitRadius || r.chaseSeconds > settings.pursuitSeconds;
-                    Order(unit, disengage ? SettlementMeleeOrder.Hold : SettlementMeleeOrder.Attack, unit.Fighter.Feet);
+                    Order(unit, disengage ? SettlementMeleeOrder.Hold : SettlementMeleeOrder.Engage, unit.Fighter.Feet);
                     unit.State.engagementCenter = r.combatAnchor;
                     unit.State.engagementRadius = settings.pursuitRadius;
                     continue;

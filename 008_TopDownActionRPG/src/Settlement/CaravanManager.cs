@@ -1,9 +1,5 @@
-using TopDownActionRPG.MapObjects;
-using TopDownActionRPG.Audio;
 using TopDownActionRPG.Items;
-using TopDownActionRPG.Animals;
 using TopDownActionRPG.Campaign;
-using TopDownActionRPG.Simulation;
 using UnityEngine;
 
 namespace TopDownActionRPG.Settlement

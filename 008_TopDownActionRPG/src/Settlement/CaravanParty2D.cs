@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TopDownActionRPG.Combat;
-using TopDownActionRPG.Core;
 using TopDownActionRPG.Presentation;
 using UnityEngine;
 
@@ -65,7 +64,7 @@ namespace TopDownActionRPG.Settlement
         public void RefreshStall(SettlementTradeState trade, TradeCatalog catalog)
         {
             // The stall shows only while the party is at the site: from unloading through packing.
-            bool visible = state.siteChosen && state.stage is not (CaravanVisitStage.Arriving or CaravanVisitStage.Entering or CaravanVisitStage.Exiting or CaravanVisitStage.Complete);
+            bool visible = state.siteChosen && state.stage is not (CaravanVisitStage.WaitingForSite or CaravanVisitStage.Entering or CaravanVisitStage.Exiting or CaravanVisitStage.Complete);
             stall.transform.position = state.site + Vector2.down * 0.2f; stall.SetActive(visible);
             var stock = trade.merchantStock.Where(s => s.quantity > 0 && catalog.Find(s.itemId)?.item?.Icon != null).Take(2).ToArray();
             // During unloading, cargo slot i appears only once member i has delivered.
@@ -163,7 +162,7 @@ namespace TopDownActionRPG.Settlement
         {
             // Writes positions back for saving. The first two members carry goods while arriving,
             // entering or exiting, and during unloading until they have delivered.
-            for (int i = 0; i < actors.Count; i++) { var actor = actors[i]; state.members[i].position = actor.root.transform.position; actor.animator.SetCarrying(i < 2 && (state.stage is CaravanVisitStage.Entering or CaravanVisitStage.Arriving or CaravanVisitStage.Exiting || state.stage == CaravanVisitStage.Unloading && !state.members[i].delivered)); actor.animator.SetMotion(actor.navigation.PresentationDirection, actor.navigation.CurrentSpeed); }
+            for (int i = 0; i < actors.Count; i++) { var actor = actors[i]; state.members[i].position = actor.root.transform.position; actor.animator.SetCarrying(i < 2 && (state.stage is CaravanVisitStage.Entering or CaravanVisitStage.WaitingForSite or CaravanVisitStage.Exiting || state.stage == CaravanVisitStage.Unloading && !state.members[i].delivered)); actor.animator.SetMotion(actor.navigation.PresentationDirection, actor.navigation.CurrentSpeed); }
         }
         public void Dispose()
         {

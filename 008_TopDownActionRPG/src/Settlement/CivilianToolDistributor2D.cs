@@ -32,7 +32,7 @@ namespace TopDownActionRPG.Settlement
         /// Created on first access; this requires CampaignSession.State.
         /// </summary>
         public static CivilianToolsState State { get { CampaignState c = CampaignSession.State; return c.civilianTools ?? (c.civilianTools = new CivilianToolsState()); } }
-        public static bool Supports(VillageLaborRole role) { return role == VillageLaborRole.Farmer || role == VillageLaborRole.Builder || role == VillageLaborRole.Woodcutter || role == VillageLaborRole.Shepherd || role == VillageLaborRole.Blacksmith || role == VillageLaborRole.Hunter; }
+        public static bool Supports(VillageLaborRole role) { return role == VillageLaborRole.Farmer || role == VillageLaborRole.Builder || role == VillageLaborRole.Lumberjack || role == VillageLaborRole.Shepherd || role == VillageLaborRole.Blacksmith || role == VillageLaborRole.Hunter; }
         public static bool Enabled(VillageLaborRole role) { return State.enabledRoles.Contains(role.ToString()); }
         public static bool HasTool(VillagerBrain2D worker) { return worker != null && State.equippedResidents.Contains(worker.GetComponent<VillageResident2D>()?.ResidentId ?? ""); }
         public static float Multiplier(VillagerBrain2D worker, VillageWorkType type)
@@ -41,7 +41,7 @@ namespace TopDownActionRPG.Settlement
             // holder whose assigned role is supported and enabled. Everything else gets 1.
             if (worker == null || !HasTool(worker) || worker.Workforce == null || !worker.Workforce.TryGetAssignedRole(worker, out VillageLaborRole role) || !Supports(role) || !Enabled(role)) { return 1f; }
             VillageWorkCategory category = VillageWorkEfficiencyService2D.ResolveCategory(type);
-            return category == VillageWorkCategory.Construction || category == VillageWorkCategory.Harvesting || category == VillageWorkCategory.Woodcutting || category == VillageWorkCategory.Mining ? 1.25f : 1f;
+            return category == VillageWorkCategory.Construction || category == VillageWorkCategory.Farming || category == VillageWorkCategory.Forestry || category == VillageWorkCategory.Mining ? 1.25f : 1f;
         }
         public static float RoleMultiplier(VillageWorkforceManager2D workforce, VillageLaborRole role)
         {
@@ -107,7 +107,7 @@ namespace TopDownActionRPG.Settlement
         /// <summary>
         /// Highest grade each role can reach; unlisted roles reach 4.
         /// </summary>
-        public static int Maximum(VillageLaborRole role) { switch (role) { case VillageLaborRole.Builder: case VillageLaborRole.Woodcutter: case VillageLaborRole.Priest: case VillageLaborRole.Scholar: case VillageLaborRole.Hunter: return 2; case VillageLaborRole.Guard: case VillageLaborRole.Blacksmith: return 3; default: return 4; } }
+        public static int Maximum(VillageLaborRole role) { switch (role) { case VillageLaborRole.Builder: case VillageLaborRole.Lumberjack: case VillageLaborRole.Priest: case VillageLaborRole.Scholar: case VillageLaborRole.Hunter: return 2; case VillageLaborRole.Warrior: case VillageLaborRole.Blacksmith: return 3; default: return 4; } }
         /// <summary>
         /// Example: a Builder in a level 4 household is graded 2.
         /// </summary>

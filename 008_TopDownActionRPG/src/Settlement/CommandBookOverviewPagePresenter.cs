@@ -61,7 +61,7 @@ namespace TopDownActionRPG.Settlement
             IReadOnlyList<CampaignUnitState> roster = Application.isPlaying ? CampaignSession.Roster : Array.Empty<CampaignUnitState>();
             // Any condition other than Ready counts as wounded, and null roster entries are
             // skipped.
-            int woundedMembers = roster.Count(member => member != null && member.condition != CampaignUnitCondition.Ready);
+            int woundedMembers = roster.Count(member => member != null && member.condition != CampaignUnitCondition.Normal);
             int currentDay = dayCycle != null ? dayCycle.CurrentDay : 1;
             // Without assigned managers the authored summary values are used, clamped so negatives
             // read as zero.

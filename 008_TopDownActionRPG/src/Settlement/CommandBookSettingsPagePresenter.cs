@@ -84,7 +84,7 @@ namespace TopDownActionRPG.Settlement
         /// </summary>
         private static readonly GameLanguage[] Languages =
         {
-            GameLanguage.Hungarian, GameLanguage.English, GameLanguage.Korean
+            GameLanguage.SimplifiedChinese, GameLanguage.English, GameLanguage.Korean
         };
         /// <summary>
         /// Wires the same references as the inspector fields, without refreshing.

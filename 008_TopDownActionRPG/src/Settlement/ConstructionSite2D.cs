@@ -47,7 +47,7 @@ namespace TopDownActionRPG.Settlement
         /// </summary>
         public bool IsComplete => progress >= 1f;
         public string WorkTargetId => building == null ? string.Empty : "construction:" + building.InstanceId;
-        public VillageWorkType? ProgressWorkType => IsComplete ? (VillageWorkType?)null : VillageWorkType.Construction;
+        public VillageWorkType? ProgressWorkType => IsComplete ? (VillageWorkType?)null : VillageWorkType.Build;
         public float AccumulatedLaborMinutes => Progress * RequiredLaborMinutes;
         public float RequiredLaborMinutes => Mathf.Max(1f, requiredLaborMinutes);
         /// <summary>
@@ -159,7 +159,7 @@ namespace TopDownActionRPG.Settlement
             if (!SettlementFoundingCamp.MaterialsReady(building) || !Qualified(worker) || IsComplete || workPaused ||
                 reservedBuilders.Count >= BuilderCapacity
                 || building == null || !building.IsRegistered || villager == null ||
-                !villager.CanPerform(VillageWorkType.Construction))
+                !villager.CanPerform(VillageWorkType.Build))
             {
                 return false;
             }
@@ -169,7 +169,7 @@ namespace TopDownActionRPG.Settlement
                 return false;
             }
 
-            offer = new VillageWorkOffer(this, VillageWorkType.Construction, workPosition, facing,
+            offer = new VillageWorkOffer(this, VillageWorkType.Build, workPosition, facing,
                 WorkOfferPriority - reservedBuilders.Count, RequiredLaborMinutes);
             return true;
         }
@@ -181,7 +181,7 @@ namespace TopDownActionRPG.Settlement
             // counting twice.
             if (worker == null || !Qualified(worker) || reservedBuilders.Contains(worker) ||
                 reservedBuilders.Count >= BuilderCapacity || IsComplete || workPaused ||
-                !ReferenceEquals(offer.Provider, this) || offer.WorkType != VillageWorkType.Construction)
+                !ReferenceEquals(offer.Provider, this) || offer.WorkType != VillageWorkType.Build)
             {
                 return false;
             }
@@ -196,7 +196,7 @@ namespace TopDownActionRPG.Settlement
             return !IsComplete && !workPaused
                 && worker != null && Qualified(worker) &&
                 reservedBuilders.Contains(worker) && ReferenceEquals(offer.Provider, this)
-                && offer.WorkType == VillageWorkType.Construction;
+                && offer.WorkType == VillageWorkType.Build;
         }
 
         public bool TryComplete(VillagerBrain2D worker, VillageWorkOffer offer,
@@ -273,7 +273,7 @@ namespace TopDownActionRPG.Settlement
 
         public void SetWorkProgress(VillageWorkType workType, float laborMinutes)
         {
-            if (workType != VillageWorkType.Construction || IsComplete)
+            if (workType != VillageWorkType.Build || IsComplete)
             {
                 return;
             }

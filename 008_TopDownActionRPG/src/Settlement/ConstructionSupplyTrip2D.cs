@@ -37,7 +37,7 @@ namespace TopDownActionRPG.Settlement {
         public bool IsCarrying(VillagerBrain2D worker) { return trips.TryGetValue(worker, out Trip t) && t.cargo != null; }
         public Sprite CargoSprite(VillagerBrain2D worker) { return trips.TryGetValue(worker, out Trip t) && t.cargo != null ? t.item.Icon : null; }
         private bool Qualified(VillagerBrain2D worker) {
-            return worker != null && worker.Definition != null && worker.Definition.CanPerform(VillageWorkType.Build) && site != null && !site.IsComplete && !site.IsWorkPaused && ProfessionCapability.Meets(worker, VillageLaborRole.Construction, site.MinimumBuilderLevel);
+            return worker != null && worker.Definition != null && worker.Definition.CanPerform(VillageWorkType.Build) && site != null && !site.IsComplete && !site.IsWorkPaused && ProfessionCapability.Meets(worker, VillageLaborRole.Builder, site.MinimumBuilderLevel);
         }
         public int InTransit(ItemDefinition item) {
             // Counts every cargo record for this site in the shared founding state, so loads
@@ -73,7 +73,7 @@ namespace TopDownActionRPG.Settlement {
             foreach (ItemAmount cost in site.Building.Definition.Costs) {
                 int need = Needed(cost.item);
                 if (need <= 0) continue;
-                int amount = Mathf.Min(need, SettlementResearch.HaulingCapacity(VillageLaborRole.Hauling));
+                int amount = Mathf.Min(need, SettlementResearch.HaulingCapacity(VillageLaborRole.Hauler));
                 // A null stock counts as empty.
                 int take = Mathf.Min(amount, stock?.GetCount(cost.item) ?? 0);
                 float bestCost = float.PositiveInfinity;

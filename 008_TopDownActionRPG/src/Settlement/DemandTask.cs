@@ -1,9 +1,6 @@
 using System;
 using TopDownActionRPG.Items;
-using TopDownActionRPG.Labor;
-using TopDownActionRPG.Production;
 using TopDownActionRPG.Prototypes.RigMotionLab;
-using TopDownActionRPG.Settlement.Navigation;
 using UnityEngine;
 
 namespace TopDownActionRPG.Settlement

@@ -27,7 +27,7 @@ namespace TopDownActionRPG.Settlement
             // away by the cap is not offered again later.
             inbox.lastDiplomaticVisit = trade.visit;
             // No more than two non-communal events may be pending at once.
-            if (inbox.events.Count(e => e.kind != WorldEventKind.Communal && WorldEventInbox.IsPending(e)) >= 2)
+            if (inbox.events.Count(e => e.kind != WorldEventKind.TradeRequest && WorldEventInbox.IsPending(e)) >= 2)
                 return;
 
             // The parity flips every four visits, offset by the neighbour's index. Example: river
@@ -54,7 +54,7 @@ namespace TopDownActionRPG.Settlement
                     id = id,
                     factionId = trade.factionId,
                     organizationId = aid ? "merchants_guild" : "settlement_council",
-                    kind = aid ? WorldEventKind.AidRequest : WorldEventKind.TradeRequest,
+                    kind = aid ? WorldEventKind.AidRequest : WorldEventKind.SupplyContract,
                     issuedDay = day,
                     order = new TradeOrderState
                     {
@@ -86,11 +86,11 @@ namespace TopDownActionRPG.Settlement
         {
             foreach (
                 WorldEventState entry in inbox.events.Where(e =>
-                    e.kind != WorldEventKind.Communal && e.diplomacy != null && WorldEventInbox.IsPending(e)
+                    e.kind != WorldEventKind.TradeRequest && e.diplomacy != null && WorldEventInbox.IsPending(e)
                 )
             )
             {
-                if (entry.status == WorldEventStatus.Pending && day > entry.diplomacy.responseDeadline)
+                if (entry.status == WorldEventStatus.Offered && day > entry.diplomacy.responseDeadline)
                     entry.status = WorldEventStatus.Expired;
                 else if (entry.status == WorldEventStatus.Accepted && day > entry.order.deadlineDay)
                     Breach(entry, trade, entry.order.deadlineDay + 1);
@@ -114,7 +114,7 @@ namespace TopDownActionRPG.Settlement
         {
             return entry?.diplomacy != null
                 && trade != null
-                && entry.status == WorldEventStatus.Pending
+                && entry.status == WorldEventStatus.Offered
                 && day <= entry.diplomacy.responseDeadline
                 && trade.coins >= entry.diplomacy.deposit
                 && FactionRelations.Find(trade, entry.factionId)?.attitude != FactionAttitude.Hostile;
@@ -139,7 +139,7 @@ namespace TopDownActionRPG.Settlement
                 return false;
             // Declining before acceptance costs no score. Abandoning an accepted request is a
             // breach dated today.
-            if (entry.status == WorldEventStatus.Pending)
+            if (entry.status == WorldEventStatus.Offered)
             {
                 entry.status = WorldEventStatus.Declined;
                 entry.read = true;

@@ -15,8 +15,8 @@ namespace TopDownActionRPG.Settlement
 
             var family = VillageHouseholds.FindMember(id);
 
-            state.population.life = died ? ResidentLifeState.Dead : ResidentLifeState.Retired;
-            state.population.service = ResidentServiceState.None;
+            state.population.life = died ? ResidentLifeState.Dead : ResidentLifeState.Departed;
+            state.population.service = ResidentServiceState.Civilian;
             state.laborRole = "";
             state.population.returnProfession = "";
             state.population.returnProfessionReserved = false;
@@ -35,7 +35,7 @@ namespace TopDownActionRPG.Settlement
                     // Runs after the removal above, so the ended resident gets no loss event of
                     // their own.
                     foreach (string survivor in family.memberIds)
-                        VillageMood.RecordEvent(survivor, MoodEventKind.Loss, "loss:" + id, -25,
+                        VillageMood.RecordEvent(survivor, MoodEventKind.Bereavement, "loss:" + id, -25,
                             family.living.level);
                 }
 

@@ -78,7 +78,7 @@ namespace TopDownActionRPG.Settlement
                 if (growth.lastNight >= day) continue;
                 var adults = household.memberIds.Select(VillagePopulation.Find)
                     .Where(p => p != null && p.population.IsAdult &&
-                        !p.population.arriving && p.population.service == ResidentServiceState.None)
+                        !p.population.arriving && p.population.service == ResidentServiceState.Civilian)
                     .Select(p => p.residentId).OrderBy(id => id, StringComparer.Ordinal).ToArray();
                 bool awake = adults.Any(id => SettlementSceneIndex.FindResident(id)?.IsInsideHome == true ||
                     SettlementSceneIndex.FindResident(id)?.IsSheltered == true);
@@ -142,7 +142,7 @@ namespace TopDownActionRPG.Settlement
                     LastBirths++;
                     changed = true;
                     foreach (var id in household.memberIds)
-                        VillageMood.RecordEvent(id, MoodEventKind.Birth,
+                        VillageMood.RecordEvent(id, MoodEventKind.NewFamilyMember,
                             "birth:" + household.householdId + ":" + day, 12,
                             household.living.level);
                 }

@@ -130,7 +130,7 @@ namespace TopDownActionRPG.Settlement
         /// <inheritdoc />
         public float RequiredLaborMinutes => progressWorkType switch
         {
-            VillageWorkType.Till => Mathf.Max(0.1f, tillingMinutes),
+            VillageWorkType.TillSoil => Mathf.Max(0.1f, tillingMinutes),
             VillageWorkType.Plant => Mathf.Max(0.1f, plantingMinutes),
             VillageWorkType.Water => Mathf.Max(0.1f, wateringMinutes),
             VillageWorkType.Harvest => Mathf.Max(0.1f, harvestingMinutes),
@@ -214,9 +214,9 @@ namespace TopDownActionRPG.Settlement
             // At most one job is offered per call, and the order of these checks decides which
             // one. The priority fields only set the offer's weight, plus the field's offset; for
             // example, harvest 90 with an offset of -10 gives 80.
-            if (plot.CanPrepareSoil() && villager.CanPerform(VillageWorkType.Till))
+            if (plot.CanPrepareSoil() && villager.CanPerform(VillageWorkType.TillSoil))
             {
-                return TryCreateOffer(worker, VillageWorkType.Till, tillPriority, tillingMinutes,
+                return TryCreateOffer(worker, VillageWorkType.TillSoil, tillPriority, tillingMinutes,
                     workerPosition, out offer);
             }
 
@@ -270,7 +270,7 @@ namespace TopDownActionRPG.Settlement
             return offer.WorkType switch
             {
                 VillageWorkType.Plant => plot.CanPlant(PreferredCrop, stockpile),
-                VillageWorkType.Till => plot.CanPrepareSoil(),
+                VillageWorkType.TillSoil => plot.CanPrepareSoil(),
                 VillageWorkType.Water => plot.NeedsWater,
                 VillageWorkType.Harvest => plot.CanHarvestInto(stockpile),
                 _ => false
@@ -289,7 +289,7 @@ namespace TopDownActionRPG.Settlement
             return offer.WorkType switch
             {
                 VillageWorkType.Plant => plot.TryPlantFrom(PreferredCrop, stockpile),
-                VillageWorkType.Till => plot.TryPrepareSoil(),
+                VillageWorkType.TillSoil => plot.TryPrepareSoil(),
                 VillageWorkType.Water => plot.TryWater(),
                 VillageWorkType.Harvest => plot.TryHarvestInto(stockpile),
                 _ => false

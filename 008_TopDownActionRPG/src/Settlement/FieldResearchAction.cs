@@ -4,15 +4,9 @@ using UnityEngine.UI;
 using TMPro;
 using TopDownActionRPG.Items;
 using TopDownActionRPG.Characters;
-using TopDownActionRPG.Simulation;
 using TopDownActionRPG.Localization;
 using TopDownActionRPG.UI;
-using TopDownActionRPG.Labor;
-using TopDownActionRPG.Settlement.Navigation;
 using TopDownActionRPG.Prototypes.RigMotionLab;
-using TopDownActionRPG.Production;
-using TopDownActionRPG.Population;
-using ActionSfx = TopDownActionRPG.Audio.ActionSoundCatalog.Sfx;
 
 namespace TopDownActionRPG.Settlement
 {

@@ -53,8 +53,8 @@ namespace TopDownActionRPG.Settlement
         {
             // Research gates farming and ranching only inside an initialized campaign.
             if (CampaignSession.IsInitialized &&
-                ((role == VillageLaborRole.Farming && !SettlementResearch.Has("basic_farming")) ||
-                 (role == VillageLaborRole.Ranching && !SettlementResearch.Has("animal_husbandry")))) return false;
+                ((role == VillageLaborRole.Farmer && !SettlementResearch.Has("basic_farming")) ||
+                 (role == VillageLaborRole.Shepherd && !SettlementResearch.Has("animal_husbandry")))) return false;
             if (RequiredLevel(role) == 1 || !CampaignSession.IsInitialized) return true;
             string id = worker?.GetComponent<VillageResident2D>()?.ResidentId;
             var pop = CampaignSession.State.villagePopulation;

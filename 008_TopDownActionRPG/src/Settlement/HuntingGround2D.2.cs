@@ -7,7 +7,6 @@ using TopDownActionRPG.Food;
 using TopDownActionRPG.GameSave;
 using TopDownActionRPG.Items;
 using TopDownActionRPG.Localization;
-using TopDownActionRPG.Navigation;
 using TopDownActionRPG.Prototypes.RigMotionLab;
 using TopDownActionRPG.Presentation;
 using UnityEngine;
@@ -172,7 +171,7 @@ namespace TopDownActionRPG.Settlement
                 pose -= routeOffset;
             }
             else if (!HuntingShotPlanner.TryPose(this, worker, from, grid, board, out pose, out facing)) { return false; }
-            offer = new VillageWorkOffer(this, VillageWorkType.Butcher, pose, facing,
+            offer = new VillageWorkOffer(this, VillageWorkType.CollectSeeds, pose, facing,
                 State.quarry.dead ? 75 : 35, RequiredLaborMinutes);
             return true;
         }
@@ -180,12 +179,12 @@ namespace TopDownActionRPG.Settlement
         {
             offer = default;
             return Available && retryAfter <= 0f && reserved == null && worker != null &&
-                worker.IsAssignedTo(VillageLaborRole.Hunting) && ResolveOffer(worker, position, out offer);
+                worker.IsAssignedTo(VillageLaborRole.Hunter) && ResolveOffer(worker, position, out offer);
         }
         public bool TryReserve(VillagerBrain2D worker, VillageWorkOffer offer)
         {
             if (!Available || retryAfter > 0f || reserved != null || worker == null ||
-                !worker.IsAssignedTo(VillageLaborRole.Hunting) || offer.Provider != this) { return false; }
+                !worker.IsAssignedTo(VillageLaborRole.Hunter) || offer.Provider != this) { return false; }
             // The trap costs one wood, and only before any labor is added. trapPaid is set only if
             // the stockpile exchange succeeds. It changes RequiredLaborMinutes.
             if (!State.trapPaid && State.labor <= 0f && SettlementResearch.Has("trapping"))
@@ -200,7 +199,7 @@ namespace TopDownActionRPG.Settlement
             return true;
         }
         public bool IsReservationValid(VillagerBrain2D worker, VillageWorkOffer offer, ItemInventory2D stock)
-            => Available && reserved == worker && worker != null && worker.IsAssignedTo(VillageLaborRole.Hunting) &&
+            => Available && reserved == worker && worker != null && worker.IsAssignedTo(VillageLaborRole.Hunter) &&
                 offer.Provider == this &&
                 (State.quarry.dead || pursuitSeconds < 50f) && retryAfter <= 0f;
         public bool TryRefreshWorkOffer(VillagerBrain2D worker, VillageWorkOffer current, out VillageWorkOffer updated)
@@ -387,7 +386,7 @@ namespace TopDownActionRPG.Settlement
         public bool Available => State != null && TopDownActionRPG.Campaign.CampaignSession.Settlement.day >= State.readyDay && !State.quarry.settled &&
             (State.quarry.dead || !WaterFootprint.Contains(State.motion.position));
         public bool IsAlive => Available && !State.quarry.dead;
-        public VillageWorkType? ProgressWorkType => Available ? VillageWorkType.Butcher : null;
+        public VillageWorkType? ProgressWorkType => Available ? VillageWorkType.CollectSeeds : null;
         public float AccumulatedLaborMinutes => State.labor;
         public void Configure(HuntingGroundState state, Sprite sprite)
         {

@@ -67,7 +67,7 @@ namespace TopDownActionRPG.Settlement
                 var unit = brain.GetComponent<CampaignBattleUnit2D>(); string id = unit != null ? unit.UnitId : $"scene_{team}_{participants.Count}";
                 // Enemies without a campaign unit get a bow on every third one counted, so the
                 // 3rd, 6th, and so on.
-                CampaignUnitState visual = unit != null ? CampaignSession.State.FindUnit(id) : SettlementMeleeController2D.DiagnosticVisual(id, team == 1 && natives++ % 3 == 2 ? RigidWeaponStyle.Bow : RigidWeaponStyle.Blade);
+                CampaignUnitState visual = unit != null ? CampaignSession.State.FindUnit(id) : SettlementMeleeController2D.DiagnosticVisual(id, team == 1 && natives++ % 3 == 2 ? RigidWeaponStyle.Spear : RigidWeaponStyle.SwordShield);
                 var health = brain.GetComponent<Health2D>();
                 var motor = brain.GetComponent<UnitMotor2D>();
                 var runner = brain.GetComponent<AttackRunner2D>();
@@ -90,7 +90,7 @@ namespace TopDownActionRPG.Settlement
             // Health only ever drops here, never heals. Example: snapshot health 0.4 with Maximum
             // 50 gives wanted 20; Current 35 takes 15 damage, while Current 18 is left unchanged.
             foreach (var a in battle.State.participants) if (bindings.TryGetValue(a.id, out var original) && original != null) { var health = original.GetComponent<Health2D>(); float wanted = a.combat.health * health.Maximum; if (health.Current > wanted) health.ApplyDamage(health.Current - wanted); }
-            director.RefreshTurnOutcome(originals, victory ? TeamBattleOutcome.Victory : TeamBattleOutcome.Defeat);
+            director.RefreshTurnOutcome(originals, victory ? TeamBattleOutcome.AlliesWon : TeamBattleOutcome.EnemiesWon);
         }
         /// <summary>
         /// Releasing here also covers a bridge that is destroyed while still waiting for the

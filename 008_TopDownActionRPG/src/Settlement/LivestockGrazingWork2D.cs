@@ -226,14 +226,14 @@ namespace TopDownActionRPG.Settlement
         }
 
         private VillageWorkOffer Offer(Vector2 point) =>
-            new(this, VillageWorkType.FeedAnimals, point, Vector2.down, Trip?.stage == 3 ? 98 : 85, 2f);
+            new(this, VillageWorkType.TendLivestock, point, Vector2.down, Trip?.stage == 3 ? 98 : 85, 2f);
 
         public bool TryGetOffer(VillagerBrain2D person, VillagerDefinition definition, ItemInventory2D stock,
             Vector2 position, out VillageWorkOffer offer)
         {
             offer = default;
             // Only one farmer at a time can hold this work.
-            if (pen == null || !pen.Ready || worker != null || person == null || !person.IsAssignedTo(VillageLaborRole.Farming) || !PreparePlan()) return false;
+            if (pen == null || !pen.Ready || worker != null || person == null || !person.IsAssignedTo(VillageLaborRole.Farmer) || !PreparePlan()) return false;
             var id = (Trip ?? plan).animals.FirstOrDefault();
             if (id == null || !LivestockInteractionPose.Resolve(pen, id, person, position, board, out var pose, out _)) return false;
             offer = Offer(pose);
@@ -242,7 +242,7 @@ namespace TopDownActionRPG.Settlement
 
         public bool TryReserve(VillagerBrain2D person, VillageWorkOffer offer)
         {
-            if (worker != null || person == null || !person.IsAssignedTo(VillageLaborRole.Farming) || offer.Provider != (IVillageWorkProvider)this || !PreparePlan()) return false;
+            if (worker != null || person == null || !person.IsAssignedTo(VillageLaborRole.Farmer) || offer.Provider != (IVillageWorkProvider)this || !PreparePlan()) return false;
             if (Trip == null)
             {
                 // The animals are rechecked because they may have been reserved or removed since
@@ -264,7 +264,7 @@ namespace TopDownActionRPG.Settlement
 
         public bool IsReservationValid(VillagerBrain2D person, VillageWorkOffer offer, ItemInventory2D stock) =>
             pen != null && pen.Ready && Trip != null && Trip.animals.Count > 0 && worker == person && person != null &&
-            person.IsAssignedTo(VillageLaborRole.Farming) && offer.Provider == (IVillageWorkProvider)this;
+            person.IsAssignedTo(VillageLaborRole.Farmer) && offer.Provider == (IVillageWorkProvider)this;
 
         private bool StandAtGoal(out Vector2 point)
         {

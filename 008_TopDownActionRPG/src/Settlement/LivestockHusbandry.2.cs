@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TopDownActionRPG.CampGeneration;
 using TopDownActionRPG.Combat;
 using TopDownActionRPG.Food;
 using TopDownActionRPG.Items;
@@ -152,25 +151,25 @@ namespace TopDownActionRPG.Settlement
             foreach (var task in LivestockHusbandry.State.transfers.Where(t => t.sourceId == pen.State.buildingId)) if (Destination(task, out var point) && CanReach(task.Position, point) && CanReach(from, task.Position)) return task;
             return null;
         }
-        private VillageWorkOffer Offer(Vector2 point) => new VillageWorkOffer(this, VillageWorkType.Husbandry, point, Vector2.down, 95, 2f);
+        private VillageWorkOffer Offer(Vector2 point) => new VillageWorkOffer(this, VillageWorkType.TendLivestock, point, Vector2.down, 95, 2f);
         public bool TryGetOffer(VillagerBrain2D person, VillagerDefinition definition, ItemInventory2D stock, Vector2 position, out VillageWorkOffer offer)
         {
             offer = default;
-            if (worker != null || person == null || !person.IsAssignedTo(VillageLaborRole.Husbandry)) return false;
+            if (worker != null || person == null || !person.IsAssignedTo(VillageLaborRole.Shepherd)) return false;
             var task=Available(position+LivestockInteractionPose.Offset(person)); if(task==null) return false;
             if(!LivestockInteractionPose.Resolve(pen,task.sheepId,person,position,board,out var groundPose,out var workPose)) return false;
-            offer = new VillageWorkOffer(this, VillageWorkType.Husbandry, groundPose, workPose, 95, 2f); return true;
+            offer = new VillageWorkOffer(this, VillageWorkType.TendLivestock, groundPose, workPose, 95, 2f); return true;
         }
         /// <summary>
         /// The task must sit within 1.5 of the offered spot. returning is snapshotted so a later
         /// cancel can be detected.
         /// </summary>
-        public bool TryReserve(VillagerBrain2D person, VillageWorkOffer offer) { if (worker != null || person == null || !person.IsAssignedTo(VillageLaborRole.Husbandry) || offer.Provider != this) return false; var task=Available(LivestockInteractionPose.Ground(person)); if (task==null || Vector2.Distance(task.Position,offer.Position+LivestockInteractionPose.Offset(person))>1.5f) return false; active=task; worker=person; leading=false; waiting=false; returning=task.returning; return Destination(task,out destination); }
+        public bool TryReserve(VillagerBrain2D person, VillageWorkOffer offer) { if (worker != null || person == null || !person.IsAssignedTo(VillageLaborRole.Shepherd) || offer.Provider != this) return false; var task=Available(LivestockInteractionPose.Ground(person)); if (task==null || Vector2.Distance(task.Position,offer.Position+LivestockInteractionPose.Offset(person))>1.5f) return false; active=task; worker=person; leading=false; waiting=false; returning=task.returning; return Destination(task,out destination); }
         /// <summary>
         /// The reservation lapses if the task was removed, was flipped to returning by Cancel, or
         /// its destination moved by 0.1 or more.
         /// </summary>
-        public bool IsReservationValid(VillagerBrain2D person, VillageWorkOffer offer, ItemInventory2D stock) => worker == person && person != null && person.IsAssignedTo(VillageLaborRole.Husbandry) && offer.Provider == this && active != null && LivestockHusbandry.State.transfers.Contains(active) && active.returning == returning && Destination(active, out var current) && Vector2.Distance(current, destination) < .1f;
+        public bool IsReservationValid(VillagerBrain2D person, VillageWorkOffer offer, ItemInventory2D stock) => worker == person && person != null && person.IsAssignedTo(VillageLaborRole.Shepherd) && offer.Provider == this && active != null && LivestockHusbandry.State.transfers.Contains(active) && active.returning == returning && Destination(active, out var current) && Vector2.Distance(current, destination) < .1f;
         public bool TryAdvanceStage(VillagerBrain2D person, VillageWorkOffer offer, ItemInventory2D stock, out VillageWorkOffer next)
         { next = default; if (leading || !IsReservationValid(person, offer, stock) || !CanReach(person.transform.position, destination)) return false;
             // The |dot| < .65 filter rejects poses lying roughly in line with the animal's path

@@ -1,5 +1,5 @@
 using TopDownActionRPG.Campaign;
-using TopDownActionRPG.Combat; using TopDownActionRPG.Navigation; using TopDownActionRPG.World;using UnityEngine;
+using TopDownActionRPG.Combat; using TopDownActionRPG.World;using UnityEngine;
 
 namespace TopDownActionRPG.Settlement
 {

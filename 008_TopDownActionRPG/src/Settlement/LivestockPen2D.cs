@@ -16,7 +16,7 @@ namespace TopDownActionRPG.Settlement
         /// <summary>
         /// Null when there is neither a care batch nor a job.
         /// </summary>
-        public VillageWorkType? ProgressWorkType => State.care == null && string.IsNullOrEmpty(State.job) ? null : VillageWorkType.LivestockHusbandry;
+        public VillageWorkType? ProgressWorkType => State.care == null && string.IsNullOrEmpty(State.job) ? null : VillageWorkType.TendLivestock;
         public float AccumulatedLaborMinutes => State.labor;
         public float RequiredLaborMinutes => State.care != null ? State.care.minutesPerAnimal : LivestockHusbandry.Minutes(State.job, State);
         public string InteractionKind => State.care?.job ?? "animal_greet";
@@ -304,13 +304,13 @@ namespace TopDownActionRPG.Settlement
         }
 
         private bool Prepare(ItemInventory2D stock) => Ready && LivestockCare.Ensure(State, stock, TopDownActionRPG.Campaign.CampaignSession.Settlement.day);
-        private VillageWorkOffer Offer(Vector2 p, Vector2 facing) => new(this, VillageWorkType.LivestockHusbandry, p, facing, 70, RequiredLaborMinutes);
+        private VillageWorkOffer Offer(Vector2 p, Vector2 facing) => new(this, VillageWorkType.TendLivestock, p, facing, 70, RequiredLaborMinutes);
 
         public bool TryGetOffer(VillagerBrain2D worker, VillagerDefinition definition, ItemInventory2D stock, Vector2 position, out VillageWorkOffer offer)
         {
             offer = default; Synchronize();
             // Only one worker may hold this pen at a time.
-            if (worker == null || !worker.IsAssignedTo(VillageLaborRole.LivestockHusbandry) || reserved != null || !Prepare(stock)) return false;
+            if (worker == null || !worker.IsAssignedTo(VillageLaborRole.Shepherd) || reserved != null || !Prepare(stock)) return false;
             if (!LivestockInteractionPose.Resolve(this, TargetAnimalId, worker, position, board, out var surface, out var facing))
             {
                 // Another animal of the group may be taken only while no labor has been put into the current one.
@@ -334,13 +334,13 @@ namespace TopDownActionRPG.Settlement
 
         public bool TryReserve(VillagerBrain2D worker, VillageWorkOffer offer)
         {
-            if (reserved != null || worker == null || !worker.IsAssignedTo(VillageLaborRole.LivestockHusbandry) || offer.Provider != this || !Prepare(board?.Stockpile)) return false;
+            if (reserved != null || worker == null || !worker.IsAssignedTo(VillageLaborRole.Shepherd) || offer.Provider != this || !Prepare(board?.Stockpile)) return false;
             // The animal is fixed at reservation. The reservation becomes invalid if the care
             // target later changes.
             reserved = worker; reservedAnimal = TargetAnimalId; trackingIn = 0; return true;
         }
         public bool IsReservationValid(VillagerBrain2D worker, VillageWorkOffer offer, ItemInventory2D stock)
-            => Ready && !State.paused && reserved == worker && worker != null && worker.IsAssignedTo(VillageLaborRole.LivestockHusbandry) && offer.Provider == this && TargetAnimalId == reservedAnimal
+            => Ready && !State.paused && reserved == worker && worker != null && worker.IsAssignedTo(VillageLaborRole.Shepherd) && offer.Provider == this && TargetAnimalId == reservedAnimal
                && LivestockCare.Eligible(State, LivestockCare.Target(State), State.care?.job) && Agent(reservedAnimal)?.IsFrightened == false;
         public bool TryRefreshWorkOffer(VillagerBrain2D worker, VillageWorkOffer current, out VillageWorkOffer updated)
         {

@@ -162,8 +162,8 @@ namespace TopDownActionRPG.Settlement
             Action(root, new Vector2(65, 28), new Vector2(267, -40), "+", () => SetSlaughterPolicy(pen.State.automaticSlaughter, LivestockSlaughterPolicy.Retained(pen.State) + 1));
             staff = Label(root, new Vector2(390, 30), new Vector2(-100, -108), "", 16);
             // Clicks do nothing when no workforce manager exists.
-            Action(root, new Vector2(65, 28), new Vector2(185, -108), "-", () => FindAnyObjectByType<VillageWorkforceManager2D>()?.TryDecrease(VillageLaborRole.Shepherding));
-            Action(root, new Vector2(65, 28), new Vector2(267, -108), "+", () => FindAnyObjectByType<VillageWorkforceManager2D>()?.TryIncrease(VillageLaborRole.Shepherding));
+            Action(root, new Vector2(65, 28), new Vector2(185, -108), "-", () => FindAnyObjectByType<VillageWorkforceManager2D>()?.TryDecrease(VillageLaborRole.Shepherd));
+            Action(root, new Vector2(65, 28), new Vector2(267, -108), "+", () => FindAnyObjectByType<VillageWorkforceManager2D>()?.TryIncrease(VillageLaborRole.Shepherd));
             claim = Action(root, new Vector2(610, 32), new Vector2(0, -149), GameLocalization.Get("livestock.market_title"), () => { LivestockPen2D target = pen; Close(); LivestockMarketPanel2D.Open(target); });
             slaughter = Action(root, new Vector2(295, 32), new Vector2(-157, -193), "", () => pen.ToggleSlaughter());
             pause = Action(root, new Vector2(295, 32), new Vector2(157, -193), "", () => pen.State.paused = !pen.State.paused);
@@ -200,7 +200,7 @@ namespace TopDownActionRPG.Settlement
             claim.GetComponentInChildren<TextMeshProUGUI>().text = GameLocalization.Get("livestock.market_title");
             status.text = pen.Details;
             // Shows 0 herders when there is no workforce manager.
-            staff.text = GameLocalization.Format("sheep.staff", FindAnyObjectByType<VillageWorkforceManager2D>()?.GetAssignedCount(VillageLaborRole.Shepherding) ?? 0);
+            staff.text = GameLocalization.Format("sheep.staff", FindAnyObjectByType<VillageWorkforceManager2D>()?.GetAssignedCount(VillageLaborRole.Shepherd) ?? 0);
             claim.interactable = pen.Ready;
             slaughter.interactable = pen.State.sheep.Count > 0;
             // A non-empty slaughterId means a slaughter is pending, so the button offers to cancel

@@ -489,7 +489,7 @@ namespace TopDownActionRPG.Settlement
             // claim.
             if (float.IsPositiveInfinity(best)) { Release(a); a.Position = new MeleePositionAssignment(MeleePositionKind.Waiting, fighter.Feet); return; }
             claims[a] = new Claim { Target = fighter.Target, Expires = Time.time + LeaseSeconds, ProgressAt = Time.time, BestDistance = Vector2.Distance(fighter.Feet, target) };
-            a.Position = new MeleePositionAssignment(found ? MeleePositionKind.Strike : MeleePositionKind.Guard, target);
+            a.Position = new MeleePositionAssignment(found ? MeleePositionKind.Contact : MeleePositionKind.Waiting, target);
         }
     }
 }

@@ -1,13 +1,9 @@
 using System.Linq;
 using TMPro;
-using TopDownActionRPG.CampGeneration.Core;
-using TopDownActionRPG.Simulation.Core;
 using TopDownActionRPG.World.Simulation;
 using TopDownActionRPG.Commander;
 using TopDownActionRPG.Campaign;
-using TopDownActionRPG.Households.Core;
 using TopDownActionRPG.Localization;
-using TopDownActionRPG.Mood.Core;
 using TopDownActionRPG.Presentation;
 using TopDownActionRPG.UI;
 using UnityEngine;
@@ -72,9 +68,9 @@ public sealed class MilitaryPopulationPanel2D : MonoBehaviour {
   // Emergency mode inverts the two flags given to TryMobilize. Normal mode passes true then false.
   Button(panel,new Vector2(130,-115),"population.mobilize",()=>{if(company!=null&&militia!=null)company.TryMobilize(militia,out _,out message,!emergency,emergency);Refresh();});
   // Returns one unit per click: the first that is mobilized and neither training nor in the depot.
-  Button(panel,new Vector2(390,-115),"population.demobilize",()=>{var u=CampaignSession.Roster.FirstOrDefault(x=>x.training?.active!=true&&x.depot?.Active!=true&&VillagePopulation.Find(x.residentId)?.population.service==ResidentServiceState.Mobilized);if(u!=null)MilitiaDepotService.RequestReturn(u.unitId,out message);Refresh();});
+  Button(panel,new Vector2(390,-115),"population.demobilize",()=>{var u=CampaignSession.Roster.FirstOrDefault(x=>x.training?.active!=true&&x.depot?.Active!=true&&VillagePopulation.Find(x.residentId)?.population.service==ResidentServiceState.Militia);if(u!=null)MilitiaDepotService.RequestReturn(u.unitId,out message);Refresh();});
   Button(panel,new Vector2(-390,-175),"population.emergency",()=>{emergency=!emergency;Refresh();});
-  Button(panel,new Vector2(-130,-175),"population.retire",()=>{var u=CampaignSession.Roster.FirstOrDefault(x=>VillagePopulation.Find(x.residentId)?.population.service==ResidentServiceState.Retired);if(u!=null)MilitiaDepotService.RequestReturn(u.unitId,out message);Refresh();});
+  Button(panel,new Vector2(-130,-175),"population.retire",()=>{var u=CampaignSession.Roster.FirstOrDefault(x=>VillagePopulation.Find(x.residentId)?.population.service==ResidentServiceState.Regular);if(u!=null)MilitiaDepotService.RequestReturn(u.unitId,out message);Refresh();});
   // militia becomes null when no definition matches the chosen type. The reserve buttons then fall
   // back to ally_soldier. Switching type also clears the last message.
   typeButton=Button(panel,new Vector2(130,-175),"training.sword",()=>{spear=!spear;militia=company?.RecruitDefinitions.FirstOrDefault(d=>d.ArchetypeId==(spear?"ally_spear_militia":"ally_soldier"));message="";Refresh();});

@@ -42,7 +42,7 @@ namespace TopDownActionRPG.Settlement
         /// </summary>
         public MilitiaDepotStep step; public float elapsed; public float x, y, stationX, stationY, depotX, depotY, retry;
         public bool hasStation, contact, waitingStorage, waitingWarehouse; public int wornMask;
-        public bool Active => step != MilitiaDepotStep.Idle && step != MilitiaDepotStep.Ready;
+        public bool Active => step != MilitiaDepotStep.None && step != MilitiaDepotStep.Ready;
         public bool Walking => step == MilitiaDepotStep.ToIssue || step == MilitiaDepotStep.ToReturn;
     }
 

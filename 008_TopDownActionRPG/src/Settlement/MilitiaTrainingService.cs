@@ -148,7 +148,7 @@ namespace TopDownActionRPG.Settlement
         public static bool TryMobilizeTraining(CampaignUnitArchetypeDefinition definition,bool emergency,out CampaignUnitState unit)
         {
             unit=CampaignSession.Roster.FirstOrDefault(u=>u.archetypeId==definition?.ArchetypeId&&u.training is{active:true,returning:false}
-                &&u.depot?.Active!=true&&u.condition==CampaignUnitCondition.Ready&&CanKeep(u,emergency));
+                &&u.depot?.Active!=true&&u.condition==CampaignUnitCondition.Normal&&CanKeep(u,emergency));
             if(unit==null)return false;
             unit.training=null;CampaignSession.RecordPopulationChanged();return true;
         }

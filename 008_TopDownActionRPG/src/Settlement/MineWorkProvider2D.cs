@@ -115,7 +115,7 @@ namespace TopDownActionRPG.Settlement
             // The stockpile is only dereferenced when no logistics service exists. With one
             // present, the capacity check is skipped. The miner level defaults to 1 when there is
             // no definition.
-            if (!ProfessionCapability.Meets(worker, VillageLaborRole.Mining, definition?.MinimumMinerLevel ?? 1)
+            if (!ProfessionCapability.Meets(worker, VillageLaborRole.Miner, definition?.MinimumMinerLevel ?? 1)
                 || reservedBy != null
                 || deposit == null
                 || !deposit.CanMine
@@ -124,7 +124,7 @@ namespace TopDownActionRPG.Settlement
                 || definition == null
                 || definition.OutputItem == null
                 || villager == null
-                || !villager.CanPerform(VillageWorkType.Mining)
+                || !villager.CanPerform(VillageWorkType.MineStone)
                 || (FindAnyObjectByType<VillageLogisticsService2D>() == null
                     && !stockpile.CanAdd(definition.OutputItem, definition.MinimumYield)))
             {
@@ -138,7 +138,7 @@ namespace TopDownActionRPG.Settlement
             Vector2 position;
             Vector2 facing;
             if (interactionPoint == null || animator == null || !animator.TryGetSideToolContactFromFeet(
-                VillageWorkType.Mining,
+                VillageWorkType.MineStone,
                 out Vector2 toolContact))
             {
                 Vector2 fallbackTarget = interactionPoint != null ? interactionPoint.Position : (Vector2)(deposit != null ? deposit.transform.position : transform.position);
@@ -167,14 +167,14 @@ namespace TopDownActionRPG.Settlement
             // Duration comes from the definition; priority includes the preference bonus.
             offer = new VillageWorkOffer(
                 this,
-                VillageWorkType.Mining,
+                VillageWorkType.MineStone,
                 position,
                 facing,
                 definition.WorkPriority + PreferenceBonus,
                 definition.WorkDurationMinutes);
             // Progress resets only when the work type changes, so repeated offers keep the minutes
             // already done.
-            PrepareWorkProgress(VillageWorkType.Mining);
+            PrepareWorkProgress(VillageWorkType.MineStone);
             return true;
         }
 
@@ -185,7 +185,7 @@ namespace TopDownActionRPG.Settlement
         public bool TryReserve(VillagerBrain2D worker, VillageWorkOffer offer)
         {
             if (worker == null
-                || !ProfessionCapability.Meets(worker, VillageLaborRole.Mining, deposit?.Definition?.MinimumMinerLevel ?? 1)
+                || !ProfessionCapability.Meets(worker, VillageLaborRole.Miner, deposit?.Definition?.MinimumMinerLevel ?? 1)
                 || reservedBy != null
                 || !ReferenceEquals(offer.Provider, this)
                 || deposit == null
@@ -207,10 +207,10 @@ namespace TopDownActionRPG.Settlement
         {
             MiningDepositDefinition definition = deposit != null ? deposit.Definition : null;
             return worker != null
-                && ProfessionCapability.Meets(worker, VillageLaborRole.Mining, definition?.MinimumMinerLevel ?? 1)
+                && ProfessionCapability.Meets(worker, VillageLaborRole.Miner, definition?.MinimumMinerLevel ?? 1)
                 && reservedBy == worker
                 && ReferenceEquals(offer.Provider, this)
-                && offer.WorkType == VillageWorkType.Mining
+                && offer.WorkType == VillageWorkType.MineStone
                 && deposit != null
                 && deposit.CanMine
                 && deposit.CurrentWorkOrder == ResourceWorkOrder.Mine
@@ -258,7 +258,7 @@ namespace TopDownActionRPG.Settlement
             return reservedBy == worker
                 && interactionPoint != null
                 && animator != null
-                && animator.TryGetSideToolContactFromFeet(VillageWorkType.Mining, out Vector2 contact)
+                && animator.TryGetSideToolContactFromFeet(VillageWorkType.MineStone, out Vector2 contact)
                 && VillageWorkPoseUtility.TryResolveOppositeSidePose(
                     interactionPoint.Position,
                     contact,
@@ -418,7 +418,7 @@ namespace TopDownActionRPG.Settlement
         /// </summary>
         public float RequiredLaborMinutes => progressWorkType switch
         {
-            VillageWorkType.Woodcutting => tree?.Definition != null
+            VillageWorkType.ChopWood => tree?.Definition != null
                 ? tree.CurrentWorkOrder == ResourceWorkOrder.ClearVegetation && !tree.CanAutomatedWorkerHarvest
                     ? Mathf.Max(0.1f, clearVegetationDurationMinutes)
                     : tree.Definition.WorkDurationMinutes
@@ -504,9 +504,9 @@ namespace TopDownActionRPG.Settlement
             // order an automated worker may take. Storage room matters only when automated harvest
             // applies.
             bool start = tree.CurrentWorkOrder == ResourceWorkOrder.ClearVegetation && tree.IsStanding;
-            bool resume = tree.CurrentWorkOrder == ResourceWorkOrder.Harvest && automatedHarvest;
+            bool resume = tree.CurrentWorkOrder == ResourceWorkOrder.Fell && automatedHarvest;
             if ((!start && !resume)
-                || !villager.CanPerform(VillageWorkType.Woodcutting)
+                || !villager.CanPerform(VillageWorkType.ChopWood)
                 || (automatedHarvest && (definition.WoodItem == null
                     || (FindAnyObjectByType<VillageLogisticsService2D>() == null
                         && !stockpile.CanAdd(definition.WoodItem, definition.MinimumWoodYield)))))
@@ -515,7 +515,7 @@ namespace TopDownActionRPG.Settlement
             }
 
             // Clearing is offered as Woodcutting too, so it uses the axe contact and pose.
-            VillageWorkType workType = VillageWorkType.Woodcutting;
+            VillageWorkType workType = VillageWorkType.ChopWood;
             // Clearing a standing tree gets 5 extra, so a priority of 20 becomes 25.
             int priority = definition.WorkPriority + (start ? 5 : 0);
             float duration = automatedHarvest ? definition.WorkDurationMinutes : clearVegetationDurationMinutes;
@@ -535,9 +535,9 @@ namespace TopDownActionRPG.Settlement
             if (worker == null
                 || reservedBy != null
                 || !ReferenceEquals(offer.Provider, this)
-                || offer.WorkType != VillageWorkType.Woodcutting
+                || offer.WorkType != VillageWorkType.ChopWood
                 || tree == null
-                || (tree.CurrentWorkOrder == ResourceWorkOrder.Harvest
+                || (tree.CurrentWorkOrder == ResourceWorkOrder.Fell
                     ? !tree.CanAutomatedWorkerHarvest
                     : tree.CurrentWorkOrder != ResourceWorkOrder.ClearVegetation || !tree.IsStanding)
                 || !tree.TryReserveWork(worker))
@@ -566,7 +566,7 @@ namespace TopDownActionRPG.Settlement
             }
             bool workOrderIsValid = tree.CurrentWorkOrder switch
             {
-                ResourceWorkOrder.Harvest => tree.CanAutomatedWorkerHarvest,
+                ResourceWorkOrder.Fell => tree.CanAutomatedWorkerHarvest,
                 ResourceWorkOrder.ClearVegetation => tree.IsStanding,
                 _ => false
             };
@@ -575,7 +575,7 @@ namespace TopDownActionRPG.Settlement
             bool capacityIsValid = !tree.CanAutomatedWorkerHarvest || definition.WoodItem != null
                 && (FindAnyObjectByType<VillageLogisticsService2D>() != null
                     || stockpile.CanAdd(definition.WoodItem, definition.MinimumWoodYield));
-            return offer.WorkType == VillageWorkType.Woodcutting
+            return offer.WorkType == VillageWorkType.ChopWood
                 && workOrderIsValid
                 && capacityIsValid;
         }
@@ -613,7 +613,7 @@ namespace TopDownActionRPG.Settlement
             VillagerSpriteAnimator2D animator = worker != null ? worker.GetComponent<VillagerSpriteAnimator2D>() : null;
             // Clearing borrows the woodcutting tool contact.
             VillageWorkType toolWorkType = currentOffer.WorkType == VillageWorkType.VegetationClearing
-                ? VillageWorkType.Woodcutting
+                ? VillageWorkType.ChopWood
                 : currentOffer.WorkType;
             return reservedBy == worker
                 && interactionPoint != null
@@ -652,7 +652,7 @@ namespace TopDownActionRPG.Settlement
         private bool TryResolveWorkPose(VillagerBrain2D worker, Vector2 workerPosition, out Vector2 position, out Vector2 facing)
         {
             VillagerSpriteAnimator2D animator = worker != null ? worker.GetComponent<VillagerSpriteAnimator2D>() : null;
-            if (interactionPoint == null || animator == null || !animator.TryGetSideToolContactFromFeet(VillageWorkType.Woodcutting, out Vector2 toolContact))
+            if (interactionPoint == null || animator == null || !animator.TryGetSideToolContactFromFeet(VillageWorkType.ChopWood, out Vector2 toolContact))
             {
                 Vector2 fallbackTarget = interactionPoint != null ? interactionPoint.Position : (Vector2)(tree != null ? tree.transform.position : transform.position);
                 return TryResolveFallbackPose(worker, fallbackTarget, workerPosition, out position, out facing);
@@ -699,7 +699,7 @@ namespace TopDownActionRPG.Settlement
         /// </summary>
         private void HandleWorkImpact(VillageWorkType workType)
         {
-            if (workType != VillageWorkType.Woodcutting
+            if (workType != VillageWorkType.ChopWood
                 || reservedBy == null
                 || tree == null
                 || !tree.IsStanding)

@@ -77,7 +77,7 @@ namespace TopDownActionRPG.Settlement
             }
         }
         public ResourceWorkOrder CurrentWorkOrder => workerWorkOrder;
-        public ResourceWorkOrder LegacyWorkOrder => ResourceWorkOrder.Mining;
+        public ResourceWorkOrder LegacyWorkOrder => ResourceWorkOrder.Mine;
         public bool CanChangeWorkDesignation => CanMine;
         public Bounds WorkDesignationBounds
         {
@@ -95,7 +95,7 @@ namespace TopDownActionRPG.Settlement
             // Normalizes the serialized order: Gathering maps to Mining, and any other undefined
             // or unsupported value becomes None.
             if (!Enum.IsDefined(typeof(ResourceWorkOrder), workerWorkOrder) || !SupportsWorkOrder(workerWorkOrder))
-                workerWorkOrder = workerWorkOrder == ResourceWorkOrder.Gathering ? ResourceWorkOrder.Mining : ResourceWorkOrder.None;
+                workerWorkOrder = workerWorkOrder == ResourceWorkOrder.Gather ? ResourceWorkOrder.Mine : ResourceWorkOrder.None;
             CaptureBaseColor();
             ApplyHighlightColor();
             RefreshWorkOrderMarker();
@@ -257,7 +257,7 @@ namespace TopDownActionRPG.Settlement
         {
             // None is always accepted; Mining only while the deposit can be mined.
             return order == ResourceWorkOrder.None
-                || order == ResourceWorkOrder.Mining && CanMine;
+                || order == ResourceWorkOrder.Mine && CanMine;
         }
 
         public void SetWorkOrder(ResourceWorkOrder order)
@@ -332,7 +332,7 @@ namespace TopDownActionRPG.Settlement
 
         void RefreshWorkOrderMarker()
         {
-            bool visible = workerWorkOrder == ResourceWorkOrder.Mining && CanMine;
+            bool visible = workerWorkOrder == ResourceWorkOrder.Mine && CanMine;
             // The marker is created only when first shown; after that it is just toggled.
             if (!visible && workOrderMarker == null) return;
             if (workOrderMarker == null)

@@ -39,7 +39,7 @@ namespace TopDownActionRPG.Settlement
         public static string EventDescription(MoodEventRecord e)
         {
             string text = GameLocalization.Get("mood.event." + e.kind);
-            if (e.kind == MoodEventKind.Food)
+            if (e.kind == MoodEventKind.Meal)
             {
                 // A food context is looked up as an item first and only then as a household
                 // recipe; with no match the plain event text is kept.
@@ -51,7 +51,7 @@ namespace TopDownActionRPG.Settlement
                     if (recipe != null) text += " · " + GameLocalization.Get(recipe.nameKey);
                 }
             }
-            if (e.kind == MoodEventKind.Production)
+            if (e.kind == MoodEventKind.Achievement)
             {
                 var recipe = ProductionCatalog.Load()?.FindRecipe(e.context);
                 if (recipe != null) text += " · " + recipe.DisplayName;
@@ -69,7 +69,7 @@ namespace TopDownActionRPG.Settlement
             string change = e.delta > 0 ? "+" + e.delta.ToString("0.#") : e.delta.ToString("0.#");
             string result = GameLocalization.Format("mood.event_row", day,
                 string.Format("{0:00}:{1:00}", minute / 60, minute % 60), EventDescription(e), change);
-            if (detailed && e.kind == MoodEventKind.Food)
+            if (detailed && e.kind == MoodEventKind.Meal)
                 result += "\n" + GameLocalization.Format("mood.expectation", e.level);
             return result;
         }

@@ -31,7 +31,7 @@ namespace TopDownActionRPG.Settlement
         public Object Owner => this;
         public string WorkTargetId => "pig_feed_" + State.buildingId;
         public string AssignedResidentId => null;
-        public VillageWorkType? ProgressWorkType => VillageWorkType.AnimalCare;
+        public VillageWorkType? ProgressWorkType => VillageWorkType.TendLivestock;
         public float AccumulatedLaborMinutes => 0f;
         public float RequiredLaborMinutes => 30f;
         public bool IsCarrying => carrying && worker != null;
@@ -103,13 +103,13 @@ namespace TopDownActionRPG.Settlement
         /// Faces the worker toward the target animal, or down when there is none.
         /// </summary>
         private VillageWorkOffer Offer(Vector2 point, float minutes) => new(this,
-            VillageWorkType.AnimalCare, point,
+            VillageWorkType.TendLivestock, point,
             TargetAnimalId != null ? pen.AnimalPosition(TargetAnimalId) - point : Vector2.down,
             60, minutes);
         public bool TryGetOffer(VillagerBrain2D person, VillagerDefinition definition, TopDownActionRPG.Items.ItemInventory2D stock, Vector2 position, out VillageWorkOffer offer)
         {
             offer = default;
-            if (worker != null || person == null || !person.IsAssignedTo(VillageLaborRole.AnimalCare) || !Pickup(position, out var point)) return false;
+            if (worker != null || person == null || !person.IsAssignedTo(VillageLaborRole.Shepherd) || !Pickup(position, out var point)) return false;
             // The pickup stage is a 2-minute job at the pickup point.
             offer = Offer(point, 2f);
             return true;
@@ -118,7 +118,7 @@ namespace TopDownActionRPG.Settlement
         {
             // Rechecks the offer from the person's current position. The pickup point must still
             // lie within 0.1 of the offered one.
-            if (worker != null || person == null || !person.IsAssignedTo(VillageLaborRole.AnimalCare) || !ReferenceEquals(offer.Provider, this) ||
+            if (worker != null || person == null || !person.IsAssignedTo(VillageLaborRole.Shepherd) || !ReferenceEquals(offer.Provider, this) ||
                 !Pickup(person.transform.position, out var point) || Vector2.Distance(point, offer.Position) > 0.1f ||
                 !Target(out destination, person.transform.position, person)) return false;
             // A new target is chosen only for an empty load. Leftover cargo keeps the pig it was
@@ -129,7 +129,7 @@ namespace TopDownActionRPG.Settlement
         }
         public bool IsReservationValid(VillagerBrain2D person, VillageWorkOffer offer, TopDownActionRPG.Items.ItemInventory2D stock)
         {
-            return worker == person && person != null && person.IsAssignedTo(VillageLaborRole.AnimalCare) &&
+            return worker == person && person != null && person.IsAssignedTo(VillageLaborRole.Shepherd) &&
                 ReferenceEquals(offer.Provider, this) && State.feedTargetId != null && State.sheep.Any(s => s.id == State.feedTargetId) &&
                 (State.feedCargo.Count > 0 || State.fatteningEnabled) && !State.paused && State.pastureValid && pen.Agent(State.feedTargetId)?.IsFrightened == false;
         }

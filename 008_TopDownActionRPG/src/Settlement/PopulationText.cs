@@ -1,9 +1,6 @@
 using System.Linq;
 using TopDownActionRPG.Campaign;
-using TopDownActionRPG.CampGeneration.Core;
-using TopDownActionRPG.Households.Core;
 using TopDownActionRPG.Localization;
-using TopDownActionRPG.Mood.Core;
 using UnityEngine;
 
 namespace TopDownActionRPG.Settlement {

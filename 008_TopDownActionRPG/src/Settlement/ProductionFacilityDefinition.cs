@@ -13,7 +13,7 @@ namespace TopDownActionRPG.Settlement
     {
         [SerializeField] private string facilityId;
         [SerializeField] private string displayName;
-        [SerializeField] private VillageLaborRole workerRole = VillageLaborRole.Laborer;
+        [SerializeField] private VillageLaborRole workerRole = VillageLaborRole.Builder;
         /// <summary>
         /// Min only limits the inspector. The getter below also clamps, so values set another way
         /// still read as at least 1.
@@ -33,7 +33,7 @@ namespace TopDownActionRPG.Settlement
         /// Only work-order recipes that allow the Worker contributor count. Building projects never
         /// make a facility need workers.
         /// </summary>
-        public bool RequiresWorkers => Recipes.Any(recipe => recipe!=null&&recipe.ProcessKind==ProductionProcessKind.WorkOrder&&(recipe.Contributors&WorkContributorKind.Worker)!=0);
+        public bool RequiresWorkers => Recipes.Any(recipe => recipe!=null&&recipe.ProcessKind==ProductionProcessKind.ActiveWork&&(recipe.Contributors&WorkContributorKind.Villager)!=0);
         /// <summary>
         /// Compares by reference, not by recipe id.
         /// </summary>

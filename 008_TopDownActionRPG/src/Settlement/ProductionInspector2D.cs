@@ -201,7 +201,7 @@ public sealed class ProductionInspector2D : MonoBehaviour
     private static TooltipContent ProductDetails(ProductionWorkstation2D owner, ProductionRecipeDefinition recipe)
     {
         string text = PrototypeAccess.ResearchStatus(recipe.RequiredResearchId) + "\n" + TopDownActionRPG.UI.RequirementChecklist.Items(recipe.Inputs, (ItemDefinition item) => owner.GetStoredCount(item.ItemId), false) + "\n" + GameLocalization.Format("production.item_output", ProductionWorkstation2D.FormatAmounts(recipe.Outputs)) + "\n" + GameLocalization.Format("production.item_minutes", recipe.LaborMinutes) + "\n";
-        if (recipe.ProcessKind == ProductionProcessKind.WorkerLabor) text += GameLocalization.Format("graded.work_requirement", recipe.MinimumLaborLevel) + "\n";
+        if (recipe.ProcessKind == ProductionProcessKind.ActiveWork) text += GameLocalization.Format("graded.work_requirement", recipe.MinimumLaborLevel) + "\n";
         var food = FoodCatalog.Load()?.Find(recipe.Outputs.FirstOrDefault().item);
         if (food != null) text += GameLocalization.Get(food.PreparationKey) + "\n" + GameLocalization.Format("food.recipe_stats", recipe.LaborMinutes, food.ShelfLifeDays) + "\n";
         return new TooltipContent(recipe.DisplayName, text + L("production.item_help"), "", TooltipTone.Neutral);
@@ -266,12 +266,12 @@ public sealed class ProductionInspector2D : MonoBehaviour
         if (station.ProductionPaused) return L("production.status_paused");
         if (station.Queue.Orders.Any(x => x.unresolvedLegacyPayment || station.FindRecipe(x.recipeId) == null)) return L("production.status_definition");
         if (station.Queue.Head == null) return L("production.item_choose");
-        if (status == ProductionStatus.MissingInput) return L("production.status_materials");
-        if (status == ProductionStatus.InputReserved) return L("production.status_reserved");
-        if (status == ProductionStatus.OutputTargetReserved) return L("production.status_target");
-        if (status == ProductionStatus.OutputStorageFull) return L("production.status_storage");
+        if (status == ProductionStatus.MissingMaterials) return L("production.status_materials");
+        if (status == ProductionStatus.MaterialsReserved) return L("production.status_reserved");
+        if (status == ProductionStatus.TargetReached) return L("production.status_target");
+        if (status == ProductionStatus.WaitingForStorage) return L("production.status_storage");
         ProductionRecipeDefinition recipe = station.QueuedRecipe;
-        if (recipe?.ProcessKind == ProductionProcessKind.WorkerLabor)
+        if (recipe?.ProcessKind == ProductionProcessKind.ActiveWork)
         {
             var workforce = Object.FindAnyObjectByType<VillageWorkforceManager2D>();
             // Workers are assigned to the role but none are active, which is reported differently

@@ -16,7 +16,7 @@ namespace TopDownActionRPG.Settlement
 		[SerializeField] string recipeId;
 		[SerializeField] string displayName;
 		[SerializeField] string requiredResearchId;
-		[SerializeField] VillageWorkType workType=VillageWorkType.BuildingConstruction;
+		[SerializeField] VillageWorkType workType=VillageWorkType.Build;
 		[SerializeField] ItemAmount[] inputs=Array.Empty<ItemAmount>();
 		[SerializeField] ItemAmount[] outputs=Array.Empty<ItemAmount>();
 		[SerializeField,Min(1f)] float laborMinutes=120f;
@@ -26,8 +26,8 @@ namespace TopDownActionRPG.Settlement
 		// created with.
 		[SerializeField,Min(1)] int revision=1;
 		[SerializeField,Min(1)] int legacyOutputQuantity=1;
-		[SerializeField] ProductionProcessKind processKind=ProductionProcessKind.WorkOrder;
-		[SerializeField] WorkContributorKind contributors=WorkContributorKind.Worker;
+		[SerializeField] ProductionProcessKind processKind=ProductionProcessKind.ActiveWork;
+		[SerializeField] WorkContributorKind contributors=WorkContributorKind.Villager;
 
 		/// <summary>
 		/// The stored value is clamped again so data outside 1..4 still reads in range.
@@ -50,7 +50,7 @@ namespace TopDownActionRPG.Settlement
 			if(string.IsNullOrWhiteSpace(recipeId)||Outputs.Count!=1||Outputs[0].quantity!=1||
 			   float.IsNaN(laborMinutes)||float.IsInfinity(laborMinutes)||
 			   !Enum.IsDefined(typeof(ProductionProcessKind),processKind)||
-			   (processKind==ProductionProcessKind.WorkOrder&&contributors==WorkContributorKind.None)||
+			   (processKind==ProductionProcessKind.ActiveWork&&contributors==WorkContributorKind.None)||
 			   Inputs.Concat(Outputs).Any(x=>x.item==null||x.quantity<=0||string.IsNullOrWhiteSpace(x.item.ItemId))) return null;
 			// The batch takes the clamped labor time and revision, so it never gets less than 1
 			// minute or revision 0.
@@ -78,13 +78,13 @@ namespace TopDownActionRPG.Settlement
 				legacyOutputQuantity=Mathf.Max(legacyOutputQuantity,count);
 				laborMinutes=Mathf.Max(1f,laborMinutes/count);
 				// Wood-cutting recipes drop their resource_wood inputs.
-				inputs=inputs.Where(x=>type!=VillageWorkType.WoodCutting||x.item?.ItemId!="resource_wood")
+				inputs=inputs.Where(x=>type!=VillageWorkType.ChopWood||x.item?.ItemId!="resource_wood")
 					.Select(x=>new ItemAmount(x.item,Mathf.Max(1,Mathf.CeilToInt(x.quantity/(float)count)),0)).ToArray();
 				outputs=new[]{new ItemAmount(outputs[0].item,1,0)};}
 			workPriority=priority;
 			processKind=executionKind;
 			// Building projects never take contributors, whatever the caller passed.
-			contributors=executionKind==ProductionProcessKind.BuildingProject?WorkContributorKind.None:allowedContributors;
+			contributors=executionKind==ProductionProcessKind.Timed?WorkContributorKind.None:allowedContributors;
 		}
 
 		/// <summary>
@@ -94,8 +94,8 @@ namespace TopDownActionRPG.Settlement
 		public void Configure(string stableId,string recipeDisplayName,VillageWorkType type,ItemAmount[] requiredItems,ItemAmount[] producedItems,float requiredLaborMinutes,int priority)
 		{
 			Configure(stableId,recipeDisplayName,type,requiredItems,producedItems,requiredLaborMinutes,priority,
-				type==VillageWorkType.BuildingConstruction?ProductionProcessKind.BuildingProject:ProductionProcessKind.WorkOrder,
-				WorkContributorKind.Worker);
+				type==VillageWorkType.Build?ProductionProcessKind.Timed:ProductionProcessKind.ActiveWork,
+				WorkContributorKind.Villager);
 		}
 	}
 }

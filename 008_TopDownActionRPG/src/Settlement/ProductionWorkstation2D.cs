@@ -109,7 +109,7 @@ namespace TopDownActionRPG.Settlement
         /// 1..capacity. For example, capacity 3 with limit 5 gives 3, and limit 0 gives 3.
         /// </summary>
         public int MaxConcurrentWorkers => Mathf.Clamp(workerLimit <= 0 ? FacilityWorkerCapacity : workerLimit, 1, FacilityWorkerCapacity);
-        public bool RequiresWorkers => Recipes.Any(recipe => recipe != null && recipe.ProcessKind == ProductionProcessKind.Physical && (recipe.Contributors & WorkContributorKind.Labor) != 0);
+        public bool RequiresWorkers => Recipes.Any(recipe => recipe != null && recipe.ProcessKind == ProductionProcessKind.ActiveWork && (recipe.Contributors & WorkContributorKind.Villager) != 0);
         public int CurrentWorkerCount
         {
             get
@@ -368,20 +368,20 @@ namespace TopDownActionRPG.Settlement
         {
             offer = default;
             Queue.Schedule();
-            if (Queue.IsPaused || Status != ProductionStatus.Available && Status != ProductionStatus.WaitingForInput) return false;
+            if (Queue.IsPaused || Status != ProductionStatus.Queued && Status != ProductionStatus.Working) return false;
             if (!IsConstructionReady || !IsPrimary || villager == null || worker == null
                 || !worker.IsAssignedTo(RequiredWorkerRole) || QueuedRecipe == null || Queue.Head.paused
                 || (Queue.Head.batch == null && !ProfessionCapability.Meets(worker, RequiredWorkerRole, QueuedRecipe.MinimumLaborLevel))
                 || !villager.CanPerform(QueuedRecipe.WorkType)
-                || (QueuedRecipe.WorkType == VillageWorkType.Cooking
+                || (QueuedRecipe.WorkType == VillageWorkType.Cook
                     && Daily is { } kitchenDaily
                     && kitchenDaily.LimitProductionLabor(worker, QueuedRecipe.WorkType, 1f) <= 0f)) return false;
             PruneReservations();
             if (workerReservations.ContainsKey(worker) || workerReservations.Count >= MaxConcurrentWorkers) return false;
             var effective = Queue.Head.batch ?? QueuedRecipe.CreateBatch();
             if (Food.FoodProductionAccounting.HasExpiredInputs(effective)) return false;
-            if (effective == null || effective.processKind != ProductionProcessKind.Physical || effective.progressMinutes >= effective.requiredMinutes
-                || (effective.contributors & WorkContributorKind.Labor) == 0) return false;
+            if (effective == null || effective.processKind != ProductionProcessKind.ActiveWork || effective.progressMinutes >= effective.requiredMinutes
+                || (effective.contributors & WorkContributorKind.Villager) == 0) return false;
             // Inputs are checked only for a batch not yet created, because an existing batch
             // carries its own inputs.
             if (Queue.Head.batch == null && (ResolveInventory() == null || !ResolveInventory().CanConsume(QueuedRecipe.Inputs))) return false;
@@ -391,7 +391,7 @@ namespace TopDownActionRPG.Settlement
             // preparation contact.
             Vector2 target = interactionPoint != null ? interactionPoint.Position : (Vector2)transform.position; Vector2 workPosition = target + Vector2.down; Vector2 facing = Vector2.up;
             if (interactionPoint != null && worker != null && worker.TryGetComponent<VillagerSpriteAnimator2D>(out var animator)
-                && animator.TryGetSideToolContactFromFeet(QueuedRecipe.WorkType == VillageWorkType.Cooking ? VillageWorkType.FoodPreparation : VillageWorkType.Crafting, out var contactByFeet))
+                && animator.TryGetSideToolContactFromFeet(QueuedRecipe.WorkType == VillageWorkType.Cook ? VillageWorkType.Cook : VillageWorkType.MakeFurniture, out var contactByFeet))
             {
                 if (!VillageWorkPoseUtility.TryResolveSidePose(target, contactByFeet, animator.FootOffsetFromRoot, workerPosition, navigationGrid, approachSearchRadiusCells, out workPosition, out facing, candidate => IsPoseAvailable(worker, candidate))
                     && !TryResolveFallbackPose(worker, target, workerPosition, out workPosition, out facing)) return false;
@@ -434,7 +434,7 @@ namespace TopDownActionRPG.Settlement
             double before = batch.progressMinutes;
             // Contributors and the daily record use the minutes actually added, which may be less
             // than requested after the daily cap.
-            double added = Queue.AdvanceHead(ProductionProcessKind.Physical, laborMinutes, WorkContributorKind.Labor, false, out completed);
+            double added = Queue.AdvanceHead(ProductionProcessKind.ActiveWork, laborMinutes, WorkContributorKind.Villager, false, out completed);
             if (added > 0)
             {
                 string id = worker.GetComponent<VillageResident2D>()?.ResidentId;
@@ -476,7 +476,7 @@ namespace TopDownActionRPG.Settlement
         {
             position = default; facingDirection = default;
             if (workerReservations.ContainsKey(worker) && interactionPoint != null && worker != null && worker.TryGetComponent<VillagerSpriteAnimator2D>(out var animator))
-                if (animator.TryGetSideToolContactFromFeet(currentOffer.WorkType == VillageWorkType.Cooking ? VillageWorkType.FoodPreparation : VillageWorkType.Crafting, out var contact))
+                if (animator.TryGetSideToolContactFromFeet(currentOffer.WorkType == VillageWorkType.Cook ? VillageWorkType.Cook : VillageWorkType.MakeFurniture, out var contact))
                     return VillageWorkPoseUtility.TryResolveOppositeSidePose(interactionPoint.Position, contact, animator.FootOffsetFromRoot, currentOffer.Position, navigationGrid, approachSearchRadiusCells, out position, out facingDirection, candidate => IsPoseAvailable(worker, candidate));
             return false;
         }
@@ -539,7 +539,7 @@ namespace TopDownActionRPG.Settlement
             // A retired station keeps only orders already in progress or still owing a legacy
             // payment, each reduced to a single non-policy order.
             if (Authority.IsRetired) orders = orders.Where(order => order != null && (order.batch != null || order.unresolvedLegacyPayment))
-                .Select(order => { var copy = order.Copy(); copy.isPolicy = false; copy.policyEnabled = false; copy.mode = ProductionOrderMode.Single; copy.remaining = 1; return copy; }).ToList();
+                .Select(order => { var copy = order.Copy(); copy.isPolicy = false; copy.policyEnabled = false; copy.mode = ProductionOrderMode.FixedAmount; copy.remaining = 1; return copy; }).ToList();
             Authority.restoredSources[state.stationId] = orders;
             // Every station of one building saves its own state, but all of them restore into the
             // shared authority queue. Each source is kept by station id and the queue is rebuilt

@@ -72,10 +72,10 @@ namespace TopDownActionRPG.Settlement
         {
             return role switch
             {
-                VillagerLaborRole.Herder or VillagerLaborRole.Cook => 1,
-                VillagerLaborRole.Forestry => 2,
+                VillagerLaborRole.Shepherd or VillagerLaborRole.Cook => 1,
+                VillagerLaborRole.Lumberjack => 2,
                 VillagerLaborRole.Miner => 3,
-                VillagerLaborRole.Charcoal => 4,
+                VillagerLaborRole.Blacksmith => 4,
                 VillagerLaborRole.Tailor => 5,
                 VillagerLaborRole.Carpenter => 6,
                 _ => 0
@@ -212,10 +212,10 @@ namespace TopDownActionRPG.Settlement
             bool presentsWork = working && !(brain?.CurrentWorkProvider is HuntingGround2D h && h.IsAlive);
             // Priority order is work, then lunch, carrying, communal leisure, and finally none.
             RigActivity activity = presentsWork ? ActivityFor(animator.VisualWorkType)
-                : brain?.IsEatingLunch == true ? RigActivity.EatLunch
+                : brain?.IsEatingLunch == true ? RigActivity.Eat
                 : carrying ? RigActivity.Carry
                 : brain?.IsAtGatheringPoint == true || brain?.IsAtLeisureStop == true
-                    ? RigActivity.CommunalLeisure : RigActivity.None;
+                    ? RigActivity.Relax : RigActivity.None;
             // Meals loop at 0.75 cycles per second (0.45 for children), offset by naturalHair ×
             // 0.17 so residents eating together drift apart. For example, hair 2 starts 0.34 into
             // the cycle.
@@ -277,24 +277,24 @@ namespace TopDownActionRPG.Settlement
         {
             return type switch
             {
-                VillageWorkType.Till => RigActivity.Till,
-                VillageWorkType.Sow => RigActivity.Sow,
+                VillageWorkType.TillSoil => RigActivity.Till,
+                VillageWorkType.Plant => RigActivity.Sow,
                 VillageWorkType.Water => RigActivity.Water,
                 VillageWorkType.Harvest => RigActivity.Harvest,
-                VillageWorkType.Chop => RigActivity.Chop,
+                VillageWorkType.ChopWood => RigActivity.Chop,
                 VillageWorkType.PlantTree => RigActivity.PlantTree,
-                VillageWorkType.Mine => RigActivity.Mine,
-                VillageWorkType.Smelt => RigActivity.Smelt,
-                VillageWorkType.Forge => RigActivity.Forge,
+                VillageWorkType.MineStone => RigActivity.Mine,
+                VillageWorkType.SmeltMetal => RigActivity.Smelt,
+                VillageWorkType.ForgeEquipment => RigActivity.Forge,
                 VillageWorkType.Build => RigActivity.Build,
                 VillageWorkType.Haul => RigActivity.Haul,
                 VillageWorkType.Research => RigActivity.Research,
                 VillageWorkType.Cook => RigActivity.Cook,
-                VillageWorkType.Saw => RigActivity.Saw,
+                VillageWorkType.SawWood => RigActivity.Saw,
                 VillageWorkType.BurnCharcoal => RigActivity.BurnCharcoal,
                 VillageWorkType.TendLivestock => RigActivity.TendLivestock,
-                VillageWorkType.Sew => RigActivity.Sew,
-                VillageWorkType.Gather => RigActivity.Gather,
+                VillageWorkType.MakeClothing => RigActivity.Sew,
+                VillageWorkType.CollectSeeds => RigActivity.Gather,
                 VillageWorkType.MakeFurniture => RigActivity.MakeFurniture,
                 _ => RigActivity.None
             };
@@ -308,10 +308,10 @@ namespace TopDownActionRPG.Settlement
             if (!working) return -1;
             return type switch
             {
-                VillageWorkType.Chop => 0,
-                VillageWorkType.Till => 1,
+                VillageWorkType.ChopWood => 0,
+                VillageWorkType.TillSoil => 1,
                 VillageWorkType.Water => 2,
-                VillageWorkType.Mine => 3,
+                VillageWorkType.MineStone => 3,
                 _ => -1
             };
         }

@@ -172,7 +172,7 @@ namespace TopDownActionRPG.Settlement
             Button(frame, "Open Workforce from Research", new Vector2(150,30), new Vector2(-480,-230), "", () => { Close(); WorkforcePanel2D.Open(); }, out workforceLabel);
             // Uses the same station test as the interactable check in Refresh, and the two should
             // stay in step. Research closes before the production panel opens.
-            books = Button(frame, "Culture Production", new Vector2(160,30), new Vector2(-313,-230), "", () => { var station = ProductionWorkstation2D.ActiveStations.FirstOrDefault(s => s.RequiredWorkerRole == VillageLaborRole.Cultural && s.IsConstructionReady); if (station != null) { Close(); ProductionPanel2D.Open(station); } }, out booksLabel);
+            books = Button(frame, "Culture Production", new Vector2(160,30), new Vector2(-313,-230), "", () => { var station = ProductionWorkstation2D.ActiveStations.FirstOrDefault(s => s.RequiredWorkerRole == VillageLaborRole.Scholar && s.IsConstructionReady); if (station != null) { Close(); ProductionPanel2D.Open(station); } }, out booksLabel);
             UnlockTooltipHost.Bind(books.transform as RectTransform, () => new TopDownActionRPG.UI.Tooltips.TooltipContent(T("research.books"), T("research.books_help"), T("research.book_entry_help"), TopDownActionRPG.UI.Tooltips.TooltipTone.Neutral), true);
             // Cancelling takes two clicks. The first click only arms confirmCancel; the second
             // calls TryCancel. Starting research or selecting a technology disarms it.
@@ -206,7 +206,7 @@ namespace TopDownActionRPG.Settlement
             if (title == null) return; ResearchProjectState project = SettlementResearch.State?.active; title.text = T("research.tree");
             help.text = T("research.tree_help") + (PrototypeAccess.Enabled ? " · " + T("research.prototype_hint") : "");
             zoomLabel.text = Mathf.RoundToInt(zoom*100) + "%";
-            int staff = workforce?.GetAssignedCount(VillageLaborRole.Cultural) ?? 0;
+            int staff = workforce?.GetAssignedCount(VillageLaborRole.Scholar) ?? 0;
             status.text = GameLocalization.Format("research.staff", staff) + " · " + T("research.instant_help");
             stocks.text = T("research.book_stock") + "  " + string.Join("   ", ResearchBooks.ItemIds.Select(id => { ItemDefinition item = ProductionCatalog.Load()?.FindItem(id); return (item?.DisplayName ?? id) + " " + (item == null ? 0 : board?.Stockpile?.GetCount(item) ?? 0); }));
             foreach (var pair in branchLabels) pair.Value.text = T("research.branch." + pair.Key);
@@ -235,7 +235,7 @@ namespace TopDownActionRPG.Settlement
                 // text.
                 start.interactable = CanResearchSelected; startLabel.text = CanResearchSelected ? T("research.start") : Status(selected);
             }
-            books.interactable = ProductionWorkstation2D.ActiveStations.Any(s => s.RequiredWorkerRole == VillageLaborRole.Cultural && s.IsConstructionReady); booksLabel.text = T("research.books"); workforceLabel.text = T("workforce.assign"); closeLabel.text = T("research.close"); resetLabel.text = T("research.reset_view"); cancel.gameObject.SetActive(project!=null); cancelLabel.text = T(confirmCancel ? "research.cancel_confirm" : "research.legacy_refund");
+            books.interactable = ProductionWorkstation2D.ActiveStations.Any(s => s.RequiredWorkerRole == VillageLaborRole.Scholar && s.IsConstructionReady); booksLabel.text = T("research.books"); workforceLabel.text = T("workforce.assign"); closeLabel.text = T("research.close"); resetLabel.text = T("research.reset_view"); cancel.gameObject.SetActive(project!=null); cancelLabel.text = T(confirmCancel ? "research.cancel_confirm" : "research.legacy_refund");
         }
 
         string Status(ResearchDefinition d)

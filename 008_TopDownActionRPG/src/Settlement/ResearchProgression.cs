@@ -1,6 +1,5 @@
 using System.Linq;using TopDownActionRPG.Campaign;using TopDownActionRPG.Farming;using TopDownActionRPG.Interaction;using TopDownActionRPG.Items;using TopDownActionRPG.Presentation;using UnityEngine;
 namespace TopDownActionRPG.Settlement{
-public enum ResearchCategory{Food,Crafts,Society}
 
 public static class ResearchBooks{
 public const string Newspaper="knowledge_newspaper",Magazine="knowledge_magazine",Novel="knowledge_novel",Thesis="knowledge_thesis";
@@ -47,7 +46,7 @@ public static class ResearchProgression{
  /// <summary>
  /// These bonuses read Has directly, so the prototype override does not grant them.
  /// </summary>
- public static float LaborMultiplier(VillageWorkType type)=>type switch{VillageWorkType.Study=>SettlementResearch.Has(ResearchMethods)?1.15f:1f,VillageWorkType.Woodwork=>SettlementResearch.Has(FineWoodwork)?1.2f:1f,VillageWorkType.Textiles=>SettlementResearch.Has(Tailoring)?1.2f:1f,_=>1f};
+ public static float LaborMultiplier(VillageWorkType type)=>type switch{VillageWorkType.Research=>SettlementResearch.Has(ResearchMethods)?1.15f:1f,VillageWorkType.MakeFurniture=>SettlementResearch.Has(FineWoodwork)?1.2f:1f,VillageWorkType.MakeClothing=>SettlementResearch.Has(Tailoring)?1.2f:1f,_=>1f};
  /// <summary>
  /// A baseline of 4 gives 3 with animal_breeding. The result never drops below 1.
  /// </summary>

@@ -161,7 +161,7 @@ namespace TopDownActionRPG.Settlement
         {
             // Outside estimating mode, and for any type other than sawing, labor passes through
             // unchanged.
-            if (!VillageDebugDayAdvance.IsEstimating || type != VillageWorkType.SawProcessing) return labor;
+            if (!VillageDebugDayAdvance.IsEstimating || type != VillageWorkType.SawWood) return labor;
             ResolveReferences();
             VillageDailyWorkLedgerState ledger = EnsureLedgerForCurrentDay();
             if (CampaignSession.IsSiegeDay(ledger.day) || workforce == null) return 0f;
@@ -187,7 +187,7 @@ namespace TopDownActionRPG.Settlement
         {
             // Stores shift minutes rather than labor, using the inverse of the conversion in
             // LimitProductionLabor, so both sides compare in the same unit.
-            if (VillageDebugDayAdvance.IsEstimating && type == VillageWorkType.SawProcessing && labor > 0f)
+            if (VillageDebugDayAdvance.IsEstimating && type == VillageWorkType.SawWood && labor > 0f)
                 EnsureLedgerForCurrentDay().sawingShiftMinutes += labor / Mathf.Max(0.001f, ProductionRate(worker));
         }
 
@@ -202,7 +202,7 @@ namespace TopDownActionRPG.Settlement
         /// dividing by zero.
         /// </summary>
         private float ProductionRate(VillagerBrain2D worker) => efficiency != null
-            ? efficiency.CalculateLaborMinutesForWorkSpan(worker, VillageWorkType.SawProcessing, 1f)
+            ? efficiency.CalculateLaborMinutesForWorkSpan(worker, VillageWorkType.SawWood, 1f)
             : 1f / Mathf.Max(0.01f, worker.Definition.Role.WorkDurationMultiplier);
         /// <summary>
         /// Work types not listed here are not counted.
@@ -212,15 +212,15 @@ namespace TopDownActionRPG.Settlement
             VillageDailyWorkLedgerState ledger = EnsureLedgerForCurrentDay();
             switch (workType)
             {
-                case VillageWorkType.FarmPlotTillage: ledger.farmPlotsTilled++; break;
-                case VillageWorkType.FarmPlotSowing: ledger.farmPlotsPlanted++; break;
-                case VillageWorkType.FarmPlotIrrigation: ledger.farmPlotsWatered++; break;
-                case VillageWorkType.FarmPlotHarvest: ledger.farmPlotsHarvested++; break;
-                case VillageWorkType.TreeHarvest: ledger.treesChopped++; break;
-                case VillageWorkType.TreeReplanting: ledger.treesPlanted++; break;
-                case VillageWorkType.MiningActionStone: ledger.stoneMiningActions++; break;
-                case VillageWorkType.Smelting: ledger.smeltingActions++; break;
-                case VillageWorkType.ForgingSmithing: ledger.forgingActions++; break;
+                case VillageWorkType.TillSoil: ledger.farmPlotsTilled++; break;
+                case VillageWorkType.Plant: ledger.farmPlotsPlanted++; break;
+                case VillageWorkType.Water: ledger.farmPlotsWatered++; break;
+                case VillageWorkType.Harvest: ledger.farmPlotsHarvested++; break;
+                case VillageWorkType.ChopWood: ledger.treesChopped++; break;
+                case VillageWorkType.PlantTree: ledger.treesPlanted++; break;
+                case VillageWorkType.MineStone: ledger.stoneMiningActions++; break;
+                case VillageWorkType.SmeltMetal: ledger.smeltingActions++; break;
+                case VillageWorkType.ForgeEquipment: ledger.forgingActions++; break;
             }
         }
 
@@ -252,7 +252,7 @@ namespace TopDownActionRPG.Settlement
             TreeWorkProvider2D[] trees = UnityEngine.Object.FindObjectsByType<TreeWorkProvider2D>()
                 .Where(provider => provider != null && provider.Tree != null && provider.Tree.CurrentWorkOrder != ResourceWorkOrder.None)
                 .OrderBy(provider => provider.transform.position.y).ThenBy(provider => provider.transform.position.x).ToArray();
-            int quota = CalculateQuota(VillageWorkType.TreeHarvest);
+            int quota = CalculateQuota(VillageWorkType.ChopWood);
             // Starts from the trees already chopped, so realtime chopping counts against the
             // quota. The candidate search is redone on each pass because a harvested tree may no
             // longer qualify.
@@ -260,12 +260,12 @@ namespace TopDownActionRPG.Settlement
             {
                 TreeWorkProvider2D tree = trees.FirstOrDefault(candidate => candidate.Tree.CurrentWorkOrder switch
                 {
-                    ResourceWorkOrder.Harvest => candidate.Tree.CanAutomatedWorkerHarvest,
-                    ResourceWorkOrder.Clear => candidate.Tree.IsStanding,
+                    ResourceWorkOrder.Fell => candidate.Tree.CanAutomatedWorkerHarvest,
+                    ResourceWorkOrder.ClearVegetation => candidate.Tree.IsStanding,
                     _ => false
                 });
                 if (tree == null) break;
-                bool produced = tree.Tree.CurrentWorkOrder == ResourceWorkOrder.Clear
+                bool produced = tree.Tree.CurrentWorkOrder == ResourceWorkOrder.ClearVegetation
                     ? tree.Tree.TryClearVegetation(stockpile, tree.transform.position)
                     : tree.Tree.TryHarvestInto(stockpile, tree.transform.position);
                 // A tree that fails would be picked again by the same search, so stopping here
@@ -327,7 +327,7 @@ namespace TopDownActionRPG.Settlement
                         access.CanReach(position, offer.Position) && site.TryReserve(builder, offer))
                     {
                         time = Mathf.Max(0, time - Vector2.Distance(position, offer.Position) * 5f);
-                        float laborPerMinute = efficiency.CalculateLaborMinutesForWorkSpan(builder, VillageWorkType.ConstructionSiteWork, 1f);
+                        float laborPerMinute = efficiency.CalculateLaborMinutesForWorkSpan(builder, VillageWorkType.Build, 1f);
                         float actuallyDone = site.AddLaborMinutes(Mathf.Min(site.RemainingLaborMinutes, time * laborPerMinute), true);
                         // Time is reduced by the labor the site actually accepted, not the labor
                         // that was offered.
@@ -351,28 +351,28 @@ namespace TopDownActionRPG.Settlement
             VillageLaborRole role; int perUnit; float carryover;
             switch (workType)
             {
-                case VillageWorkType.FarmPlotTillage:
-                case VillageWorkType.FarmPlotSowing:
-                case VillageWorkType.FarmPlotIrrigation:
-                case VillageWorkType.FarmPlotHarvest:
+                case VillageWorkType.TillSoil:
+                case VillageWorkType.Plant:
+                case VillageWorkType.Water:
+                case VillageWorkType.Harvest:
                     role = VillageLaborRole.Farmer; perUnit = Mathf.Max(1, farmPlotsPerFarmer); carryover = ledger.farmingRemainder; break;
-                case VillageWorkType.TreeHarvest:
+                case VillageWorkType.ChopWood:
                     role = VillageLaborRole.Lumberjack; perUnit = Mathf.Max(1, treesPerLumberjack); carryover = ledger.choppingRemainder; break;
-                case VillageWorkType.TreeReplanting:
+                case VillageWorkType.PlantTree:
                     role = VillageLaborRole.Lumberjack; perUnit = Mathf.Max(1, saplingsPerLumberjack); carryover = ledger.plantingTreesRemainder; break;
-                case VillageWorkType.MiningActionStone:
+                case VillageWorkType.MineStone:
                     role = VillageLaborRole.Miner; perUnit = Mathf.Max(1, miningActionsPerMiner); carryover = ledger.miningRemainder; break;
-                case VillageWorkType.ConstructionSiteWork:
-                case VillageWorkType.WallMining:
-                case VillageWorkType.Smelting:
-                case VillageWorkType.ForgingSmithing:
-                case VillageWorkType.BuildingRepair:
-                case VillageWorkType.WeaponRepair:
-                case VillageWorkType.ClothingRepair:
-                case VillageWorkType.TreeVegetationClearance:
-                case VillageWorkType.SawProcessing:
-                case VillageWorkType.CarpentryProcessing:
-                case VillageWorkType.WeaverKitchenChainLabor:
+                case VillageWorkType.Build:
+                case VillageWorkType.BurnCharcoal:
+                case VillageWorkType.SmeltMetal:
+                case VillageWorkType.ForgeEquipment:
+                case VillageWorkType.Haul:
+                case VillageWorkType.Research:
+                case VillageWorkType.MakeClothing:
+                case VillageWorkType.VegetationClearing:
+                case VillageWorkType.SawWood:
+                case VillageWorkType.MakeFurniture:
+                case VillageWorkType.Cook:
                     // These types get an effectively unlimited quota with no carryover. They are
                     // still blocked on siege days.
                     return DailyWorkBudget.Calculate(1, int.MaxValue, 1f, 1f, 0f, !CampaignSession.IsSiegeDay(ledger.day));
@@ -403,34 +403,34 @@ namespace TopDownActionRPG.Settlement
         {
             // Irrigation stands in for all farm types, since they share the Farmer role, the same
             // per-unit quota and farmingRemainder.
-            ledger.farmingRemainder = CalculateBudget(VillageWorkType.FarmPlotIrrigation).Remainder;
-            ledger.choppingRemainder = CalculateBudget(VillageWorkType.TreeHarvest).Remainder;
-            ledger.plantingTreesRemainder = CalculateBudget(VillageWorkType.TreeReplanting).Remainder;
-            ledger.miningRemainder = CalculateBudget(VillageWorkType.MiningActionStone).Remainder;
+            ledger.farmingRemainder = CalculateBudget(VillageWorkType.Water).Remainder;
+            ledger.choppingRemainder = CalculateBudget(VillageWorkType.ChopWood).Remainder;
+            ledger.plantingTreesRemainder = CalculateBudget(VillageWorkType.PlantTree).Remainder;
+            ledger.miningRemainder = CalculateBudget(VillageWorkType.MineStone).Remainder;
         }
 
         private static int GetCompletedCount(VillageDailyWorkLedgerState ledger, VillageWorkType workType)
         {
             switch (workType)
             {
-                case VillageWorkType.FarmPlotTillage: return ledger.farmPlotsTilled;
-                case VillageWorkType.FarmPlotSowing: return ledger.farmPlotsPlanted;
-                case VillageWorkType.FarmPlotIrrigation: return ledger.farmPlotsWatered;
-                case VillageWorkType.FarmPlotHarvest: return ledger.farmPlotsHarvested;
-                case VillageWorkType.TreeHarvest: return ledger.treesChopped;
-                case VillageWorkType.TreeReplanting: return ledger.treesPlanted;
-                case VillageWorkType.MiningActionStone: return ledger.stoneMiningActions;
-                case VillageWorkType.Smelting: return ledger.smeltingActions;
-                case VillageWorkType.ForgingSmithing: return ledger.forgingActions;
-                case VillageWorkType.ConstructionSiteWork: return 0;
-                case VillageWorkType.WallMining: return 0;
-                case VillageWorkType.BuildingRepair: return 0;
-                case VillageWorkType.WeaponRepair: return 0;
-                case VillageWorkType.ClothingRepair: return 0;
-                case VillageWorkType.TreeVegetationClearance: return 0;
-                case VillageWorkType.CarpentryProcessing: return 0;
-                case VillageWorkType.WeaverKitchenChainLabor: return 0;
-                case VillageWorkType.SawProcessing: return 0;
+                case VillageWorkType.TillSoil: return ledger.farmPlotsTilled;
+                case VillageWorkType.Plant: return ledger.farmPlotsPlanted;
+                case VillageWorkType.Water: return ledger.farmPlotsWatered;
+                case VillageWorkType.Harvest: return ledger.farmPlotsHarvested;
+                case VillageWorkType.ChopWood: return ledger.treesChopped;
+                case VillageWorkType.PlantTree: return ledger.treesPlanted;
+                case VillageWorkType.MineStone: return ledger.stoneMiningActions;
+                case VillageWorkType.SmeltMetal: return ledger.smeltingActions;
+                case VillageWorkType.ForgeEquipment: return ledger.forgingActions;
+                case VillageWorkType.Build: return 0;
+                case VillageWorkType.BurnCharcoal: return 0;
+                case VillageWorkType.Haul: return 0;
+                case VillageWorkType.Research: return 0;
+                case VillageWorkType.MakeClothing: return 0;
+                case VillageWorkType.VegetationClearing: return 0;
+                case VillageWorkType.MakeFurniture: return 0;
+                case VillageWorkType.Cook: return 0;
+                case VillageWorkType.SawWood: return 0;
                 default: return int.MaxValue;
             }
         }

@@ -188,7 +188,7 @@ namespace TopDownActionRPG.Settlement
                 // their cost above it is added here.
                 required += string.IsNullOrEmpty(unit.residentId) ? ownCost
                     : Mathf.Max(0, ownCost - VillagerFoodPerDay);
-                if (unit.condition != CampaignUnitCondition.Operational) required += InjuredUnitExtraFoodPerDay;
+                if (unit.condition != CampaignUnitCondition.Normal) required += InjuredUnitExtraFoodPerDay;
             }
             return required < int.MaxValue ? (int)required : int.MaxValue;
         }

@@ -5,7 +5,6 @@ using TopDownActionRPG.Campaign;
 using TopDownActionRPG.Combat;
 using TopDownActionRPG.Commander;
 using TopDownActionRPG.Items;
-using TopDownActionRPG.Production;
 using TopDownActionRPG.Localization;
 using UnityEngine;
 

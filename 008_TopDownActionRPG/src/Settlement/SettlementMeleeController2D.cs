@@ -510,7 +510,7 @@ namespace TopDownActionRPG.Settlement
             int perLine = Mathf.Max(1, (perTeam + 1) / 2);
             for (int facingSide = 0; facingSide < 2; facingSide++) for (int i = 0; i < perTeam; i++)
             {
-                var style = i >= perLine ? RigidWeaponStyle.Spear : (i & 1) == 0 ? RigidWeaponStyle.Shield : RigidWeaponStyle.TwoHanded;
+                var style = i >= perLine ? RigidWeaponStyle.Spear : (i & 1) == 0 ? RigidWeaponStyle.SwordShield : RigidWeaponStyle.TwoHandSword;
                 var forward = facingSide == 0 ? direction : -direction; var lateral = new Vector2(-forward.y, forward.x);
                 if (!TryPosition(center - forward * (i >= perLine ? 5 : 4) + lateral * ((i % perLine - (perLine - 1) * 0.5f) * 1.1f), facing, out var point))
                 { reason = "melee.no_ground"; return false; }
@@ -576,7 +576,7 @@ namespace TopDownActionRPG.Settlement
                 // column 0.8 units further right. For example, i = 7 is at +0.8 x and 0 y.
                 var enemyPoint = facingOrigin + Vector2.up * ((i % 5) - 2) * 1.1f + Vector2.right * (i / 5) * .8f;
                 if (!TryPosition(enemyPoint, rallyPoint, out var point)) { reason = "melee.no_ground"; return false; }
-                var visual = DiagnosticVisual(pending.encounterId + "_enemy_" + i, wave?.Style ?? (i % 3 == 2 ? RigidWeaponStyle.Spear : RigidWeaponStyle.Shield));
+                var visual = DiagnosticVisual(pending.encounterId + "_enemy_" + i, wave?.Style ?? (i % 3 == 2 ? RigidWeaponStyle.Spear : RigidWeaponStyle.SwordShield));
                 var participant = Participant(visual, 1, point, true);
                 participant.wave = wave?.Wave ?? 0;
                 participant.experienceReward = wave?.Experience ?? 5;
@@ -623,7 +623,7 @@ namespace TopDownActionRPG.Settlement
             var prefab = definition?.CombatPrefab;
             // A spear takes priority over a shield, and a shield over a two-handed weapon.
             var style = CampaignEquipmentService.HasRequiredEquipment(unit, "equipment_spear_basic") ? RigidWeaponStyle.Spear
-                : CampaignEquipmentService.HasShield(unit) ? RigidWeaponStyle.Shield : RigidWeaponStyle.TwoHanded;
+                : CampaignEquipmentService.HasShield(unit) ? RigidWeaponStyle.SwordShield : RigidWeaponStyle.TwoHandSword;
             var attacks = prefab != null ? prefab.GetComponent<AttackRunner2D>() : null;
             int attackstate = definition?.GetUnlockedAttackIndices(unit.level).FirstOrDefault() ?? 0;
             return new SettlementMeleeParticipant
@@ -642,7 +642,7 @@ namespace TopDownActionRPG.Settlement
             // The equipment is chosen so that Participant derives the same style back from it.
             var visual = new CampaignUnitState(id, style == RigidWeaponStyle.Spear ? "ally_spear_militia" : "ally_soldier", id, 1, 0) { equipment = new CampaignUnitEquipmentState() };
             visual.equipment.slots.Add(new CampaignEquipmentSlotState { slot = CampaignEquipmentSlot.MainHand, itemId = style == RigidWeaponStyle.Spear ? "equipment_spear_basic" : "equipment_sword_basic" });
-            if (style == RigidWeaponStyle.Shield)
+            if (style == RigidWeaponStyle.SwordShield)
                 visual.equipment.slots.Add(new CampaignEquipmentSlotState { slot = CampaignEquipmentSlot.OffHand, itemId = "equipment_shield_iron" });
             return visual;
         }
@@ -700,7 +700,7 @@ namespace TopDownActionRPG.Settlement
                 var campaign = string.IsNullOrEmpty(participant.unitId) ? participant.visual : CampaignSession.State.FindUnit(participant.unitId);
                 if (campaign == null) throw new InvalidOperationException("Missing combat participant identity.");
                 var go = new GameObject("Combat " + participant.id); go.transform.SetParent(actorRoot.transform, false); go.transform.position = participant.combat.position;
-                var fighter = go.AddComponent<RigidMeleeUnit2D>(); fighter.Initialize(participant.style, participant.team, participant.style == RigidWeaponStyle.Shield ? new RigidShieldShape(visuals.issuedShield) : null, true);
+                var fighter = go.AddComponent<RigidMeleeUnit2D>(); fighter.Initialize(participant.style, participant.team, participant.style == RigidWeaponStyle.SwordShield ? new RigidShieldShape(visuals.issuedShield) : null, true);
                 fighter.ConfigureStats(participant.maximumHealth, participant.speed, participant.damage, participant.armorMultiplier);
                 var navigation = go.AddComponent<VillagerNavigationAgent2D>(); navigation.SolidPeers = true; navigation.Configure(fighter.Motor, grid, .06f);
                 var sprite = go.AddComponent<SpriteRenderer>(); sprite.sortingLayerName = "Default"; sprite.color = participant.team == 0 ? Color.white : new Color(1, .72f, .68f); go.AddComponent<UnitFacing2D>();

@@ -2,7 +2,7 @@ namespace TopDownActionRPG.Settlement
 {
     public enum BuildingToolMode { Build, Demolish, Move }
 
-    public enum ImmigrantGroupKind { Settlers, Farmers, Refugees }
+    public enum ImmigrantGroupKind { Settlers, Farmers, Refugees, ReformedBandits }
 
     public enum MilitiaDepotStep
     {

@@ -5,7 +5,6 @@ using TopDownActionRPG.Combat;
 using TopDownActionRPG.Commander;
 using TopDownActionRPG.Expedition;
 using TopDownActionRPG.Farming;
-using TopDownActionRPG.Trading;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using System.Linq;

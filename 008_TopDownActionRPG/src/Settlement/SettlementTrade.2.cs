@@ -106,7 +106,7 @@ namespace TopDownActionRPG.Settlement
             }
             if (!FactionRelations.CanTrade(state))
             {
-                state.phase = state.phase == CaravanPhase.Arriving ? CaravanPhase.Arriving : CaravanPhase.AwayContacted;
+                state.phase = state.phase == CaravanPhase.Arriving ? CaravanPhase.Arriving : CaravanPhase.Absent;
                 state.offeredOrder = null;
             }
             // Only the offer is withdrawn. An active order stays until its deadline.

@@ -53,7 +53,7 @@ namespace TopDownActionRPG.Settlement
                 WorldMapState map = CampaignSession.State.worldMap;
                 // The earliest approaching journey whose arrival is still ahead. Journeys already
                 // past their arrival minute are skipped even if still in Approach.
-                return map?.caravans?.Where(j => j.phase == WorldCaravanPhase.Approach && j.arrivalMinute > AbsoluteMinute).OrderBy(j => j.arrivalMinute).FirstOrDefault();
+                return map?.caravans?.Where(j => j.phase == WorldCaravanPhase.Inbound && j.arrivalMinute > AbsoluteMinute).OrderBy(j => j.arrivalMinute).FirstOrDefault();
             }
         }
         public bool HasNotice

@@ -534,7 +534,7 @@ namespace TopDownActionRPG.Settlement
                 // phase .475 and is back to zero afterward.
                 actor.Root.localPosition = aim.normalized * Mathf.Sin(Mathf.InverseLerp(.2f, .75f, phase) * Mathf.PI) * .14f;
             }
-            RigidWeaponStyle style = unit.Weapon.Kind == GearKind.Spear ? RigidWeaponStyle.Spear : unit.Weapon.Kind == GearKind.GreatSword ? RigidWeaponStyle.TwoHandSword : RigidWeaponStyle.Sword;
+            RigidWeaponStyle style = unit.Weapon.Kind == GearKind.Spear ? RigidWeaponStyle.Spear : unit.Weapon.Kind == GearKind.GreatSword ? RigidWeaponStyle.TwoHandSword : RigidWeaponStyle.SwordShield;
             // The guard pose shows only when the hit had some damage absorbed, during phase .23 to
             // .76.
             bool guarding = victim && hit.Absorbed > 0 && phase > .23f && phase < .76f;

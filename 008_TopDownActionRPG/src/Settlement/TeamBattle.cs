@@ -1,10 +1,7 @@
 using UnityEngine;
-using TopDownActionRPG.Simulation;
 using TopDownActionRPG.Items;
-using TopDownActionRPG.Enemies;
 using TopDownActionRPG.Loot;
 using TopDownActionRPG.Combat.Commands;
-using TopDownActionRPG.Navigation;
 using TopDownActionRPG.Characters;
 using TopDownActionRPG.Combat.Turns;
 

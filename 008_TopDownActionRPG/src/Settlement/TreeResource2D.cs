@@ -77,7 +77,7 @@ namespace TopDownActionRPG.Settlement
         public Object Owner => this;
         public string WorkDesignationId => EnsureIdentity();
         public ResourceWorkOrder CurrentWorkOrder => workerWorkOrder;
-        public ResourceWorkOrder LegacyWorkOrder => CanAutomatedWorkerHarvest ? ResourceWorkOrder.Chop : ResourceWorkOrder.Replant;
+        public ResourceWorkOrder LegacyWorkOrder => CanAutomatedWorkerHarvest ? ResourceWorkOrder.Fell : ResourceWorkOrder.ClearVegetation;
         public bool CanChangeWorkDesignation => standing && lifecycle != null;
         public Bounds WorkDesignationBounds => ResolveDesignationBounds();
 
@@ -302,8 +302,8 @@ namespace TopDownActionRPG.Settlement
             return order switch
             {
                 ResourceWorkOrder.None => true,
-                ResourceWorkOrder.Chop => CanAutomatedWorkerHarvest,
-                ResourceWorkOrder.Replant => standing && lifecycle != null,
+                ResourceWorkOrder.Fell => CanAutomatedWorkerHarvest,
+                ResourceWorkOrder.ClearVegetation => standing && lifecycle != null,
                 _ => false
             };
         }
@@ -769,7 +769,7 @@ namespace TopDownActionRPG.Settlement
             if (!marked)
                 return;
 
-            var color = workerWorkOrder == ResourceWorkOrder.Chop
+            var color = workerWorkOrder == ResourceWorkOrder.Fell
                 ? new Color(1f, 0.48f, 0.16f, 0.96f)
                 : new Color(1f, 0.82f, 0.2f, 0.96f);
             workOrderMarker.startColor = workOrderMarker.endColor = color;

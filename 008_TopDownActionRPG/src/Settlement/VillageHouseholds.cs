@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TopDownActionRPG.Campaign;
-using TopDownActionRPG.CampGeneration;
 using UnityEngine;
 
 namespace TopDownActionRPG.Settlement

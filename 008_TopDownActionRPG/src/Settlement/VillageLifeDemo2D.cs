@@ -150,18 +150,18 @@ namespace TopDownActionRPG.Settlement
                 .OrderBy(t => ((Vector2)t.transform.position - center).sqrMagnitude)
                 .Take(16))
             {
-                tree.SetWorkOrder(ResourceWorkOrder.Chop);
+                tree.SetWorkOrder(ResourceWorkOrder.Fell);
             }
 
             // Harvester is listed twice to get two harvesters. Each pass excludes already assigned
             // workers.
             var roles = new[]
             {
-                VillageLaborRole.Harvester,
-                VillageLaborRole.Harvester,
-                VillageLaborRole.Logger,
+                VillageLaborRole.Farmer,
+                VillageLaborRole.Farmer,
+                VillageLaborRole.Lumberjack,
                 VillageLaborRole.Carpenter,
-                VillageLaborRole.Producer
+                VillageLaborRole.Lumberjack
             };
             foreach (var role in roles)
             {

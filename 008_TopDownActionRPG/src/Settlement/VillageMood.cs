@@ -106,13 +106,13 @@ namespace TopDownActionRPG.Settlement
         {
             switch (type)
             {
-                case VillageWorkType.Crafting:
-                case VillageWorkType.CookingHall:
+                case VillageWorkType.MakeFurniture:
+                case VillageWorkType.Cook:
                 case VillageWorkType.Bonding:
                 case VillageWorkType.BellRing: return MoodWork.Social;
-                case VillageWorkType.Teaching: return MoodWork.Learning;
+                case VillageWorkType.Research: return MoodWork.Learning;
                 case VillageWorkType.Sanctuary: return MoodWork.Spiritual;
-                default: return MoodWork.Physical;
+                default: return MoodWork.Ordinary;
             }
         }
 
@@ -202,9 +202,9 @@ namespace TopDownActionRPG.Settlement
             switch (MoodRules.Band(Value(id)))
             {
                 case MoodBand.Miserable: return "angry";
-                case MoodBand.Uneasy: return "sad";
-                case MoodBand.Cheerful:
-                case MoodBand.Blessed: return "happy";
+                case MoodBand.Low: return "sad";
+                case MoodBand.Good:
+                case MoodBand.Excellent: return "happy";
                 default: return "neutral";
             }
         }
@@ -232,7 +232,7 @@ namespace TopDownActionRPG.Settlement
                 if (state.repeatedFoodDays >= 3) delta = delta > 0 ? delta * .5 : delta - 2;
             }
             // If the event is rejected, the food day and conditions stay as they were.
-            if (!RecordEvent(id, MoodEventKind.Food, receipt, delta, level, detail?.recipeId ?? detail?.itemId)) return;
+            if (!RecordEvent(id, MoodEventKind.Meal, receipt, delta, level, detail?.recipeId ?? detail?.itemId)) return;
             state.lastFoodDay = meal.day;
             state.conditions &= ~(MoodCondition.Hungry | MoodCondition.Thirsty);
             // The rate is recomputed because the conditions just changed.
@@ -247,7 +247,7 @@ namespace TopDownActionRPG.Settlement
             var state = Get(id);
             bool first = !state.achievements.Contains(recipeId);
             // The recipe is marked as achieved only after its event has been recorded.
-            if (RecordEvent(id, MoodEventKind.Production, "production:" + batchId, first ? 14 : 6, level, recipeId) && first)
+            if (RecordEvent(id, MoodEventKind.Achievement, "production:" + batchId, first ? 14 : 6, level, recipeId) && first)
                 state.achievements.Add(recipeId);
         }
     }
@@ -311,7 +311,7 @@ namespace TopDownActionRPG.Settlement
             // progress is dropped rather than counted.
             if (now - p.lastSettledMinute > 60)
             {
-                p.activity = MoodActivity.None; p.sleepStartedMinute = -1; p.observedSleepMinutes = 0;
+                p.activity = MoodActivity.Ordinary; p.sleepStartedMinute = -1; p.observedSleepMinutes = 0;
             }
             MoodRules.Advance(p, now, VillageMood.Settings);
         }
@@ -333,7 +333,7 @@ namespace TopDownActionRPG.Settlement
 
             bool sheltered = home != null && !string.IsNullOrEmpty(home.homeBuildingInstanceId)
                 && SettlementSceneIndex.FindBuilding(home.homeBuildingInstanceId)?.IsOperational == true;
-            if (!sheltered && !SettlementFoundingCamp.ShelterGrace) conditions |= MoodCondition.Uncomfortable;
+            if (!sheltered && !SettlementFoundingCamp.ShelterGrace) conditions |= MoodCondition.Homeless;
             if (home != null)
             {
                 var supplies = home.supplies;
@@ -348,7 +348,7 @@ namespace TopDownActionRPG.Settlement
                 if (day >= supplies.startsOnDay && supplies.water <= 0 && !dined) conditions |= MoodCondition.Thirsty;
                 bool clothed = supplies.garments.Any(g => g.residentId == resident.ResidentId && HouseholdClothing.Remaining(g, supplies, day) > 0);
                 if (home.living.level >= 2 && !clothed) conditions |= MoodCondition.Unclothed;
-                if (supplies.fuelDay == day && supplies.fuelRequired > supplies.fuelPaid && day >= supplies.startsOnDay) conditions |= MoodCondition.Coldwasteful;
+                if (supplies.fuelDay == day && supplies.fuelRequired > supplies.fuelPaid && day >= supplies.startsOnDay) conditions |= MoodCondition.Cold;
                 var diet = home.living.days.FirstOrDefault(d => d.day == day);
                 // One drink is needed per three members, rounded up: 4 members need 2.
                 int people = (home.memberIds.Count + 2) / 3;
@@ -358,7 +358,7 @@ namespace TopDownActionRPG.Settlement
                 // Level 3 needs enough furniture; level 4 also needs drinks and culture.
                 if (home.living.level >= 3 && supplies.furniture < HouseholdLiving.FurnitureRequired(home)
                     || home.living.level >= 4 && (!hydrated || !culture))
-                    conditions |= MoodCondition.Understocked;
+                    conditions |= MoodCondition.MissingComfort;
             }
             else if (minute >= 15) conditions |= MoodCondition.Hungry;
 
@@ -370,14 +370,14 @@ namespace TopDownActionRPG.Settlement
             // Sheltered residents always count as sleeping; otherwise they must be inside their
             // home during sleeping time.
             MoodActivity activity = resident.IsSheltered || agent?.IsInsideHome == true && VillageDailyRoutine.IsSleepingTime(schedule, resident)
-                ? MoodActivity.Sleeping : agent?.IsAtGatheringPoint == true || agent?.IsAtLeisureStop == true ? MoodActivity.Social : MoodActivity.None;
+                ? MoodActivity.Sleeping : agent?.IsAtGatheringPoint == true || agent?.IsAtLeisureStop == true ? MoodActivity.Resting : MoodActivity.Ordinary;
             if (p.activity == MoodActivity.Sleeping && activity != MoodActivity.Sleeping && p.sleepStartedMinute >= 0)
             {
                 double slept = p.observedSleepMinutes;
                 // Sleep of 300 minutes or more is rewarded and 60 to 179 minutes is penalized;
                 // other lengths record nothing.
                 if (slept >= 300 || (slept >= 60 && slept < 180))
-                    VillageMood.RecordEvent(p.residentId, slept >= 300 ? MoodEventKind.Sleep : MoodEventKind.SleepInterrupted,
+                    VillageMood.RecordEvent(p.residentId, slept >= 300 ? MoodEventKind.Sleep : MoodEventKind.InterruptedSleep,
                         "sleep:" + p.sleepStartedMinute.ToString("R", System.Globalization.CultureInfo.InvariantCulture),
                         slept >= 300 ? rules.sleepReward : rules.interruptedSleepPenalty, home != null ? home.living.level : 1);
                 p.sleepStartedMinute = -1; p.observedSleepMinutes = 0;

@@ -218,7 +218,7 @@ namespace TopDownActionRPG.Settlement
             }
             foreach (var resident in saved.residents)
                 if (resident.population == null) resident.population = new ResidentPopulationState();
-            var living = saved.residents.Where(r => r.population.IsAlive && r.population.service == ResidentServiceState.None).ToArray();
+            var living = saved.residents.Where(r => r.population.IsAlive && r.population.service == ResidentServiceState.Civilian).ToArray();
             // With saved residents, only those alive and not away on service get actors. For
             // example, 11 saved with 2 on service gives 9 actors.
             int target = saved.residents.Count > 0 ? living.Length : saved.totalPopulation;
@@ -429,7 +429,7 @@ namespace TopDownActionRPG.Settlement
                     var traits = VillagePopulation.Traits(actor);
                     // Actors with no traits are kept. Dead residents and those away on service
                     // lose their actor.
-                    if (traits != null && (!traits.IsAlive || traits.service != ResidentServiceState.None))
+                    if (traits != null && (!traits.IsAlive || traits.service != ResidentServiceState.Civilian))
                     {
                         workforce.RemoveWorker(actor);
                         actor.gameObject.SetActive(false);
@@ -441,7 +441,7 @@ namespace TopDownActionRPG.Settlement
                 var present = new HashSet<string>(workforce.GetWorkersSnapshot().Select(w => w.GetComponent<VillageResident2D>()?.ResidentId));
                 foreach (var saved in CampaignSession.State.villagePopulation.residents.ToArray())
                 {
-                    if (!saved.population.IsAlive || saved.population.service != ResidentServiceState.None || present.Contains(saved.residentId)) continue;
+                    if (!saved.population.IsAlive || saved.population.service != ResidentServiceState.Civilian || present.Contains(saved.residentId)) continue;
                     // Only the returning resident uses returnPosition. Everyone else is placed at
                     // the arrival point.
                     if (TrySpawnResident(out var actor, saved.residentId == returningId ? returnPosition : null))

@@ -121,7 +121,7 @@ public static class VillageMilitaryService
         var unit = CampaignSession.State.FindUnit(unitId);
         if (unit == null || string.IsNullOrEmpty(unit.residentId)) return false;
         if (unit.inLocalCombat) { reason = GameLocalization.Get("population.return_deployed"); return false; }
-        if (unit.condition != CampaignUnitCondition.Ready)
+        if (unit.condition != CampaignUnitCondition.Normal)
         { reason = GameLocalization.Get("population.return_injured"); return false; }
         // A siege blocks every return. An uncommitted expedition blocks only its own squad.
         if ((CampaignSession.State.siege?.inProgress ?? false) ||
@@ -129,7 +129,7 @@ public static class VillageMilitaryService
         { reason = GameLocalization.Get("population.return_deployed"); return false; }
         var person = VillagePopulation.Find(unit.residentId);
         return person?.population?.IsAlive == true &&
-            person.population.service != ResidentServiceState.Resident;
+            person.population.service != ResidentServiceState.Civilian;
     }
     public static bool Demobilize(string unitId, out string reason)
     {
@@ -152,7 +152,7 @@ public static class VillageMilitaryService
             {
                 // Stored so the next TryCreateUnit keeps it through its Math.Max.
                 person.population.militaryExperience = unit.experience;
-                person.population.service = ResidentServiceState.Resident;
+                person.population.service = ResidentServiceState.Civilian;
                 person.laborRole = person.population.returnProfessionReserved
                     ? (person.population.returnProfession ?? string.Empty) : string.Empty;
                 person.population.returnProfessionReserved = false;
@@ -276,7 +276,7 @@ public static class VillagePopulation
     /// <summary>
     /// Residents MilitiaTrainingService counts as active are subtracted.
     /// </summary>
-    public static int Serving => Living.Count(r => r.population.service != ResidentServiceState.Resident) +
+    public static int Serving => Living.Count(r => r.population.service != ResidentServiceState.Civilian) +
         CampaignSession.State.roster.Count(u => u != null && string.IsNullOrEmpty(u.residentId)) -
         MilitiaTrainingService.ActiveCount;
     /// <summary>

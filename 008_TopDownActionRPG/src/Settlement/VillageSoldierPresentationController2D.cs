@@ -142,8 +142,8 @@ namespace TopDownActionRPG.Settlement
         private VillageSoldierPatrolRoute2D ResolveRoute(CampaignUnitState member)
         {
             VillageSoldierRouteKind desiredKind = member.condition == CampaignUnitCondition.SevereInjury
-                ? VillageSoldierRouteKind.SevereInjury
-                : VillageSoldierRouteKind.Agile;
+                ? VillageSoldierRouteKind.Recovery
+                : VillageSoldierRouteKind.Patrol;
             // Routes with no waypoints are skipped. A unit with no usable route of its kind gets
             // no proxy.
             VillageSoldierPatrolRoute2D[] matching = (routes ?? Array.Empty<VillageSoldierPatrolRoute2D>())

@@ -150,7 +150,7 @@ namespace TopDownActionRPG.Settlement
                 VillageWorkCategory.Mining => miningBonus,
                 VillageWorkCategory.Production => productionBonus,
                 VillageWorkCategory.FoodProcessing => productionBonus,
-                VillageWorkCategory.Haul => productionBonus,
+                VillageWorkCategory.Logistics => productionBonus,
                 _ => 0f
             };
         }
@@ -169,7 +169,7 @@ namespace TopDownActionRPG.Settlement
                 // FoodProcessing and Haul share productionBonus, so setting either also changes
                 // Production.
                 case VillageWorkCategory.FoodProcessing: productionBonus = bonus; break;
-                case VillageWorkCategory.Haul: productionBonus = bonus; break;
+                case VillageWorkCategory.Logistics: productionBonus = bonus; break;
             }
         }
 
@@ -180,25 +180,25 @@ namespace TopDownActionRPG.Settlement
         {
             switch (workType)
             {
-                case VillageWorkType.GardenHoeing:
-                case VillageWorkType.WaterHauling:
-                case VillageWorkType.SeedPlanting:
-                case VillageWorkType.CropHarvesting:
-                case VillageWorkType.BlightRepair:
+                case VillageWorkType.TillSoil:
+                case VillageWorkType.Water:
+                case VillageWorkType.Plant:
+                case VillageWorkType.Harvest:
+                case VillageWorkType.CollectSeeds:
                     return VillageWorkCategory.Farming;
-                case VillageWorkType.FirewoodCollection:
-                case VillageWorkType.BarkStripping:
+                case VillageWorkType.ChopWood:
+                case VillageWorkType.PlantTree:
                     return VillageWorkCategory.Forestry;
-                case VillageWorkType.OreMining:
+                case VillageWorkType.MineStone:
                     return VillageWorkCategory.Mining;
-                case VillageWorkType.FoodProcessing:
+                case VillageWorkType.Cook:
                     return VillageWorkCategory.FoodProcessing;
-                case VillageWorkType.RawMaterialHaul:
-                    return VillageWorkCategory.Haul;
+                case VillageWorkType.Haul:
+                    return VillageWorkCategory.Logistics;
                 // Tending has no bonus field, so GetTechnologyBonus returns 0 for it.
-                case VillageWorkType.AnimalTending:
+                case VillageWorkType.TendLivestock:
                     return VillageWorkCategory.Tending;
-                case VillageWorkType.ConstructionMaterialHaul:
+                case VillageWorkType.Build:
                     return VillageWorkCategory.Production;
                 default:
                     return VillageWorkCategory.Production;

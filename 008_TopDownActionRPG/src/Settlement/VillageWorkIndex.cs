@@ -17,10 +17,10 @@ namespace TopDownActionRPG.Settlement
         private readonly Dictionary<(ulong Capabilities, Vector2Int Cell), List<IVillageWorkProvider>> cells = new Dictionary<(ulong Capabilities, Vector2Int Cell), List<IVillageWorkProvider>>();
         private readonly Dictionary<IVillageWorkProvider, (ulong Capabilities, Vector2Int Cell)> locations = new Dictionary<IVillageWorkProvider, (ulong Capabilities, Vector2Int Cell)>();
         private static readonly VillageWorkType[] Types = (VillageWorkType[])Enum.GetValues(typeof(VillageWorkType));
-        private static readonly ulong TreeTypes = Mask(VillageWorkType.TreeChopping, VillageWorkType.TimberTransport);
-        private static readonly ulong MineTypes = Mask(VillageWorkType.StoneMining);
-        private static readonly ulong FarmTypes = Mask(VillageWorkType.FarmTilling, VillageWorkType.FarmSowing, VillageWorkType.FarmWatering, VillageWorkType.FarmHarvest, VillageWorkType.SelfFetch);
-        private static readonly ulong BuildTypes = Mask(VillageWorkType.ConstructionCarry, VillageWorkType.OperationSupply);
+        private static readonly ulong TreeTypes = Mask(VillageWorkType.ChopWood, VillageWorkType.PlantTree);
+        private static readonly ulong MineTypes = Mask(VillageWorkType.MineStone);
+        private static readonly ulong FarmTypes = Mask(VillageWorkType.TillSoil, VillageWorkType.Plant, VillageWorkType.Water, VillageWorkType.Harvest, VillageWorkType.CollectSeeds);
+        private static readonly ulong BuildTypes = Mask(VillageWorkType.Build, VillageWorkType.Haul);
 
         /// <summary>
         /// A type's bit is its position in Types, not its numeric value. A shift count of 64 or
@@ -84,9 +84,9 @@ namespace TopDownActionRPG.Settlement
             result.Clear();
             Vector2Int worker = Cell(origin);
             // SelfFetch is always in the mask, whatever the villager can perform.
-            ulong mask = Mask(VillageWorkType.SelfFetch);
+            ulong mask = Mask(VillageWorkType.CollectSeeds);
             for (int i = 0; i < Types.Length; i++) if (villager.CanPerform(Types[i])) mask |= 1UL << i;
-            if (assignedHauler) mask |= Mask(VillageWorkType.OperationSupply);
+            if (assignedHauler) mask |= Mask(VillageWorkType.Haul);
             foreach (KeyValuePair<(ulong Capabilities, Vector2Int Cell), List<IVillageWorkProvider>> entry in cells)
                 if ((entry.Key.Capabilities & mask) != 0) if (entry.Key.Cell == worker) Append(entry.Value, villager, result);
             foreach (KeyValuePair<(ulong Capabilities, Vector2Int Cell), List<IVillageWorkProvider>> entry in cells)

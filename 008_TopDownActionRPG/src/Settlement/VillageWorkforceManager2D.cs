@@ -100,7 +100,7 @@ namespace TopDownActionRPG.Settlement
             // Absent, so per-role totals include jobs held for them. A reserved name that does not
             // parse as a role is skipped.
             foreach (var pending in VillagePopulation.Living
-                .Where(p => p.population.service != ResidentServiceState.None
+                .Where(p => p.population.service != ResidentServiceState.Civilian
                     && p.population.returnProfessionReserved))
             {
                 if (!Enum.TryParse(pending.population.returnProfession,
@@ -333,7 +333,7 @@ namespace TopDownActionRPG.Settlement
                 || Array.IndexOf(workers, worker) < 0
                 || (!restoreIntent && !HouseholdLiving.Eligible(worker, role))
                 || role == VillageLaborRole.Adventurer
-                || role == VillageLaborRole.Forager
+                || role == VillageLaborRole.Gatherer
                 || !TryGetProfile(role, out var profile))
                 return false;
             // Reassigning to the same role succeeds without a notification. A different role first
@@ -371,7 +371,7 @@ namespace TopDownActionRPG.Settlement
             Initialize();
             if (IdlePopulation <= 0 ||
                 role == VillageLaborRole.Adventurer
-                || role == VillageLaborRole.Forager
+                || role == VillageLaborRole.Gatherer
                 || !TryGetProfile(role, out var profile))
             {
                 return false;
@@ -476,14 +476,14 @@ namespace TopDownActionRPG.Settlement
         {
             var definition = worker != null ? worker.Definition : null;
             if (definition == null) return null;
-            if (definition.CanPerform(VillageWorkType.Hunt))
+            if (definition.CanPerform(VillageWorkType.CollectSeeds))
                 return VillageLaborRole.Hunter;
             if (definition.CanPerform(VillageWorkType.Guard))
                 return VillageLaborRole.Warrior;
             if (definition.CanPerform(VillageWorkType.Build))
                 return VillageLaborRole.Builder;
-            if (definition.CanPerform(VillageWorkType.Gather) || definition.CanPerform(VillageWorkType.Forage)
-                || definition.CanPerform(VillageWorkType.Fish) || definition.CanPerform(VillageWorkType.Mine))
+            if (definition.CanPerform(VillageWorkType.CollectSeeds) || definition.CanPerform(VillageWorkType.CollectSeeds)
+                || definition.CanPerform(VillageWorkType.CollectSeeds) || definition.CanPerform(VillageWorkType.MineStone))
                 return VillageLaborRole.Gatherer;
             return null;
         }
@@ -517,7 +517,7 @@ namespace TopDownActionRPG.Settlement
         bool TryIncreaseWithoutNotification(VillageLaborRole role)
         {
             if (role == VillageLaborRole.Adventurer
-                || role == VillageLaborRole.Forager
+                || role == VillageLaborRole.Gatherer
                 || !TryGetProfile(role, out var profile))
                 return false;
 
@@ -545,7 +545,7 @@ namespace TopDownActionRPG.Settlement
                 || profile.Role == VillageLaborRole.Shepherd
                 || profile.Role == VillageLaborRole.Tailor
                 || profile.Role == VillageLaborRole.Carpenter
-                || profile.Role == VillageLaborRole.Trapper)
+                || profile.Role == VillageLaborRole.Hunter)
             {
                 worker.ApplyProfile(
                     profile.Definition,
@@ -650,8 +650,8 @@ namespace TopDownActionRPG.Settlement
         {
             return role switch
             {
-                VillageLaborRole.Forager => "Characters/Professions/Gatherer",
-                VillageLaborRole.Trapper => "Characters/Professions/Hunter",
+                VillageLaborRole.Gatherer => "Characters/Professions/Gatherer",
+                VillageLaborRole.Hunter => "Characters/Professions/Hunter",
                 VillageLaborRole.Carpenter => "Households/Carpenter",
                 VillageLaborRole.Tailor => "Textiles/Tailor",
                 VillageLaborRole.Shepherd => "Livestock/Shepherd",
@@ -685,7 +685,7 @@ namespace TopDownActionRPG.Settlement
                     || role == VillageLaborRole.Shepherd
                     || role == VillageLaborRole.Tailor
                     || role == VillageLaborRole.Carpenter
-                    || role == VillageLaborRole.Trapper)
+                    || role == VillageLaborRole.Hunter)
                 && TryGetOrdinaryVisual(out var visual))
             {
                 result = new VillageLaborProfile(
@@ -694,7 +694,7 @@ namespace TopDownActionRPG.Settlement
                 return result.IsValid;
             }
             if (role == VillageLaborRole.Adventurer ||
-                role == VillageLaborRole.Forager ||
+                role == VillageLaborRole.Gatherer ||
                 role == VillageLaborRole.Healer)
             {
                 result = default;
@@ -721,7 +721,7 @@ namespace TopDownActionRPG.Settlement
             }
             // Without the catalog definition or a Warrior profile, Smith falls back to the
             // serialized profiles.
-            if (role == VillageLaborRole.Smith)
+            if (role == VillageLaborRole.Blacksmith)
             {
                 var catalog = MetalworkingCatalog.Load();
                 if (catalog != null && catalog.BlacksmithDefinition != null

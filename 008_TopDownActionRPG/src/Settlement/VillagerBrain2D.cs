@@ -2,7 +2,6 @@ using System;
 using Unity.Profiling;
 using System.Collections.Generic;
 using System.Linq;
-using TopDownActionRPG.CampGeneration;
 using TopDownActionRPG.Combat;
 using TopDownActionRPG.Campaign;
 using TopDownActionRPG.Farming;
@@ -11,7 +10,6 @@ using TopDownActionRPG.Items;
 using TopDownActionRPG.Localization;
 using TopDownActionRPG.Prototypes.RigMotionLab;
 using TopDownActionRPG.Presentation;
-using TopDownActionRPG.Navigation;
 using UnityEngine;
 
 namespace TopDownActionRPG.Settlement
@@ -1791,11 +1789,11 @@ namespace TopDownActionRPG.Settlement
                 meal.cookingMinutes += delta
                                        * VillageMood.WorkMultiplier(
                                            this,
-                                           VillageWorkType.Cooking,
+                                           VillageWorkType.Cook,
                                            delta);
                 VillageMood.RecordWork(
                     this,
-                    VillageWorkType.Cooking,
+                    VillageWorkType.Cook,
                     delta);
                 if (meal.cookingMinutes < meal.preparationMinutes)
                 {
@@ -2932,26 +2930,26 @@ namespace TopDownActionRPG.Settlement
             {
                 return CurrentWorkType switch
                 {
-                    VillageWorkType.Tilling => "resident.work.till",
-                    VillageWorkType.Planting => "resident.work.plant",
-                    VillageWorkType.Watering => "resident.work.water",
-                    VillageWorkType.Harvesting => "resident.work.harvest",
-                    VillageWorkType.Chopping => "resident.work.chop",
-                    VillageWorkType.Processing => "resident.work.saw",
-                    VillageWorkType.TreePlanting => "resident.work.plant_tree",
-                    VillageWorkType.Mining => "resident.work.mine",
-                    VillageWorkType.Smelting => "resident.work.smelt",
-                    VillageWorkType.Forging => "resident.work.forge",
-                    VillageWorkType.Construction => "resident.work.build",
-                    VillageWorkType.Hauling => "resident.work.haul",
+                    VillageWorkType.TillSoil => "resident.work.till",
+                    VillageWorkType.Plant => "resident.work.plant",
+                    VillageWorkType.Water => "resident.work.water",
+                    VillageWorkType.Harvest => "resident.work.harvest",
+                    VillageWorkType.ChopWood => "resident.work.chop",
+                    VillageWorkType.SawWood => "resident.work.saw",
+                    VillageWorkType.PlantTree => "resident.work.plant_tree",
+                    VillageWorkType.MineStone => "resident.work.mine",
+                    VillageWorkType.SmeltMetal => "resident.work.smelt",
+                    VillageWorkType.ForgeEquipment => "resident.work.forge",
+                    VillageWorkType.Build => "resident.work.build",
+                    VillageWorkType.Haul => "resident.work.haul",
                     VillageWorkType.Research => "resident.work.research",
-                    VillageWorkType.Cooking => "resident.work.cook",
-                    VillageWorkType.AnimalCare => currentWork.Provider is IAnimalWorkPresentation presentation
+                    VillageWorkType.Cook => "resident.work.cook",
+                    VillageWorkType.TendLivestock => currentWork.Provider is IAnimalWorkPresentation presentation
                         ? "resident.work." + presentation.InteractionKind
                         : "resident.work.sheep",
-                    VillageWorkType.Furniture => "resident.work.furniture",
-                    VillageWorkType.Clothing => "resident.work.clothing",
-                    VillageWorkType.Hunting => currentWork.Provider is HuntingGround2D hunting
+                    VillageWorkType.MakeFurniture => "resident.work.furniture",
+                    VillageWorkType.MakeClothing => "resident.work.clothing",
+                    VillageWorkType.CollectSeeds => currentWork.Provider is HuntingGround2D hunting
                         ? hunting.WorkLocalizationKey
                         : IsDoingPublicWork ? "village.gather_berries" : "resident.work.seeds",
                     _ => string.Empty,
@@ -3009,7 +3007,7 @@ namespace TopDownActionRPG.Settlement
                 {
                     VillageMood.RecordWork(
                         this,
-                        VillageWorkType.Hauling,
+                        VillageWorkType.Haul,
                         clock.DeltaGameMinutesThisFrame);
                 }
             }
@@ -3474,7 +3472,7 @@ namespace TopDownActionRPG.Settlement
             state = VillagerActivityState.AmbientWorking;
             ambientActivityEndsAt = Time.time + ambientActivity.DurationSeconds;
             animator?.BeginWork(
-                VillageWorkType.Planting,
+                VillageWorkType.Plant,
                 ambientActivity.FacingDirection);
         }
 

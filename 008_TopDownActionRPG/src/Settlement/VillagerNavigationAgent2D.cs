@@ -69,7 +69,7 @@ namespace TopDownActionRPG.Settlement
         public bool IsWaitingForPath => requestPending;
         public bool SolidPeers { get; set; }
         internal System.Func<Vector2, Vector2> LocalSteering { get; set; }
-        internal NavigationProgressControl ProgressControl { get; set; } = NavigationProgressControl.VillagerWatchdog;
+        internal NavigationProgressControl ProgressControl { get; set; } = NavigationProgressControl.Agent;
 
         /// <summary>
         /// True when within arrivalDistance + 0.08 of the position and the body neither overlaps a
@@ -290,7 +290,7 @@ namespace TopDownActionRPG.Settlement
             motor.SetMoveInput(MotionDirection);
             // Samples every 0.6 s. Each sample that moved under 0.08 adds 0.6 s, so three stalled
             // samples in a row (1.8 s) drop the path and allow a repath 0.8 s later.
-            if (ProgressControl == NavigationProgressControl.VillagerWatchdog && Time.time >= nextProgressAt)
+            if (ProgressControl == NavigationProgressControl.Agent && Time.time >= nextProgressAt)
             {
                 stalledSeconds = Vector2.Distance(transform.position, progressPosition) < 0.08f ? stalledSeconds + 0.6f : 0;
                 progressPosition = transform.position;

@@ -476,14 +476,14 @@ namespace TopDownActionRPG.Settlement
                 spriteSorter = GetComponent<TopDownSpriteSorter>();
             }
             // Only these types raise draw order. Gather, Growth and any other type keep offset 0.
-            int offset = type == VillageWorkType.Extract
-                || type == VillageWorkType.GatherWood
+            int offset = type == VillageWorkType.Harvest
+                || type == VillageWorkType.ChopWood
                 || type == VillageWorkType.Harvest
-                || type == VillageWorkType.Work
-                || type == VillageWorkType.MineOre
-                || type == VillageWorkType.SowCrop
-                || type == VillageWorkType.HarvestCrop
-                || type == VillageWorkType.TendCrop
+                || type == VillageWorkType.TillSoil
+                || type == VillageWorkType.MineStone
+                || type == VillageWorkType.Plant
+                || type == VillageWorkType.Harvest
+                || type == VillageWorkType.Water
                 ? resourceWorkSortingOffset
                 : 0;
             spriteSorter?.SetRuntimeSortingOrderOffset(offset);
@@ -837,13 +837,13 @@ namespace TopDownActionRPG.Settlement
             // Harvest and wood gathering share the extract clip, growth shares the gather
             // clip, and mining and crop sowing/harvesting share the general work clip.
             return type == VillageWorkType.Harvest
-                || type == VillageWorkType.GatherWood
-                ? VillageWorkType.Extract
-                : type == VillageWorkType.Growth ? VillageWorkType.Gather
-                : type == VillageWorkType.MineOre
-                    || type == VillageWorkType.SowCrop
-                    || type == VillageWorkType.HarvestCrop
-                    ? VillageWorkType.Work
+                || type == VillageWorkType.ChopWood
+                ? VillageWorkType.Harvest
+                : type == VillageWorkType.PlantTree ? VillageWorkType.CollectSeeds
+                : type == VillageWorkType.MineStone
+                    || type == VillageWorkType.Plant
+                    || type == VillageWorkType.Harvest
+                    ? VillageWorkType.TillSoil
                     : type;
         }
 

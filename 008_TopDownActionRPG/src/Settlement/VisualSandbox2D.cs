@@ -175,7 +175,7 @@ namespace TopDownActionRPG.Settlement
             // Only the Residential zone is widened to the grid bounds. Every other zone definition
             // is passed through unchanged.
             if (grid != null && zones != null)
-                zones.Configure(zones.Zones.Select(z => z.Type == SettlementZoneType.Residential
+                zones.Configure(zones.Zones.Select(z => z.Type == SettlementZoneType.VillageBuild
                     ? new SettlementZoneDefinition(z.DisplayName, z.Type, grid.WorldBounds) : z).ToArray());
             // This must be set before the refills below. Otherwise storage limits could reject
             // TryAdd, and Replenish would throw.

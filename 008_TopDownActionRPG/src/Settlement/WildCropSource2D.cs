@@ -37,13 +37,13 @@ namespace TopDownActionRPG.Settlement
         public ItemDefinition ProduceItem => IsPublicGathering ? ForageContent.Item : Crop?.ProduceItem;
 
         public string WorkDesignationId => "forage:" + State.id;
-        public ResourceWorkOrder CurrentWorkOrder => State.designated ? ResourceWorkOrder.Forage : ResourceWorkOrder.None;
-        public ResourceWorkOrder LegacyWorkOrder => ResourceWorkOrder.Forage;
+        public ResourceWorkOrder CurrentWorkOrder => State.designated ? ResourceWorkOrder.Gather : ResourceWorkOrder.None;
+        public ResourceWorkOrder LegacyWorkOrder => ResourceWorkOrder.Gather;
         public bool CanChangeWorkDesignation => State != null && State.available && !WaterFootprint.Contains(transform.position);
         public Bounds WorkDesignationBounds => new Bounds(transform.position + Vector3.up * .4f, new Vector3(1f, 1f, 1f));
         public bool SupportsWorkOrder(ResourceWorkOrder order)
         {
-            return order == ResourceWorkOrder.Forage;
+            return order == ResourceWorkOrder.Gather;
         }
 
         public void SetWorkOrder(ResourceWorkOrder order)
@@ -51,7 +51,7 @@ namespace TopDownActionRPG.Settlement
             // Clearing always goes through; forage marking needs a source that can be changed.
             if (order != ResourceWorkOrder.None && (!CanChangeWorkDesignation || !SupportsWorkOrder(order)))
                 return;
-            bool designated = order == ResourceWorkOrder.Forage;
+            bool designated = order == ResourceWorkOrder.Gather;
             if (State.designated == designated)
                 return;
             State.designated = designated;
@@ -64,13 +64,13 @@ namespace TopDownActionRPG.Settlement
         private bool Eligible(VillagerBrain2D worker)
         {
             return PublicHauling.Eligible(worker) &&
-                (IsPublicGathering || worker.IsAssignedTo(VillageLaborRole.Forager));
+                (IsPublicGathering || worker.IsAssignedTo(VillageLaborRole.Gatherer));
         }
         /// <summary>
         /// Public patches report progress only while available and in season; other sources only
         /// while marked.
         /// </summary>
-        public VillageWorkType? ProgressWorkType => IsPublicGathering ? (State.available && GatheringSeason ? VillageWorkType.Forage : (VillageWorkType?)null) : (State?.designated == true ? VillageWorkType.Forage : (VillageWorkType?)null);
+        public VillageWorkType? ProgressWorkType => IsPublicGathering ? (State.available && GatheringSeason ? VillageWorkType.CollectSeeds : (VillageWorkType?)null) : (State?.designated == true ? VillageWorkType.CollectSeeds : (VillageWorkType?)null);
         public float AccumulatedLaborMinutes => State?.labor ?? 0f;
         /// <summary>
         /// Public patches use the rules value, cut by 10% with herbal_lore (60 becomes 54). Other
@@ -141,7 +141,7 @@ namespace TopDownActionRPG.Settlement
             Synchronize();
             if (!CanChangeWorkDesignation)
                 return;
-            SetWorkOrder(State.designated ? ResourceWorkOrder.None : ResourceWorkOrder.Forage);
+            SetWorkOrder(State.designated ? ResourceWorkOrder.None : ResourceWorkOrder.Gather);
         }
         public string Details { get { Synchronize();
             if (IsPublicGathering) return GameLocalization.Format("subsistence.foraging_details", ProduceItem.DisplayName,
@@ -160,7 +160,7 @@ namespace TopDownActionRPG.Settlement
                 !VillageWorkPoseUtility.TryResolvePerimeterPose(transform.position, Vector2.one * 0.25f, 0.35f, 0.5f, position, navigation, 2, out Vector2 standPoint,
                     out Vector2 facingPoint, candidate => board == null || board.IsWorkPoseAvailable(worker, candidate))) return false;
             // Priority: marked public patch 70, unmarked public patch 45, marked seed source 25.
-            offer = new VillageWorkOffer(this, VillageWorkType.Forage, standPoint, facingPoint, IsPublicGathering ? (State.designated ? 70 : 45) : 25, RequiredLaborMinutes);
+            offer = new VillageWorkOffer(this, VillageWorkType.CollectSeeds, standPoint, facingPoint, IsPublicGathering ? (State.designated ? 70 : 45) : 25, RequiredLaborMinutes);
             return true;
         }
         public bool TryReserve(VillagerBrain2D worker, VillageWorkOffer offer)

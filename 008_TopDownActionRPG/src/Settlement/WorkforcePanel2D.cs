@@ -1,7 +1,6 @@
 using TMPro;
 using TopDownActionRPG.Commander;
 using TopDownActionRPG.Localization;
-using TopDownActionRPG.Population;
 using TopDownActionRPG.Presentation;
 using TopDownActionRPG.UI.Tooltips;
 using TopDownActionRPG.World.Simulation;
@@ -15,7 +14,7 @@ namespace TopDownActionRPG.Settlement
         /// <summary>
         /// Row order follows this array, and its length sizes the per-row widget arrays.
         /// </summary>
-        public static readonly VillageLaborRole[] Roles = { VillageLaborRole.Unassigned, VillageLaborRole.Farmer, VillageLaborRole.GeneralLaborer, VillageLaborRole.LumberJack, VillageLaborRole.Miner, VillageLaborRole.Blacksmith, VillageLaborRole.Villager, VillageLaborRole.Hunter, VillageLaborRole.Rancher, VillageLaborRole.Doctor };
+        public static readonly VillageLaborRole[] Roles = { VillageLaborRole.None, VillageLaborRole.Farmer, VillageLaborRole.Builder, VillageLaborRole.Lumberjack, VillageLaborRole.Miner, VillageLaborRole.Blacksmith, VillageLaborRole.Hauler, VillageLaborRole.Hunter, VillageLaborRole.Shepherd, VillageLaborRole.Healer };
         static WorkforcePanel2D active; VillageWorkforceManager2D workforce; readonly VillageWorkforceManager2D.GradeSummary grades=new VillageWorkforceManager2D.GradeSummary(); readonly TextMeshProUGUI[] domesticCounts=new TextMeshProUGUI[4]; readonly TextMeshProUGUI[] headers=new TextMeshProUGUI[4]; readonly TextMeshProUGUI[,] counts=new TextMeshProUGUI[Roles.Length,4]; readonly Button[,] plus=new Button[Roles.Length,4]; readonly Button[,] minus=new Button[Roles.Length,4]; readonly Button[] toolButtons = new Button[Roles.Length]; CivilianToolDistributor2D tools; TMP_FontAsset font; TextMeshProUGUI summary,notice; float nextRefresh;
         public static bool IsOpen=>active!=null;
         /// <summary>
@@ -46,7 +45,7 @@ namespace TopDownActionRPG.Settlement
         for(int g=0;g<4;g++){domesticCounts[g]=Label(card,new Vector2(62,24),new Vector2(-277+g*205,104),"",17);domesticCounts[g].name="Workforce Domestic Grade "+(g+1)+" Count";}
         // The local copies keep each row's callbacks bound to their own role. Rows step 22 units
         // down from y=82, so the tenth row sits at -116.
-        for(int r=0;r<Roles.Length;r++){int rowIndex=r;VillageLaborRole role=Roles[r];float y=82-r*22;Box(card,new Vector2(1136,22),new Vector2(0,y),r%2==0?new Color(.82f,.74f,.56f,.55f):new Color(1,1,1,.1f));var role_label=Label(card,new Vector2(140,24),new Vector2(-475,y),RoleName(role),16);UnlockTooltipHost.Bind(role_label.rectTransform,()=>new TooltipContent(RoleName(role),GameLocalization.Format("workforce.cap",HouseholdLiving.RequiredLevel(role),ProfessionCapability.Maximum(role))+(role==VillageLaborRole.Farmer?"\n"+PrototypeAccess.ResearchStatus("basic_farming"):role==VillageLaborRole.Rancher?"\n"+PrototypeAccess.ResearchStatus("animal_husbandry"):""),"",TooltipTone.Neutral));role_label.raycastTarget=true;
+        for(int r=0;r<Roles.Length;r++){int rowIndex=r;VillageLaborRole role=Roles[r];float y=82-r*22;Box(card,new Vector2(1136,22),new Vector2(0,y),r%2==0?new Color(.82f,.74f,.56f,.55f):new Color(1,1,1,.1f));var role_label=Label(card,new Vector2(140,24),new Vector2(-475,y),RoleName(role),16);UnlockTooltipHost.Bind(role_label.rectTransform,()=>new TooltipContent(RoleName(role),GameLocalization.Format("workforce.cap",HouseholdLiving.RequiredLevel(role),ProfessionCapability.Maximum(role))+(role==VillageLaborRole.Farmer?"\n"+PrototypeAccess.ResearchStatus("basic_farming"):role==VillageLaborRole.Shepherd?"\n"+PrototypeAccess.ResearchStatus("animal_husbandry"):""),"",TooltipTone.Neutral));role_label.raycastTarget=true;
           // Grades are 1-based here but 0-based in the arrays. The local copy gives each lambda
           // its own grade. The hint caps the grade at the role's maximum; for example grade 4 with
           // a maximum of 2 shows 2.
@@ -75,7 +74,7 @@ namespace TopDownActionRPG.Settlement
           // 3 assigned with 1 absent reads "3/2". A dash marks a grade below the role's required
           // level that has nobody in it. Grade data is indexed by the role's enum value, not by
           // row. Minus needs an active worker, so absent workers can't be removed here.
-          for(int r=0;r<Roles.Length;r++){VillageLaborRole role=Roles[r];for(int g=0;g<4;g++){int have=grades.Assigned[(int)role,g],active=have-grades.Absent[(int)role,g];counts[r,g].text=g+1<HouseholdLiving.RequiredLevel(role)&&have==0?"—":active==have?have.ToString():have+"/"+active;plus[r,g].interactable=g+1>=HouseholdLiving.RequiredLevel(role)&&grades.AvailableRoles[(int)role]&&grades.Idle[g]>0&&(role!=VillageLaborRole.Farmer||ResearchProgression.Unlocked("basic_farming"))&&(role!=VillageLaborRole.Rancher||ResearchProgression.Unlocked("animal_husbandry"));minus[r,g].interactable=active>0;}if(toolButtons[r]!=null){toolButtons[r].interactable=tools!=null&&PrototypeAccess.ResearchAvailable("iron_tools");toolButtons[r].GetComponentInChildren<TextMeshProUGUI>().text=!toolButtons[r].interactable?GameLocalization.Get("workforce.tools_locked"):CivilianToolDistributor2D.Enabled(role)?GameLocalization.Get("workforce.tools_on"):GameLocalization.Get("workforce.tools_off");}}
+          for(int r=0;r<Roles.Length;r++){VillageLaborRole role=Roles[r];for(int g=0;g<4;g++){int have=grades.Assigned[(int)role,g],active=have-grades.Absent[(int)role,g];counts[r,g].text=g+1<HouseholdLiving.RequiredLevel(role)&&have==0?"—":active==have?have.ToString():have+"/"+active;plus[r,g].interactable=g+1>=HouseholdLiving.RequiredLevel(role)&&grades.AvailableRoles[(int)role]&&grades.Idle[g]>0&&(role!=VillageLaborRole.Farmer||ResearchProgression.Unlocked("basic_farming"))&&(role!=VillageLaborRole.Shepherd||ResearchProgression.Unlocked("animal_husbandry"));minus[r,g].interactable=active>0;}if(toolButtons[r]!=null){toolButtons[r].interactable=tools!=null&&PrototypeAccess.ResearchAvailable("iron_tools");toolButtons[r].GetComponentInChildren<TextMeshProUGUI>().text=!toolButtons[r].interactable?GameLocalization.Get("workforce.tools_locked"):CivilianToolDistributor2D.Enabled(role)?GameLocalization.Get("workforce.tools_on"):GameLocalization.Get("workforce.tools_off");}}
           notice.text = string.IsNullOrEmpty(workforce.LastGradeNotice)?GameLocalization.Get("workforce.help"):workforce.LastGradeNotice; }
         RectTransform Box(Transform parent,Vector2 size,Vector2 position,Color color)=> UI.SettlementPanelWidgets.Box(parent,size,position,color,"Panel");
         TextMeshProUGUI Label(Transform parent,Vector2 size,Vector2 position,string text,int fontSize)=> UI.SettlementPanelWidgets.Label(parent,font,size,position,text,fontSize,TextAlignmentOptions.Center,"Text");

@@ -69,7 +69,7 @@ namespace TopDownActionRPG.Siege
                 SettlementEnemyDeployment[] enemies = Enumerable.Range(0, camp.clearing.defenders)
                     .Select(i => new SettlementEnemyDeployment
                     {
-                        Style = i % 3 == 2 ? RigidWeaponStyle.Pike : RigidWeaponStyle.Spear,
+                        Style = i % 3 == 2 ? RigidWeaponStyle.Spear : RigidWeaponStyle.Spear,
                         MaximumHealth = settings.enemyHealth, Speed = settings.enemySpeed, Damage = settings.enemyDamage
                     })
                     .ToArray();

@@ -54,7 +54,7 @@ namespace TopDownActionRPG.Siege
         }
         public void CancelClearing()
         {
-            if (Camp?.clearing == null || Camp.clearing.phase != BanditClearingPhase.Mustering) return;
+            if (Camp?.clearing == null || Camp.clearing.phase != BanditClearingPhase.Departing) return;
             CampaignSession.CancelPendingExpedition(); Camp.clearing = null; battle.Disband(); CampaignSaveController.RequestAutosave();
         }
         /// <summary>
@@ -64,7 +64,7 @@ namespace TopDownActionRPG.Siege
         {
             var trip = Camp?.clearing; if (trip == null) return false;
             bool changed = BanditClearingRules.Advance(Camp, Now);
-            if (trip.phase == BanditClearingPhase.Mustering)
+            if (trip.phase == BanditClearingPhase.Departing)
             {
                 // Mustering depends on a running command-only battle; if that ends, the clearing
                 // is abandoned rather than left waiting.
@@ -100,7 +100,7 @@ namespace TopDownActionRPG.Siege
                 var unit = CampaignSession.State.FindUnit(unitId); if (unit == null) continue;
                 unit.inLocalCombat = false;
                 var resident = VillagePopulation.Find(unit.residentId);
-                if (resident?.population.service == ResidentServiceState.MilitaryScout) unit.returnWhenReady = true;
+                if (resident?.population.service == ResidentServiceState.Militia) unit.returnWhenReady = true;
             }
             // The result is marked committed before the expedition is completed.
             trip2.resultCommitted = true; CampaignSession.CompletePendingExpedition(); trip.phase = BanditClearingPhase.Completed;

@@ -288,7 +288,7 @@ namespace TopDownActionRPG.Siege
                 // melee.
                 for (int i = 0; i < basic; i++)
                     deployment.Add(new SettlementEnemyDeployment { Wave = wave, Source = normalEnemyPrefab,
-                        Style = i % 3 == 2 ? RigidWeaponStyle.Shooter : RigidWeaponStyle.Melee });
+                        Style = i % 3 == 2 ? RigidWeaponStyle.Spear : RigidWeaponStyle.SwordShield });
                 for (int i = 0; i < elites; i++)
                     deployment.Add(new SettlementEnemyDeployment { Wave = wave, Source = eliteEnemyPrefab ?? normalEnemyPrefab,
                         Style = RigidWeaponStyle.SwordShield, Experience = 15 });

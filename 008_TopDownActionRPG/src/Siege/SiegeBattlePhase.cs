@@ -1,4 +1,3 @@
-using TopDownActionRPG.Enemies;
 
 namespace TopDownActionRPG.Siege
 {

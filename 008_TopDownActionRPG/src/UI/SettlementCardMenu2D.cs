@@ -349,7 +349,7 @@ namespace TopDownActionRPG.UI
                     // "cancel" and any other unmatched action fall through to
                     // ResourceWorkOrder.None.
                     if (node.Action == "move" || node.Action == "demolish") placement.TryActivateTool(node.Action == "move" ? BuildingToolMode.Move : BuildingToolMode.Demolish);
-                    else commander.BeginResourceDesignation(node.Action == "fell" ? ResourceWorkOrder.FellTrees : node.Action == "clear" ? ResourceWorkOrder.ClearLand : node.Action == "mine" ? ResourceWorkOrder.MineRock : node.Action == "gather" ? ResourceWorkOrder.GatherAnimal : ResourceWorkOrder.None);
+                    else commander.BeginResourceDesignation(node.Action == "fell" ? ResourceWorkOrder.Fell : node.Action == "clear" ? ResourceWorkOrder.ClearVegetation : node.Action == "mine" ? ResourceWorkOrder.Mine : node.Action == "gather" ? ResourceWorkOrder.Gather : ResourceWorkOrder.None);
                     break;
                 case Kind.Page: if (openPage != null) openPage(node.Action); break;
             }
@@ -767,7 +767,7 @@ namespace TopDownActionRPG.UI
             if (node.Type != Kind.Role) return true;
             // A role must be available in the grade summary. The farming and foraging roles also
             // wait for their research.
-            if (!grades.AvailableRoles[(int)node.Role] || node.Role == VillageLaborRole.CropFarming && !ResearchProgression.Unlocked("basic_farming") || node.Role == VillageLaborRole.ForageCollecting && !ResearchProgression.Unlocked("animal_husbandry")) return false;
+            if (!grades.AvailableRoles[(int)node.Role] || node.Role == VillageLaborRole.Farmer && !ResearchProgression.Unlocked("basic_farming") || node.Role == VillageLaborRole.Shepherd && !ResearchProgression.Unlocked("animal_husbandry")) return false;
             return true;
         }
 
@@ -994,9 +994,9 @@ namespace TopDownActionRPG.UI
             foreach (VillageLaborRole role in WorkforcePanel2D.Roles)
             {
                 string id = "role_" + role;
-                Sprite icon = role == VillageLaborRole.CropFarming ? CardMenuArtwork.Tool(5)
-                    : role == VillageLaborRole.LumberHarvesting ? CardMenuArtwork.Tool(3)
-                    : role == VillageLaborRole.StoneHarvesting ? CardMenuArtwork.Tool(2)
+                Sprite icon = role == VillageLaborRole.Farmer ? CardMenuArtwork.Tool(5)
+                    : role == VillageLaborRole.Lumberjack ? CardMenuArtwork.Tool(3)
+                    : role == VillageLaborRole.Miner ? CardMenuArtwork.Tool(2)
                     : role == VillageLaborRole.Hunter ? book : people;
                 Add(id, null, RoleColor(role), Kind.Role, icon, "work").Role = role;
                 for (int grade = 1; grade <= 4; grade++)
@@ -1048,7 +1048,7 @@ namespace TopDownActionRPG.UI
                 Add(name, "dock." + name, "green", Kind.Page, book, "land").Action = name;
         }
 
-        private static string RoleColor(VillageLaborRole role) { return role == VillageLaborRole.Hunter ? "blue" : role == VillageLaborRole.CropFarming || role == VillageLaborRole.ForageCollecting || role == VillageLaborRole.Fisher ? "green" : "orange"; }
+        private static string RoleColor(VillageLaborRole role) { return role == VillageLaborRole.Hunter ? "blue" : role == VillageLaborRole.Farmer || role == VillageLaborRole.Shepherd || role == VillageLaborRole.Gatherer ? "green" : "orange"; }
         private static string BuildingCategory(BuildingDefinition definition)
         {
             string id = definition.BuildingId;

@@ -240,7 +240,7 @@ namespace TopDownActionRPG.UI
             slotBackButton.onClick.AddListener(ShowMainPanel);
             creditsBackButton.onClick.AddListener(ShowMainPanel);
             settingsBackButton.onClick.AddListener(CloseLanguagePicker);
-            languageButtons[0].onClick.AddListener(() => SelectLanguage(GameLanguage.ChineseSimplified));
+            languageButtons[0].onClick.AddListener(() => SelectLanguage(GameLanguage.SimplifiedChinese));
             languageButtons[1].onClick.AddListener(() => SelectLanguage(GameLanguage.English));
             languageButtons[2].onClick.AddListener(() => SelectLanguage(GameLanguage.Korean));
         }
@@ -443,7 +443,7 @@ namespace TopDownActionRPG.UI
                 {
                     continue;
                 }
-                GameLanguage language = i == 0 ? GameLanguage.ChineseSimplified : i == 1 ? GameLanguage.English : GameLanguage.Korean;
+                GameLanguage language = i == 0 ? GameLanguage.SimplifiedChinese : i == 1 ? GameLanguage.English : GameLanguage.Korean;
                 TMP_Text labelComponent = button.transform.Find("Label").GetComponent<TMP_Text>();
                 LocalizedTextBinding binding = labelComponent.GetComponent<LocalizedTextBinding>()
                                               ?? labelComponent.gameObject.AddComponent<LocalizedTextBinding>();

@@ -24,7 +24,7 @@ public static class WorldEventInbox {
         // entries also need diplomacy with a deposit ≥ 0, quantity > 0 and coins ≥ 0. For
         // duplicate ids, the first entry is kept.
         inbox.events=(inbox.events ?? new List<WorldEventState>()).Where(x=>x!=null && !string.IsNullOrEmpty(x.id) && FactionRelations.IsNeighbor(x.factionId) &&
-            x.order!=null && x.order.receiptId==x.id && (x.kind==WorldEventKind.TradeOrder ||
+            x.order!=null && x.order.receiptId==x.id && (x.kind==WorldEventKind.TradeRequest ||
                 (x.diplomacy!=null && x.diplomacy.deposit>=0 && x.order.quantity>0 && x.order.coins>=0))).GroupBy(x=>x.id).Select(x=>x.First()).ToList();
     }
     public static void Synchronize(WorldEventInboxState inbox,SettlementTradeState trade,int day) {
@@ -35,7 +35,7 @@ public static class WorldEventInbox {
         Track(inbox,trade.activeOrder,day);
         bool offerArrived=trade.phase==CaravanPhase.Arriving || trade.phase==CaravanPhase.Trading;
         if(offerArrived) Track(inbox,trade.offeredOrder,day);
-        foreach(var entry in inbox.events.Where(x=>x.kind==WorldEventKind.TradeOrder && IsPending(x))) {
+        foreach(var entry in inbox.events.Where(x=>x.kind==WorldEventKind.TradeRequest && IsPending(x))) {
             var state=FactionRelations.Find(trade,entry.factionId);
             // The checks run in order: a rewarded order counts as fulfilled even past its
             // deadline, and the deadline day itself is still valid. An accepted order that is no
@@ -44,7 +44,7 @@ public static class WorldEventInbox {
             else if(day>entry.order.deadlineDay) entry.status=WorldEventStatus.Expired;
             else if(trade.activeOrder?.receiptId==entry.id) entry.status=WorldEventStatus.Accepted;
             else if(offerArrived && trade.offeredOrder?.receiptId==entry.id) entry.status=WorldEventStatus.Offered;
-            else entry.status=entry.status==WorldEventStatus.Accepted ? WorldEventStatus.Abandoned : WorldEventStatus.Superseded;
+            else entry.status=entry.status==WorldEventStatus.Accepted ? WorldEventStatus.Abandoned : WorldEventStatus.Withdrawn;
             // This fires once, from the day before the deadline (deadline 10 gives day 9). It
             // marks the entry unread and unannounced so it is raised again.
             if(entry.status==WorldEventStatus.Accepted && !entry.deadlineReminded && day>=entry.order.deadlineDay-1) { entry.deadlineReminded=true; entry.read=false; entry.announced=false; }
@@ -63,7 +63,7 @@ public static class WorldEventInbox {
         Synchronize(inbox,trade,day);
         var entry=Find(inbox,id);
         // An unknown id also takes this path, passing a null entry.
-        if(entry?.kind!=WorldEventKind.TradeOrder) return DiplomaticRequests.Accept(entry,trade,day);
+        if(entry?.kind!=WorldEventKind.TradeRequest) return DiplomaticRequests.Accept(entry,trade,day);
         if(entry?.status!=WorldEventStatus.Offered || trade.offeredOrder?.receiptId!=id) return false;
         bool accepted=SettlementTrade.AcceptOrder(trade,day,true);
         // Syncing again moves the entry to Accepted.
@@ -73,7 +73,7 @@ public static class WorldEventInbox {
     public static bool Decline(WorldEventInboxState inbox,SettlementTradeState trade,string id,int day) {
         Synchronize(inbox,trade,day);
         var entry=Find(inbox,id);
-        if(entry?.kind!=WorldEventKind.TradeOrder) return DiplomaticRequests.DeclineOrAbandon(entry,trade,day);
+        if(entry?.kind!=WorldEventKind.TradeRequest) return DiplomaticRequests.DeclineOrAbandon(entry,trade,day);
         if(entry?.status!=WorldEventStatus.Offered || trade.offeredOrder?.receiptId!=id) return false;
         // Clearing the offer stops it from being accepted later.
         trade.offeredOrder=null; entry.status=WorldEventStatus.Declined; entry.read=true;

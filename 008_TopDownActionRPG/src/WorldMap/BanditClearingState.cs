@@ -145,7 +145,7 @@ namespace TopDownActionRPG.WorldMap
                     && trip.recovered.All(l => l != null && !string.IsNullOrEmpty(l.itemId)
                         && l.quantity > 0 && l.expiresOnDay >= 0);
                 // Every phase after Prepared must carry a valid outbound journey.
-                if (trip.phase != BanditClearingPhase.Prepared) valid &= Route(trip.journey, false);
+                if (trip.phase != BanditClearingPhase.Departing) valid &= Route(trip.journey, false);
                 if (trip.phase is BanditClearingPhase.Returning
                     or BanditClearingPhase.Unloading or BanditClearingPhase.Completed)
                     valid &= Route(trip.returnJourney, true);

@@ -127,7 +127,7 @@ namespace TopDownActionRPG.WorldMap
                     camp.garrison += raid.escapedMembers; raid.returnedMembers = raid.escapedMembers;
                     raid.phase = BanditRaidPhase.Resolved; return true;
                 }
-                if (raid.phase == BanditRaidPhase.Outbound && now >= raid.journey.arrivalMinute) {
+                if (raid.phase == BanditRaidPhase.Inbound && now >= raid.journey.arrivalMinute) {
                     raid.phase = BanditRaidPhase.Arrived; return true;
                 }
                 return false;
@@ -189,7 +189,7 @@ namespace TopDownActionRPG.WorldMap
             // A raid still at default values is treated as absent rather than invalid.
             static bool EmptyRaid(BanditRaidState r) => r == null || (string.IsNullOrEmpty(r.id)
                 && string.IsNullOrEmpty(r.encounterId) && r.members == 0 && r.casualties == 0
-                && r.phase == BanditRaidPhase.Outbound && (r.journey?.route == null || r.journey.route.Count == 0));
+                && r.phase == BanditRaidPhase.Inbound && (r.journey?.route == null || r.journey.route.Count == 0));
             static bool Route(List<int> route) => route != null && route.Count > 1
                 && route.All(c => c >= 0 && c < 98304);
             if (camp.clearing is BanditClearingState trip && string.IsNullOrEmpty(trip.id)
@@ -329,7 +329,7 @@ namespace TopDownActionRPG.WorldMap
         public static string Notice(BanditRaidState raid, double now)
         {
             // While returning, the count shown is the escapees, not the original members.
-            if (raid.phase != BanditRaidPhase.Outbound) return Localization.GameLocalization.Format(
+            if (raid.phase != BanditRaidPhase.Inbound) return Localization.GameLocalization.Format(
                 "bandit.notice_local",
                 raid.phase == BanditRaidPhase.Returning
                     ? raid.escapedMembers : raid.members,

@@ -40,7 +40,7 @@ namespace TopDownActionRPG.WorldMap
             return cachedMap;
         }
         public static bool IsMoving(WorldCaravanJourney j)
-            => j.phase == WorldCaravanPhase.Outbound
+            => j.phase == WorldCaravanPhase.Inbound
                 || j.phase == WorldCaravanPhase.Returning;
         public static double Duration(WorldCaravanJourney j)
             => j.travelMinutes > 0 && double.IsFinite(j.travelMinutes)
@@ -101,7 +101,7 @@ namespace TopDownActionRPG.WorldMap
                     j.phase = WorldCaravanPhase.Complete;
                 // Arriving while trade is Locked loses the caravan instead of opening local trade.
                 if (j.visit == trade.visit
-                    && j.phase == WorldCaravanPhase.Outbound
+                    && j.phase == WorldCaravanPhase.Inbound
                     && now >= j.arrivalMinute)
                     j.phase = trade.phase == Settlement
                         .SettlementTradePhase.Locked
@@ -168,7 +168,7 @@ namespace TopDownActionRPG.WorldMap
                 site = site, seed = map.seed, route = new(route),
                 departureMinute = arrival - journey, arrivalMinute = arrival,
                 travelMinutes = journey,
-                phase = local ? WorldCaravanPhase.Local : WorldCaravanPhase.Outbound
+                phase = local ? WorldCaravanPhase.Local : WorldCaravanPhase.Inbound
             };
             if (!local) RegionalConsignment.Load(map, journeyRow, (int)now);
             map.caravans.Add(journeyRow);

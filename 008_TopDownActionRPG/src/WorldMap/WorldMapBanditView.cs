@@ -4,7 +4,6 @@ using UnityEngine.UI;
 using TopDownActionRPG.Campaign;
 using TopDownActionRPG.Localization;
 using TopDownActionRPG.Presentation;
-using TopDownActionRPG.Production;
 using TopDownActionRPG.Settlement;
 using TopDownActionRPG.Siege;
 using TopDownActionRPG.UI;
@@ -148,7 +147,7 @@ namespace TopDownActionRPG.WorldMap
             campMarker.localScale = party.localScale = expedition.localScale
                 = Vector3.one * marker;
             expedition.gameObject.SetActive(clearing?.phase is BanditClearingPhase.Departing
-                or BanditClearingPhase.Travelling or BanditClearingPhase.Returning);
+                or BanditClearingPhase.Outbound or BanditClearingPhase.Returning);
             if (expedition.gameObject.activeSelf)
             {
                 // A returning expedition follows its return journey rather than the outbound one.

@@ -167,7 +167,7 @@ namespace TopDownActionRPG.WorldMap
             if (!open) return;
             selectedSite = -1; View.HighlightSite(-1);
             var raid = camp.raid;
-            bool observing = raid != null && (raid.phase == BanditRaidPhase.Preparing || raid.phase == BanditRaidPhase.Returning);
+            bool observing = raid != null && (raid.phase == BanditRaidPhase.Inbound || raid.phase == BanditRaidPhase.Returning);
             // A raid that is preparing or returning is followed along its journey. Otherwise the
             // view shows the camp's first approach point, so approach must not be empty.
             focusCenter = observing

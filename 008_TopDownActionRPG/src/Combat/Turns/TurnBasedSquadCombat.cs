@@ -1,6 +1,4 @@
 using UnityEngine;
-using TopDownActionRPG.Enemies;
-using TopDownActionRPG.Simulation;
 using TopDownActionRPG.UI;
 
 namespace TopDownActionRPG.Combat.Turns

@@ -37,17 +37,17 @@ namespace TopDownActionRPG.Expedition.Generation
             // At most one key is handled per frame, checked in this order.
             if (keyboard.digit1Key.wasPressedThisFrame)
             {
-                environment.SetArchetype(CampArchetype.OrdinaryOrcCamp);
+                environment.SetArchetype(CampArchetype.OpenOutpost);
                 changed = true;
             }
             else if (keyboard.digit2Key.wasPressedThisFrame)
             {
-                environment.SetArchetype(CampArchetype.BossOrcCamp);
+                environment.SetArchetype(CampArchetype.FortifiedHold);
                 changed = true;
             }
             else if (keyboard.digit3Key.wasPressedThisFrame)
             {
-                environment.SetArchetype(CampArchetype.GuardedTurtleCamp);
+                environment.SetArchetype(CampArchetype.Stockade);
                 changed = true;
             }
             else if (keyboard.rKey.wasPressedThisFrame)

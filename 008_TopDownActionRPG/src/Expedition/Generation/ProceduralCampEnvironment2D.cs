@@ -65,7 +65,7 @@ namespace TopDownActionRPG.Expedition.Generation
         public bool TryGetPlayerAssemblyPosition(out Vector2 position)
         {
             CampMarker marker = currentLayout?.Markers.FirstOrDefault(candidate =>
-                candidate.Kind == MarkerKind.PlayerAssembly);
+                candidate.Kind == MarkerKind.PlayerEntry);
             if (marker == null)
             {
                 position = default;
@@ -110,7 +110,7 @@ namespace TopDownActionRPG.Expedition.Generation
                     NodeToWorld(edge.B)
                 }))
                 .Concat(currentLayout.Markers
-                    .Where(marker => marker.Kind != MarkerKind.PlayerAssembly)
+                    .Where(marker => marker.Kind != MarkerKind.PlayerEntry)
                     .Select(marker => CellToWorld(marker.Position)))
                 .GetEnumerator();
             if (!points.MoveNext())
@@ -369,7 +369,7 @@ namespace TopDownActionRPG.Expedition.Generation
             if (suppliesSprite != null)
             {
                 int supplyIndex = 1;
-                foreach (CampMarker market in layout.Markers.Where(marker => marker.Kind == MarkerKind.Market))
+                foreach (CampMarker market in layout.Markers.Where(marker => marker.Kind == MarkerKind.Supplies))
                 {
                     CreateProp(
                         container.transform,
@@ -382,7 +382,7 @@ namespace TopDownActionRPG.Expedition.Generation
             }
 
             int tentIndex = 0;
-            foreach (CampMarker tentMarker in layout.Markers.Where(marker => marker.Kind == MarkerKind.TentCluster))
+            foreach (CampMarker tentMarker in layout.Markers.Where(marker => marker.Kind == MarkerKind.Tent))
             {
                 // Tents 0, 3, 6… use the large sprite when one exists, and the rest use the small
                 // one, falling back to large. The index advances before the null skip, so names
@@ -442,19 +442,19 @@ namespace TopDownActionRPG.Expedition.Generation
             container.transform.SetParent(root, false);
             int enemyIndex = 0;
             foreach (CampMarker marker in layout.Markers.Where(marker =>
-                marker.Kind == MarkerKind.EnemyGuard ||
-                marker.Kind == MarkerKind.EnemyPatrol ||
-                marker.Kind == MarkerKind.EnemyRoaming ||
-                marker.Kind == MarkerKind.BossPlaceholder ||
-                marker.Kind == MarkerKind.LeaderRetainerPlaceholder))
+                marker.Kind == MarkerKind.Guard ||
+                marker.Kind == MarkerKind.Patrol ||
+                marker.Kind == MarkerKind.Idle ||
+                marker.Kind == MarkerKind.Leader ||
+                marker.Kind == MarkerKind.LeaderRetainer))
             {
                 // EnemyRoaming has no own role and maps to CampActivity through the default arm.
                 CampEnemyRole role = marker.Kind switch
                 {
-                    MarkerKind.EnemyGuard => CampEnemyRole.Guard,
-                    MarkerKind.EnemyPatrol => CampEnemyRole.Patrol,
-                    MarkerKind.BossPlaceholder => CampEnemyRole.Boss,
-                    MarkerKind.LeaderRetainerPlaceholder => CampEnemyRole.LeaderRetainer,
+                    MarkerKind.Guard => CampEnemyRole.Guard,
+                    MarkerKind.Patrol => CampEnemyRole.Patrol,
+                    MarkerKind.Leader => CampEnemyRole.Boss,
+                    MarkerKind.LeaderRetainer => CampEnemyRole.LeaderRetainer,
                     _ => CampEnemyRole.CampActivity
                 };
                 // The index advances even when no prefab is found, so the guarded camp's
@@ -493,7 +493,7 @@ namespace TopDownActionRPG.Expedition.Generation
             {
                 // Ordinary camps show their boss marker with the guard orc; the boss prefab is
                 // used only by other camp types.
-                if (archetype == CampArchetype.OrdinaryOrcCamp)
+                if (archetype == CampArchetype.OpenOutpost)
                 {
                     return guardOrcPrefab != null ? guardOrcPrefab : regularOrcPrefab;
                 }
@@ -511,7 +511,7 @@ namespace TopDownActionRPG.Expedition.Generation
             }
 
             if (role == CampEnemyRole.Guard ||
-                (archetype == CampArchetype.GuardedTurtleCamp && role == CampEnemyRole.CampActivity && index % 3 == 0))
+                (archetype == CampArchetype.Stockade && role == CampEnemyRole.CampActivity && index % 3 == 0))
             {
                 return guardOrcPrefab != null ? guardOrcPrefab : regularOrcPrefab;
             }

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using TMPro;
 using UnityEngine;
-using TopDownActionRPG.Households;
 using TopDownActionRPG.Localization;
 using TopDownActionRPG.Presentation;
 using TopDownActionRPG.World.Simulation;
