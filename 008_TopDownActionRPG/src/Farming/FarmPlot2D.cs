@@ -255,14 +255,14 @@ namespace TopDownActionRPG.Farming
 
         public bool TryPlantFrom(CropDefinition selected, ItemInventory2D sourceInventory)
         {
-            if (!CanPlant(selected, sourceInventory) || !sourceInventory.TryRemove(selected.SeedItem))
+            if (!CanPlant(selected, sourceInventory) || !sourceInventory.TryRemove(selected.SeedItem, 1))
                 return false;
 
             // A crop may already be here once the seed is taken, so the seed goes back and the
             // plot is left as it was.
             if (crop != null)
             {
-                sourceInventory.TryAdd(selected.SeedItem);
+                sourceInventory.TryAdd(selected.SeedItem, 1);
                 return false;
             }
             crop = selected;
@@ -382,7 +382,7 @@ namespace TopDownActionRPG.Farming
             if (logistics != null)
             {
                 // If the piles cannot be created, the plot keeps its crop and nothing is reset.
-                if (!logistics.TryCreatePiles(harvest, transform.position, reserveStorageCapacity: true))
+                if (!logistics.TryCreatePiles(harvest, transform.position, harvestedFood: true))
                     return false;
                 crop = null;
                 seasonal.progress = 0f;

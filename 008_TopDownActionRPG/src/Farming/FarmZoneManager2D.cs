@@ -136,7 +136,7 @@ namespace TopDownActionRPG.Farming
                     Vector2Int anchor = plan.Cells.Current;
                     // Blocked cells still count toward the per-slice cell limit but create
                     // nothing.
-                    if (!grid.CanPlace(farmDefinition, anchor, out string ignored, ignoreConstructionSite: true)) { continue; }
+                    if (!grid.CanPlace(farmDefinition, anchor, out string ignored)) { continue; }
                     // The zone is made only when the first placeable cell is found, so a drag over
                     // blocked ground creates no field.
                     if (plan.Zone == null) { plan.Zone = CreateZone(Campaign.CampaignSession.AllocateRuntimeId("field"), plan.Crop, false, Settlement.ConstructionWorkPriority.Normal); }

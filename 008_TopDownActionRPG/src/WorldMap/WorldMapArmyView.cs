@@ -99,25 +99,25 @@ namespace TopDownActionRPG.WorldMap
                     && j.phase != WorldCaravanPhase.Complete
                     && trade.visit > j.visit)
                     j.phase = WorldCaravanPhase.Complete;
-                // Arriving while trade is Locked loses the caravan instead of opening local trade.
+                // Arriving while trade is Absent loses the caravan instead of opening local trade.
                 if (j.visit == trade.visit
                     && j.phase == WorldCaravanPhase.Inbound
                     && now >= j.arrivalMinute)
                     j.phase = trade.phase == Settlement
-                        .SettlementTradePhase.Locked
+                        .CaravanPhase.Absent
                         ? WorldCaravanPhase.Lost
                         : WorldCaravanPhase.Local;
                 if (j.phase == WorldCaravanPhase.Complete)
                     RegionalConsignment.Settle(map, j, (int)now);
                 if (j.visit == trade.visit
                     && j.phase == WorldCaravanPhase.Local
-                    && trade.phase == Settlement.SettlementTradePhase.Locked)
+                    && trade.phase == Settlement.CaravanPhase.Absent)
                     StartReturn(j, trade, now);
             }
             // Makes sure the current visit has a Local row even when its outbound window was never
             // seen, for example when state is loaded mid-visit.
             if (trade.visit >= 0 && trade.phase !=
-                Settlement.SettlementTradePhase.Locked)
+                Settlement.CaravanPhase.Absent)
                 Ensure(map, trade, trade.visit, now, true);
             // Index of the next visit whose arrival is still ahead, with visits 6 days apart.
             // Example: firstArrivalDay 3, now 4000 gives floor((2.78 + 1 - 3) / 6) + 1 = 1, and
