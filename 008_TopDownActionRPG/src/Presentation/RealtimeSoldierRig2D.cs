@@ -154,7 +154,7 @@ namespace TopDownActionRPG.Presentation
                 Actor.PresentCombat(dt, step * config.worldScale, Mathf.Max(0.1f, motor?.Velocity.magnitude ?? 1f),
                     facing?.FacingRight ?? true ? 1 : -1, sorter?.CurrentSortingOrder ?? 100,
                     RigidMeleeMotion.Sample(training2h ? RigidWeaponStyle.Spear : shield ? RigidWeaponStyle.SwordShield : RigidWeaponStyle.TwoHandSword,
-                        swingPhase, swing && swingPhase < 1f),
+                        swingPhase, swing && swingPhase < 1f, false),
                     IssuedWeapon(spearEquipped), shield ? config.issuedShield : null, false, 0f, 0f, -1f, default,
                     training2h ? RigidWeaponStyle.Spear : shield ? RigidWeaponStyle.SwordShield : RigidWeaponStyle.TwoHandSword, default,
                     proxy != null ? proxy.sortingLayerName : "Default");
