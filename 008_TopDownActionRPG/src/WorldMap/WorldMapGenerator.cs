@@ -28,7 +28,7 @@ namespace TopDownActionRPG.WorldMap
                     float dx = x / (W - 1f) * 2f - 1f, dy = y / (H - 1f) * 2f - 1f;
                     float r = Mathf.Sqrt((dx * dx + dy * dy) * .5f);
                     int i = y * W + x;
-                    map.elevation[i] = Fractal(u * 4f + height.x, v * 4f + height.y) * .8f + .32f - r * r * .55f;
+                    map.elevation[i] = Fractal(u * 4f + height.x, v * 4f + height.y) * .6f + .3f - r * r * .5f;
                     map.moisture[i] = Fractal(u * 3f + wet.x, v * 3f + wet.y);
                 }
             Drain(map);
@@ -86,7 +86,7 @@ namespace TopDownActionRPG.WorldMap
             {
                 int cell = order[k];
                 if (map.elevation[cell] <= WorldMapData.SeaLevel) continue;
-                map.flow[cell] += .5f + map.moisture[cell];
+                map.flow[cell] += .25f + map.moisture[cell] * .5f;
                 if (map.downstream[cell] >= 0) map.flow[map.downstream[cell]] += map.flow[cell];
             }
         }
