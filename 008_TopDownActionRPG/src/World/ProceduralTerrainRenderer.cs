@@ -51,7 +51,7 @@ namespace TopDownActionRPG.World
                     // bare dirt in patches.
                     float n = Mathf.PerlinNoise(offset.x + x * .08f, offset.y + y * .08f) * .7f
                         + Mathf.PerlinNoise(offset.x + x * .21f, offset.y + y * .21f) * .3f;
-                    grass[y * Width + x] = n > .38f;
+                    grass[y * Width + x] = n > .42f;
                 }
             reserved.Clear();
             Draw();
