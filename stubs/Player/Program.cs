@@ -1,7 +1,6 @@
 // The host's part: stands in for Unity's player. Boots the game, then ticks frames or runs a script of commands.
 using System;
 using System.IO;
-using System.Reflection;
 using UnityEngine;
 
 namespace Player
@@ -20,10 +19,9 @@ namespace Player
                 else if (args[i] == "--script") script = args[++i];
                 else if (args[i] == "--frames") frames = int.Parse(args[++i]);
             }
-            ScriptRunner runner = new ScriptRunner(Console.Out);
             try
             {
-                Assembly.Load("TopDownActionRPG");
+                ScriptRunner runner = new ScriptRunner(Console.Out);
                 PlayerLoopHost.Boot(scene);
                 if (frames >= 0) runner.FrameLimit = frames;
                 if (script != null) runner.Run(File.ReadLines(script));

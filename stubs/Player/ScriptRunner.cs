@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
@@ -14,7 +15,12 @@ namespace Player
     {
         private readonly TextWriter output;
 
-        public ScriptRunner(TextWriter output) { this.output = output; }
+        // The game assembly is loaded here, so that PlayerLoopHost.Boot finds its [RuntimeInitializeOnLoadMethod] hooks.
+        public ScriptRunner(TextWriter output)
+        {
+            this.output = output;
+            Assembly.Load("TopDownActionRPG");
+        }
 
         // The run stops once Time.frameCount reaches this, or the game quits.
         internal int FrameLimit = int.MaxValue;

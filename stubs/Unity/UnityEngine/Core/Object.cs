@@ -149,6 +149,7 @@ namespace UnityEngine
         {
             Object copy = (Object)MemberwiseClone();
             copy.m_InstanceId = ++s_NextId;
+            Cloner.CopyFields(this, copy, new Dictionary<Object, Object>());
             return copy;
         }
     }
