@@ -135,22 +135,25 @@ namespace UnityEngine.InputSystem
 
     public class Pointer
     {
-        private Vector2? m_PendingPosition;
+        private Vector2 m_Moved;
 
         internal Pointer() { }
 
         public InputControl<Vector2> position { get; } = new InputControl<Vector2>();
         public InputControl<Vector2> delta { get; } = new InputControl<Vector2>();
 
-        internal void MoveTo(Vector2 screenPosition) => m_PendingPosition = screenPosition;
+        // The position changes at once, so UI events the player sends with the move see it; delta is the move
+        // since the last frame, reported for the next frame.
+        internal void MoveTo(Vector2 screenPosition)
+        {
+            m_Moved = new Vector2(m_Moved.x + screenPosition.x - position.m_Value.x, m_Moved.y + screenPosition.y - position.m_Value.y);
+            position.m_Value = screenPosition;
+        }
 
-        // delta is the move of this frame.
         internal virtual void Apply()
         {
-            Vector2 target = m_PendingPosition ?? position.m_Value;
-            delta.m_Value = new Vector2(target.x - position.m_Value.x, target.y - position.m_Value.y);
-            position.m_Value = target;
-            m_PendingPosition = null;
+            delta.m_Value = m_Moved;
+            m_Moved = new Vector2(0f, 0f);
         }
     }
 
