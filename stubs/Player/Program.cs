@@ -11,19 +11,17 @@ namespace Player
         // Arguments it does not know are the game's (Environment.GetCommandLineArgs).
         public static int Main(string[] args)
         {
-            string scene = "StartMenu", script = null;
-            int frames = -1;
-            for (int i = 0; i + 1 < args.Length; i++)
-            {
-                if (args[i] == "--scene") scene = args[++i];
-                else if (args[i] == "--script") script = args[++i];
-                else if (args[i] == "--frames") frames = int.Parse(args[++i]);
-            }
             try
             {
+                string scene = "StartMenu", script = null;
                 ScriptRunner runner = new ScriptRunner(Console.Out);
+                for (int i = 0; i + 1 < args.Length; i++)
+                {
+                    if (args[i] == "--scene") scene = args[++i];
+                    else if (args[i] == "--script") script = args[++i];
+                    else if (args[i] == "--frames") runner.FrameLimit = int.Parse(args[++i]);
+                }
                 PlayerLoopHost.Boot(scene);
-                if (frames >= 0) runner.FrameLimit = frames;
                 if (script != null) runner.Run(File.ReadLines(script));
                 else runner.Tick(int.MaxValue);
             }
