@@ -100,7 +100,7 @@ namespace UnityEngine
                 try { more = m_Routine.MoveNext(); }
                 catch (Exception exception)
                 {
-                    Debug.LogException(exception, m_Owner);
+                    Debug.LogUnhandled(exception, m_Owner);
                     more = false;
                 }
                 if (m_Done) return;

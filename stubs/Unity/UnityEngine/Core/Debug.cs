@@ -5,7 +5,7 @@ namespace UnityEngine
 {
     public static class Debug
     {
-        // Exceptions logged so far; the player exits 1 when any was.
+        // Exceptions that escaped the game's code so far; the player exits 1 when any did.
         internal static int ExceptionCount;
 
         public static void Log(object message) => Write(null, message, null);
@@ -20,7 +20,10 @@ namespace UnityEngine
 
         public static void LogException(Exception exception) => LogException(exception, null);
 
-        public static void LogException(Exception exception, Object context)
+        public static void LogException(Exception exception, Object context) => Write("Exception", exception, context);
+
+        // An exception thrown out of a message, coroutine or hook: Unity logs it and goes on.
+        internal static void LogUnhandled(Exception exception, Object context = null)
         {
             ExceptionCount++;
             Write("Exception", exception, context);

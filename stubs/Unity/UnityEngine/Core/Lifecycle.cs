@@ -73,7 +73,7 @@ namespace UnityEngine
             }
             catch (Exception exception)
             {
-                Debug.LogException(exception, target);
+                Debug.LogUnhandled(exception, target);
             }
         }
 

@@ -57,7 +57,7 @@ namespace UnityEngine
             {
                 if (hookType != type) continue;
                 try { method.Invoke(null, BindingFlags.DoNotWrapExceptions, null, null, null); }
-                catch (Exception exception) { Debug.LogException(exception); }
+                catch (Exception exception) { Debug.LogUnhandled(exception); }
             }
         }
 
@@ -135,7 +135,7 @@ namespace UnityEngine
             foreach (Delegate handler in handlers.GetInvocationList())
             {
                 try { handler.DynamicInvoke(args); }
-                catch (TargetInvocationException exception) { Debug.LogException(exception.InnerException ?? exception); }
+                catch (TargetInvocationException exception) { Debug.LogUnhandled(exception.InnerException ?? exception); }
             }
         }
     }
