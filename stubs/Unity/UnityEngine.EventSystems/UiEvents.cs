@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TMPro;
+using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.UI;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -12,7 +13,8 @@ namespace UnityEngine.EventSystems
 {
     internal static class UiEvents
     {
-        internal static Vector2? PointerPosition;
+        // Where the mouse is, as the input module reads it.
+        internal static Vector2? PointerPosition => Mouse.current != null ? Mouse.current.position.ReadValue() : (Vector2?)null;
         internal static readonly HashSet<Graphic> Dirty = new HashSet<Graphic>();
         private static readonly List<GameObject> hovered = new List<GameObject>();
         private static GameObject pointerEnter;
@@ -243,7 +245,6 @@ namespace UnityEngine.EventSystems
 
         internal static void PointerMoved(Vector2 screen)
         {
-            PointerPosition = screen;
             var system = Input();
             if (system == null) return;
             var hits = Raycast(screen);

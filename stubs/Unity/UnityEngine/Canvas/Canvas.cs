@@ -66,23 +66,26 @@ namespace UnityEngine
             var rt = transform as RectTransform;
             if (rt == null || mode == RenderMode.WorldSpace || !isActiveAndEnabled || rootCanvas != this || scale <= 0f) return;
             var screen = new Vector2(Screen.width, Screen.height);
-            rt.anchorMin = Vector2.zero;
-            rt.anchorMax = Vector2.zero;
-            rt.pivot = new Vector2(0.5f, 0.5f);
-            rt.sizeDelta = screen / scale;
             var camera = EventCamera();
-            if (camera == null)
+            Vector3 scaling = new Vector3(scale, scale, 1f), position = new Vector3(screen.x / 2f, screen.y / 2f, 0f);
+            if (camera != null)
             {
-                rt.localScale = new Vector3(scale, scale, 1f);
-                rt.position = new Vector3(screen.x / 2f, screen.y / 2f, 0f);
-                return;
+                Vector3 a = camera.ScreenToWorldPoint(new Vector3(0f, 0f, planeDistance));
+                Vector3 b = camera.ScreenToWorldPoint(new Vector3(screen.x, screen.y, planeDistance));
+                float k = screen.x > 0f ? (b.x - a.x) / (screen.x / scale) : 0f;
+                scaling = new Vector3(k, k, k);
+                position = (a + b) / 2f;
             }
-            Vector3 a = camera.ScreenToWorldPoint(new Vector3(0f, 0f, planeDistance));
-            Vector3 b = camera.ScreenToWorldPoint(new Vector3(screen.x, screen.y, planeDistance));
-            float k = screen.x > 0f ? (b.x - a.x) / (screen.x / scale) : 0f;
-            rt.localScale = new Vector3(k, k, k);
-            rt.position = (a + b) / 2f;
+            // Written only on a change, so the transform is not marked changed every frame.
+            if (rt.anchorMin != Vector2.zero) rt.anchorMin = Vector2.zero;
+            if (rt.anchorMax != Vector2.zero) rt.anchorMax = Vector2.zero;
+            if (rt.pivot != new Vector2(0.5f, 0.5f)) rt.pivot = new Vector2(0.5f, 0.5f);
+            if (rt.sizeDelta != screen / scale) rt.sizeDelta = screen / scale;
+            if (!Same(rt.localScale, scaling)) rt.localScale = scaling;
+            if (!Same(rt.position, position)) rt.position = position;
         }
+
+        private static bool Same(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
     }
 
     public sealed class CanvasGroup : Behaviour
