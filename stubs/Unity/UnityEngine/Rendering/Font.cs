@@ -1,0 +1,8 @@
+// Stand-in for Unity's Font: a named font asset; no glyphs are rasterised.
+namespace UnityEngine
+{
+    public sealed class Font : Object
+    {
+        internal Font(string name) { this.name = name; }
+    }
+}
