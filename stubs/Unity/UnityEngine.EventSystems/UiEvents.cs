@@ -49,15 +49,11 @@ namespace UnityEngine.EventSystems
             foreach (var canvas in Object.FindObjectsByType<Canvas>()) canvas.Drive();
         }
 
-        // Root objects: the active scene's in order, then the others (DontDestroyOnLoad) by sibling index.
-        internal static List<GameObject> Roots()
+        // Root objects: the active scene's, then the others (DontDestroyOnLoad), each in sibling order.
+        internal static List<Transform> Roots()
         {
             var active = SceneManager.GetActiveScene();
-            var roots = active.GetRootGameObjects().ToList();
-            roots.AddRange(Object.FindObjectsByType<Transform>(FindObjectsInactive.Include)
-                .Where(t => t.parent == null && t.gameObject.scene != active)
-                .OrderBy(t => t.GetSiblingIndex()).Select(t => t.gameObject));
-            return roots;
+            return Transform.Roots.Where(t => t.gameObject.scene == active).Concat(Transform.Roots.Where(t => t.gameObject.scene != active)).ToList();
         }
 
         // Every active object, depth-first in hierarchy order.
@@ -65,7 +61,7 @@ namespace UnityEngine.EventSystems
         {
             var stack = new Stack<Transform>();
             var roots = Roots();
-            for (int i = roots.Count - 1; i >= 0; i--) stack.Push(roots[i].transform);
+            for (int i = roots.Count - 1; i >= 0; i--) stack.Push(roots[i]);
             while (stack.Count > 0)
             {
                 var t = stack.Pop();
@@ -167,11 +163,8 @@ namespace UnityEngine.EventSystems
         private static List<int> Path(Transform t)
         {
             var path = new List<int>();
-            for (; t != null; t = t.parent)
-            {
-                path.Insert(0, t.GetSiblingIndex());
-                if (t.parent == null) path.Insert(0, t.gameObject.scene != SceneManager.GetActiveScene() ? 1 : 0);
-            }
+            for (; t.parent != null; t = t.parent) path.Insert(0, t.GetSiblingIndex());
+            path.Insert(0, Roots().IndexOf(t));
             return path;
         }
 

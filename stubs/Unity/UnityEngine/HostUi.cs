@@ -1,18 +1,28 @@
-// Stand-in for Unity's UI input handling as the player drives it (placeholder; the UI stand-in fills it).
+// Stand-in for Unity's UI input handling as the player drives it: the player's clicks, pointer and keys reach the UI
+// through UnityEngine.EventSystems.UiEvents, and the screen print reads its labels and the last IMGUI pass.
 using System.Collections.Generic;
+using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
     internal static class HostUi
     {
-        internal static bool Click(string text) => false;
+        static HostUi() { UiEvents.Hook(); }
 
-        internal static void PointerMoved(Vector2 screenPosition) { }
+        internal static bool Click(string text) => UiEvents.Click(text);
 
-        internal static void PointerClicked(Vector2 screenPosition) { }
+        internal static void PointerMoved(Vector2 screenPosition) => UiEvents.PointerMoved(screenPosition);
 
-        internal static void KeyPressed(string key) { }
+        internal static void PointerClicked(Vector2 screenPosition) => UiEvents.PointerClicked(screenPosition);
 
-        internal static List<string> ScreenLines() => new List<string>();
+        internal static void KeyPressed(string key) => UiEvents.KeyPressed(key);
+
+        // Every active label's text in hierarchy order, then the labels, boxes and buttons of the last OnGUI pass.
+        internal static List<string> ScreenLines()
+        {
+            var lines = UiEvents.ScreenLines();
+            lines.AddRange(GuiPass.LastLines);
+            return lines;
+        }
     }
 }
