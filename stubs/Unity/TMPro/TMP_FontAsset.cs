@@ -47,13 +47,19 @@ namespace TMPro
     public class TMP_Settings : ScriptableObject
     {
         private static TMP_FontAsset loaded;
+        private static bool looked;
 
-        // TMP's default font, read from the Resources folder where TMP Essentials put it; null when it is not there.
+        // TMP's default font, read once from the Resources folder where TMP Essentials put it (again once destroyed);
+        // null when it is not there.
         public static TMP_FontAsset defaultFontAsset
         {
             get
             {
-                if (loaded == null) loaded = Resources.Load<TMP_FontAsset>("Fonts & Materials/LiberationSans SDF");
+                if (!looked || loaded is not null && loaded == null)
+                {
+                    looked = true;
+                    loaded = Resources.Load<TMP_FontAsset>("Fonts & Materials/LiberationSans SDF");
+                }
                 return loaded;
             }
         }

@@ -23,13 +23,13 @@ namespace TMPro
         private string laidOut;
 
         public string text { get => value; set { if (this.value == value) return; this.value = value; SetVerticesDirty(); } }
-        public float fontSize { get => size; set { size = value; SetVerticesDirty(); } }
-        public float lineSpacing { get => spacing; set { spacing = value; SetVerticesDirty(); } }
-        public Vector4 margin { get => margins; set { margins = value; SetVerticesDirty(); } }
-        public bool richText { get => rich; set { rich = value; SetVerticesDirty(); } }
-        public TextAlignmentOptions alignment { get => align; set { align = value; SetVerticesDirty(); } }
-        public TextOverflowModes overflowMode { get => overflow; set { overflow = value; SetVerticesDirty(); } }
-        public TextWrappingModes textWrappingMode { get => wrapping; set { wrapping = value; SetVerticesDirty(); } }
+        public float fontSize { get => size; set => Set(ref size, value); }
+        public float lineSpacing { get => spacing; set => Set(ref spacing, value); }
+        public Vector4 margin { get => margins; set => Set(ref margins, value); }
+        public bool richText { get => rich; set => Set(ref rich, value); }
+        public TextAlignmentOptions alignment { get => align; set => Set(ref align, value); }
+        public TextOverflowModes overflowMode { get => overflow; set => Set(ref overflow, value); }
+        public TextWrappingModes textWrappingMode { get => wrapping; set => Set(ref wrapping, value); }
         public FontStyles fontStyle { get; set; }
         public bool enableAutoSizing { get; set; }
         public float fontSizeMin { get; set; } = 18f;
@@ -39,6 +39,14 @@ namespace TMPro
         public int maxVisibleCharacters { get; set; } = 99999;
         public int maxVisibleLines { get; set; } = 99999;
         public int pageToDisplay { get; set; } = 1;
+
+        // As TMP's setters: a change marks the label for the frame's mesh generation.
+        private void Set<T>(ref T field, T value)
+        {
+            if (EqualityComparer<T>.Default.Equals(field, value)) return;
+            field = value;
+            SetVerticesDirty();
+        }
 
         // A font whose atlas the shared material does not show brings its own material, as TMP's LoadFontAsset does.
         public TMP_FontAsset font

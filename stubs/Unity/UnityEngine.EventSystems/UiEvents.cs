@@ -168,6 +168,11 @@ namespace UnityEngine.EventSystems
             return path;
         }
 
+        // A pointer can reach it: it or a child has a raycast target on a canvas with an enabled GraphicRaycaster.
+        private static bool Hittable(GameObject go)
+            => go.GetComponentsInChildren<Graphic>().Any(g => g.raycastTarget && g.isActiveAndEnabled && g.canvas != null
+                && g.canvas.GetComponent<GraphicRaycaster>() is GraphicRaycaster r && r.isActiveAndEnabled);
+
         private static bool BlocksRaycasts(Transform t)
         {
             for (; t != null; t = t.parent)
@@ -208,7 +213,7 @@ namespace UnityEngine.EventSystems
                 foreach (var go in Hierarchy())
                 {
                     var target = go.GetComponents<Selectable>().FirstOrDefault(s => (s is Button || s is Toggle) && s.isActiveAndEnabled && s.IsInteractable());
-                    if (target == null || BlocksRaycasts(go.transform)) continue;
+                    if (target == null || BlocksRaycasts(go.transform) || !Hittable(go)) continue;
                     var labels = go.GetComponentsInChildren<Component>().Where(c => (c is TMP_Text || c is Text) && ((Behaviour)c).isActiveAndEnabled);
                     if (!labels.Any(l => (Shown(l) ?? "").Contains(text))) continue;
                     var canvas = target.GetComponentInParent<Canvas>();

@@ -14,7 +14,7 @@ namespace UnityEngine.UI
 
         static Graphic() { UiEvents.Hook(); }
 
-        public virtual Color color { get => tint; set { tint = value; SetVerticesDirty(); } }
+        public virtual Color color { get => tint; set { if (tint.Equals(value)) return; tint = value; SetVerticesDirty(); } }
         public virtual bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
 
