@@ -1,5 +1,5 @@
-// Stand-in for TextMesh Pro's text components: they hold their text and settings; the text info (characters, lines,
-// links, pages) and preferred sizes come from the plain estimate of UnityEngine.TextCore.TextEstimate.
+// Stand-in for TextMesh Pro's text components (TMP_Text, TextMeshProUGUI, TextMeshPro, text info, link lookup).
+// They hold their text and settings; text info and preferred sizes come from the plain estimate of TextEstimate.
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;

@@ -36,7 +36,7 @@ namespace UnityEngine.EventSystems
         public MoveDirection moveDir { get; set; }
     }
 
-    public enum MoveDirection { Left = 0, Up = 1, Right = 2, Down = 3, None = 4 }
+    public enum MoveDirection { Left = 0, Up = 1, Right = 2, Down = 3 }
 
     public struct RaycastResult
     {

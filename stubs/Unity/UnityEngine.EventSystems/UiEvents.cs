@@ -1,5 +1,5 @@
-// Stand-in for Unity's UI event processing (EventSystem, input module and GraphicRaycaster at work): hierarchy walks,
-// raycasts, pointer/key dispatch and the per-frame canvas update, driven by the player through HostUi.
+// Stand-in for Unity's UI event processing (EventSystem, input module and GraphicRaycaster at work).
+// Hierarchy walks, raycasts, pointer/key dispatch and the per-frame canvas update, driven by the player through HostUi.
 using System;
 using System.Collections.Generic;
 using System.Linq;

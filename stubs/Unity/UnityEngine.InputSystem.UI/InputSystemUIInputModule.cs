@@ -1,5 +1,5 @@
-// Stand-in for the Input System's UI input module: beside an EventSystem it lets the player's pointer and keys reach
-// the UI (see UnityEngine.EventSystems.UiEvents); it keeps its actions asset.
+// Stand-in for the Input System's UI input module (InputSystemUIInputModule) and the InputActionAsset it keeps.
+// Beside an EventSystem it lets the player's pointer and keys reach the UI (see UnityEngine.EventSystems.UiEvents).
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.InputSystem.UI

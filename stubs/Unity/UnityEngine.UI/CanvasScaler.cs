@@ -1,5 +1,5 @@
-// Stand-in for Unity's UnityEngine.UI.CanvasScaler and GraphicRaycaster: the scaler sets its canvas's scaleFactor
-// from the screen size as Unity does; the raycaster marks a canvas whose graphics take pointer raycasts.
+// Stand-in for Unity's UnityEngine.UI.CanvasScaler and GraphicRaycaster.
+// The scaler sets its canvas's scaleFactor from the screen size as Unity does; the raycaster marks a canvas whose graphics take pointer raycasts.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI

@@ -1,5 +1,5 @@
-// Stand-in for Unity's UnityEngine.UI graphics (Graphic, MaskableGraphic, Image, RawImage, VertexHelper): they keep
-// their values, and a dirty graphic rebuilds its mesh (OnPopulateMesh) in the frame's canvas update.
+// Stand-in for Unity's UnityEngine.UI graphics (Graphic, MaskableGraphic, Image, RawImage, VertexHelper).
+// They keep their values, and a dirty graphic rebuilds its mesh (OnPopulateMesh) in the frame's canvas update.
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 

@@ -1,5 +1,5 @@
-// Stand-in for Unity's UnityEngine.UI layout components: they keep their values; no layout is computed, so
-// LayoutRebuilder.ForceRebuildLayoutImmediate moves nothing.
+// Stand-in for Unity's UnityEngine.UI layout components (layout groups, ContentSizeFitter, LayoutElement, LayoutRebuilder, RectMask2D).
+// They keep their values; no layout is computed, so LayoutRebuilder.ForceRebuildLayoutImmediate moves nothing.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI

@@ -1,12 +1,12 @@
-// Stand-in for Unity's UnityEngine.UI.ScrollRect: keeps its values; the normalized positions are read from and
-// written to the content's place in the viewport, as Unity computes them.
+// Stand-in for Unity's UnityEngine.UI.ScrollRect.
+// It keeps its values; the normalized positions are read from and written to the content's place in the viewport, as Unity computes them.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
     public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted = 0, Elastic = 1, Clamped = 2 }
+        public enum MovementType { Elastic = 1, Clamped = 2 }
 
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }

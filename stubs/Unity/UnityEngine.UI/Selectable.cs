@@ -1,5 +1,5 @@
-// Stand-in for Unity's UnityEngine.UI selectables (Selectable, Button, Toggle, Scrollbar) with their navigation,
-// selection and click/submit behaviour.
+// Stand-in for Unity's UnityEngine.UI selectables (Selectable, Button, Toggle, Scrollbar, Navigation, ColorBlock).
+// Navigation, selection and click/submit behave as in Unity.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -7,7 +7,8 @@ namespace UnityEngine.UI
 {
     public struct Navigation
     {
-        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        // Automatic is both axis bits: 1 horizontal, 2 vertical.
+        public enum Mode { None = 0, Automatic = 3, Explicit = 4 }
 
         public Mode mode { get; set; }
         public Selectable selectOnUp { get; set; }
@@ -85,13 +86,13 @@ namespace UnityEngine.UI
         {
             Selectable next = null;
             var nav = navigation;
-            bool flag(Navigation.Mode axis) => (nav.mode & axis) != 0 && nav.mode != Navigation.Mode.Explicit;
+            bool along(int axisBit) => ((int)nav.mode & axisBit) != 0 && nav.mode != Navigation.Mode.Explicit;
             switch (eventData.moveDir)
             {
-                case MoveDirection.Up: next = nav.mode == Navigation.Mode.Explicit ? nav.selectOnUp : flag(Navigation.Mode.Vertical) ? Find(Vector2.up) : null; break;
-                case MoveDirection.Down: next = nav.mode == Navigation.Mode.Explicit ? nav.selectOnDown : flag(Navigation.Mode.Vertical) ? Find(Vector2.down) : null; break;
-                case MoveDirection.Left: next = nav.mode == Navigation.Mode.Explicit ? nav.selectOnLeft : flag(Navigation.Mode.Horizontal) ? Find(Vector2.left) : null; break;
-                case MoveDirection.Right: next = nav.mode == Navigation.Mode.Explicit ? nav.selectOnRight : flag(Navigation.Mode.Horizontal) ? Find(Vector2.right) : null; break;
+                case MoveDirection.Up: next = nav.mode == Navigation.Mode.Explicit ? nav.selectOnUp : along(2) ? Find(Vector2.up) : null; break;
+                case MoveDirection.Down: next = nav.mode == Navigation.Mode.Explicit ? nav.selectOnDown : along(2) ? Find(Vector2.down) : null; break;
+                case MoveDirection.Left: next = nav.mode == Navigation.Mode.Explicit ? nav.selectOnLeft : along(1) ? Find(Vector2.left) : null; break;
+                case MoveDirection.Right: next = nav.mode == Navigation.Mode.Explicit ? nav.selectOnRight : along(1) ? Find(Vector2.right) : null; break;
             }
             if (next != null && next.IsActive() && EventSystem.current != null) EventSystem.current.SetSelectedGameObject(next.gameObject);
         }
@@ -173,7 +174,7 @@ namespace UnityEngine.UI
 
     public class Scrollbar : Selectable
     {
-        public enum Direction { LeftToRight = 0, RightToLeft = 1, BottomToTop = 2, TopToBottom = 3 }
+        public enum Direction { LeftToRight = 0, BottomToTop = 2 }
 
         public Direction direction { get; set; }
         public RectTransform handleRect { get; set; }

@@ -1,5 +1,5 @@
-// Stand-in for Unity's UI input handling as the player drives it: the player's clicks, pointer and keys reach the UI
-// through UnityEngine.EventSystems.UiEvents, and the screen print reads its labels and the last IMGUI pass.
+// Stand-in for Unity's UI input handling as the player drives it (HostUi, the host API of the UI).
+// Clicks, pointer and keys reach the UI through UnityEngine.EventSystems.UiEvents; the screen print reads its labels and the last IMGUI pass.
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 

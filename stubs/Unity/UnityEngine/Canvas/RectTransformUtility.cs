@@ -1,5 +1,5 @@
-// Stand-in for Unity's RectTransformUtility: screen points against a RectTransform's plane, seen through a camera
-// (or directly, for a Screen Space Overlay canvas, where cam is null).
+// Stand-in for Unity's RectTransformUtility.
+// Screen points against a RectTransform's plane, seen through a camera (or directly for a Screen Space Overlay canvas, where cam is null).
 namespace UnityEngine
 {
     public static class RectTransformUtility

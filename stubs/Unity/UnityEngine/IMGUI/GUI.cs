@@ -1,5 +1,5 @@
-// Stand-in for Unity's IMGUI (GUI, GUILayout): nothing is drawn; labels, boxes and buttons of each OnGUI pass are
-// recorded for the screen print, and a button returns true in the pass after the player clicked it.
+// Stand-in for Unity's IMGUI (GUI, GUILayout).
+// Nothing is drawn; labels, boxes and buttons of each OnGUI pass are recorded for the screen print, and a button returns true in the pass after the player clicked it.
 using System.Collections.Generic;
 
 namespace UnityEngine

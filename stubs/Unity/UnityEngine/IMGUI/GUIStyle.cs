@@ -1,5 +1,5 @@
-// Stand-in for Unity's IMGUI styles (GUIStyle, GUIStyleState, GUIContent, GUISkin): they keep their values; sizes
-// are the plain text estimate of UnityEngine.TextCore.TextEstimate.
+// Stand-in for Unity's IMGUI styles (GUIStyle, GUIStyleState, GUIContent, GUISkin) and Event.
+// They keep their values; sizes are the plain text estimate of UnityEngine.TextCore.TextEstimate.
 using UnityEngine.TextCore;
 
 namespace UnityEngine
