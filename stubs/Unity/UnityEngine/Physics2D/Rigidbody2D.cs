@@ -16,9 +16,9 @@ namespace UnityEngine
     public sealed class Rigidbody2D : Component
     {
         private RigidbodyType2D type;
-        private Vector2 velocity;
-        private float spin;
-        private Vector2? target;
+        [System.NonSerialized] private Vector2 velocity;
+        [System.NonSerialized] private float spin;
+        [System.NonSerialized] private Vector2? target;
 
         public Rigidbody2D()
         {
