@@ -266,7 +266,7 @@ namespace TopDownActionRPG.Settlement
                 rig.Coat = LivestockAnimationProfile.Appearance(species, animal);
                 rig.Present(position, animal.motion is { initialized: true } ? animal.motion.activity : AnimalActivity.Idle, dt,
                     appearance != null ? 1f : animal.Adult ? 1.5f : .9f,
-                    lookTarget: motion?.LookTarget);
+                    lookAt: motion?.LookTarget);
             }
         }
     }

@@ -292,7 +292,7 @@ namespace TopDownActionRPG.Settlement
 
             if (cameraFollow != null)
             {
-                cameraFollow.EndManualControl(recenter: true);
+                cameraFollow.EndManualControl(returnToTarget: true);
             }
 
             if (actionCoordinator != null)
@@ -940,7 +940,7 @@ namespace TopDownActionRPG.Settlement
                 // When no service is found, one is created here. Its 7-unit distance limit is
                 // switched off while in build mode.
                 placementService = gameObject.AddComponent<BuildingPlacementService2D>();
-                placementService.Configure(settler, inventory, buildGrid, navigation, parent, maximumPlayerDistance: 7f);
+                placementService.Configure(settler, inventory, buildGrid, navigation, parent, placementDistance: 7f);
             }
 
             placementPreview ??= GetComponent<BuildingPlacementPreview2D>();

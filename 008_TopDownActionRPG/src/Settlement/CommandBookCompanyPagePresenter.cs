@@ -317,7 +317,7 @@ namespace TopDownActionRPG.Settlement
                     // A recruit is selected only on success. On failure actionStatus holds the
                     // manager's message instead.
                     if (companyManager != null
-                        && companyManager.TryMobilize(recruits[i], out var member, out actionStatus, enterTown: false, depositBackpack: false))
+                        && companyManager.TryMobilize(recruits[i], out var member, out actionStatus))
                     {
                         selectedUnitId = member.unitId;
                     }

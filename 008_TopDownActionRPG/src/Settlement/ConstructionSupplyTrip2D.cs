@@ -73,7 +73,8 @@ namespace TopDownActionRPG.Settlement {
             foreach (ItemAmount cost in site.Building.Definition.Costs) {
                 int need = Needed(cost.item);
                 if (need <= 0) continue;
-                int amount = Mathf.Min(need, SettlementResearch.HaulingCapacity(VillageLaborRole.Hauler));
+                // A hauler's base load is 5, as a ground pile's carrying capacity.
+                int amount = Mathf.Min(need, SettlementResearch.HaulingCapacity(5));
                 // A null stock counts as empty.
                 int take = Mathf.Min(amount, stock?.GetCount(cost.item) ?? 0);
                 float bestCost = float.PositiveInfinity;

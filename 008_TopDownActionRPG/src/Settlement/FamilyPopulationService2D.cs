@@ -80,7 +80,7 @@ namespace TopDownActionRPG.Settlement
                     .Where(p => p != null && p.population.IsAdult &&
                         !p.population.arriving && p.population.service == ResidentServiceState.Civilian)
                     .Select(p => p.residentId).OrderBy(id => id, StringComparer.Ordinal).ToArray();
-                bool awake = adults.Any(id => SettlementSceneIndex.FindResident(id)?.IsInsideHome == true ||
+                bool awake = adults.Any(id => SettlementSceneIndex.FindResident(id)?.GetComponent<VillagerBrain2D>()?.IsInsideHome == true ||
                     SettlementSceneIndex.FindResident(id)?.IsSheltered == true);
                 // Observation waits for an adult to be home or sheltered, but only until 23:30.
                 // After that it proceeds with awake false, which means not fed.

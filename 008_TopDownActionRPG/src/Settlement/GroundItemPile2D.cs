@@ -410,7 +410,7 @@ namespace TopDownActionRPG.Settlement
                 return false;
             offer = new VillageWorkOffer(this, VillageWorkType.Haul,
                 collectionPosition, collectionFacing,
-                priority: 100, urgency: 1f);
+                priority: 100, durationGameMinutes: 1f);
             return true;
         }
 
@@ -540,14 +540,14 @@ namespace TopDownActionRPG.Settlement
             if (iconRenderer != null) iconRenderer.enabled = false;
             presentation?.Refresh(carriedQuantity, animate: false);
             var action = VillagerActionPresentation2D.For(worker);
-            action.Play(RigActivity.PickUp, "material:" + pileId, 0.6f, usePostActor: true, interruptible: true);
+            action.Play(RigActivity.PickUp, "material:" + pileId, 0.6f, hideHeld: true, blocksOrdinary: false);
             action.Track(VillageItemTransferVisual2D.Play(
                 item.Icon, sourceVisual, transform.position,
-                workerRig?.Actor?.CargoAnchor, travel: 0.36f, delivered: false,
-                endScale: transform.localScale.x, sortingOrder: -1,
-                scaleHandoff: 0.24f, parent: worker.transform));
+                workerRig?.Actor?.CargoAnchor, seconds: 0.36f, falling: false,
+                endScale: transform.localScale.x,
+                delay: 0.24f, sortingOwner: worker.transform));
             nextOffer = new VillageWorkOffer(this, VillageWorkType.Haul,
-                deliveryPosition, deliveryFacing, priority: 100, urgency: 1f);
+                deliveryPosition, deliveryFacing, priority: 100, durationGameMinutes: 1f);
             return true;
         }
 
@@ -598,12 +598,12 @@ namespace TopDownActionRPG.Settlement
             var source = workerRig?.Actor != null
                 ? (Vector2)workerRig.Actor.CargoAnchor.position
                 : (Vector2)transform.position;
-            action.Play(RigActivity.PutDown, "deposit:" + pileId, 0.5f, usePostActor: true,
-                interruptible: false);
+            action.Play(RigActivity.PutDown, "deposit:" + pileId, 0.5f, hideHeld: true,
+                blocksOrdinary: true);
             action.Track(VillageItemTransferVisual2D.Play(item.Icon, source,
-                logistics.DeliveryPosition, null, travel: 0.45f, delivered: true,
-                endScale: -1f, sortingOrder: -1, scaleHandoff: 0f,
-                parent: worker.transform));
+                logistics.DeliveryPosition, null, seconds: 0.45f, falling: true,
+                endScale: -1f, delay: 0f,
+                sortingOwner: worker.transform));
             if (CampaignSession.IsInitialized)
                 CampaignSession.Settlement.harvestedFoodDelivered += deliveredFood;
             harvestedFoodQuantity -= deliveredFood;

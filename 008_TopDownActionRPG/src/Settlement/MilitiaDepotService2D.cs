@@ -104,7 +104,7 @@ namespace TopDownActionRPG.Settlement
 
         public static void TryPendingReturn(CampaignUnitState unit)
         {
-            if (unit == null || !unit.returnWhenReady || unit.depot?.Active == true || unit.condition != UnitCondition.Ready || unit.inLocalCombat) return;
+            if (unit == null || !unit.returnWhenReady || unit.depot?.Active == true || unit.condition != CampaignUnitCondition.Normal || unit.inLocalCombat) return;
             // The flag clears only once a return is accepted, so later calls retry.
             if (RequestReturn(unit.unitId, out _)) unit.returnWhenReady = false;
         }

@@ -131,7 +131,7 @@ namespace TopDownActionRPG.Settlement {
                 if (grid.TryGetOccupant(cell, out var occupant) && occupant.Definition.BuildingId != SignId) continue;
                 if (renderer != null && !purchasedFields.Contains(cell)) UsableCells++;
             }
-            foodHabitat.Configure(WorkPoint, navigation, grid, available, Revision, deriveCells: false);
+            foodHabitat.Configure(WorkPoint, navigation, grid, available, Revision, legacy: false);
             // Valid stays true with zero grass; only Status tells the two cases apart.
             GrassCells = renderer != null ? renderer.CountGrass(foodHabitat, new Vector2(0.435f, 0.24f)) : 0; Valid = true; Status = GrassCells == 0 ? "pasture.no_grass" : "pasture.valid";
         }

@@ -56,7 +56,7 @@ public sealed class ProductionSimulation2D : MonoBehaviour
                     if (!station.TryGetOffer(worker, worker.Definition, null, worker.transform.position, out var offer) || !access.CanReach(worker.transform.position, offer.Position)) continue;
                     var efficiencyMultiplier = 1f / Mathf.Max(0.01f, worker.Definition.Role.WorkDurationMultiplier) * (efficiency != null ? efficiency.SupplyMultiplier * Mathf.Max(0.1f, 1f + efficiency.GetTechnologyBonus(VillageWorkCategory.Production)) : 1f) * ProfessionCapability.Efficiency(worker) * CivilianToolDistributor2D.Multiplier(worker, offer.WorkType);
                     var availableHours = wage != null ? wage.LimitProductionLabor(worker, offer.WorkType, hours * efficiencyMultiplier) : hours * efficiencyMultiplier;
-                    var used = station.Queue.AdvanceHead(ProductionProcessKind.ActiveWork, availableHours, WorkContributorKind.Villager, true);
+                    var used = station.Queue.AdvanceHead(ProductionProcessKind.ActiveWork, availableHours, WorkContributorKind.Villager, true, out _);
                     wage?.RecordProductionLabor(worker, offer.WorkType, (float)used);
                     if (used <= 0d) continue;
                     usedWorkers.Add(worker);

@@ -20,6 +20,7 @@ namespace TopDownActionRPG.Settlement.Governance
                 h ^= h >> 16; h *= 0x7feb352d; h ^= h >> 15; h *= 0x846ca68b; return h ^ (h >> 16);
             }
         }
+        static bool Color(string html) => ColorUtility.TryParseHtmlString(html, out _);
         public static void Validate(LordshipCatalog c)
         {
             if (c == null || c.recipes == null || c.groups == null || c.laws == null || c.cases == null || c.recipes.Any(x => x == null) || c.groups.Any(x => x == null) || c.laws.Any(x => x == null) || c.cases.Any(x => x == null)) { throw new ArgumentException("Missing content arrays"); }

@@ -109,6 +109,10 @@ namespace TopDownActionRPG.Settlement.Guidance
             state.facts.Add(fact);
             return true;
         }
+        /// <summary>
+        /// The current step is ready once every fact it requires has been recorded.
+        /// </summary>
+        static bool Ready(VillageGuideState state) => Current(state).Requirements.All(state.facts.Contains);
         public static bool Advance(VillageGuideState state, bool skip = false)
         {
             if (state == null || !state.enabled || (!skip && !Ready(state)))
