@@ -933,8 +933,8 @@ namespace TopDownActionRPG.Combat
                    defender.Defense != null &&
                    !attacker.Defense.IsDead &&
                    !defender.Defense.IsDead &&
-                   attacker.Defense.Faction != CombatFaction2D.None &&
-                   defender.Defense.Faction != CombatFaction2D.None &&
+                   attacker.Defense.Faction != CombatFaction.Neutral &&
+                   defender.Defense.Faction != CombatFaction.Neutral &&
                    attacker.Defense.Faction != defender.Defense.Faction;
         }
     }

@@ -85,7 +85,7 @@ namespace TopDownActionRPG.Combat
             // current field is left unchanged and false is returned.
             int resolvedGoal = navigationGrid.FindNearestWalkableIndex(
                 worldDestination,
-                searchRadius: 12);
+                maximumCellRadius: 12);
 
             if (resolvedGoal < 0)
             {
@@ -211,7 +211,7 @@ namespace TopDownActionRPG.Combat
                         float routedCost = navigationGrid.GetTraversalCost(
                             neighbour,
                             movingFaction,
-                            globalGoalIndex: goalIndex);
+                            goalIndex: goalIndex);
                         float candidate = current.Cost + stepDistance * routedCost;
 
                         // A new cost is kept only if it beats the old one by more than the float

@@ -303,8 +303,8 @@ namespace TopDownActionRPG.Combat
 
             // Start and goal each snap to a walkable cell within 6 cells. Either failing ends the
             // search with no path.
-            int start = navigationGrid.FindNearestWalkableIndex(startWorld, searchRadius: 6);
-            int goal = navigationGrid.FindNearestWalkableIndex(destinationWorld, searchRadius: 6);
+            int start = navigationGrid.FindNearestWalkableIndex(startWorld, maximumCellRadius: 6);
+            int goal = navigationGrid.FindNearestWalkableIndex(destinationWorld, maximumCellRadius: 6);
 
             if (start < 0 || goal < 0)
             {
@@ -364,7 +364,7 @@ namespace TopDownActionRPG.Combat
                         float routedCost = navigationGrid.GetTraversalCost(
                             neighbour,
                             faction,
-                            globalGoalIndex: goal);
+                            goalIndex: goal);
                         // For example, a diagonal step into a cell with cost 1.5 adds 1.414 × 1.5
                         // ≈ 2.12.
                         float stepDistance = (diagonal ? 1.41421356f : 1.0f) * routedCost;

@@ -55,7 +55,7 @@ namespace TopDownActionRPG.Expedition
                 stage = Stage.Selection;
             }
             else if (stage == Stage.Selection && commands?.HasSelection == true) stage = Stage.Command;
-            else if (stage == Stage.Command && commands != null && commands.CurrentOrder != CombatCommandOrder.Idle) stage = Stage.Retreat;
+            else if (stage == Stage.Command && commands != null && commands.CurrentOrder != SquadCommandOrder.None) stage = Stage.Retreat;
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using TopDownActionRPG.Campaign;
 using TopDownActionRPG.Combat;
-using TopDownActionRPG.Lifepaths;
 using TopDownActionRPG.Localization;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -148,12 +147,12 @@ namespace TopDownActionRPG.Expedition
             GUI.Label(new Rect(panel.x + 42f, statsTop + 60f, panel.width - 84f, 28f),
                 GameLocalization.Format("expedition.result.duration", result.Duration),
                 bodyStyle);
-            // Counts the units not classified as Lost, using the same classification the campaign
-            // applies. This is shown next to the number of experience awards.
+            // Counts the units not classified as SevereInjury, using the same classification the
+            // campaign applies. This is shown next to the number of experience awards.
             int grantCount = 0;
             foreach (ExpeditionUnitReport unitReport in result.UnitReports)
             {
-                if (CampaignSession.ClassifyBattleReport(unitReport) != BattleUnitResultKind.Lost)
+                if (CampaignSession.ClassifyBattleReport(unitReport) != CampaignUnitCondition.SevereInjury)
                 {
                     grantCount++;
                 }

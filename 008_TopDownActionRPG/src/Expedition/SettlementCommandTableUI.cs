@@ -297,7 +297,7 @@ namespace TopDownActionRPG.Expedition
             foreach (CampaignUnitState unit in squad)
             {
                 if (unit == null) continue;
-                if (unit.condition != HealthCondition.Normal) injured++;
+                if (unit.condition != CampaignUnitCondition.Normal) injured++;
                 if (!unit.CanDeploy) blocked++;
             }
             return new TooltipContent(GameLocalization.Get("expedition.current_squad"), GameLocalization.Format("expedition.squad_tooltip", squad.Count, 4, injured), blocked > 0 ? GameLocalization.Format("expedition.blocked_members", blocked) : GameLocalization.Get("expedition.adjust_squad"), blocked > 0 ? TooltipTone.Warning : TooltipTone.Neutral);

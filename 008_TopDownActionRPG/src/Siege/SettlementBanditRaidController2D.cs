@@ -75,7 +75,7 @@ namespace TopDownActionRPG.Siege
                 bool gathered = battle.Status.Length <= 0 && !battle.Director.Agents.Any(a => a.State.team == CombatTeam.Player && battle.Director.Alive(a) &&
                     (((a.State.destination - trip.entrance).sqrMagnitude > 9f) || ((a.State.destination - a.Fighter.Feet).sqrMagnitude > 0.36f)));
                 if (!gathered) return changed;
-                battle.DepartExpedition(); trip.phase = BanditClearingPhase.Outbound; trip.journey = BanditClearingRules.Journey(trip.id, Camp, Now); CampaignSession.RecordPopulationChanged(); return true;
+                battle.DepartExpedition(); trip.phase = BanditClearingPhase.Outbound; trip.journey = BanditClearingRules.Journey(trip.id, Camp, Now, false); CampaignSession.RecordPopulationChanged(); return true;
             }
             if (trip.phase != BanditClearingPhase.Unloading) return changed;
             var logistics = FindAnyObjectByType<VillageLogisticsService2D>();
@@ -87,7 +87,7 @@ namespace TopDownActionRPG.Siege
                 var lot = trip.recovered[i];
                 if (TopDownActionRPG.Food.FoodStorage.Expired(lot.expiresOnDay)) { trip.recovered.RemoveAt(i); changed = true; continue; }
                 var item = CampaignSession.FindItemDefinition(lot.itemId);
-                if (item != null && logistics.TryCreatePile(item, lot.quantity, trip.entrance + Vector2.right * (i % 3) * 0.25f, reservedByPersonId: 0, producedOnDay: lot.expiresOnDay, rawMaterial: true, commandPoint: trip.entrance + Vector2.up * 0.65f)) { trip.recovered.RemoveAt(i); changed = true; }
+                if (item != null && logistics.TryCreatePile(item, lot.quantity, trip.entrance + Vector2.right * (i % 3) * 0.25f, harvestedFoodQuantity: 0, expiresOnDay: lot.expiresOnDay, animateMerge: true, dropOrigin: trip.entrance + Vector2.up * 0.65f)) { trip.recovered.RemoveAt(i); changed = true; }
             }
             // The expedition completes only after every recovered lot has been placed or
             // discarded.
@@ -201,11 +201,11 @@ namespace TopDownActionRPG.Siege
             CampaignSession.BeginChangeBatch();
             try
             {
-                if (!battle.BeginDefense(defenders.Select(u => u.unitId), raid.members, entrance, out reason, useCommand: false, enemyDeployments: enemyPlan, defenseSiege: true))
+                if (!battle.BeginDefense(defenders.Select(u => u.unitId), raid.members, entrance, out reason, fromSiege: false, deployment: enemyPlan, raiding: true))
                     return false;
                 raid.encounterId = battle.State.encounterId; raid.phase = BanditRaidPhase.Fighting; raid.exit = entrance;
                 FindAnyObjectByType<WorldMapController2D>()?.CloseForBattle();
-                FindAnyObjectByType<TopDownActionRPG.Commander.CommanderController2D>()?.SetCamera(entrance);
+                FindAnyObjectByType<TopDownActionRPG.Commander.CommanderController2D>()?.SetCamera(entrance, 1.1f);
                 // This nested Synchronize sees the raid already in the Fighting phase, so it does
                 // not start the defense again.
                 Synchronize(); CampaignSession.RecordPopulationChanged();

@@ -68,7 +68,7 @@ namespace TopDownActionRPG.Siege
             // queued and the attack runner is idle.
             if (pendingDamageTarget == null && (attackRunner == null || !attackRunner.IsBusy))
             {
-                attackRunner?.TryStartAttack();
+                attackRunner?.TryStartAttack(0);
                 pendingDamageTarget = target;
                 pendingDamageAt = Time.time + damageDelay;
             }
