@@ -28,7 +28,7 @@ namespace TopDownActionRPG.Siege
             if (!ready || Camp == null || Camp.cleared || BanditThreatRules.Active(Camp) || BanditClearingRules.Active(Camp) ||
                 CampaignSession.State.pendingExpedition != null || CampaignSession.State.siege.HasScheduledAttack || CampaignSession.State.siege.inProgress) return false;
             reason = "bandit.clear_muster";
-            if (!battle.IsRunning || !battle.State.commandOnly || battle.State.mobilizingUnitIds.Count > 0 || battle.Count(CombatTeam.Player) == 0) return false;
+            if (!battle.IsRunning || !battle.State.commandOnly || battle.State.mobilizingUnitIds.Count > 0 || battle.Count(SettlementMeleeTeam.Garrison) == 0) return false;
             reason = "";
             return true;
         }
@@ -44,7 +44,7 @@ namespace TopDownActionRPG.Siege
             var inward = road - RegionalRoadNetwork.Point(last[last.Count - 1]);
             if (!landing.TryEntrance(inward, out var entrance)) { reason = "bandit.no_entry"; return false; }
             // Only living player agents are sent; the expedition squad is fixed to these unit ids.
-            var ids = battle.Director.Agents.Where(a => a.State.team == CombatTeam.Player && battle.Director.Alive(a)).Select(a => a.State.unitId).ToArray();
+            var ids = battle.Director.Agents.Where(a => a.State.team == SettlementMeleeTeam.Garrison && battle.Director.Alive(a)).Select(a => a.State.unitId).ToArray();
             var expedition = CampaignSession.BeginPendingExpedition(Camp.id, "SettlementSandbox", 0, Camp.seed, ids);
             if (expedition == null) { reason = "bandit.clear_busy"; return false; }
             Camp.clearing = new BanditClearingState { id = expedition.expeditionId, entrance = entrance };
@@ -72,7 +72,7 @@ namespace TopDownActionRPG.Siege
                 // The troops count as gathered when no status is pending and every living player
                 // agent is heading within 3 units of the entrance (9 squared) and stands within
                 // 0.6 units of its own destination (0.36 squared).
-                bool gathered = battle.Status.Length <= 0 && !battle.Director.Agents.Any(a => a.State.team == CombatTeam.Player && battle.Director.Alive(a) &&
+                bool gathered = battle.Status.Length <= 0 && !battle.Director.Agents.Any(a => a.State.team == SettlementMeleeTeam.Garrison && battle.Director.Alive(a) &&
                     (((a.State.destination - trip.entrance).sqrMagnitude > 9f) || ((a.State.destination - a.Fighter.Feet).sqrMagnitude > 0.36f)));
                 if (!gathered) return changed;
                 battle.DepartExpedition(); trip.phase = BanditClearingPhase.Outbound; trip.journey = BanditClearingRules.Journey(trip.id, Camp, Now, false); CampaignSession.RecordPopulationChanged(); return true;
