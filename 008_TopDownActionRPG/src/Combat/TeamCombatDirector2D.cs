@@ -267,7 +267,7 @@ namespace TopDownActionRPG.Combat
                 // A commanded unit keeps its order unless it may be drawn into combat and an enemy
                 // comes within its interception distance.
                 if (!unit.CommandMovementInterruptibleByCombat
-                    || FindNearestEnemy(unit, unit.CommandInterceptionDistance) == null)
+                    || !HasEnemyWithin(unit, unit.CommandInterceptionDistance))
                 {
                     return;
                 }
@@ -341,22 +341,18 @@ namespace TopDownActionRPG.Combat
             return best;
         }
 
-        private SimpleMeleeBrain2D FindNearestEnemy(SimpleMeleeBrain2D unit, float radius)
+        private bool HasEnemyWithin(SimpleMeleeBrain2D unit, float radius)
         {
             registry.QueryNearby(unit.transform.position, radius, nearbyBuffer);
-            SimpleMeleeBrain2D nearest = null;
-            float nearestDistance = float.PositiveInfinity;
             foreach (SimpleMeleeBrain2D candidate in nearbyBuffer)
             {
-                float distance = ((Vector2)(candidate.transform.position - unit.transform.position)).sqrMagnitude;
-                if (IsHostile(unit, candidate) && distance < nearestDistance)
+                if (IsHostile(unit, candidate))
                 {
-                    nearest = candidate;
-                    nearestDistance = distance;
+                    return true;
                 }
             }
 
-            return nearest;
+            return false;
         }
 
         /// <summary>
