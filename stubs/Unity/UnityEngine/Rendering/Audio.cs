@@ -5,7 +5,7 @@ namespace UnityEngine
 {
     public sealed class AudioClip : Object
     {
-        internal float[] samples;
+        internal float[] samples = new float[0];
         internal int channels, frequency;
 
         private AudioClip() { }

@@ -3,6 +3,7 @@ namespace UnityEngine
 {
     public sealed class Font : Object
     {
-        internal Font(string name) { this.name = name; }
+        // Resources names the font after its file.
+        private Font() { }
     }
 }

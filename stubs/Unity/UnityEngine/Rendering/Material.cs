@@ -1,4 +1,5 @@
 // Stand-in for Unity's Shader, Material and MaterialPropertyBlock: they keep the values set on them, by name or property id; no shader runs.
+using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -45,10 +46,19 @@ namespace UnityEngine
         internal readonly HashSet<string> keywords = new HashSet<string>();
         private int queue = -1;
 
-        public Material(Shader shader) { this.shader = shader; }
+        // The placeholder Resources makes for a material file: Unity's shader for one that cannot be found.
+        private Material() : this(Shader.Find("Hidden/InternalErrorShader")) { }
+
+        // A missing shader or source throws, as in Unity.
+        public Material(Shader shader)
+        {
+            if (shader == null) throw new ArgumentNullException(nameof(shader));
+            this.shader = shader;
+        }
 
         public Material(Material source)
         {
+            if (source == null) throw new ArgumentNullException(nameof(source));
             shader = source.shader;
             name = source.name;
             queue = source.queue;
@@ -66,6 +76,9 @@ namespace UnityEngine
                 return spriteDefault;
             }
         }
+
+        // Instantiate gives a copy with its own values.
+        internal override Object CloneAsset() => new Material(this) { hideFlags = hideFlags };
 
         public Shader shader { get; set; }
 

@@ -33,9 +33,10 @@ namespace UnityEngine
             internal Color32 color;
         }
 
-        private readonly List<Particle> particles = new List<Particle>();
-        private bool playing;
-        private float playStart;
+        // Play state and live particles are not copied by Instantiate.
+        [System.NonSerialized] private readonly List<Particle> particles = new List<Particle>();
+        [System.NonSerialized] private bool playing;
+        [System.NonSerialized] private float playStart;
         // Unity's defaults for a new system.
         internal float duration = 5f;
         internal bool loop = true, playOnAwake = true, emitting = true;

@@ -14,7 +14,18 @@ namespace UnityEngine
         private readonly List<Vector2[]> physicsShapes = new List<Vector2[]>();
         private Bounds localBounds;
 
-        private Sprite() { }
+        // The blank placeholder Resources makes for an image file: one clear pixel, Unity's import defaults.
+        private Sprite() : this(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f), 100f, Vector4.zero) { }
+
+        private Sprite(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, Vector4 border)
+        {
+            this.texture = texture;
+            this.rect = rect;
+            this.pivot = pivot;
+            this.pixelsPerUnit = pixelsPerUnit;
+            this.border = border;
+            localBounds = ToLocal(Vector2.zero, rect.size);
+        }
 
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
@@ -40,14 +51,7 @@ namespace UnityEngine
 
         // pivot is a fraction of rect, as Unity takes it.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
-        {
-            var sprite = new Sprite
-            {
-                texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit, border = border
-            };
-            sprite.localBounds = sprite.ToLocal(Vector2.zero, rect.size);
-            return sprite;
-        }
+            => new Sprite(texture, rect, Vector2.Scale(pivot, rect.size), pixelsPerUnit, border);
 
         // A box in pixels of the rect, as local units around the pivot.
         private Bounds ToLocal(Vector2 min, Vector2 max)

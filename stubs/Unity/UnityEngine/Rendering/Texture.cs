@@ -27,6 +27,9 @@ namespace UnityEngine
         private Color32[] pixels;
         private static Texture2D white;
 
+        // The blank 1 x 1 placeholder Resources makes for an image file.
+        private Texture2D() : this(1, 1) { }
+
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
 
