@@ -64,9 +64,10 @@ namespace UnityEngine
         // components copy all their fields but those marked [NonSerialized].
         internal static void CopyFields(object source, object target, Dictionary<Object, Object> map, int depth = 0)
         {
+            bool engine = source.GetType().Assembly == Engine;
             foreach (FieldInfo field in Fields(source.GetType()))
             {
-                object value = Copy(field.GetValue(source), map, depth);
+                object value = Copy(field.GetValue(source), map, depth, engine);
                 if (value != Skip) field.SetValue(target, value);
             }
         }
@@ -88,7 +89,7 @@ namespace UnityEngine
             return fieldCache[type] = fields.ToArray();
         }
 
-        private static object Copy(object value, Dictionary<Object, Object> map, int depth)
+        private static object Copy(object value, Dictionary<Object, Object> map, int depth, bool engine = false)
         {
             if (value == null) return null;
             if (value is Object obj) return map.TryGetValue(obj, out Object mapped) ? mapped : obj;
@@ -123,7 +124,7 @@ namespace UnityEngine
                 }
                 return copy;
             }
-            if (type.Assembly == Engine && (value is IDictionary || (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(HashSet<>))))
+            if (engine && (value is IDictionary || (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(HashSet<>))))
                 return Activator.CreateInstance(type, value);
             if (IsSystem(type) || !type.IsDefined(typeof(SerializableAttribute), false) || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null)
                 return Skip;
