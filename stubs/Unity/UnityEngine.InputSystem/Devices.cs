@@ -124,6 +124,7 @@ namespace UnityEngine.InputSystem
         public ButtonControl minusKey => m_Keys["minus"];
         public ButtonControl leftShiftKey => m_Keys["leftShift"];
         public ButtonControl rightShiftKey => m_Keys["rightShift"];
+        public ButtonControl f1Key => m_Keys["f1"];
         public ButtonControl f3Key => m_Keys["f3"];
         public ButtonControl f9Key => m_Keys["f9"];
 
