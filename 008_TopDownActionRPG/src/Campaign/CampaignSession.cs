@@ -943,7 +943,7 @@ namespace TopDownActionRPG.Campaign
                             definition.GetExperienceThresholdForLevel(level)));
                         CampaignEquipmentService.EnsureUnitEquipment(
                             state.roster[^1],
-                            includeStartingStock: true);
+                            grantLegacyLoadout: true);
                         createdDefaults = true;
                     }
                 }

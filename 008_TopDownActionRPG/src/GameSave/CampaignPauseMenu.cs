@@ -89,7 +89,7 @@ namespace TopDownActionRPG.GameSave
                     (commander.IsModalOpen && !storyModal && !siegeDecision) ||
                     commander.ChoosingFarmCrop ||
                     commander.ResourceDesignationMode !=
-                        TopDownActionRPG.Orders.ResourceDesignationMode.None ||
+                        CommanderResourceDesignationMode.None ||
                     FindAnyObjectByType<BuildingPlacementController2D>()?.IsBuildModeActive == true ||
                     FindAnyObjectByType<SettlementCardMenu2D>()?.IsOpen == true ||
                     SettlementWater2D.ToolActive)) return;

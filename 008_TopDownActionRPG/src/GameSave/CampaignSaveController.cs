@@ -3,6 +3,9 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using UnityEngine;
+using UnityEngine.SceneManagement;
+using TopDownActionRPG.Campaign;
+using TopDownActionRPG.Settlement;
 
 namespace TopDownActionRPG.GameSave
 {
@@ -115,6 +118,151 @@ namespace TopDownActionRPG.GameSave
             document.campaign.sandboxMode|=source.IsSandbox;
             var writer=new CampaignSaveRepository(destinationRoot);
             return writer.TrySave(targetSlot,document.campaign,document.metadata.sceneName,document.metadata.playTimeSeconds,document.metadata,out _,out error);
+        }
+    }
+
+    /// <summary>
+    /// Starts, saves and loads campaigns. Slot 0 is the autosave, slots 1 to 3 are manual saves,
+    /// all under SaveRoot.
+    /// </summary>
+    public static class CampaignSaveController
+    {
+        private const string DefaultScene = "SettlementSandbox";
+        /// <summary>
+        /// Metadata last written or read per slot in this campaign, so a slot keeps its save id
+        /// and creation time across saves. Cleared when another campaign starts or loads.
+        /// </summary>
+        private static readonly CampaignSaveMetadata[] slotMetadata =
+            new CampaignSaveMetadata[CampaignSaveRepository.MaximumSlot + 1];
+        private static double playTimeBefore;
+        private static float playTimeSince;
+        /// <summary>Unscaled time at which a requested autosave is due; negative when none is.</summary>
+        private static float autosaveDue = -1f;
+
+        public static string SaveRoot => new CampaignSaveRepository().SaveRoot;
+        /// <summary>
+        /// A session given its own save root with -snapshotSaveRoot is an automated test run: its
+        /// saves stay apart from the player's and the story skips its staging.
+        /// </summary>
+        public static bool IsAutomatedTestSession => Array.Exists(Environment.GetCommandLineArgs(),
+            x => string.Equals(x, SnapshotBuildIdentity.SaveRootSwitch, StringComparison.OrdinalIgnoreCase));
+        /// <summary>The last load's notice or error, or the last failed save's error.</summary>
+        public static string LastLoadMessage { get; private set; } = string.Empty;
+        private static double PlayTime => playTimeBefore + (Time.unscaledTime - playTimeSince);
+
+        public static CampaignSaveSlotInfo InspectSlot(int slot) => new CampaignSaveRepository().InspectSlot(slot);
+
+        /// <summary>
+        /// A new game replaces the autosave; the manual slots are kept. The session is cleared, the
+        /// prologue requested, and the scene loaded at the end of the frame.
+        /// </summary>
+        public static bool StartNewGame(string sceneName)
+        {
+            try { new CampaignSaveRepository().DeleteSlot(CampaignSaveRepository.AutosaveSlot); }
+            catch (Exception exception)
+            {
+                LastLoadMessage = exception.Message;
+                Debug.LogWarning($"A new game could not replace the autosave: {exception.Message}");
+                return false;
+            }
+            CampaignSession.Reset();
+            CampaignSession.RequestNewGamePrologue();
+            BeginCampaign(0, false);
+            SceneManager.LoadScene(sceneName);
+            return true;
+        }
+
+        /// <summary>
+        /// Installs the slot's campaign and its settings, then loads the scene it was saved in. On
+        /// failure the running session is left untouched.
+        /// </summary>
+        public static bool TryLoadSlot(int slot, out string error)
+        {
+            if (!new CampaignSaveRepository().TryLoad(slot, out CampaignSaveDocument document, out _, out error))
+            {
+                LastLoadMessage = error;
+                return false;
+            }
+            LastLoadMessage = error;
+            CampaignSession.InstallLoadedState(document.campaign);
+            GameSettingsState.Apply(document.settings);
+            BeginCampaign(document.metadata.playTimeSeconds, document.campaign.sandboxMode);
+            slotMetadata[slot] = document.metadata;
+            SceneManager.LoadScene(string.IsNullOrWhiteSpace(document.metadata.sceneName)
+                ? DefaultScene : document.metadata.sceneName);
+            return true;
+        }
+
+        /// <summary>
+        /// Asks for an autosave after delay seconds of unscaled time. An earlier request keeps its
+        /// earlier time; the save waits until the scene can be saved.
+        /// </summary>
+        public static void RequestAutosave(float delay = .75f)
+        {
+            float due = Time.unscaledTime + Mathf.Max(0f, delay);
+            if (autosaveDue < 0f || due < autosaveDue) autosaveDue = due;
+        }
+
+        /// <summary>Without force, nothing is written where CampaignPauseMenu.CanSaveHere is false.</summary>
+        public static bool SaveAutosaveNow(string reason, bool force = false) =>
+            (force || CampaignPauseMenu.CanSaveHere) && Save(CampaignSaveRepository.AutosaveSlot, reason);
+
+        public static bool SaveManualSlot(int slot, string reason, bool force = false) =>
+            (force || CampaignPauseMenu.CanSaveHere) && Save(slot, reason);
+
+        private static bool Save(int slot, string reason)
+        {
+            // Any autosave written or failed settles the pending request; a failure is not
+            // retried every frame.
+            if (slot == CampaignSaveRepository.AutosaveSlot) autosaveDue = -1f;
+            // The live settlement is written into the session first, so the save holds the scene
+            // as it is now.
+            var coordinator = UnityEngine.Object.FindAnyObjectByType<SettlementStateCoordinator>();
+            if (coordinator != null && coordinator.HasRestored) coordinator.Capture();
+            else SettlementMeleeController2D.Active?.Synchronize();
+            if (new CampaignSaveRepository().TrySave(slot, CampaignSession.State, SceneManager.GetActiveScene().name,
+                    PlayTime, slotMetadata[slot], out CampaignSaveDocument document, out string error))
+            {
+                slotMetadata[slot] = document.metadata;
+                return true;
+            }
+            LastLoadMessage = $"Save ({reason}) failed: {error}";
+            return false;
+        }
+
+        private static void BeginCampaign(double playTime, bool sandbox)
+        {
+            Array.Clear(slotMetadata, 0, slotMetadata.Length);
+            autosaveDue = -1f;
+            playTimeBefore = playTime;
+            playTimeSince = Time.unscaledTime;
+            // A save copied from a test folder remembers its sandbox mode; the -visualSandbox
+            // switch keeps the sandbox on for every campaign of the process.
+            sandbox |= Array.IndexOf(Environment.GetCommandLineArgs(), VisualSandbox2D.Switch) >= 0;
+            if (sandbox != VisualSandbox2D.Enabled) VisualSandbox2D.SetSessionMode(sandbox);
+        }
+
+        /// <summary>
+        /// Hidden host that runs the pause menu's Escape handling before other input each frame
+        /// and writes a requested autosave when it is due.
+        /// </summary>
+        [DefaultExecutionOrder(-500)]
+        private sealed class Runner : MonoBehaviour
+        {
+            [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+            private static void Install()
+            {
+                var host = new GameObject("Campaign Save Controller") { hideFlags = HideFlags.HideAndDontSave };
+                DontDestroyOnLoad(host);
+                host.AddComponent<Runner>();
+            }
+
+            private void Update()
+            {
+                CampaignPauseMenu.HandleEscape();
+                if (autosaveDue >= 0f && Time.unscaledTime >= autosaveDue)
+                    SaveAutosaveNow("autosave");
+            }
         }
     }
 }

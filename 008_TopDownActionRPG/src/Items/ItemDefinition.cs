@@ -11,7 +11,7 @@ namespace TopDownActionRPG.Items
         [Min(1)] public int quantity;
         public int expiresOnDay;
 
-        public ItemAmount(ItemDefinition itemDefinition, int amount, int expirationDay = 0)
+        public ItemAmount(ItemDefinition itemDefinition, int amount = 1, int expirationDay = 0)
         {
             item = itemDefinition;
             // The constructor forces at least 1, but default or serialized values can still hold

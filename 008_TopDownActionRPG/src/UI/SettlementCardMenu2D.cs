@@ -194,7 +194,7 @@ namespace TopDownActionRPG.UI
             // A melee with turns hides the card menu entirely.
             bool sceneBlocksCards = SettlementMeleeController2D.Active?.Turns != null;
             gameObject.SetActive(visible && !sceneBlocksCards);
-            bool tool = placement.IsBuildModeActive || commander.ResourceDesignationMode != ResourceWorkOrder.None || commander.ChoosingFarmCrop;
+            bool tool = placement.IsBuildModeActive || commander.ResourceDesignationMode != CommanderResourceDesignationMode.None || commander.ChoosingFarmCrop;
             // Records the frame a tool ended, so HandleEscape ignores an Escape on that same
             // frame.
             if (wasTool && !tool) toolReleasedFrame = Time.frameCount;

@@ -85,7 +85,7 @@ namespace TopDownActionRPG.WorldEvents
             panel.gameObject.AddComponent<Image>().color = new Color(0.075f, 0.13f, 0.15f, .98f);
             title = Label(panel, "World Event Title", new Vector2(492, 42), new Vector2(0, 205), 21);
             lordship = MakeButton(panel, "Open lordship", new Vector2(128, 30), new Vector2(185, 205),
-                () => { Close(); LordshipPanel2D.Open(LordshipDecisionKind.Succession); });
+                () => { Close(); LordshipPanel2D.OpenCases(); });
             Body = Label(panel, "World Event Body", new Vector2(492, 300), new Vector2(0, 25), 16);
             Body.alignment = TextAlignmentOptions.TopLeft;
             Body.enableAutoSizing = true;
@@ -411,5 +411,11 @@ namespace TopDownActionRPG.WorldEvents
         private Button MakeButton(Transform parent, string name, Vector2 size, Vector2 position, Action action)
         { var rect = Rect(parent, name, size, position); var image = rect.gameObject.AddComponent<Image>(); image.color = new Color(.22f, .33f, .33f); var button = rect.gameObject.AddComponent<Button>(); button.targetGraphic = image; button.navigation = new Navigation { mode = Navigation.Mode.None }; button.onClick.AddListener(() => action()); Label(rect, "Label", size - new Vector2(12, 4), Vector2.zero, 15); return button; }
         private static void SetText(Button button, string value) => button.GetComponentInChildren<TextMeshProUGUI>().text = value;
+    }
+
+    internal static class TransformRectExtensions
+    {
+        /// <summary>UI objects carry a RectTransform as their transform.</summary>
+        public static RectTransform AsRect(this Transform transform) => (RectTransform)transform;
     }
 }
