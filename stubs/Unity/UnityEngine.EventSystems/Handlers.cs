@@ -5,6 +5,9 @@ namespace UnityEngine.EventSystems
     public interface IPointerExitHandler { void OnPointerExit(PointerEventData eventData); }
     public interface IPointerDownHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IPointerClickHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface IBeginDragHandler { void OnBeginDrag(PointerEventData eventData); }
+    public interface IDragHandler { void OnDrag(PointerEventData eventData); }
+    public interface IEndDragHandler { void OnEndDrag(PointerEventData eventData); }
     public interface ISubmitHandler { void OnSubmit(BaseEventData eventData); }
     public interface ICancelHandler { void OnCancel(BaseEventData eventData); }
     public interface IMoveHandler { void OnMove(AxisEventData eventData); }
