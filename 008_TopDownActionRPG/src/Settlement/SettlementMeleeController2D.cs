@@ -136,7 +136,7 @@ namespace TopDownActionRPG.Settlement
                 for (int i = 0; i < 128; i++)
                     if (!companies.TryMobilize(archetype, out _, out _, true)) break;
             var militia = CampaignSession.Roster
-                .Where(u => !InPendingExpedition(u) && !u.returnWhenReady && u.condition != CampaignUnitCondition.SevereInjury && SupportedWeapon(u) && (u.depot?.Active != true || u.depot.step < MilitiaLoadoutStep.Ready))
+                .Where(u => !InPendingExpedition(u) && !u.returnWhenReady && u.condition != CampaignUnitCondition.SevereInjury && SupportedWeapon(u) && (u.depot?.Active != true || u.depot.step < MilitiaDepotStep.Ready))
                 .ToArray();
             if (militia.Length == 0) { reason = "troop.no_troops"; return false; }
             if (IsRunning && State.raiding)

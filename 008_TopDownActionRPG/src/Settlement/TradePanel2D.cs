@@ -3,7 +3,6 @@ using System.Linq;
 using TMPro;
 using TopDownActionRPG.Campaign;
 using TopDownActionRPG.Commander;
-using TopDownActionRPG.FactionWorld;
 using TopDownActionRPG.GameSave;
 using TopDownActionRPG.Localization;
 using TopDownActionRPG.Presentation;
@@ -296,8 +295,8 @@ namespace TopDownActionRPG.Settlement
                 inventory += surplus;
                 // Prices are weighted by quantity. For example, 3 in stock at 10 and 1 at 14 sum
                 // to 44 over 4 units.
-                stockValue += sold * SettlementTrade.Quote(state, entry, controller.Inventory, 1, purchasing: true);
-                inventoryValue += surplus * SettlementTrade.Quote(state, entry, controller.Inventory, 1, purchasing: false);
+                stockValue += sold * SettlementTrade.Quote(state, entry, controller.Inventory, 1, buy: true);
+                inventoryValue += surplus * SettlementTrade.Quote(state, entry, controller.Inventory, 1, buy: false);
             }
             averages = GameLocalization.Format("trade.mean_prices",
                 WeaponFamily.Average(stockValue, stock), WeaponFamily.Average(inventoryValue, inventory));
@@ -388,7 +387,7 @@ namespace TopDownActionRPG.Settlement
             page = Mathf.Clamp(page, 0, pages.Count - 1);
             // Shows the present trader's faction, otherwise the incoming caravan's faction,
             // otherwise the stored one.
-            title.text = FactionRelations.Name(state.phase != PresenceState.Absent ? state.factionId : controller.Incoming?.factionId ?? state.factionId);
+            title.text = FactionRelations.Name(state.phase != CaravanPhase.Absent ? state.factionId : controller.Incoming?.factionId ?? state.factionId);
             status.text = controller.StatusText;
             wallet.text = GameLocalization.Format("trade.wallet", state.coins);
             var good = controller.Incoming?.factionId ?? state.factionId ?? "itinerant";
@@ -428,8 +427,8 @@ namespace TopDownActionRPG.Settlement
                     if (WeaponFamily.Of(entry.item.ItemId) != null)
                     {
                         row = "    " + row + " · " + GameLocalization.Format("trade.unit_pair",
-                            SettlementTrade.Quote(state, entry, controller.Inventory, 1, purchasing: true),
-                            SettlementTrade.Quote(state, entry, controller.Inventory, 1, purchasing: false));
+                            SettlementTrade.Quote(state, entry, controller.Inventory, 1, buy: true),
+                            SettlementTrade.Quote(state, entry, controller.Inventory, 1, buy: false));
                     }
                 }
                 rowLabels[i].text = active ? "<b>" + row + "</b>" : row;

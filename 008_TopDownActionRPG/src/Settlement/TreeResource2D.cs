@@ -90,25 +90,25 @@ namespace TopDownActionRPG.Settlement
             var inventory = interactor.GetCapability<ItemInventory2D>();
             var workAction = interactor.GetCapability<PlayerWorkActionController2D>();
             if (!CanAutomatedWorkerHarvest || definition == null || definition.WoodItem == null)
-                return new InteractionOption(TopDownActionRPG.Localization.GameLocalization.Get("interaction.tree.not_ready"));
+                return new InteractionOption(TopDownActionRPG.Localization.GameLocalization.Get("interaction.tree.not_ready"), false);
 
             // Another worker's reservation blocks the player, while the player's own reservation
             // does not.
             if (HasWorkReservation && !IsReservedBy(interactor))
-                return new InteractionOption(TopDownActionRPG.Localization.GameLocalization.Get("interaction.tree.reserved"));
+                return new InteractionOption(TopDownActionRPG.Localization.GameLocalization.Get("interaction.tree.reserved"), false);
 
             if (inventory == null || !inventory.CanAdd(definition.WoodItem, definition.MinimumWoodYield))
-                return new InteractionOption(TopDownActionRPG.Localization.GameLocalization.Get("interaction.tree.inventory_full"));
+                return new InteractionOption(TopDownActionRPG.Localization.GameLocalization.Get("interaction.tree.inventory_full"), false);
 
             int requiredActions = definition.RequiredPlayerChopActions;
             if (workAction == null)
-                return new InteractionOption(TopDownActionRPG.Localization.GameLocalization.Get("interaction.tree.cannot_chop"));
+                return new InteractionOption(TopDownActionRPG.Localization.GameLocalization.Get("interaction.tree.cannot_chop"), false);
             // While an action is already running the default option is returned instead of a
             // message.
             if (workAction.IsBusy)
                 return default;
             if (!workAction.HasEnoughStamina(PlayerAnimationAction.Chop))
-                return new InteractionOption(TopDownActionRPG.Localization.GameLocalization.Get("interaction.tree.no_stamina"));
+                return new InteractionOption(TopDownActionRPG.Localization.GameLocalization.Get("interaction.tree.no_stamina"), false);
             bool available = workAction.CanPerform(PlayerAnimationAction.Chop);
             return new InteractionOption(available
                 ? requiredActions > 1

@@ -168,7 +168,7 @@ namespace TopDownActionRPG.Settlement
                 var worker = workforce.GetWorkersSnapshot().FirstOrDefault(w =>
                     !workforce.IsDomestic(w) && !workforce.IsAssigned(w) &&
                     w.GetComponent<VillageResident2D>()?.ResidentId != "founder_brandt");
-                var assigned = workforce.TryAssignWorker(worker, role, persist: false);
+                var assigned = workforce.TryAssignWorker(worker, role);
                 Debug.Log($"[VillageLifeDemo] assigned {role}={assigned} resident={worker?.GetComponent<VillageResident2D>()?.ResidentId}");
                 // Any unfilled role aborts before the version is set, so the demo runs again next
                 // time.

@@ -139,7 +139,7 @@ namespace TopDownActionRPG.Settlement
                     ? lightInjurySpeed : 1f);
             }
             // Navigation is rebuilt only on first use or when the grid changes.
-            if (gridChanged) navigation?.Configure(motor, navigationGrid);
+            if (gridChanged) navigation?.Configure(motor, navigationGrid, 0.22f);
 
             if (spriteRenderer != null)
             {

@@ -3169,11 +3169,11 @@ namespace TopDownActionRPG.Settlement
 
         public void ConfigureWorkforce(
             VillageWorkforceManager2D manager,
-            bool assigned)
+            bool immediatelyReady = true)
         {
             workforce = manager;
             // A null manager means always assigned.
-            laborAssigned = manager == null || assigned;
+            laborAssigned = manager == null || immediatelyReady;
             IsEveningLeisure = eveningWalking = entranceReserved
                              = restingAtHome = offDuty = false;
             if (!laborAssigned)

@@ -290,7 +290,7 @@ namespace TopDownActionRPG.Settlement
                     break;
                 }
                 // Each family is admitted as two residents.
-                if (!population.TryAdmitResidents(2))
+                if (!population.TryAdmitResidents(2, null))
                 {
                     // No dangling empty building if a future population cap rejects.
                     placement.TryRemove(restored, out reason);
