@@ -38,8 +38,14 @@ namespace TopDownActionRPG.Settlement
         /// drops it.
         /// </summary>
         private string confirmation;
-        /// <summary>Null shows the page's standing hint.</summary>
-        private string status;
+        /// <summary>
+        /// Status is kept as a key and its arguments, so every Refresh localizes it again. A null
+        /// key shows the page's standing hint.
+        /// </summary>
+        private string statusKey;
+        private object[] statusArguments;
+        /// <summary>The status label's authored text, taken before the first status replaces it.</summary>
+        private string standingHint;
         private static readonly Color SelectedBorder = new Color(.09f, .39f, .31f);
         private static readonly Color DefaultBorder = new Color(.85f, .75f, .56f);
         private static readonly Color SelectedFill = new Color(.83f, .9f, .81f);
@@ -72,7 +78,7 @@ namespace TopDownActionRPG.Settlement
             libraryArea = saveLibraryArea;
         }
 
-        public override void OnShown() { confirmation = null; status = null; Refresh(); }
+        public override void OnShown() { confirmation = null; statusKey = null; Refresh(); }
 
         public override void Refresh()
         {
@@ -96,7 +102,9 @@ namespace TopDownActionRPG.Settlement
                 saveLabel.text = GameLocalization.Get(selectedSlot > 0 && CampaignPauseMenu.CanSaveHere ? "save.current_game" : "menu.save_unavailable");
             if (loadLabel != null) loadLabel.text = GameLocalization.Get("save.load");
             if (newGameLabel != null) newGameLabel.text = GameLocalization.Get("save.new_game");
-            if (statusLabel != null && status != null) statusLabel.text = status;
+            if (statusLabel == null) return;
+            standingHint ??= statusLabel.text;
+            statusLabel.text = statusKey != null ? GameLocalization.Format(statusKey, statusArguments) : standingHint;
         }
 
         /// <summary>
@@ -108,7 +116,7 @@ namespace TopDownActionRPG.Settlement
             for (int slot = 0; slot <= 3; slot++)
                 if (ContainsPointer(slot == 0 ? autosaveArea : slotAreas != null && slot <= slotAreas.Length ? slotAreas[slot - 1] : null, pointer, eventCamera))
                 {
-                    selectedSlot = slot; confirmation = null; status = null; Refresh();
+                    selectedSlot = slot; confirmation = null; statusKey = null; Refresh();
                     return true;
                 }
             if (ContainsPointer(saveArea, pointer, eventCamera)) { Save(); return true; }
@@ -116,7 +124,7 @@ namespace TopDownActionRPG.Settlement
             if (ContainsPointer(newGameArea, pointer, eventCamera))
             {
                 if (Confirm("new", true, "menu.replace_auto") && !CampaignSaveController.StartNewGame(NewGameScene))
-                    SetStatus(GameLocalization.Get("save.new_failed"));
+                    SetStatus("save.new_failed");
                 return true;
             }
             if (ContainsPointer(libraryArea, pointer, eventCamera)) { CampaignSaveLibraryPanel.Open(); return true; }
@@ -125,21 +133,21 @@ namespace TopDownActionRPG.Settlement
 
         private void Save()
         {
-            if (selectedSlot == 0 || !CampaignPauseMenu.CanSaveHere) { SetStatus(GameLocalization.Get("menu.save_unavailable")); return; }
+            if (selectedSlot == 0 || !CampaignPauseMenu.CanSaveHere) { SetStatus("menu.save_unavailable"); return; }
             if (!Confirm("save:" + selectedSlot, CampaignSaveController.InspectSlot(selectedSlot).Exists, "library.overwrite", selectedSlot)) return;
-            SetStatus(CampaignSaveController.SaveManualSlot(selectedSlot, "command_book")
-                ? GameLocalization.Format("save.saved", selectedSlot) : GameLocalization.Get("save.failed_console"));
+            if (CampaignSaveController.SaveManualSlot(selectedSlot, "command_book")) SetStatus("save.saved", selectedSlot);
+            else SetStatus("save.failed_console");
         }
 
         private void Load()
         {
-            if (!CampaignSaveController.InspectSlot(selectedSlot).IsValid) { SetStatus(GameLocalization.Get("library.load_failed")); return; }
+            if (!CampaignSaveController.InspectSlot(selectedSlot).IsValid) { SetStatus("library.load_failed"); return; }
             if (!Confirm("load:" + selectedSlot, true, "menu.confirm_load")) return;
             // A successful load replaces the scene at the end of the frame, this page with it.
             if (!CampaignSaveController.TryLoadSlot(selectedSlot, out string error))
             {
                 Debug.LogWarning(error);
-                SetStatus(GameLocalization.Get("library.load_failed"));
+                SetStatus("library.load_failed");
             }
         }
 
@@ -151,11 +159,11 @@ namespace TopDownActionRPG.Settlement
         {
             if (!needed || confirmation == action) { confirmation = null; return true; }
             confirmation = action;
-            SetStatus(GameLocalization.Format(promptKey, arguments));
+            SetStatus(promptKey, arguments);
             return false;
         }
 
-        private void SetStatus(string message) { status = message; Refresh(); }
+        private void SetStatus(string key, params object[] arguments) { statusKey = key; statusArguments = arguments; Refresh(); }
 
         private static string Title(int slot) =>
             slot == 0 ? GameLocalization.Get("save.autosave") : GameLocalization.Format("save.manual_slot", slot);
