@@ -46,10 +46,6 @@ namespace TopDownActionRPG.Settlement
         private object[] statusArguments;
         /// <summary>The status label's authored text, taken before the first status replaces it.</summary>
         private string standingHint;
-        private static readonly Color SelectedBorder = new Color(.09f, .39f, .31f);
-        private static readonly Color DefaultBorder = new Color(.85f, .75f, .56f);
-        private static readonly Color SelectedFill = new Color(.83f, .9f, .81f);
-        private static readonly Color DefaultFill = new Color(.93f, .86f, .71f, .62f);
 
         /// <summary>
         /// Wires the same references as the inspector fields, without refreshing. The library area
@@ -91,7 +87,7 @@ namespace TopDownActionRPG.Settlement
                 if (label != null) label.text = Title(slot) + "\n" + (info.Metadata != null
                     ? GameLocalization.Format("library.summary", info.Metadata.currentDay, info.Metadata.gameVersion, Date(info.Metadata.updatedUtc))
                     : GameLocalization.Get(info.Exists ? "save.invalid" : "save.empty_slot"));
-                SetAreaSelected(slot == 0 ? autosaveArea : slotAreas != null && slot <= slotAreas.Length ? slotAreas[slot - 1] : null, slot == selectedSlot);
+                CommandBookSettingsPagePresenter.SetAreaSelected(slot == 0 ? autosaveArea : slotAreas != null && slot <= slotAreas.Length ? slotAreas[slot - 1] : null, slot == selectedSlot);
             }
             if (detailLabel != null)
                 detailLabel.text = Title(selectedSlot) + "\n\n" + (selected.Metadata != null
@@ -173,16 +169,5 @@ namespace TopDownActionRPG.Settlement
         /// </summary>
         private static string Date(long utc) => utc <= 0 ? "—" :
             System.DateTimeOffset.FromUnixTimeSeconds(utc).ToLocalTime().ToString("yyyy-MM-dd HH:mm");
-
-        private static void SetAreaSelected(RectTransform area, bool selected)
-        {
-            if (area == null) return;
-            // Areas without children named Border and Fill that carry an Image are left unchanged.
-            Transform border = area.Find("Border"), fill = area.Find("Fill");
-            if (border != null && border.TryGetComponent(out Image borderImage))
-                borderImage.color = selected ? SelectedBorder : DefaultBorder;
-            if (fill != null && fill.TryGetComponent(out Image fillImage))
-                fillImage.color = selected ? SelectedFill : DefaultFill;
-        }
     }
 }

@@ -363,7 +363,7 @@ namespace TopDownActionRPG.Settlement
             }
         }
         private void SetStatus(string key, string argument = null) { statusMessageKey = key; statusMessageArgument = argument; }
-        private static void SetAreaSelected(RectTransform area, bool selected)
+        internal static void SetAreaSelected(RectTransform area, bool selected)
         {
             if (area == null) return;
             // Areas without children named Border and Fill that carry an Image are left unchanged.
