@@ -1,7 +1,9 @@
 // Stand-in for Unity's UnityEngine.SceneManagement: scenes, their root objects and scene loading at the end of the frame.
-// The stand-in holds no scene contents: the game's scene builders fill a scene from sceneLoaded.
+// The stand-in holds no scene contents: a scene's objects are made by the game's builder of that scene,
+// TopDownActionRPG.Scenes.<SceneName>Scene.Build(), run in Edit Mode as reading the scene file.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 
 namespace UnityEngine.SceneManagement
 {
@@ -117,7 +119,8 @@ namespace UnityEngine.SceneManagement
         }
 
         // Single mode: the loaded scenes' objects (not those kept by DontDestroyOnLoad) are destroyed, sceneUnloaded
-        // is raised for each, then the new scene becomes active and sceneLoaded is raised.
+        // is raised for each, then the new scene becomes active, its builder makes its objects (a scene with no
+        // builder loads empty), their Awake and OnEnable run, and sceneLoaded is raised.
         internal static void LoadNow(string sceneName)
         {
             foreach (int handle in loaded.ToArray())
@@ -136,7 +139,32 @@ namespace UnityEngine.SceneManagement
             foreach (Transform root in Transform.Roots)
                 if (root.m_GameObject.m_Scene == 0) root.m_GameObject.SetSceneRecursive(created);
             ActiveHandle = created;
+            Build(sceneName);
+            List<GameObject> objects = new List<GameObject>();
+            foreach (GameObject go in Transform.HierarchyOrder())
+                if (go.m_Scene == created) objects.Add(go);
+            Lifecycle.AwakeLoaded(objects);
             PlayerLoopHost.Raise(sceneLoaded, new Scene(created), LoadSceneMode.Single);
+        }
+
+        private static void Build(string sceneName)
+        {
+            MethodInfo build = GameMethod("TopDownActionRPG.Scenes." + sceneName + "Scene", "Build");
+            if (build == null) return;
+            try { Lifecycle.InEditMode(() => build.Invoke(null, BindingFlags.DoNotWrapExceptions, null, null, null)); }
+            catch (Exception exception) { Debug.LogUnhandled(exception); }
+        }
+
+        // A public static method without parameters of a type of the game's, or null.
+        internal static MethodInfo GameMethod(string typeName, string methodName)
+        {
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                Type type = assembly.GetType(typeName, false);
+                MethodInfo method = type?.GetMethod(methodName, BindingFlags.Public | BindingFlags.Static, null, Type.EmptyTypes, null);
+                if (method != null) return method;
+            }
+            return null;
         }
 
         internal static void Reset()

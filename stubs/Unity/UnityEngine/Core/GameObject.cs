@@ -15,6 +15,9 @@ namespace UnityEngine
         internal string m_Tag = "Untagged";
         internal int m_Layer;
 
+        // The scene handle of prefab assets: in no scene, not found by the Find queries, no messages run.
+        internal const int AssetScene = -1;
+
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
 
         public GameObject(string name, params Type[] components)
@@ -129,6 +132,21 @@ namespace UnityEngine
             ObjectIndex.Remove(old);
             old.m_Destroyed = true;
             ObjectIndex.Add(rect);
+        }
+
+        // Makes this hierarchy a prefab asset, as a prefab builder's result is kept.
+        internal void MakeAsset()
+        {
+            Transform.Roots.Remove(m_Transform);
+            foreach (GameObject go in m_Transform.Subtree())
+            {
+                go.m_Scene = AssetScene;
+                foreach (Component component in go.m_Components)
+                {
+                    ObjectIndex.Remove(component);
+                    Lifecycle.Scripts.Remove(component);
+                }
+            }
         }
 
         internal void SetSceneRecursive(int handle)

@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 namespace UnityEngine
@@ -48,6 +49,32 @@ namespace UnityEngine
         internal static readonly List<Component> Scripts = new List<Component>();
         internal static readonly List<Component> PendingStarts = new List<Component>();
 
+        // Above zero while a scene or prefab builder runs in Edit Mode: Awake and OnEnable wait until it returns.
+        private static int s_EditMode;
+
+        // Runs a builder in Edit Mode (Application.isPlaying false), as the editor ran it when the scene was authored.
+        internal static T InEditMode<T>(Func<T> build)
+        {
+            bool playing = Application.isPlaying;
+            s_EditMode++;
+            Application.isPlaying = false;
+            try { return build(); }
+            finally
+            {
+                s_EditMode--;
+                Application.isPlaying = playing;
+            }
+        }
+
+        // Awake and OnEnable of a loaded scene's objects, in execution order, then hierarchy order.
+        internal static void AwakeLoaded(List<GameObject> objects)
+        {
+            List<Component> components = new List<Component>();
+            foreach (GameObject go in objects) components.AddRange(go.m_Components);
+            List<Component> ordered = components.OrderBy(c => Messages.For(c.GetType()).Order).ToList();
+            foreach (Component component in ordered) Refresh(component);
+        }
+
         internal static void Register(Component component)
         {
             Messages messages = Messages.For(component.GetType());
@@ -81,7 +108,7 @@ namespace UnityEngine
         // active, then OnEnable or OnDisable on a change; a newly enabled component waits for its Start.
         internal static void Refresh(Component component)
         {
-            if (component.m_Destroyed || component.m_GameObject == null) return;
+            if (component.m_Destroyed || component.m_GameObject == null || s_EditMode > 0 || component.m_GameObject.m_Scene == GameObject.AssetScene) return;
             Messages messages = Messages.For(component.GetType());
             bool active = component.m_GameObject.activeInHierarchy;
             if (active && !component.m_Awoken)
@@ -219,6 +246,7 @@ namespace UnityEngine
         {
             Scripts.Clear();
             PendingStarts.Clear();
+            s_EditMode = 0;
         }
     }
 }

@@ -121,6 +121,7 @@ namespace UnityEngine
             Coroutine.Clear();
             pendingDestroys.Clear();
             SceneManager.Reset();
+            Resources.Reset();
             Time.Reset();
             Application.Reset();
             UnityEngine.InputSystem.InputSystem.Reset();

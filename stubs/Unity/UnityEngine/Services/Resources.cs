@@ -14,13 +14,16 @@ namespace UnityEngine
         internal static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
 
         // The asset at path (a file of that name with any extension), or null when there is none.
-        public static T Load<T>(string path) where T : Object
+        public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
+
+        internal static Object Load(string path, Type type)
         {
+            if (string.IsNullOrEmpty(path)) return null;
             string folder = Path.GetDirectoryName(Path.Combine(Root, path)), name = Path.GetFileName(path);
             if (!Directory.Exists(folder)) return null;
             string file = Directory.GetFiles(folder).OrderBy(f => f, StringComparer.Ordinal)
-                .FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == name && Fits(f, typeof(T)));
-            return file == null ? null : (T)LoadFile(file, typeof(T));
+                .FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == name && Fits(f, type));
+            return file == null ? null : LoadFile(file, type);
         }
 
         // Every asset of the type in the folder at path and below it, or the one file at path.
@@ -46,12 +49,14 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        // Text files are TextAssets, .json files also stand for ScriptableObject assets, any other
-        // file is art. Prefabs (GameObject, components) are not shipped.
+        // Text files are TextAssets, .json files also stand for ScriptableObject assets, .prefab files for
+        // prefabs (a GameObject or a component of its root), any other file is art.
         private static bool Fits(string file, Type type)
         {
             string ext = Path.GetExtension(file).ToLowerInvariant();
-            if (ext == ".meta" || type.IsAbstract || type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type)) return false;
+            if (ext == ".meta") return false;
+            if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type)) return ext == ".prefab";
+            if (ext == ".prefab" || type.IsAbstract) return false;
             if (type == typeof(TextAsset)) return textExtensions.Contains(ext);
             if (typeof(ScriptableObject).IsAssignableFrom(type)) return ext == ".json";
             return !textExtensions.Contains(ext);
@@ -59,15 +64,50 @@ namespace UnityEngine
 
         private static Object LoadFile(string file, Type type)
         {
+            if (Path.GetExtension(file).ToLowerInvariant() == ".prefab")
+            {
+                GameObject prefab = LoadPrefab(file);
+                return prefab == null || type == typeof(GameObject) ? prefab : prefab.GetComponent(type);
+            }
             if (loaded.TryGetValue((file, type), out Object cached) && cached != null) return cached;
             Object asset;
             if (type == typeof(TextAsset)) asset = new TextAsset(File.ReadAllText(file));
             else if (typeof(ScriptableObject).IsAssignableFrom(type))
-                asset = ScriptableObject.CreateInstance(type, so => JsonUtility.FromJsonOverwrite(File.ReadAllText(file), so));
+            {
+                // Kept before it is read, so that assets naming each other load once.
+                asset = ScriptableObject.CreateInstance(type, so =>
+                {
+                    so.name = Path.GetFileNameWithoutExtension(file);
+                    loaded[(file, type)] = so;
+                    JsonUtility.FromAssetJson(File.ReadAllText(file), so);
+                });
+            }
             else asset = (Object)Activator.CreateInstance(type, nonPublic: true);
             asset.name = Path.GetFileNameWithoutExtension(file);
             loaded[(file, type)] = asset;
             return asset;
         }
+
+        // A .prefab file holds the full name of the game's static method that builds the prefab and returns its root.
+        // It runs once, in Edit Mode; what it returns is kept as the asset, in no scene.
+        private static GameObject LoadPrefab(string file)
+        {
+            if (loaded.TryGetValue((file, typeof(GameObject)), out Object cached) && cached != null) return (GameObject)cached;
+            string line = File.ReadAllText(file).Trim();
+            int dot = line.LastIndexOf('.');
+            System.Reflection.MethodInfo build = dot < 0 ? null : SceneManagement.SceneManager.GameMethod(line.Substring(0, dot), line.Substring(dot + 1));
+            if (build == null)
+            {
+                Debug.LogError($"The prefab {file} names no builder: '{line}'.");
+                return null;
+            }
+            GameObject root = Lifecycle.InEditMode(() => (GameObject)build.Invoke(null, System.Reflection.BindingFlags.DoNotWrapExceptions, null, null, null));
+            if (root == null) return null;
+            root.MakeAsset();
+            loaded[(file, typeof(GameObject))] = root;
+            return root;
+        }
+
+        internal static void Reset() => loaded.Clear();
     }
 }
