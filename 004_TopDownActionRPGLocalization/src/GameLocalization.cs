@@ -222,6 +222,42 @@ namespace TopDownActionRPG.Localization
             Entries["item.food_milk"] = new Entry("牛奶", "Milk", "우유");
             Entries["item.food_beef"] = new Entry("牛肉", "Beef", "쇠고기");
             Entries["item.resource_leather"] = new Entry("皮革", "Leather", "가죽");
+            // Item names: an item definition's English display name is found here and shown in
+            // the current language.
+            Entries["item.resource_iron_ore"] = new Entry("铁矿石", "Iron Ore", "철광석");
+            Entries["item.resource_hay"] = new Entry("干草", "Hay", "건초");
+            Entries["item.resource_wood_plank"] = new Entry("木板", "Planks", "판자");
+            Entries["item.material_iron_ingot"] = new Entry("铁锭", "Iron Ingot", "철괴");
+            Entries["item.food_mutton"] = new Entry("羊肉", "Mutton", "양고기");
+            Entries["item.ration_dried_vegetables"] = new Entry("干菜", "Dried Vegetables", "말린 채소");
+            Entries["item.produce_carrot"] = new Entry("胡萝卜", "Carrot", "당근");
+            Entries["item.cabbage"] = new Entry("卷心菜", "Cabbage", "양배추");
+            Entries["item.produce_pumpkin"] = new Entry("南瓜", "Pumpkin", "호박");
+            Entries["item.radish"] = new Entry("萝卜", "Radish", "무");
+            Entries["item.seed_carrot"] = new Entry("胡萝卜种子", "Carrot Seeds", "당근 씨앗");
+            Entries["item.cabbage_seed"] = new Entry("卷心菜种子", "Cabbage Seeds", "양배추 씨앗");
+            Entries["item.seed_pumpkin"] = new Entry("南瓜种子", "Pumpkin Seeds", "호박 씨앗");
+            Entries["item.radish_seed"] = new Entry("萝卜种子", "Radish Seeds", "무 씨앗");
+            Entries["item.seed_flax"] = new Entry("亚麻种子", "Flax Seeds", "아마 씨앗");
+            Entries["item.meal_vegetable_stew"] = new Entry("蔬菜炖菜", "Vegetable Stew", "채소 스튜");
+            Entries["item.meal_pumpkin_soup"] = new Entry("南瓜汤", "Pumpkin Soup", "호박 수프");
+            Entries["item.meal_roasted_cauliflower"] = new Entry("烤花椰菜", "Roasted Cauliflower", "구운 콜리플라워");
+            Entries["item.meal_strawberry_preserve"] = new Entry("草莓果酱", "Strawberry Preserve", "딸기잼");
+            Entries["item.meal_garden_plate"] = new Entry("田园拼盘", "Garden Plate", "채소 모둠 접시");
+            Entries["item.drink_strawberry_wine"] = new Entry("草莓酒", "Strawberry Wine", "딸기주");
+            Entries["item.equipment_sword_basic"] = new Entry("铁剑", "Iron Sword", "철검");
+            Entries["item.equipment_sword_broad"] = new Entry("阔剑", "Broadsword", "넓은 검");
+            Entries["item.equipment_greatsword_narrow"] = new Entry("细刃大剑", "Narrow Greatsword", "좁은 대검");
+            Entries["item.equipment_greatsword_broad"] = new Entry("阔刃大剑", "Broad Greatsword", "넓은 대검");
+            Entries["item.equipment_axe_hook"] = new Entry("钩斧", "Hook Axe", "갈고리 도끼");
+            Entries["item.equipment_battle_axe"] = new Entry("战斧", "Battle Axe", "전투 도끼");
+            Entries["item.equipment_spear_basic"] = new Entry("长枪", "Spear", "창");
+            Entries["item.equipment_spear_fine"] = new Entry("精制长枪", "Fine Spear", "고급 창");
+            Entries["item.equipment_shield_iron"] = new Entry("铁盾", "Iron Shield", "철방패");
+            Entries["item.equipment_armor_basic"] = new Entry("铁甲", "Iron Armor", "철갑옷");
+            Entries["item.equipment_armor_leather"] = new Entry("皮甲", "Leather Armor", "가죽 갑옷");
+            Entries["item.goods_basic_clothing"] = new Entry("基础衣物", "Basic Clothing", "기본 옷");
+            Entries["item.goods_wool_clothing"] = new Entry("羊毛衣物", "Wool Clothing", "양모 옷");
             Entries["pasture.sign_desc"] = new Entry("在封闭草地内选择养羊、鸡或牛。", "Choose sheep, chickens or cattle in a fenced grass enclosure.", "울타리 안에서 양, 닭 또는 소를 선택합니다.");
             // This is the sheep counterpart of cow.details, with the same placeholders {0} to {6}.
             // Here breeding counts to 6 days and each animal eats 1 grass cell a day.
