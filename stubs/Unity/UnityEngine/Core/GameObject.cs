@@ -213,11 +213,11 @@ namespace UnityEngine
             return result.Count > 0 ? result[0] : default;
         }
 
-        // Depth first, this object first; inactive objects only when asked for.
-        internal bool CollectInChildren<T>(List<T> result, bool includeInactive, bool firstOnly)
+        // Depth first, this object first, whether active or not; below it inactive objects only when asked for.
+        internal bool CollectInChildren<T>(List<T> result, bool includeInactive, bool firstOnly, bool searchRoot = true)
         {
             CheckAlive();
-            if (!includeInactive && !activeInHierarchy) return false;
+            if (!includeInactive && !searchRoot && !activeSelf) return false;
             foreach (Component component in m_Components)
             {
                 if (!(component is T found)) continue;
@@ -225,7 +225,7 @@ namespace UnityEngine
                 if (firstOnly) return true;
             }
             foreach (Transform child in m_Transform.m_Children)
-                if (child.m_GameObject.CollectInChildren(result, includeInactive, firstOnly) && firstOnly) return true;
+                if (child.m_GameObject.CollectInChildren(result, includeInactive, firstOnly, false) && firstOnly) return true;
             return false;
         }
 

@@ -1,0 +1,276 @@
+using System.Linq;
+using TopDownActionRPG.Campaign;
+using TopDownActionRPG.Characters;
+using TopDownActionRPG.Combat;
+using TopDownActionRPG.Commander;
+using TopDownActionRPG.Expedition;
+using TopDownActionRPG.Farming;
+using TopDownActionRPG.Interaction;
+using TopDownActionRPG.Items;
+using TopDownActionRPG.Presentation;
+using TopDownActionRPG.Settlement;
+using TopDownActionRPG.World;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem.UI;
+
+namespace TopDownActionRPG.Scenes
+{
+    /// <summary>
+    /// The village scene: its services, the ground and the resources on it, the building tools, the
+    /// commander and the player. The village spans 80 by 80 logical cells of one unit, cell (x, y)
+    /// centred at (x, y); the founders' buildings, fields and the forest band to the north keep the
+    /// places the save migrations name.
+    /// </summary>
+    public static class SettlementSandboxScene
+    {
+        private const int MapSize = 80;
+        private static readonly Rect WorldBounds = new Rect(-0.5f, -0.5f, MapSize, MapSize);
+        private static readonly Vector2 PlayerStart = new Vector2(36f, 30f);
+
+        public static void Build()
+        {
+            ItemDefinition wood = Item("resource_wood"), stone = Item("resource_stone");
+
+            var services = new GameObject("Settlement Services");
+            services.AddComponent<ExpeditionService>().Configure(OrcCamps(), "TeamCombatSandbox");
+            services.AddComponent<CampaignUnitCatalogProvider>();
+
+            var time = new GameObject("Settlement Time");
+            var dayCycle = time.AddComponent<FarmDayCycle2D>();
+            dayCycle.Configure(1);
+            var clock = time.AddComponent<SettlementClock2D>();
+            clock.Configure(dayCycle, 8, 0, 0.5f);
+
+            var terrainObject = new GameObject("Settlement Terrain");
+            var terrain = terrainObject.AddComponent<ProceduralTerrainRenderer>();
+            terrain.Width = MapSize;
+            terrain.Height = MapSize;
+            terrain.Spacing = 1f;
+            terrain.Seed = 310726;
+            terrain.Generate();
+
+            var settlement = new GameObject("Settlement");
+            var zoneObject = new GameObject("Settlement Zones");
+            zoneObject.transform.SetParent(settlement.transform, false);
+            var zones = zoneObject.AddComponent<SettlementZoneMap2D>();
+            zones.Configure(new[]
+            {
+                new SettlementZoneDefinition("Village", SettlementZoneType.VillageBuild, new Rect(10f, 8f, 60f, 47f)),
+                new SettlementZoneDefinition("Forest", SettlementZoneType.Forest, new Rect(-0.5f, 55f, MapSize, MapSize - 55.5f))
+            });
+
+            var placementObject = new GameObject("Building Placement");
+            placementObject.transform.SetParent(settlement.transform, false);
+            var navigation = placementObject.AddComponent<DynamicNavigationGrid2D>();
+            navigation.Configure(WorldBounds, 0.5f, 0.25f);
+            var buildGrid = placementObject.AddComponent<SettlementBuildGrid2D>();
+            buildGrid.Configure(WorldBounds.position, new Vector2Int(MapSize, MapSize), 1f, zones);
+            var placedBuildings = new GameObject("Placed Buildings");
+            placedBuildings.transform.SetParent(settlement.transform, false);
+
+            Camera camera = CreateCamera();
+            GameObject player = CreatePlayer(dayCycle);
+            var inventory = player.GetComponent<ItemInventory2D>();
+            inventory.ConfigureInitialItems(new[]
+            {
+                new InitialItemStack { item = wood, quantity = 20 },
+                new InitialItemStack { item = stone, quantity = 10 },
+                new InitialItemStack { item = Item("seed_carrot"), quantity = 10 }
+            });
+
+            var placementService = placementObject.AddComponent<BuildingPlacementService2D>();
+            placementService.Configure(player.transform, inventory, buildGrid, navigation, placedBuildings.transform, 7f);
+            var preview = placementObject.AddComponent<BuildingPlacementPreview2D>();
+            var placement = placementObject.AddComponent<BuildingPlacementController2D>();
+            BuildingDefinition[] definitions = SettlementBuildings.CreateDefinitions();
+            placement.Configure(camera, player.GetComponent<PlayerActionCoordinator2D>(), buildGrid, placementService, preview, definitions);
+            var binding = placementObject.AddComponent<SettlementBuildingSessionBinding2D>();
+            binding.Configure(placementService, definitions);
+            BuildingDefinition cottage = Find(definitions, "building_wooden_cottage");
+            binding.ConfigureInitialHousing(cottage, new[] { new Vector2Int(26, 29), new Vector2Int(38, 29), new Vector2Int(16, 29), new Vector2Int(26, 39) });
+            binding.ConfigureInitialFarmPlot(Find(definitions, "building_farm_plot"), new Vector2Int(37, 21));
+            binding.ConfigureInitialStorehouse(Find(definitions, "building_storehouse"), new Vector2Int(46, 26));
+
+            var village = new GameObject("Village");
+            var board = village.AddComponent<VillageWorkBoard2D>();
+            board.Configure(inventory);
+            var housing = village.AddComponent<VillageHousingManager2D>();
+            housing.Configure(0, placementService);
+            var workforce = village.AddComponent<VillageWorkforceManager2D>();
+            VillagerDefinition resident = VillagerProfiles(out VillageLaborProfile[] professions);
+            workforce.Configure(new VillagerBrain2D[0], professions);
+            var residents = new GameObject("Residents");
+            residents.transform.SetParent(village.transform, false);
+            var population = village.AddComponent<VillagePopulationManager2D>();
+            GameObject villagerPrefab = Resources.Load<GameObject>("Scenes/SettlementSandbox/Villager");
+            population.Configure(workforce, housing, new[] { new VillageResidentProfile(villagerPrefab, resident) },
+                residents.transform, new Vector2(36f, 33f), 1.5f, board, clock, navigation, inventory,
+                Item("ration_dried_meat"), 3);
+
+            var forest = new GameObject("Forest");
+            var trees = forest.AddComponent<NaturalTreeSpawner2D>();
+            trees.Configure(terrain, dayCycle, Resources.Load<GameObject>("Scenes/SettlementSandbox/SmallTree"), forest.transform,
+                board, navigation, zones, initialTreeCount: 60);
+            SerializedFields.Set(trees, "initialClearingRadius", 16f);
+            CreateStoneDeposits(board, navigation, stone);
+
+            var commander = new GameObject("Commander");
+            commander.AddComponent<CommanderController2D>();
+
+            var overlay = new GameObject("Settlement Overlay").AddComponent<SettlementSandboxOverlay>();
+            overlay.Configure(placement, player.GetComponent<PlayerInteractor2D>(), inventory, null, dayCycle, clock, workforce,
+                wood, stone, Item("seed_carrot"), Item("produce_carrot"));
+
+            var events = new GameObject("EventSystem");
+            events.AddComponent<EventSystem>();
+            events.AddComponent<InputSystemUIInputModule>();
+        }
+
+        private static ItemDefinition Item(string itemId) => Resources.Load<ItemDefinition>("Items/" + itemId);
+
+        private static BuildingDefinition Find(BuildingDefinition[] definitions, string buildingId)
+            => definitions.FirstOrDefault(definition => definition != null && definition.BuildingId == buildingId);
+
+        /// <summary>The three orc camps the expedition table sends raids to, each opened by the one before.</summary>
+        private static OrcCampDefinition[] OrcCamps()
+        {
+            var outpost = Camp(OrcCampTier.RiverOutpost, "orc_river_outpost", "River Outpost", "THREAT I", 1, 241107, string.Empty, 1);
+            var ashen = Camp(OrcCampTier.AshenCamp, "orc_ashen_camp", "Ashen Camp", "THREAT II", 2, 241108, outpost.CampId, 2);
+            var warlord = Camp(OrcCampTier.WarlordHold, "orc_warlord_hold", "Warlord Hold", "THREAT III", 3, 241109, ashen.CampId, 2);
+            return new[] { outpost, ashen, warlord };
+        }
+
+        private static OrcCampDefinition Camp(OrcCampTier tier, string id, string name, string threat, int copies, int seed,
+            string prerequisite, int days)
+        {
+            var camp = ScriptableObject.CreateInstance<OrcCampDefinition>();
+            camp.name = name;
+            camp.Configure(tier, id, name, threat, copies, seed);
+            camp.ConfigureCampaign(prerequisite, null, null, 0.5f, days);
+            return camp;
+        }
+
+        /// <summary>
+        /// The resident every founder starts as, and the trades the workforce hands out: each a
+        /// villager definition with the work its role allows.
+        /// </summary>
+        private static VillagerDefinition VillagerProfiles(out VillageLaborProfile[] professions)
+        {
+            var template = Resources.Load<GameObject>("Scenes/SettlementSandbox/Villager").GetComponent<VillagerSpriteAnimator2D>();
+            professions = new[]
+            {
+                Profession(VillageLaborRole.Farmer, template, "Farmer", VillageWorkType.TillSoil, VillageWorkType.Plant, VillageWorkType.Water, VillageWorkType.Harvest),
+                Profession(VillageLaborRole.Lumberjack, template, "Lumberjack", VillageWorkType.ChopWood, VillageWorkType.PlantTree, VillageWorkType.VegetationClearing),
+                Profession(VillageLaborRole.Miner, template, "Miner", VillageWorkType.MineStone),
+                Profession(VillageLaborRole.Hauler, template, "Hauler", VillageWorkType.Haul),
+                Profession(VillageLaborRole.Cook, template, "Cook", VillageWorkType.Cook),
+                Profession(VillageLaborRole.Warrior, template, "Militia", VillageWorkType.Guard)
+            };
+            return Definition("villager_resident", "Villager", VillageWorkType.CollectSeeds);
+        }
+
+        private static VillageLaborProfile Profession(VillageLaborRole role, VillagerSpriteAnimator2D template, string name, params VillageWorkType[] work)
+            => new VillageLaborProfile(role, Definition("villager_" + name.ToLowerInvariant(), name, work), template);
+
+        private static VillagerDefinition Definition(string id, string name, params VillageWorkType[] work)
+        {
+            var role = ScriptableObject.CreateInstance<VillagerRoleDefinition>();
+            role.name = name;
+            role.Configure("role_" + id, name, work, 1f);
+            var definition = ScriptableObject.CreateInstance<VillagerDefinition>();
+            definition.name = name;
+            definition.Configure(id, name, role, 2.6f, 0.55f);
+            return definition;
+        }
+
+        /// <summary>The surface stone south of the forest, east and west of the village.</summary>
+        private static void CreateStoneDeposits(VillageWorkBoard2D board, DynamicNavigationGrid2D navigation, ItemDefinition stone)
+        {
+            var definition = ScriptableObject.CreateInstance<MiningDepositDefinition>();
+            definition.name = "Surface Stone";
+            definition.Configure("stone", "Surface Stone", SettlementSandboxPrefabs.Blank(1f, 0.8f, "Surface stone"), stone, 60f, 1, 2, 55,
+                new Vector2(0.7f, 0.5f), new Vector2(0f, 0.25f));
+            var parent = new GameObject("Stone Deposits");
+            Vector2[] places = { new(56f, 44f), new(58f, 46f), new(60f, 43f), new(14f, 46f), new(12f, 44f), new(63f, 48f) };
+            foreach (Vector2 place in places)
+            {
+                var root = new GameObject("Stone Deposit");
+                root.transform.SetParent(parent.transform, false);
+                root.transform.position = place;
+                var renderer = root.AddComponent<SpriteRenderer>();
+                renderer.sprite = definition.StandingSprite;
+                var collider = root.AddComponent<BoxCollider2D>();
+                var obstacle = root.AddComponent<NavigationObstacle2D>();
+                obstacle.Configure(navigation, definition.ColliderSize);
+                var deposit = root.AddComponent<MiningDeposit2D>();
+                deposit.Configure(definition, renderer, collider, obstacle);
+                root.AddComponent<MineWorkProvider2D>().Configure(deposit, board, navigation);
+            }
+        }
+
+        private static Camera CreateCamera()
+        {
+            var cameraObject = new GameObject("Main Camera");
+            cameraObject.tag = "MainCamera";
+            cameraObject.transform.position = new Vector3(PlayerStart.x, PlayerStart.y, -10f);
+            var camera = cameraObject.AddComponent<Camera>();
+            camera.orthographic = true;
+            camera.orthographicSize = 8.4375f;
+            camera.nearClipPlane = 0.1f;
+            camera.farClipPlane = 100f;
+            cameraObject.AddComponent<AudioListener>();
+            cameraObject.AddComponent<PixelPerfectPresentationCamera>();
+            cameraObject.AddComponent<TopDownCameraFollow>();
+            return camera;
+        }
+
+        /// <summary>The lord the player walks: motor, animator, roll, work actions, stamina and the village stock.</summary>
+        private static GameObject CreatePlayer(FarmDayCycle2D dayCycle)
+        {
+            var player = new GameObject("Player");
+            player.tag = "Player";
+            player.transform.position = PlayerStart;
+            var body = player.AddComponent<Rigidbody2D>();
+            body.gravityScale = 0f;
+            body.freezeRotation = true;
+            var collider = player.AddComponent<CapsuleCollider2D>();
+            collider.size = new Vector2(0.45f, 0.3f);
+            collider.offset = new Vector2(0f, 0.15f);
+            var renderer = player.AddComponent<SpriteRenderer>();
+            var motor = player.AddComponent<UnitMotor2D>();
+            motor.Configure(body, 4.25f);
+            var animator = player.AddComponent<EightDirectionSpriteAnimator2D>();
+            animator.Configure(renderer, PlayerAnimations());
+            renderer.sprite = SettlementSandboxPrefabs.Blank(0.8f, 1.3f, "Lord");
+            var coordinator = player.AddComponent<PlayerActionCoordinator2D>();
+            var stamina = player.AddComponent<PlayerStamina2D>();
+            stamina.Configure(100, 100);
+            stamina.BindDayCycle(dayCycle);
+            player.AddComponent<PlayerRollController2D>().Configure(animator, motor, body, coordinator);
+            player.AddComponent<PlayerWorkActionController2D>().Configure(animator, stamina, motor, coordinator);
+            player.AddComponent<ItemInventory2D>();
+            player.AddComponent<SettlementPlayerInput2D>().Configure(motor, animator, coordinator);
+            player.AddComponent<PlayerInteractor2D>().Configure(player.transform, 1.15f, ~0, "<Keyboard>/e", "<Gamepad>/buttonSouth");
+            return player;
+        }
+
+        /// <summary>The lord's clips: six frames a direction, eight for the roll, impact on the fourth work frame.</summary>
+        private static PlayerAnimationSet2D PlayerAnimations()
+        {
+            Sprite frame = SettlementSandboxPrefabs.Blank(0.8f, 1.3f, "Lord");
+            PlayerDirectionalAnimation2D Clip(int frames, float fps, int impact, bool loop)
+            {
+                var clip = new PlayerDirectionalAnimation2D();
+                Sprite[] sprites = SettlementSandboxPrefabs.Frames(frame, frames);
+                clip.Configure(sprites, sprites, sprites, fps, impact, loop);
+                return clip;
+            }
+            var set = ScriptableObject.CreateInstance<PlayerAnimationSet2D>();
+            set.name = "Lord";
+            set.Configure(Clip(6, 8f, 0, true), Clip(6, 10f, 0, true), Clip(8, 20f, 0, false), Clip(6, 12f, 3, false),
+                Clip(6, 12f, 3, false), Clip(6, 12f, 3, false), Clip(6, 12f, 3, false));
+            return set;
+        }
+    }
+}
