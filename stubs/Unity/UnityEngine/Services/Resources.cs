@@ -22,7 +22,7 @@ namespace UnityEngine
             string folder = Path.GetDirectoryName(Path.Combine(Root, path)), name = Path.GetFileName(path);
             if (!Directory.Exists(folder)) return null;
             string file = Directory.GetFiles(folder).OrderBy(f => f, StringComparer.Ordinal)
-                .FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == name && Fits(f, type));
+                .FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == name && Fits(f, type) && ScriptFits(f, type));
             return file == null ? null : LoadFile(file, type);
         }
 
@@ -36,7 +36,17 @@ namespace UnityEngine
                 return single == null ? new T[0] : new[] { single };
             }
             return Directory.GetFiles(folder, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal)
-                .Where(f => Fits(f, typeof(T))).Select(f => (T)LoadFile(f, typeof(T))).Where(o => o != null).ToArray();
+                .Where(f => Fits(f, typeof(T)) && ScriptFits(f, typeof(T))).Select(f => (T)LoadFile(f, typeof(T))).Where(o => o != null).ToArray();
+        }
+
+        // A .json asset may name its class in "m_Script" (as Unity's asset files do); it then loads only as that class
+        // or a base of it, so LoadAll<T> of a folder skips the assets of other classes.
+        private static bool ScriptFits(string file, Type type)
+        {
+            if (!typeof(ScriptableObject).IsAssignableFrom(type) || Path.GetExtension(file).ToLowerInvariant() != ".json") return true;
+            string script = (string)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(file))["m_Script"];
+            return string.IsNullOrEmpty(script) || type.Name == script || AppDomain.CurrentDomain.GetAssemblies()
+                .SelectMany(a => a.GetTypes()).Any(t => t.Name == script && type.IsAssignableFrom(t));
         }
 
         // The loaded assets of the type, then the live objects of the type, active or not.
@@ -82,10 +92,21 @@ namespace UnityEngine
                     JsonUtility.FromAssetJson(File.ReadAllText(file), so);
                 });
             }
+            else if (type == typeof(Texture2D) && PngSize(file) is (int width, int height)) asset = new Texture2D(width, height);
             else asset = (Object)Activator.CreateInstance(type, nonPublic: true);
             asset.name = Path.GetFileNameWithoutExtension(file);
             loaded[(file, type)] = asset;
             return asset;
+        }
+
+        // A blank texture keeps the size of a PNG file, as Unity imports it; its pixels stay clear.
+        private static (int, int)? PngSize(string file)
+        {
+            byte[] head = new byte[24];
+            using (FileStream stream = File.OpenRead(file)) if (stream.Read(head, 0, 24) < 24) return null;
+            if (head[1] != (byte)'P' || head[2] != (byte)'N' || head[3] != (byte)'G') return null;
+            int Read(int at) => head[at] << 24 | head[at + 1] << 16 | head[at + 2] << 8 | head[at + 3];
+            return (Read(16), Read(20));
         }
 
         // A .prefab file holds the full name of the game's static method that builds the prefab and returns its root.
