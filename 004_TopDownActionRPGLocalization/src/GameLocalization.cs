@@ -258,6 +258,38 @@ namespace TopDownActionRPG.Localization
             Entries["item.equipment_armor_leather"] = new Entry("皮甲", "Leather Armor", "가죽 갑옷");
             Entries["item.goods_basic_clothing"] = new Entry("基础衣物", "Basic Clothing", "기본 옷");
             Entries["item.goods_wool_clothing"] = new Entry("羊毛衣物", "Wool Clothing", "양모 옷");
+            // Food texts shown for items in the warehouse and production panels.
+            Entries["food.raw"] = new Entry("生食材：不经加工即可食用。", "Raw food, eaten as it is.", "날것 그대로 먹는 식재료입니다.");
+            Entries["food.cooked"] = new Entry("熟食：烹制后食用，保存期短。", "Cooked food; keeps only briefly.", "조리한 음식으로 오래 보관할 수 없습니다.");
+            Entries["food.preserved"] = new Entry("耐储食物：加工后可长期保存。", "Preserved food that keeps for a long time.", "오래 보관할 수 있게 가공한 음식입니다.");
+            Entries["food.shelf"] = new Entry("保质期 {0} 天", "Keeps {0} days", "보관 기한 {0}일");
+            Entries["food.freshness"] = new Entry("最早一批还剩 {0} 天", "Oldest lot: {0} days left", "가장 오래된 묶음: {0}일 남음");
+            Entries["food.grace"] = new Entry("开局宽限期内食物不会变质。", "Food does not spoil during the opening grace period.", "시작 유예 기간에는 식량이 상하지 않습니다.");
+            Entries["food.recipe_stats"] = new Entry("劳动 {0} 分钟 · 保质期 {1} 天", "Labor {0} min · Keeps {1} days", "노동 {0}분 · 보관 기한 {1}일");
+            Entries["food.stock"] = new Entry("库存 {0}", "In stock: {0}", "재고 {0}");
+            Entries["food.reserve"] = new Entry("耐储存粮 {0} · 两日内到期 {1}", "Lasting reserve {0} · Expiring within 2 days {1}", "오래가는 비축 {0} · 이틀 안에 상함 {1}");
+            Entries["food.spoiled"] = new Entry("今日变质 {0}", "Spoiled today: {0}", "오늘 상한 식량 {0}");
+            // Warehouse panel texts.
+            Entries["warehouse.title"] = new Entry("仓库", "Warehouse", "창고");
+            Entries["warehouse.hud_button"] = new Entry("仓库", "Warehouse", "창고");
+            Entries["warehouse.category.all"] = new Entry("全部", "All", "전체");
+            Entries["warehouse.category.food"] = new Entry("食物", "Food", "식량");
+            Entries["warehouse.category.seeds"] = new Entry("种子", "Seeds", "씨앗");
+            Entries["warehouse.category.materials"] = new Entry("材料", "Materials", "재료");
+            Entries["warehouse.category.equipment"] = new Entry("装备", "Equipment", "장비");
+            Entries["warehouse.capacity"] = new Entry("存量 {0}/{1}", "Stored {0}/{1}", "보관 {0}/{1}");
+            Entries["warehouse.row_equipment"] = new Entry("{0} · 已配发 {1}", "{0} · issued {1}", "{0} · 지급 {1}");
+            Entries["warehouse.select_item"] = new Entry("选择物品", "Select an item", "물품 선택");
+            Entries["warehouse.select_item_hint"] = new Entry("点击左侧物品查看库存和说明。", "Click an item on the left to see its stock and details.", "왼쪽 물품을 누르면 재고와 설명을 볼 수 있습니다.");
+            Entries["warehouse.item_details"] = new Entry("库存 {0} · 已配发 {1}\n存放上限 {2}\n类别：{3}", "In stock {0} · Issued {1}\nStorage limit {2}\nCategory: {3}", "재고 {0} · 지급 {1}\n보관 한도 {2}\n분류: {3}");
+            Entries["warehouse.issue_standard"] = new Entry("配发标准", "Issue standard", "지급 기준");
+            Entries["warehouse.standard.minimum"] = new Entry("最低", "Minimum", "최소");
+            Entries["warehouse.standard.standard"] = new Entry("标准", "Standard", "표준");
+            Entries["warehouse.standard.full"] = new Entry("齐全", "Full", "완비");
+            Entries["warehouse.auto_issue"] = new Entry("民兵按配发标准自动领取装备。", "Militia collect equipment automatically to the issue standard.", "민병은 지급 기준에 따라 장비를 자동으로 받습니다.");
+            Entries["warehouse.issued"] = new Entry("已配发 {0} 件", "Issued {0} items", "{0}개 지급");
+            Entries["warehouse.nothing_to_issue"] = new Entry("没有可配发的装备", "Nothing to issue", "지급할 장비 없음");
+            Entries["warehouse.standard_applied"] = new Entry("配发标准：{0} · 调整 {1} 人", "Issue standard: {0} · {1} adjusted", "지급 기준: {0} · {1}명 조정");
             Entries["pasture.sign_desc"] = new Entry("在封闭草地内选择养羊、鸡或牛。", "Choose sheep, chickens or cattle in a fenced grass enclosure.", "울타리 안에서 양, 닭 또는 소를 선택합니다.");
             // This is the sheep counterpart of cow.details, with the same placeholders {0} to {6}.
             // Here breeding counts to 6 days and each animal eats 1 grass cell a day.
