@@ -60,7 +60,7 @@ namespace TopDownActionRPG.Scenes
         public static GameObject CharcoalKiln() => Workshop("Charcoal Kiln", "facility_charcoal_kiln", new Vector2Int(2, 2), false);
         public static GameObject SeedNursery() => Workshop("Seed Nursery", "facility_seed_nursery", new Vector2Int(2, 2), false);
         public static GameObject CompostYard() => Workshop("Compost Yard", "facility_compost_yard", new Vector2Int(2, 2), false);
-        public static GameObject DiningHall() => Workshop("Dining Hall", "facility_dining_hall", new Vector2Int(4, 3));
+        public static GameObject DiningHall() => Workshop("Dining Hall", "facility_kitchen", new Vector2Int(4, 3));
 
         public static GameObject FarmPlot()
         {
