@@ -34,6 +34,32 @@ namespace TopDownActionRPG.Localization
             Entries["menu.confirm_load"] = new Entry("再次点击加载。上次保存后的进度将会丢失。",
                 "Select Load again to discard unsaved progress and load this game.",
                 "다시 불러오기를 누르면 저장하지 않은 진행 상황을 버리고 선택한 게임을 불러옵니다.");
+            Entries["save.new_game"] = new Entry("新游戏", "New Game", "새 게임");
+            Entries["save.new_failed"] = new Entry("无法替换自动存档，新游戏未能开始。",
+                "The autosave could not be replaced, so no new game was started.",
+                "자동 저장을 교체하지 못해 새 게임을 시작하지 않았습니다.");
+            Entries["save.load"] = new Entry("载入", "Load", "불러오기");
+            Entries["save.autosave"] = new Entry("自动存档", "Autosave", "자동 저장");
+            // {0} is the manual slot number, 1 to 3.
+            Entries["save.manual_slot"] = new Entry("存档位 {0}", "Slot {0}", "슬롯 {0}");
+            Entries["save.empty_slot"] = new Entry("空存档位", "Empty slot", "빈 슬롯");
+            Entries["save.invalid"] = new Entry("存档已损坏，无法载入", "Damaged save, cannot be loaded", "손상된 저장이라 불러올 수 없습니다");
+            Entries["start_menu.load_game"] = new Entry("载入游戏", "Load Game", "게임 불러오기");
+            Entries["start_menu.load_game_hint"] = new Entry("选择一个存档，然后点击载入。",
+                "Choose a save, then select Load.", "저장을 고른 뒤 불러오기를 누르세요.");
+            Entries["start_menu.credits"] = new Entry("制作人员", "Credits", "만든 사람들");
+            Entries["start_menu.credits_body"] = new Entry("设计、程序与美术：开发团队\n使用 Unity 与 TextMeshPro 制作\n\n感谢游玩！",
+                "Design, programming and art: the development team\nMade with Unity and TextMeshPro\n\nThank you for playing!",
+                "기획, 프로그래밍, 아트: 개발팀\nUnity와 TextMeshPro로 제작\n\n플레이해 주셔서 감사합니다!");
+            Entries["start_menu.quit"] = new Entry("退出游戏", "Quit", "게임 종료");
+            Entries["start_menu.back"] = new Entry("返回", "Back", "뒤로");
+            // The key names are plain text in every language.
+            Entries["start_menu.controls_hint"] = new Entry("方向键 选择 · Enter 确认 · Esc 返回",
+                "Arrow keys select · Enter confirms · Esc goes back", "방향키 선택 · Enter 확인 · Esc 뒤로");
+            Entries["language.name"] = new Entry("语言", "Language", "언어");
+            Entries["language.chinese"] = new Entry("中文", "Chinese", "중국어");
+            Entries["language.english"] = new Entry("英语", "English", "영어");
+            Entries["language.korean"] = new Entry("韩语", "Korean", "한국어");
             Entries["trade.reserve_help_title"] = new Entry("保留库存", "Stock to keep", "남겨 둘 재고");
             Entries["trade.reserve_help"] = new Entry("这是村庄要留下的最低数量。卖出后库存低于这个数，交易就无法成交。播种还会优先预留已规划农田所需的种子。",
                 "The village keeps at least this many. A sale that would leave fewer is blocked. Seeds needed for planned fields are also set aside.",

@@ -110,6 +110,10 @@ namespace TopDownActionRPG.GameSave
                 LoadPreferencesAndApply();
         }
 
+        /// <summary>
+        /// The stored settings, the language among them, take effect when the player starts.
+        /// </summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         public static void LoadPreferencesAndApply()
         {
             // Stores written before version 2 ignore their saved fullscreen flag and start
