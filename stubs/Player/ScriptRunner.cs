@@ -72,6 +72,7 @@ namespace Player
                     HostUi.PointerMoved(point);
                     HostUi.PointerClicked(point);
                     break;
+                case "scroll": Mouse.current.Scroll(new Vector2(0f, Number(argument))); break;
                 case "screen":
                     foreach (string text in HostUi.ScreenLines()) output.WriteLine(text);
                     break;

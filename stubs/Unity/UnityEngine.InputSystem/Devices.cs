@@ -168,10 +168,16 @@ namespace UnityEngine.InputSystem
         public ButtonControl rightButton { get; } = new ButtonControl();
         public ButtonControl middleButton { get; } = new ButtonControl();
         public InputControl<Vector2> scroll { get; } = new InputControl<Vector2>();
+        private Vector2 m_Scrolled;
+
+        // The wheel turned since the last frame: it reads as scroll for one frame.
+        internal void Scroll(Vector2 delta) => m_Scrolled = new Vector2(m_Scrolled.x + delta.x, m_Scrolled.y + delta.y);
 
         internal override void Apply()
         {
             base.Apply();
+            scroll.m_Value = m_Scrolled;
+            m_Scrolled = new Vector2(0f, 0f);
             leftButton.Apply();
             rightButton.Apply();
             middleButton.Apply();
