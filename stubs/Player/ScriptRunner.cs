@@ -89,8 +89,17 @@ namespace Player
 
         private static float Number(string text) => float.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
 
+        // A keyboard key by its control name, or a mouse button (leftButton, rightButton, middleButton).
         private static ButtonControl Key(string name)
-            => Keyboard.current.Key(name) ?? throw new InvalidOperationException($"unknown key '{name}'");
+            => Keyboard.current.Key(name) ?? MouseButton(name) ?? throw new InvalidOperationException($"unknown key '{name}'");
+
+        private static ButtonControl MouseButton(string name) => name.ToLowerInvariant() switch
+        {
+            "leftbutton" => Mouse.current.leftButton,
+            "rightbutton" => Mouse.current.rightButton,
+            "middlebutton" => Mouse.current.middleButton,
+            _ => null
+        };
 
         private static Vector2 Move(string argument)
         {

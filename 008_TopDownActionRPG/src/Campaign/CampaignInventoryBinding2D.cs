@@ -38,6 +38,9 @@ namespace TopDownActionRPG.Campaign
             // runs more than once.
             SceneManager.sceneLoaded -= HandleSceneLoaded;
             SceneManager.sceneLoaded += HandleSceneLoaded;
+            // The active scene loaded before this handler was attached, so it is checked directly
+            // once.
+            HandleSceneLoaded(SceneManager.GetActiveScene(), LoadSceneMode.Single);
         }
 
         static void HandleSceneLoaded(Scene _, LoadSceneMode __)

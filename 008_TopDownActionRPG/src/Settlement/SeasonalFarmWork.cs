@@ -112,6 +112,9 @@ namespace TopDownActionRPG.Settlement
             // once.
             UnityEngine.SceneManagement.SceneManager.sceneLoaded -= EnsureDailySettlement;
             UnityEngine.SceneManagement.SceneManager.sceneLoaded += EnsureDailySettlement;
+            // The active scene loaded before this handler was attached, so it is checked directly
+            // once.
+            EnsureDailySettlement(UnityEngine.SceneManagement.SceneManager.GetActiveScene(), UnityEngine.SceneManagement.LoadSceneMode.Single);
         }
 
         private static void EnsureDailySettlement(UnityEngine.SceneManagement.Scene _, UnityEngine.SceneManagement.LoadSceneMode __)
