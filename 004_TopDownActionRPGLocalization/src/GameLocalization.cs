@@ -228,6 +228,7 @@ namespace TopDownActionRPG.Localization
             Entries["item.resource_hay"] = new Entry("干草", "Hay", "건초");
             Entries["item.resource_wood_plank"] = new Entry("木板", "Planks", "판자");
             Entries["item.material_iron_ingot"] = new Entry("铁锭", "Iron Ingot", "철괴");
+            Entries["item.material_charcoal"] = new Entry("木炭", "Charcoal", "숯");
             Entries["item.food_mutton"] = new Entry("羊肉", "Mutton", "양고기");
             Entries["item.ration_dried_vegetables"] = new Entry("干菜", "Dried Vegetables", "말린 채소");
             Entries["item.carrot"] = new Entry("胡萝卜", "Carrot", "당근");

@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using TopDownActionRPG.GameSave;
 using TopDownActionRPG.Farming;
 using TopDownActionRPG.Food;
 using TopDownActionRPG.Items;
@@ -10,14 +12,19 @@ using Xunit;
 
 namespace TopDownActionRPG.Tests
 {
-    // The data assets the village loads by path, read through the game's own loaders and lookups.
-    public class VillageDataTests
+    // The data assets the village loads by path, read through the game's own loaders and lookups in a fresh play
+    // session (the game caches its catalogs until the next session starts).
+    public class VillageDataTests : IDisposable
     {
+        private readonly GameSession session = new GameSession();
+
+        public void Dispose() => session.Dispose();
+
         // Every item id the code and part 004 name.
         private static readonly string[] ItemIds =
         {
             "resource_wood", "resource_stone", "resource_iron_ore", "resource_wool", "resource_leather", "resource_hay",
-            "resource_flax", "resource_wood_plank", "material_iron_ingot", "material_cloth", "food_berries", "food_wild_game",
+            "resource_flax", "resource_wood_plank", "material_iron_ingot", "material_charcoal", "material_cloth", "food_berries", "food_wild_game",
             "food_smoked_game", "food_mutton", "food_chicken", "food_beef", "food_pork", "food_milk", "food_eggs", "food_cheese",
             "ration_dried_meat", "ration_dried_vegetables", "produce_carrot", "produce_cabbage", "produce_pumpkin", "produce_radish",
             "seed_carrot", "seed_cabbage", "seed_pumpkin", "seed_radish", "seed_flax", "meal_vegetable_stew", "meal_pumpkin_soup",
@@ -95,6 +102,20 @@ namespace TopDownActionRPG.Tests
             ResearchDefinition farming = definitions.Single(d => d.ResearchId == ResearchProgression.Farming);
             Assert.Equal(1, farming.MinimumLaborLevel);
             Assert.Equal(new[] { ResearchBooks.Newspaper }, farming.Costs.Select(c => c.item.ItemId));
+        }
+
+        [Fact]
+        public void ANewVillageStartsWithItsFoundingStockAndNoMissingAsset()
+        {
+            Assert.True(CampaignSaveController.StartNewGame("SettlementSandbox"));
+            session.Run("frames 120");
+            // The founding camp lays its starting goods out as ground piles of the registered items.
+            var piles = UnityEngine.Object.FindObjectsByType<GroundItemPile2D>().ToDictionary(p => p.Item.ItemId, p => p.Quantity);
+            Assert.Equal(48, piles["resource_wood"]);
+            Assert.Equal(24, piles["resource_stone"]);
+            Assert.Equal(63, piles["ration_dried_meat"]);
+            Assert.Equal(12, piles["seed_carrot"]);
+            Assert.Equal(0, session.Exceptions);
         }
 
         private static VillagerDefinition FindProfession(VillageLaborRole role) => role switch
