@@ -24,7 +24,7 @@ namespace TopDownActionRPG.Tests
         private static readonly string[] ItemIds =
         {
             "resource_wood", "resource_stone", "resource_iron_ore", "resource_wool", "resource_leather", "resource_hay",
-            "resource_flax", "resource_wood_plank", "material_iron_ingot", "material_charcoal", "material_cloth", "food_berries", "food_wild_game",
+            "resource_flax", "resource_wood_plank", "material_iron_ingot", "material_charcoal", "material_cloth", "food_wild_game",
             "food_smoked_game", "food_mutton", "food_chicken", "food_beef", "food_pork", "food_milk", "food_eggs", "food_cheese",
             "ration_dried_meat", "ration_dried_vegetables", "produce_carrot", "produce_cabbage", "produce_pumpkin", "produce_radish",
             "seed_carrot", "seed_cabbage", "seed_pumpkin", "seed_radish", "seed_flax", "meal_vegetable_stew", "meal_pumpkin_soup",
@@ -48,9 +48,9 @@ namespace TopDownActionRPG.Tests
                     Assert.True(item != null && item.ItemId == id, id);
                     Assert.True(item.DisplayName.Any(c => c >= '\u3400' && c <= '\u9FFF'), id + " shows " + item.DisplayName);
                 }
-                // The catalogs, the forage source and the item folder hand out the same definition, so the
-                // inventory keeps one stack of it.
-                ItemDefinition berries = ArtResources.Load<ItemDefinition>("Items/food_berries");
+                // The catalogs and the forage source hand out the one berries definition, so the inventory keeps
+                // one stack of it.
+                ItemDefinition berries = ArtResources.Load<ItemDefinition>("Settlement/Forage/BerriesItem");
                 Assert.Same(berries, ForageContent.Item);
                 Assert.Same(berries, ProductionCatalog.Load().FindItem("food_berries"));
                 Assert.Same(CropCatalog.Load().Find("crop_carrot").SeedItem, ArtResources.Load<ItemDefinition>("Items/seed_carrot"));

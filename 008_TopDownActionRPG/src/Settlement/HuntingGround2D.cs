@@ -12,7 +12,7 @@ namespace TopDownActionRPG.Settlement
         public const string ItemId = "food_berries";
         public const string SourceId = "forage_berries";
         static Sprite[] sprites;
-        public static ItemDefinition Item => ArtResources.Load<ItemDefinition>("Items/" + ItemId);
+        public static ItemDefinition Item => ArtResources.Load<ItemDefinition>("Settlement/Forage/BerriesItem");
         /// <summary>
         /// The sprites are reloaded while the cache is empty. Returns "Dormant" when depleted,
         /// otherwise "Mature", or null if neither is found.
