@@ -111,7 +111,9 @@ namespace TopDownActionRPG.Scenes
         {
             BuildingDefinition definition = ScriptableObject.CreateInstance<BuildingDefinition>();
             definition.name = prefab;
-            definition.Configure(id, displayName, null, Vector2.zero, Resources.Load<GameObject>("Buildings/" + prefab),
+            GameObject building = Resources.Load<GameObject>("Buildings/" + prefab);
+            SpriteRenderer look = building.GetComponentInChildren<SpriteRenderer>(true);
+            definition.Configure(id, displayName, look.sprite, look.transform.localPosition, building,
                 new Vector2Int(width, height), costs, blocksMovement, housing, zone, description, function, labor);
             if (research != null) SerializedFields.Set(definition, "requiredResearchId", research);
             if (improvement != null) SerializedFields.Set(definition, "improvement", improvement);
