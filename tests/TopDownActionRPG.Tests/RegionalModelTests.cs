@@ -40,7 +40,8 @@ namespace TopDownActionRPG.Tests
         public void ThePaintedMapHasFortyEightPixelsATileAndWinterWhitensIt()
         {
             RegionalAtlas atlas = RegionalCampaign.LoadAtlas(Seed);
-            byte[] summer = RegionalCampaign.PaintAsync(Seed, 0).Result, winter = RegionalCampaign.PaintAsync(Seed, 3).Result;
+            var summerPaint = RegionalCampaign.PaintAsync(Seed, 0);
+            byte[] winter = RegionalCampaign.PaintAsync(Seed, 3).Result, summer = summerPaint.Result;
 
             Assert.Equal(atlas.cols * 48 * atlas.rows * 48 * 4, summer.Length);
             Assert.True(winter.Sum(b => (long)b) > summer.Sum(b => (long)b) * 1.1);
