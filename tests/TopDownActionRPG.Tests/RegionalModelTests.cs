@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using TopDownActionRPG.Campaign;
 using TopDownActionRPG.GameSave;
 using TopDownActionRPG.Localization;
+using TopDownActionRPG.Settlement;
 using TopDownActionRPG.WorldMap;
 using UnityEngine;
 using Xunit;
@@ -122,6 +124,156 @@ namespace TopDownActionRPG.Tests
             Assert.StartsWith("Regional simulation: ReferenceError", Assert.Throws<InvalidOperationException>(() => js.Run("RegionHost.save()", true)).Message);
             Assert.Equal("Regional simulation JSRT error 10001", Assert.Throws<InvalidOperationException>(() => js.Pixels(0)).Message);
             Assert.Equal("2", js.Run("1 + 1", true));
+        }
+
+        [Fact]
+        public void MOpensTheWorldMapOnTheRegionalAtlasWithItsSeatsAndGateways()
+        {
+            StartVillage();
+            string[] screen = Lines(session.Run("key m", "frames 40", "screen"));
+
+            Assert.True(WorldMapController2D.IsOpen);
+            Assert.NotNull(Map.Data.atlas);
+            foreach (string seat in new[] { "harbor", "castle", "northcastle", "steppe-market", "sand-market" })
+                Assert.Contains(T("regional.district." + seat), screen);
+            foreach (string gateway in RegionalAtlas.Gateways)
+                Assert.Contains(screen, line => line.EndsWith(T("regional.place." + gateway)));
+            Assert.Contains(T("regional.legend"), screen);
+            Wait(() => Map.RegionalArtReady);
+            Assert.Equal(0, session.Exceptions);
+        }
+
+        [Fact]
+        public void ASeatsMarketAndTheWagonsMoveOnAsTheDaysPass()
+        {
+            StartVillage();
+            string[] first = Lines(session.Run("key m", "frames 40", "click " + T("regional.district.harbor"), "frames 2", "screen"));
+            Assert.Contains(T("regional.place.harbor"), first);
+            Assert.Equal(1, RegionDay(first));
+
+            SetClock(3, 12);
+            session.Run("key m", "frames 40", "key m", "frames 40", "click " + T("regional.district.harbor"));
+            string[] later = Lines(CaughtUp());
+            Vector2[] wagons = Wagons();
+            SetClock(3, 16);
+            session.Run("key m", "frames 40", "key m", "frames 40");
+            CaughtUp();
+
+            Assert.Equal(3, RegionDay(later));
+            Assert.NotEqual(GoodsRows(first), GoodsRows(later));
+            Assert.NotEmpty(wagons);
+            Assert.NotEqual(wagons, Wagons());
+            Assert.Equal(0, session.Exceptions);
+        }
+
+        [Fact]
+        public void AGatewayOrAFactionFocusedOnTheMapShowsItsHouse()
+        {
+            StartVillage();
+            string[] screen = Lines(session.Run("key m", "frames 40", "click ● " + T("regional.place.northcastle"), "frames 2", "screen"));
+            Assert.Contains("◆ " + T("regional.place.northcastle"), screen);
+            Assert.Equal(1, RegionDay(screen));
+
+            session.Run("key m", "frames 40");
+            Assert.True(Map.FocusFaction(FactionRelations.Town));
+            session.Run("frames 40");
+            Assert.StartsWith(FactionRelations.Name(FactionRelations.Town), Map.View.Info.text);
+            Assert.EndsWith(T("world.land_route"), Map.View.Info.text);
+            Assert.Equal(0, session.Exceptions);
+        }
+
+        [Fact]
+        public void TheRandomMapButtonRollsANewRegion()
+        {
+            StartVillage();
+            session.Run("key m", "frames 40");
+            WorldMapState map = CampaignSession.State.worldMap;
+            int seed = map.seed;
+            string atlas = JsonUtility.ToJson(Map.Data.atlas);
+
+            string[] screen = Lines(session.Run("click " + T("world.random"), "frames 2", "click " + T("regional.district.castle"), "frames 2", "screen"));
+
+            Assert.NotEqual(seed, map.seed);
+            Assert.Contains(GameLocalization.Format("world.seed", map.seed), screen);
+            Assert.NotEqual(atlas, JsonUtility.ToJson(Map.Data.atlas));
+            Assert.Equal(1, RegionDay(screen));
+            Assert.Equal(0, session.Exceptions);
+        }
+
+        [Fact]
+        public void ASavedGameKeepsTheRegionAsItWas()
+        {
+            StartVillage();
+            SetClock(4, 9);
+            session.Run("key m", "frames 40", "click " + T("regional.district.steppe-market"));
+            string[] saved = Lines(CaughtUp());
+            Assert.True(CampaignSaveController.SaveManualSlot(1, "test", true), CampaignSaveController.LastLoadMessage);
+
+            Assert.True(CampaignSaveController.TryLoadSlot(1, out string error), error);
+            string[] loaded = Lines(session.Run("frames 30", "key m", "frames 40", "click " + T("regional.district.steppe-market"), "frames 2", "screen"));
+
+            Assert.Equal(4, RegionDay(saved));
+            Assert.Equal(Account(saved), Account(loaded));
+            Assert.Equal(GoodsRows(saved), GoodsRows(loaded));
+            Assert.Equal(0, session.Exceptions);
+        }
+
+        private void StartVillage() => session.Run("frames 2", "click " + T("save.new_game"), "frames 30");
+
+        private static WorldMapController2D Map => UnityEngine.Object.FindAnyObjectByType<WorldMapController2D>();
+
+        private static string T(string key) => GameLocalization.Get(key);
+
+        // Waits until the region's worker has ticked up to the village clock and the open map has asked it
+        // again, and returns the screen.
+        private string CaughtUp()
+        {
+            SettlementClock2D clock = UnityEngine.Object.FindAnyObjectByType<SettlementClock2D>();
+            int now = (clock.CurrentDay - 1) * 1440 + (int)clock.MinuteOfDay;
+            WorldMapState map = CampaignSession.State.worldMap;
+            Wait(() => { RegionalCampaign.Capture(map); return map.regionalMinute == now; });
+            return session.Run("frames 50", "screen");
+        }
+
+        private static string[] Lines(string screen) => screen.Split('\n', StringSplitOptions.TrimEntries);
+
+        private static void SetClock(int day, int hour) => UnityEngine.Object.FindAnyObjectByType<SettlementClock2D>().RestoreTime(day, hour, 0);
+
+        // The market panel's account as the screen shows it, and its region day.
+        private static string Account(string[] screen)
+        {
+            string[] template = T("regional.account").Split('\n');
+            var first = new Regex("^" + Regex.Replace(Regex.Escape(template[0]), @"\\\{\d[^}]*}", ".+") + "$");
+            int at = Array.FindIndex(screen, line => first.IsMatch(line));
+            Assert.True(at >= 0, "No market account on the screen");
+            return string.Join("\n", screen, at, template.Length);
+        }
+
+        private static int RegionDay(string[] screen)
+        {
+            string[] template = T("regional.account").Split('\n');
+            string last = Account(screen).Split('\n')[^1];
+            var day = new Regex("^" + Regex.Replace(Regex.Replace(Regex.Escape(template[^1]), @"\\\{5}", "(?<day>\\d+)"), @"\\\{\d[^}]*}", ".+") + "$");
+            return int.Parse(day.Match(last).Groups["day"].Value);
+        }
+
+        // The market panel's rows of goods: from the column header to the end of the panel.
+        private static string GoodsRows(string[] screen)
+        {
+            string header = Regex.Replace(T("regional.goods"), "<[^>]+>", "");
+            int at = Array.IndexOf(screen, header);
+            Assert.True(at >= 0, "No market header on the screen");
+            return string.Join("\n", screen.Skip(at + 1).TakeWhile(line => line.Length > 0));
+        }
+
+        // Where the map's wagon pins stand.
+        private static Vector2[] Wagons() => UnityEngine.Object.FindObjectsByType<RectTransform>(FindObjectsSortMode.None)
+            .Where(r => r.name == "Regional wagon" && r.gameObject.activeInHierarchy).Select(r => r.anchorMin).OrderBy(p => p.x).ThenBy(p => p.y).ToArray();
+
+        private void Wait(Func<bool> done)
+        {
+            for (var clock = Stopwatch.StartNew(); !done() && clock.ElapsedMilliseconds < 10000; Thread.Sleep(5)) session.Run("frames 1");
+            Assert.True(done());
         }
 
         private static WorldMapState NewMap() => new WorldMapState { initialized = true, seed = Seed, generatorVersion = 2 };
