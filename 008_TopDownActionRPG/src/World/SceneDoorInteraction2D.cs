@@ -19,7 +19,7 @@ namespace TopDownActionRPG.World
     public sealed class SceneDoorInteraction2D : MonoBehaviour
     {
         [Header("Destination")]
-        [SerializeField] private string destinationScene = "CottageInterior";
+        [SerializeField] private string destinationScene = "SettlementCottageInterior";
         [SerializeField] private string destinationSpawnName = "InteriorEntrySpawn";
         [SerializeField] private Vector2 fallbackArrivalPosition;
         // A fixed point below the doorway, so the inner trigger does not immediately send

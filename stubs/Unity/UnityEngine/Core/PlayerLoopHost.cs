@@ -122,6 +122,7 @@ namespace UnityEngine
             pendingDestroys.Clear();
             SceneManager.Reset();
             Resources.Reset();
+            Triggers2D.Reset();
             Time.Reset();
             Application.Reset();
             UnityEngine.InputSystem.InputSystem.Reset();
