@@ -181,6 +181,119 @@ namespace TopDownActionRPG.Localization
             E("preparing", "战前准备 · 已避难 {0}/{1} · 已列阵 {2}/{3}", "Preparing · Sheltered {0}/{1} · Formed {2}/{3}", "전투 준비 · 대피 {0}/{1} · 정렬 {2}/{3}");
             E("preparing_help", "居民回屋、士兵列阵后就绪。可调整阵型，也可立即开战。", "Shelter and form up to get ready; adjust formation or begin now", "대피와 정렬 후 준비 완료 · 진형 조정 또는 즉시 시작");
             E("await_contact", "已列阵，等待敌军接近。", "Formed up; turn combat begins when enemies approach", "정렬 완료 · 적 접근 시 턴 전투 시작");
+            RegisterExpeditions();
+        }
+
+        /// <summary>
+        /// The orc-camp expeditions: the command table, the battle's squads, tutorial, retreat and
+        /// result panels. Camp names and threat labels are the source texts the camp assets hold.
+        /// </summary>
+        private static void RegisterExpeditions()
+        {
+            void X(string key, string zh, string en, string ko) { Entries["expedition." + key] = new Entry(zh, en, ko); }
+            X("camp.river_outpost", "河畔前哨", "River Outpost", "강변 전초기지");
+            X("camp.ashen_camp", "灰烬营地", "Ashen Camp", "잿빛 야영지");
+            X("camp.warlord_hold", "督军要塞", "Warlord Hold", "군벌 요새");
+            X("threat.1", "威胁 I", "THREAT I", "위협 I");
+            X("threat.2", "威胁 II", "THREAT II", "위협 II");
+            X("threat.3", "威胁 III", "THREAT III", "위협 III");
+            X("blocked_housing", "住房不足，先安顿好村民再出征。", "Housing shortage: house the villagers before marching out.", "주거가 부족합니다. 주민을 먼저 수용한 뒤 출정하세요.");
+            X("blocked_siege", "围攻将至，部队必须留守村庄。", "A siege is due; the troops must hold the village.", "포위가 임박해 부대가 마을을 지켜야 합니다.");
+            X("target_locked", "尚未探明此营地，先攻下前一处营地。", "This camp is not yet scouted; clear the previous camp first.", "아직 정찰되지 않은 야영지입니다. 이전 야영지를 먼저 토벌하세요.");
+            X("blocked_squad", "出征队伍中没有可出战的成员。", "No squad member is fit to deploy.", "출전 가능한 원정대원이 없습니다.");
+            // {0} is the battle scene's name.
+            X("blocked_scene", "战斗场景 {0} 无法载入。", "The battle scene {0} cannot be loaded.", "전투 장면 {0}을(를) 불러올 수 없습니다.");
+            X("blocked_active", "另一支出征队伍尚未归来。", "Another expedition has not returned yet.", "다른 원정대가 아직 돌아오지 않았습니다.");
+            X("blocked_rally", "部队正在集结出发。", "The squad is already gathering to depart.", "원정대가 이미 출발을 위해 집결 중입니다.");
+            X("title", "出征令", "Expedition Orders", "원정 명령");
+            X("border_road", "西境商道 · 兽人营地沿路分布", "The western road · orc camps along the way", "서쪽 길 · 길을 따라 늘어선 오크 야영지");
+            X("village_name", "我们的村庄", "Our village", "우리 마을");
+            // {0} numbers the camp markers from 1.
+            X("camp_number", "营地 {0}", "Camp {0}", "야영지 {0}");
+            X("siege_rules", "攻下灰烬营地或督军要塞会招致兽人围攻村庄，出征归来当天即到。", "Clearing the Ashen Camp or the Warlord Hold provokes an orc siege on the day the squad returns.", "잿빛 야영지나 군벌 요새를 토벌하면 원정대가 돌아오는 날 오크가 마을을 포위합니다.");
+            X("choose_target", "选择目标营地", "Choose a target camp", "목표 야영지 선택");
+            X("map_hint", "点击地图上的营地查看情报，再派出小队。", "Click a camp on the map for its intelligence, then send the squad.", "지도의 야영지를 눌러 정보를 확인한 뒤 원정대를 보내세요.");
+            X("squad", "出征小队", "Expedition squad", "원정대");
+            X("no_unit", "没有可出征的成员。", "No members can deploy.", "출전할 수 있는 대원이 없습니다.");
+            X("default_consequence", "出征期间村庄照常运转。", "The village carries on while the squad is away.", "원정 중에도 마을은 평소대로 돌아갑니다.");
+            X("depart", "出发", "Depart", "출발");
+            X("raid_again", "再次出征", "Raid again", "다시 출정");
+            X("depart_blocked", "暂不能出发", "Cannot depart", "출발 불가");
+            X("unknown_camp", "未知营地", "Unknown camp", "알 수 없는 야영지");
+            X("unknown_intel", "没有关于此营地的情报。", "No intelligence on this camp.", "이 야영지에 대한 정보가 없습니다.");
+            X("no_report", "没有侦察报告。", "No scouting report.", "정찰 보고가 없습니다.");
+            // {0} threat label, {1} camp status, {2} days away, {3} expected enemies.
+            X("selected_details", "{0} · {1}\n往返 {2} 天 · 约 {3} 名敌人", "{0} · {1}\n{2} day(s) away · about {3} enemies", "{0} · {1}\n왕복 {2}일 · 적 약 {3}명");
+            // {0} members chosen of at most {1}.
+            X("squad_count", "出征小队 {0}/{1}", "Expedition squad {0}/{1}", "원정대 {0}/{1}");
+            X("choose_first", "请先在地图上选择营地。", "Choose a camp on the map first.", "먼저 지도에서 야영지를 선택하세요.");
+            X("prerequisite", "需先攻下前一处营地", "Requires the previous camp cleared", "이전 야영지 토벌 필요");
+            X("kill_experience", "击败敌人获得经验", "Defeated enemies give experience", "적을 쓰러뜨리면 경험치 획득");
+            X("siege_effect_outpost_persistent", "攻下前哨不会招致围攻。", "Clearing the outpost provokes no siege.", "전초기지 토벌은 포위를 부르지 않습니다.");
+            X("siege_effect_ashen_persistent", "攻下灰烬营地会招致一次围攻。", "Clearing the Ashen Camp provokes a siege.", "잿빛 야영지 토벌은 포위를 부릅니다.");
+            X("siege_effect_warlord_persistent", "攻下督军要塞会招致最终围攻。", "Clearing the Warlord Hold provokes the final siege.", "군벌 요새 토벌은 최후의 포위를 부릅니다.");
+            X("repeat_available", "已攻下，可再次出征搜刮。", "Cleared; it can be raided again for supplies.", "토벌 완료. 보급품을 위해 다시 습격할 수 있습니다.");
+            X("kill_loot_kept", "战败时保留已缴获的战利品。", "Spoils taken from kills are kept even in defeat.", "패배해도 처치로 얻은 전리품은 유지됩니다.");
+            // {0} threat label, {1} expected enemies, {2} days away, {3} the requirement line.
+            X("camp_tooltip", "{0} · 约 {1} 名敌人 · 往返 {2} 天\n{3}", "{0} · about {1} enemies · {2} day(s) away\n{3}", "{0} · 적 약 {1}명 · 왕복 {2}일\n{3}");
+            X("current_squad", "当前出征小队", "Current squad", "현재 원정대");
+            // {0} members of at most {1}, {2} of them wounded.
+            X("squad_tooltip", "成员 {0}/{1} · 伤员 {2}", "Members {0}/{1} · wounded {2}", "대원 {0}/{1} · 부상 {2}");
+            X("blocked_members", "{0} 名成员暂不能出战。", "{0} member(s) cannot deploy now.", "대원 {0}명이 지금 출전할 수 없습니다.");
+            X("adjust_squad", "在指挥册的部队页调整小队。", "Adjust the squad on the command book's troop page.", "지휘서의 부대 페이지에서 원정대를 조정하세요.");
+            X("depart_title", "出征 {0}", "March on {0}", "{0} 출정");
+            // {0} departure day, {1} return day, {2} days away.
+            X("depart_days", "第 {0} 天出发，第 {1} 天归来（{2} 天）", "Leaves on day {0}, returns on day {1} ({2} day(s))", "{0}일째 출발, {1}일째 귀환 ({2}일)");
+            X("siege_warning", "胜利后兽人将围攻村庄。", "Victory will bring an orc siege on the village.", "승리하면 오크가 마을을 포위합니다.");
+            X("no_siege_on_return", "归来时不会遭到围攻。", "No siege awaits the return.", "귀환 시 포위는 없습니다.");
+            X("choose_for_duration", "选择营地以查看出征时长。", "Choose a camp to see how long the expedition takes.", "야영지를 선택하면 원정 기간이 표시됩니다.");
+            // {0} days away, {1} the return day.
+            X("consequence_siege", "出征 {0} 天，第 {1} 天归来，随后遭到围攻。", "{0} day(s) away, back on day {1}, then a siege.", "{0}일 원정, {1}일째 귀환 후 포위.");
+            X("consequence", "出征 {0} 天，第 {1} 天归来。", "{0} day(s) away, back on day {1}.", "{0}일 원정, {1}일째 귀환.");
+            // {0} callsign, {1} level, {2} unit type.
+            X("unit_line", "{0} · {1}级 {2}", "{0} · Lv.{1} {2}", "{0} · Lv.{1} {2}");
+            X("status_available", "可出征", "Available", "출정 가능");
+            X("status_cleared", "已攻下", "Cleared", "토벌 완료");
+            X("status_locked", "未探明", "Unscouted", "미정찰");
+            X("retreat.title", "撤退？", "Retreat?", "후퇴할까요?");
+            X("retreat.body", "小队将放弃战斗返回村庄，本场战斗记为失败，已缴获的战利品保留。", "The squad abandons the fight and returns home. The battle counts as a defeat; spoils already taken are kept.", "원정대가 전투를 포기하고 마을로 돌아갑니다. 패배로 기록되며 이미 얻은 전리품은 유지됩니다.");
+            X("retreat.confirm", "撤退", "Retreat", "후퇴");
+            X("retreat.cancel", "继续战斗", "Keep fighting", "계속 싸우기");
+            X("result.victory", "营地已攻下", "Camp cleared", "야영지 토벌");
+            X("result.defeat", "出征失败", "Expedition failed", "원정 실패");
+            X("result.supplies", "带回物资", "Supplies brought back", "가져온 물자");
+            X("result.no_supplies", "没有带回物资。", "No supplies brought back.", "가져온 물자가 없습니다.");
+            // {0} enemies defeated in all: {1} regular, {2} elite, {3} warlords.
+            X("result.defeated", "击败 {0} 名敌人（普通 {1} · 精英 {2} · 督军 {3}）", "Defeated {0} enemies (regular {1} · elite {2} · warlord {3})", "적 {0}명 처치 (일반 {1} · 정예 {2} · 군벌 {3})");
+            X("result.survivors", "生还 {0}/{1}", "Survivors {0}/{1}", "생존 {0}/{1}");
+            // {0} is the battle's length in seconds.
+            X("result.duration", "战斗时长 {0:0} 秒", "Battle time {0:0} s", "전투 시간 {0:0}초");
+            // {0} experience, shared by {1} awards among {2} members fit to receive it.
+            X("result.experience", "经验 +{0} · {1} 人获得 · {2} 人未重伤", "Experience +{0} · {1} awarded · {2} not badly wounded", "경험치 +{0} · {1}명 획득 · 중상 아님 {2}명");
+            X("result.defeat_loot_kept", "战败，但已缴获的战利品已带回。", "Defeated, but the spoils already taken come home.", "패배했지만 이미 얻은 전리품은 가져옵니다.");
+            X("result.return", "返回村庄", "Return to the village", "마을로 돌아가기");
+            X("result.live_spoils", "战利品", "Spoils", "전리품");
+            // {0} enemies defeated so far, {1} experience earned.
+            X("result.live_summary", "已击败 {0} · 经验 {1}", "Defeated {0} · experience {1}", "처치 {0} · 경험치 {1}");
+
+            Entries["campaign.western_border"] = new Entry("西部边境", "The Western March", "서부 변경");
+            Entries["company.unit"] = new Entry("士兵", "Soldier", "병사");
+            Entries["combat.squad.expedition"] = new Entry("出征小队", "Expedition squad", "원정대");
+            Entries["combat.squad.reserve"] = new Entry("预备队", "Reserve", "예비대");
+            Entries["combat.squad.number"] = new Entry("第 {0} 队", "Squad {0}", "{0}분대");
+            Entries["combat.squad.moving"] = new Entry("移动中", "Moving", "이동 중");
+            Entries["combat.squad.attacking"] = new Entry("进攻中", "Attacking", "공격 중");
+            Entries["combat.squad.selected"] = new Entry("已选中", "Selected", "선택됨");
+            Entries["combat.squad.click_select"] = new Entry("点击选择", "Click to select", "클릭해 선택");
+            Entries["combat.squad.no_available"] = new Entry("没有可指挥的小队", "No squad to command", "지휘할 분대가 없습니다");
+            Entries["tutorial.combat.title"] = new Entry("指挥教程", "Command tutorial", "지휘 튜토리얼");
+            Entries["tutorial.combat.intro"] = new Entry("这是你的第一次出征。你不亲自上阵，而是指挥小队作战。", "This is your first expedition. You do not fight yourself: you command the squad.", "첫 원정입니다. 직접 싸우지 않고 원정대를 지휘합니다.");
+            Entries["tutorial.combat.camera"] = new Entry("用 WASD 或方向键移动镜头。", "Move the view with WASD or the arrow keys.", "WASD나 방향키로 시점을 옮기세요.");
+            Entries["tutorial.combat.select"] = new Entry("左键点选士兵，或按数字键选择小队。", "Left-click a soldier, or press a number key for a squad.", "병사를 좌클릭하거나 숫자 키로 분대를 선택하세요.");
+            Entries["tutorial.combat.command"] = new Entry("右键地面移动，右键敌人进攻。", "Right-click the ground to move, right-click an enemy to attack.", "땅을 우클릭해 이동하고, 적을 우클릭해 공격하세요.");
+            Entries["tutorial.combat.retreat"] = new Entry("要撤退，把小队带到地图边缘并停住：战斗记为失败，但已缴获的战利品保留。", "To retreat, lead the squad to the map's edge and hold still: it counts as a defeat, but spoils already taken are kept.", "후퇴하려면 원정대를 지도 가장자리로 이끌고 멈추세요. 패배로 기록되지만 이미 얻은 전리품은 유지됩니다.");
+            Entries["tutorial.combat.continue"] = new Entry("继续", "Continue", "계속");
+            Entries["tutorial.combat.understood"] = new Entry("明白了", "Understood", "알겠습니다");
         }
     }
 }

@@ -36,14 +36,16 @@ namespace TopDownActionRPG.Scenes
         }
 
         /// <summary>
-        /// The orc camps' palisade piece: a connectable barrier with its five authored colliders.
+        /// The orc camps' palisade piece: a connectable barrier with its five authored colliders and
+        /// a tile palette whose sprites are left unassigned (no art ships).
         /// </summary>
         public static GameObject CampFence()
         {
             var fence = new GameObject("Camp Fence", typeof(SpriteRenderer));
+            var palette = ScriptableObject.CreateInstance<FenceTilePalette>();
+            palette.Configure(new Sprite[16], 300);
             var barrier = fence.AddComponent<ConnectableBarrier2D>();
-            barrier.Configure("orc_palisade", Resources.Load<FenceTilePalette>("Expedition/CampFencePalette"),
-                fence.GetComponent<SpriteRenderer>());
+            barrier.Configure("orc_palisade", palette, fence.GetComponent<SpriteRenderer>());
             barrier.EnsureAuthoredColliderParts(1f, 0.2f);
             return fence;
         }
