@@ -276,6 +276,11 @@ namespace TopDownActionRPG.Localization
             // {0} enemies defeated so far, {1} experience earned.
             X("result.live_summary", "已击败 {0} · 经验 {1}", "Defeated {0} · experience {1}", "처치 {0} · 경험치 {1}");
 
+            // The company's unit types, as the unit archetype assets name them.
+            Entries["unit.soldier"] = new Entry("士兵", "Soldier", "병사");
+            Entries["unit.spear_militia"] = new Entry("长枪民兵", "Spear Militia", "창 민병");
+            Entries["unit.knight"] = new Entry("骑士", "Knight", "기사");
+            Entries["unit.armored_axeman"] = new Entry("装甲斧兵", "Armored Axeman", "중갑 도끼병");
             Entries["campaign.western_border"] = new Entry("西部边境", "The Western March", "서부 변경");
             Entries["company.unit"] = new Entry("士兵", "Soldier", "병사");
             Entries["combat.squad.expedition"] = new Entry("出征小队", "Expedition squad", "원정대");
