@@ -132,6 +132,9 @@ namespace TopDownActionRPG.Expedition
             }
 
             ExpeditionRunContext.Clear();
+            // The squad is home with its result committed, so the expedition is over and the
+            // next one (or a siege it provoked) can follow.
+            CampaignSession.CompletePendingExpedition();
             SceneManager.LoadScene(returnScene, LoadSceneMode.Single);
         }
 

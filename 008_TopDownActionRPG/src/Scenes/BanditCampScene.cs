@@ -1,3 +1,4 @@
+using TopDownActionRPG.Campaign;
 using TopDownActionRPG.Siege;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -7,8 +8,9 @@ namespace TopDownActionRPG.Scenes
 {
     /// <summary>
     /// The bandit camp that SettlementBanditRaidController2D loads when a clearing party arrives:
-    /// the battle with its ground, tent and tree art, the camera it pans and zooms, and the event
-    /// system for its report panel. The battle builds the camp and the fight when it starts.
+    /// the battle with its ground, tent and tree art, the camera it pans and zooms, the unit
+    /// catalog the squad is read from and the event system for its report panel. The battle
+    /// builds the camp and the fight when it starts.
     /// </summary>
     public static class BanditCampScene
     {
@@ -29,6 +31,8 @@ namespace TopDownActionRPG.Scenes
             camera.backgroundColor = new Color(0.16f, 0.2f, 0.13f, 1f);
             cameraObject.AddComponent<AudioListener>();
 
+            new GameObject("Unit Catalog").AddComponent<CampaignUnitCatalogProvider>()
+                .Configure(Resources.Load<CampaignUnitCatalog>("Campaign/CampaignUnitCatalog"));
             new GameObject("EventSystem", typeof(EventSystem), typeof(InputSystemUIInputModule));
         }
     }

@@ -1,4 +1,5 @@
 using TopDownActionRPG.Buildings.Fences;
+using TopDownActionRPG.Campaign;
 using TopDownActionRPG.Combat;
 using TopDownActionRPG.Presentation;
 using TopDownActionRPG.World;
@@ -11,8 +12,8 @@ namespace TopDownActionRPG.Scenes
     /// <summary>
     /// The team battle scene that ExpeditionService loads for an orc-camp expedition (and the
     /// sandbox arena when started alone): the bootstrap, configured while its object is inactive,
-    /// and the event system the battle's panels click through. The bootstrap builds everything
-    /// else when it wakes.
+    /// the unit catalog its squads are read from and the event system the battle's panels click
+    /// through. The bootstrap builds everything else when it wakes.
     /// </summary>
     public static class TeamCombatSandboxScene
     {
@@ -32,6 +33,8 @@ namespace TopDownActionRPG.Scenes
             bootstrap.ConfigurePresentationMode(false, 2, 3);
             root.SetActive(true);
 
+            new GameObject("Unit Catalog").AddComponent<CampaignUnitCatalogProvider>()
+                .Configure(Resources.Load<CampaignUnitCatalog>("Campaign/CampaignUnitCatalog"));
             new GameObject("EventSystem", typeof(EventSystem), typeof(InputSystemUIInputModule));
         }
 
