@@ -16,9 +16,9 @@ namespace TopDownActionRPG.Tests
             // Aim right at the orc as it closes in, release the left button for a light attack, let the swing land.
             string screen = session.Run("mouse 1800 540", "wait 0.5", "mouseclick 1800 540", "wait 0.5", "screen");
 
-            Match health = Regex.Match(screen, @"兽人  (\d+) / 100 生命");
+            Match health = Regex.Match(screen, @"兽人  (\d+) / (\d+) 生命");
             Assert.True(health.Success, screen);
-            Assert.True(int.Parse(health.Groups[1].Value) < 100, screen);
+            Assert.True(int.Parse(health.Groups[1].Value) < int.Parse(health.Groups[2].Value), screen);
             Assert.Equal(0, session.Exceptions);
         }
 

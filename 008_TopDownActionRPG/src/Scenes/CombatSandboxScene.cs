@@ -23,8 +23,10 @@ namespace TopDownActionRPG.Scenes
 
             GameObject knight = SandboxFighters.CreateKnight(camera);
             knight.transform.position = new Vector3(-1.5f, 0f, 0f);
-            GameObject orc = SandboxFighters.CreateOrc(knight.transform);
-            orc.transform.position = new Vector3(1.5f, 0f, 0f);
+            // The orc raider of the camps, set on the knight.
+            GameObject orc = Object.Instantiate(Resources.Load<GameObject>("Combat/Units/OrcRaider"), new Vector3(1.5f, 0f, 0f), Quaternion.identity);
+            orc.name = "Orc";
+            orc.GetComponent<SimpleMeleeBrain2D>().SetTarget(knight.transform);
 
             new GameObject("Combat Sandbox Overlay").AddComponent<CombatSandboxOverlay>().Configure(
                 knight.GetComponent<Health2D>(), orc.GetComponent<Health2D>(), knight.GetComponent<AttackRunner2D>(),
