@@ -180,6 +180,35 @@ namespace TopDownActionRPG.Localization
             // uses " · ". The \n puts the unassigned count on a second line in all three
             // languages.
             Entries["workforce.header"] = new Entry("{0}级家庭  {1}名成人\n未分配 {2}", "Level {0} households: {1} adults\nUnassigned {2}", "{0}등급 가구 · 성인 {1}명\n미배정 {2}");
+            // The farm plot and well prompts. {0} is the crop's name, or the seed's in need_seed.
+            Entries["interaction.farm.untilled"] = new Entry("土地尚未翻耕", "The soil is not tilled", "땅이 아직 갈리지 않았습니다");
+            Entries["farm.season.residue"] = new Entry("田里留有枯茬，需先清理", "Dead stalks remain; clear the field first", "마른 그루터기가 남아 먼저 정리해야 합니다");
+            Entries["farm.season.wait"] = new Entry("作物正在生长", "The crop is growing", "작물이 자라는 중입니다");
+            Entries["farm.season.no_sow"] = new Entry("只能在春季播种", "Sowing is only possible in spring", "파종은 봄에만 할 수 있습니다");
+            Entries["interaction.farm.no_stamina_hoe"] = new Entry("体力不足，无法翻土", "Too tired to hoe", "기력이 부족해 땅을 갈 수 없습니다");
+            Entries["interaction.farm.cannot_hoe"] = new Entry("现在无法翻土", "Cannot hoe right now", "지금은 땅을 갈 수 없습니다");
+            Entries["interaction.farm.plant"] = new Entry("[E] 播种{0}", "[E] Sow {0}", "[E] {0} 파종");
+            Entries["interaction.farm.need_seed"] = new Entry("需要{0}", "Needs {0}", "{0} 필요");
+            Entries["hud.seed"] = new Entry("种子", "Seeds", "씨앗");
+            Entries["interaction.farm.harvest"] = new Entry("[E] 收获{0}", "[E] Harvest {0}", "[E] {0} 수확");
+            Entries["interaction.inventory_full"] = new Entry("背包已满", "Inventory full", "가방이 가득 찼습니다");
+            Entries["interaction.farm.watered_today"] = new Entry("{0}今天已浇过水", "{0} was watered today", "{0}에 오늘 이미 물을 줬습니다");
+            Entries["interaction.farm.water_empty"] = new Entry("水壶空了，去井边装水", "The watering can is empty; fill it at the well", "물뿌리개가 비었습니다. 우물에서 채우세요");
+            Entries["interaction.farm.no_stamina_water"] = new Entry("体力不足，无法浇水", "Too tired to water", "기력이 부족해 물을 줄 수 없습니다");
+            Entries["interaction.farm.cannot_water"] = new Entry("现在无法浇水", "Cannot water right now", "지금은 물을 줄 수 없습니다");
+            Entries["interaction.farm.water"] = new Entry("[E] 给{0}浇水", "[E] Water {0}", "[E] {0}에 물 주기");
+            Entries["interaction.watering_can_full"] = new Entry("水壶已满", "The watering can is full", "물뿌리개가 가득 찼습니다");
+            // The well's authored prompt is this Chinese text, translated by its source.
+            Entries["interaction.fill_watering_can"] = new Entry("[E] 装满水壶", "[E] Fill the watering can", "[E] 물뿌리개 채우기");
+            // The battle squads' roster and their orders. {0} in combat.squad.number is the squad's number.
+            Entries["combat.squad.expedition"] = new Entry("远征队", "Expedition squad", "원정대");
+            Entries["combat.squad.reserve"] = new Entry("预备队", "Reserve squad", "예비대");
+            Entries["combat.squad.number"] = new Entry("第 {0} 队", "Squad {0}", "{0}분대");
+            Entries["combat.squad.selected"] = new Entry("已选中", "Selected", "선택됨");
+            Entries["combat.squad.click_select"] = new Entry("点击选择", "Click to select", "클릭해 선택");
+            Entries["combat.squad.moving"] = new Entry("移动中", "Moving", "이동 중");
+            Entries["combat.squad.attacking"] = new Entry("迎敌中", "Engaging", "교전 중");
+            Entries["combat.squad.no_available"] = new Entry("没有可出战的部队", "No units available", "출전 가능한 부대가 없습니다");
         }
     }
 }

@@ -1,12 +1,18 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using TopDownActionRPG.Expedition.Generation;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace TopDownActionRPG.Tests
 {
     // The developer sandboxes, each started as the player starts it (--scene NAME) and driven by its own inputs.
+    // A sandbox that reads the game's command-line switches runs in the player's own process, started with them,
+    // since the game reads them from Environment.GetCommandLineArgs.
     public class SandboxTests
     {
         [Fact]
@@ -38,6 +44,41 @@ namespace TopDownActionRPG.Tests
             // The old camp goes when the new one is built.
             Assert.Single(environment.transform.Cast<Transform>(), child => child.name == "Generated Camp");
             Assert.Equal(0, session.Exceptions);
+        }
+
+        [Fact]
+        public void FarmingLoopSowsWatersAndHarvestsCarrots()
+        {
+            // Sow the first plot, water it, advance to the first day of autumn with T, harvest.
+            string[] script = new[] { "frames 2", "key E", "frames 2", "key E", "wait 1" }
+                .Concat(Enumerable.Repeat(new[] { "key T", "frames 2" }, 14).SelectMany(step => step))
+                .Concat(new[] { "screen", "key E", "frames 2", "screen" }).ToArray();
+            string output = RunPlayer(script, "--scene", "GameplayLoopSandbox", "-prototypeAccess");
+
+            string[] screens = output.Split("种植沙盒");
+            Assert.Contains("第 15 天    水量 5/6\n胡萝卜种子 2    胡萝卜 0", screens[1].Replace("\r", ""));
+            Assert.Matches(@"胡萝卜种子 \d+    胡萝卜 [1-9]", screens[2]);
+        }
+
+        // Runs the player (stubs/Player, beside the tests) in its own process with these arguments and the script,
+        // in a new data folder, checks that it exited 0 (no exception escaped the game) and returns what it printed.
+        private static string RunPlayer(string[] script, params string[] arguments)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "topdown-" + Guid.NewGuid());
+            Directory.CreateDirectory(folder);
+            string scriptFile = Path.Combine(folder, "script.txt");
+            File.WriteAllLines(scriptFile, script);
+            string host = Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet" ? Environment.ProcessPath : "dotnet";
+            ProcessStartInfo start = new ProcessStartInfo(host) { RedirectStandardOutput = true, RedirectStandardError = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
+            foreach (string argument in arguments.Concat(new[] { "--script", scriptFile })) start.ArgumentList.Add(argument);
+            start.Environment["TOPDOWN_DATA_PATH"] = Path.Combine(folder, "data");
+            using Process player = Process.Start(start);
+            System.Threading.Tasks.Task<string> errors = player.StandardError.ReadToEndAsync();
+            string output = player.StandardOutput.ReadToEnd();
+            Assert.True(player.WaitForExit(60000), output);
+            Assert.True(player.ExitCode == 0, errors.Result);
+            return output;
         }
     }
 }
