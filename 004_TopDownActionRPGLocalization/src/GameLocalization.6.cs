@@ -200,15 +200,6 @@ namespace TopDownActionRPG.Localization
             Entries["interaction.watering_can_full"] = new Entry("水壶已满", "The watering can is full", "물뿌리개가 가득 찼습니다");
             // The well's authored prompt is this Chinese text, translated by its source.
             Entries["interaction.fill_watering_can"] = new Entry("[E] 装满水壶", "[E] Fill the watering can", "[E] 물뿌리개 채우기");
-            // The battle squads' roster and their orders. {0} in combat.squad.number is the squad's number.
-            Entries["combat.squad.expedition"] = new Entry("远征队", "Expedition squad", "원정대");
-            Entries["combat.squad.reserve"] = new Entry("预备队", "Reserve squad", "예비대");
-            Entries["combat.squad.number"] = new Entry("第 {0} 队", "Squad {0}", "{0}분대");
-            Entries["combat.squad.selected"] = new Entry("已选中", "Selected", "선택됨");
-            Entries["combat.squad.click_select"] = new Entry("点击选择", "Click to select", "클릭해 선택");
-            Entries["combat.squad.moving"] = new Entry("移动中", "Moving", "이동 중");
-            Entries["combat.squad.attacking"] = new Entry("迎敌中", "Engaging", "교전 중");
-            Entries["combat.squad.no_available"] = new Entry("没有可出战的部队", "No units available", "출전 가능한 부대가 없습니다");
         }
     }
 }

@@ -60,25 +60,49 @@ namespace TopDownActionRPG.Tests
             Assert.Matches(@"胡萝卜种子 \d+    胡萝卜 [1-9]", screens[2]);
         }
 
+        [Fact]
+        public void VisualSandboxToolsAddAFamilyToTheVillage()
+        {
+            string output = RunPlayer(new[] { "wait 1", "screen", "click +1户", "wait 0.5", "screen" }, "-visualSandbox");
+
+            Assert.Contains("家庭 4 · 居民 11", output);
+            Assert.Contains("家庭 5 · 居民 13", output);
+            Assert.Contains("已添加 1 户1级家庭", output);
+        }
+
+        [Fact]
+        public void VisualSandboxPrepareRunsTheVillageLifeDemoSavesAndQuits()
+        {
+            string data = RunPlayerIn(null, "-visualSandbox", "-villageLifeDemo", "-visualSandboxPrepare", "--frames", "3600").data;
+
+            // The sandbox saves into its own save root, and the demo marks itself done in the campaign.
+            string save = File.ReadAllText(Path.Combine(data, "Visual-Sandbox", "Saves", "autosave", "current.json"));
+            Assert.Contains("villageLifeDemoVersion\\\":2", save);
+        }
+
         // Runs the player (stubs/Player, beside the tests) in its own process with these arguments and the script,
         // in a new data folder, checks that it exited 0 (no exception escaped the game) and returns what it printed.
-        private static string RunPlayer(string[] script, params string[] arguments)
+        private static string RunPlayer(string[] script, params string[] arguments) => RunPlayerIn(script, arguments).output;
+
+        // As RunPlayer, without a script when there is none; also the data folder it ran in.
+        private static (string output, string data) RunPlayerIn(string[] script, params string[] arguments)
         {
             string folder = Path.Combine(Path.GetTempPath(), "topdown-" + Guid.NewGuid());
             Directory.CreateDirectory(folder);
             string scriptFile = Path.Combine(folder, "script.txt");
-            File.WriteAllLines(scriptFile, script);
+            if (script != null) File.WriteAllLines(scriptFile, script);
             string host = Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet" ? Environment.ProcessPath : "dotnet";
             ProcessStartInfo start = new ProcessStartInfo(host) { RedirectStandardOutput = true, RedirectStandardError = true };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
-            foreach (string argument in arguments.Concat(new[] { "--script", scriptFile })) start.ArgumentList.Add(argument);
+            foreach (string argument in script == null ? arguments : arguments.Concat(new[] { "--script", scriptFile }))
+                start.ArgumentList.Add(argument);
             start.Environment["TOPDOWN_DATA_PATH"] = Path.Combine(folder, "data");
             using Process player = Process.Start(start);
             System.Threading.Tasks.Task<string> errors = player.StandardError.ReadToEndAsync();
             string output = player.StandardOutput.ReadToEnd();
             Assert.True(player.WaitForExit(60000), output);
             Assert.True(player.ExitCode == 0, errors.Result);
-            return output;
+            return (output, start.Environment["TOPDOWN_DATA_PATH"]);
         }
     }
 }
