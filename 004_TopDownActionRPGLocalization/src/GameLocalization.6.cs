@@ -180,6 +180,11 @@ namespace TopDownActionRPG.Localization
             // uses " · ". The \n puts the unassigned count on a second line in all three
             // languages.
             Entries["workforce.header"] = new Entry("{0}级家庭  {1}名成人\n未分配 {2}", "Level {0} households: {1} adults\nUnassigned {2}", "{0}등급 가구 · 성인 {1}명\n미배정 {2}");
+            // The company's unit types, shown by the display names of the unit catalog's archetypes.
+            Entries["unit.soldier"] = new Entry("士兵", "Soldier", "병사");
+            Entries["unit.spear_militia"] = new Entry("长枪民兵", "Spear Militia", "창 민병");
+            Entries["unit.knight"] = new Entry("骑士", "Knight", "기사");
+            Entries["unit.armored_axeman"] = new Entry("装甲斧兵", "Armored Axeman", "중장 도끼병");
             // The farm plot and well prompts. {0} is the crop's name, or the seed's in need_seed.
             Entries["interaction.farm.untilled"] = new Entry("土地尚未翻耕", "The soil is not tilled", "땅이 아직 갈리지 않았습니다");
             Entries["farm.season.residue"] = new Entry("田里留有枯茬，需先清理", "Dead stalks remain; clear the field first", "마른 그루터기가 남아 먼저 정리해야 합니다");

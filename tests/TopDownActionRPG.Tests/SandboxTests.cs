@@ -3,8 +3,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using TopDownActionRPG.Campaign;
 using TopDownActionRPG.Expedition.Generation;
+using TopDownActionRPG.Siege;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -43,6 +46,25 @@ namespace TopDownActionRPG.Tests
             Assert.Equal(CampArchetype.Stockade, environment.Archetype);
             // The old camp goes when the new one is built.
             Assert.Single(environment.transform.Cast<Transform>(), child => child.name == "Generated Camp");
+            Assert.Equal(0, session.Exceptions);
+        }
+
+        [Fact]
+        public void SiegePassPlaysToItsEndAndReturnsToTheVillage()
+        {
+            // A fresh campaign, as the player starts with: the sandbox schedules its own siege.
+            CampaignSession.Reset();
+            using GameSession session = new GameSession("SiegePassSandbox");
+            SiegeBattleFlow2D flow = Object.FindAnyObjectByType<SiegeBattleFlow2D>();
+            Assert.Equal(SiegeBattlePhase.Defending, flow.Phase);
+            for (int second = 0; second < 90 && flow.Phase != SiegeBattlePhase.Victory && flow.Phase != SiegeBattlePhase.Defeat; second++)
+                session.Run("wait 1");
+            Assert.True(flow.Phase == SiegeBattlePhase.Victory || flow.Phase == SiegeBattlePhase.Defeat, flow.Phase.ToString());
+
+            session.Run("key E", "frames 2");
+            Assert.Equal("SettlementSandbox", SceneManager.GetActiveScene().name);
+            Assert.False(CampaignSession.State.siege.inProgress);
+            Assert.Equal(1, CampaignSession.State.siege.victories + CampaignSession.State.siege.defeats);
             Assert.Equal(0, session.Exceptions);
         }
 
