@@ -3,9 +3,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using TopDownActionRPG.Campaign;
 using TopDownActionRPG.Expedition.Generation;
 using TopDownActionRPG.Siege;
+using TopDownActionRPG.World;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -69,6 +71,28 @@ namespace TopDownActionRPG.Tests
         }
 
         [Fact]
+        public void SiegeBootstrapWithoutItsFiveBarriersBuildsNothing()
+        {
+            CampaignSession.Reset();
+            using GameSession session = new GameSession("Empty");
+            GameObject host = new GameObject("Siege Pass");
+            host.SetActive(false);
+            host.AddComponent<SiegeBattleBootstrap2D>().Configure(
+                new[] { Resources.Load<GameObject>("Combat/Units/AllySoldier") },
+                new[] { Resources.Load<GameObject>("Combat/Units/OrcRaider") },
+                new[] { Resources.Load<GameObject>("Sandboxes/SiegePass/StoneWall") },
+                new[] { Resources.Load<GameObject>("Sandboxes/SiegePass/PassTree") },
+                Resources.Load<TerrainVisualPalette>("World/TerrainVisualPalette"),
+                Resources.Load<CampaignUnitCatalog>("Campaign/CampaignUnitCatalog"), null);
+
+            // The content is checked on waking, before the map is made or a siege begins.
+            host.SetActive(true);
+            Assert.Equal(1, session.Exceptions);
+            Assert.Null(GameObject.Find("World"));
+            Assert.False(CampaignSession.State.siege.inProgress);
+        }
+
+        [Fact]
         public void FarmingLoopSowsWatersAndHarvestsCarrots()
         {
             // Sow the first plot, water it, advance to the first day of autumn with T, harvest.
@@ -120,11 +144,11 @@ namespace TopDownActionRPG.Tests
                 start.ArgumentList.Add(argument);
             start.Environment["TOPDOWN_DATA_PATH"] = Path.Combine(folder, "data");
             using Process player = Process.Start(start);
-            System.Threading.Tasks.Task<string> errors = player.StandardError.ReadToEndAsync();
-            string output = player.StandardOutput.ReadToEnd();
-            Assert.True(player.WaitForExit(60000), output);
+            Task<string> output = player.StandardOutput.ReadToEndAsync(), errors = player.StandardError.ReadToEndAsync();
+            if (!player.WaitForExit(60000)) player.Kill(true);
+            player.WaitForExit();
             Assert.True(player.ExitCode == 0, errors.Result);
-            return (output, start.Environment["TOPDOWN_DATA_PATH"]);
+            return (output.Result, start.Environment["TOPDOWN_DATA_PATH"]);
         }
     }
 }
