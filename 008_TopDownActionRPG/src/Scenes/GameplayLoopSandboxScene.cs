@@ -1,5 +1,3 @@
-using System.Linq;
-using TopDownActionRPG.Combat;
 using TopDownActionRPG.Farming;
 using TopDownActionRPG.Interaction;
 using TopDownActionRPG.Items;
@@ -29,26 +27,19 @@ namespace TopDownActionRPG.Scenes
 
             ItemDefinition seed = Resources.Load<ItemDefinition>("Items/seed_carrot");
             ItemDefinition produce = Resources.Load<ItemDefinition>("Items/produce_carrot");
-            CropDefinition[] crops = CropCatalog.Load()?.Crops.Where(crop => crop != null).ToArray();
 
             GameObject player = SandboxFighters.CreateKnight(camera);
             player.name = "Player";
-            PlayerActionCoordinator2D coordinator = player.AddComponent<PlayerActionCoordinator2D>();
-            player.GetComponent<PlayerCombatInput2D>().SetActionCoordinator(coordinator);
+            player.AddComponent<PlayerActionCoordinator2D>();
             ItemInventory2D inventory = player.AddComponent<ItemInventory2D>();
             inventory.ConfigureInitialItems(new[] { new InitialItemStack { item = seed, quantity = PlotCount } });
             WaterContainer2D water = player.AddComponent<WaterContainer2D>();
-            water.Configure(6, true);
-            GameObject overlay = new GameObject("ToolOverlay", typeof(SpriteRenderer));
-            overlay.transform.SetParent(player.transform, false);
-            player.AddComponent<ToolActionPresenter2D>().Configure(overlay.transform, overlay.GetComponent<SpriteRenderer>(),
-                player.GetComponent<SpriteRenderer>(), player.GetComponent<UnitFacing2D>(), player.GetComponent<UnitMotor2D>(),
-                coordinator, 2);
+            // The tool swing finds its overlay by this child's name.
+            new GameObject("ToolOverlay", typeof(SpriteRenderer)).transform.SetParent(player.transform, false);
+            player.AddComponent<ToolActionPresenter2D>();
             PlayerInteractor2D interactor = player.AddComponent<PlayerInteractor2D>();
-            interactor.Configure(player.transform, 1.15f, ~0, "<Keyboard>/e", "<Gamepad>/buttonSouth");
 
             FarmDayCycle2D dayCycle = new GameObject("Farm Day Cycle").AddComponent<FarmDayCycle2D>();
-            dayCycle.Configure(1);
 
             // The swing that waters a plot: eight frames at 12 per second, the water lands on the fifth.
             ToolActionDefinition watering = ScriptableObject.CreateInstance<ToolActionDefinition>();
@@ -66,8 +57,8 @@ namespace TopDownActionRPG.Scenes
                 SpriteRenderer cropRenderer = new GameObject("Crop", typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
                 cropRenderer.transform.SetParent(plot.transform, false);
                 FarmPlot2D farmPlot = plot.AddComponent<FarmPlot2D>();
-                farmPlot.Configure(soil, cropRenderer, null, null, crops, watering, 10);
-                farmPlot.BindDayCycle(dayCycle);
+                // The plots take their crops from the crop catalog when they wake.
+                farmPlot.Configure(soil, cropRenderer, null, null, null, watering, 10);
             }
 
             GameObject well = new GameObject("Well");
