@@ -154,6 +154,159 @@ namespace TopDownActionRPG.Localization
         {
             Entries["resident.status.path_wait"] = new Entry("等待路线", "Waiting for a route", "경로 대기 중");
             Entries["resident.status.ambient"] = new Entry("日常活动", "Daily activities", "일상 활동");
+
+            // The commander's village view: the selection card, the clock, the tool line and the
+            // work orders. {0} of commander.clock is the day and {1} the time of day.
+            Entries["commander.title"] = new Entry("领地", "Settlement", "영지");
+            Entries["commander.clock"] = new Entry("第{0}天 {1}", "Day {0} {1}", "{0}일차 {1}");
+            Entries["commander.interact"] = new Entry("查看", "Open", "열기");
+            Entries["commander.book"] = new Entry("手册", "Journal", "기록");
+            Entries["commander.build"] = new Entry("建造", "Build", "건설");
+            Entries["commander.next_day"] = new Entry("下一天", "Next day", "다음 날");
+            Entries["commander.selection_help"] = new Entry("左键选择村民、建筑或资源，右键取消选择。",
+                "Left-click a villager, building or resource; right-click clears the selection.",
+                "왼쪽 클릭으로 주민, 건물, 자원을 선택하고 오른쪽 클릭으로 선택을 해제합니다.");
+            Entries["commander.resource.details"] = new Entry("当前指令：{0}", "Current order: {0}", "현재 명령: {0}");
+            Entries["commander.tool.active"] = new Entry("指令：{0}", "Order: {0}", "명령: {0}");
+            Entries["commander.tool.exit"] = new Entry("退出", "Exit", "종료");
+            Entries["commander.tool.hint"] = new Entry("拖动框选目标；按住Shift可连续框选，右键或Esc结束。",
+                "Drag a box over the targets; hold Shift to keep marking, right-click or Esc to stop.",
+                "드래그해 대상을 지정하세요. Shift를 누르면 계속 지정하고, 오른쪽 클릭이나 Esc로 끝냅니다.");
+            Entries["commander.order.fell"] = new Entry("伐木", "Fell", "벌목");
+            Entries["commander.order.clear_short"] = new Entry("清理", "Clear", "정리");
+            Entries["commander.order.clear_vegetation"] = new Entry("清理植被", "Clear vegetation", "초목 정리");
+            Entries["commander.order.mine"] = new Entry("采石", "Mine", "채석");
+            Entries["commander.order.cancel"] = new Entry("取消指令", "Cancel orders", "명령 취소");
+            Entries["commander.order.none"] = new Entry("无", "None", "없음");
+            Entries["common.cancel"] = new Entry("取消", "Cancel", "취소");
+            Entries["common.day_format"] = new Entry("第{0}天", "Day {0}", "{0}일차");
+            Entries["common.unknown"] = new Entry("未知", "Unknown", "알 수 없음");
+            Entries["farm.zone.title"] = new Entry("农田", "Field", "밭");
+            Entries["logistics.storehouse"] = new Entry("仓库", "Storehouse", "창고");
+            Entries["logistics.ground_supplies"] = new Entry("地上的物资", "Supplies on the ground", "바닥의 물자");
+            Entries["story.speaker.brandt"] = new Entry("布兰特", "Brandt", "브란트");
+            Entries["story.speaker.founder_militia"] = new Entry("民兵队长", "Militia captain", "민병대장");
+            Entries["story.speaker.orc_envoy"] = new Entry("兽人使者", "Orc envoy", "오크 사절");
+
+            // A resident's card: {0} role, {1} status, {2} home.
+            Entries["resident.details"] = new Entry("职业：{0}\n状态：{1}\n住所：{2}", "Role: {0}\nStatus: {1}\nHome: {2}",
+                "직업: {0}\n상태: {1}\n거처: {2}");
+            Entries["resident.home.assigned"] = new Entry("已分配", "Assigned", "배정됨");
+            Entries["resident.home.none"] = new Entry("无处安身", "None", "없음");
+            Entries["resident.role.idle"] = new Entry("空闲", "Idle", "무직");
+            Entries["resident.badge.going"] = new Entry("前往：{0}", "Going: {0}", "이동: {0}");
+            Entries["resident.status.with_work"] = new Entry("{0} · {1}", "{0} · {1}", "{0} · {1}");
+            Entries["resident.status.idle"] = new Entry("空闲", "Idle", "대기 중");
+            Entries["resident.status.unassigned"] = new Entry("未分配工作", "No job assigned", "작업 미배정");
+            Entries["resident.status.travelling"] = new Entry("前往工作地点", "On the way to work", "작업 장소로 이동 중");
+            Entries["resident.status.working"] = new Entry("工作中", "Working", "작업 중");
+            Entries["resident.status.wandering"] = new Entry("四处走动", "Wandering", "돌아다니는 중");
+            Entries["resident.status.resting"] = new Entry("在家休息", "Resting at home", "집에서 휴식 중");
+            Entries["resident.status.to_home"] = new Entry("回家", "Heading home", "귀가 중");
+            Entries["resident.status.evening"] = new Entry("傍晚散步", "Evening stroll", "저녁 산책");
+            Entries["resident.work.build"] = new Entry("建造", "Building", "건설");
+            Entries["resident.work.chop"] = new Entry("伐木", "Chopping wood", "벌목");
+            Entries["resident.work.clothing"] = new Entry("缝制衣物", "Making clothes", "옷 만들기");
+            Entries["resident.work.cook"] = new Entry("做饭", "Cooking", "요리");
+            Entries["resident.work.forge"] = new Entry("锻造", "Forging", "단조");
+            Entries["resident.work.harvest"] = new Entry("收获", "Harvesting", "수확");
+            Entries["resident.work.haul"] = new Entry("搬运", "Hauling", "운반");
+            Entries["resident.work.mine"] = new Entry("采石", "Mining", "채석");
+            Entries["resident.work.plant"] = new Entry("播种", "Sowing", "파종");
+            Entries["resident.work.plant_tree"] = new Entry("种树", "Planting trees", "나무 심기");
+            Entries["resident.work.research"] = new Entry("研究", "Research", "연구");
+            Entries["resident.work.saw"] = new Entry("锯木", "Sawing", "제재");
+            Entries["resident.work.seeds"] = new Entry("采集食物", "Gathering food", "식량 채집");
+            Entries["resident.work.smelt"] = new Entry("冶炼", "Smelting", "제련");
+            Entries["resident.work.till"] = new Entry("翻土", "Tilling", "밭 갈기");
+            Entries["resident.work.water"] = new Entry("浇水", "Watering", "물 주기");
+            Entries["village.farmer"] = new Entry("农夫", "Farmer", "농부");
+            Entries["village.lumberjack"] = new Entry("伐木工", "Lumberjack", "벌목꾼");
+            Entries["village.miner"] = new Entry("矿工", "Miner", "광부");
+            Entries["village.blacksmith"] = new Entry("铁匠", "Blacksmith", "대장장이");
+            Entries["village.builder"] = new Entry("建筑工", "Builder", "건축가");
+            Entries["village.hauler"] = new Entry("搬运工", "Hauler", "운반꾼");
+            Entries["village.scholar"] = new Entry("学者", "Scholar", "학자");
+            Entries["village.tailor"] = new Entry("裁缝", "Tailor", "재단사");
+            Entries["village.cook"] = new Entry("厨师", "Cook", "요리사");
+            Entries["village.shepherd"] = new Entry("牧羊人", "Shepherd", "목동");
+            Entries["village.healer"] = new Entry("医者", "Healer", "치료사");
+            Entries["village.priest"] = new Entry("神父", "Priest", "사제");
+            Entries["village.warrior"] = new Entry("民兵", "Militia", "민병");
+            Entries["village.adventurer"] = new Entry("冒险者", "Adventurer", "모험가");
+            Entries["village.none"] = new Entry("空闲", "Idle", "무직");
+
+            // A home's card: {0} members of {1} beds; one row a member ({0} number, {1} name,
+            // {2} role); the household's food, water and wood at home and on the way.
+            Entries["household.members"] = new Entry("住户 {0}/{1}", "Residents {0}/{1}", "거주자 {0}/{1}");
+            Entries["household.member"] = new Entry("{0}. {1} · {2}", "{0}. {1} · {2}", "{0}. {1} · {2}");
+            Entries["household.empty"] = new Entry("暂无住户", "No one lives here yet", "아직 거주자가 없습니다");
+            Entries["household.stores"] = new Entry("家中：食物 {0} · 水 {1} · 木柴 {2}", "At home: food {0} · water {1} · firewood {2}",
+                "집: 식량 {0} · 물 {1} · 장작 {2}");
+            Entries["household.cargo"] = new Entry("途中：食物 {0} · 水 {1} · 木柴 {2}", "On the way: food {0} · water {1} · firewood {2}",
+                "운반 중: 식량 {0} · 물 {1} · 장작 {2}");
+            Entries["household.domestic"] = new Entry("操持家务", "Household care", "가사");
+            Entries["household.military_lodging"] = new Entry("另有军人寄宿 {0} 人", "Soldiers lodging: {0}", "숙영 중인 병사 {0}명");
+            Entries["household.delivery.idle"] = new Entry("家中物资充足", "Household supplies in hand", "가정 물자 충분");
+            Entries["household.delivery.water"] = new Entry("打水回家", "Fetching water", "물 길어 오는 중");
+            Entries["household.delivery.warehouse"] = new Entry("从仓库取物资", "Fetching supplies from the store", "창고에서 물자 가져오는 중");
+            Entries["household.delivery.home"] = new Entry("把物资送回家", "Carrying supplies home", "물자를 집으로 운반 중");
+            Entries["household.delivery.blocked"] = new Entry("去路不通", "The way is blocked", "길이 막혔습니다");
+            Entries["household.delivery.no_home"] = new Entry("没有住所可送", "No home to supply", "물자를 보낼 집이 없습니다");
+            Entries["household.delivery.no_stock"] = new Entry("仓库里没有所需物资", "The store lacks what the home needs", "창고에 필요한 물자가 없습니다");
+            Entries["household.delivery.no_water"] = new Entry("附近没有水源", "No water source within reach", "닿을 수 있는 수원이 없습니다");
+            Entries["household.delivery.relocating"] = new Entry("搬运家中物资到新家", "Moving stores to the new home", "새 집으로 물자 옮기는 중");
+            Entries["household.delivery.waiting_place"] = new Entry("等待空位", "Waiting for room", "자리 대기 중");
+            // {0} members clothed of {1}; {2} days the most worn clothes last; {3} spare; {4} on the way.
+            Entries["clothing.household"] = new Entry("衣物：{0}/{1}人有衣可穿 · 最短余{2}天 · 备用{3} · 途中{4}",
+                "Clothes: {0}/{1} clothed · shortest {2} days left · spare {3} · on the way {4}",
+                "의복: {0}/{1}명 착용 · 최소 {2}일 남음 · 여분 {3} · 운반 중 {4}");
+
+            // {0} mood value, {1} mood band, {2} work efficiency percent.
+            Entries["mood.title"] = new Entry("心情", "Mood", "기분");
+            Entries["mood.summary"] = new Entry("心情 {0} · {1} · 效率 {2}%", "Mood {0} · {1} · efficiency {2}%", "기분 {0} · {1} · 효율 {2}%");
+            Entries["mood.band.Miserable"] = new Entry("痛苦", "Miserable", "비참");
+            Entries["mood.band.Low"] = new Entry("低落", "Low", "저조");
+            Entries["mood.band.Normal"] = new Entry("平常", "Normal", "보통");
+            Entries["mood.band.Good"] = new Entry("愉快", "Good", "좋음");
+            Entries["mood.band.Excellent"] = new Entry("极好", "Excellent", "최고");
+            Entries["mood.condition.Hungry"] = new Entry("饥饿", "Hungry", "배고픔");
+            Entries["mood.condition.Thirsty"] = new Entry("口渴", "Thirsty", "목마름");
+            Entries["mood.condition.Cold"] = new Entry("寒冷", "Cold", "추위");
+            Entries["mood.condition.Unclothed"] = new Entry("缺衣", "Without clothes", "옷 없음");
+            Entries["mood.condition.Homeless"] = new Entry("无家可归", "Homeless", "집 없음");
+            Entries["mood.condition.MissingComfort"] = new Entry("缺少舒适", "Lacking comfort", "편의 부족");
+            Entries["mood.conditions_good"] = new Entry("一切安好", "All needs met", "모든 필요 충족");
+
+            // {0} season name, {1} day of the season, {2} days a season.
+            Entries["season.date"] = new Entry("{0} {1}/{2}", "{0} {1}/{2}", "{0} {1}/{2}");
+            Entries["season.spring"] = new Entry("春", "Spring", "봄");
+            Entries["season.summer"] = new Entry("夏", "Summer", "여름");
+            Entries["season.autumn"] = new Entry("秋", "Autumn", "가을");
+            Entries["season.winter"] = new Entry("冬", "Winter", "겨울");
+            Entries["season.grace"] = new Entry("安顿期", "Settling in", "정착기");
+
+            // The prompts the player sees beside a tree, a stone or an item on the ground. {0}
+            // names it; chop_progress adds {1} swings done of {2}.
+            Entries["interaction.tree.not_ready"] = new Entry("树还没长成", "The tree is not grown yet", "나무가 아직 다 자라지 않았습니다");
+            Entries["interaction.tree.reserved"] = new Entry("有人正在砍这棵树", "Someone is already chopping this tree", "누군가 이미 이 나무를 베고 있습니다");
+            Entries["interaction.tree.inventory_full"] = new Entry("背包装不下木材", "No room for the wood", "목재를 담을 자리가 없습니다");
+            Entries["interaction.tree.cannot_chop"] = new Entry("现在无法砍树", "Cannot chop right now", "지금은 나무를 벨 수 없습니다");
+            Entries["interaction.tree.no_stamina"] = new Entry("体力不足，无法砍树", "Too tired to chop", "기력이 부족해 나무를 벨 수 없습니다");
+            Entries["interaction.tree.chop"] = new Entry("[E] 砍伐{0}", "[E] Chop {0}", "[E] {0} 베기");
+            Entries["interaction.tree.chop_progress"] = new Entry("[E] 砍伐{0}（{1}/{2}）", "[E] Chop {0} ({1}/{2})", "[E] {0} 베기 ({1}/{2})");
+            Entries["interaction.mine.unavailable"] = new Entry("这里无法采石", "Nothing to mine here", "여기서는 채석할 수 없습니다");
+            Entries["interaction.mine.reserved"] = new Entry("有人正在采这块石头", "Someone is already mining this", "누군가 이미 채석하고 있습니다");
+            Entries["interaction.mine.inventory_full"] = new Entry("背包装不下石料", "No room for the stone", "석재를 담을 자리가 없습니다");
+            Entries["interaction.mine.cannot_mine"] = new Entry("现在无法采石", "Cannot mine right now", "지금은 채석할 수 없습니다");
+            Entries["interaction.mine.no_stamina"] = new Entry("体力不足，无法采石", "Too tired to mine", "기력이 부족해 채석할 수 없습니다");
+            Entries["interaction.mine.action"] = new Entry("[E] 开采{0}", "[E] Mine {0}", "[E] {0} 채석");
+            Entries["interaction.pickup_full"] = new Entry("装不下{0}", "No room for {0}", "{0}을(를) 담을 자리가 없습니다");
+
+            // The pause menu's save button and the save library's result; {0} is the slot.
+            Entries["save.current_game"] = new Entry("保存游戏", "Save game", "게임 저장");
+            Entries["save.saved"] = new Entry("已保存到存档位 {0}", "Saved to slot {0}", "슬롯 {0}에 저장했습니다");
+            Entries["save.failed_console"] = new Entry("保存失败，详情见日志", "Saving failed; see the log", "저장 실패, 로그를 확인하세요");
         }
 
         private static void RegisterPigs()

@@ -1,5 +1,6 @@
 using TopDownActionRPG.Combat;
 using TopDownActionRPG.Items;
+using TopDownActionRPG.Loot;
 using TopDownActionRPG.Settlement;
 using UnityEngine;
 
@@ -7,8 +8,9 @@ namespace TopDownActionRPG.Scenes
 {
     /// <summary>
     /// Prefab equivalents the SettlementSandbox scene hands to its services (Resources
-    /// Scenes/SettlementSandbox/*.prefab): the villager the population manager spawns and the small
-    /// tree the tree spawner plants. Their art is a blank placeholder the size of the game's sprites.
+    /// Scenes/SettlementSandbox/*.prefab): the villager the population manager spawns, the small
+    /// tree the tree spawner plants and the pickup the seed scatter lays out. Their art is a blank
+    /// placeholder the size of the game's sprites.
     /// </summary>
     public static class SettlementSandboxPrefabs
     {
@@ -85,6 +87,20 @@ namespace TopDownActionRPG.Scenes
             var tree = root.AddComponent<TreeResource2D>();
             tree.Configure(lifecycle, 0, standing.transform, bodyRenderer, null, stumpRenderer, trunk, obstacle, null);
             root.AddComponent<TreeWorkProvider2D>();
+            return root;
+        }
+
+        /// <summary>An item lying on the ground that the player picks up with E.</summary>
+        public static GameObject WorldPickup()
+        {
+            var root = new GameObject("World Pickup");
+            var collider = root.AddComponent<CircleCollider2D>();
+            collider.radius = 0.3f;
+            collider.isTrigger = true;
+            var visual = new GameObject("Item");
+            visual.transform.SetParent(root.transform, false);
+            var renderer = visual.AddComponent<SpriteRenderer>();
+            root.AddComponent<WorldPickup2D>().ConfigurePresentation(visual.transform, renderer, collider);
             return root;
         }
     }

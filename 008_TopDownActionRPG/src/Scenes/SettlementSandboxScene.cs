@@ -33,8 +33,13 @@ namespace TopDownActionRPG.Scenes
             ItemDefinition wood = Item("resource_wood"), stone = Item("resource_stone");
 
             var services = new GameObject("Settlement Services");
-            services.AddComponent<ExpeditionService>().Configure(OrcCamps(), "TeamCombatSandbox");
-            services.AddComponent<CampaignUnitCatalogProvider>();
+            services.AddComponent<ExpeditionService>().Configure(new[]
+            {
+                Resources.Load<OrcCampDefinition>("Expedition/Camps/RiverOutpost"),
+                Resources.Load<OrcCampDefinition>("Expedition/Camps/AshenCamp"),
+                Resources.Load<OrcCampDefinition>("Expedition/Camps/WarlordHold")
+            }, "TeamCombatSandbox");
+            services.AddComponent<CampaignUnitCatalogProvider>().Configure(Resources.Load<CampaignUnitCatalog>("Campaign/CampaignUnitCatalog"));
 
             var time = new GameObject("Settlement Time");
             var dayCycle = time.AddComponent<FarmDayCycle2D>();
@@ -114,6 +119,14 @@ namespace TopDownActionRPG.Scenes
                 board, navigation, zones, initialTreeCount: 60);
             SerializedFields.Set(trees, "initialClearingRadius", 16f);
             CreateStoneDeposits(board, navigation, stone);
+            var seeds = new GameObject("Scattered Seeds").AddComponent<SettlementSeedScatter2D>();
+            seeds.Configure(Resources.Load<GameObject>("Scenes/SettlementSandbox/WorldPickup"), Item("seed_carrot"), 8,
+                new Vector2(24f, 20f), new Vector2(52f, 44f), 2.25f, new[] { new SeedScatterExclusion(PlayerStart, 3f) });
+            var door = new GameObject("Cottage Door", typeof(BoxCollider2D));
+            door.transform.position = new Vector2(PlayerStart.x - 3f, PlayerStart.y + 1f);
+            door.GetComponent<BoxCollider2D>().size = new Vector2(1.2f, 0.6f);
+            door.AddComponent<SceneDoorInteraction2D>().Configure("SettlementCottageInterior", "InteriorEntrySpawn", Vector2.zero,
+                true, false, new Vector2(0f, -0.8f), "[E] 进入");
 
             var commander = new GameObject("Commander");
             commander.AddComponent<CommanderController2D>();
@@ -131,25 +144,6 @@ namespace TopDownActionRPG.Scenes
 
         private static BuildingDefinition Find(BuildingDefinition[] definitions, string buildingId)
             => definitions.FirstOrDefault(definition => definition != null && definition.BuildingId == buildingId);
-
-        /// <summary>The three orc camps the expedition table sends raids to, each opened by the one before.</summary>
-        private static OrcCampDefinition[] OrcCamps()
-        {
-            var outpost = Camp(OrcCampTier.RiverOutpost, "orc_river_outpost", "River Outpost", "THREAT I", 1, 241107, string.Empty, 1);
-            var ashen = Camp(OrcCampTier.AshenCamp, "orc_ashen_camp", "Ashen Camp", "THREAT II", 2, 241108, outpost.CampId, 2);
-            var warlord = Camp(OrcCampTier.WarlordHold, "orc_warlord_hold", "Warlord Hold", "THREAT III", 3, 241109, ashen.CampId, 2);
-            return new[] { outpost, ashen, warlord };
-        }
-
-        private static OrcCampDefinition Camp(OrcCampTier tier, string id, string name, string threat, int copies, int seed,
-            string prerequisite, int days)
-        {
-            var camp = ScriptableObject.CreateInstance<OrcCampDefinition>();
-            camp.name = name;
-            camp.Configure(tier, id, name, threat, copies, seed);
-            camp.ConfigureCampaign(prerequisite, null, null, 0.5f, days);
-            return camp;
-        }
 
         /// <summary>
         /// The resident every founder starts as, and the trades the workforce hands out: each a
@@ -252,6 +246,11 @@ namespace TopDownActionRPG.Scenes
             player.AddComponent<ItemInventory2D>();
             player.AddComponent<SettlementPlayerInput2D>().Configure(motor, animator, coordinator);
             player.AddComponent<PlayerInteractor2D>().Configure(player.transform, 1.15f, ~0, "<Keyboard>/e", "<Gamepad>/buttonSouth");
+            // The scene doors and their arrival look the player up by this component; the motor
+            // above walks the lord, so it stays switched off.
+            var doorwayMarker = player.AddComponent<PlayerMovement2D>();
+            doorwayMarker.Configure(body, null);
+            doorwayMarker.enabled = false;
             return player;
         }
 
