@@ -26,7 +26,7 @@ namespace TopDownActionRPG.Scenes
     {
         private const int MapSize = 80;
         private static readonly Rect WorldBounds = new Rect(-0.5f, -0.5f, MapSize, MapSize);
-        private static readonly Vector2 PlayerStart = new Vector2(36f, 30f);
+        private static readonly Vector2 PlayerStart = new Vector2(44f, 24f);
 
         public static void Build()
         {
@@ -117,13 +117,13 @@ namespace TopDownActionRPG.Scenes
             var trees = forest.AddComponent<NaturalTreeSpawner2D>();
             trees.Configure(terrain, dayCycle, Resources.Load<GameObject>("Scenes/SettlementSandbox/SmallTree"), forest.transform,
                 board, navigation, zones, initialTreeCount: 60);
-            SerializedFields.Set(trees, "initialClearingRadius", 16f);
+            SerializedFields.Set(trees, "initialClearingRadius", 12f);
             CreateStoneDeposits(board, navigation, stone);
             var seeds = new GameObject("Scattered Seeds").AddComponent<SettlementSeedScatter2D>();
             seeds.Configure(Resources.Load<GameObject>("Scenes/SettlementSandbox/WorldPickup"), Item("seed_carrot"), 8,
                 new Vector2(24f, 20f), new Vector2(52f, 44f), 2.25f, new[] { new SeedScatterExclusion(PlayerStart, 3f) });
             var door = new GameObject("Cottage Door", typeof(BoxCollider2D));
-            door.transform.position = new Vector2(PlayerStart.x - 3f, PlayerStart.y + 1f);
+            door.transform.position = new Vector2(PlayerStart.x - 2f, PlayerStart.y + 0.2f);
             door.GetComponent<BoxCollider2D>().size = new Vector2(1.2f, 0.6f);
             door.AddComponent<SceneDoorInteraction2D>().Configure("SettlementCottageInterior", "InteriorEntrySpawn", Vector2.zero,
                 true, false, new Vector2(0f, -0.8f), "[E] 进入");
@@ -178,7 +178,7 @@ namespace TopDownActionRPG.Scenes
             return definition;
         }
 
-        /// <summary>The surface stone south of the forest, east and west of the village.</summary>
+        /// <summary>Surface stone beside the camp and out towards the forest, east and west of the village.</summary>
         private static void CreateStoneDeposits(VillageWorkBoard2D board, DynamicNavigationGrid2D navigation, ItemDefinition stone)
         {
             var definition = ScriptableObject.CreateInstance<MiningDepositDefinition>();
@@ -186,7 +186,7 @@ namespace TopDownActionRPG.Scenes
             definition.Configure("stone", "Surface Stone", SettlementSandboxPrefabs.Blank(1f, 0.8f, "Surface stone"), stone, 60f, 1, 2, 55,
                 new Vector2(0.7f, 0.5f), new Vector2(0f, 0.25f));
             var parent = new GameObject("Stone Deposits");
-            Vector2[] places = { new(56f, 44f), new(58f, 46f), new(60f, 43f), new(14f, 46f), new(12f, 44f), new(63f, 48f) };
+            Vector2[] places = { new(40f, 26f), new(56f, 44f), new(58f, 46f), new(60f, 43f), new(14f, 46f), new(12f, 44f) };
             foreach (Vector2 place in places)
             {
                 var root = new GameObject("Stone Deposit");

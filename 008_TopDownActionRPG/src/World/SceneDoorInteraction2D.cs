@@ -110,6 +110,10 @@ namespace TopDownActionRPG.World
         private void Interact()
         {
             DoorPromptOverlay.Hide(this);
+            // A settlement left through a door is written into the campaign first, as an
+            // expedition's departure does, so coming back restores it as it was left.
+            var settlement = FindAnyObjectByType<TopDownActionRPG.Settlement.SettlementStateCoordinator>();
+            if (settlement != null && settlement.HasRestored) settlement.Capture();
 
             // Recorded before leaving, so a later door that uses the remembered point brings the
             // player back to this scene. Example: a trigger centred at (3, 2) with the default
