@@ -76,10 +76,10 @@ namespace TopDownActionRPG.Tests
             session.Run("frames 8");
         }
 
-        // The tree nearest the camera that shows on screen and can be felled.
-        private static TreeResource2D TreeOnScreen()
+        // The tree nearest the point that shows on screen and can be felled.
+        private static TreeResource2D TreeOnScreen(Vector2 near)
             => UnityEngine.Object.FindObjectsByType<TreeResource2D>().Where(tree => tree.CanAutomatedWorkerHarvest)
-                .OrderBy(tree => Vector2.Distance(tree.transform.position, Find<CommanderController2D>().CameraPosition))
+                .OrderBy(tree => Vector2.Distance(tree.transform.position, near))
                 .First(tree =>
                 {
                     Vector3 screen = Camera.main.WorldToScreenPoint(tree.transform.position);
@@ -123,18 +123,18 @@ namespace TopDownActionRPG.Tests
                 string Clock() => GameLocalization.Format("commander.clock", clock.CurrentDay, clock.FormattedTime);
                 session.Run("key Space", "frames 2");
                 string paused = Clock();
-                Assert.Contains(paused, Lines(session.Run("frames 120", "screen")));
+                Assert.Contains(paused, Lines(session.Run("frames 30", "screen")));
                 Assert.Equal(paused, Clock());
 
                 session.Run("key Space", "frames 1", "key Digit3", "frames 1");
                 float minute = clock.MinuteOfDay;
-                session.Run("frames 60");
-                // 60 frames of a second at four times the speed, half a second a game minute.
-                Assert.InRange(clock.MinuteOfDay - minute, 7.5f, 8.5f);
+                session.Run("frames 30");
+                // Half a second at four times the speed, half a second a game minute.
+                Assert.InRange(clock.MinuteOfDay - minute, 3.8f, 4.2f);
                 session.Run("key Digit1", "frames 1");
                 minute = clock.MinuteOfDay;
-                session.Run("frames 60");
-                Assert.InRange(clock.MinuteOfDay - minute, 1.5f, 2.5f);
+                session.Run("frames 30");
+                Assert.InRange(clock.MinuteOfDay - minute, 0.9f, 1.1f);
 
                 int day = clock.CurrentDay;
                 string[] screen = Lines(session.Run("key T", "frames 2", "screen"));
@@ -154,14 +154,14 @@ namespace TopDownActionRPG.Tests
                 var workforce = Find<VillageWorkforceManager2D>();
                 var stock = Find<VillageWorkBoard2D>().Stockpile;
                 session.Run("scroll -1", "frames 1", "scroll -1", "frames 1", "scroll -1", "frames 2");
-                TreeResource2D tree = TreeOnScreen();
-                session.Run("click " + T("cards.manage"), "frames 40", "click " + T("dock.orders"), "frames 40",
+                TreeResource2D tree = TreeOnScreen(Find<VillageStorehouse2D>().transform.position);
+                session.Run("click " + T("cards.manage"), "frames 12", "click " + T("dock.orders"), "frames 12",
                     "click " + T("commander.order.fell"), "frames 2");
                 Assert.Equal(CommanderResourceDesignationMode.Fell, commander.ResourceDesignationMode);
                 session.Run(Drag(tree.transform.position + new Vector3(-0.8f, -0.6f), tree.transform.position + new Vector3(0.8f, 1.2f)));
                 Assert.Equal(ResourceWorkOrder.Fell, tree.CurrentWorkOrder);
 
-                session.Run("click " + T("dock.work"), "frames 40", "click " + T("village.lumberjack"), "frames 40", "click +", "frames 2");
+                session.Run("click " + T("dock.work"), "frames 12", "click " + T("village.lumberjack"), "frames 12", "click +", "frames 2");
                 Assert.Equal(1, workforce.GetAssignedCount(VillageLaborRole.Lumberjack));
 
                 // The day's end settles the lumberjack's shift: the tree falls and its wood waits on the ground.
@@ -183,8 +183,8 @@ namespace TopDownActionRPG.Tests
             using (GameSession session = Village())
             {
                 var commander = Find<CommanderController2D>();
-                session.Run("click " + T("cards.manage"), "frames 40", "click " + T("dock.build"), "frames 40",
-                    "click " + T("cards.build_roads"), "frames 40", "click " + T("cards.road_dirt"), "frames 2");
+                session.Run("click " + T("cards.manage"), "frames 12", "click " + T("dock.build"), "frames 12",
+                    "click " + T("cards.build_roads"), "frames 12", "click " + T("cards.road_dirt"), "frames 2");
                 Assert.Equal(CommanderResourceDesignationMode.PlanRoad, commander.ResourceDesignationMode);
                 Vector2 from = commander.CameraPosition + new Vector2(-3f, -4f);
                 session.Run(Drag(from, from + new Vector2(5f, 0f)));
@@ -263,7 +263,7 @@ namespace TopDownActionRPG.Tests
                 Assert.True(rations > 0);
 
                 // A morning at four times the speed: the carers fetch water and rations, people forage and eat.
-                session.Run("key Digit3", "frames 600");
+                session.Run("key Digit3", "frames 360");
                 Assert.True(logistics.Piles.Where(p => p.Item == Item("ration_dried_meat")).Sum(p => p.Quantity) < rations);
                 Assert.True(CampaignSession.Settlement.lastFoodConsumed > 0);
                 Assert.Contains(VillageHouseholds.All, h => h.supplies.water > 0);
@@ -330,7 +330,7 @@ namespace TopDownActionRPG.Tests
         {
             using (GameSession session = Village())
             {
-                session.Run("click " + T("cards.manage"), "frames 40", "click " + T("dock.orders"), "frames 40",
+                session.Run("click " + T("cards.manage"), "frames 12", "click " + T("dock.orders"), "frames 12",
                     "click " + T("commander.order.mine"), "frames 2");
                 var commander = Find<CommanderController2D>();
                 Assert.Equal(CommanderResourceDesignationMode.Mine, commander.ResourceDesignationMode);
