@@ -19,8 +19,8 @@ namespace TopDownActionRPG.Scenes
     /// <summary>
     /// The village scene: its services, the ground and the resources on it, the building tools, the
     /// commander and the player. The village spans 80 by 80 logical cells of one unit, cell (x, y)
-    /// centred at (x, y); the founders' buildings, fields and the forest band to the north keep the
-    /// places the save migrations name.
+    /// centred at (x, y); the founders' homes, field and storehouse stand where the save migrations
+    /// put them, and the woodland grows round a clearing at the centre.
     /// </summary>
     public static class SettlementSandboxScene
     {
