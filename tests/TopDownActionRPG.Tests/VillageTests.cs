@@ -146,7 +146,7 @@ namespace TopDownActionRPG.Tests
         }
 
         [Fact]
-        public void AMarkedTreeIsFelledByTheLumberjackAndItsWoodReachesTheStore()
+        public void MarkedTreesAndStoneAreWorkedByTheirTradesAndTheGoodsReachTheStore()
         {
             using (GameSession session = Village())
             {
@@ -160,16 +160,25 @@ namespace TopDownActionRPG.Tests
                 Assert.Equal(CommanderResourceDesignationMode.Fell, commander.ResourceDesignationMode);
                 session.Run(Drag(tree.transform.position + new Vector3(-0.8f, -0.6f), tree.transform.position + new Vector3(0.8f, 1.2f)));
                 Assert.Equal(ResourceWorkOrder.Fell, tree.CurrentWorkOrder);
+                MiningDeposit2D stone = UnityEngine.Object.FindObjectsByType<MiningDeposit2D>()
+                    .OrderBy(d => Vector2.Distance(d.transform.position, Find<VillageStorehouse2D>().transform.position)).First();
+                session.Run("click " + T("commander.order.mine"), "frames 2");
+                session.Run(Drag(stone.transform.position + new Vector3(-0.8f, -0.5f), stone.transform.position + new Vector3(0.8f, 1f)));
+                Assert.Equal(ResourceWorkOrder.Mine, stone.CurrentWorkOrder);
 
-                session.Run("click " + T("dock.work"), "frames 12", "click " + T("village.lumberjack"), "frames 12", "click +", "frames 2");
+                session.Run("click " + T("dock.work"), "frames 12", "click " + T("village.lumberjack"), "frames 12", "click +", "frames 2",
+                    "click " + T("village.lumberjack"), "frames 12", "click " + T("village.miner"), "frames 12", "click +", "frames 2");
                 Assert.Equal(1, workforce.GetAssignedCount(VillageLaborRole.Lumberjack));
+                Assert.Equal(1, workforce.GetAssignedCount(VillageLaborRole.Miner));
 
-                // The day's end settles the lumberjack's shift: the tree falls and its wood waits on the ground.
+                // The day's end settles the day's shifts: the tree falls, the stone is broken, and the
+                // wood and stone wait on the ground.
                 int wood = stock.GetCount(Item("resource_wood"));
                 session.Run("key T", "frames 2");
                 Assert.False(tree != null && tree.IsStanding);
                 var logistics = Find<VillageLogisticsService2D>();
                 Assert.Contains(logistics.Piles, pile => pile.Item == Item("resource_wood"));
+                Assert.Contains(logistics.Piles, pile => pile.Item == Item("resource_stone"));
                 session.Run("key Digit3", "frames 1");
                 for (int i = 0; i < 12 && stock.GetCount(Item("resource_wood")) == wood; i++) session.Run("frames 100");
                 Assert.True(stock.GetCount(Item("resource_wood")) > wood);
