@@ -318,7 +318,7 @@ namespace TopDownActionRPG.Tests
         }
 
         [Fact]
-        public void ReturningToTheTitleAutosavesAndContinueResumesTheVillage()
+        public void LeavingForTheTitleOrQuittingAutosavesAndContinueResumesTheVillage()
         {
             using (GameSession session = Village())
             {
@@ -330,6 +330,12 @@ namespace TopDownActionRPG.Tests
                 session.Run("click " + T("menu.continue"), "frames 5");
                 Assert.Equal("SettlementSandbox", SceneManager.GetActiveScene().name);
                 Assert.Equal(day, Find<SettlementClock2D>().CurrentDay);
+
+                // Quitting from the pause menu saves the village once more and ends the game.
+                session.Run("key T", "frames 2", "key Escape", "frames 2",
+                    "click " + T("start_menu.quit"), "frames 2", "click " + T("start_menu.quit"), "frames 1");
+                Assert.True(PlayerLoopHost.QuitRequested);
+                Assert.Equal(day + 1, CampaignSaveController.InspectSlot(0).Metadata.currentDay);
                 Assert.Equal(0, session.Exceptions);
             }
         }
