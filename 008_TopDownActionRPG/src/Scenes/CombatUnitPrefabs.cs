@@ -14,10 +14,10 @@ namespace TopDownActionRPG.Scenes
         public static GameObject AllySpearMilitia() => Unit("Ally Spear Militia", CombatFaction.Player, 90f, 3.2f, 18f, false);
         public static GameObject AllyKnight() => Unit("Ally Knight", CombatFaction.Player, 130f, 2.9f, 20f, true);
         public static GameObject AllyArmoredAxeman() => Unit("Ally Armored Axeman", CombatFaction.Player, 120f, 2.8f, 24f, false);
-        public static GameObject OrcRaider() => Unit("Orc Raider", CombatFaction.Enemy, 80f, 3.0f, 12f, false);
-        public static GameObject OrcSpearman() => Unit("Orc Spearman", CombatFaction.Enemy, 85f, 3.0f, 14f, false);
-        public static GameObject OrcGuard() => Unit("Orc Guard", CombatFaction.Enemy, 140f, 2.7f, 18f, true);
-        public static GameObject OrcWarlord() => Unit("Orc Warlord", CombatFaction.Enemy, 260f, 2.6f, 26f, true);
+        public static GameObject OrcRaider() => Unit("Orc Raider", CombatFaction.Enemy, 60f, 3.0f, 10f, false);
+        public static GameObject OrcSpearman() => Unit("Orc Spearman", CombatFaction.Enemy, 65f, 3.0f, 11f, false);
+        public static GameObject OrcGuard() => Unit("Orc Guard", CombatFaction.Enemy, 90f, 2.7f, 13f, true);
+        public static GameObject OrcWarlord() => Unit("Orc Warlord", CombatFaction.Enemy, 150f, 2.6f, 18f, true);
 
         static GameObject Unit(string name, CombatFaction faction, float maximumHealth, float speed, float damage, bool canBlock)
         {
