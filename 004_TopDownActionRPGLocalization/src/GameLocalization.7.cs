@@ -639,6 +639,7 @@ namespace TopDownActionRPG.Localization
             Text("improvement.cancel", "取消改良", "Cancel improvement", "개량 취소");
             Text("research.requires", "需要研究「{0}」", "Requires research: {0}", "필요 연구: {0}");
             Text("research.labor", "劳动 {0} 分钟", "Labor: {0} minutes", "노동 {0}분");
+            Text("research.locked", "需要研究", "Needs research", "연구 필요");
             Text("pasture.legacy", "羊圈已由围栏牧场取代：请用栅栏、木门和指示牌围出牧场。", "Sheep pens are replaced by fenced pastures: enclose one with fences, a gate and a sign.", "양 우리는 울타리 목장으로 대체되었습니다. 울타리, 문, 표지판으로 목장을 만드세요.");
             Text("wild.retired", "育苗圃已停用：种子来自收获和野生植物。", "Seed nurseries are retired: seeds come from harvests and wild plants.", "묘포는 폐지되었습니다. 씨앗은 수확물과 야생 식물에서 얻습니다.");
             Text("production.cancel_before_demolish", "请先取消正在制作的生产订单，再拆除。", "Cancel production in progress before demolishing.", "철거하기 전에 진행 중인 생산을 취소하세요.");
