@@ -32,7 +32,8 @@ namespace TopDownActionRPG.Scenes
         public static GameObject Storehouse()
         {
             GameObject root = Root("Storehouse");
-            Visual(root, 4, 2).sprite = ArtResources.Load<Sprite>("Settlement/VillageStorehouse") ?? Blank("Storehouse", 4f, 3f, 1f);
+            SpriteRenderer visual = Visual(root, 4, 2);
+            visual.sprite = ArtResources.Load<Sprite>("Settlement/VillageStorehouse") ?? visual.sprite;
             root.AddComponent<VillageStorehouse2D>().Configure(250, null);
             Roof(root, new Vector2(3.2f, 1.6f), new Vector2(0f, 1.3f));
             return root;
@@ -67,8 +68,9 @@ namespace TopDownActionRPG.Scenes
         public static GameObject FarmPlot()
         {
             GameObject root = Root("Farm Plot");
-            root.AddComponent<BoxCollider2D>().size = new Vector2(0.96f, 0.96f);
-            root.GetComponent<BoxCollider2D>().isTrigger = true;
+            BoxCollider2D area = root.AddComponent<BoxCollider2D>();
+            area.size = new Vector2(0.96f, 0.96f);
+            area.isTrigger = true;
             SpriteRenderer soil = Child(root, "Soil", Vector2.zero).AddComponent<SpriteRenderer>();
             SpriteRenderer crop = Child(root, "Crop", Vector2.zero).AddComponent<SpriteRenderer>();
             FarmPlot2D plot = root.AddComponent<FarmPlot2D>();
@@ -147,7 +149,7 @@ namespace TopDownActionRPG.Scenes
             return child;
         }
 
-        /// <summary>The building's sprite: its footprint and as high again as half its depth, standing on the footprint's front edge.</summary>
+        /// <summary>The building's sprite: as wide as its footprint, half as tall again as it is deep, standing on the footprint's front edge.</summary>
         private static SpriteRenderer Visual(GameObject root, int width, int depth)
         {
             SpriteRenderer renderer = root.AddComponent<SpriteRenderer>();
@@ -226,7 +228,7 @@ namespace TopDownActionRPG.Scenes
         /// A fence cell that joins its neighbours: the sprite follows the neighbour mask and five authored
         /// colliders block the centre and each joined arm.
         /// </summary>
-        public static GameObject Barrier(string name, string connectionGroup, float thickness, float health)
+        private static GameObject Barrier(string name, string connectionGroup, float thickness, float health)
         {
             GameObject root = Root(name);
             SpriteRenderer visual = root.AddComponent<SpriteRenderer>();
