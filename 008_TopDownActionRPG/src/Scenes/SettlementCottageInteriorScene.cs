@@ -57,20 +57,6 @@ namespace TopDownActionRPG.Scenes
             cameraObject.AddComponent<TopDownCameraFollow>().ConfigureForPrototype(player.transform);
         }
 
-        /// <summary>
-        /// The village cottage's door (prefab Scenes/SettlementCottageInterior/CottageDoor), placed
-        /// at a cottage's doorway: E loads the interior at its entry point and remembers the spot
-        /// just below the doorway as the way back.
-        /// </summary>
-        public static GameObject CottageDoor()
-        {
-            var door = new GameObject("Cottage Door", typeof(BoxCollider2D));
-            door.GetComponent<BoxCollider2D>().size = new Vector2(1.2f, 0.8f);
-            door.AddComponent<SceneDoorInteraction2D>().Configure(
-                "SettlementCottageInterior", "InteriorEntrySpawn", new Vector2(0f, -1.4f), true, false, new Vector2(0f, -0.8f), "[E] 进入");
-            return door;
-        }
-
         static void Wall(Transform parent, string name, Vector2 position, Vector2 size)
         {
             var wall = new GameObject(name, typeof(BoxCollider2D));
