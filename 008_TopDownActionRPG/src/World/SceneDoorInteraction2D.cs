@@ -307,9 +307,6 @@ namespace TopDownActionRPG.World
             // Removing before adding keeps the handler registered only once.
             SceneManager.sceneLoaded -= HandleSceneLoaded;
             SceneManager.sceneLoaded += HandleSceneLoaded;
-            // A settlement left through a door is captured first, as an expedition departure
-            // captures it, so it comes back as it was left.
-            Object.FindAnyObjectByType<TopDownActionRPG.Settlement.SettlementStateCoordinator>()?.Capture();
             try
             {
                 // Single mode unloads the current scenes, including the door. The static handler
