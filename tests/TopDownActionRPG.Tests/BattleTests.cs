@@ -93,6 +93,7 @@ namespace TopDownActionRPG.Tests
         {
             StartVillage();
             List<string> party = RaiseCompany();
+            // The village's own pending autosave is written before the party leaves it.
             session.Run("frames 60");
             CampaignState state = CampaignSession.State;
             state.worldMap.EnsureInitialized(state.campaignId);
