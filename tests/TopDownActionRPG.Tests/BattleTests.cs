@@ -149,10 +149,6 @@ namespace TopDownActionRPG.Tests
         private void StartVillage()
         {
             session = new GameSession("SettlementSandbox");
-            // The realtime rig asset names no issued shield, which every sword-and-shield fighter of the
-            // settlement melee measures its shield by; until it does, the rig canvas stands in for it.
-            RealtimeRigVisuals visuals = Resources.Load<RealtimeRigVisuals>(RealtimeRigVisuals.ResourcePath);
-            if (visuals.issuedShield == null) visuals.issuedShield = Resources.Load<Sprite>("Characters/RigCanvas32");
             session.Run("frames 5", "click Begin", "frames 5");
         }
 
