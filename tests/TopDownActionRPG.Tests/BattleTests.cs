@@ -21,20 +21,12 @@ namespace TopDownActionRPG.Tests
     // camp that the expedition's return rests on.
     public class BattleTests : IDisposable
     {
-        private readonly GameLanguage language = GameLocalization.CurrentLanguage;
         private GameSession session;
-
-        public BattleTests()
-        {
-            GameLocalization.SetLanguage(GameLanguage.English);
-            CampaignSession.Reset();
-        }
 
         public void Dispose()
         {
             session?.Dispose();
             ExpeditionRunContext.Clear();
-            GameLocalization.SetLanguage(language);
         }
 
         [Fact]
@@ -126,6 +118,7 @@ namespace TopDownActionRPG.Tests
         [Fact]
         public void AWonCampCountsOnceBringsItsVictoryLootHomeAndOpensTheNextCamp()
         {
+            CampaignSession.Reset();
             CampaignSession.ConfigureUnitCatalog(Resources.Load<CampaignUnitCatalog>("Campaign/CampaignUnitCatalog"));
             CampaignSession.EnsureInitialized(Array.Empty<InitialItemStack>());
             OrcCampDefinition outpost = Resources.Load<OrcCampDefinition>("Expedition/Camps/RiverOutpost");

@@ -15,20 +15,16 @@ namespace TopDownActionRPG.Tests
     // place it, let builders raise it, then move and demolish it; and upgrade a cottage.
     public class BuildingTests : IDisposable
     {
-        private readonly GameLanguage language = GameLocalization.CurrentLanguage;
         private readonly GameSession session;
 
         public BuildingTests()
         {
-            GameLocalization.SetLanguage(GameLanguage.English);
-            CampaignSession.Reset();
             session = new GameSession("SettlementSandbox");
         }
 
         public void Dispose()
         {
             session.Dispose();
-            GameLocalization.SetLanguage(language);
         }
 
         [Fact]
@@ -115,20 +111,16 @@ namespace TopDownActionRPG.Tests
     // blueprint is placed; builders fetch what it needs, then build.
     public class NewVillageBuildingTests : IDisposable
     {
-        private readonly GameLanguage language = GameLocalization.CurrentLanguage;
         private readonly GameSession newGame;
 
         public NewVillageBuildingTests()
         {
-            GameLocalization.SetLanguage(GameLanguage.English);
-            CampaignSession.Reset();
             newGame = new GameSession();
         }
 
         public void Dispose()
         {
             newGame.Dispose();
-            GameLocalization.SetLanguage(language);
         }
 
         [Fact]
@@ -160,13 +152,10 @@ namespace TopDownActionRPG.Tests
     {
         public sealed class Village : IDisposable
         {
-            private readonly GameLanguage language = GameLocalization.CurrentLanguage;
             public readonly GameSession Session;
 
             public Village()
             {
-                GameLocalization.SetLanguage(GameLanguage.English);
-                CampaignSession.Reset();
                 Session = new GameSession("SettlementSandbox");
                 Session.Run("frames 3");
             }
@@ -174,7 +163,6 @@ namespace TopDownActionRPG.Tests
             public void Dispose()
             {
                 Session.Dispose();
-                GameLocalization.SetLanguage(language);
             }
         }
 

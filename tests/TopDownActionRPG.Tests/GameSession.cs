@@ -1,11 +1,14 @@
 using System;
 using System.IO;
+using TopDownActionRPG.Campaign;
+using TopDownActionRPG.Localization;
 using UnityEngine;
 
 namespace TopDownActionRPG.Tests
 {
     // Starts the game as the player does (hooks, then the first scene) in a new data folder, and drives it
-    // through the player's ScriptRunner. Run returns what the script printed (screen, scene).
+    // through the player's ScriptRunner. Run returns what the script printed (screen, scene). The campaign starts
+    // empty, as in a fresh player, and the game plays in English unless the data folder's settings say otherwise.
     public sealed class GameSession : IDisposable
     {
         private readonly StringWriter output = new StringWriter();
@@ -16,6 +19,8 @@ namespace TopDownActionRPG.Tests
             DataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "topdown-" + Guid.NewGuid());
             Environment.SetEnvironmentVariable("TOPDOWN_DATA_PATH", DataPath);
             PlayerLoopHost.Reset();
+            CampaignSession.Reset();
+            GameLocalization.SetLanguage(GameLanguage.English, false);
             runner = new Player.ScriptRunner(output);
             PlayerLoopHost.Boot(scene);
         }

@@ -54,8 +54,6 @@ namespace TopDownActionRPG.Tests
         [Fact]
         public void SiegePassPlaysToItsEndAndReturnsToTheVillage()
         {
-            // A fresh campaign, as the player starts with: the sandbox schedules its own siege.
-            CampaignSession.Reset();
             using GameSession session = new GameSession("SiegePassSandbox");
             SiegeBattleFlow2D flow = Object.FindAnyObjectByType<SiegeBattleFlow2D>();
             Assert.Equal(SiegeBattlePhase.Defending, flow.Phase);
@@ -73,7 +71,6 @@ namespace TopDownActionRPG.Tests
         [Fact]
         public void SiegeBootstrapWithoutItsFiveBarriersBuildsNothing()
         {
-            CampaignSession.Reset();
             using GameSession session = new GameSession("Empty");
             GameObject host = new GameObject("Siege Pass");
             host.SetActive(false);

@@ -32,7 +32,6 @@ namespace TopDownActionRPG.Tests
         // guide's opening card answered so that time runs. The campaign starts empty, as in a fresh player.
         private static GameSession Village(bool newGame = false)
         {
-            CampaignSession.Reset();
             var session = newGame ? new GameSession() : new GameSession("SettlementSandbox");
             if (newGame) session.Run("frames 1", "click " + T("save.new_game"));
             session.Run("frames 3", "click " + T("guide.start"), "frames 2", "click " + T("guide.dismiss"), "frames 2");
