@@ -131,6 +131,7 @@ namespace TopDownActionRPG.Scenes
             Visual(root, 2, 1);
             Body(root, new Vector2(1.6f, 0.7f), Vector2.zero);
             root.AddComponent<ExpeditionCommandTable2D>();
+            root.AddComponent<ExpeditionRallyPoint2D>();
             return root;
         }
 

@@ -138,6 +138,7 @@ namespace TopDownActionRPG.Scenes
             var events = new GameObject("EventSystem");
             events.AddComponent<EventSystem>();
             events.AddComponent<InputSystemUIInputModule>();
+            BuildExpedition(services.GetComponent<ExpeditionService>(), player.GetComponent<PlayerActionCoordinator2D>(), overlay);
         }
 
         private static ItemDefinition Item(string itemId) => Resources.Load<ItemDefinition>("Items/" + itemId);
@@ -270,6 +271,17 @@ namespace TopDownActionRPG.Scenes
             set.Configure(Clip(6, 8f, 0, true), Clip(6, 10f, 0, true), Clip(8, 20f, 0, false), Clip(6, 12f, 3, false),
                 Clip(6, 12f, 3, false), Clip(6, 12f, 3, false), Clip(6, 12f, 3, false));
             return set;
+        }
+
+        /// <summary>
+        /// The expedition table's camp chart, which an expedition table the player builds opens, and the
+        /// departure that gathers the squad at the table before the battle scene loads.
+        /// </summary>
+        private static void BuildExpedition(ExpeditionService service, PlayerActionCoordinator2D coordinator, SettlementSandboxOverlay overlay)
+        {
+            TMPro.TMP_FontAsset font = TMPro.TMP_Settings.defaultFontAsset;
+            new GameObject("Settlement Command Table").AddComponent<SettlementCommandTableUI>().Configure(service, coordinator, overlay, font, font);
+            new GameObject("Expedition Departure").AddComponent<VillageExpeditionDepartureSequence2D>().Configure(service, null);
         }
     }
 }
