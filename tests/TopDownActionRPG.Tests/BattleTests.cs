@@ -8,6 +8,7 @@ using TopDownActionRPG.Items;
 using TopDownActionRPG.Localization;
 using TopDownActionRPG.Settlement;
 using TopDownActionRPG.Siege;
+using TopDownActionRPG.UI;
 using TopDownActionRPG.World;
 using TopDownActionRPG.WorldMap;
 using UnityEngine;
@@ -53,29 +54,37 @@ namespace TopDownActionRPG.Tests
         }
 
         [Fact]
-        public void ASquadSentAgainstAnOrcCampWithdrawsAndComesHomeWithItsResult()
+        public void ASquadSentFromTheExpeditionTableClearsTheOrcCampAndBringsItsLootHome()
         {
             StartVillage();
             List<string> squad = RaiseCompany();
             foreach (string unitId in squad) Assert.True(CampaignSession.ToggleExpeditionSelection(unitId));
+            PlacedBuilding2D table = BuildExpeditionTable();
+            ItemInventory2D store = GameObject.Find("Player").GetComponent<ItemInventory2D>();
+            int wood = store.GetCount(Resources.Load<ItemDefinition>("Items/resource_wood"));
+
+            // A click on the table opens its camp chart; the first camp is chosen on the map and the squad departs.
+            session.Run("key Digit1", "frames 1", ClickAt(table.transform.position), "frames 3");
+            string chart = session.Run(Press("Camp Marker 1"), "frames 2", "screen");
+            Assert.Contains("Expedition squad 4/4", chart);
+            Assert.Contains($"1 day(s) away, back on day {CampaignSession.Settlement.day + 1}.", chart);
+            session.Run(Press("Depart Button"), "frames 2");
             OrcCampDefinition camp = UnityEngine.Object.FindAnyObjectByType<ExpeditionService>().GetCamp(0);
-            // What the service does when the table's departure passes its checks (a new village is refused
-            // for its homeless founders): the village is captured, the expedition recorded and the battle loaded.
-            UnityEngine.Object.FindAnyObjectByType<SettlementStateCoordinator>().Capture();
-            PendingExpeditionState pending = CampaignSession.BeginPendingExpedition(camp.CampId, "SettlementSandbox", camp.DurationDays, camp.TerrainSeed);
-            ExpeditionRunContext.Begin(camp, "SettlementSandbox", pending.randomSeed);
-            SceneManager.LoadScene("TeamCombatSandbox");
+            Assert.Equal(camp.CampId, CampaignSession.State.pendingExpedition.campId);
 
             Assert.Contains("Allies 4 / Enemies 6", WaitFor("Turn battle", 300));
-            string result = session.Run("click Withdraw", "frames 2", "screen");
-            Assert.Contains("Expedition failed", result);
+            session.Run("click Auto rounds", "click Speed");
+            string result = WaitFor("Return to the village", 6000);
+            Assert.Contains("Camp cleared", result);
             Assert.Contains("Survivors 4/4", result);
 
             session.Run("click Return to the village", "frames 3");
             Assert.Equal("SettlementSandbox", SceneManager.GetActiveScene().name);
             Assert.Null(CampaignSession.State.pendingExpedition);
-            Assert.Equal(1, CampaignSession.State.expeditionDefeats);
-            Assert.Equal(CampProgressStatus.Available, CampaignSession.GetCampStatus(camp));
+            Assert.Equal(1, CampaignSession.State.expeditionVictories);
+            Assert.Equal(CampProgressStatus.Cleared, CampaignSession.GetCampStatus(camp));
+            store = GameObject.Find("Player").GetComponent<ItemInventory2D>();
+            Assert.True(store.GetCount(Resources.Load<ItemDefinition>("Items/resource_wood")) > wood, "the camp's wood did not reach the store");
             Assert.All(squad, unitId => Assert.False(CampaignSession.State.FindUnit(unitId).inLocalCombat));
             Assert.Equal(0, session.Exceptions);
         }
@@ -142,7 +151,38 @@ namespace TopDownActionRPG.Tests
         private void StartVillage()
         {
             session = new GameSession("SettlementSandbox");
-            session.Run("frames 5", "click Begin", "frames 5");
+            session.Run("frames 5", "click Begin", "frames 2", "click End guide", "frames 3");
+        }
+
+        // Three builders from the work cards, then the expedition table chosen from the build palette (B, E turns
+        // its page, a digit picks the slot), set down beside the storehouse and raised at four times the speed.
+        private PlacedBuilding2D BuildExpeditionTable()
+        {
+            session.Run("click Manage", "frames 15", "click Work", "frames 15");
+            BuildingTests.Click(session, UnityEngine.Object.FindAnyObjectByType<SettlementCardMenu2D>().FindCard("role_Builder"));
+            session.Run("frames 15", "click +", "frames 2", "click +", "frames 2", "click +", "frames 2", "click Close cards", "frames 15");
+            var placement = UnityEngine.Object.FindAnyObjectByType<BuildingPlacementController2D>();
+            int slot = placement.Definitions.ToList().FindIndex(definition => definition.BuildingId == "building_expedition_table");
+            var keys = new List<string> { "key B", "frames 1" };
+            for (int page = 0; page < slot / BuildingPlacementController2D.DefinitionsPerPalettePage; page++) keys.AddRange(new[] { "key E", "frames 1" });
+            keys.AddRange(new[] { "key Digit" + (slot % BuildingPlacementController2D.DefinitionsPerPalettePage + 1) % 10, "frames 1" });
+            session.Run(keys.ToArray());
+            session.Run("mouse " + BuildingTests.Screen(new Vector2(45f, 30f)), "frames 2", ClickAt(new Vector2(45f, 30f)), "frames 2", "key Escape", "frames 2", "key T", "frames 3");
+            PlacedBuilding2D table = UnityEngine.Object.FindObjectsByType<PlacedBuilding2D>()
+                .Single(building => building.Definition.BuildingId == "building_expedition_table");
+            for (int frames = 0; frames < 1200 && !table.IsOperational; frames += 20) session.Run("frames 20");
+            Assert.True(table.IsOperational, "the builders did not raise the expedition table");
+            return table;
+        }
+
+        private static string ClickAt(Vector2 world) => "mouseclick " + BuildingTests.Screen(world);
+
+        // A click where the player sees the named UI rectangle.
+        private static string Press(string name)
+        {
+            var rect = UnityEngine.Object.FindObjectsByType<RectTransform>().First(candidate => candidate.name == name);
+            Vector2 point = RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
+            return FormattableString.Invariant($"mouseclick {point.x} {point.y}");
         }
 
         // Four recruits of the company's recruit types, each issued the kit its recruitment pays for.
