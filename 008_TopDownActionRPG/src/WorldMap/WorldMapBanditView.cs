@@ -146,8 +146,10 @@ namespace TopDownActionRPG.WorldMap
             float marker = 1f / view.MapRect.localScale.x;
             campMarker.localScale = party.localScale = expedition.localScale
                 = Vector3.one * marker;
-            expedition.gameObject.SetActive(clearing?.phase is BanditClearingPhase.Departing
-                or BanditClearingPhase.Outbound or BanditClearingPhase.Returning);
+            // A departing party is still in the village and has no journey yet; the marker shows
+            // it on the road.
+            expedition.gameObject.SetActive(clearing?.phase is BanditClearingPhase.Outbound
+                or BanditClearingPhase.Returning);
             if (expedition.gameObject.activeSelf)
             {
                 // A returning expedition follows its return journey rather than the outbound one.
