@@ -144,6 +144,18 @@ namespace TopDownActionRPG.Localization
             Entries["troop.disband_retreat"] = new Entry("部队正在撤回，脱离战斗后民兵归还装备；伤员恢复后归还。", "Withdrawing. Militia return equipment after leaving combat; wounded militia return after recovery.", "철수 중입니다. 민병은 전투 이탈 후 장비를 반납하며 부상자는 회복 후 반납합니다.");
             Entries["troop.disbanded"] = new Entry("部队已解散；民兵返库复工，常规士兵恢复日常行动。", "Troops released: militia return equipment and work; regulars resume their routine.", "부대 해산: 민병은 장비 반납 후 복귀하고 정규군은 일상 임무로 돌아갑니다.");
             Entries["melee.controls"] = new Entry("左键点选或框选，Shift追加；右键移动，金色椭圆显示目标站位；F布阵。", "Click or drag to select; Shift adds. Right-click moves; gold ellipses mark destinations. F forms ranks.", "클릭/드래그 선택, Shift 추가. 우클릭 이동, 금색 타원은 목적지. F로 진형 배치.");
+            // The militia panel's close button and the enlistment answers it shows; the warehouse's
+            // button to the trade panel.
+            Entries["research.close"] = new Entry("关闭", "Close", "닫기");
+            Entries["trade.title"] = new Entry("贸易", "Trade", "무역");
+            // {0} is the kit still missing from the storehouse, e.g. "1 BASIC SWORD + 1 IRON SHIELD".
+            Entries["company.need_cost"] = new Entry("仓库装备不足：需要 {0}", "Not enough stored equipment: needs {0}", "창고 장비 부족: {0} 필요");
+            Entries["company.housing_shortage"] = new Entry("住房不足，暂时无法征召。", "Housing is short; no one can be enlisted.", "주택이 부족해 징집할 수 없습니다.");
+            Entries["company.enlist_failed"] = new Entry("征召失败：没有符合条件的居民。", "Enlistment failed: no eligible resident.", "징집 실패: 조건에 맞는 주민이 없습니다.");
+            Entries["company.no_recruit_config"] = new Entry("尚未设置可征召的兵种。", "No recruit type is set up.", "징집할 병종이 설정되지 않았습니다.");
+            Entries["company.can_enlist"] = new Entry("可以征召。", "Ready to enlist.", "징집할 수 있습니다.");
+            // {0} is the new soldier's callsign.
+            Entries["company.enlisted"] = new Entry("{0} 已入伍。", "{0} has enlisted.", "{0} 입대했습니다.");
         }
 
         private static void RegisterTurnCombat()

@@ -103,5 +103,21 @@ namespace TopDownActionRPG.Scenes
             root.AddComponent<WorldPickup2D>().ConfigurePresentation(visual.transform, renderer, collider);
             return root;
         }
+
+        /// <summary>A mustered militiaman in the village: body, motor, path agent and facing; the rig dresses it.</summary>
+        public static GameObject VillageSoldier()
+        {
+            var root = new GameObject("Village Soldier");
+            var body = root.AddComponent<Rigidbody2D>();
+            body.gravityScale = 0f;
+            body.freezeRotation = true;
+            var renderer = root.AddComponent<SpriteRenderer>();
+            renderer.sprite = Blank(0.8f, 1.2f, "Soldier");
+            root.AddComponent<UnitMotor2D>().Configure(body, 2.35f);
+            root.AddComponent<VillagerNavigationAgent2D>();
+            root.AddComponent<UnitFacing2D>().Configure(renderer);
+            root.AddComponent<VillageSoldierProxy2D>();
+            return root;
+        }
     }
 }

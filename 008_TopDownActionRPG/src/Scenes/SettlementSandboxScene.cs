@@ -138,6 +138,7 @@ namespace TopDownActionRPG.Scenes
             var events = new GameObject("EventSystem");
             events.AddComponent<EventSystem>();
             events.AddComponent<InputSystemUIInputModule>();
+            BuildMilitia(village, workforce, inventory, navigation);
         }
 
         private static ItemDefinition Item(string itemId) => Resources.Load<ItemDefinition>("Items/" + itemId);
@@ -270,6 +271,36 @@ namespace TopDownActionRPG.Scenes
             set.Configure(Clip(6, 8f, 0, true), Clip(6, 10f, 0, true), Clip(8, 20f, 0, false), Clip(6, 12f, 3, false),
                 Clip(6, 12f, 3, false), Clip(6, 12f, 3, false), Clip(6, 12f, 3, false));
             return set;
+        }
+
+        /// <summary>
+        /// The militia and supper: the company that drafts residents, the soldier figures that walk
+        /// to the storehouse for their gear and patrol the village, and the evening meal each
+        /// household serves at home.
+        /// </summary>
+        private static void BuildMilitia(GameObject village, VillageWorkforceManager2D workforce, ItemInventory2D inventory,
+            DynamicNavigationGrid2D navigation)
+        {
+            CampaignUnitArchetypeDefinition sword = Resources.Load<CampaignUnitArchetypeDefinition>("Campaign/Units/ally_soldier");
+            village.AddComponent<VillageCompanyManager2D>().Configure(workforce, inventory, sword, null, null,
+                new[] { sword, Resources.Load<CampaignUnitArchetypeDefinition>("Campaign/Units/ally_spear_militia") });
+
+            var soldiers = new GameObject("Village Soldiers");
+            VillageSoldierPatrolRoute2D Route(VillageSoldierRouteKind kind, params Vector2[] waypoints)
+            {
+                var route = new GameObject(kind + " Route").AddComponent<VillageSoldierPatrolRoute2D>();
+                route.transform.SetParent(soldiers.transform, false);
+                route.Configure(kind, waypoints);
+                return route;
+            }
+            soldiers.AddComponent<VillageSoldierPresentationController2D>().Configure(
+                Resources.Load<VillageSoldierProxy2D>("Scenes/SettlementSandbox/VillageSoldier"), soldiers.transform, navigation, new[]
+                {
+                    Route(VillageSoldierRouteKind.Patrol, new(31f, 25f), new(43f, 25f), new(43f, 35f), new(31f, 35f)),
+                    Route(VillageSoldierRouteKind.Recovery, new Vector2(33f, 31f))
+                });
+
+            new GameObject("Settlement Dining").AddComponent<SettlementDiningController2D>();
         }
     }
 }
