@@ -58,8 +58,7 @@ namespace TopDownActionRPG.Tests
             ItemDefinition sword = Item("equipment_sword_basic"), shield = Item("equipment_shield_iron");
             stock.TryAdd(sword, 1);
             stock.TryAdd(shield, 1);
-            string armoury = GameLocalization.Format("warehouse.row_equipment", 1, 0);
-            Assert.Contains(armoury, Lines(session.Run("key I", "frames 2", "screen")));
+            Assert.Contains(GameLocalization.Format("warehouse.row_equipment", 1, 0), Lines(session.Run("key I", "frames 2", "screen")));
             session.Run("key I", "frames 2");
 
             string[] panel = Military(T("population.reserve_add"), T("population.mobilize"));
@@ -68,22 +67,36 @@ namespace TopDownActionRPG.Tests
             Assert.Equal(ResidentServiceState.Militia, VillagePopulation.Find(unit.residentId).population.service);
             Assert.Equal(0, stock.GetCount(sword));
 
-            // He walks to the storehouse, takes up his weapons there and goes on patrol.
+            // He walks to the storehouse, takes up his weapons there and goes on patrol; released, he
+            // hands back all his gear there.
             Vector2 depot = Find<VillageLogisticsService2D>().DeliveryPosition;
             var steps = new List<MilitiaDepotStep>();
-            session.Run("key Digit3", "frames 1");
-            for (int i = 0; i < 60 && unit.depot.Active; i++)
+            void Errand()
             {
-                session.Run("frames 10");
-                steps.Add(unit.depot.step);
-                if (unit.depot.step == MilitiaDepotStep.Weapons)
-                    Assert.True(Vector2.Distance(Find<VillageSoldierProxy2D>().transform.position, depot) < 2f);
+                for (int i = 0; i < 60 && unit.depot.Active; i++)
+                {
+                    session.Run("frames 10");
+                    steps.Add(unit.depot.step);
+                    if (unit.depot.step is MilitiaDepotStep.Weapons or MilitiaDepotStep.Armor)
+                        Assert.True(Vector2.Distance(Find<VillageSoldierProxy2D>().transform.position, depot) < 2f);
+                }
+                Assert.Equal(MilitiaDepotStep.Ready, unit.depot.step);
             }
+            session.Run("key Digit3", "frames 1");
+            Errand();
             Assert.Contains(MilitiaDepotStep.Weapons, steps);
-            Assert.Equal(MilitiaDepotStep.Ready, unit.depot.step);
             Assert.True(MilitiaDepotService.IsWorn(unit, CampaignEquipmentSlot.MainHand));
             Assert.Contains(GameLocalization.Format("warehouse.row_equipment", 0, 1), Lines(session.Run("key I", "frames 2", "screen")));
+
+            // Armour laid in the store is issued from the warehouse, and he goes back to put it on.
+            ItemDefinition armour = Item("equipment_armor_leather");
+            stock.TryAdd(armour, 1);
+            Assert.Contains(GameLocalization.Format("warehouse.issued", 1), Lines(session.Run("click " + T("warehouse.auto_issue"), "frames 2", "screen")));
             session.Run("key I", "frames 2");
+            Assert.Equal(armour.ItemId, unit.equipment.GetItemId(CampaignEquipmentSlot.Armor));
+            Errand();
+            Assert.Contains(MilitiaDepotStep.Armor, steps);
+            Assert.True(MilitiaDepotService.IsWorn(unit, CampaignEquipmentSlot.Armor));
 
             Assert.Contains(T("depot.returning"), Military(T("population.demobilize")));
             for (int i = 0; i < 60 && CampaignSession.Roster.Count > 0; i++) session.Run("frames 10");
@@ -91,6 +104,7 @@ namespace TopDownActionRPG.Tests
             Assert.Equal(ResidentServiceState.Civilian, VillagePopulation.Find(unit.residentId).population.service);
             Assert.Equal(1, stock.GetCount(sword));
             Assert.Equal(1, stock.GetCount(shield));
+            Assert.Equal(1, stock.GetCount(armour));
             session.Run("key Digit1", "frames 1");
             Assert.Equal(0, session.Exceptions);
         }
@@ -98,7 +112,7 @@ namespace TopDownActionRPG.Tests
         [Fact]
         public void MusteringASpearmanWithNoSpearInStoreDraftsNoOne()
         {
-            string[] panel = Military(T("training.sword"), T("population.reserve_add"), T("population.mobilize"));
+            string[] panel = Military(T("training.sword"), T("population.mobilize"));
             Assert.Contains(panel, line => line.StartsWith(T("company.need_cost").Split('{')[0], StringComparison.Ordinal));
             Assert.DoesNotContain(CampaignSession.Roster, unit => unit.archetypeId == "ally_spear_militia");
             Assert.Equal(0, session.Exceptions);
