@@ -60,15 +60,19 @@ namespace TopDownActionRPG.Tests
 
             // The Move card picks the fence up and a click on free ground sets it down; N marks it and a second
             // click demolishes it, giving its wood back.
+            // A standing fence can't be set down where a villager walks, so the player picks a free cell near by.
             session.Run("click Orders", "frames 15", "click Move building", "frames 2");
             Point(new Vector2(33f, 34f));
             session.Run("mouseclick " + Screen(new Vector2(33f, 34f)), "frames 2");
-            Point(new Vector2(31f, 35f));
-            session.Run("mouseclick " + Screen(new Vector2(31f, 35f)), "frames 2");
-            Assert.Equal(new Vector2Int(31, 35), fence.Anchor);
+            var service = UnityEngine.Object.FindAnyObjectByType<BuildingPlacementService2D>();
+            Vector2Int target = new[] { new Vector2Int(31, 35), new Vector2Int(30, 37), new Vector2Int(35, 37), new Vector2Int(29, 33) }
+                .First(cell => service.CanRelocate(fence, cell, out _));
+            Point(target);
+            session.Run("mouseclick " + Screen(target), "frames 2");
+            Assert.Equal(target, fence.Anchor);
             session.Run("key N", "frames 1");
-            Point(new Vector2(31f, 35f));
-            session.Run("mouseclick " + Screen(new Vector2(31f, 35f)), "frames 1", "mouseclick " + Screen(new Vector2(31f, 35f)), "frames 2");
+            Point(target);
+            session.Run("mouseclick " + Screen(target), "frames 1", "mouseclick " + Screen(target), "frames 2");
             Assert.True(fence == null);
             Assert.Equal(woodBefore, inventory.GetCount(wood));
 

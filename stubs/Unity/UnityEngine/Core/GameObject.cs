@@ -66,6 +66,7 @@ namespace UnityEngine
             if (m_ActiveSelf == value) return;
             bool was = activeInHierarchy;
             m_ActiveSelf = value;
+            ObjectIndex.Structure++;
             if (activeInHierarchy != was) Lifecycle.RefreshHierarchy(this);
         }
 
@@ -208,9 +209,15 @@ namespace UnityEngine
 
         internal T GetComponentInParent<T>(bool includeInactive)
         {
-            List<T> result = new List<T>();
-            CollectInParent(result, includeInactive, true);
-            return result.Count > 0 ? result[0] : default;
+            CheckAlive();
+            for (Transform t = m_Transform; t != null; t = t.m_Parent)
+            {
+                GameObject go = t.m_GameObject;
+                if (!includeInactive && !go.activeInHierarchy) continue;
+                foreach (Component component in go.m_Components)
+                    if (component is T found) return found;
+            }
+            return default;
         }
 
         // Depth first, this object first, whether active or not; below it inactive objects only when asked for.

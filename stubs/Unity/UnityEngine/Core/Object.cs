@@ -161,8 +161,15 @@ namespace UnityEngine
         private static readonly Dictionary<Type, List<Component>[]> lookup = new Dictionary<Type, List<Component>[]>();
         internal static readonly List<ScriptableObject> ScriptableObjects = new List<ScriptableObject>();
 
+        // Changes whenever a component is added or removed.
+        internal static int Version;
+        // Changes whenever a component comes or goes, an object is activated or deactivated, or a transform changes parent.
+        internal static int Structure;
+
         internal static void Add(Component component)
         {
+            Version++;
+            Structure++;
             Type type = component.GetType();
             if (!byType.TryGetValue(type, out List<Component> list))
             {
@@ -174,11 +181,15 @@ namespace UnityEngine
 
         internal static void Remove(Component component)
         {
+            Version++;
+            Structure++;
             if (byType.TryGetValue(component.GetType(), out List<Component> list)) list.Remove(component);
         }
 
         internal static void Clear()
         {
+            Version++;
+            Structure++;
             byType.Clear();
             lookup.Clear();
             ScriptableObjects.Clear();

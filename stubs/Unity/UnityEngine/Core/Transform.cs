@@ -16,6 +16,10 @@ namespace UnityEngine
         internal Quaternion m_LocalRotation = Quaternion.identity;
         internal Vector3 m_LocalScale = Vector3.one;
         [NonSerialized] private bool m_HasChanged = true;
+        // Set anew from one counter at every change of this transform or a parent, so that what is
+        // computed from the world pose (collider shapes) is kept until the pose changes.
+        [NonSerialized] internal int m_Version;
+        private static int s_Versions;
 
         protected Transform() { }
 
@@ -142,6 +146,7 @@ namespace UnityEngine
         // Moves this transform under parent (null: a root of its scene) keeping its local values.
         internal void SetParentRaw(Transform parent)
         {
+            ObjectIndex.Structure++;
             if (m_Parent != null) m_Parent.m_Children.Remove(this);
             else Roots.Remove(this);
             m_Parent = parent;
@@ -226,6 +231,7 @@ namespace UnityEngine
         internal void Changed()
         {
             m_HasChanged = true;
+            m_Version = ++s_Versions;
             foreach (Transform child in m_Children) child.Changed();
         }
 

@@ -5,12 +5,32 @@ namespace UnityEngine
 {
     public enum CapsuleDirection2D { Vertical = 0, Horizontal = 1 }
 
-    // Shapes are read live from the transform (position, rotation, lossy scale) at each query.
+    // Shapes follow the transform (position, rotation, lossy scale): a shape is kept until the transform or the
+    // collider's own values change.
     public abstract class Collider2D : Behaviour
     {
-        public Vector2 offset { get; set; }
+        private Vector2 m_Offset;
+        [System.NonSerialized] private Shape2D m_Shape;
+        [System.NonSerialized] private int m_ShapeVersion;
+
+        public Vector2 offset { get => m_Offset; set { m_Offset = value; m_Shape = null; } }
         public bool isTrigger { get; set; }
-        public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>();
+        [System.NonSerialized] private Rigidbody2D m_Body;
+        [System.NonSerialized] private int m_BodyStructure = -1;
+
+        // Looked up again only after a component, an activation or a parent has changed.
+        public Rigidbody2D attachedRigidbody
+        {
+            get
+            {
+                if (m_BodyStructure != ObjectIndex.Structure)
+                {
+                    m_Body = GetComponentInParent<Rigidbody2D>();
+                    m_BodyStructure = ObjectIndex.Structure;
+                }
+                return m_Body;
+            }
+        }
 
         public Bounds bounds
         {
@@ -21,7 +41,21 @@ namespace UnityEngine
             }
         }
 
-        internal abstract Shape2D Shape();
+        internal Shape2D Shape()
+        {
+            int version = transform.m_Version;
+            if (m_Shape == null || m_ShapeVersion != version)
+            {
+                m_Shape = WorldShape();
+                m_ShapeVersion = version;
+            }
+            return m_Shape;
+        }
+
+        internal abstract Shape2D WorldShape();
+
+        // A value of the shape changed.
+        internal void Reshape() => m_Shape = null;
 
         internal Vector2 World(Vector2 local) => transform.TransformPoint(local);
 
@@ -63,9 +97,11 @@ namespace UnityEngine
 
     public sealed class BoxCollider2D : Collider2D
     {
-        public Vector2 size { get; set; } = Vector2.one;
+        private Vector2 m_Size = Vector2.one;
 
-        internal override Shape2D Shape()
+        public Vector2 size { get => m_Size; set { m_Size = value; Reshape(); } }
+
+        internal override Shape2D WorldShape()
         {
             Vector2 h = size * 0.5f;
             return Shape2D.Polygon(new[] { World(offset - h), World(offset + new Vector2(h.x, -h.y)), World(offset + h), World(offset + new Vector2(-h.x, h.y)) });
@@ -74,9 +110,11 @@ namespace UnityEngine
 
     public sealed class CircleCollider2D : Collider2D
     {
-        public float radius { get; set; } = 0.5f;
+        private float m_Radius = 0.5f;
 
-        internal override Shape2D Shape()
+        public float radius { get => m_Radius; set { m_Radius = value; Reshape(); } }
+
+        internal override Shape2D WorldShape()
         {
             Vector3 scale = transform.lossyScale;
             return Shape2D.Circle(World(offset), radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.y)));
@@ -85,10 +123,13 @@ namespace UnityEngine
 
     public sealed class CapsuleCollider2D : Collider2D
     {
-        public Vector2 size { get; set; } = new Vector2(0.5f, 1f);
-        public CapsuleDirection2D direction { get; set; }
+        private Vector2 m_Size = new Vector2(0.5f, 1f);
+        private CapsuleDirection2D m_Direction;
 
-        internal override Shape2D Shape()
+        public Vector2 size { get => m_Size; set { m_Size = value; Reshape(); } }
+        public CapsuleDirection2D direction { get => m_Direction; set { m_Direction = value; Reshape(); } }
+
+        internal override Shape2D WorldShape()
         {
             Vector3 scale = transform.lossyScale;
             return Shape2D.Capsule(World(offset), new Vector2(size.x * Mathf.Abs(scale.x), size.y * Mathf.Abs(scale.y)), direction, WorldAngle());
@@ -100,9 +141,9 @@ namespace UnityEngine
     {
         private Vector2[] path = new Vector2[0];
 
-        public Vector2[] points { get => (Vector2[])path.Clone(); set => path = (Vector2[])value.Clone(); }
+        public Vector2[] points { get => (Vector2[])path.Clone(); set { path = (Vector2[])value.Clone(); Reshape(); } }
 
-        internal override Shape2D Shape()
+        internal override Shape2D WorldShape()
         {
             var world = new Vector2[path.Length];
             for (int i = 0; i < path.Length; i++) world[i] = World(path[i] + offset);

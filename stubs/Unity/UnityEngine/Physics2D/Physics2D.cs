@@ -88,7 +88,7 @@ namespace UnityEngine
             Vector2 direction = length > 0f ? delta / length : Vector2.zero;
             var hits = new List<RaycastHit2D>();
             foreach (Collider2D collider in Live(contactFilter))
-                if (collider.Shape().Raycast(start, direction, length, out float t, out Vector2 normal))
+                if (collider.Shape().Near(start, direction, length) && collider.Shape().Raycast(start, direction, length, out float t, out Vector2 normal))
                     hits.Add(new RaycastHit2D(collider, normal, length > 0f ? t / length : 0f));
             return Fill(hits, results);
         }
@@ -100,9 +100,18 @@ namespace UnityEngine
             return body == null || body.simulated;
         }
 
+        // Every collider, active or not, in the order the Find queries give, kept until a component comes or goes.
+        private static Collider2D[] s_All = new Collider2D[0];
+        private static int s_AllVersion = -1;
+
         internal static IEnumerable<Collider2D> Live(ContactFilter2D filter)
         {
-            foreach (Collider2D collider in Object.FindObjectsByType<Collider2D>())
+            if (s_AllVersion != ObjectIndex.Version)
+            {
+                s_All = Object.FindObjectsByType<Collider2D>(FindObjectsInactive.Include);
+                s_AllVersion = ObjectIndex.Version;
+            }
+            foreach (Collider2D collider in s_All)
                 if (IsLive(collider) && filter.Passes(collider)) yield return collider;
         }
 

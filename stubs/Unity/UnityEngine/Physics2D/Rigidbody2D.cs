@@ -75,7 +75,7 @@ namespace UnityEngine
             if (type != RigidbodyType2D.Kinematic) velocity += Physics2D.Gravity * (gravityScale * dt);
             Vector3 at = transform.position;
             Vector2 next = moveTo ?? (Vector2)at + velocity * dt;
-            transform.position = new Vector3(next.x, next.y, at.z);
+            if (next.x != at.x || next.y != at.y) transform.position = new Vector3(next.x, next.y, at.z);
             if (spin != 0f && !freezeRotation) transform.rotation = Quaternion.Euler(0f, 0f, spin * dt) * transform.rotation;
         }
     }

@@ -12,8 +12,30 @@ namespace UnityEngine
         private const float Slop = 0.005f; // Box2D's linear slop
         internal readonly Vector2[] Core;
         internal readonly float Radius, Skin;
+        // The box round the core grown by Radius, which lets queries pass over shapes far away.
+        private readonly Vector2 min, max;
 
-        private Shape2D(Vector2[] core, float radius, float skin) { Core = core; Radius = radius; Skin = skin; }
+        private Shape2D(Vector2[] core, float radius, float skin)
+        {
+            Core = core; Radius = radius; Skin = skin;
+            if (core.Length == 0) return;
+            min = max = core[0];
+            foreach (Vector2 p in core) { min = Vector2.Min(min, p); max = Vector2.Max(max, p); }
+            min -= new Vector2(radius, radius);
+            max += new Vector2(radius, radius);
+        }
+
+        // False only when the boxes, the first grown by margin, are apart.
+        private static bool Near(Vector2 aMin, Vector2 aMax, float margin, Shape2D b) =>
+            aMin.x - margin <= b.max.x && b.min.x <= aMax.x + margin && aMin.y - margin <= b.max.y && b.min.y <= aMax.y + margin;
+
+        // False only when the segment from o along d for length can't reach the shape.
+        internal bool Near(Vector2 o, Vector2 d, float length)
+        {
+            if (Core.Length == 0 || float.IsInfinity(length)) return Core.Length > 0;
+            Vector2 end = o + d * length;
+            return Near(Vector2.Min(o, end), Vector2.Max(o, end), 1e-4f, this);
+        }
 
         internal static Shape2D Polygon(Vector2[] points) => new Shape2D(points, 0f, PolygonSkin);
         internal static Shape2D Circle(Vector2 center, float radius) => new Shape2D(new[] { center }, radius, 0f);
@@ -66,7 +88,8 @@ namespace UnityEngine
         }
 
         internal static bool Overlaps(Shape2D a, Shape2D b) =>
-            a.Core.Length > 0 && b.Core.Length > 0 && CoreDistance(a.Core, b.Core) < a.Radius + a.Skin + b.Radius + b.Skin + Touch;
+            a.Core.Length > 0 && b.Core.Length > 0 && Near(a.min, a.max, a.Skin + b.Skin + 2f * Touch, b)
+            && CoreDistance(a.Core, b.Core) < a.Radius + a.Skin + b.Radius + b.Skin + Touch;
 
         // A ray from o along the unit (or zero) direction d: where it first meets the shape within max.
         // A ray that starts inside meets it at once, with the normal against the ray, as Unity reports.
@@ -87,6 +110,11 @@ namespace UnityEngine
         {
             t = float.PositiveInfinity; normal = -d;
             if (a.Core.Length == 0 || b.Core.Length == 0) return false;
+            if (!float.IsInfinity(max))
+            {
+                Vector2 moved = d * Mathf.Max(0f, max);
+                if (!Near(Vector2.Min(a.min, a.min + moved), Vector2.Max(a.max, a.max + moved), a.Skin + b.Skin + 2f * Slop, b)) return false;
+            }
             float r = Mathf.Max(Slop, a.Radius + a.Skin + b.Radius + b.Skin - 3f * Slop);
             if (CoreDistance(a.Core, b.Core) <= r + 0.25f * Slop) { t = 0f; return true; }
             foreach (Vector2 v in a.Core) Enter(v, d, b.Core, r, ref t, ref normal);

@@ -42,8 +42,21 @@ namespace UnityEngine
 
         internal static void Reset() => touching.Clear();
 
-        private static bool Listens(Collider2D collider) => Targets(collider).Any(target =>
-            target.GetComponents<MonoBehaviour>().Any(script => Message(script.GetType(), "OnTriggerEnter2D") != null || Message(script.GetType(), "OnTriggerExit2D") != null));
+        private static bool Listens(Collider2D collider)
+        {
+            GameObject go = collider.m_GameObject;
+            if (Listens(go)) return true;
+            Rigidbody2D body = collider.attachedRigidbody;
+            return body != null && body.m_GameObject != go && Listens(body.m_GameObject);
+        }
+
+        private static bool Listens(GameObject go)
+        {
+            foreach (Component component in go.m_Components)
+                if (component is MonoBehaviour && (Message(component.GetType(), "OnTriggerEnter2D") != null || Message(component.GetType(), "OnTriggerExit2D") != null))
+                    return true;
+            return false;
+        }
 
         private static IEnumerable<GameObject> Targets(Collider2D collider)
         {

@@ -10,6 +10,8 @@ namespace UnityEngine
     {
         private static readonly string[] textExtensions = { ".txt", ".html", ".htm", ".xml", ".bytes", ".json", ".csv", ".yaml", ".fnt" };
         private static readonly Dictionary<(string, Type), Object> loaded = new Dictionary<(string, Type), Object>();
+        // The file each path resolved to for a type (null: none), as the build's files don't change while it runs.
+        private static readonly Dictionary<(string, Type), string> found = new Dictionary<(string, Type), string>();
 
         internal static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
 
@@ -19,10 +21,13 @@ namespace UnityEngine
         internal static Object Load(string path, Type type)
         {
             if (string.IsNullOrEmpty(path)) return null;
-            string folder = Path.GetDirectoryName(Path.Combine(Root, path)), name = Path.GetFileName(path);
-            if (!Directory.Exists(folder)) return null;
-            string file = Directory.GetFiles(folder).OrderBy(f => f, StringComparer.Ordinal)
-                .FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == name && Fits(f, type) && ScriptFits(f, type));
+            if (!found.TryGetValue((path, type), out string file))
+            {
+                string folder = Path.GetDirectoryName(Path.Combine(Root, path)), name = Path.GetFileName(path);
+                file = !Directory.Exists(folder) ? null : Directory.GetFiles(folder).OrderBy(f => f, StringComparer.Ordinal)
+                    .FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == name && Fits(f, type) && ScriptFits(f, type));
+                found[(path, type)] = file;
+            }
             return file == null ? null : LoadFile(file, type);
         }
 
@@ -129,6 +134,10 @@ namespace UnityEngine
             return root;
         }
 
-        internal static void Reset() => loaded.Clear();
+        internal static void Reset()
+        {
+            loaded.Clear();
+            found.Clear();
+        }
     }
 }
