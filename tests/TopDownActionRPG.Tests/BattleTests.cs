@@ -57,26 +57,31 @@ namespace TopDownActionRPG.Tests
         public void ASquadSentFromTheExpeditionTableClearsTheOrcCampAndBringsItsLootHome()
         {
             StartVillage();
-            List<string> squad = RaiseCompany();
-            foreach (string unitId in squad) Assert.True(CampaignSession.ToggleExpeditionSelection(unitId));
             PlacedBuilding2D table = BuildExpeditionTable();
+            RaiseMilitia("Mobilize one");
+            for (int frames = 0; frames < 1200 && !CampaignSession.Roster.All(unit => unit.CanDeploy); frames += 20) session.Run("frames 20");
+            List<string> squad = CampaignSession.Roster.Select(unit => unit.unitId).ToList();
+            Assert.Equal(3, squad.Count);
+            Assert.All(squad, unitId => Assert.True(CampaignSession.State.FindUnit(unitId).CanDeploy, "a recruit is still fetching his gear"));
+            // The squad is picked on the command book's troop page, which the village does not hold yet.
+            foreach (string unitId in squad) Assert.True(CampaignSession.ToggleExpeditionSelection(unitId));
             ItemInventory2D store = GameObject.Find("Player").GetComponent<ItemInventory2D>();
             int wood = store.GetCount(Resources.Load<ItemDefinition>("Items/resource_wood"));
 
             // A click on the table opens its camp chart; the first camp is chosen on the map and the squad departs.
             session.Run("key Digit1", "frames 1", ClickAt(table.transform.position), "frames 3");
             string chart = session.Run(Press("Camp Marker 1"), "frames 2", "screen");
-            Assert.Contains("Expedition squad 4/4", chart);
+            Assert.Contains("Expedition squad 3/4", chart);
             Assert.Contains($"1 day(s) away, back on day {CampaignSession.Settlement.day + 1}.", chart);
+            // The squad gathers at the table's rally point, then marches off to the camp's battle.
             session.Run(Press("Depart Button"), "frames 2");
+            Assert.True(UnityEngine.Object.FindAnyObjectByType<VillageExpeditionDepartureSequence2D>().IsDepartureInProgress);
             OrcCampDefinition camp = UnityEngine.Object.FindAnyObjectByType<ExpeditionService>().GetCamp(0);
+            Assert.Contains("Allies 3 / Enemies 6", WaitFor("Turn battle", 600));
             Assert.Equal(camp.CampId, CampaignSession.State.pendingExpedition.campId);
-
-            Assert.Contains("Allies 4 / Enemies 6", WaitFor("Turn battle", 300));
             session.Run("click Auto rounds", "click Speed");
             string result = WaitFor("Return to the village", 6000);
             Assert.Contains("Camp cleared", result);
-            Assert.Contains("Survivors 4/4", result);
 
             session.Run("click Return to the village", "frames 3");
             Assert.Equal("SettlementSandbox", SceneManager.GetActiveScene().name);
@@ -85,42 +90,53 @@ namespace TopDownActionRPG.Tests
             Assert.Equal(CampProgressStatus.Cleared, CampaignSession.GetCampStatus(camp));
             store = GameObject.Find("Player").GetComponent<ItemInventory2D>();
             Assert.True(store.GetCount(Resources.Load<ItemDefinition>("Items/resource_wood")) > wood, "the camp's wood did not reach the store");
-            Assert.All(squad, unitId => Assert.False(CampaignSession.State.FindUnit(unitId).inLocalCombat));
+            // The fallen are gone from the roster; the survivors are home.
+            int survivors = squad.Count(unitId => CampaignSession.State.FindUnit(unitId) != null);
+            Assert.Contains($"Survivors {survivors}/3", result);
+            Assert.All(squad.Where(unitId => CampaignSession.State.FindUnit(unitId) != null),
+                unitId => Assert.False(CampaignSession.State.FindUnit(unitId).inLocalCombat));
             Assert.Equal(0, session.Exceptions);
         }
 
         [Fact]
-        public void APartyThatEntersTheBanditCampBeatsItsGarrisonAndMarchesHome()
+        public void APartyMusteredAndSentFromTheWorldMapClearsTheBanditCampAndMarchesHome()
         {
-            StartVillage();
-            List<string> party = RaiseCompany();
-            // The village's own pending autosave is written before the party leaves it.
-            session.Run("frames 60");
-            CampaignState state = CampaignSession.State;
-            state.worldMap.EnsureInitialized(state.campaignId);
-            BanditThreatRules.Ensure(state.worldMap, BanditThreatSettingsAsset.Rules);
-            BanditCampState camp = state.worldMap.banditCamp;
-            // The party has marched out against the camp and arrived, as a clearing sent from the world map or
-            // the military panel leaves it; the world map's Enter button then takes it into the camp.
-            PendingExpeditionState pending = CampaignSession.BeginPendingExpedition(camp.id, "SettlementSandbox", 0, camp.seed, party);
-            camp.clearing = new BanditClearingState
-            {
-                id = pending.expeditionId, phase = BanditClearingPhase.Arrived,
-                journey = BanditClearingRules.Journey(pending.expeditionId, camp, 0, false)
-            };
-            Assert.True(UnityEngine.Object.FindAnyObjectByType<SettlementBanditRaidController2D>().EnterCamp());
+            // The world map, and the road on which the bandit camp lies, are drawn from the campaign's id: this one
+            // puts the camp's road south, where the party leaves the village by the open fields.
+            StartVillage("expedition");
+            RaiseMilitia("Muster troops");
+            WaitFor("3 ready · 0 collecting", 1200);
 
-            Assert.Contains("Allies 4 / Enemies 4", WaitFor("Turn battle", 300));
+            // On the world map the player picks the bandit camp and sends the mustered party against it.
+            session.Run("key M", "frames 40");
+            session.Run(Press("Bandit camp"), "frames 2", "click March to clear camp", "frames 2");
+            BanditCampState camp = CampaignSession.State.worldMap.banditCamp;
+            Assert.Equal(BanditClearingPhase.Departing, camp.clearing.phase);
+            WaitFor("Camp expedition marching", 1200);
+            // A day's march: the next-day key twice brings the party to the camp; its notice opens the map there.
+            session.Run("key T", "frames 30", "key T", "frames 30");
+            WaitFor("Troops at camp", 300);
+            session.Run("click Troops at camp", "frames 40", "click Enter camp battle", "frames 3");
+
+            Assert.Contains("Allies 3 / Enemies 4", WaitFor("Turn battle", 300));
             session.Run("click Auto rounds", "click Speed");
             Assert.Contains("Defenders defeated: 4", WaitFor("Camp cleared", 4000));
-
             session.Run("click Return to village view", "frames 3");
             Assert.Equal("SettlementSandbox", SceneManager.GetActiveScene().name);
+            camp = CampaignSession.State.worldMap.banditCamp;
             Assert.True(camp.cleared);
             Assert.Equal(0, camp.garrison);
             Assert.Equal(BanditClearingPhase.Returning, camp.clearing.phase);
-            Assert.True(camp.clearing.survivors > 0);
+            int survivors = camp.clearing.survivors;
+            Assert.InRange(survivors, 1, 3);
             Assert.Contains("Camp expedition returning", session.Run("frames 30", "screen"));
+
+            // The march home takes another day; then the party is back and the expedition over.
+            session.Run("key T", "frames 30", "key T", "frames 30");
+            Assert.Equal(BanditClearingPhase.Completed, camp.clearing.phase);
+            Assert.Null(CampaignSession.State.pendingExpedition);
+            Assert.Equal(survivors, CampaignSession.Roster.Count);
+            Assert.All(CampaignSession.Roster, unit => Assert.False(unit.inLocalCombat));
             Assert.Equal(0, session.Exceptions);
         }
 
@@ -148,10 +164,11 @@ namespace TopDownActionRPG.Tests
             Assert.Equal(1, CampaignSession.State.expeditionVictories);
         }
 
-        private void StartVillage()
+        private void StartVillage(string campaignId = null)
         {
             session = new GameSession("SettlementSandbox");
-            session.Run("frames 5", "click Begin", "frames 2", "click End guide", "frames 3");
+            if (campaignId != null) CampaignSession.State.campaignId = campaignId;
+            session.Run("frames 5", "click Begin", "frames 2", "click End guide", "frames 60");
         }
 
         // Three builders from the work cards, then the expedition table chosen from the build palette (B, E turns
@@ -185,18 +202,18 @@ namespace TopDownActionRPG.Tests
             return FormattableString.Invariant($"mouseclick {point.x} {point.y}");
         }
 
-        // Four recruits of the company's recruit types, each issued the kit its recruitment pays for.
-        private static List<string> RaiseCompany()
+        // Three residents registered as reserves in the military panel (Manage, Combat) and called up by its order.
+        // Their kits would come from a smithy, which takes research and days, so the store is given them.
+        private void RaiseMilitia(string order)
         {
-            IReadOnlyList<CampaignUnitArchetypeDefinition> recruits = CampaignSession.GetRecruitDefinitions();
-            var company = new List<string>();
-            for (int i = 0; i < 4; i++)
-            {
-                Assert.True(CampaignSession.TryRecruitUnit(recruits[i % recruits.Count], out CampaignUnitState unit));
-                CampaignEquipmentService.ApplyRecruitmentEquipment(unit, CampaignEquipmentService.GetRecruitmentRequirements(unit.archetypeId));
-                company.Add(unit.unitId);
-            }
-            return company;
+            ItemInventory2D store = GameObject.Find("Player").GetComponent<ItemInventory2D>();
+            foreach (string kit in new[] { "equipment_sword_basic", "equipment_shield_iron" })
+                Assert.True(store.TryAdd(Resources.Load<ItemDefinition>("Items/" + kit), 3));
+            session.Run("click Manage", "frames 15", "click Combat", "frames 15");
+            for (int i = 0; i < 3; i++) session.Run("click Add reserve", "frames 2");
+            session.Run(order == "Muster troops" ? new[] { "click " + order, "frames 2" }
+                : new[] { "click " + order, "frames 2", "click " + order, "frames 2", "click " + order, "frames 2", "key Escape", "frames 2" });
+            BuildingTests.Click(session, GameObject.Find("Simulation Speed4").GetComponent<UnityEngine.UI.Button>());
         }
 
         private string WaitFor(string text, int frames)
