@@ -51,6 +51,24 @@ public static partial class GameLocalization
         // languages. The "\n\n" blank lines split the panel into sections and appear in every
         // language.
         Entries["growth.supply_guide"] = new("第一户Ⅱ级家庭\n选择目标Ⅱ，家务人员才会领取新衣。\n食物：农夫采集野生种源，种植第二种主食；同种作物加工不增加种类。\n衣物：裁缝用亚麻或羊毛制衣；也可向商队购买。\n配送：保持水井、仓库到住宅的道路畅通，食物与衣物必须实际送达。\n时间：每次日结检查近4个完整日，连续4次达标晋级；库存充足不会立即升级。\n关闭面板才能继续时间；等待时可在锯木坊准备4块木板。\n\nⅡ级回报：成员可任木工、铁匠。\n在「成员工作」安排非家务成员做木工；木工作坊用4木板制作1套家具。\n\n下一步：目标Ⅲ会领取家具；补足肉类、蔬菜各25%，维持供给，连续达标8日晋级。\nⅢ级回报：学者在书房研究基础冶铁，开放炭窑和熔炉。", "FIRST LEVEL II HOUSEHOLD\nSet target II so domestic workers collect new clothing.\nFood: gather wild seeds and grow a second staple; processing one crop adds no variety.\nClothing: a tailor uses flax or wool; caravans are another source.\nDelivery: keep paths from well and warehouse to home open. Supplies must arrive.\nTime: each evaluation checks the last 4 full days; pass 4 in a row. Stock alone is not enough.\nClose this panel to resume time; prepare 4 planks at a sawmill while waiting.\n\nLEVEL II: members qualify as carpenters and blacksmiths.\nAssign a non-domestic carpenter in Household jobs; a workshop makes furniture from 4 planks.\n\nNEXT: target III collects furniture. Add 25% meat and 25% vegetables; qualify for 8 consecutive evaluations.\nLEVEL III: scholars research Basic Ironworking in a study, unlocking kilns and furnaces.", "첫 Ⅱ등급 가구\n목표 Ⅱ를 설정하면 가사 담당이 새 의복을 수령합니다.\n식량: 야생 종자를 채집해 두 번째 주식을 재배하세요. 같은 작물의 가공품은 같은 종류입니다.\n의복: 재단사가 아마나 양모로 만듭니다. 상단 구매도 가능합니다.\n배송: 우물과 창고에서 집까지 길을 확보하세요. 실제 도착해야 합니다.\n시간: 4일 식사 기록을 쌓고 연속 4회 조건을 충족해야 합니다. 재고만으로 승급하지 않습니다.\n창을 닫아 시간을 진행하세요. 기다리는 동안 제재소에서 판자 4개를 준비하세요.\n\nⅡ 보상: 목수, 대장장이 자격.\n가구 직업에서 가사 담당 외 구성원을 목수로 배치하세요. 작업장에서 판자 4개로 가구를 만듭니다.\n\n다음: 목표 Ⅲ에서 가구를 배송합니다. 고기와 채소 각각 25%를 공급하고 연속 8회 충족하세요.\nⅢ 보상: 서재의 학자가 기초 제철을 연구해 숯가마와 용광로를 해금합니다.");
+        // The panels' shared close button.
+        Entries["research.close"] = new("关闭", "Close", "닫기");
+        // The resident mood panel. {0} of the baseline is the level mood drifts back to; the work
+        // streak {0} is hours with one decimal.
+        Entries["mood.baseline"] = new("基准心情 {0}", "Baseline {0}", "기준 기분 {0}");
+        Entries["mood.current_conditions"] = new("当前状况", "Current conditions", "현재 상태");
+        Entries["mood.work_streak"] = new("连续工作 {0:0.0} 小时", "Continuous work: {0:0.0} h", "연속 작업 {0:0.0}시간");
+        Entries["mood.recovery_help"] = new("心情会逐渐回到基准。用餐、睡眠、休息和愉快的交谈会提升心情；饥饿、口渴、寒冷、无家可归和长时间劳作会降低心情。", "Mood drifts back to the baseline. Meals, sleep, rest and good talks raise it; hunger, thirst, cold, homelessness and long work lower it.", "기분은 점차 기준으로 돌아갑니다. 식사, 수면, 휴식, 즐거운 대화는 기분을 높이고 배고픔, 목마름, 추위, 집 없음, 긴 노동은 낮춥니다.");
+        Entries["mood.history"] = new("近期事件", "Recent events", "최근 사건");
+        Entries["mood.no_events"] = new("暂无事件。", "No events yet.", "아직 사건이 없습니다.");
+        // {0} is the day, {1} the time as 00:00, {2} the event and {3} the signed change.
+        Entries["mood.event_row"] = new("第{0}日 {1} · {2} · {3}", "Day {0} {1} · {2} · {3}", "{0}일차 {1} · {2} · {3}");
+        Entries["mood.expectation"] = new("按{0}级家庭的期望评价", "Judged by level {0} household expectations", "{0}등급 가구 기대치로 평가");
+        Entries["mood.event.Meal"] = new("用餐", "Meal", "식사");
+        Entries["mood.event.Conversation"] = new("交谈", "Conversation", "대화");
+        Entries["mood.event.Sleep"] = new("睡了个好觉", "Slept well", "숙면");
+        Entries["mood.event.InterruptedSleep"] = new("睡眠被打断", "Sleep interrupted", "수면 방해");
+        Entries["mood.event.Achievement"] = new("完成了得意之作", "Work to be proud of", "자랑스러운 작업");
     }
 
     /// <summary>
@@ -131,6 +149,22 @@ public static partial class GameLocalization
         Entries["livestock.market_availability"] = new("母畜：{0}\n公畜：{1}\n一公一母：{2}", "Female: {0}\nMale: {1}\nPair: {2}", "암컷: {0}\n수컷: {1}\n암수 한 쌍: {2}");
         Entries["pasture.build_steps"] = new("围好栅栏并留一扇可达的木门。圈内建鸡舍养鸡，或建畜棚养羊、牛、猪中的一种。\n商队到访时购买牲畜，之后可繁殖或转栏。", "Close the fence and leave a reachable gate. Build a coop for chickens, or a barn for one of sheep, cattle and pigs.\nBuy animals from visiting caravans, then breed or transfer them.", "울타리를 닫고 접근 가능한 문을 두세요. 닭장을 지어 닭을 기르거나 가축 우리에서 양, 소, 돼지 중 한 종을 기르세요.\n방문 상단에서 가축을 구매한 뒤 번식하거나 이동할 수 있습니다.");
         Entries["pasture.sign_function"] = new("管理栏内牲畜。草不够时，可安排牧工带牛羊出栏吃草。", "Manage livestock in an enclosed pen. Space determines housing; actual grazing determines food. Assign shepherds to graze outside when grass is scarce.", "닫힌 우리에서 가축을 관리합니다. 공간은 수용량, 실제 방목은 먹이를 결정합니다. 풀이 부족하면 목축가를 배정하세요.");
+        // The sheep flock's panel texts and the enclosure states PastureEnclosure2D reports.
+        Entries["sheep.title"] = new("羊群", "Sheep flock", "양 무리");
+        Entries["sheep.claim"] = new("接收本地种羊两只（全局仅一次）", "Receive two local breeding sheep (once per campaign)", "번식용 양 두 마리 받기 (캠페인당 1회)");
+        Entries["sheep.staff"] = new("牧工 {0} 人", "Shepherds: {0}", "목축가 {0}명");
+        Entries["sheep.building"] = new("畜栏尚未完工。", "The pen is not finished yet.", "우리가 아직 완공되지 않았습니다.");
+        Entries["sheep.cancel_slaughter"] = new("取消屠宰", "Cancel the slaughter", "도축 취소");
+        Entries["pasture.rules"] = new("围栏须闭合、有门且可达；每只羊含幼羊占2格栏内空间。\n每只羊每日吃1格草；幼羊4日成年。成年羊长毛3日后，由牧工剪下2份羊毛。\n一公一母6日产1只幼羊；满栏停止繁殖。\n屠宰：成年羊8份羊肉，幼羊4份。剪毛60劳动分钟，屠宰120。\n围栏损坏或超员时暂停成长和长毛，不补算。只有空栏且无预约时才能换养其他牲畜。", "Closed fence, reachable gate; 2 cells of pen space per sheep, including lambs.\nEach sheep grazes 1 grass cell a day; lambs mature in 4 days. Adults grow wool for 3 days, then a shepherd shears 2 wool.\nA pair breeds one lamb in 6 days with space.\nSlaughter: 8 mutton per adult, 4 per lamb. Shearing: 60 labor minutes; slaughter: 120.\nBroken or crowded pens pause growth and wool, without catch-up. Switch species only in empty, unreserved pens.", "닫힌 울타리와 통행 가능한 문, 양마다 우리 공간 2칸이 필요합니다.\n양은 하루에 풀 1칸을 먹고 새끼는 4일 후 성장합니다. 성체는 3일 동안 털이 자라면 목축가가 양털 2개를 깎습니다.\n암수 한 쌍은 빈자리가 있으면 6일마다 새끼 1마리를 낳습니다.\n도축: 성체 양고기 8, 새끼 4. 털 깎기 60분, 도축 120분.\n울타리가 망가지거나 과밀하면 성장과 털이 멈추며 보충되지 않습니다. 빈 우리에서만 종을 바꿀 수 있습니다.");
+        Entries["pasture.open"] = new("围栏未闭合，牲畜会走失。请用栅栏围起草地。", "The fence is not closed. Enclose the ground with fences.", "울타리가 닫히지 않았습니다. 울타리로 땅을 둘러싸세요.");
+        Entries["pasture.no_gate"] = new("围栏已闭合，但没有木门。请在栅栏上装一扇门。", "The fence is closed but has no gate. Set a pasture gate into it.", "울타리는 닫혔지만 문이 없습니다. 울타리에 문을 다세요.");
+        Entries["pasture.blocked_gate"] = new("木门被堵住：门内外都须可以通行。", "The gate is blocked: both its sides must be walkable.", "문이 막혔습니다. 문 안팎이 모두 통행 가능해야 합니다.");
+        Entries["pasture.duplicate"] = new("此围场已由另一座较早的畜舍管理。", "An older pen already manages this enclosure.", "더 오래된 우리가 이 울타리를 관리합니다.");
+        Entries["pasture.no_grass"] = new("围场有效，但圈内没有草。", "The enclosure is sound but holds no grass.", "울타리는 유효하지만 풀이 없습니다.");
+        Entries["pasture.valid"] = new("围场有效", "Enclosure ready", "울타리 유효");
+        Entries["pasture.overcrowded"] = new("畜栏超员：成长、产出和繁殖暂停。", "Overcrowded: growth, products and breeding are paused.", "과밀: 성장, 생산, 번식이 멈췄습니다.");
+        Entries["pasture.paused"] = new("已暂停收取与屠宰", "Collection and slaughter paused", "수확과 도축 일시 정지");
+        Entries["pasture.recovery"] = new("旧畜栏的干草正在送回仓库。", "The old pen's hay is going back to the warehouse.", "옛 우리의 건초를 창고로 돌려보내는 중입니다.");
     }
 
     /// <summary>

@@ -138,6 +138,7 @@ namespace TopDownActionRPG.Scenes
             var events = new GameObject("EventSystem");
             events.AddComponent<EventSystem>();
             events.AddComponent<InputSystemUIInputModule>();
+            BuildLivestock(placementObject, placementService, buildGrid, navigation);
         }
 
         private static ItemDefinition Item(string itemId) => Resources.Load<ItemDefinition>("Items/" + itemId);
@@ -270,6 +271,16 @@ namespace TopDownActionRPG.Scenes
             set.Configure(Clip(6, 8f, 0, true), Clip(6, 10f, 0, true), Clip(8, 20f, 0, false), Clip(6, 12f, 3, false),
                 Clip(6, 12f, 3, false), Clip(6, 12f, 3, false), Clip(6, 12f, 3, false));
             return set;
+        }
+
+        /// <summary>
+        /// The fence network: it joins neighbouring fences and pasture gates as they are placed, so
+        /// their masks follow and their colliders join the navigation grid that keeps the animals in.
+        /// </summary>
+        private static void BuildLivestock(GameObject placementObject, BuildingPlacementService2D placementService,
+            SettlementBuildGrid2D buildGrid, DynamicNavigationGrid2D navigation)
+        {
+            placementObject.AddComponent<SettlementBarrierNetwork2D>().Configure(placementService, buildGrid, navigation);
         }
     }
 }

@@ -164,12 +164,16 @@ namespace TopDownActionRPG.Settlement
             // Clicks do nothing when no workforce manager exists.
             Action(root, new Vector2(65, 28), new Vector2(185, -108), "-", () => FindAnyObjectByType<VillageWorkforceManager2D>()?.TryDecrease(VillageLaborRole.Shepherd));
             Action(root, new Vector2(65, 28), new Vector2(267, -108), "+", () => FindAnyObjectByType<VillageWorkforceManager2D>()?.TryIncrease(VillageLaborRole.Shepherd));
-            claim = Action(root, new Vector2(610, 32), new Vector2(0, -149), GameLocalization.Get("livestock.market_title"), () => { LivestockPen2D target = pen; Close(); LivestockMarketPanel2D.Open(target); });
+            // While the species' one-time starter pair is still unclaimed for an empty pen, the
+            // button claims it; otherwise it opens the livestock market for this pen.
+            claim = Action(root, new Vector2(610, 32), new Vector2(0, -149), GameLocalization.Get("livestock.market_title"), () => { if (StarterOffered && pen.ClaimStarter()) { CampaignSaveController.RequestAutosave(); Refresh(); return; } LivestockPen2D target = pen; Close(); LivestockMarketPanel2D.Open(target); });
             slaughter = Action(root, new Vector2(295, 32), new Vector2(-157, -193), "", () => pen.ToggleSlaughter());
             pause = Action(root, new Vector2(295, 32), new Vector2(157, -193), "", () => pen.State.paused = !pen.State.paused);
             Action(root, new Vector2(610, 30), new Vector2(0, -280), GameLocalization.Get("research.close"), Close);
             Refresh();
         }
+
+        private bool StarterOffered => !LivestockHusbandry.StarterClaimed(pen.State) && pen.State.sheep.Count == 0;
 
         private void SetSlaughterPolicy(bool enabled, int retained)
         {
@@ -197,7 +201,7 @@ namespace TopDownActionRPG.Settlement
             {
                 button.interactable = editable && choice != species;
             }
-            claim.GetComponentInChildren<TextMeshProUGUI>().text = GameLocalization.Get("livestock.market_title");
+            claim.GetComponentInChildren<TextMeshProUGUI>().text = GameLocalization.Get(StarterOffered ? species.ClaimKey : "livestock.market_title");
             status.text = pen.Details;
             // Shows 0 herders when there is no workforce manager.
             staff.text = GameLocalization.Format("sheep.staff", FindAnyObjectByType<VillageWorkforceManager2D>()?.GetAssignedCount(VillageLaborRole.Shepherd) ?? 0);
