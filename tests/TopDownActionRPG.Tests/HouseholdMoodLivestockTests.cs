@@ -118,10 +118,7 @@ namespace TopDownActionRPG.Tests
         {
             using (GameSession session = Village())
             {
-                PlacedBuilding2D home = SettlementSceneIndex.FindBuilding("founder_home_04");
-                VillageHouseholdState household = VillageHouseholds.All.Single(h => h.homeBuildingInstanceId == home.InstanceId);
-                VillageResident2D villager = SettlementSceneIndex.Residents.First(r => household.memberIds.Contains(r.ResidentId)
-                    && r.ResidentId != household.domesticResidentId && !VillagePopulation.IsChild(r.GetComponent<VillagerBrain2D>()));
+                VillageResident2D villager = SettlementSceneIndex.Residents.First(r => !VillagePopulation.IsChild(r.GetComponent<VillagerBrain2D>()));
                 string[] MoodPanel()
                 {
                     PanTo(session, villager.transform.position);
@@ -137,21 +134,38 @@ namespace TopDownActionRPG.Tests
                 Assert.Contains(GameLocalization.Format("mood.work_streak", 0d), screen);
                 Assert.Contains(T("mood.no_events"), screen);
 
+                // At four times the speed the morning's work and the households' lunches follow; the panel of the first
+                // grown villager to finish lunch shows it.
+                session.Run("key Digit3", "frames 1");
+                VillageResident2D Fed() => SettlementSceneIndex.Residents.FirstOrDefault(r => !VillagePopulation.IsChild(r.GetComponent<VillagerBrain2D>())
+                    && VillageMood.Get(r.ResidentId).events.Any(e => e.kind == MoodEventKind.Meal));
+                for (int i = 0; i < 60 && Fed() == null; i++) session.Run("frames 50");
+                session.Run("key Space", "frames 2");
+                villager = Fed();
+                ResidentMoodState mood = VillageMood.Get(villager.ResidentId);
+                PlacedBuilding2D home = SettlementSceneIndex.FindBuilding(VillageHouseholds.FindMember(villager.ResidentId).homeBuildingInstanceId);
+                MoodEventRecord meal = mood.events.First(e => e.kind == MoodEventKind.Meal);
+                screen = MoodPanel();
+                Assert.Contains(MoodText.EventRow(meal, true).Split('\n')[0], screen);
+                Assert.Contains(GameLocalization.Format("mood.expectation", meal.level), screen);
+                Assert.True(mood.continuousWorkMinutes > 0);
+                Assert.Contains(GameLocalization.Format("mood.work_streak", mood.continuousWorkMinutes / 60d), screen);
+                Assert.Contains(MoodText.Summary(villager.ResidentId), screen);
+
                 // The player demolishes the family's home; with no empty home left they are homeless, and as the
                 // village works on the villager's mood falls below where it stood.
                 double before = VillageMood.Value(villager.ResidentId);
-                session.Run("key N", "frames 1", "mouse " + ClickAt(home.transform.position).Substring("mouseclick ".Length), "frames 1",
+                PanTo(session, home.transform.position);
+                // Space also rolls the lord, and he takes up no tool until the roll ends.
+                session.Run("key Space", "frames 40", "key N", "frames 1", "mouse " + ClickAt(home.transform.position).Substring("mouseclick ".Length), "frames 1",
                     ClickAt(home.transform.position), "frames 1", ClickAt(home.transform.position), "frames 3", "key Escape", "frames 2");
                 Assert.True(home == null);
-                session.Run("key Digit3", "frames 300", "key Space", "frames 2");
+                session.Run("frames 300", "key Space", "frames 2");
                 screen = MoodPanel();
-                ResidentMoodState mood = VillageMood.Get(villager.ResidentId);
                 Assert.True(mood.conditions.HasFlag(MoodCondition.Homeless));
                 Assert.Contains(screen, line => line.Split(" · ").Contains(T("mood.condition.Homeless")));
                 Assert.True(VillageMood.Value(villager.ResidentId) < before);
                 Assert.Contains(MoodText.Summary(villager.ResidentId), screen);
-                Assert.True(mood.continuousWorkMinutes > 0);
-                Assert.Contains(GameLocalization.Format("mood.work_streak", mood.continuousWorkMinutes / 60d), screen);
                 Assert.Equal(0, session.Exceptions);
             }
         }
