@@ -234,6 +234,53 @@ public static partial class GameLocalization
             "4木板→1套家具，120木工劳动分钟。木工从Ⅰ级开放；Ⅲ级家庭每三人需要一套，家务人员搬回家使用。",
             "4 planks to one furniture set, 120 labor minutes. Carpenters start at I; level III households need one set per three residents, delivered home.",
             "판자 4개로 가구 1세트, 노동 120분. 목수는 Ⅰ부터. Ⅲ 가구 3명당 1세트.");
+        Entries["tools.item"] = new Entry("工具", "Tools", "도구");
+
+        // The field's selection card: {0} crop, {1} tilled and {2} all cells, {3} sown cells, {4}
+        // the field's state, {5} its priority and {6} the farmers working it.
+        Entries["farm.zone.details"] = new Entry(
+            "作物：{0}\n已整地 {1}/{2} · 已播种 {3}\n{4} · 优先级：{5} · 农夫 {6}人",
+            "Crop: {0}\nTilled {1}/{2} · Sown {3}\n{4} · Priority: {5} · Farmers: {6}",
+            "작물: {0}\n정리 {1}/{2} · 파종 {3}\n{4} · 우선순위: {5} · 농부 {6}명");
+        Entries["farm.zone.preparing"] = new Entry("整地中", "Preparing the soil", "땅 고르는 중");
+        Entries["farm.zone.working"] = new Entry("耕作中", "Under cultivation", "경작 중");
+        Entries["farm.zone.plan"] = new Entry("规划农田", "Plan field", "밭 계획");
+        Entries["farm.zone.pause"] = new Entry("暂停耕作", "Pause farming", "농사 중지");
+        Entries["farm.zone.resume"] = new Entry("继续耕作", "Resume farming", "농사 재개");
+        Entries["farm.zone.remove"] = new Entry("移除农田", "Remove field", "밭 제거");
+        // {0} yield, {1} produce, {2} growing days, {3} suggested farmers.
+        Entries["farm.zone.forecast"] = new Entry(
+            "预计每季收获 {0} 份{1} · 生长约 {2} 天 · 建议农夫 {3} 人",
+            "Expected harvest: {0} {1} a season · about {2} days to grow · suggested farmers: {3}",
+            "예상 수확: 계절마다 {1} {0}개 · 생장 약 {2}일 · 권장 농부 {3}명");
+        Entries["farm.zone.forecast_unavailable"] = new Entry(
+            "选择作物后显示收成预估。", "Choose a crop to see the harvest forecast.", "작물을 고르면 수확 예상이 표시됩니다.");
+        // {0} average growth in percent, {1} plots needing water, {2} plots ready, {3} produce
+        // expected, {4} seeds missing for the planned cells.
+        Entries["farm.season.details"] = new Entry(
+            "平均生长 {0}% · 待浇水 {1} · 可收获 {2}\n预计收成 {3} · 缺少种子 {4}",
+            "Average growth {0}% · Need water: {1} · Ready: {2}\nExpected produce: {3} · Seeds short: {4}",
+            "평균 생장 {0}% · 물 필요 {1} · 수확 가능 {2}\n예상 수확물 {3} · 부족한 씨앗 {4}");
+        Entries["farm.season.planted"] = new Entry("田中作物：{0}", "Growing: {0}", "재배 중: {0}");
+        Entries["farm.season.spring"] = new Entry(
+            "春季：整地播种，并保持浇水。", "Spring: till and sow, then keep the crop watered.", "봄: 땅을 고르고 파종한 뒤 물을 계속 주세요.");
+        Entries["farm.season.rush"] = new Entry(
+            "秋季将尽：入冬前收完作物，否则会枯萎。", "Autumn is ending: harvest before winter or the crop withers.", "가을이 끝나갑니다. 겨울 전에 거두지 않으면 작물이 시듭니다.");
+        Entries["farm.season.legacy"] = new Entry(
+            "旧存档的作物受保护，可留到今年秋收。", "Crops from an older save are protected until this year's harvest.", "이전 저장의 작물은 올해 수확까지 보호됩니다.");
+        Entries["season.winter_hint"] = new Entry(
+            "冬季：田地休耕，等待春季播种。", "Winter: the fields rest until spring sowing.", "겨울: 봄 파종까지 밭을 쉬게 합니다.");
+        Entries["farm.plan.expand"] = new Entry("扩大农田", "Expand field", "밭 넓히기");
+        Entries["farm.plan.shrink"] = new Entry("缩小农田", "Shrink field", "밭 줄이기");
+        Entries["farm.plan.choose"] = new Entry("选择要种的作物", "Choose a crop to plant", "심을 작물을 고르세요");
+        Entries["farm.plan.crop"] = new Entry("{0}（种子 {1}）", "{0} (seeds: {1})", "{0} (씨앗 {1})");
+        Entries["farm.plan.no_seed"] = new Entry(
+            "仓库里没有这种种子；收获会带回种子。", "No seeds of this crop in store; harvests bring seeds back.", "창고에 이 작물의 씨앗이 없습니다. 수확하면 씨앗이 돌아옵니다.");
+        Entries["farm.plan.drag"] = new Entry(
+            "按住左键拖动框选区域 · 右键或Esc取消", "Hold the left button and drag over the ground · Right-click or Esc cancels", "왼쪽 버튼을 누른 채 땅을 드래그 · 우클릭 또는 Esc로 취소");
+        Entries["farm.plan.protected"] = new Entry(
+            "{0}格仍有作物，已保留。", "{0} cells still hold crops and were kept.", "작물이 있는 {0}칸은 남겼습니다.");
+        Entries["wild.retired_short"] = new Entry("已停用", "Retired", "폐지됨");
     }
 
     /// <summary>

@@ -138,6 +138,7 @@ namespace TopDownActionRPG.Scenes
             var events = new GameObject("EventSystem");
             events.AddComponent<EventSystem>();
             events.AddComponent<InputSystemUIInputModule>();
+            BuildWorkforceTools();
         }
 
         private static ItemDefinition Item(string itemId) => Resources.Load<ItemDefinition>("Items/" + itemId);
@@ -270,6 +271,12 @@ namespace TopDownActionRPG.Scenes
             set.Configure(Clip(6, 8f, 0, true), Clip(6, 10f, 0, true), Clip(8, 20f, 0, false), Clip(6, 12f, 3, false),
                 Clip(6, 12f, 3, false), Clip(6, 12f, 3, false), Clip(6, 12f, 3, false));
             return set;
+        }
+
+        /// <summary>The village's civilian tools: the workforce panel switches them on for a trade and this hands them out.</summary>
+        private static void BuildWorkforceTools()
+        {
+            new GameObject("Civilian Tools").AddComponent<CivilianToolDistributor2D>();
         }
     }
 }
