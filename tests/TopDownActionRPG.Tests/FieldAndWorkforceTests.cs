@@ -123,6 +123,24 @@ namespace TopDownActionRPG.Tests
             }
         }
 
+        // Seeds still lying at the founders' camp are not in store: the carrot card offers no field until they are.
+        [Fact]
+        public void ACropWithNoSeedInStoreCannotBePlanned()
+        {
+            using (var session = new GameSession())
+            {
+                session.Run("frames 3", "click " + GameLocalization.Get("save.new_game"), "frames 20", "click Begin",
+                    "click Manage", "frames 15", "click " + GameLocalization.Get("dock.build"), "frames 12",
+                    "click " + GameLocalization.Get("farm.zone.title"), "frames 12");
+                Button carrot = Find<SettlementCardMenu2D>().FindCard("field_crop_carrot");
+                Assert.False(carrot.interactable);
+                BuildingTests.Click(session, carrot);
+                Assert.Equal(CommanderResourceDesignationMode.None, Find<CommanderController2D>().ResourceDesignationMode);
+                Assert.Empty(UnityEngine.Object.FindObjectsByType<FarmZone2D>());
+                Assert.Equal(0, session.Exceptions);
+            }
+        }
+
         // The tool switch in a trade's row of the open workforce panel.
         internal static Button ToolToggle(string role)
         {
@@ -131,6 +149,69 @@ namespace TopDownActionRPG.Tests
             return UnityEngine.Object.FindObjectsByType<Button>()
                 .Where(button => labels.Select(GameLocalization.Get).Contains(button.GetComponentInChildren<TMPro.TMP_Text>()?.text))
                 .OrderBy(button => Mathf.Abs(button.transform.position.y - row)).First();
+        }
+    }
+
+    // The gates the two panels rest on, in the village started on its own: it holds carrot seeds but knows neither
+    // Basic Farming nor Iron Tools.
+    public class FieldAndWorkforceRuleTests : IClassFixture<FieldAndWorkforceRuleTests.Village>
+    {
+        public sealed class Village : IDisposable
+        {
+            public readonly GameSession Session = new GameSession("SettlementSandbox");
+
+            public Village() => Session.Run("frames 3", "click Begin", "frames 2");
+
+            public void Dispose() => Session.Dispose();
+        }
+
+        private readonly GameSession session;
+
+        public FieldAndWorkforceRuleTests(Village village) => session = village.Session;
+
+        private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<T>();
+
+        [Fact]
+        public void WithoutBasicFarmingNoFieldIsPlannedAndNoFarmerAssigned()
+        {
+            session.Run("click Manage", "frames 15", "click " + GameLocalization.Get("dock.build"), "frames 12");
+            Button field = Find<SettlementCardMenu2D>().FindCard("build_field");
+            Assert.False(field.interactable);
+            BuildingTests.Click(session, field);
+            Assert.Null(Find<SettlementCardMenu2D>().FindCard("field_crop_carrot"));
+            Assert.Equal(CommanderResourceDesignationMode.None, Find<CommanderController2D>().ResourceDesignationMode);
+
+            session.Run("click Close cards", "frames 12", "click Manage", "frames 12", "click Work", "frames 12");
+            BuildingTests.Click(session, Find<SettlementCardMenu2D>().FindCard("work_overview"));
+            Button farmer = GameObject.Find("Workforce Farmer Grade 1 Plus").GetComponent<Button>();
+            session.Run("frames 12");
+            Assert.False(farmer.interactable);
+            BuildingTests.Click(session, farmer);
+            Assert.Equal(0, Find<VillageWorkforceManager2D>().GetAssignedCount(VillageLaborRole.Farmer));
+            session.Run("key Escape", "frames 2", "click Close cards", "frames 12");
+            Assert.Equal(0, session.Exceptions);
+        }
+
+        [Fact]
+        public void WithoutIronToolsTheToolsStayLockedAndInStore()
+        {
+            ItemInventory2D store = Find<VillageWorkBoard2D>().Stockpile;
+            ItemDefinition tools = Resources.Load<ItemDefinition>("Items/" + CivilianToolDistributor2D.ItemId);
+            Assert.True(store.TryAdd(tools, 1));
+            session.Run("click Manage", "frames 12", "click Work", "frames 12");
+            BuildingTests.Click(session, Find<SettlementCardMenu2D>().FindCard("work_overview"));
+            BuildingTests.Click(session, GameObject.Find("Workforce Lumberjack Grade 1 Plus").GetComponent<Button>());
+            session.Run("frames 12");
+            Button toggle = FieldAndWorkforceTests.ToolToggle("Lumberjack");
+            Assert.Equal(GameLocalization.Get("workforce.tools_locked"), toggle.GetComponentInChildren<TMPro.TMP_Text>().text);
+            Assert.False(toggle.interactable);
+            BuildingTests.Click(session, toggle);
+            Assert.False(CivilianToolDistributor2D.Enabled(VillageLaborRole.Lumberjack));
+            Assert.Equal(1, store.GetCount(tools));
+            BuildingTests.Click(session, GameObject.Find("Workforce Lumberjack Grade 1 Minus").GetComponent<Button>());
+            session.Run("key Escape", "frames 2", "click Close cards", "frames 12");
+            Assert.True(store.TryRemove(tools, 1));
+            Assert.Equal(0, session.Exceptions);
         }
     }
 }
