@@ -33,7 +33,8 @@ namespace TopDownActionRPG.Tests
 
         // A new game's founders know Basic Farming and bring carrot seeds. Once a storehouse stands the seeds are
         // stored; a field planned from the cards is tilled, sown with the chosen crop and watered by the farmers,
-        // grows through spring and summer, and in autumn its carrots and new seeds are hauled to the store.
+        // grows through spring and summer, and in autumn its carrots and new seeds are hauled to the store (the
+        // seed nursery is retired: the game's seeds come from the harvest).
         [Fact]
         public void AFieldPlannedFromTheCardsIsSownWateredAndHarvestedIntoTheStore()
         {
