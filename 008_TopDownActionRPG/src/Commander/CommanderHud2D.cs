@@ -732,6 +732,7 @@ namespace TopDownActionRPG.Commander
         {
             controller = owner;
             workforce = FindAnyObjectByType<VillageWorkforceManager2D>();
+            toolDistributor = FindAnyObjectByType<CivilianToolDistributor2D>();
             EnsureUiInput();
             var template = FindAnyObjectByType<SettlementCommandBookUI>();
             // The font comes from the command book's text, inactive children included, or else
