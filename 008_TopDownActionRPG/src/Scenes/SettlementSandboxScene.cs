@@ -139,6 +139,7 @@ namespace TopDownActionRPG.Scenes
             events.AddComponent<EventSystem>();
             events.AddComponent<InputSystemUIInputModule>();
             BuildMilitia(village, workforce, inventory, navigation);
+            BuildWorkforceTools();
             BuildLivestock(placementObject, placementService, buildGrid, navigation);
         }
 
@@ -302,6 +303,12 @@ namespace TopDownActionRPG.Scenes
                 });
 
             new GameObject("Settlement Dining").AddComponent<SettlementDiningController2D>();
+        }
+
+        /// <summary>The village's civilian tools: the workforce panel switches them on for a trade and this hands them out.</summary>
+        private static void BuildWorkforceTools()
+        {
+            new GameObject("Civilian Tools").AddComponent<CivilianToolDistributor2D>();
         }
 
         /// <summary>
