@@ -138,6 +138,7 @@ namespace TopDownActionRPG.Scenes
             var events = new GameObject("EventSystem");
             events.AddComponent<EventSystem>();
             events.AddComponent<InputSystemUIInputModule>();
+            BuildCommandBook(player, placement, overlay, dayCycle, workforce, housing, population, services.GetComponent<ExpeditionService>());
         }
 
         private static ItemDefinition Item(string itemId) => Resources.Load<ItemDefinition>("Items/" + itemId);
@@ -270,6 +271,39 @@ namespace TopDownActionRPG.Scenes
             set.Configure(Clip(6, 8f, 0, true), Clip(6, 10f, 0, true), Clip(8, 20f, 0, false), Clip(6, 12f, 3, false),
                 Clip(6, 12f, 3, false), Clip(6, 12f, 3, false), Clip(6, 12f, 3, false));
             return set;
+        }
+
+        /// <summary>
+        /// The command book as the scene holds it: its artwork (blank frames the size of the book's
+        /// 931 by 730 pixel art), TMP's font for every text role, the village data its pages show
+        /// and the scene it pauses, and the page hierarchy authored as the editor did, by its own
+        /// Rebuild Visual Hierarchy in Edit Mode. The settings page's chatter row, which the
+        /// authored tree leaves to the scene, is a copy of the graphics page's vertical sync row.
+        /// </summary>
+        private static void BuildCommandBook(GameObject player, BuildingPlacementController2D placement, SettlementSandboxOverlay overlay,
+            FarmDayCycle2D dayCycle, VillageWorkforceManager2D workforce, VillageHousingManager2D housing,
+            VillagePopulationManager2D population, ExpeditionService expeditions)
+        {
+            var frame = Sprite.Create(new Texture2D(931, 730), new Rect(0f, 0f, 931f, 730f), new Vector2(0.5f, 0.5f), 100f);
+            frame.name = "Command Book";
+            Sprite[] Frames(int count) => SettlementSandboxPrefabs.Frames(frame, count);
+            var font = Resources.Load<TMPro.TMP_FontAsset>("Fonts & Materials/LiberationSans SDF");
+            var book = new GameObject("Command Book").AddComponent<SettlementCommandBookUI>();
+            book.Configure(frame, Frames(4), Frames(4), Frames(9), Frames(9), Frames(7), new Sprite[0], font, font, font,
+                player.GetComponent<PlayerActionCoordinator2D>(), placement, overlay);
+            book.ConfigurePageDataSources(dayCycle, Item("produce_carrot"),
+                new[] { "resource_wood", "resource_stone", "resource_iron_ore", "material_iron_ingot", "seed_carrot", "produce_carrot", "ration_dried_meat", "resource_leather" }.Select(Item).ToArray(),
+                new[] { "equipment_sword_basic", "equipment_spear_basic", "equipment_shield_iron", "equipment_armor_basic", "equipment_armor_leather", "equipment_axe_hook", "equipment_battle_axe", "equipment_greatsword_narrow" }.Select(Item).ToArray(),
+                workforce, housing, population);
+            book.ConfigureExpeditionService(expeditions);
+            book.RebuildVisualHierarchy();
+
+            var settings = book.GetComponentInChildren<CommandBookSettingsPagePresenter>(true);
+            var vsync = settings.GetComponentsInChildren<RectTransform>(true).First(rect => rect.name == "Vertical Sync");
+            var chatter = Object.Instantiate(vsync, vsync.parent);
+            chatter.name = "Villager Chatter";
+            SerializedFields.Set(settings, "chatterArea", chatter);
+            SerializedFields.Set(settings, "chatterLabel", chatter.GetComponentInChildren<TMPro.TextMeshProUGUI>(true));
         }
     }
 }

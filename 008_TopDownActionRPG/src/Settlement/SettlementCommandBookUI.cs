@@ -2795,9 +2795,9 @@ namespace TopDownActionRPG.Settlement
             pageRoots[3] = BuildRecordsPage(pageContents);
             pageRoots[4] = BuildGameSavePage(pageContents);
             pageRoots[5] = BuildSettingsPage(pageContents);
-            // With no campaign overlay root, ApplyPageVisual and SetPagesVisible skip the overlay
-            // toggle.
-            campaignOverlayRoot = null;
+            // The campaign stage (briefing and map) is the overlay that campaign mode shows in
+            // place of the official pages.
+            campaignOverlayRoot = BuildCampaignPage(pageContents);
             BuildTabClickAreas(bookStage);
             BuildPageBindings();
             AddFooter(root);

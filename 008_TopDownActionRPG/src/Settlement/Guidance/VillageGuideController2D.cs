@@ -15,8 +15,8 @@ namespace TopDownActionRPG.Settlement.Guidance
 {
     /// <summary>
     /// The village guide: a walkthrough card at the bottom right that shows the current step, its
-    /// checklist and the dock card it points at, and the handbook of topics that the book card and
-    /// F1 open. Facts are recorded by the commander (designations, the stock window) and observed
+    /// checklist and the dock card it points at, and the handbook of topics that F1 opens (the
+    /// book card, asking for no topic, opens the command book). Facts are recorded by the commander (designations, the stock window) and observed
     /// here twice a second; a step moves on when the player presses Next with its facts met, or
     /// skips it. The welcome step holds the game paused until Begin.
     /// </summary>
@@ -38,6 +38,16 @@ namespace TopDownActionRPG.Settlement.Guidance
         float startZoom;
 
         static VillageGuideState State => CampaignSession.IsInitialized ? CampaignSession.State.villageGuide : null;
+        /// <summary>
+        /// A guide text by its key under "guide.": while the founding walkthrough runs, the
+        /// founding wording part 004 keeps under "opening." where it has one.
+        /// </summary>
+        static string Text(string key)
+        {
+            string founding = "opening." + key, text = GameLocalization.Get(founding);
+            return State?.founding == true && text != founding ? text : GameLocalization.Get("guide." + key);
+        }
+
         public static bool IsHandbookOpen => active != null && active.handbook != null && active.handbook.gameObject.activeSelf;
 
         /// <summary>Marks a checklist fact as done; repeats and facts no step asks for are ignored.</summary>
@@ -79,9 +89,15 @@ namespace TopDownActionRPG.Settlement.Guidance
             Refresh();
         }
 
+        /// <summary>
+        /// Opens the handbook on a topic. Asked for none, as the book card asks, it opens the
+        /// command book where the scene holds a working one, since Tab does not in commander mode.
+        /// </summary>
         public void OpenHandbook(string id)
         {
             if (handbook == null || commander.IsModalOpen) return;
+            var book = id == null ? FindAnyObjectByType<SettlementCommandBookUI>() : null;
+            if (book != null && book.enabled) { book.Toggle(); return; }
             handbook.gameObject.SetActive(true);
             GameTime.Pause(handbook.gameObject);
             ShowTopic(id ?? VillageGuideRules.Topics[0]);
@@ -98,7 +114,7 @@ namespace TopDownActionRPG.Settlement.Guidance
         {
             topic = id;
             topicTitle.text = GameLocalization.Get("guide.topic." + id);
-            topicBody.text = GameLocalization.Get("guide.topic." + id + ".body");
+            topicBody.text = Text("topic." + id + ".body");
             var state = State;
             // Resume brings back a walkthrough that was ended early; once it is finished it
             // restarts from the first step.
@@ -111,10 +127,10 @@ namespace TopDownActionRPG.Settlement.Guidance
             var keys = UnityEngine.InputSystem.Keyboard.current;
             if (IsHandbookOpen)
             {
-                if (keys?.escapeKey.wasPressedThisFrame == true) CloseHandbook();
+                if (keys?.escapeKey.wasPressedThisFrame == true || keys?.f1Key.wasPressedThisFrame == true) CloseHandbook();
                 return;
             }
-            if (keys?.f1Key.wasPressedThisFrame == true) { OpenHandbook(null); return; }
+            if (keys?.f1Key.wasPressedThisFrame == true) { OpenHandbook(VillageGuideRules.Topics[0]); return; }
             if (Time.unscaledTime < nextCheck) return;
             nextCheck = Time.unscaledTime + .5f;
             var state = State;
@@ -192,9 +208,9 @@ namespace TopDownActionRPG.Settlement.Guidance
             var step = VillageGuideRules.Current(state);
             int index = Mathf.Max(0, VillageGuideRules.Index(state));
             cardTitle.text = GameLocalization.Format("guide.progress", index + 1, steps.Length) + "\n"
-                + GameLocalization.Get("guide.step." + step.Id + ".title");
-            cardBody.text = GameLocalization.Get("guide.step." + step.Id + ".body");
-            cardFacts.text = string.Join("\n", step.Requirements.Select(f => (state.facts.Contains(f) ? "✓ " : "○ ") + GameLocalization.Get("guide.fact." + f)));
+                + Text("step." + step.Id + ".title");
+            cardBody.text = Text("step." + step.Id + ".body");
+            cardFacts.text = string.Join("\n", step.Requirements.Select(f => (state.facts.Contains(f) ? "✓ " : "○ ") + Text("fact." + f)));
             next.interactable = step.Requirements.All(state.facts.Contains);
             next.GetComponentInChildren<TextMeshProUGUI>().text = GameLocalization.Get(
                 step.Id == "welcome" ? "guide.start" : index == steps.Length - 1 ? "guide.finish" : "guide.next");
