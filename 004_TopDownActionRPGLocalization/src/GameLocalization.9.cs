@@ -228,7 +228,7 @@ namespace TopDownActionRPG.Localization
             K("campaign.status_available", "可出征 | {0} 名敌军", "Available | {0} enemies", "출정 가능 | 적 {0}명");
             K("campaign.status_cleared", "已清除 | {0} 名敌军", "Cleared | {0} enemies", "토벌 완료 | 적 {0}명");
             K("overview.season_weather", "{0}  |  {1}", "{0}  |  {1}", "{0}  |  {1}");
-            K("overview.population_housing_count", "住户  {0} / {1}", "Housed  {0} / {1}", "거주  {0} / {1}");
+            K("overview.population_housing_count", "村民  {0}  |  床位 {1}", "Villagers  {0}  |  beds {1}", "주민  {0}  |  침상 {1}");
             K("overview.idle_count", "空闲  {0}", "Idle  {0}", "유휴  {0}");
             K("overview.company_count", "部队  {0}", "Troops  {0}", "부대  {0}");
             K("overview.wounded_count", "伤员  {0}", "Wounded  {0}", "부상자  {0}");

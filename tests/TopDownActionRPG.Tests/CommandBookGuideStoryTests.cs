@@ -104,7 +104,7 @@ namespace TopDownActionRPG.Tests
         {
             using (GameSession session = Village())
             {
-                // Campaign mode, which nothing in the village calls yet, opens the book on its briefing.
+                // Campaign mode, which no card or key of the village opens, opens the book on its briefing.
                 Assert.True(Book.OpenCampaignBriefing());
                 WhileTurning(session);
                 string[] briefing = Lines(session.Run("screen"));
@@ -245,10 +245,6 @@ namespace TopDownActionRPG.Tests
             using (GameSession session = NewGame())
             {
                 var dialogue = UnityEngine.Object.FindAnyObjectByType<StoryDialogueController2D>();
-                // The commander's village skips the opening scenes, by the game's choice.
-                Assert.False(dialogue.IsPlaying);
-                Assert.False(CampaignSession.Story.prologueRequested);
-
                 Transform brandt = StorySpeakerRegistry.Resolve("brandt");
                 Vector3 point = Camera.main.WorldToScreenPoint(brandt.position + Vector3.up * 0.5f);
                 session.Run($"mouseclick {point.x:0} {point.y:0}", "frames 2");

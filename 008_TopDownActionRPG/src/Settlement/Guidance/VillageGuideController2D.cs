@@ -16,9 +16,10 @@ namespace TopDownActionRPG.Settlement.Guidance
     /// <summary>
     /// The village guide: a walkthrough card at the bottom right that shows the current step, its
     /// checklist and the dock card it points at, and the handbook of topics that F1 opens (the
-    /// book card, asking for no topic, opens the command book). Facts are recorded by the commander (designations, the stock window) and observed
-    /// here twice a second; a step moves on when the player presses Next with its facts met, or
-    /// skips it. The welcome step holds the game paused until Begin.
+    /// book card, asking for no topic, opens the command book). Facts are recorded by the
+    /// commander (designations, the stock window) and observed here twice a second; a step moves
+    /// on when the player presses Next with its facts met, or skips it. The welcome step holds the
+    /// game paused until Begin.
     /// </summary>
     public sealed class VillageGuideController2D : MonoBehaviour
     {
