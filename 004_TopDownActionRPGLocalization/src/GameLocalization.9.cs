@@ -288,12 +288,6 @@ namespace TopDownActionRPG.Localization
             K("company.recruit", "新兵", "Recruit", "신병");
             K("company.recruitment_heading", "招募", "Enlistment", "모집");
             K("company.service_unavailable", "部队管理暂不可用", "Troop management is unavailable", "부대 관리를 쓸 수 없음");
-            K("company.no_recruit_config", "没有可招募的兵种", "No unit to enlist", "모집할 병종 없음");
-            K("company.can_enlist", "可以招募", "Ready to enlist", "모집 가능");
-            K("company.need_cost", "需要 {0}", "Needs {0}", "{0} 필요");
-            K("company.housing_shortage", "住房不足，无法招募", "Not enough housing to enlist", "주거가 부족해 모집할 수 없음");
-            K("company.enlist_failed", "招募失败", "Enlistment failed", "모집 실패");
-            K("company.enlisted", "{0} 加入了部队", "{0} joined the troops", "{0}이(가) 부대에 합류했습니다");
             K("company.select_member", "请先选择一名成员", "Select a member first", "먼저 대원을 고르세요");
             K("company.severe_no_deploy", "重伤员不能编入出征队", "The severely wounded cannot join the expedition", "중상자는 원정대에 넣을 수 없습니다");
             K("company.squad_full", "出征队伍已满", "The expedition squad is full", "원정대가 가득 찼습니다");
