@@ -203,7 +203,7 @@ namespace TopDownActionRPG.Tests
             using (session)
             {
                 session.Run("frames 1", "click " + T("save.new_game"), "frames 3");
-                Assert.Contains(T("opening.step.welcome.title"), Lines(session.Run("screen")).SelectMany(line => line.Split('\n')));
+                Assert.Contains(T("opening.step.welcome.title"), Lines(session.Run("screen")));
                 session.Run("click " + T("guide.start"), "frames 2");
                 string[] card = Lines(session.Run("screen"));
                 Assert.Contains(T("opening.step.opening_work.title"), card);
