@@ -155,7 +155,7 @@ namespace TopDownActionRPG.Scenes
             professions = new[]
             {
                 Profession(VillageLaborRole.Farmer, template, "Farmer", VillageWorkType.TillSoil, VillageWorkType.Plant, VillageWorkType.Water, VillageWorkType.Harvest),
-                Profession(VillageLaborRole.Lumberjack, template, "Lumberjack", VillageWorkType.ChopWood, VillageWorkType.PlantTree, VillageWorkType.VegetationClearing),
+                Profession(VillageLaborRole.Lumberjack, template, "Lumberjack", VillageWorkType.ChopWood, VillageWorkType.PlantTree, VillageWorkType.VegetationClearing, VillageWorkType.SawWood),
                 Profession(VillageLaborRole.Miner, template, "Miner", VillageWorkType.MineStone),
                 Profession(VillageLaborRole.Hauler, template, "Hauler", VillageWorkType.Haul),
                 Profession(VillageLaborRole.Cook, template, "Cook", VillageWorkType.Cook),
