@@ -711,6 +711,55 @@ namespace TopDownActionRPG.Localization
             Text("build.status.blocked", "有人或物挡住", "Something is standing in the way", "무언가가 가로막고 있습니다");
             Text("build.status.village_zone", "只能建在村庄建设区内", "Build inside the village area", "마을 건설 구역 안에 지으세요");
             Text("build.status.farm_zone", "只能建在农田区内", "Build inside the farmland", "농경지 안에 지으세요");
+
+            // The production inspector of a selected workstation, the research tree window and
+            // the command book's job tooltips.
+            Text("production.manage", "管理生产", "Manage production", "생산 관리");
+            Text("production.book_entry", "工坊生产订单", "Workshop production orders", "작업장 생산 주문");
+            Text("production.facility_kitchen", "厨房", "Kitchen", "주방");
+            Text("production.simple.staff", "在岗工人 {0}/{1}", "Workers at work {0}/{1}", "작업 중인 일꾼 {0}/{1}");
+            Text("production.automatic_staff", "自行计时生产，无需工人", "Runs on its own timer; no workers needed", "스스로 시간을 재며 생산합니다. 일꾼이 필요 없습니다");
+            Text("production.profession", "{0}：已分配 {1} 人", "{0}: {1} assigned", "{0}: {1}명 배정");
+            Text("production.simple.pause", "暂停生产", "Pause production", "생산 중지");
+            Text("production.simple.resume", "继续生产", "Resume production", "생산 재개");
+            Text("production.item_choose", "用＋选择要制作的产品", "Choose products to make with +", "+로 만들 제품을 고르세요");
+            Text("production.item_quantity", "待做 {0}", "To make {0}", "남은 수량 {0}");
+            Text("production.item_cost", "材料：{0}", "Uses: {0}", "재료: {0}");
+            Text("production.item_stock", "库存 {0}", "In store {0}", "재고 {0}");
+            Text("production.item_output", "产出：{0}", "Makes: {0}", "산출: {0}");
+            Text("production.item_minutes", "每件劳动 {0} 分钟", "{0} labor minutes each", "개당 노동 {0}분");
+            Text("production.item_help", "＋增加1件，－取消1件尚未开工的任务。", "+ orders one more; - cancels one job not yet started.", "+는 하나를 더 주문하고 -는 시작 전 작업 하나를 취소합니다.");
+            Text("production.status_paused", "生产已暂停", "Production paused", "생산 중지됨");
+            Text("production.status_definition", "有订单的配方已失效，请取消它", "An order's recipe no longer exists; cancel it", "주문의 조리법이 없어졌습니다. 취소하세요");
+            Text("production.status_materials", "等待材料", "Waiting for materials", "재료 대기");
+            Text("production.status_reserved", "材料已预留，等待开工", "Materials reserved; waiting to start", "재료 확보됨, 시작 대기");
+            Text("production.status_target", "库存已达目标", "Stock target reached", "재고 목표 도달");
+            Text("production.status_storage", "等待仓库空间", "Waiting for storage space", "창고 공간 대기");
+            Text("production.status_shift", "不在工作时间", "Outside working hours", "근무 시간이 아닙니다");
+            Text("production.simple.need_workers", "需要分配这项职业的工人", "Assign workers of this profession", "이 직업의 일꾼을 배정하세요");
+            Text("production.simple.arriving", "工人正在赶来", "Workers are on their way", "일꾼이 오는 중입니다");
+            Text("production.simple.progress", "{0}：{1}%", "{0}: {1}%", "{0}: {1}%");
+            Text("wild.retired_short", "已停用", "Retired", "폐지됨");
+            Text("research.title", "科技研究", "Research", "기술 연구");
+            Text("research.staff", "学者 {0} 人", "Scholars {0}", "학자 {0}명");
+            Text("research.completed", "已完成", "Completed", "완료");
+            Text("research.paused", "已暂停", "Paused", "일시 중지");
+            Text("research.cancel_confirm", "再点一次确认取消", "Click again to confirm", "한 번 더 눌러 취소 확정");
+            Text("research.close", "关闭", "Close", "닫기");
+            Text("research.shift", "学者在工作时间到书房编写书籍；书籍用来解锁科技。", "Scholars write books at the study during working hours; books unlock technology.", "학자는 근무 시간에 서재에서 책을 씁니다. 책으로 기술을 해금합니다.");
+            Text("village.working", "{0} 人在岗", "{0} at work", "{0}명 근무 중");
+            Text("tooltip.job_output", "{0} 人在岗 · 今日最多 {1} 次{2}", "{0} at work · up to {1} {2} today", "{0}명 근무 중 · 오늘 최대 {1}회 {2}");
+            Text("tooltip.farm_tasks", "农活", "farm tasks", "농사일");
+            Text("tooltip.trees", "伐树", "trees", "벌목");
+            Text("tooltip.mining_actions", "采石", "mining actions", "채석");
+            Text("tooltip.hauler_format", "{0} 名搬运工 · {1} 堆物资待运", "{0} haulers · {1} piles waiting", "운반꾼 {0}명 · 운반 대기 {1}더미");
+            Text("tooltip.no_farmer", "还没有分配农夫。", "No farmers assigned.", "배정된 농부가 없습니다.");
+            Text("tooltip.no_lumber", "还没有分配伐木工。", "No lumberjacks assigned.", "배정된 벌목꾼이 없습니다.");
+            Text("tooltip.no_miner", "还没有分配矿工。", "No miners assigned.", "배정된 광부가 없습니다.");
+            Text("tooltip.no_blacksmith", "还没有分配铁匠。", "No blacksmiths assigned.", "배정된 대장장이가 없습니다.");
+            Text("tooltip.no_builder", "还没有分配建筑工。", "No builders assigned.", "배정된 건축가가 없습니다.");
+            Text("tooltip.villager_work", "居民工作", "Villager work", "주민 작업");
+            Text("tooltip.no_job_info", "这项工作没有更多说明。", "No further details for this job.", "이 작업에 대한 설명이 더 없습니다.");
         }
     }
 }

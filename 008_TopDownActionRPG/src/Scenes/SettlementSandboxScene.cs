@@ -138,6 +138,7 @@ namespace TopDownActionRPG.Scenes
             var events = new GameObject("EventSystem");
             events.AddComponent<EventSystem>();
             events.AddComponent<InputSystemUIInputModule>();
+            BuildProduction();
         }
 
         private static ItemDefinition Item(string itemId) => Resources.Load<ItemDefinition>("Items/" + itemId);
@@ -270,6 +271,15 @@ namespace TopDownActionRPG.Scenes
             set.Configure(Clip(6, 8f, 0, true), Clip(6, 10f, 0, true), Clip(8, 20f, 0, false), Clip(6, 12f, 3, false),
                 Clip(6, 12f, 3, false), Clip(6, 12f, 3, false), Clip(6, 12f, 3, false));
             return set;
+        }
+
+        /// <summary>
+        /// The production panel's opener, as the scene held it: the inspector it opens is the
+        /// commander's, and the workstations come with their buildings.
+        /// </summary>
+        private static void BuildProduction()
+        {
+            new GameObject("Production Panel").AddComponent<ProductionPanel2D>();
         }
     }
 }
