@@ -141,6 +141,7 @@ namespace TopDownActionRPG.Scenes
             BuildMilitia(village, workforce, inventory, navigation);
             BuildWorkforceTools();
             BuildCommandBook(player, placement, overlay, dayCycle, workforce, housing, population, services.GetComponent<ExpeditionService>());
+            BuildProduction();
         }
 
         private static ItemDefinition Item(string itemId) => Resources.Load<ItemDefinition>("Items/" + itemId);
@@ -158,7 +159,7 @@ namespace TopDownActionRPG.Scenes
             professions = new[]
             {
                 Profession(VillageLaborRole.Farmer, template, "Farmer", VillageWorkType.TillSoil, VillageWorkType.Plant, VillageWorkType.Water, VillageWorkType.Harvest),
-                Profession(VillageLaborRole.Lumberjack, template, "Lumberjack", VillageWorkType.ChopWood, VillageWorkType.PlantTree, VillageWorkType.VegetationClearing),
+                Profession(VillageLaborRole.Lumberjack, template, "Lumberjack", VillageWorkType.ChopWood, VillageWorkType.PlantTree, VillageWorkType.VegetationClearing, VillageWorkType.SawWood),
                 Profession(VillageLaborRole.Miner, template, "Miner", VillageWorkType.MineStone),
                 Profession(VillageLaborRole.Hauler, template, "Hauler", VillageWorkType.Haul),
                 Profession(VillageLaborRole.Cook, template, "Cook", VillageWorkType.Cook),
@@ -342,6 +343,15 @@ namespace TopDownActionRPG.Scenes
             chatter.name = "Villager Chatter";
             SerializedFields.Set(settings, "chatterArea", chatter);
             SerializedFields.Set(settings, "chatterLabel", chatter.GetComponentInChildren<TMPro.TextMeshProUGUI>(true));
+        }
+
+        /// <summary>
+        /// The production panel's opener, as the scene held it: the inspector it opens is the
+        /// commander's, and the workstations come with their buildings.
+        /// </summary>
+        private static void BuildProduction()
+        {
+            new GameObject("Production Panel").AddComponent<ProductionPanel2D>();
         }
     }
 }
