@@ -140,6 +140,8 @@ namespace TopDownActionRPG.Scenes
             events.AddComponent<InputSystemUIInputModule>();
             BuildMilitia(village, workforce, inventory, navigation);
             BuildWorkforceTools();
+            BuildCommandBook(player, placement, overlay, dayCycle, workforce, housing, population, services.GetComponent<ExpeditionService>());
+            BuildProduction();
             BuildLivestock(placementObject, placementService, buildGrid, navigation);
         }
 
@@ -158,7 +160,7 @@ namespace TopDownActionRPG.Scenes
             professions = new[]
             {
                 Profession(VillageLaborRole.Farmer, template, "Farmer", VillageWorkType.TillSoil, VillageWorkType.Plant, VillageWorkType.Water, VillageWorkType.Harvest),
-                Profession(VillageLaborRole.Lumberjack, template, "Lumberjack", VillageWorkType.ChopWood, VillageWorkType.PlantTree, VillageWorkType.VegetationClearing),
+                Profession(VillageLaborRole.Lumberjack, template, "Lumberjack", VillageWorkType.ChopWood, VillageWorkType.PlantTree, VillageWorkType.VegetationClearing, VillageWorkType.SawWood),
                 Profession(VillageLaborRole.Miner, template, "Miner", VillageWorkType.MineStone),
                 Profession(VillageLaborRole.Hauler, template, "Hauler", VillageWorkType.Haul),
                 Profession(VillageLaborRole.Cook, template, "Cook", VillageWorkType.Cook),
@@ -309,6 +311,48 @@ namespace TopDownActionRPG.Scenes
         private static void BuildWorkforceTools()
         {
             new GameObject("Civilian Tools").AddComponent<CivilianToolDistributor2D>();
+        }
+
+        /// <summary>
+        /// The command book as the scene holds it: its artwork (blank frames the size of the book's
+        /// 931 by 730 pixel art), TMP's font for every text role, the village data its pages show
+        /// and the scene it pauses, and the page hierarchy authored as the editor did, by its own
+        /// Rebuild Visual Hierarchy in Edit Mode. The settings page's chatter row, which the
+        /// authored tree leaves to the scene, is a copy of the graphics page's vertical sync row.
+        /// </summary>
+        private static void BuildCommandBook(GameObject player, BuildingPlacementController2D placement, SettlementSandboxOverlay overlay,
+            FarmDayCycle2D dayCycle, VillageWorkforceManager2D workforce, VillageHousingManager2D housing,
+            VillagePopulationManager2D population, ExpeditionService expeditions)
+        {
+            var frame = Sprite.Create(new Texture2D(931, 730), new Rect(0f, 0f, 931f, 730f), new Vector2(0.5f, 0.5f), 100f);
+            frame.name = "Command Book";
+            Sprite[] Frames(int count) => SettlementSandboxPrefabs.Frames(frame, count);
+            var font = Resources.Load<TMPro.TMP_FontAsset>("Fonts & Materials/LiberationSans SDF");
+            var book = new GameObject("Command Book").AddComponent<SettlementCommandBookUI>();
+            book.Configure(frame, Frames(4), Frames(4), Frames(9), Frames(9), Frames(7), new Sprite[0], font, font, font,
+                player.GetComponent<PlayerActionCoordinator2D>(), placement, overlay);
+            book.ConfigurePageDataSources(dayCycle, Item("produce_carrot"),
+                new[] { "resource_wood", "resource_stone", "resource_iron_ore", "material_iron_ingot", "seed_carrot", "produce_carrot", "ration_dried_meat", "resource_leather" }.Select(Item).ToArray(),
+                new[] { "equipment_sword_basic", "equipment_spear_basic", "equipment_shield_iron", "equipment_armor_basic", "equipment_armor_leather", "equipment_axe_hook", "equipment_battle_axe", "equipment_greatsword_narrow" }.Select(Item).ToArray(),
+                workforce, housing, population);
+            book.ConfigureExpeditionService(expeditions);
+            book.RebuildVisualHierarchy();
+
+            var settings = book.GetComponentInChildren<CommandBookSettingsPagePresenter>(true);
+            var vsync = settings.GetComponentsInChildren<RectTransform>(true).First(rect => rect.name == "Vertical Sync");
+            var chatter = Object.Instantiate(vsync, vsync.parent);
+            chatter.name = "Villager Chatter";
+            SerializedFields.Set(settings, "chatterArea", chatter);
+            SerializedFields.Set(settings, "chatterLabel", chatter.GetComponentInChildren<TMPro.TextMeshProUGUI>(true));
+        }
+
+        /// <summary>
+        /// The production panel's opener, as the scene held it: the inspector it opens is the
+        /// commander's, and the workstations come with their buildings.
+        /// </summary>
+        private static void BuildProduction()
+        {
+            new GameObject("Production Panel").AddComponent<ProductionPanel2D>();
         }
 
         /// <summary>
