@@ -138,6 +138,7 @@ namespace TopDownActionRPG.Scenes
             var events = new GameObject("EventSystem");
             events.AddComponent<EventSystem>();
             events.AddComponent<InputSystemUIInputModule>();
+            BuildDefence();
         }
 
         private static ItemDefinition Item(string itemId) => Resources.Load<ItemDefinition>("Items/" + itemId);
@@ -270,6 +271,18 @@ namespace TopDownActionRPG.Scenes
             set.Configure(Clip(6, 8f, 0, true), Clip(6, 10f, 0, true), Clip(8, 20f, 0, false), Clip(6, 12f, 3, false),
                 Clip(6, 12f, 3, false), Clip(6, 12f, 3, false), Clip(6, 12f, 3, false));
             return set;
+        }
+
+        /// <summary>
+        /// The village's defence: the siege controller that meets a scheduled assault with a tribute demand or the
+        /// garrison, its orc raiders, guards and warlord, and the food it takes in tribute.
+        /// </summary>
+        private static void BuildDefence()
+        {
+            new GameObject("Settlement Siege").AddComponent<TopDownActionRPG.Siege.SettlementSiegeController2D>().Configure(
+                Resources.Load<GameObject>("Combat/Units/OrcRaider"), Resources.Load<GameObject>("Combat/Units/OrcGuard"),
+                Resources.Load<GameObject>("Combat/Units/OrcWarlord"), Resources.Load<CampaignUnitCatalog>("Campaign/CampaignUnitCatalog"),
+                Item("ration_dried_meat"));
         }
     }
 }
