@@ -267,6 +267,32 @@ namespace TopDownActionRPG.Localization
             E("choice.maintain_desc", "继续加班，先把眼前的活做完。",
                 "Keep the immediate production priority.",
                 "당장의 생산을 우선합니다.");
+            // The village's defence against a scheduled siege, set directly so the keys keep their
+            // "siege." prefix. The preparation title takes the day, the threat summary the number
+            // of waves and one of the threat texts, the tribute explanation the food in store and
+            // the least the orcs accept.
+            Entries["siege.preparation_title"] = new Entry("第{0}天：兽人兵临村下", "Day {0}: the orcs besiege the village", "{0}일: 오크가 마을을 포위했습니다");
+            Entries["siege.threat_summary"] = new Entry("斥候回报：敌军分{0}波来袭，{1}", "Scouts count {0} waves: {1}", "정찰병 보고: 적이 {0}차례에 걸쳐 옵니다. {1}");
+            Entries["siege.threat_raiders"] = new Entry("只有兽人掠夺者。", "orc raiders only.", "오크 약탈자뿐입니다.");
+            Entries["siege.threat_outpost"] = new Entry("前哨的掠夺者，由一名重甲守卫率领。", "outpost raiders led by an armoured guard.", "중갑 경비병이 이끄는 전초기지 약탈자들입니다.");
+            Entries["siege.threat_elites"] = new Entry("后几波有重甲守卫压阵。", "raiders, with armoured guards in the later waves.", "후속 공격에 중갑 경비병이 섞여 있습니다.");
+            Entries["siege.threat_warlord"] = new Entry("最后一波由兽人督军亲自率领。", "the warlord himself leads the last wave.", "마지막 공격은 오크 군주가 직접 이끕니다.");
+            Entries["siege.tribute_explanation"] = new Entry("纳贡：交出仓中全部{0}份食物（至少{1}份），兽人便会退去。也可以派守军出战，保卫家园。", "Tribute: hand over all {0} food in store (at least {1}) and the orcs withdraw. Or send the garrison out to defend the homes.", "공물: 창고의 식량 {0}개를 모두 바치면(최소 {1}개) 오크가 물러갑니다. 아니면 수비대를 내보내 집을 지키세요.");
+            Entries["siege.tribute_refused"] = new Entry("兽人督军拒绝任何贡品，村子只能迎战。", "The warlord refuses any tribute. The village must fight.", "오크 군주는 어떤 공물도 거부합니다. 마을은 싸워야 합니다.");
+            Entries["siege.tribute_unavailable"] = new Entry("只能在开战前纳贡。", "Tribute can only be paid before the battle.", "공물은 전투 전에만 바칠 수 있습니다.");
+            Entries["siege.tribute_need_food"] = new Entry("兽人至少要{0}份食物。", "The orcs want at least {0} food.", "오크는 최소 {0}개의 식량을 요구합니다.");
+            Entries["siege.tribute_stock_changed"] = new Entry("库存刚有变动，请再试一次。", "The food stock changed; try again.", "식량 재고가 바뀌었습니다. 다시 시도하세요.");
+            Entries["siege.tribute_failed"] = new Entry("纳贡未能记录，食物已退回。", "The tribute could not be recorded; the food was returned.", "공물을 기록하지 못해 식량을 돌려받았습니다.");
+            Entries["siege.tribute_result"] = new Entry("交出{0}份食物。兽人收下贡品，撤走了。", "{0} food handed over. The orcs take the tribute and withdraw.", "식량 {0}개를 바쳤습니다. 오크가 공물을 받고 물러갔습니다.");
+            Entries["siege.no_habitable_homes"] = new Entry("村里已没有可守的住宅，不战而败。", "No home stands to defend. The village falls without a fight.", "지킬 집이 남아 있지 않아 싸움 없이 패배했습니다.");
+            Entries["siege.result_title"] = new Entry("围攻结束", "The siege is over", "포위전 종료");
+            Entries["siege.result_victory_persistent"] = new Entry("击退了这次进攻。兽人还会重整旗鼓，再来进犯。", "The assault is beaten back. The orcs will gather their strength and come again.", "공격을 물리쳤습니다. 오크는 다시 세력을 모아 쳐들어올 것입니다.");
+            Entries["siege.result_final_victory"] = new Entry("督军的大军溃败，村子终于安全了。", "The warlord's host is broken. The village is safe at last.", "군주의 군대가 무너졌습니다. 마침내 마을이 안전해졌습니다.");
+            Entries["siege.result_defeat"] = new Entry("防守失败。兽人洗劫了村子，本轮清剿的营地也须重新攻打。", "The defence failed. The orcs plundered the village, and this cycle's cleared camps must be taken again.", "방어에 실패했습니다. 오크가 마을을 약탈했고, 이번 주기에 소탕한 야영지를 다시 공략해야 합니다.");
+            Entries["siege.begin_defense"] = new Entry("迎战", "Defend the village", "방어 시작");
+            Entries["siege.pay_all_food"] = new Entry("交出全部食物纳贡", "Pay all food as tribute", "식량 전부 공물로 바치기");
+            Entries["siege.return_village"] = new Entry("返回村庄", "Return to the village", "마을로 돌아가기");
+            Entries["siege.view_village"] = new Entry("查看村庄", "View the village", "마을 둘러보기");
         }
 
         /// <summary>

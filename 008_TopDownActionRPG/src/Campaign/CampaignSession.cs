@@ -1685,7 +1685,17 @@ namespace TopDownActionRPG.Campaign
             }
         }
 
-        public static bool CanPaySiegeTribute => false;
+        public static bool CanPaySiegeTribute
+        {
+            get
+            {
+                EnsureSessionInitialized();
+                SiegeCampaignState siege = state.siege;
+                // A running assault can be bought off with tribute, except the final one: the
+                // warlord takes none.
+                return siege != null && siege.inProgress && !siege.demoCompleted && !siege.finalSiegePending;
+            }
+        }
 
         public static bool WillCampVictoryTriggerSiege(OrcCampDefinition camp)
         {
