@@ -4,6 +4,7 @@ using TopDownActionRPG.Campaign;
 using TopDownActionRPG.Items;
 using TopDownActionRPG.Localization;
 using TopDownActionRPG.Settlement;
+using TopDownActionRPG.Settlement.Governance;
 using TopDownActionRPG.Siege;
 using UnityEngine;
 using Xunit;
@@ -32,6 +33,14 @@ namespace TopDownActionRPG.Tests
             return session;
         }
 
+        // A click on a UI button found by its object name, where the player sees it.
+        private static string Press(string buttonName)
+        {
+            var rect = (RectTransform)UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>().First(b => b.name == buttonName).transform;
+            Vector2 point = RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
+            return $"mouseclick {point.x:0} {point.y:0}";
+        }
+
         // A garrison of sword-armed regulars drawn from the village's eligible residents, as the draft makes them.
         private static void Garrison(int soldiers)
         {
@@ -56,6 +65,48 @@ namespace TopDownActionRPG.Tests
             for (int line = 0; line < 6 && screen.Contains(T("story.continue")); line++)
                 screen = Lines(session.Run("click " + T("story.continue"), "frames 5", "screen"));
             return screen;
+        }
+
+        [Fact]
+        public void ACourtCaseArisesAndIsJudgedAndAnEdictIsEnactedForTheNextDay()
+        {
+            using (GameSession session = Village())
+            {
+                // A campaign whose seed brings the village's first dispute to court on the second day.
+                int day = CampaignSession.Settlement.day;
+                CampaignSession.State.campaignId = Enumerable.Range(0, 400).Select(n => "court-" + n)
+                    .First(id => LordshipRules.Hash(id + ":court:" + (day + 1)) / 4294967296.0 < LordshipRules.CaseChance(LordshipService.State));
+                var work = Find<VillageWorkEfficiencyService2D>();
+                int workdayEnd = work.WorkdayEndHour;
+
+                session.Run("key T", "frames 45");
+                CourtCaseState dispute = LordshipService.State.Pending;
+                Assert.NotNull(dispute);
+                string[] screen = Lines(session.Run("click " + T("lordship.new_case"), "frames 3", "screen"));
+                Assert.True(LordshipPanel2D.IsOpen);
+                Assert.Contains(T(dispute.titleKey), screen);
+                Assert.Contains(screen, line => line.Contains(dispute.partyAName));
+
+                // Asking both households to compromise costs no food: both grumble, the two families draw closer.
+                CaseChoiceDefinition mediate = dispute.choices.First(c => c.id == "mediate");
+                screen = Lines(session.Run("click " + T(mediate.nameKey), "frames 2", "screen"));
+                Assert.Contains(T("lordship.resolved"), screen);
+                Assert.False(dispute.Pending);
+                Assert.Equal("mediate", dispute.choiceId);
+                Assert.Equal(mediate.relation, LordshipService.Relationship(dispute.partyA, dispute.partyB));
+                Assert.Contains(VillageMood.Get(dispute.partyA).events, e => e.kind == TopDownActionRPG.Settlement.Mood.MoodEventKind.Judgment);
+
+                // Overtime, enacted today, keeps the village at work two hours longer from tomorrow.
+                session.Run("click " + T("lordship.laws"), "frames 2");
+                screen = Lines(session.Run(Press("Enact work_overtime"), "frames 2", "screen"));
+                Assert.Contains(T("lordship.queued"), screen);
+                Assert.Contains(screen, line => line.Contains(GameLocalization.Format("lordship.pending", day + 2)));
+                Assert.Equal(workdayEnd, work.WorkdayEndHour);
+                session.Run("click " + T("research.close"), "frames 2", "key T", "frames 5");
+                Assert.Equal("work_overtime", LordshipService.Law("work").id);
+                Assert.Equal(workdayEnd + 2, work.WorkdayEndHour);
+                Assert.Equal(0, session.Exceptions);
+            }
         }
 
         [Fact]
