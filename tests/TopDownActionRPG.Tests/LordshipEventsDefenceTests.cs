@@ -6,6 +6,7 @@ using TopDownActionRPG.Localization;
 using TopDownActionRPG.Settlement;
 using TopDownActionRPG.Settlement.Governance;
 using TopDownActionRPG.Siege;
+using TopDownActionRPG.WorldMap;
 using UnityEngine;
 using Xunit;
 
@@ -18,6 +19,10 @@ namespace TopDownActionRPG.Tests
         private static string T(string key) => GameLocalization.Get(key);
 
         private static string[] Lines(string screen) => screen.Split('\n', StringSplitOptions.TrimEntries);
+
+        // No line on the screen is a text key of the given kind shown raw.
+        private static void NoRawKeys(string[] screen, params string[] prefixes)
+            => Assert.DoesNotContain(screen, line => prefixes.Any(prefix => line.StartsWith(prefix, StringComparison.Ordinal)));
 
         private static TObject Find<TObject>() where TObject : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<TObject>();
 
@@ -86,6 +91,7 @@ namespace TopDownActionRPG.Tests
                 Assert.True(LordshipPanel2D.IsOpen);
                 Assert.Contains(T(dispute.titleKey), screen);
                 Assert.Contains(screen, line => line.Contains(dispute.partyAName));
+                NoRawKeys(screen, "lordship.");
 
                 // Asking both households to compromise costs no food: both grumble, the two families draw closer.
                 CaseChoiceDefinition mediate = dispute.choices.First(c => c.id == "mediate");
@@ -101,6 +107,7 @@ namespace TopDownActionRPG.Tests
                 screen = Lines(session.Run(Press("Enact work_overtime"), "frames 2", "screen"));
                 Assert.Contains(T("lordship.queued"), screen);
                 Assert.Contains(screen, line => line.Contains(GameLocalization.Format("lordship.pending", day + 2)));
+                NoRawKeys(screen, "lordship.");
                 Assert.Equal(workdayEnd, work.WorkdayEndHour);
                 session.Run("click " + T("research.close"), "frames 2", "key T", "frames 5");
                 Assert.Equal("work_overtime", LordshipService.Law("work").id);
@@ -110,11 +117,12 @@ namespace TopDownActionRPG.Tests
         }
 
         [Fact]
-        public void TheSiegeComesOnItsDayAndIsBoughtOffWithTheFoodOrFoughtByTheGarrison()
+        public void TheSiegeIsBoughtOffOrFoughtByTheGarrisonAndABanditRaidIsFoughtTheSameWay()
         {
             using (GameSession session = Village())
             {
                 var siege = Find<SettlementSiegeController2D>();
+                var melee = SettlementMeleeController2D.Active;
                 ItemInventory2D stock = Find<VillageWorkBoard2D>().Stockpile;
                 Garrison(3);
                 stock.TryAdd(Item("ration_dried_meat"), 14);
@@ -125,6 +133,7 @@ namespace TopDownActionRPG.Tests
                 Assert.Contains(GameLocalization.Format("siege.preparation_title", CampaignSession.Settlement.day), screen);
                 int food = TopDownActionRPG.Food.FoodInventoryService.GetTotalFood(stock);
                 Assert.Contains(GameLocalization.Format("siege.tribute_explanation", food, 10), screen);
+                NoRawKeys(screen, "siege.");
                 screen = Lines(session.Run("click " + T("siege.pay_all_food"), "frames 2", "screen"));
                 Assert.Contains(GameLocalization.Format("siege.tribute_result", food), screen);
                 Assert.Equal(0, TopDownActionRPG.Food.FoodInventoryService.GetTotalFood(stock));
@@ -137,24 +146,48 @@ namespace TopDownActionRPG.Tests
                 SiegeArrives(session);
                 session.Run("click " + T("siege.begin_defense"), "frames 5");
                 Assert.Equal(SettlementSiegeControllerPhase.Battle, siege.Phase);
-                var melee = SettlementMeleeController2D.Active;
                 Assert.True(melee.State.fromSiege && melee.State.preparing);
                 Assert.Equal(3, melee.Count(0));
-                session.Run("click " + T("turn.begin_now"), "frames 2");
-                Assert.True(melee.IsTurnBased);
-                session.Run("click " + T("turn.next"), "frames 2");
-                for (int i = 0; i < 20 && melee.Turns.ActionsExecuted < 2; i++) session.Run("frames 10");
-                Assert.True(melee.Turns.ActionsExecuted >= 2);
+                Fight(session, melee);
                 screen = Lines(session.Run("click " + T("melee.retreat"), "frames 2", "screen"));
                 Assert.Equal(SettlementSiegeControllerPhase.Result, siege.Phase);
                 Assert.Contains(T("siege.result_defeat"), screen);
+                NoRawKeys(screen, "siege.", "melee.", "turn.");
                 Assert.Equal(1, CampaignSession.State.siege.defeats);
                 Assert.False(CampaignSession.State.siege.inProgress);
                 session.Run("click " + T("siege.return_village"), "frames 2");
                 Assert.Equal(SettlementSiegeControllerPhase.Idle, siege.Phase);
                 Assert.All(CampaignSession.Roster, unit => Assert.False(unit.inLocalCombat));
+
+                // With the village quiet again the forest bandits make ready, march a day and fall on the
+                // village; the garrison meets them the same way.
+                BanditCampState camp = null;
+                for (int day = 0; day < 4 && melee.State.active != true; day++)
+                {
+                    session.Run("frames 40", "key T", "frames 40");
+                    camp = CampaignSession.State.worldMap.banditCamp;
+                }
+                Assert.Equal(BanditRaidPhase.Fighting, camp.raid.phase);
+                Assert.True(melee.State.raiding && melee.State.preparing);
+                Assert.Equal(camp.raid.members, melee.Count(1));
+                Fight(session, melee);
+                screen = Lines(session.Run("click " + T("melee.retreat"), "frames 15", "screen"));
+                Assert.False(melee.IsRunning);
+                Assert.Equal(BanditRaidPhase.Resolved, camp.raid.phase);
+                Assert.False(camp.raid.victory);
+                Assert.Contains(GameLocalization.Format("bandit.result", camp.raid.casualties, camp.raid.goodsLost), screen);
                 Assert.Equal(0, session.Exceptions);
             }
+        }
+
+        // Skips the forming up and fights the first turns of the battle.
+        private static void Fight(GameSession session, SettlementMeleeController2D melee)
+        {
+            session.Run("click " + T("turn.begin_now"), "frames 2");
+            Assert.True(melee.IsTurnBased);
+            session.Run("click " + T("turn.next"), "frames 2");
+            for (int i = 0; i < 20 && melee.Turns.ActionsExecuted < 2; i++) session.Run("frames 10");
+            Assert.True(melee.Turns.ActionsExecuted >= 2);
         }
     }
 }
