@@ -152,6 +152,57 @@ namespace TopDownActionRPG.Localization
             Text("caravan.goods.town", "衣物、家具、日用品", "Clothing, furniture, supplies", "옷, 가구, 생활용품");
             Text("caravan.goods.itinerant", "食物、原料、日用品", "Food, materials, supplies", "식량, 원자재, 생활용품");
             Text("caravan.depart_soon", "即将收摊离开", "Departing soon", "곧 짐을 꾸려 떠납니다");
+            // The trade panel and the caravan's status. trade.row is {0} the village holds, {1} the trader carries.
+            Text("trade.title", "贸易", "Trade", "무역");
+            Text("trade.locked", "还没有商队找到村子", "No caravan has found the village yet", "아직 마을을 찾은 상단이 없습니다");
+            Text("trade.expected", "下一支商队预计第{0}天到达", "Next caravan expected on day {0}", "다음 상단은 {0}일째에 도착할 예정입니다");
+            Text("trade.wallet", "金币 {0}", "Coins {0}", "금화 {0}");
+            Text("trade.row", "村里 {0} · 商队 {1}", "Village {0} · Trader {1}", "마을 {0} · 상단 {1}");
+            Text("trade.prices", "单价：买 {0} · 卖 {1}", "Each: buy {0} · sell {1}", "개당: 구매 {0} · 판매 {1}");
+            Text("trade.quantity", "数量：{0}", "Quantity: {0}", "수량: {0}");
+            Text("trade.reserve", "保留：{0}", "Keep: {0}", "남길 수량: {0}");
+            Text("trade.buy", "买入 · {0}金币", "Buy · {0} coins", "구매 · 금화 {0}");
+            Text("trade.sell", "卖出 · {0}金币", "Sell · {0} coins", "판매 · 금화 {0}");
+            Text("trade.success", "成交。", "Trade done.", "거래했습니다.");
+            Text("trade.failed", "无法成交：看看营业时间、金币、库存和保留数量。", "No deal: check opening hours, coins, stock and the amount kept.", "거래할 수 없습니다. 영업시간, 금화, 재고, 남길 수량을 확인하세요.");
+            Text("trade.no_warehouse", "需要先建好仓库才能交易", "Trade needs a finished storehouse", "거래하려면 완성된 창고가 필요합니다");
+            // trade.order: {0} of {1} for {2} coins and {3} {4}, by day {5}.
+            Text("trade.optional_order", "可接订单", "Order on offer", "받을 수 있는 주문");
+            Text("trade.active_order", "已接订单", "Accepted order", "받은 주문");
+            Text("trade.no_order", "这次没有订单。", "No order this visit.", "이번 방문에는 주문이 없습니다.");
+            Text("trade.order", "交付{0}个{1}\n报酬：{2}金币和{3}个{4}\n期限：第{5}天", "Deliver {0} {1}\nReward: {2} coins and {3} {4}\nDue by day {5}", "{1} {0}개 납품\n보상: 금화 {2}, {4} {3}개\n기한: {5}일째");
+            Text("trade.accept", "接下订单", "Accept order", "주문 받기");
+            Text("trade.deliver", "交付订单", "Deliver order", "주문 납품");
+            Text("trade.abandon", "放弃订单", "Abandon order", "주문 포기");
+            Text("trade.order_ok", "订单已办妥。", "Order settled.", "주문을 처리했습니다.");
+            Text("trade.abandoned", "已放弃订单。", "Order abandoned.", "주문을 포기했습니다.");
+            Text("research.close", "关闭", "Close", "닫기");
+            // The immigration panel. immigration.group is {0} people bringing {1} carrots and {2} carrot seeds;
+            // immigration.impact is residents {0} to {1}, beds {2}, unhoused {3}, daily food {4} to {5}, food {6},
+            // lasting {7} days.
+            Text("immigration.title", "移民", "Immigration", "이민");
+            Text("immigration.locked", "还没有人申请迁入", "No one has applied to settle yet", "아직 이주를 신청한 사람이 없습니다");
+            Text("immigration.next", "下一批申请者预计第{0}天到达", "Next applicants expected on day {0}", "다음 신청자는 {0}일째에 도착할 예정입니다");
+            Text("immigration.kind.settlers", "拓荒者", "Settlers", "개척민");
+            Text("immigration.kind.farmers", "农户", "Farmers", "농가");
+            Text("immigration.kind.refugees", "难民", "Refugees", "피난민");
+            Text("immigration.kind.reformedbandits", "改过的山贼", "Reformed bandits", "손을 씻은 도적");
+            Text("immigration.group", "{0}人 · 随身带来{1}个胡萝卜和{2}份胡萝卜种子", "{0} people · bringing {1} carrots and {2} carrot seeds", "{0}명 · 당근 {1}개와 당근 씨앗 {2}개를 가져옵니다");
+            Text("immigration.deadline", "他们会等到第{0}天。", "They wait until day {0}.", "{0}일째까지 기다립니다.");
+            Text("immigration.tutorial_wait", "他们会一直等你决定。", "They wait until you decide.", "결정할 때까지 기다립니다.");
+            Text("immigration.preview", "接收之后", "If admitted", "받아들이면");
+            Text("immigration.impact", "居民 {0} → {1} · 床位 {2} · 无床 {3}\n每日口粮 {4} → {5} · 存粮 {6} · 可撑 {7} 天", "Residents {0} → {1} · Beds {2} · Without a bed {3}\nDaily food {4} → {5} · Food {6} · Lasts {7} days", "주민 {0} → {1} · 침대 {2} · 침대 없음 {3}\n하루 식량 {4} → {5} · 식량 {6} · {7}일분");
+            Text("immigration.comfortable", "村子能从容接纳他们。", "The village can take them in comfortably.", "마을이 여유 있게 받아들일 수 있습니다.");
+            Text("immigration.strained", "接收他们会让住房或口粮吃紧。", "Taking them in would strain housing or food.", "받아들이면 주거나 식량이 빠듯해집니다.");
+            Text("immigration.cold", "家里缺少取暖的柴火。", "Homes are short of firewood.", "집에 땔감이 모자랍니다.");
+            Text("immigration.accept", "批准迁入", "Admit", "이주 승인");
+            Text("immigration.accept_risk", "仍然批准", "Admit anyway", "그래도 승인");
+            Text("immigration.confirm_risk", "这户人家会让村子吃紧。再点一次即可仍然批准。", "This household would strain the village. Click again to admit them anyway.", "이 가구를 받으면 마을이 빠듯해집니다. 그래도 받으려면 한 번 더 누르세요.");
+            Text("immigration.reject", "婉拒", "Turn away", "거절");
+            Text("immigration.rejected", "已婉拒这户人家。", "The household was turned away.", "이 가구를 돌려보냈습니다.");
+            Text("immigration.failed", "现在无法接收这户人家。", "The household cannot be admitted now.", "지금은 이 가구를 받을 수 없습니다.");
+            Text("immigration.rules", "申请者在村外等两天。批准后他们从地图边缘走进村子；婉拒后离开。", "Applicants wait outside for two days. Admitted households walk in from the map edge; those turned away leave.", "신청자는 마을 밖에서 이틀 기다립니다. 승인하면 지도 가장자리에서 걸어 들어오고, 거절하면 떠납니다.");
+            Text("household.need_empty_home", "需要一座能住下全家的空房子。", "An empty home for the whole household is needed.", "온 가족이 살 빈집이 필요합니다.");
         }
 
         private static void RegisterCards()

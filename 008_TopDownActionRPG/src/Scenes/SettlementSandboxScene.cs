@@ -138,6 +138,7 @@ namespace TopDownActionRPG.Scenes
             var events = new GameObject("EventSystem");
             events.AddComponent<EventSystem>();
             events.AddComponent<InputSystemUIInputModule>();
+            BuildTradeAndImmigration();
         }
 
         private static ItemDefinition Item(string itemId) => Resources.Load<ItemDefinition>("Items/" + itemId);
@@ -270,6 +271,24 @@ namespace TopDownActionRPG.Scenes
             set.Configure(Clip(6, 8f, 0, true), Clip(6, 10f, 0, true), Clip(8, 20f, 0, false), Clip(6, 12f, 3, false),
                 Clip(6, 12f, 3, false), Clip(6, 12f, 3, false), Clip(6, 12f, 3, false));
             return set;
+        }
+
+        /// <summary>
+        /// The visiting caravans' trade (its point is the controller itself, so the caravan's people and stall,
+        /// spawned under it, select it) and the immigration point where applying households are received, a
+        /// sign beside the place new residents walk to.
+        /// </summary>
+        private static void BuildTradeAndImmigration()
+        {
+            var trade = new GameObject("Caravan Trade");
+            trade.AddComponent<SettlementTradeController2D>().Configure(Resources.Load<GameObject>("Trade/CaravanMember"), Resources.Load<GameObject>("Trade/CaravanStall"));
+            trade.AddComponent<TradePoint2D>();
+
+            var immigration = new GameObject("Immigration Point");
+            immigration.transform.position = new Vector2(33f, 34f);
+            immigration.AddComponent<SpriteRenderer>().sprite = SettlementSandboxPrefabs.Blank(0.8f, 1.4f, "Immigration sign");
+            immigration.AddComponent<SettlementImmigrationController2D>();
+            immigration.AddComponent<ImmigrationPoint2D>();
         }
     }
 }
