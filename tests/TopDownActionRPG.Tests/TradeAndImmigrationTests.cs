@@ -86,6 +86,30 @@ namespace TopDownActionRPG.Tests
         }
 
         [Fact]
+        public void TradeIsRefusedThatWouldDipIntoTheReserveOverspendOutrunTheTradersStockOrFallOutOfHours()
+        {
+            TradeCatalog catalog = TradeCatalog.Load();
+            Assert.All(catalog.Goods, good => Assert.True(good.item != null && good.sellPrice < good.buyPrice, good.item?.ItemId));
+            TradeGood stone = catalog.Find("resource_stone");
+            var trade = new SettlementTradeState { initialized = true, phase = CaravanPhase.Trading };
+            trade.merchantStock.Add(new CampaignItemState("resource_stone", 2));
+            trade.coins = (int)SettlementTrade.Quote(trade, stone, Stock, 1, true);
+            int spare = Stock.GetCount(stone.item) - stone.defaultReserve;
+
+            Assert.True(SettlementTrade.CanExchange(trade, stone, Stock, spare, false));
+            Assert.False(SettlementTrade.CanExchange(trade, stone, Stock, spare + 1, false));
+            Assert.True(SettlementTrade.CanExchange(trade, stone, Stock, 1, true));
+            trade.coins--;
+            Assert.False(SettlementTrade.CanExchange(trade, stone, Stock, 1, true));
+            trade.coins = 1000;
+            Assert.False(SettlementTrade.CanExchange(trade, stone, Stock, 3, true));
+            trade.phase = CaravanPhase.Arriving;
+            Assert.False(SettlementTrade.CanExchange(trade, stone, Stock, 1, true));
+            Assert.False(SettlementTrade.TryExchange(trade, stone, Stock, 1, false));
+            Assert.Equal(1000, trade.coins);
+        }
+
+        [Fact]
         public void AtTheCaravansStallTheVillageBuysSellsAndFillsTheTradersOrder()
         {
             var trade = SettlementTrade.State;
@@ -161,6 +185,80 @@ namespace TopDownActionRPG.Tests
             Assert.True(Journey.consignment.settled);
             Assert.Equal(owed + price, Journey.consignment.proceeds);
             Assert.Equal(0, session.Exceptions);
+        }
+    }
+
+    // A household admitted in the village: the lord sets three builders to raise a cottage on day 1, skips to
+    // day 3, when a household applies, and admits it at the immigration point, confirming the strain the panel
+    // warns of (the village has no food in store).
+    public class ImmigrationTests : IDisposable
+    {
+        private readonly GameSession session = new GameSession("SettlementSandbox");
+
+        public void Dispose() => session.Dispose();
+
+        private static string T(string key) => GameLocalization.Get(key);
+
+        [Fact]
+        public void AHouseholdAdmittedAtTheImmigrationPointAfterAWarningJoinsTheVillageInTheNewHome()
+        {
+            session.Run("frames 3", "click " + T("guide.start"), "frames 2", "click " + T("guide.dismiss"), "frames 2",
+                "click " + T("cards.manage"), "frames 15", "click " + T("dock.work"), "frames 15");
+            BuildingTests.Click(session, UnityEngine.Object.FindAnyObjectByType<SettlementCardMenu2D>().FindCard("role_Builder"));
+            PlacedBuilding2D[] founded = UnityEngine.Object.FindObjectsByType<PlacedBuilding2D>();
+            session.Run("frames 15", "click +", "frames 2", "click +", "frames 2", "click +", "frames 2", "key Escape", "frames 2", "key Escape", "frames 2",
+                "key B", "frames 2", "key Digit1", "frames 1", "mouse " + BuildingTests.Screen(new Vector2(52f, 33f)), "frames 2",
+                "mouseclick " + BuildingTests.Screen(new Vector2(52f, 33f)), "frames 2", "key Escape", "frames 2", "key T", "frames 2", "key T", "frames 2");
+            PlacedBuilding2D home = UnityEngine.Object.FindObjectsByType<PlacedBuilding2D>().Except(founded).Single();
+            Assert.True(home.IsOperational);
+            ImmigrantGroupState group = SettlementImmigration.State.pending;
+            int residents = VillagePopulation.Total;
+
+            Transform point = UnityEngine.Object.FindAnyObjectByType<ImmigrationPoint2D>().transform;
+            session.Run("mouseclick " + BuildingTests.Screen(point.position + Vector3.up * 0.7f), "frames 2");
+            var action = (RectTransform)UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>().First(b => b.name == "Selection Primary Action Button").transform;
+            Vector2 press = RectTransformUtility.WorldToScreenPoint(null, action.TransformPoint(action.rect.center));
+            session.Run(FormattableString.Invariant($"mouseclick {press.x:0} {press.y:0}"), "frames 2");
+            Assert.True(ImmigrationPanel2D.IsOpen);
+            Assert.Contains(T("immigration.confirm_risk"), session.Run("click " + T("immigration.accept"), "frames 2", "screen"));
+            Assert.Same(group, SettlementImmigration.State.pending);
+            Assert.Contains(T("immigration.accepted"), session.Run("click " + T("immigration.accept_risk"), "frames 2", "screen"));
+
+            Assert.Null(SettlementImmigration.State.pending);
+            Assert.Equal(group.count, SettlementImmigration.State.acceptedResidents);
+            Assert.Equal(residents + group.count, VillagePopulation.Total);
+            Assert.Equal(group.count, VillageHouseholds.All.Single(h => h.homeBuildingInstanceId == home.InstanceId).memberIds.Count);
+            Assert.Equal(0, session.Exceptions);
+        }
+    }
+
+    // The immigration rules the panel and the village's controller rest on.
+    public class ImmigrationRulesTests
+    {
+        [Fact]
+        public void ApplicantsComeOnTheirDayLeaveWhenLeftWaitingAndAreRiskyWhenBedsFoodOrFuelFallShort()
+        {
+            var immigration = new SettlementImmigrationState();
+            SettlementImmigration.Advance(immigration, 1, false, true, false);
+            Assert.Equal((null, 3), (immigration.pending, immigration.nextArrivalDay));
+            SettlementImmigration.Advance(immigration, 3, false, true, false);
+            ImmigrantGroupState first = immigration.pending;
+            Assert.Equal((3, 5), (first.arrivalDay, first.lastWaitingDay));
+            // Left unanswered past its last day the group goes, and the next comes ten days on (six to a
+            // comfortable village); one turned away is answered, and the next comes as soon.
+            SettlementImmigration.Advance(immigration, 6, false, true, false);
+            Assert.Equal((null, 1, 16), (immigration.pending, immigration.departedGroups, immigration.nextArrivalDay));
+            Assert.False(SettlementImmigration.Resolve(immigration, first.id, 6, true, false));
+            SettlementImmigration.Advance(immigration, 16, false, true, true);
+            Assert.True(SettlementImmigration.Resolve(immigration, immigration.pending.id, 16, false, true));
+            Assert.Equal((1, 22, 0), (immigration.rejectedGroups, immigration.nextArrivalDay, immigration.acceptedResidents));
+
+            // Two adults eat four a day: ten people with 16 beds, 21 a day and 90 in store take them comfortably.
+            var pair = new ImmigrantGroupState { id = "pair", count = 2 };
+            Assert.False(new SettlementLivingConditions(10, 16, 90, 21, false).Risky(pair));
+            Assert.True(new SettlementLivingConditions(10, 11, 90, 21, false).Risky(pair));
+            Assert.True(new SettlementLivingConditions(10, 16, 70, 21, false).Risky(pair));
+            Assert.True(new SettlementLivingConditions(10, 16, 90, 21, true).Risky(pair));
         }
     }
 }
