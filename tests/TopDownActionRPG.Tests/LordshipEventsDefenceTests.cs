@@ -6,6 +6,7 @@ using TopDownActionRPG.Localization;
 using TopDownActionRPG.Settlement;
 using TopDownActionRPG.Settlement.Governance;
 using TopDownActionRPG.Siege;
+using TopDownActionRPG.WorldEvents;
 using TopDownActionRPG.WorldMap;
 using UnityEngine;
 using Xunit;
@@ -28,13 +29,13 @@ namespace TopDownActionRPG.Tests
 
         private static ItemDefinition Item(string itemId) => Resources.Load<ItemDefinition>("Items/" + itemId);
 
-        // The village started on its own with the guide's opening card answered, once its battle controller
-        // has readied its fighters.
-        private static GameSession Village()
+        // The village started on its own with the guide's opening card answered, and, for a battle, once its
+        // battle controller has readied its fighters.
+        private static GameSession Village(bool battle = false)
         {
             var session = new GameSession("SettlementSandbox");
             session.Run("frames 3", "click " + T("guide.start"), "frames 2", "click " + T("guide.dismiss"), "frames 2");
-            for (int i = 0; i < 60 && SettlementMeleeController2D.Active?.IsReady != true; i++) session.Run("frames 5");
+            for (int i = 0; i < 60 && battle && SettlementMeleeController2D.Active?.IsReady != true; i++) session.Run("frames 5");
             return session;
         }
 
@@ -117,9 +118,50 @@ namespace TopDownActionRPG.Tests
         }
 
         [Fact]
-        public void TheSiegeIsBoughtOffOrFoughtByTheGarrisonAndABanditRaidIsFoughtTheSameWay()
+        public void TheEventsInboxReceivesRequestsAsDaysPassAndAnsweringThemTakesEffect()
         {
             using (GameSession session = Village())
+            {
+                // Days pass until a neighbour's caravan sets out with an order for the village.
+                WorldEventInboxState inbox = CampaignSession.State.worldEvents;
+                for (int day = 0; day < 12 && inbox.events.Count == 0; day++) session.Run("key T", "frames 20");
+                WorldEventState order = Assert.Single(inbox.events);
+                Assert.Equal(WorldEventKind.TradeRequest, order.kind);
+                Assert.Equal(WorldEventStatus.Offered, order.status);
+
+                // The caravan reaches the village and opens its stall, and its settlement's council sends a
+                // request with it.
+                session.Run("key Digit3", "frames 1");
+                for (int i = 0; i < 100 && inbox.events.Count < 2; i++) session.Run("frames 20");
+                WorldEventState request = inbox.events.Single(e => e.diplomacy != null);
+                Assert.Equal(WorldEventStatus.Offered, request.status);
+                int coins = CampaignSession.State.trade.coins;
+
+                // The lord reads each in the inbox from the village affairs cards and takes it on.
+                session.Run("key Digit1", "click " + T("cards.manage"), "frames 12", "click " + T("cards.admin"), "frames 12");
+                for (int row = 0; row < 2; row++)
+                {
+                    session.Run("click " + T("dock.events"), "frames 3");
+                    Assert.True(WorldEventInbox2D.IsOpen);
+                    string[] card = Lines(session.Run(Press("World Event Row " + row), "frames 3", "screen"));
+                    WorldEventState entry = WorldEventInbox.Find(inbox, WorldEventInbox2D.Active.SelectedId);
+                    Assert.Contains(WorldEventInbox2D.Source(entry), card);
+                    NoRawKeys(card, "events.", "diplomacy.", "trade.");
+                    session.Run(Press("World Event Primary"), "frames 3");
+                    Assert.Equal(WorldEventStatus.Accepted, entry.status);
+                    session.Run(Press("Close World Events"), "frames 3");
+                }
+                Assert.Equal(order.id, CampaignSession.State.trade.activeOrder.receiptId);
+                Assert.Equal(coins - request.diplomacy.deposit, CampaignSession.State.trade.coins);
+                Assert.Equal(request.diplomacy.deposit > 0, request.diplomacy.depositHeld);
+                Assert.Equal(0, session.Exceptions);
+            }
+        }
+
+        [Fact]
+        public void TheSiegeIsBoughtOffOrFoughtByTheGarrisonAndABanditRaidIsFoughtTheSameWay()
+        {
+            using (GameSession session = Village(battle: true))
             {
                 var siege = Find<SettlementSiegeController2D>();
                 var melee = SettlementMeleeController2D.Active;
