@@ -222,6 +222,54 @@ namespace TopDownActionRPG.Tests
             }
         }
 
+        [Fact]
+        public void TheDaysRationsAreCookedAsTheHomeRecipeTheyMake()
+        {
+            string Dish(params (string item, int amount)[] paid)
+                => LordshipRules.Recognize(LordshipContent.Catalog, paid.Select(p => new CookingIngredient(p.item, p.amount)))?.id;
+            Assert.Equal("meat", Dish(("food_mutton", 1), ("ration_dried_meat", 2), ("produce_carrot", 1)));
+            Assert.Equal("milk", Dish(("food_milk", 1), ("produce_pumpkin", 2), ("food_berries", 1)));
+            Assert.Equal("garden", Dish(("produce_carrot", 2), ("produce_cabbage", 2)));
+            Assert.Equal("root", Dish(("produce_pumpkin", 2), ("ration_dried_vegetables", 2)));
+            Assert.Null(Dish(("ration_dried_vegetables", 3), ("food_cheese", 1)));
+            Assert.Equal(3, HouseholdCooking.Recipe("meat").quality);
+        }
+
+        [Fact]
+        public void AnEdictHoldsForItsMinimumTermAndACaseMustKeepAChoiceThatCostsNothing()
+        {
+            LordshipCatalog catalog = LordshipContent.Catalog;
+            var lordship = new LordshipState();
+            LordshipRules.Normalize(lordship, catalog, 1);
+            Assert.True(LordshipRules.Queue(lordship, catalog, "work_overtime", 1));
+            LordshipRules.AdvancePolicies(lordship, catalog, 2);
+            Assert.Equal("work_overtime", LordshipRules.Active(lordship, catalog, "work").id);
+            Assert.Equal("lordship.locked", LordshipRules.CanQueue(lordship, catalog, "work_standard", 4));
+            Assert.Null(LordshipRules.CanQueue(lordship, catalog, "work_standard", 5));
+
+            LordshipCatalog edited = JsonUtility.FromJson<LordshipCatalog>(Resources.Load<TextAsset>("Settlement/LordshipCatalog").text);
+            CaseDefinition dispute = edited.cases.First(c => c.id == "food");
+            dispute.choices = dispute.choices.Where(c => c.foodA + c.foodB > 0).ToArray();
+            Assert.Throws<ArgumentException>(() => LordshipRules.Validate(edited));
+        }
+
+        [Fact]
+        public void TheWarlordsFinalAssaultTakesNoTribute()
+        {
+            CampaignSession.Reset();
+            Assert.False(CampaignSession.CanPaySiegeTribute);
+            SiegeCampaignState siege = CampaignSession.State.siege;
+            siege.pendingRetaliationTier = 2;
+            siege.deepestClearedTier = 2;
+            siege.finalSiegePending = true;
+            siege.nextSiegeDay = 1;
+            Assert.True(CampaignSession.BeginSiege(1));
+            Assert.False(CampaignSession.CanPaySiegeTribute);
+            Assert.False(CampaignSession.CommitSiegeTribute());
+            siege.finalSiegePending = false;
+            Assert.True(CampaignSession.CanPaySiegeTribute);
+        }
+
         // Skips the forming up and fights the first turns of the battle.
         private static void Fight(GameSession session, SettlementMeleeController2D melee)
         {
