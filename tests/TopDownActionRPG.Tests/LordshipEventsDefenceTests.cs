@@ -201,14 +201,30 @@ namespace TopDownActionRPG.Tests
                 Assert.Equal(SettlementSiegeControllerPhase.Idle, siege.Phase);
                 Assert.All(CampaignSession.Roster, unit => Assert.False(unit.inLocalCombat));
 
+                // The garrison is mustered from the military page: each man fetches his gear at the storehouse
+                // and joins, a right-click sends them where the lord points, and they are stood down there.
+                session.Run("key Digit3", "frames 1", "click " + T("cards.manage"), "frames 12", "click " + T("dock.military"), "frames 5",
+                    "click " + T("troop.muster"), "frames 5");
+                Assert.True(melee.State.active && melee.State.commandOnly);
+                for (int i = 0; i < 80 && melee.State.mobilizingUnitIds.Count > 0; i++) session.Run("frames 10");
+                Assert.Equal(3, melee.Count(0));
+                Vector2 post = melee.State.rallyPoint + Vector2.left * 2f;
+                Vector3 screenPoint = Camera.main.WorldToScreenPoint(post);
+                session.Run($"mouse {screenPoint.x:0} {screenPoint.y:0}", "hold rightButton", "frames 1", "release rightButton", "frames 2");
+                Assert.All(melee.Director.Agents.Where(a => a.State.team == 0), a => Assert.True(
+                    a.State.order == SettlementMeleeOrder.Move && Vector2.Distance(a.State.destination, post) < 2.5f));
+                session.Run("frames 30", "click " + T("troop.disband"), "frames 2");
+                Assert.False(melee.State.active);
+                Assert.All(CampaignSession.Roster, unit => Assert.False(unit.inLocalCombat));
+
                 // With the village quiet again the forest bandits make ready, march a day and fall on the
-                // village; the garrison meets them the same way.
+                // village; the mustered garrison meets them the same way.
                 BanditCampState camp = null;
-                for (int day = 0; day < 4 && melee.State.active != true; day++)
+                for (int day = 0; day < 4 && melee.State.raiding != true; day++)
                 {
                     session.Run("frames 40", "key T", "frames 40");
                     camp = CampaignSession.State.worldMap.banditCamp;
-                }
+                    }
                 Assert.Equal(BanditRaidPhase.Fighting, camp.raid.phase);
                 Assert.True(melee.State.raiding && melee.State.preparing);
                 Assert.Equal(camp.raid.members, melee.Count(1));
