@@ -58,9 +58,9 @@ namespace TopDownActionRPG.Tests
 
         private static WorldCaravanJourney Journey => CampaignSession.State.worldMap.caravans.First(j => j.visit == 0);
 
-        private static string ClickAt(Vector3 world) => "mouseclick " + BuildingTests.Screen(world);
+        internal static string ClickAt(Vector3 world) => "mouseclick " + BuildingTests.Screen(world);
 
-        private static string Press(string buttonName)
+        internal static string Press(string buttonName)
         {
             var rect = (RectTransform)UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>().First(b => b.name == buttonName).transform;
             Vector2 point = RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
@@ -215,10 +215,8 @@ namespace TopDownActionRPG.Tests
             int residents = VillagePopulation.Total;
 
             Transform point = UnityEngine.Object.FindAnyObjectByType<ImmigrationPoint2D>().transform;
-            session.Run("mouseclick " + BuildingTests.Screen(point.position + Vector3.up * 0.7f), "frames 2");
-            var action = (RectTransform)UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>().First(b => b.name == "Selection Primary Action Button").transform;
-            Vector2 press = RectTransformUtility.WorldToScreenPoint(null, action.TransformPoint(action.rect.center));
-            session.Run(FormattableString.Invariant($"mouseclick {press.x:0} {press.y:0}"), "frames 2");
+            session.Run(TradeAndImmigrationTests.ClickAt(point.position + Vector3.up * 0.7f), "frames 2");
+            session.Run(TradeAndImmigrationTests.Press("Selection Primary Action Button"), "frames 2");
             Assert.True(ImmigrationPanel2D.IsOpen);
             Assert.Contains(T("immigration.confirm_risk"), session.Run("click " + T("immigration.accept"), "frames 2", "screen"));
             Assert.Same(group, SettlementImmigration.State.pending);
