@@ -153,7 +153,6 @@ namespace TopDownActionRPG.Localization
             Text("caravan.goods.itinerant", "食物、原料、日用品", "Food, materials, supplies", "식량, 원자재, 생활용품");
             Text("caravan.depart_soon", "即将收摊离开", "Departing soon", "곧 짐을 꾸려 떠납니다");
             // The trade panel and the caravan's status. trade.row is {0} the village holds, {1} the trader carries.
-            Text("trade.title", "贸易", "Trade", "무역");
             Text("trade.locked", "还没有商队找到村子", "No caravan has found the village yet", "아직 마을을 찾은 상단이 없습니다");
             Text("trade.expected", "下一支商队预计第{0}天到达", "Next caravan expected on day {0}", "다음 상단은 {0}일째에 도착할 예정입니다");
             Text("trade.wallet", "金币 {0}", "Coins {0}", "금화 {0}");
@@ -176,7 +175,6 @@ namespace TopDownActionRPG.Localization
             Text("trade.abandon", "放弃订单", "Abandon order", "주문 포기");
             Text("trade.order_ok", "订单已办妥。", "Order settled.", "주문을 처리했습니다.");
             Text("trade.abandoned", "已放弃订单。", "Order abandoned.", "주문을 포기했습니다.");
-            Text("research.close", "关闭", "Close", "닫기");
             // The immigration panel. immigration.group is {0} people bringing {1} carrots and {2} carrot seeds;
             // immigration.impact is residents {0} to {1}, beds {2}, unhoused {3}, daily food {4} to {5}, food {6},
             // lasting {7} days.
