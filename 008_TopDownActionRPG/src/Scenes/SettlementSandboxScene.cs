@@ -142,6 +142,7 @@ namespace TopDownActionRPG.Scenes
             BuildWorkforceTools();
             BuildCommandBook(player, placement, overlay, dayCycle, workforce, housing, population, services.GetComponent<ExpeditionService>());
             BuildProduction();
+            BuildTradeAndImmigration();
         }
 
         private static ItemDefinition Item(string itemId) => Resources.Load<ItemDefinition>("Items/" + itemId);
@@ -352,6 +353,24 @@ namespace TopDownActionRPG.Scenes
         private static void BuildProduction()
         {
             new GameObject("Production Panel").AddComponent<ProductionPanel2D>();
+        }
+
+        /// <summary>
+        /// The visiting caravans' trade (its point is the controller itself, so the caravan's people and stall,
+        /// spawned under it, select it) and the immigration point where applying households are received, a
+        /// sign beside the place new residents walk to.
+        /// </summary>
+        private static void BuildTradeAndImmigration()
+        {
+            var trade = new GameObject("Caravan Trade");
+            trade.AddComponent<SettlementTradeController2D>().Configure(Resources.Load<GameObject>("Trade/CaravanMember"), Resources.Load<GameObject>("Trade/CaravanStall"));
+            trade.AddComponent<TradePoint2D>();
+
+            var immigration = new GameObject("Immigration Point");
+            immigration.transform.position = new Vector2(33f, 34f);
+            immigration.AddComponent<SpriteRenderer>().sprite = SettlementSandboxPrefabs.Blank(0.8f, 1.4f, "Immigration sign");
+            immigration.AddComponent<SettlementImmigrationController2D>();
+            immigration.AddComponent<ImmigrationPoint2D>();
         }
     }
 }
