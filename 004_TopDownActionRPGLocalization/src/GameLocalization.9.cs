@@ -159,6 +159,284 @@ namespace TopDownActionRPG.Localization
             // The curfew speed line repeats the controls topic. Keep 8x and the return to 4x
             // consistent between the two.
             T("saving", "存档与常见问题", "Saving and troubleshooting", "저장과 문제 해결", "手册底部的「保存/读取」可管理存档。「继续游戏」读取最近的进度，手动存档可另留一份。指南的进度和收起状态也会保存。\n\n居民不工作时，先看看是否暂停、休息或吃饭，再检查职业等级、采集标记或生产订单、仓库材料，以及通往工位的路。建筑和畜栏的状态栏会显示等待原因。\n\n宵禁期间可用8倍速，天亮后回到4倍速。指南可随时收起或结束，之后按F1从手册继续。", "Use Save / Load at the bottom of this Handbook to manage saves. Manual saves preserve milestones; Continue normally loads recent progress. Walkthrough position, collapse and dismissal are saved with the village. Loading or resuming the guide never resets the world.\n\nWhen a resident is idle, check pause/rest, profession and grade, designated targets or orders, materials actually stored, and reachable routes. Building and pen status messages are more reliable than animation alone.\n\nUse 8x during curfew and normal speeds by day. Collapse or end the walkthrough whenever you prefer, and resume it from this Handbook without interrupting your village.", "이 수첩 하단의 저장/불러오기로 저장을 관리합니다. 수동 저장은 단계별 기록을 남기고 계속하기는 보통 최근 진행을 읽습니다. 안내 단계, 접기와 종료 상태도 마을과 함께 저장됩니다. 안내를 계속해도 세계는 초기화되지 않습니다.\n\n주민이 일하지 않으면 정지/휴식, 직업과 등급, 지정 대상이나 주문, 실제 입고 자재, 통로 순으로 확인하세요. 애니메이션보다 건물과 목장의 상태 설명을 보세요.\n\n야간 통금에는 8배속을 쓸 수 있습니다. 안내는 언제든 접거나 종료하고 이 수첩에서 계속할 수 있으며 마을 운영에는 영향을 주지 않습니다.");
+
+            // The command book's texts, written to Entries under their full keys. The book's fixed
+            // labels are Chinese source text in the authored tree; an entry whose Chinese matches a
+            // label gives it a binding that follows the language, so those keys ("book.*") are
+            // read by their text only.
+            void K(string key, string zh, string en, string ko) { Entries[key] = new Entry(zh, en, ko); }
+            K("book.tab.overview", "总览", "Overview", "개요");
+            K("book.tab.company", "部队", "Troops", "부대");
+            K("book.tab.village", "村庄", "Village", "마을");
+            K("book.tab.records", "记录", "Records", "기록");
+            K("book.tab.saves", "存档", "Saves", "저장");
+            K("book.tab.settings", "设置", "Settings", "설정");
+            K("book.footer", "TAB 关闭     1-6 / 点击侧签切换页面", "TAB close     1-6 / click a side tab to turn the page", "TAB 닫기     1-6 / 옆 탭을 눌러 페이지 넘기기");
+            K("book.overview.title", "村庄总览", "Village overview", "마을 개요");
+            K("book.overview.name", "灰柳前哨站", "Greywillow Outpost", "회색버들 전초기지");
+            K("book.overview.population", "人口", "Population", "인구");
+            K("book.overview.weather", "晴朗", "Clear", "맑음");
+            K("book.overview.resources", "资源", "Resources", "자원");
+            K("book.overview.status", "当前状态", "Current status", "현재 상황");
+            K("book.company.record", "成员档案", "Member record", "대원 기록");
+            K("book.company.training", "已解锁训练", "Unlocked training", "해금된 훈련");
+            K("book.village.labor", "村庄劳力", "Village labour", "마을 노동력");
+            K("book.village.work_status", "工作状态", "Work status", "작업 현황");
+            K("book.village.recruit", "招募", "Recruit", "모집");
+            K("book.records.chronicle", "村庄纪事", "Village chronicle", "마을 연대기");
+            K("book.records.life", "村庄生活", "Village life", "마을 생활");
+            K("book.records.development", "发展记录", "Development record", "발전 기록");
+            K("book.records.note", "生产、建设和研究可直接安排。出征结果将在队伍归来后记录。",
+                "Production, building and research can be ordered directly. Expedition results are recorded once the party returns.",
+                "생산, 건설, 연구는 바로 지시할 수 있습니다. 원정 결과는 부대가 돌아온 뒤 기록됩니다.");
+            K("book.saves.subtitle", "自动存档与手动存档", "Autosave and manual saves", "자동 저장과 수동 저장");
+            K("book.saves.details", "详情", "Details", "상세");
+            K("book.saves.hint", "自动档每天开始时覆盖；手动档可随时保存或读取。",
+                "The autosave is overwritten at the start of each day; manual slots save or load at any time.",
+                "자동 저장은 매일 아침 덮어씁니다. 수동 슬롯은 언제든 저장하고 불러올 수 있습니다.");
+            K("book.settings.choose", "选择设置分类", "Choose a category", "분류 선택");
+            K("book.settings.details", "设置详情", "Setting details", "설정 상세");
+            K("book.settings.defaults", "恢复默认", "Restore defaults", "기본값 복원");
+            K("book.settings.back", "返回游戏", "Back to game", "게임으로 돌아가기");
+            K("book.settings.controls", "移动  WASD    互动  E\n翻滚  SPACE   指挥书  TAB\n建造  B       拆除  N       移动建筑  M",
+                "Move  WASD    Interact  E\nRoll  SPACE   Command book  TAB\nBuild  B       Demolish  N       Move building  M",
+                "이동  WASD    상호작용  E\n구르기  SPACE   지휘서  TAB\n건설  B       철거  N       건물 이동  M");
+            K("book.campaign.orders", "出征命令", "Expedition orders", "원정 명령");
+            K("book.campaign.choose", "为当前出征队选择目标。", "Choose a target for the current expedition squad.", "현재 원정대의 목표를 고르세요.");
+            K("book.campaign.table", "战役桌", "Campaign table", "작전 탁자");
+            K("book.campaign.scouts", "侦察报告", "Scout report", "정찰 보고");
+            K("book.campaign.scout_report", "侦察兵发现了三处兽人营地。\n每处目标驻有不同规模的守军。\n\n打开地图，选择本次出征目标。",
+                "Scouts have found three orc camps.\nEach target holds a garrison of a different size.\n\nOpen the map and choose this expedition's target.",
+                "정찰병이 오크 야영지 세 곳을 찾았습니다.\n목표마다 수비대의 규모가 다릅니다.\n\n지도를 열어 이번 원정의 목표를 고르세요.");
+            K("book.campaign.open_map", "打开战役地图", "Open the campaign map", "작전 지도 열기");
+            K("book.campaign.open_hint", "点击  /  按 E", "Click  /  press E", "클릭  /  E 키");
+            K("book.campaign.map_river", "河畔", "Riverside", "강변");
+            K("book.campaign.map_ashen", "灰烬", "Ashen", "잿빛");
+            K("book.campaign.map_hold", "据点", "Hold", "요새");
+            K("book.campaign.river_outpost", "河畔哨站", "River Outpost", "강변 전초기지");
+            K("book.campaign.warlord_hold", "兽人领主据点", "Warlord Hold", "군벌 요새");
+            K("book.campaign.command", "命令", "Orders", "명령");
+            K("book.campaign.command_hint", "点击地图标记或营地条目\n即可开始出征", "Click a map marker or a camp entry\nto march out", "지도 표시나 야영지 항목을 눌러\n원정을 시작하세요");
+
+            // Texts the book's pages, its tooltips and the company manager fill in at runtime.
+            K("common.on", "开", "On", "켬");
+            K("common.off", "关", "Off", "끔");
+            K("ui.locked", "未解锁", "Locked", "잠김");
+            K("ui.empty_storage", "空储位", "Empty slot", "빈 칸");
+            K("ui.enemy_siege", "敌军攻城", "Enemy siege", "적의 포위 공격");
+            K("ui.village_labor", "村庄劳力", "Village labour", "마을 노동력");
+            K("campaign.status_available", "可出征 | {0} 名敌军", "Available | {0} enemies", "출정 가능 | 적 {0}명");
+            K("campaign.status_cleared", "已清除 | {0} 名敌军", "Cleared | {0} enemies", "토벌 완료 | 적 {0}명");
+            K("overview.season_weather", "{0}  |  {1}", "{0}  |  {1}", "{0}  |  {1}");
+            K("overview.population_housing_count", "村民  {0}  |  床位 {1}", "Villagers  {0}  |  beds {1}", "주민  {0}  |  침상 {1}");
+            K("overview.idle_count", "空闲  {0}", "Idle  {0}", "유휴  {0}");
+            K("overview.company_count", "部队  {0}", "Troops  {0}", "부대  {0}");
+            K("overview.wounded_count", "伤员  {0}", "Wounded  {0}", "부상자  {0}");
+            K("overview.food", "食物", "Food", "식량");
+            K("overview.food_count", "食物  {0}", "Food  {0}", "식량  {0}");
+            K("overview.gold_count", "金币  {0}", "Gold  {0}", "금화  {0}");
+            K("overview.important", "重要提醒", "Important", "중요 알림");
+            K("overview.important_pages", "重要提醒  {0}/{1}", "Important  {0}/{1}", "중요 알림  {0}/{1}");
+            K("overview.no_report", "暂无紧急报告", "No urgent reports", "긴급 보고 없음");
+            K("overview.next_siege", "下次攻城  第 {0} 天  |  剩余 {1} 天", "Next siege  day {0}  |  {1} days left", "다음 포위  {0}일차  |  {1}일 남음");
+            K("overview.siege_imminent", "攻城就在今天（第 {0} 天）", "Siege today (day {0})", "오늘 포위 공격 ({0}일차)");
+            K("overview.no_siege_scheduled", "暂无攻城计划", "No siege scheduled", "예정된 포위 없음");
+            K("overview.siege_ended", "攻城威胁已解除", "The siege threat is over", "포위 위협이 사라졌습니다");
+            K("overview.alert_homes_destroyed_homeless", "{0} 栋住宅被毁，{1} 人无处安身", "{0} homes destroyed, {1} people without shelter", "집 {0}채 파괴, {1}명이 머물 곳 없음");
+            K("overview.alert_homes_destroyed", "{0} 栋住宅被毁", "{0} homes destroyed", "집 {0}채 파괴");
+            K("overview.alert_homeless", "{0} 人无处安身", "{0} people without a home", "{0}명이 집 없음");
+            K("overview.alert_food_shortage", "食物不足：现有 {0}，每日需要 {1}", "Food short: {0} held, {1} needed a day", "식량 부족: 보유 {0}, 하루 필요 {1}");
+            K("overview.alert_siege_today", "今天敌军攻城", "The enemy attacks today", "오늘 적이 공격합니다");
+            K("overview.alert_siege_tomorrow", "明天敌军攻城", "The enemy attacks tomorrow", "내일 적이 공격합니다");
+            K("overview.alert_severe_wounded", "{0} 名重伤员无法出征", "{0} severely wounded cannot march", "중상자 {0}명은 출정할 수 없음");
+            K("overview.alert_light_wounded", "{0} 名轻伤员正在恢复", "{0} lightly wounded recovering", "경상자 {0}명 회복 중");
+            K("company.summary", "{0} 名成员  |  出征 {1}  |  伤员 {2}", "{0} members  |  {1} deployed  |  {2} wounded", "대원 {0}명  |  출정 {1}  |  부상 {2}");
+            K("company.expedition", "出征队伍", "Expedition squad", "원정대");
+            K("company.expedition_count", "出征队伍  {0} / {1}", "Expedition squad  {0} / {1}", "원정대  {0} / {1}");
+            K("company.reserve", "预备队伍", "Reserve", "예비대");
+            K("company.reserve_count", "预备队伍  {0}  {1}", "Reserve  {0}  {1}", "예비대  {0}  {1}");
+            K("company.scroll_range", "{0}–{1} / {2}", "{0}–{1} of {2}", "{0}–{1} / {2}");
+            K("company.expedition_short", "出征", "Expedition", "원정");
+            K("company.reserve_short", "预备", "Reserve", "예비");
+            K("company.instructions", "点击查看详情；拖到上栏编入出征队，拖到下栏移至预备队。",
+                "Click for details; drag to the upper box to join the expedition, to the lower box for the reserve.",
+                "눌러서 상세를 보고, 위 칸으로 끌면 원정대, 아래 칸으로 끌면 예비대가 됩니다.");
+            K("company.dragging", "正在调动 {0}……", "Moving {0}…", "{0} 이동 중…");
+            K("company.cancelled", "已取消调动", "Move cancelled", "이동 취소");
+            K("company.no_selection", "未选择成员", "No member selected", "선택한 대원 없음");
+            K("company.no_promotion", "暂无可转职的方向", "No promotion available", "전직할 수 없음");
+            K("company.no_targets", "此兵种没有转职方向", "This unit has no promotion", "이 병종은 전직이 없습니다");
+            K("company.promotion_unavailable", "无法读取转职信息", "Promotion details unavailable", "전직 정보를 읽을 수 없음");
+            K("company.training_unavailable", "无法读取训练信息", "Training details unavailable", "훈련 정보를 읽을 수 없음");
+            K("company.promotion_progress", "再获得 {0} 经验即可升到 2 级", "{0} more experience to reach level 2", "2레벨까지 경험치 {0} 남음");
+            K("company.level_value", "等级 {0}", "Level {0}", "레벨 {0}");
+            K("company.max_level", "经验 {0}  |  已达最高等级", "Experience {0}  |  highest level", "경험치 {0}  |  최고 레벨");
+            K("company.xp_progress", "经验 {0} / {1}  |  距 {2} 级", "Experience {0} / {1}  |  to level {2}", "경험치 {0} / {1}  |  {2}레벨까지");
+            K("company.attack", "攻击 {0}", "Attack {0}", "공격 {0}");
+            K("company.block_unlocked", "格挡：已掌握", "Block: learned", "방어: 습득");
+            K("company.block_needs_shield", "格挡：需要盾牌", "Block: needs a shield", "방어: 방패 필요");
+            K("company.block_locked", "格挡：尚未解锁", "Block: locked", "방어: 잠김");
+            K("company.equipment_summary", "装备 {0} 件：{1}", "Equipment ({0}): {1}", "장비 {0}개: {1}");
+            K("company.no_equipment", "无", "None", "없음");
+            K("company.equipment_cost", "{0}：需要 {1}", "{0}: needs {1}", "{0}: {1} 필요");
+            K("company.normal", "状态良好", "Healthy", "양호");
+            K("company.normal_health", "状态良好，可以出征", "Healthy and fit to march", "양호, 출정 가능");
+            K("company.light_injury", "轻伤", "Lightly wounded", "경상");
+            K("company.severe_injury", "重伤", "Severely wounded", "중상");
+            K("company.light_health", "轻伤  |  出战体力 {0}%  |  {1} 天后痊愈", "Lightly wounded  |  {0}% health in battle  |  well in {1} days", "경상  |  전투 체력 {0}%  |  {1}일 뒤 회복");
+            K("company.severe_health", "重伤  |  不能出征  |  {0} 天后好转", "Severely wounded  |  cannot march  |  better in {0} days", "중상  |  출정 불가  |  {0}일 뒤 호전");
+            K("company.recruit", "新兵", "Recruit", "신병");
+            K("company.recruitment_heading", "招募", "Enlistment", "모집");
+            K("company.service_unavailable", "部队管理暂不可用", "Troop management is unavailable", "부대 관리를 쓸 수 없음");
+            K("company.select_member", "请先选择一名成员", "Select a member first", "먼저 대원을 고르세요");
+            K("company.severe_no_deploy", "重伤员不能编入出征队", "The severely wounded cannot join the expedition", "중상자는 원정대에 넣을 수 없습니다");
+            K("company.squad_full", "出征队伍已满", "The expedition squad is full", "원정대가 가득 찼습니다");
+            K("company.adjust_failed", "调整失败", "Could not move the member", "이동하지 못했습니다");
+            K("company.to_expedition", "已编入出征队", "Moved to the expedition squad", "원정대로 편성했습니다");
+            K("company.to_reserve", "已移至预备队", "Moved to the reserve", "예비대로 옮겼습니다");
+            K("company.still_expedition", "已经在出征队中", "Already in the expedition squad", "이미 원정대에 있습니다");
+            K("company.still_reserve", "已经在预备队中", "Already in the reserve", "이미 예비대에 있습니다");
+            K("company.promotion_locked", "尚未达到转职等级", "Promotion level not reached", "전직 레벨에 이르지 못했습니다");
+            K("company.promotion_failed", "转职失败", "Promotion failed", "전직 실패");
+            K("company.promoted", "已转职为{0}", "Promoted to {0}", "{0}(으)로 전직했습니다");
+            K("household.assigned", "已分配  {0} / {1}  |  家务 {2}", "Assigned  {0} / {1}  |  domestic {2}", "배정  {0} / {1}  |  가사 {2}");
+            K("village.idle_housing", "空闲 {0}  |  住房 {1} / {2}", "Idle {0}  |  housing {1} / {2}", "유휴 {0}  |  주거 {1} / {2}");
+            K("village.farmer_duties", "翻地、播种、浇水和收获", "Tills, sows, waters and harvests", "밭 갈기, 파종, 물 주기, 수확");
+            K("village.lumberjack_duties", "砍伐标记的树木并补种", "Fells marked trees and replants", "지정한 나무를 베고 다시 심음");
+            K("village.miner_duties", "开采标记的石料和矿石", "Mines marked stone and ore", "지정한 돌과 광석 채굴");
+            K("village.blacksmith_duties", "在铁匠铺打造装备", "Forges equipment at the smithy", "대장간에서 장비 제작");
+            K("village.builder_duties", "搬运建材并建造蓝图", "Carries materials and raises blueprints", "자재를 옮기고 청사진을 건설");
+            K("village.scholar_duties", "在书房编写书籍", "Writes books in the study", "서재에서 책 집필");
+            K("village.hauler_duties", "把地上的物资搬进仓库", "Carries goods from the ground into the store", "바닥의 물자를 창고로 운반");
+            K("village.working", "{0} 人工作中", "{0} working", "{0}명 작업 중");
+            K("village.can_assign", "可以安排空闲村民", "Idle villagers can be assigned", "유휴 주민을 배정할 수 있음");
+            K("village.no_idle", "没有空闲村民", "No idle villagers", "유휴 주민 없음");
+            K("village.food", "食物", "food", "식량");
+            K("village.recruit", "接纳移民", "Take in settlers", "이주민 받기");
+            K("immigration.review", "移民申请在移民窗口审核", "Settlers' requests are reviewed in Immigration", "이주 신청은 이민 창에서 심사합니다");
+            K("production.book_entry", "生产订单", "Production orders", "생산 주문");
+            K("research.title", "科技", "Technology", "기술");
+            K("research.shift", "学者在书房写书，书籍用于解锁科技。", "Scholars write books in a study; books unlock technology.", "학자는 서재에서 책을 쓰고, 책으로 기술을 해금합니다.");
+            K("records.chronicle", "村庄纪事", "Village chronicle", "마을 연대기");
+            K("records.totals", "第 {0} 天  |  人口 {1}\n出征胜利 {2}  |  失利 {3}", "Day {0}  |  population {1}\nExpeditions won {2}  |  lost {3}", "{0}일차  |  인구 {1}\n원정 승리 {2}  |  패배 {3}");
+            K("records.expedition_active", "有一支队伍正在出征", "A party is on an expedition", "원정 중인 부대가 있습니다");
+            K("records.expedition_none", "目前没有进行中的远征", "No expedition under way", "진행 중인 원정 없음");
+            K("records.development_totals", "已清除营地 {0}\n已解锁科技 {1}", "Camps cleared {0}\nTechnologies unlocked {1}", "토벌한 야영지 {0}\n해금한 기술 {1}");
+            K("records.free_development", "村庄的发展由你决定。", "How the village grows is up to you.", "마을의 발전은 당신에게 달렸습니다.");
+            K("settings.display", "显示", "Display", "화면");
+            K("settings.graphics", "画面", "Graphics", "그래픽");
+            K("settings.audio", "音频", "Audio", "소리");
+            K("settings.controls", "操作", "Controls", "조작");
+            K("settings.fullscreen", "全屏模式", "Full screen", "전체 화면");
+            K("settings.resolution", "当前分辨率", "Resolution", "해상도");
+            K("settings.quality", "画面质量", "Quality", "품질");
+            K("settings.vsync", "垂直同步", "Vertical sync", "수직 동기화");
+            K("settings.master_volume", "主音量", "Master volume", "전체 음량");
+            K("settings.mute", "静音", "Mute", "음소거");
+            K("settings.autosave", "设置会自动保存。", "Settings are saved automatically.", "설정은 자동으로 저장됩니다.");
+            K("settings.adjusting", "正在调整：{0}", "Adjusting: {0}", "조정 중: {0}");
+            K("settings.updated", "已更新：{0}", "Updated: {0}", "변경됨: {0}");
+            K("settings.volume_updated", "音量已更新", "Volume updated", "음량을 바꿨습니다");
+            K("settings.muted", "已静音", "Sound muted", "음소거했습니다");
+            K("settings.unmuted", "已取消静音", "Sound on", "소리를 켰습니다");
+            K("settings.restored", "已恢复默认设置", "Defaults restored", "기본값을 복원했습니다");
+            K("language.changed", "语言已切换", "Language changed", "언어를 바꿨습니다");
+            K("tooltip.date_body", "每天清晨结算口粮、饮水和燃料，自动存档也在此时写入。", "Each morning food, water and fuel are settled and the autosave is written.", "매일 아침 식량, 물, 연료를 정산하고 자동 저장합니다.");
+            K("tooltip.next_siege", "下次攻城：第 {0} 天", "Next siege: day {0}", "다음 포위: {0}일차");
+            K("tooltip.population_title", "人口与住房", "Population and housing", "인구와 주거");
+            K("tooltip.population_body", "需要住房 {0} 人，现有床位 {1}。", "{0} people need housing; there are {1} places.", "주거가 필요한 사람 {0}명, 자리 {1}개.");
+            K("tooltip.housing_free", "空余床位 {0}", "{0} places free", "빈자리 {0}");
+            K("tooltip.housing_shortage", "住房不足，露宿的人心情会变差", "Housing is short; those sleeping out grow unhappy", "주거 부족: 노숙하는 사람의 기분이 나빠집니다");
+            K("tooltip.roster_title", "部队", "Troops", "부대");
+            K("tooltip.roster_body", "成员 {0} 人，其中 {1} 人可以出征。", "{0} members, {1} fit to march.", "대원 {0}명 중 {1}명 출정 가능.");
+            K("tooltip.roster_footer", "每次出征最多 {0} 人", "At most {0} march on an expedition", "원정에는 최대 {0}명");
+            K("tooltip.wounded_title", "伤员", "Wounded", "부상자");
+            K("tooltip.wounded_body", "轻伤 {0} 人，重伤 {1} 人。", "{0} lightly wounded, {1} severely wounded.", "경상 {0}명, 중상 {1}명.");
+            K("tooltip.wounded_footer", "伤员每天多吃一份口粮；缺粮时不会恢复。", "The wounded eat one extra ration a day and do not heal without food.", "부상자는 하루 한 끼를 더 먹고, 식량이 없으면 회복하지 않습니다.");
+            K("tooltip.food_body", "现有食物 {0}，每日需要 {1}。{2}\n招募花费 {3} 食物。\n{4}", "Food held {0}, needed a day {1}. {2}\nEnlisting costs {3} food.\n{4}", "보유 식량 {0}, 하루 필요 {1}. {2}\n모집 비용 식량 {3}.\n{4}");
+            K("tooltip.food_days", "可维持 {0} 天。", "Lasts {0} days.", "{0}일 버팁니다.");
+            K("tooltip.food_stock_entry", "{0} {1}", "{0} {1}", "{0} {1}");
+            K("tooltip.food_shortage_active", "正在缺粮：村民心情和工作都会受影响", "Food shortage: mood and work suffer", "식량 부족: 기분과 작업이 나빠집니다");
+            K("tooltip.food_shortage_rule", "食物不够一天的需要时就会缺粮", "A shortage starts when food falls below a day's need", "하루치보다 식량이 적으면 부족이 시작됩니다");
+            K("tooltip.siege_upcoming", "兽人将在第 {0} 天攻城，还剩 {1} 天。", "The orcs attack on day {0}, {1} days from now.", "오크가 {0}일차에 공격합니다. {1}일 남음.");
+            K("tooltip.siege_now", "兽人今天攻城！", "The orcs attack today!", "오늘 오크가 공격합니다!");
+            K("tooltip.siege_footer", "攻城前备好防线和民兵", "Ready the defences and militia before the siege", "포위 전에 방어선과 민병대를 준비하세요");
+            K("tooltip.labor_body", "已分配 {0} / {1} 名村民。", "{0} of {1} villagers assigned.", "주민 {1}명 중 {0}명 배정.");
+            K("tooltip.job_output", "{0} 人工作，每日额度 {1} {2}", "{0} working, daily quota {1} {2}", "{0}명 작업, 하루 할당 {1} {2}");
+            K("tooltip.farm_tasks", "项农活", "field tasks", "가지 농사일");
+            K("tooltip.trees", "棵树", "trees", "그루");
+            K("tooltip.mining_actions", "次开采", "mining strikes", "번 채굴");
+            K("tooltip.hauler_format", "{0} 人搬运，地上还有 {1} 堆物资", "{0} hauling, {1} piles waiting on the ground", "{0}명 운반 중, 바닥에 {1}더미 대기");
+            K("tooltip.farmer_body", "农夫在农田翻地、播种、浇水和收获。", "Farmers till, sow, water and harvest the fields.", "농부는 밭을 갈고 씨를 뿌리고 물을 주고 수확합니다.");
+            K("tooltip.lumber_body", "伐木工砍伐标记的成熟树木。", "Lumberjacks fell the mature trees you mark.", "벌목꾼은 지정한 다 자란 나무를 벱니다.");
+            K("tooltip.miner_body", "矿工开采标记的石料和矿石。", "Miners work the stone and ore you mark.", "광부는 지정한 돌과 광석을 캡니다.");
+            K("tooltip.blacksmith_body", "铁匠用铁锭打造武器和护甲。", "Blacksmiths forge weapons and armour from iron.", "대장장이는 철로 무기와 갑옷을 만듭니다.");
+            K("tooltip.builder_body", "建筑工把建材送到蓝图并完成施工。", "Builders bring materials to blueprints and raise them.", "건축공은 자재를 청사진으로 옮겨 건물을 세웁니다.");
+            K("tooltip.no_farmer", "还没有农夫", "No farmers yet", "아직 농부가 없습니다");
+            K("tooltip.no_lumber", "还没有伐木工", "No lumberjacks yet", "아직 벌목꾼이 없습니다");
+            K("tooltip.no_miner", "还没有矿工", "No miners yet", "아직 광부가 없습니다");
+            K("tooltip.no_blacksmith", "还没有铁匠", "No blacksmiths yet", "아직 대장장이가 없습니다");
+            K("tooltip.no_builder", "还没有建筑工", "No builders yet", "아직 건축공이 없습니다");
+            K("tooltip.villager_work", "村民工作", "Villager work", "주민 작업");
+            K("tooltip.no_job_info", "没有这项工作的说明", "No details for this job", "이 작업의 설명이 없습니다");
+            K("tooltip.recruit_unavailable", "这里不能接纳移民", "Settlers cannot be taken in here", "여기서는 이주민을 받을 수 없습니다");
+            K("tooltip.recruit_body", "接纳一名移民需要 {1} 份{0}。\n{2}", "Taking in a settler costs {1} {0}.\n{2}", "이주민 한 명에 {0} {1}개가 듭니다.\n{2}");
+            K("tooltip.current_owned", "现有 {0}", "Held {0}", "보유 {0}");
+            K("tooltip.expedition_body", "拖入此栏的成员会随下一次出征出发。", "Members dragged here march on the next expedition.", "여기로 끈 대원은 다음 원정에 나섭니다.");
+            K("tooltip.severe_no_squad", "重伤员不能编入出征队", "The severely wounded cannot join", "중상자는 편성할 수 없습니다");
+            K("tooltip.reserve_body", "预备队留守村庄，攻城时参与防守。", "The reserve stays home and defends the village in a siege.", "예비대는 마을에 남아 포위 때 방어합니다.");
+            K("tooltip.scroll_more", "滚动鼠标滚轮查看更多", "Scroll the wheel to see more", "휠을 굴려 더 보기");
+            K("tooltip.empty_expedition", "空出征席位", "Empty expedition place", "빈 원정 자리");
+            K("tooltip.empty_expedition_body", "从预备队拖一名成员到这里。", "Drag a member here from the reserve.", "예비대에서 대원을 여기로 끌어오세요.");
+            K("tooltip.empty_reserve_body", "这一栏暂时空着。", "This row is empty for now.", "이 줄은 지금 비어 있습니다.");
+            K("tooltip.enlist_title", "招募士兵", "Enlist a soldier", "병사 모집");
+            K("tooltip.enlist_body", "用一名空闲村民和所需装备组建一名士兵。", "Turns an idle villager and the needed equipment into a soldier.", "유휴 주민 한 명과 필요한 장비로 병사를 만듭니다.");
+            K("tooltip.idle_current", "当前空闲 {0} 人", "{0} idle now", "현재 유휴 {0}명");
+            K("tooltip.enlist_no_idle", "没有空闲村民可以招募", "No idle villager to enlist", "모집할 유휴 주민이 없습니다");
+            K("tooltip.promotion_title", "转职", "Promotion", "전직");
+            K("tooltip.promotion_body", "达到等级后，用所需装备把成员转为更强的兵种。", "At the required level, equipment turns a member into a stronger unit.", "필요한 레벨이 되면 장비로 대원을 더 강한 병종으로 바꿉니다.");
+            K("tooltip.promotion_demo", "每个兵种的转职方向不同", "Each unit has its own promotions", "병종마다 전직 방향이 다릅니다");
+            K("tooltip.unit_summary", "{0}  |  等级 {1}\n{2}：{3}\n{4}", "{0}  |  level {1}\n{2}: {3}\n{4}", "{0}  |  레벨 {1}\n{2}: {3}\n{4}");
+            K("tooltip.healthy_consequence", "可以全力出战", "Fights at full strength", "온전한 힘으로 싸웁니다");
+            K("tooltip.light_consequence", "以 {0}% 体力出战", "Fights at {0}% health", "체력 {0}%로 싸웁니다");
+            K("tooltip.severe_consequence", "不能出征", "Cannot march", "출정할 수 없습니다");
+            K("tooltip.light_recovery", "{0} 天后痊愈", "Well in {0} days", "{0}일 뒤 회복");
+            K("tooltip.severe_recovery", "{0} 天后转为轻伤", "Lightly wounded in {0} days", "{0}일 뒤 경상으로 호전");
+            K("tooltip.normal_ration", "每天吃 {0} 份口粮", "Eats {0} rations a day", "하루 {0}끼를 먹습니다");
+            K("tooltip.injured_ration", "每天吃 {0} 份口粮，另加 {1} 份养伤", "Eats {0} rations a day, plus {1} to heal", "하루 {0}끼에 회복용 {1}끼를 더 먹습니다");
+            K("tooltip.no_food_recovery", "缺粮时伤员不会恢复", "The wounded do not heal without food", "식량이 없으면 부상자가 회복하지 않습니다");
+            K("tooltip.empty_item_body", "这个储位还没有指定物品。", "No item is kept in this slot.", "이 칸에는 지정한 물품이 없습니다.");
+            K("tooltip.item_count", "库存 {0}", "In store {0}", "보관 {0}");
+            K("tooltip.item_food_crop", "可以食用的作物，也能留作口粮。", "A crop that can be eaten or kept as rations.", "먹거나 식량으로 둘 수 있는 작물입니다.");
+            K("tooltip.item_seed", "种在农田里的种子。", "Seed for sowing in a field.", "밭에 뿌리는 씨앗입니다.");
+            K("tooltip.item_wood", "建造和取暖用的木材。", "Timber for building and heating.", "건설과 난방에 쓰는 목재입니다.");
+            K("tooltip.item_stone", "建造用的石料。", "Stone for building.", "건설에 쓰는 돌입니다.");
+            K("tooltip.item_metalworking", "冶铁和锻造的材料。", "Material for smelting and smithing.", "제련과 단조에 쓰는 재료입니다.");
+            K("tooltip.item_weapons", "部队使用的武器。", "A weapon for the troops.", "부대가 쓰는 무기입니다.");
+            K("tooltip.item_armor", "部队使用的护甲。", "Armour for the troops.", "부대가 쓰는 갑옷입니다.");
+            K("tooltip.item_unknown", "村庄储存的物品。", "An item kept in the village.", "마을에 보관된 물품입니다.");
+
+            // The story dialogue: its button, the speakers the village's sequences name, the
+            // commander's talk with Brandt and the militia captain, and the sequences the story
+            // director plays in the village after a camp falls or before a siege.
+            K("story.continue", "继续", "Continue", "계속");
+            K("story.speaker.armored_orc", "装甲兽人", "Armoured orc", "갑옷 오크");
+            K("story.speaker.orc_warlord", "兽人督军", "Orc warlord", "오크 군벌");
+            K("commander.talk.brandt", "先让各家吃饱、住下，其余的事自然会跟上。", "Feed and house the families first; the rest will follow.", "먼저 가구들을 먹이고 재우세요. 나머지는 따라옵니다.");
+            K("commander.talk.founder_militia", "民兵随时待命。要出征时，下令就是。", "The militia stands ready. Give the word when we march.", "민병대는 준비되어 있습니다. 출정할 때 명령만 내리세요.");
+            K("story.defiance.brandt_01", "营地被攻下的消息会传到别的部落，他们不会善罢甘休。", "Word of the fallen camp will reach the other tribes. They will not let it pass.", "야영지가 무너졌다는 소식이 다른 부족에게 닿을 겁니다. 그냥 넘어가지 않겠지요.");
+            K("story.defiance.militia_01", "那就让他们来。我们已经证明兽人也会被打败。", "Then let them come. We have shown the orcs can be beaten.", "오라고 하세요. 오크도 질 수 있다는 걸 보여 줬습니다.");
+            K("story.outpost.orc_01", "一座哨站算什么？灰烬营地的兵比你们杀的多十倍。", "One outpost? The Ashen Camp has ten warriors for every one you killed.", "전초기지 하나가 대수냐? 잿빛 야영지에는 너희가 죽인 수의 열 배가 있다.");
+            K("story.outpost.militia_01", "灰烬营地在哪儿？", "Where is this Ashen Camp?", "잿빛 야영지는 어디 있지?");
+            K("story.outpost.orc_02", "往东，过了烧焦的林子。去那儿，你们也会化成灰。", "East, past the burnt woods. Go there and you will burn too.", "동쪽, 불탄 숲 너머다. 가 보면 너희도 재가 될 거다.");
+            K("story.ashen.militia_01", "灰烬营地听命于一名督军，命令都来自山里的要塞。", "The Ashen Camp answered to a warlord; its orders came from a hold in the hills.", "잿빛 야영지는 군벌을 따랐습니다. 명령은 언덕의 요새에서 왔습니다.");
+            K("story.ashen.brandt_01", "那要塞就是根子。让部队休整，准备好了再打。", "Then the hold is the root of it. Rest the troops and strike when we are ready.", "그 요새가 뿌리군요. 부대를 쉬게 하고 준비되면 칩시다.");
+            K("story.warlord.orc_01", "这还没完，小村子！我会带着所有部落回来！", "This is not the end, little village! I will return with every tribe behind me!", "이걸로 끝이 아니다, 작은 마을아! 모든 부족을 이끌고 돌아오겠다!");
+            K("story.warlord.militia_01", "他逃了！随他去，要塞已经是我们的了。", "He is running! Let him go, the hold is ours.", "도망칩니다! 보내 주죠. 요새는 우리 것입니다.");
+            K("story.warlord.brandt_01", "他会带着怒火回来。加固城墙，最后一战还在后头。", "He will come back angry. Strengthen the walls; the last fight is still ahead.", "분노해서 돌아올 겁니다. 성벽을 보강하세요. 마지막 싸움이 남았습니다.");
+            K("story.siege.envoy_01", "人类！首领要你们进贡。交了贡品，你们的墙还能立着。", "Humans! The chief wants tribute. Pay, and your walls stay standing.", "인간들! 족장이 공물을 원한다. 바치면 너희 성벽은 무사할 것이다.");
+            K("story.siege.brandt_01", "我们掂量一下能拿出多少。回去告诉你们首领，他会得到答复。", "We will weigh what we can spare. Tell your chief he will have our answer.", "내줄 수 있는 만큼 따져 보겠다. 족장에게 답을 주겠다고 전해라.");
+            K("story.siege.militia_01", "不管怎么决定，民兵都会守在墙上。", "Whatever we decide, the militia will be on the wall.", "무엇을 정하든 민병대는 성벽을 지킬 겁니다.");
         }
     }
 }
