@@ -142,6 +142,8 @@ namespace TopDownActionRPG.Scenes
             BuildWorkforceTools();
             BuildCommandBook(player, placement, overlay, dayCycle, workforce, housing, population, services.GetComponent<ExpeditionService>());
             BuildProduction();
+            BuildTradeAndImmigration();
+            BuildDefence();
             BuildLivestock(placementObject, placementService, buildGrid, navigation);
         }
 
@@ -353,6 +355,36 @@ namespace TopDownActionRPG.Scenes
         private static void BuildProduction()
         {
             new GameObject("Production Panel").AddComponent<ProductionPanel2D>();
+        }
+
+        /// <summary>
+        /// The visiting caravans' trade (its point is the controller itself, so the caravan's people and stall,
+        /// spawned under it, select it) and the immigration point where applying households are received, a
+        /// sign beside the place new residents walk to.
+        /// </summary>
+        private static void BuildTradeAndImmigration()
+        {
+            var trade = new GameObject("Caravan Trade");
+            trade.AddComponent<SettlementTradeController2D>().Configure(Resources.Load<GameObject>("Trade/CaravanMember"), Resources.Load<GameObject>("Trade/CaravanStall"));
+            trade.AddComponent<TradePoint2D>();
+
+            var immigration = new GameObject("Immigration Point");
+            immigration.transform.position = new Vector2(33f, 34f);
+            immigration.AddComponent<SpriteRenderer>().sprite = SettlementSandboxPrefabs.Blank(0.8f, 1.4f, "Immigration sign");
+            immigration.AddComponent<SettlementImmigrationController2D>();
+            immigration.AddComponent<ImmigrationPoint2D>();
+        }
+
+        /// <summary>
+        /// The village's defence: the siege controller that meets a scheduled assault with a tribute demand or the
+        /// garrison, its orc raiders, guards and warlord, and the food it takes in tribute.
+        /// </summary>
+        private static void BuildDefence()
+        {
+            new GameObject("Settlement Siege").AddComponent<TopDownActionRPG.Siege.SettlementSiegeController2D>().Configure(
+                Resources.Load<GameObject>("Combat/Units/OrcRaider"), Resources.Load<GameObject>("Combat/Units/OrcGuard"),
+                Resources.Load<GameObject>("Combat/Units/OrcWarlord"), Resources.Load<CampaignUnitCatalog>("Campaign/CampaignUnitCatalog"),
+                Item("ration_dried_meat"));
         }
 
         /// <summary>
