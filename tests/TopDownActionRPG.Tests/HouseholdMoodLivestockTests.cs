@@ -233,6 +233,41 @@ namespace TopDownActionRPG.Tests
                 Assert.Equal(0, session.Exceptions);
             }
         }
+
+        [Fact]
+        public void ThePenPanelOpensTheMarketWhereTheVisitingCaravanSellsAPairIntoThePen()
+        {
+            using (GameSession session = Village())
+            {
+                SettlementResearch.State.completed.Add("animal_husbandry");
+                LivestockPen2D pen = Pastures()[0];
+                // The village took up its starter hens long ago, so the pen's button opens the market.
+                LivestockHusbandry.State.chickenStarterClaimed = true;
+                // Day 3: the first caravan reaches the village and opens its stall.
+                var trade = Find<SettlementTradeController2D>();
+                session.Run("key T", "frames 2", "key T", "frames 2", "key Digit3", "frames 1");
+                for (int i = 0; i < 90 && !trade.CanTrade; i++) session.Run("frames 30");
+                Assert.True(trade.CanTrade);
+                session.Run("key Space", "frames 2");
+
+                string[] screen = Lines(session.Run(Open(pen.transform.position + Vector3.up * 0.5f)
+                    .Concat(new[] { "click " + T("livestock.market_title"), "frames 2", "screen" }).ToArray()));
+                Assert.True(LivestockMarketPanel2D.IsOpen);
+                Assert.Equal(pen, Find<LivestockMarketPanel2D>().Target);
+                int coins = SettlementTrade.State.coins;
+                LivestockTradeStock stock = LivestockTrade.Stock(SettlementTrade.State, LivestockSpecies.Chicken);
+                (int females, int males) offered = (stock.females, stock.males);
+                Assert.Contains(GameLocalization.Format("livestock.market_stock", stock.females, stock.males), screen);
+                int cost = LivestockTrade.Cost(LivestockSpecies.Chicken, 1, 1);
+                screen = Lines(session.Run("click " + GameLocalization.Format("livestock.market_pair", cost), "frames 2", "screen"));
+                Assert.Equal(new[] { true, false }, pen.State.sheep.Select(a => a.female));
+                Assert.Equal(coins - cost, SettlementTrade.State.coins);
+                Assert.Equal((offered.females - 1, offered.males - 1), (stock.females, stock.males));
+                Assert.Contains(T("livestock.market_delivered"), screen);
+                Assert.Contains(GameLocalization.Format("trade.wallet", coins - cost), string.Join("\n", screen));
+                Assert.Equal(0, session.Exceptions);
+            }
+        }
     }
 
     // The rules the livestock panels rest on, on an empty campaign: the starter pair the pen panel claims, and what
