@@ -5,9 +5,7 @@ using TopDownActionRPG.Campaign;
 using TopDownActionRPG.Combat;
 using TopDownActionRPG.Expedition;
 using TopDownActionRPG.Items;
-using TopDownActionRPG.Localization;
 using TopDownActionRPG.Settlement;
-using TopDownActionRPG.Siege;
 using TopDownActionRPG.UI;
 using TopDownActionRPG.World;
 using TopDownActionRPG.WorldMap;
@@ -17,9 +15,10 @@ using Xunit;
 
 namespace TopDownActionRPG.Tests
 {
-    // The battles and the cottage interior, played from the village: the cottage door both ways, an orc-camp
-    // expedition and a bandit-camp clearing, each back in the village with its result; and the rules of a won
-    // camp that the expedition's return rests on.
+    // The battles and the cottage interior, played from the village: the cottage door both ways; an orc-camp
+    // expedition sent from an expedition table the player builds, with soldiers enlisted and picked in the command
+    // book; a bandit-camp clearing mustered in the military panel and sent from the world map; each back in the
+    // village with its result; and the rules of a won camp that the expedition's return rests on.
     public class BattleTests : IDisposable
     {
         private GameSession session;
@@ -58,13 +57,22 @@ namespace TopDownActionRPG.Tests
         {
             StartVillage();
             PlacedBuilding2D table = BuildExpeditionTable();
-            RaiseMilitia("Mobilize one");
+            StockKits();
+            // On the Troops page of the command book (Manage, Domain, Journal) three soldiers are enlisted; they
+            // fetch their kits at the storehouse, then the book, opened again, takes them into the expedition squad.
+            session.Run("click Manage", "frames 12", "click Domain", "frames 12", "click Journal", "frames 40");
+            session.Run(Press("Tab Click Area 2 - 部队"), "frames 60");
+            for (int i = 0; i < 3; i++) session.Run(Press("Enlist Soldier"), "frames 2");
+            session.Run("key Escape", "frames 30");
+            BuildingTests.Click(session, GameObject.Find("Simulation Speed4").GetComponent<UnityEngine.UI.Button>());
             for (int frames = 0; frames < 1200 && !CampaignSession.Roster.All(unit => unit.CanDeploy); frames += 20) session.Run("frames 20");
             List<string> squad = CampaignSession.Roster.Select(unit => unit.unitId).ToList();
             Assert.Equal(3, squad.Count);
-            Assert.All(squad, unitId => Assert.True(CampaignSession.State.FindUnit(unitId).CanDeploy, "a recruit is still fetching his gear"));
-            // The squad is picked on the command book's troop page, which the village does not hold yet.
-            foreach (string unitId in squad) Assert.True(CampaignSession.ToggleExpeditionSelection(unitId));
+            Assert.All(squad, unitId => Assert.True(CampaignSession.State.FindUnit(unitId).CanDeploy, "a recruit is still fetching his kit"));
+            session.Run("click Journal", "frames 40");
+            for (int i = 0; i < 3; i++) session.Run(Drag("Reserve Member Row 1", "Expedition Squad Drop Area"));
+            session.Run("key Escape", "frames 30");
+            Assert.All(squad, unitId => Assert.True(CampaignSession.IsInExpeditionSquad(unitId)));
             ItemInventory2D store = GameObject.Find("Player").GetComponent<ItemInventory2D>();
             int wood = store.GetCount(Resources.Load<ItemDefinition>("Items/resource_wood"));
 
@@ -104,7 +112,12 @@ namespace TopDownActionRPG.Tests
             // The world map, and the road on which the bandit camp lies, are drawn from the campaign's id: this one
             // puts the camp's road south, where the party leaves the village by the open fields.
             StartVillage("expedition");
-            RaiseMilitia("Muster troops");
+            StockKits();
+            // Three residents registered as reserves in the military panel (Manage, Combat) and mustered.
+            session.Run("click Manage", "frames 15", "click Combat", "frames 15");
+            for (int i = 0; i < 3; i++) session.Run("click Add reserve", "frames 2");
+            session.Run("click Muster troops", "frames 2");
+            BuildingTests.Click(session, GameObject.Find("Simulation Speed4").GetComponent<UnityEngine.UI.Button>());
             WaitFor("3 ready · 0 collecting", 1200);
 
             // On the world map the player picks the bandit camp and sends the mustered party against it.
@@ -172,7 +185,7 @@ namespace TopDownActionRPG.Tests
         }
 
         // Three builders from the work cards, then the expedition table chosen from the build palette (B, E turns
-        // its page, a digit picks the slot), set down beside the storehouse and raised at four times the speed.
+        // its page, a digit picks the slot) and set down beside the storehouse; the next-day key (T) sees it built.
         private PlacedBuilding2D BuildExpeditionTable()
         {
             session.Run("click Manage", "frames 15", "click Work", "frames 15");
@@ -197,23 +210,30 @@ namespace TopDownActionRPG.Tests
         // A click where the player sees the named UI rectangle.
         private static string Press(string name)
         {
-            var rect = UnityEngine.Object.FindObjectsByType<RectTransform>().First(candidate => candidate.name == name);
-            Vector2 point = RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
+            Vector2 point = ScreenPoint(name);
             return FormattableString.Invariant($"mouseclick {point.x} {point.y}");
         }
 
-        // Three residents registered as reserves in the military panel (Manage, Combat) and called up by its order.
-        // Their kits would come from a smithy, which takes research and days, so the store is given them.
-        private void RaiseMilitia(string order)
+        // The left button held down on one named UI rectangle and let go over another.
+        private static string[] Drag(string from, string to)
+        {
+            Vector2 a = ScreenPoint(from), b = ScreenPoint(to);
+            return new[] { FormattableString.Invariant($"mouse {a.x} {a.y}"), "hold leftButton", "frames 1",
+                FormattableString.Invariant($"mouse {b.x} {b.y}"), "frames 1", "release leftButton", "frames 2" };
+        }
+
+        private static Vector2 ScreenPoint(string name)
+        {
+            var rect = UnityEngine.Object.FindObjectsByType<RectTransform>().First(candidate => candidate.name == name);
+            return RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
+        }
+
+        // The recruits' kits would come from a smithy, which takes research and days, so the store is given them.
+        private void StockKits()
         {
             ItemInventory2D store = GameObject.Find("Player").GetComponent<ItemInventory2D>();
             foreach (string kit in new[] { "equipment_sword_basic", "equipment_shield_iron" })
                 Assert.True(store.TryAdd(Resources.Load<ItemDefinition>("Items/" + kit), 3));
-            session.Run("click Manage", "frames 15", "click Combat", "frames 15");
-            for (int i = 0; i < 3; i++) session.Run("click Add reserve", "frames 2");
-            session.Run(order == "Muster troops" ? new[] { "click " + order, "frames 2" }
-                : new[] { "click " + order, "frames 2", "click " + order, "frames 2", "click " + order, "frames 2", "key Escape", "frames 2" });
-            BuildingTests.Click(session, GameObject.Find("Simulation Speed4").GetComponent<UnityEngine.UI.Button>());
         }
 
         private string WaitFor(string text, int frames)
