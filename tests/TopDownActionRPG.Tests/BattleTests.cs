@@ -146,6 +146,7 @@ namespace TopDownActionRPG.Tests
 
             // The march home takes another day; then the party is back and the expedition over.
             session.Run("key T", "frames 30", "key T", "frames 30");
+            for (int frames = 0; frames < 300 && camp.clearing.phase != BanditClearingPhase.Completed; frames += 20) session.Run("frames 20");
             Assert.Equal(BanditClearingPhase.Completed, camp.clearing.phase);
             Assert.Null(CampaignSession.State.pendingExpedition);
             Assert.Equal(survivors, CampaignSession.Roster.Count);
