@@ -57,6 +57,13 @@ namespace TopDownActionRPG.Tests
         {
             StartVillage();
             PlacedBuilding2D table = BuildExpeditionTable();
+            // With no one fit to march the table's chart refuses to send anyone and says why.
+            session.Run("key Digit1", "frames 1", ClickAt(table.transform.position), "frames 3");
+            string refused = session.Run(Press("Depart Button"), "frames 2", "screen");
+            Assert.Contains("Cannot depart", refused);
+            Assert.Contains("No squad member is fit to deploy.", refused);
+            Assert.Null(CampaignSession.State.pendingExpedition);
+            session.Run("key Escape", "frames 2");
             StockKits();
             // On the Troops page of the command book (Manage, Domain, Journal) three soldiers are enlisted; they
             // fetch their kits at the storehouse, then the book, opened again, takes them into the expedition squad.
@@ -118,11 +125,15 @@ namespace TopDownActionRPG.Tests
             for (int i = 0; i < 3; i++) session.Run("click Add reserve", "frames 2");
             session.Run("click Muster troops", "frames 2");
             BuildingTests.Click(session, GameObject.Find("Simulation Speed4").GetComponent<UnityEngine.UI.Button>());
-            WaitFor("3 ready · 0 collecting", 1200);
 
-            // On the world map the player picks the bandit camp and sends the mustered party against it.
+            // On the world map the player picks the bandit camp; while the troops still fetch their kits it refuses
+            // the clearing and says why, and once all are ready it sends the mustered party against the camp.
             session.Run("key M", "frames 40");
-            session.Run(Press("Bandit camp"), "frames 2", "click March to clear camp", "frames 2");
+            string refused = session.Run(Press("Bandit camp"), "frames 2", "screen");
+            Assert.Contains("Muster troops in Combat and wait for equipment collection.", refused);
+            Assert.False(GameObject.Find("Clear bandit camp").GetComponent<UnityEngine.UI.Button>().interactable);
+            WaitFor("3 ready · 0 collecting", 1200);
+            session.Run("click March to clear camp", "frames 2");
             BanditCampState camp = CampaignSession.State.worldMap.banditCamp;
             Assert.Equal(BanditClearingPhase.Departing, camp.clearing.phase);
             WaitFor("Camp expedition marching", 1200);
