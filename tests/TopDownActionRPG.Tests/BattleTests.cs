@@ -71,7 +71,7 @@ namespace TopDownActionRPG.Tests
             session.Run(Press("Tab Click Area 2 - 部队"), "frames 60");
             for (int i = 0; i < 3; i++) session.Run(Press("Enlist Soldier"), "frames 2");
             session.Run("key Escape", "frames 30");
-            BuildingTests.Click(session, GameObject.Find("Simulation Speed4").GetComponent<UnityEngine.UI.Button>());
+            GameSession.Click(session, GameObject.Find("Simulation Speed4").GetComponent<UnityEngine.UI.Button>());
             for (int frames = 0; frames < 1200 && !CampaignSession.Roster.All(unit => unit.CanDeploy); frames += 20) session.Run("frames 20");
             List<string> squad = CampaignSession.Roster.Select(unit => unit.unitId).ToList();
             Assert.Equal(3, squad.Count);
@@ -124,7 +124,7 @@ namespace TopDownActionRPG.Tests
             session.Run("click Manage", "frames 15", "click Combat", "frames 15");
             for (int i = 0; i < 3; i++) session.Run("click Add reserve", "frames 2");
             session.Run("click Muster troops", "frames 2");
-            BuildingTests.Click(session, GameObject.Find("Simulation Speed4").GetComponent<UnityEngine.UI.Button>());
+            GameSession.Click(session, GameObject.Find("Simulation Speed4").GetComponent<UnityEngine.UI.Button>());
 
             // On the world map the player picks the bandit camp; while the troops still fetch their kits it refuses
             // the clearing and says why, and once all are ready it sends the mustered party against the camp.
@@ -201,7 +201,7 @@ namespace TopDownActionRPG.Tests
         private PlacedBuilding2D BuildExpeditionTable()
         {
             session.Run("click Manage", "frames 15", "click Work", "frames 15");
-            BuildingTests.Click(session, UnityEngine.Object.FindAnyObjectByType<SettlementCardMenu2D>().FindCard("role_Builder"));
+            GameSession.Click(session, UnityEngine.Object.FindAnyObjectByType<SettlementCardMenu2D>().FindCard("role_Builder"));
             session.Run("frames 15", "click +", "frames 2", "click +", "frames 2", "click +", "frames 2", "click Close cards", "frames 15");
             var placement = UnityEngine.Object.FindAnyObjectByType<BuildingPlacementController2D>();
             int slot = placement.Definitions.ToList().FindIndex(definition => definition.BuildingId == "building_expedition_table");
@@ -209,7 +209,7 @@ namespace TopDownActionRPG.Tests
             for (int page = 0; page < slot / BuildingPlacementController2D.DefinitionsPerPalettePage; page++) keys.AddRange(new[] { "key E", "frames 1" });
             keys.AddRange(new[] { "key Digit" + (slot % BuildingPlacementController2D.DefinitionsPerPalettePage + 1) % 10, "frames 1" });
             session.Run(keys.ToArray());
-            session.Run("mouse " + BuildingTests.Screen(new Vector2(45f, 30f)), "frames 2", ClickAt(new Vector2(45f, 30f)), "frames 2", "key Escape", "frames 2", "key T", "frames 3");
+            session.Run("mouse " + GameSession.Screen(new Vector2(45f, 30f)), "frames 2", ClickAt(new Vector2(45f, 30f)), "frames 2", "key Escape", "frames 2", "key T", "frames 3");
             PlacedBuilding2D table = UnityEngine.Object.FindObjectsByType<PlacedBuilding2D>()
                 .Single(building => building.Definition.BuildingId == "building_expedition_table");
             for (int frames = 0; frames < 1200 && !table.IsOperational; frames += 20) session.Run("frames 20");
@@ -217,7 +217,7 @@ namespace TopDownActionRPG.Tests
             return table;
         }
 
-        private static string ClickAt(Vector2 world) => "mouseclick " + BuildingTests.Screen(world);
+        private static string ClickAt(Vector2 world) => "mouseclick " + GameSession.Screen(world);
 
         // A click where the player sees the named UI rectangle.
         private static string Press(string name)

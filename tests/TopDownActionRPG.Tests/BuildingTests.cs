@@ -8,6 +8,7 @@ using TopDownActionRPG.UI;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static TopDownActionRPG.Tests.GameSession;
 
 namespace TopDownActionRPG.Tests
 {
@@ -95,20 +96,7 @@ namespace TopDownActionRPG.Tests
 
         private void Point(Vector2 world) => session.Run("mouse " + Screen(world));
 
-        private void Click(Selectable control) => Click(session, control);
-
-        internal static void Click(GameSession game, Selectable control)
-        {
-            var rect = (RectTransform)control.transform;
-            Vector2 point = RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
-            game.Run(FormattableString.Invariant($"mouseclick {point.x} {point.y}"), "frames 2");
-        }
-
-        internal static string Screen(Vector2 world)
-        {
-            Vector3 point = Camera.main.WorldToScreenPoint(world);
-            return FormattableString.Invariant($"{point.x} {point.y}");
-        }
+        private void Click(Selectable control) => GameSession.Click(session, control);
     }
 
     // A new game founds its village in a camp: building materials lie on the ground and nothing is paid when a
@@ -132,12 +120,12 @@ namespace TopDownActionRPG.Tests
         {
             newGame.Run("frames 3", "click New Game", "frames 20", "click Begin", "click Manage", "frames 15", "click Work", "frames 15");
             Assert.True(SettlementFoundingCamp.Active);
-            BuildingTests.Click(newGame, UnityEngine.Object.FindAnyObjectByType<SettlementCardMenu2D>().FindCard("role_Builder"));
+            GameSession.Click(newGame, UnityEngine.Object.FindAnyObjectByType<SettlementCardMenu2D>().FindCard("role_Builder"));
             newGame.Run("frames 15", "click +", "frames 2", "click +", "frames 2", "click +", "frames 2");
-            BuildingTests.Click(newGame, GameObject.Find("Simulation Speed4").GetComponent<Button>());
+            GameSession.Click(newGame, GameObject.Find("Simulation Speed4").GetComponent<Button>());
             Vector2 site = (Vector2)Camera.main.transform.position + new Vector2(0f, 2f);
-            newGame.Run("key B", "frames 1", "key E", "frames 1", "key Digit4", "frames 1", "mouse " + BuildingTests.Screen(site), "frames 1",
-                "mouseclick " + BuildingTests.Screen(site), "frames 2", "key Escape", "frames 2");
+            newGame.Run("key B", "frames 1", "key E", "frames 1", "key Digit4", "frames 1", "mouse " + GameSession.Screen(site), "frames 1",
+                "mouseclick " + GameSession.Screen(site), "frames 2", "key Escape", "frames 2");
 
             PlacedBuilding2D fence = UnityEngine.Object.FindObjectsByType<PlacedBuilding2D>(FindObjectsInactive.Exclude)
                 .Single(building => building.Definition.BuildingId == "building_wooden_fence");

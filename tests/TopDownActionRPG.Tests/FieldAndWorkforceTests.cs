@@ -25,7 +25,7 @@ namespace TopDownActionRPG.Tests
         {
             Button card = Find<SettlementCardMenu2D>().FindCard(id);
             Assert.True(card != null, "no card " + id);
-            BuildingTests.Click(session, card);
+            GameSession.Click(session, card);
             session.Run("frames 12");
         }
 
@@ -51,8 +51,8 @@ namespace TopDownActionRPG.Tests
 
                 // The storehouse beside the camp: builders fetch its wood and stone, raise it, and the seeds are stored.
                 Vector2 site = SettlementFoundingCamp.Position + new Vector2(-2.5f, 0.5f);
-                session.Run("key B", "frames 1", "key Digit2", "frames 1", "mouse " + BuildingTests.Screen(site), "frames 1",
-                    "mouseclick " + BuildingTests.Screen(site), "frames 2", "key Escape", "frames 2", "key Escape", "frames 2", "key Digit3");
+                session.Run("key B", "frames 1", "key Digit2", "frames 1", "mouse " + GameSession.Screen(site), "frames 1",
+                    "mouseclick " + GameSession.Screen(site), "frames 2", "key Escape", "frames 2", "key Escape", "frames 2", "key Digit3");
                 ItemInventory2D store = Find<VillageWorkBoard2D>().Stockpile;
                 ItemDefinition seed = Item("seed_carrot");
                 for (int i = 0; i < 60 && store.GetCount(seed) == 0; i++) session.Run("frames 20");
@@ -64,8 +64,8 @@ namespace TopDownActionRPG.Tests
                     "click " + GameLocalization.Get("farm.zone.title"), "frames 12", "click Carrot", "frames 2");
                 Assert.Equal(CommanderResourceDesignationMode.PlanField, commander.ResourceDesignationMode);
                 Vector2 corner = (Vector2)Find<VillageStorehouse2D>().transform.position + new Vector2(4f, -3f);
-                string[] card = session.Run("mouse " + BuildingTests.Screen(corner), "hold leftButton", "frames 1",
-                    "mouse " + BuildingTests.Screen(corner + Vector2.one), "frames 1", "release leftButton", "frames 5", "screen").Split('\n');
+                string[] card = session.Run("mouse " + GameSession.Screen(corner), "hold leftButton", "frames 1",
+                    "mouse " + GameSession.Screen(corner + Vector2.one), "frames 1", "release leftButton", "frames 5", "screen").Split('\n');
                 FarmZone2D field = Find<FarmZone2D>();
                 Assert.Equal(4, field.CellCount);
                 Assert.Equal("crop_carrot", field.PlannedCrop.CropId);
@@ -100,7 +100,7 @@ namespace TopDownActionRPG.Tests
                 Card(session, "work_overview");
                 Assert.True(WorkforcePanel2D.IsOpen);
                 var workforce = Find<VillageWorkforceManager2D>();
-                BuildingTests.Click(session, Named("Workforce Lumberjack Grade 1 Plus"));
+                GameSession.Click(session, Named("Workforce Lumberjack Grade 1 Plus"));
                 Assert.Equal(1, workforce.GetAssignedCount(VillageLaborRole.Lumberjack));
 
                 SettlementResearch.State.completed.Add(CivilianToolDistributor2D.ResearchId);
@@ -109,16 +109,16 @@ namespace TopDownActionRPG.Tests
                 Assert.True(store.TryAdd(tools, 2));
                 string[] screen = session.Run("frames 15", "screen").Split('\n', StringSplitOptions.TrimEntries);
                 Assert.Contains("Tools", screen);
-                BuildingTests.Click(session, ToolToggle("Lumberjack"));
+                GameSession.Click(session, ToolToggle("Lumberjack"));
                 Assert.True(CivilianToolDistributor2D.Enabled(VillageLaborRole.Lumberjack));
                 Assert.Equal(1, store.GetCount(tools));
                 Assert.Single(CivilianToolDistributor2D.State.equippedResidents);
 
-                BuildingTests.Click(session, Named("Workforce Lumberjack Grade 1 Minus"));
+                GameSession.Click(session, Named("Workforce Lumberjack Grade 1 Minus"));
                 Assert.Equal(0, workforce.GetAssignedCount(VillageLaborRole.Lumberjack));
                 Assert.Equal(2, store.GetCount(tools));
                 Assert.Empty(CivilianToolDistributor2D.State.equippedResidents);
-                BuildingTests.Click(session, Named("Close Workforce Matrix"));
+                GameSession.Click(session, Named("Close Workforce Matrix"));
                 Assert.False(WorkforcePanel2D.IsOpen);
                 Assert.Equal(0, session.Exceptions);
             }
@@ -135,7 +135,7 @@ namespace TopDownActionRPG.Tests
                     "click " + GameLocalization.Get("farm.zone.title"), "frames 12");
                 Button carrot = Find<SettlementCardMenu2D>().FindCard("field_crop_carrot");
                 Assert.False(carrot.interactable);
-                BuildingTests.Click(session, carrot);
+                GameSession.Click(session, carrot);
                 Assert.Equal(CommanderResourceDesignationMode.None, Find<CommanderController2D>().ResourceDesignationMode);
                 Assert.Empty(UnityEngine.Object.FindObjectsByType<FarmZone2D>());
                 Assert.Equal(0, session.Exceptions);
@@ -178,16 +178,16 @@ namespace TopDownActionRPG.Tests
             session.Run("click Manage", "frames 15", "click " + GameLocalization.Get("dock.build"), "frames 12");
             Button field = Find<SettlementCardMenu2D>().FindCard("build_field");
             Assert.False(field.interactable);
-            BuildingTests.Click(session, field);
+            GameSession.Click(session, field);
             Assert.Null(Find<SettlementCardMenu2D>().FindCard("field_crop_carrot"));
             Assert.Equal(CommanderResourceDesignationMode.None, Find<CommanderController2D>().ResourceDesignationMode);
 
             session.Run("click Close cards", "frames 12", "click Manage", "frames 12", "click Work", "frames 12");
-            BuildingTests.Click(session, Find<SettlementCardMenu2D>().FindCard("work_overview"));
+            GameSession.Click(session, Find<SettlementCardMenu2D>().FindCard("work_overview"));
             Button farmer = GameObject.Find("Workforce Farmer Grade 1 Plus").GetComponent<Button>();
             session.Run("frames 12");
             Assert.False(farmer.interactable);
-            BuildingTests.Click(session, farmer);
+            GameSession.Click(session, farmer);
             Assert.Equal(0, Find<VillageWorkforceManager2D>().GetAssignedCount(VillageLaborRole.Farmer));
             session.Run("key Escape", "frames 2", "click Close cards", "frames 12");
             Assert.Equal(0, session.Exceptions);
@@ -200,16 +200,16 @@ namespace TopDownActionRPG.Tests
             ItemDefinition tools = Resources.Load<ItemDefinition>("Items/" + CivilianToolDistributor2D.ItemId);
             Assert.True(store.TryAdd(tools, 1));
             session.Run("click Manage", "frames 12", "click Work", "frames 12");
-            BuildingTests.Click(session, Find<SettlementCardMenu2D>().FindCard("work_overview"));
-            BuildingTests.Click(session, GameObject.Find("Workforce Lumberjack Grade 1 Plus").GetComponent<Button>());
+            GameSession.Click(session, Find<SettlementCardMenu2D>().FindCard("work_overview"));
+            GameSession.Click(session, GameObject.Find("Workforce Lumberjack Grade 1 Plus").GetComponent<Button>());
             session.Run("frames 12");
             Button toggle = FieldAndWorkforceTests.ToolToggle("Lumberjack");
             Assert.Equal(GameLocalization.Get("workforce.tools_locked"), toggle.GetComponentInChildren<TMPro.TMP_Text>().text);
             Assert.False(toggle.interactable);
-            BuildingTests.Click(session, toggle);
+            GameSession.Click(session, toggle);
             Assert.False(CivilianToolDistributor2D.Enabled(VillageLaborRole.Lumberjack));
             Assert.Equal(1, store.GetCount(tools));
-            BuildingTests.Click(session, GameObject.Find("Workforce Lumberjack Grade 1 Minus").GetComponent<Button>());
+            GameSession.Click(session, GameObject.Find("Workforce Lumberjack Grade 1 Minus").GetComponent<Button>());
             session.Run("key Escape", "frames 2", "click Close cards", "frames 12");
             Assert.True(store.TryRemove(tools, 1));
             Assert.Equal(0, session.Exceptions);

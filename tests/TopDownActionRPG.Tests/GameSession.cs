@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using TopDownActionRPG.Campaign;
 using TopDownActionRPG.Localization;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace TopDownActionRPG.Tests
 {
@@ -36,6 +38,39 @@ namespace TopDownActionRPG.Tests
 
         // Exceptions that escaped the game's code since the start, as the player counts them for its exit code.
         public int Exceptions => UnityEngine.Debug.ExceptionCount;
+
+        // The village (--scene SettlementSandbox, or New Game from the title) with the guide's opening card answered,
+        // so that time runs.
+        public static GameSession Village(bool newGame = false)
+        {
+            var session = newGame ? new GameSession() : new GameSession("SettlementSandbox");
+            if (newGame) session.Run("frames 1", "click " + GameLocalization.Get("save.new_game"));
+            session.Run("frames 3", "click " + GameLocalization.Get("guide.start"), "frames 2", "click " + GameLocalization.Get("guide.dismiss"), "frames 2");
+            return session;
+        }
+
+        // The screen point where a world point shows, as the player's script writes it.
+        public static string Screen(Vector2 world)
+        {
+            Vector3 point = Camera.main.WorldToScreenPoint(world);
+            return FormattableString.Invariant($"{point.x} {point.y}");
+        }
+
+        // The script command that clicks where a world point shows.
+        public static string ClickAt(Vector3 world) => "mouseclick " + Screen(world);
+
+        // The script command that clicks a UI button, found by its object name, where the player sees it.
+        public static string Press(string buttonName) => Press(UnityEngine.Object.FindObjectsByType<Button>().First(b => b.name == buttonName));
+
+        public static string Press(Selectable control)
+        {
+            var rect = (RectTransform)control.transform;
+            Vector2 point = RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
+            return FormattableString.Invariant($"mouseclick {point.x} {point.y}");
+        }
+
+        // A click on a UI control where the player sees it, and two frames for it to take effect.
+        public static void Click(GameSession game, Selectable control) => game.Run(Press(control), "frames 2");
 
         public void Dispose()
         {

@@ -8,6 +8,7 @@ using TopDownActionRPG.Settlement;
 using TopDownActionRPG.Settlement.Mood;
 using UnityEngine;
 using Xunit;
+using static TopDownActionRPG.Tests.GameSession;
 
 namespace TopDownActionRPG.Tests
 {
@@ -20,27 +21,6 @@ namespace TopDownActionRPG.Tests
         private static string[] Lines(string screen) => screen.Split('\n', StringSplitOptions.TrimEntries);
 
         private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<T>();
-
-        private static GameSession Village()
-        {
-            var session = new GameSession("SettlementSandbox");
-            session.Run("frames 3", "click " + T("guide.start"), "frames 2", "click " + T("guide.dismiss"), "frames 2");
-            return session;
-        }
-
-        private static string ClickAt(Vector3 world)
-        {
-            Vector3 screen = Camera.main.WorldToScreenPoint(world);
-            return $"mouseclick {screen.x:0} {screen.y:0}";
-        }
-
-        // A click on a UI button found by its object name, where the player sees it.
-        private static string Press(string buttonName)
-        {
-            var rect = (RectTransform)UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>().First(b => b.name == buttonName).transform;
-            Vector2 point = RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
-            return $"mouseclick {point.x:0} {point.y:0}";
-        }
 
         // A click where the player sees a label that starts with the text: the transfer panel draws each button's label
         // over it, not inside it.
@@ -222,7 +202,7 @@ namespace TopDownActionRPG.Tests
                 session.Run(Open(pens[0].transform.position + Vector3.up * 0.5f));
                 var hire = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>().Where(b => b.GetComponentInChildren<TMPro.TextMeshProUGUI>()?.text == "+")
                     .OrderBy(b => b.transform.position.y).First();
-                BuildingTests.Click(session, hire);
+                GameSession.Click(session, hire);
                 Assert.Equal(1, Find<VillageWorkforceManager2D>().GetAssignedCount(VillageLaborRole.Shepherd));
                 Assert.Contains(GameLocalization.Format("sheep.staff", 1), Lines(session.Run("screen")));
                 session.Run("click " + T("research.close"), "frames 2", "key Digit3", "frames 1");

@@ -10,6 +10,7 @@ using TopDownActionRPG.WorldEvents;
 using TopDownActionRPG.WorldMap;
 using UnityEngine;
 using Xunit;
+using static TopDownActionRPG.Tests.GameSession;
 
 namespace TopDownActionRPG.Tests
 {
@@ -37,14 +38,6 @@ namespace TopDownActionRPG.Tests
             session.Run("frames 3", "click " + T("guide.start"), "frames 2", "click " + T("guide.dismiss"), "frames 2");
             for (int i = 0; i < 60 && battle && SettlementMeleeController2D.Active?.IsReady != true; i++) session.Run("frames 5");
             return session;
-        }
-
-        // A click on a UI button found by its object name, where the player sees it.
-        private static string Press(string buttonName)
-        {
-            var rect = (RectTransform)UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>().First(b => b.name == buttonName).transform;
-            Vector2 point = RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
-            return $"mouseclick {point.x:0} {point.y:0}";
         }
 
         // A garrison of sword-armed regulars drawn from the village's eligible residents, as the draft makes them.

@@ -44,7 +44,7 @@ namespace TopDownActionRPG.Tests
         private static ItemDefinition Item(string itemId) => Resources.Load<ItemDefinition>("Items/" + itemId);
 
         private static void Click(GameSession game, string buttonName)
-            => BuildingTests.Click(game, UnityEngine.Object.FindObjectsByType<Button>().First(button => button.name == buttonName));
+            => GameSession.Click(game, UnityEngine.Object.FindObjectsByType<Button>().First(button => button.name == buttonName));
 
         private PlacedBuilding2D Workshop(string buildingId, int x, int y)
         {
@@ -59,7 +59,7 @@ namespace TopDownActionRPG.Tests
         // A click on the building where it shows: the commander selects it and his HUD shows its inspector.
         private string Select(PlacedBuilding2D building)
         {
-            string screen = session.Run("mouseclick " + BuildingTests.Screen((Vector2)building.transform.position + new Vector2(0f, 0.5f)), "frames 3", "screen");
+            string screen = session.Run("mouseclick " + GameSession.Screen((Vector2)building.transform.position + new Vector2(0f, 0.5f)), "frames 3", "screen");
             Assert.Equal(building.gameObject, UnityEngine.Object.FindAnyObjectByType<CommanderController2D>().Selected);
             Assert.DoesNotContain("production.", screen);
             return screen;
@@ -73,7 +73,7 @@ namespace TopDownActionRPG.Tests
             store.TryRemove(newspaper, store.GetCount(newspaper));
 
             // A founder's cottage, its household's jobs: the idle adult becomes a scholar.
-            session.Run("mouseclick " + BuildingTests.Screen(new Vector2(40f, 30.5f)), "frames 3");
+            session.Run("mouseclick " + GameSession.Screen(new Vector2(40f, 30.5f)), "frames 3");
             Click(session, "Selection Primary Action Button");
             session.Run("click " + GameLocalization.Get("living.jobs_tab"), "frames 3");
             Click(session, "Household Role Scholar");
@@ -90,10 +90,10 @@ namespace TopDownActionRPG.Tests
             // The research tree lists the research the game holds; Basic Farming takes the three newspapers, and
             // the farm plot is unlocked.
             session.Run("click ×", "frames 2", "click Manage", "frames 15", "click Research", "frames 15");
-            BuildingTests.Click(session, UnityEngine.Object.FindAnyObjectByType<SettlementCardMenu2D>().FindCard("research_overview"));
+            GameSession.Click(session, UnityEngine.Object.FindAnyObjectByType<SettlementCardMenu2D>().FindCard("research_overview"));
             Assert.True(ResearchPanel2D.IsOpen);
             Click(session, "Research Category Food");
-            BuildingTests.Click(session, GameObject.Find("Technology basic_farming").GetComponentInChildren<Button>());
+            GameSession.Click(session, GameObject.Find("Technology basic_farming").GetComponentInChildren<Button>());
             Click(session, "Start selected research");
             string tree = session.Run("frames 3", "screen");
             Assert.True(SettlementResearch.Has("basic_farming"));
@@ -122,9 +122,9 @@ namespace TopDownActionRPG.Tests
             // lumberjack.
             var cards = UnityEngine.Object.FindAnyObjectByType<SettlementCardMenu2D>();
             session.Run("click Manage", "frames 15", "click Work", "frames 15");
-            BuildingTests.Click(session, cards.FindCard("role_Blacksmith"));
+            GameSession.Click(session, cards.FindCard("role_Blacksmith"));
             session.Run("frames 15", "click +", "frames 2");
-            BuildingTests.Click(session, cards.FindCard("role_Lumberjack"));
+            GameSession.Click(session, cards.FindCard("role_Lumberjack"));
             session.Run("frames 15", "click +", "frames 2", "click Close cards", "frames 15");
             var workforce = UnityEngine.Object.FindAnyObjectByType<VillageWorkforceManager2D>();
             Assert.Equal((1, 1), (workforce.GetAssignedCount(VillageLaborRole.Blacksmith), workforce.GetAssignedCount(VillageLaborRole.Lumberjack)));
@@ -149,16 +149,16 @@ namespace TopDownActionRPG.Tests
             store.TryRemove(newspaper, store.GetCount(newspaper));
             store.TryAdd(newspaper, 2);
             session.Run("click Manage", "frames 15", "click Research", "frames 15");
-            BuildingTests.Click(session, UnityEngine.Object.FindAnyObjectByType<SettlementCardMenu2D>().FindCard("research_overview"));
+            GameSession.Click(session, UnityEngine.Object.FindAnyObjectByType<SettlementCardMenu2D>().FindCard("research_overview"));
             Click(session, "Research Category Society");
-            BuildingTests.Click(session, GameObject.Find("Technology publishing").GetComponentInChildren<Button>());
+            GameSession.Click(session, GameObject.Find("Technology publishing").GetComponentInChildren<Button>());
 
             // Publishing asks for three newspapers: its button names what is missing, and neither it nor a direct
             // start takes the two in store.
             Button start = GameObject.Find("Start selected research").GetComponent<Button>();
             Assert.False(start.interactable);
             Assert.Equal(GameLocalization.Get("research.missing_materials"), start.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
-            BuildingTests.Click(session, start);
+            GameSession.Click(session, start);
             ResearchDefinition publishing = SettlementResearch.Definitions.Single(d => d.ResearchId == "publishing");
             Assert.False(SettlementResearch.TryStart(publishing, store));
             Assert.False(SettlementResearch.Has("publishing"));
@@ -175,7 +175,7 @@ namespace TopDownActionRPG.Tests
             Select(study);
             Button more = UnityEngine.Object.FindObjectsByType<Button>().First(button => button.name == "Increase Product recipe_write_magazine");
             Assert.False(more.interactable);
-            BuildingTests.Click(session, more);
+            GameSession.Click(session, more);
             ProductionWorkstation2D station = study.GetComponent<ProductionWorkstation2D>();
             Assert.False(station.AdjustProductionQuantity(station.FindRecipe("recipe_write_magazine"), 1));
             Assert.Equal(0, station.Queue.PendingQuantity("recipe_write_magazine"));

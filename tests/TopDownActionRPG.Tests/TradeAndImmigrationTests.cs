@@ -10,6 +10,7 @@ using TopDownActionRPG.UI;
 using TopDownActionRPG.WorldMap;
 using UnityEngine;
 using Xunit;
+using static TopDownActionRPG.Tests.GameSession;
 using Xunit.Abstractions;
 using Xunit.Sdk;
 
@@ -57,15 +58,6 @@ namespace TopDownActionRPG.Tests
         private static ItemInventory2D Stock => UnityEngine.Object.FindAnyObjectByType<VillageWorkBoard2D>().Stockpile;
 
         private static WorldCaravanJourney Journey => CampaignSession.State.worldMap.caravans.First(j => j.visit == 0);
-
-        internal static string ClickAt(Vector3 world) => "mouseclick " + BuildingTests.Screen(world);
-
-        internal static string Press(string buttonName)
-        {
-            var rect = (RectTransform)UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>().First(b => b.name == buttonName).transform;
-            Vector2 point = RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
-            return FormattableString.Invariant($"mouseclick {point.x:0} {point.y:0}");
-        }
 
         // Clicks the trader's stall in the village and opens it from the selection card.
         private void OpenTrade()
@@ -204,19 +196,19 @@ namespace TopDownActionRPG.Tests
         {
             session.Run("frames 3", "click " + T("guide.start"), "frames 2", "click " + T("guide.dismiss"), "frames 2",
                 "click " + T("cards.manage"), "frames 15", "click " + T("dock.work"), "frames 15");
-            BuildingTests.Click(session, UnityEngine.Object.FindAnyObjectByType<SettlementCardMenu2D>().FindCard("role_Builder"));
+            GameSession.Click(session, UnityEngine.Object.FindAnyObjectByType<SettlementCardMenu2D>().FindCard("role_Builder"));
             PlacedBuilding2D[] founded = UnityEngine.Object.FindObjectsByType<PlacedBuilding2D>();
             session.Run("frames 15", "click +", "frames 2", "click +", "frames 2", "click +", "frames 2", "key Escape", "frames 2", "key Escape", "frames 2",
-                "key B", "frames 2", "key Digit1", "frames 1", "mouse " + BuildingTests.Screen(new Vector2(52f, 33f)), "frames 2",
-                "mouseclick " + BuildingTests.Screen(new Vector2(52f, 33f)), "frames 2", "key Escape", "frames 2", "key T", "frames 2", "key T", "frames 2");
+                "key B", "frames 2", "key Digit1", "frames 1", "mouse " + GameSession.Screen(new Vector2(52f, 33f)), "frames 2",
+                "mouseclick " + GameSession.Screen(new Vector2(52f, 33f)), "frames 2", "key Escape", "frames 2", "key T", "frames 2", "key T", "frames 2");
             PlacedBuilding2D home = UnityEngine.Object.FindObjectsByType<PlacedBuilding2D>().Except(founded).Single();
             Assert.True(home.IsOperational);
             ImmigrantGroupState group = SettlementImmigration.State.pending;
             int residents = VillagePopulation.Total;
 
             Transform point = UnityEngine.Object.FindAnyObjectByType<ImmigrationPoint2D>().transform;
-            session.Run(TradeAndImmigrationTests.ClickAt(point.position + Vector3.up * 0.7f), "frames 2");
-            session.Run(TradeAndImmigrationTests.Press("Selection Primary Action Button"), "frames 2");
+            session.Run(GameSession.ClickAt(point.position + Vector3.up * 0.7f), "frames 2");
+            session.Run(GameSession.Press("Selection Primary Action Button"), "frames 2");
             Assert.True(ImmigrationPanel2D.IsOpen);
             Assert.Contains(T("immigration.confirm_risk"), session.Run("click " + T("immigration.accept"), "frames 2", "screen"));
             Assert.Same(group, SettlementImmigration.State.pending);

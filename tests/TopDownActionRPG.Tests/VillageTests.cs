@@ -12,6 +12,7 @@ using TopDownActionRPG.Settlement;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static TopDownActionRPG.Tests.GameSession;
 
 namespace TopDownActionRPG.Tests
 {
@@ -27,31 +28,6 @@ namespace TopDownActionRPG.Tests
         private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<T>();
 
         private static ItemDefinition Item(string itemId) => Resources.Load<ItemDefinition>("Items/" + itemId);
-
-        // The village started on its own (--scene SettlementSandbox), or from the title's New Game, with the
-        // guide's opening card answered so that time runs. The campaign starts empty, as in a fresh player.
-        private static GameSession Village(bool newGame = false)
-        {
-            var session = newGame ? new GameSession() : new GameSession("SettlementSandbox");
-            if (newGame) session.Run("frames 1", "click " + T("save.new_game"));
-            session.Run("frames 3", "click " + T("guide.start"), "frames 2", "click " + T("guide.dismiss"), "frames 2");
-            return session;
-        }
-
-        // A click on the screen point where the world point shows.
-        private static string ClickAt(Vector3 world)
-        {
-            Vector3 screen = Camera.main.WorldToScreenPoint(world);
-            return $"mouseclick {screen.x:0} {screen.y:0}";
-        }
-
-        // A click on a UI button found by its object name, where the player sees it.
-        private static string Press(string buttonName)
-        {
-            var rect = (RectTransform)UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>().First(b => b.name == buttonName).transform;
-            Vector2 point = RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
-            return $"mouseclick {point.x:0} {point.y:0}";
-        }
 
         // A drag with the left button from one world point to another.
         private static string[] Drag(Vector3 from, Vector3 to)
