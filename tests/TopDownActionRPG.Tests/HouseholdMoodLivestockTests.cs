@@ -151,15 +151,15 @@ namespace TopDownActionRPG.Tests
         }
 
         // Two coop enclosures side by side west of the lord's cottage, as a village that built them holds them:
-        // fences, a gate on the north side of each, a coop inside.
+        // fences, a gate on the north side of each, a coop inside, and room for a shepherd to lead a hen past it.
         private static LivestockPen2D[] Pastures()
         {
             var placement = Find<BuildingPlacementController2D>();
             void Put(string id, int x, int y) => Assert.True(placement.PlacementService.TryRestore(placement.FindDefinition(id), new Vector2Int(x, y), out _, out _));
-            for (int x = 22; x <= 32; x++) { Put("building_wooden_fence", x, 32); Put(x == 24 || x == 29 ? "building_pasture_gate" : "building_wooden_fence", x, 37); }
-            for (int y = 33; y <= 36; y++) { Put("building_wooden_fence", 22, y); Put("building_wooden_fence", 27, y); Put("building_wooden_fence", 32, y); }
-            Put("building_chicken_coop", 24, 34);
-            Put("building_chicken_coop", 29, 34);
+            for (int x = 18; x <= 34; x++) { Put("building_wooden_fence", x, 32); Put(x == 22 || x == 32 ? "building_pasture_gate" : "building_wooden_fence", x, 38); }
+            for (int y = 33; y <= 37; y++) { Put("building_wooden_fence", 18, y); Put("building_wooden_fence", 26, y); Put("building_wooden_fence", 34, y); }
+            Put("building_chicken_coop", 20, 34);
+            Put("building_chicken_coop", 28, 34);
             return UnityEngine.Object.FindObjectsByType<LivestockPen2D>().OrderBy(pen => pen.transform.position.x).ToArray();
         }
 
@@ -187,7 +187,7 @@ namespace TopDownActionRPG.Tests
                 Assert.DoesNotContain(T("chicken.claim"), screen);
                 session.Run("click " + T("research.close"), "frames 2");
 
-                // The hen is sent to the second coop, which keeps her place; a shepherd hired from the panel takes her.
+                // The hen is sent to the second coop, which keeps her place; a shepherd hired from the panel leads her there.
                 session.Run(Open(pens[0].transform.position + Vector3.up * 0.5f));
                 session.Run("click " + T("transfer.title"), "frames 2");
                 Assert.True(LivestockTransferPanel2D.IsOpen);
@@ -210,6 +210,10 @@ namespace TopDownActionRPG.Tests
                 bool Taken() => UnityEngine.Object.FindObjectsByType<VillagerBrain2D>().Any(v => v.IsAssignedTo(VillageLaborRole.Shepherd) && v.CurrentWorkProvider == (IVillageWorkProvider)transfer);
                 for (int i = 0; i < 10 && !Taken(); i++) session.Run("frames 30");
                 Assert.True(Taken());
+                for (int i = 0; i < 40 && LivestockHusbandry.State.transfers.Count > 0; i++) session.Run("frames 30");
+                Assert.Empty(LivestockHusbandry.State.transfers);
+                Assert.Equal(task.sheepId, Assert.Single(pens[1].State.sheep).id);
+                Assert.DoesNotContain(pens[0].State.sheep, animal => animal.id == task.sheepId);
                 Assert.Equal(0, session.Exceptions);
             }
         }

@@ -53,12 +53,14 @@ namespace UnityEngine
 
         private static readonly HashSet<(Collider2D, Collider2D)> ignoredPairs = new HashSet<(Collider2D, Collider2D)>();
 
-        // Only collision response reads this, and the stand-in has none; the pairs are kept.
+        // Only collision response (Contacts2D) reads the pairs.
         public static void IgnoreCollision(Collider2D collider1, Collider2D collider2, bool ignore = true)
         {
             if (ignore) { ignoredPairs.Add((collider1, collider2)); ignoredPairs.Add((collider2, collider1)); }
             else { ignoredPairs.Remove((collider1, collider2)); ignoredPairs.Remove((collider2, collider1)); }
         }
+
+        internal static bool Ignored(Collider2D collider1, Collider2D collider2) => ignoredPairs.Contains((collider1, collider2));
 
         // Colliders read their transforms at each query, so they are always in sync.
         public static void SyncTransforms()

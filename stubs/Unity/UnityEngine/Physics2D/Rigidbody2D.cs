@@ -12,7 +12,8 @@ namespace UnityEngine
 
     // The body's pose is its transform's. After the scripts' FixedUpdate, each fixed step moves a
     // simulated dynamic or kinematic body to its MovePosition target, else by its velocity, and turns
-    // it by its angular velocity, then sends the trigger messages (Triggers2D). There is no collision response.
+    // it by its angular velocity, then pushes dynamic bodies out of the solid colliders they meet (Contacts2D)
+    // and sends the trigger messages (Triggers2D).
     public sealed class Rigidbody2D : Component
     {
         private RigidbodyType2D type;
@@ -64,6 +65,7 @@ namespace UnityEngine
         private static void Step()
         {
             foreach (Rigidbody2D body in FindObjectsByType<Rigidbody2D>()) body.Advance(Time.fixedDeltaTime);
+            Contacts2D.Step();
             Triggers2D.Step();
         }
 

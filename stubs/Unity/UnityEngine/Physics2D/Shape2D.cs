@@ -127,6 +127,62 @@ namespace UnityEngine
             return t <= max;
         }
 
+        // How far a reaches into b: the depth (the sum of both radii and skins less the cores' distance)
+        // and the unit normal that pushes a out of b. Cores that cross are parted along the axis of
+        // least overlap among their edges' normals, as convex shapes are.
+        internal static float Penetration(Shape2D a, Shape2D b, out Vector2 normal)
+        {
+            float reach = a.Radius + a.Skin + b.Radius + b.Skin;
+            normal = Vector2.zero;
+            if (a.Core.Length == 0 || b.Core.Length == 0) return float.NegativeInfinity;
+            if (CoreDistance(a.Core, b.Core) > 0f)
+            {
+                float best = float.PositiveInfinity;
+                Closest(a.Core, b.Core, 1f, ref best, ref normal);
+                Closest(b.Core, a.Core, -1f, ref best, ref normal);
+                return reach - best;
+            }
+            float depth = float.PositiveInfinity;
+            Part(a.Core, a, b, reach, ref depth, ref normal);
+            Part(b.Core, a, b, reach, ref depth, ref normal);
+            return normal == Vector2.zero ? float.NegativeInfinity : depth;
+        }
+
+        // The nearest pair of a corner of from and a point on an edge of to; the normal points from to's point to from's corner, times sign.
+        private static void Closest(Vector2[] from, Vector2[] to, float sign, ref float best, ref Vector2 normal)
+        {
+            foreach (Vector2 p in from)
+                for (int i = 0; i < Edges(to); i++)
+                {
+                    Vector2 q = OnSegment(p, to[i], to[(i + 1) % to.Length]);
+                    float d = (p - q).magnitude;
+                    if (d < best && d > 0f) { best = d; normal = (p - q) / d * sign; }
+                }
+        }
+
+        // Tries the normal of each edge of core (and of a lone segment) as the axis parting a from b.
+        private static void Part(Vector2[] core, Shape2D a, Shape2D b, float reach, ref float depth, ref Vector2 normal)
+        {
+            int edges = core.Length >= 2 ? Edges(core) : 0;
+            for (int i = 0; i < edges; i++)
+            {
+                Vector2 e = core[(i + 1) % core.Length] - core[i];
+                if (e.sqrMagnitude <= 0f) continue;
+                Vector2 n = new Vector2(-e.y, e.x).normalized;
+                Project(a.Core, n, out float aMin, out float aMax);
+                Project(b.Core, n, out float bMin, out float bMax);
+                float up = bMax - aMin + reach, down = aMax - bMin + reach;
+                if (up < depth) { depth = up; normal = n; }
+                if (down < depth) { depth = down; normal = -n; }
+            }
+        }
+
+        private static void Project(Vector2[] core, Vector2 axis, out float min, out float max)
+        {
+            min = float.PositiveInfinity; max = float.NegativeInfinity;
+            foreach (Vector2 p in core) { float d = Vector2.Dot(p, axis); min = Mathf.Min(min, d); max = Mathf.Max(max, d); }
+        }
+
         private static int Edges(Vector2[] core) => core.Length >= 3 ? core.Length : System.Math.Min(core.Length, 1);
 
         private static float Cross(Vector2 a, Vector2 b) => a.x * b.y - a.y * b.x;
