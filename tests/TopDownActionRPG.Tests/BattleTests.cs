@@ -12,6 +12,7 @@ using TopDownActionRPG.WorldMap;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static TopDownActionRPG.Tests.GameSession;
 
 namespace TopDownActionRPG.Tests
 {
@@ -216,8 +217,6 @@ namespace TopDownActionRPG.Tests
             Assert.True(table.IsOperational, "the builders did not raise the expedition table");
             return table;
         }
-
-        private static string ClickAt(Vector2 world) => "mouseclick " + GameSession.Screen(world);
 
         // A click where the player sees the named UI rectangle.
         private static string Press(string name)

@@ -11,6 +11,7 @@ using TopDownActionRPG.Settlement.Guidance;
 using TopDownActionRPG.Story;
 using UnityEngine;
 using Xunit;
+using static TopDownActionRPG.Tests.GameSession;
 
 namespace TopDownActionRPG.Tests
 {
@@ -21,10 +22,6 @@ namespace TopDownActionRPG.Tests
     {
         // Chinese text or a bare key ("company.summary") on a label the player reads.
         private static readonly Regex RawText = new Regex(@"[\u3400-\u9FFF]|^[a-z_]+(\.[a-z_0-9]+)+$");
-
-        private static string T(string key) => GameLocalization.Get(key);
-
-        private static string[] Lines(string screen) => screen.Split('\n', StringSplitOptions.TrimEntries);
 
         private static SettlementCommandBookUI Book => UnityEngine.Object.FindAnyObjectByType<SettlementCommandBookUI>();
 
@@ -175,7 +172,7 @@ namespace TopDownActionRPG.Tests
             using (GameSession session = Village())
             {
                 dataPath = session.DataPath;
-                fullScreen = Screen.fullScreen;
+                fullScreen = UnityEngine.Screen.fullScreen;
                 OpenJournal(session);
                 session.Run("key Digit6", "frames 1");
                 WhileTurning(session);
@@ -189,7 +186,7 @@ namespace TopDownActionRPG.Tests
             using (GameSession again = Village(dataPath))
             {
                 Assert.Equal(GameLanguage.Korean, GameLocalization.CurrentLanguage);
-                Assert.Equal(!fullScreen, Screen.fullScreen);
+                Assert.Equal(!fullScreen, UnityEngine.Screen.fullScreen);
                 Assert.Equal(0.9f, AudioListener.volume, 3);
                 Assert.False(GameSettingsState.WeatherEffectsEnabled);
                 Assert.Equal(0, again.Exceptions);
@@ -268,13 +265,6 @@ namespace TopDownActionRPG.Tests
         {
             Vector3 screen = Camera.main.WorldToScreenPoint(world);
             return screen.x > 150 && screen.x < 1770 && screen.y > 250 && screen.y < 880 && !(screen.x > 1380 && screen.y < 680);
-        }
-
-        // A drag with the left button from one world point to another.
-        private static string[] Drag(Vector3 from, Vector3 to)
-        {
-            Vector3 a = Camera.main.WorldToScreenPoint(from), b = Camera.main.WorldToScreenPoint(to);
-            return new[] { $"mouse {a.x:0} {a.y:0}", "hold leftButton", "frames 1", $"mouse {b.x:0} {b.y:0}", "frames 1", "release leftButton", "frames 2" };
         }
     }
 }

@@ -10,6 +10,7 @@ using TopDownActionRPG.UI;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static TopDownActionRPG.Tests.GameSession;
 
 namespace TopDownActionRPG.Tests
 {
@@ -17,9 +18,6 @@ namespace TopDownActionRPG.Tests
     // build cards and worked by the farmers through a season, and the workforce panel with its civilian tools.
     public class FieldAndWorkforceTests
     {
-        private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<T>();
-
-        private static ItemDefinition Item(string itemId) => Resources.Load<ItemDefinition>("Items/" + itemId);
 
         private static void Card(GameSession session, string id)
         {
@@ -169,8 +167,6 @@ namespace TopDownActionRPG.Tests
         private readonly GameSession session;
 
         public FieldAndWorkforceRuleTests(Village village) => session = village.Session;
-
-        private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<T>();
 
         [Fact]
         public void WithoutBasicFarmingNoFieldIsPlannedAndNoFarmerAssigned()

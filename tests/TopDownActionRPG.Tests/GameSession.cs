@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using TopDownActionRPG.Campaign;
+using TopDownActionRPG.Items;
 using TopDownActionRPG.Localization;
 using UnityEngine;
 using UnityEngine.UI;
@@ -71,6 +72,22 @@ namespace TopDownActionRPG.Tests
 
         // A click on a UI control where the player sees it, and two frames for it to take effect.
         public static void Click(GameSession game, Selectable control) => game.Run(Press(control), "frames 2");
+
+        // A drag with the left button from one world point to another.
+        public static string[] Drag(Vector3 from, Vector3 to)
+        {
+            Vector3 a = Camera.main.WorldToScreenPoint(from), b = Camera.main.WorldToScreenPoint(to);
+            return new[] { $"mouse {a.x:0} {a.y:0}", "hold leftButton", "frames 1", $"mouse {b.x:0} {b.y:0}", "frames 1", "release leftButton", "frames 2" };
+        }
+
+        // The text of a key in the game's current language, a printed screen's lines, an item by id, the scene's object of a type.
+        public static string T(string key) => GameLocalization.Get(key);
+
+        public static string[] Lines(string screen) => screen.Split('\n', StringSplitOptions.TrimEntries);
+
+        public static ItemDefinition Item(string itemId) => Resources.Load<ItemDefinition>("Items/" + itemId);
+
+        public static TObject Find<TObject>() where TObject : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<TObject>();
 
         public void Dispose()
         {

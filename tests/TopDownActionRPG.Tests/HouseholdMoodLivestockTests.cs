@@ -16,11 +16,6 @@ namespace TopDownActionRPG.Tests
     // a home's household panel, a villager's mood panel, and the livestock pens' panels.
     public class HouseholdMoodLivestockTests
     {
-        private static string T(string key) => GameLocalization.Get(key);
-
-        private static string[] Lines(string screen) => screen.Split('\n', StringSplitOptions.TrimEntries);
-
-        private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<T>();
 
         // A click where the player sees a label that starts with the text: the transfer panel draws each button's label
         // over it, not inside it.

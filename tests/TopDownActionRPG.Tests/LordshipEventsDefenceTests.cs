@@ -18,17 +18,10 @@ namespace TopDownActionRPG.Tests
     // inbox, and the village's defence against a scheduled siege and a bandit raid.
     public class LordshipEventsDefenceTests
     {
-        private static string T(string key) => GameLocalization.Get(key);
-
-        private static string[] Lines(string screen) => screen.Split('\n', StringSplitOptions.TrimEntries);
 
         // No line on the screen is a text key of the given kind shown raw.
         private static void NoRawKeys(string[] screen, params string[] prefixes)
             => Assert.DoesNotContain(screen, line => prefixes.Any(prefix => line.StartsWith(prefix, StringComparison.Ordinal)));
-
-        private static TObject Find<TObject>() where TObject : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<TObject>();
-
-        private static ItemDefinition Item(string itemId) => Resources.Load<ItemDefinition>("Items/" + itemId);
 
         // The village started on its own with the guide's opening card answered, and, for a battle, once its
         // battle controller has readied its fighters.

@@ -8,6 +8,7 @@ using TopDownActionRPG.Localization;
 using TopDownActionRPG.Settlement;
 using UnityEngine;
 using Xunit;
+using static TopDownActionRPG.Tests.GameSession;
 
 namespace TopDownActionRPG.Tests
 {
@@ -31,14 +32,6 @@ namespace TopDownActionRPG.Tests
         private readonly GameSession session;
 
         public MilitaryAlertSupperTests(Village village) => session = village.Session;
-
-        private static string T(string key) => GameLocalization.Get(key);
-
-        private static string[] Lines(string screen) => screen.Split('\n', StringSplitOptions.TrimEntries);
-
-        private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<T>();
-
-        private static ItemDefinition Item(string itemId) => Resources.Load<ItemDefinition>("Items/" + itemId);
 
         // Opens the military panel from the dock, runs the given clicks on it, prints it and closes it.
         private string[] Military(params string[] clicks)

@@ -8,6 +8,7 @@ using TopDownActionRPG.UI;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static TopDownActionRPG.Tests.GameSession;
 
 namespace TopDownActionRPG.Tests
 {
@@ -40,8 +41,6 @@ namespace TopDownActionRPG.Tests
         private readonly BuildingPlacementController2D placement = UnityEngine.Object.FindAnyObjectByType<BuildingPlacementController2D>();
 
         public ProductionAndResearchTests(Village village) => session = village.Session;
-
-        private static ItemDefinition Item(string itemId) => Resources.Load<ItemDefinition>("Items/" + itemId);
 
         private static void Click(GameSession game, string buttonName)
             => GameSession.Click(game, UnityEngine.Object.FindObjectsByType<Button>().First(button => button.name == buttonName));

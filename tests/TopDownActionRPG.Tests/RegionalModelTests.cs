@@ -11,6 +11,7 @@ using TopDownActionRPG.Settlement;
 using TopDownActionRPG.WorldMap;
 using UnityEngine;
 using Xunit;
+using static TopDownActionRPG.Tests.GameSession;
 
 namespace TopDownActionRPG.Tests
 {
@@ -222,8 +223,6 @@ namespace TopDownActionRPG.Tests
 
         private static WorldMapController2D Map => UnityEngine.Object.FindAnyObjectByType<WorldMapController2D>();
 
-        private static string T(string key) => GameLocalization.Get(key);
-
         // Waits until the region's worker has ticked up to the village clock and the open map has asked it
         // again, and returns the screen.
         private string CaughtUp()
@@ -234,8 +233,6 @@ namespace TopDownActionRPG.Tests
             Wait(() => { RegionalCampaign.Capture(map); return map.regionalMinute == now; });
             return session.Run("frames 50", "screen");
         }
-
-        private static string[] Lines(string screen) => screen.Split('\n', StringSplitOptions.TrimEntries);
 
         private static void SetClock(int day, int hour) => UnityEngine.Object.FindAnyObjectByType<SettlementClock2D>().RestoreTime(day, hour, 0);
 

@@ -7,15 +7,13 @@ using TopDownActionRPG.Localization;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static TopDownActionRPG.Tests.GameSession;
 
 namespace TopDownActionRPG.Tests
 {
     // The StartMenu scene as the player starts the game on it. Texts are read in the language the menu shows.
     public class StartMenuTests
     {
-        private static string T(string key) => GameLocalization.Get(key);
-
-        private static string[] Lines(string screen) => screen.Split('\n', StringSplitOptions.TrimEntries);
 
         // A text key shown in place of its text, such as "start_menu.quit".
         private static void AssertNoRawKeys(string[] screen)

@@ -51,10 +51,6 @@ namespace TopDownActionRPG.Tests
 
         public TradeAndImmigrationTests(CaravanDay village) => session = village.Session;
 
-        private static string T(string key) => GameLocalization.Get(key);
-
-        private static ItemDefinition Item(string itemId) => Resources.Load<ItemDefinition>("Items/" + itemId);
-
         private static ItemInventory2D Stock => UnityEngine.Object.FindAnyObjectByType<VillageWorkBoard2D>().Stockpile;
 
         private static WorldCaravanJourney Journey => CampaignSession.State.worldMap.caravans.First(j => j.visit == 0);
@@ -188,8 +184,6 @@ namespace TopDownActionRPG.Tests
         private readonly GameSession session = new GameSession("SettlementSandbox");
 
         public void Dispose() => session.Dispose();
-
-        private static string T(string key) => GameLocalization.Get(key);
 
         [Fact]
         public void AHouseholdAdmittedAtTheImmigrationPointAfterAWarningJoinsTheVillageInTheNewHome()

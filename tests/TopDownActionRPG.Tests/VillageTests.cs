@@ -21,20 +21,7 @@ namespace TopDownActionRPG.Tests
     // language the game shows.
     public class VillageTests
     {
-        private static string T(string key) => GameLocalization.Get(key);
 
-        private static string[] Lines(string screen) => screen.Split('\n', StringSplitOptions.TrimEntries);
-
-        private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<T>();
-
-        private static ItemDefinition Item(string itemId) => Resources.Load<ItemDefinition>("Items/" + itemId);
-
-        // A drag with the left button from one world point to another.
-        private static string[] Drag(Vector3 from, Vector3 to)
-        {
-            Vector3 a = Camera.main.WorldToScreenPoint(from), b = Camera.main.WorldToScreenPoint(to);
-            return new[] { $"mouse {a.x:0} {a.y:0}", "hold leftButton", "frames 1", $"mouse {b.x:0} {b.y:0}", "frames 1", "release leftButton", "frames 2" };
-        }
 
         // Walks the lord with the movement keys until he stands within reach of the goal.
         private static void WalkTo(GameSession session, Transform lord, Vector2 goal, float within)
