@@ -94,6 +94,19 @@ namespace TopDownActionRPG.Tests
             Assert.Equal(0, session.Exceptions);
         }
 
+        [Fact]
+        public void TheCarpenterWorkshopIsUnderTheProductionCardsAndThePensUnderFarming()
+        {
+            session.Run("frames 5", "click Begin", "click Manage", "frames 15", "click Build", "frames 15");
+            string[] production = Lines(session.Run("click Production", "frames 15", "screen"));
+            Assert.Contains("Carpenter Workshop", production);
+            Assert.DoesNotContain("Chicken Coop", production);
+            string[] farming = Lines(session.Run("click Farming", "frames 15", "screen"));
+            Assert.Contains("Chicken Coop", farming);
+            Assert.Contains("Livestock Barn", farming);
+            Assert.DoesNotContain("Carpenter Workshop", farming);
+        }
+
         private void Point(Vector2 world) => session.Run("mouse " + Screen(world));
 
         private void Click(Selectable control) => GameSession.Click(session, control);

@@ -1057,7 +1057,7 @@ namespace TopDownActionRPG.UI
             if (definition.HousingCapacity > 0) return "homes";
             if (new[] { "fence", "wall", "gate", "tower", "barrier" }.Any(id.Contains)) return "defense";
             if (new[] { "militia", "barrack", "training" }.Any(id.Contains)) return "army";
-            if (new[] { "farm", "pasture", "pen", "chicken", "pig", "cow", "hunt" }.Any(id.Contains)) return "farm";
+            if (new[] { "farm", "pasture", "_pen", "chicken", "pig", "cow", "hunt" }.Any(id.Contains)) return "farm";
             if (new[] { "storehouse", "warehouse", "granary" }.Any(id.Contains)) return "storage";
             if (new[] { "study", "well", "gathering", "school" }.Any(id.Contains)) return "civil";
             return "production";
