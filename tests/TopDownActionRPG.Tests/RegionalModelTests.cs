@@ -257,7 +257,7 @@ namespace TopDownActionRPG.Tests
         // The market panel's rows of goods: from the column header to the end of the panel.
         private static string GoodsRows(string[] screen)
         {
-            string header = Regex.Replace(T("regional.goods"), "<[^>]+>", "");
+            string header = Regex.Replace(T("regional.goods"), "<pos=[^>]+>", " ");
             int at = Array.IndexOf(screen, header);
             Assert.True(at >= 0, "No market header on the screen");
             return string.Join("\n", screen.Skip(at + 1).TakeWhile(line => line.Length > 0));

@@ -100,10 +100,11 @@ namespace TMPro
             TMPro_EventManager.TEXT_CHANGED_EVENT.Call(this);
         }
 
-        internal static string Plain(string s) => Parse(s, true, null);
+        internal static string Plain(string s) => Parse(s, true, null, true);
 
-        // The characters shown, rich-text tags taken out (<br> gives a line break) and their links collected.
-        private static string Parse(string s, bool rich, List<TMP_LinkInfo> links)
+        // The characters shown, rich-text tags taken out (<br> gives a line break, and in a printed text <pos=…> a space)
+        // and their links collected.
+        private static string Parse(string s, bool rich, List<TMP_LinkInfo> links, bool printed = false)
         {
             s = s ?? string.Empty;
             if (!rich) return s;
@@ -129,6 +130,7 @@ namespace TMPro
                     open = -1;
                 }
                 else if (tag == "br") plain.Append('\n');
+                else if (tag.StartsWith("pos=") && printed) plain.Append(' ');
                 i = end;
             }
             if (open >= 0) Close(links, open, plain.Length);

@@ -116,7 +116,7 @@ namespace UnityEngine.EventSystems
             var hits = new List<(Graphic graphic, Canvas canvas, GraphicRaycaster raycaster)>();
             foreach (var graphic in Object.FindObjectsByType<Graphic>())
             {
-                if (!graphic.raycastTarget || !graphic.isActiveAndEnabled) continue;
+                if (!graphic.raycastTarget || !graphic.isActiveAndEnabled || !Drawn(graphic.transform)) continue;
                 var canvas = graphic.canvas;
                 var raycaster = canvas != null ? canvas.GetComponent<GraphicRaycaster>() : null;
                 if (raycaster == null || !raycaster.isActiveAndEnabled) continue;
@@ -124,14 +124,27 @@ namespace UnityEngine.EventSystems
                 if (RectTransformUtility.RectangleContainsScreenPoint(graphic.rectTransform, screen, camera) && Passes(graphic.transform, screen, camera))
                     hits.Add((graphic, canvas, raycaster));
             }
-            hits.Sort((a, b) =>
-            {
-                int overlay = (a.canvas.EventCamera() != null).CompareTo(b.canvas.EventCamera() != null);
-                if (overlay != 0) return overlay;
-                int order = b.canvas.SortingOrder().CompareTo(a.canvas.SortingOrder());
-                return order != 0 ? order : HierarchyCompare(b.graphic.transform, a.graphic.transform);
-            });
+            hits.Sort((a, b) => TopFirst(a.canvas, a.graphic.transform, b.canvas, b.graphic.transform));
             return hits.Select(h => new RaycastResult { gameObject = h.graphic.gameObject, module = h.raycaster }).ToList();
+        }
+
+        // Orders two things by how they are drawn, topmost first: overlay canvases before the others, then by the canvas
+        // sorting order, then later in the hierarchy first.
+        private static int TopFirst(Canvas ca, Transform a, Canvas cb, Transform b)
+        {
+            int overlay = (ca?.EventCamera() != null).CompareTo(cb?.EventCamera() != null);
+            if (overlay != 0) return overlay;
+            int order = (cb?.SortingOrder() ?? 0).CompareTo(ca?.SortingOrder() ?? 0);
+            return order != 0 ? order : HierarchyCompare(b, a);
+        }
+
+        // Drawn at all: no disabled Canvas on it or above it (a disabled canvas draws nothing, its nested canvases included).
+        private static bool Drawn(Transform t)
+        {
+            for (; t != null; t = t.parent)
+                foreach (var canvas in t.GetComponents<Canvas>())
+                    if (!canvas.enabled) return false;
+            return true;
         }
 
         // Graphic.Raycast's filters from the graphic up: a CanvasGroup not blocking raycasts, or a RectMask2D whose
@@ -170,7 +183,7 @@ namespace UnityEngine.EventSystems
 
         // A pointer can reach it: it or a child has a raycast target on a canvas with an enabled GraphicRaycaster.
         private static bool Hittable(GameObject go)
-            => go.GetComponentsInChildren<Graphic>().Any(g => g.raycastTarget && g.isActiveAndEnabled && g.canvas != null
+            => go.GetComponentsInChildren<Graphic>().Any(g => g.raycastTarget && g.isActiveAndEnabled && Drawn(g.transform) && g.canvas != null
                 && g.canvas.GetComponent<GraphicRaycaster>() is GraphicRaycaster r && r.isActiveAndEnabled);
 
         private static bool BlocksRaycasts(Transform t)
@@ -198,31 +211,40 @@ namespace UnityEngine.EventSystems
             foreach (var go in Hierarchy())
                 foreach (var label in Labels(go))
                 {
+                    if (!Drawn(go.transform)) continue;
                     string shown = Shown(label);
                     if (!string.IsNullOrEmpty(shown)) lines.Add(shown);
                 }
             return lines;
         }
 
-        // The first active, interactable Button or Toggle in hierarchy order whose label contains text, clicked as a
-        // pointer would click it; else an IMGUI button of the last pass.
+        // The active, interactable Button or Toggle whose label is text, else whose label contains text, the one drawn
+        // on top, clicked as a pointer would click it; else an IMGUI button of the last pass.
         internal static bool Click(string text)
         {
             var system = Input();
             if (system != null)
+            {
+                var found = new List<(Selectable target, Canvas canvas, bool exact)>();
                 foreach (var go in Hierarchy())
                 {
                     var target = go.GetComponents<Selectable>().FirstOrDefault(s => (s is Button || s is Toggle) && s.isActiveAndEnabled && s.IsInteractable());
                     if (target == null || BlocksRaycasts(go.transform) || !Hittable(go)) continue;
-                    var labels = go.GetComponentsInChildren<Component>().Where(c => (c is TMP_Text || c is Text) && ((Behaviour)c).isActiveAndEnabled);
+                    var labels = go.GetComponentsInChildren<Component>().Where(c => (c is TMP_Text || c is Text) && ((Behaviour)c).isActiveAndEnabled && Drawn(c.transform));
                     if (!labels.Any(l => (Shown(l) ?? "").Contains(text))) continue;
-                    var canvas = target.GetComponentInParent<Canvas>();
+                    found.Add((target, target.GetComponentInParent<Canvas>(), labels.Any(l => Shown(l).Trim() == text)));
+                }
+                if (found.Count > 0)
+                {
+                    found.Sort((a, b) => a.exact != b.exact ? b.exact.CompareTo(a.exact) : TopFirst(a.canvas, a.target.transform, b.canvas, b.target.transform));
+                    var (target, canvas, _) = found[0];
                     var camera = canvas != null ? canvas.EventCamera() : null;
                     var rt = target.transform as RectTransform;
                     Vector2 point = rt != null ? RectTransformUtility.WorldToScreenPoint(camera, rt.TransformPoint(rt.rect.center)) : Vector2.zero;
-                    Press(system, go, point, camera);
+                    Press(system, target.gameObject, point, camera);
                     return true;
                 }
+            }
             return GuiPass.ArmLabel(text);
         }
 
