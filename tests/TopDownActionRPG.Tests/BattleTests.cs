@@ -117,9 +117,7 @@ namespace TopDownActionRPG.Tests
         [Fact]
         public void APartyMusteredAndSentFromTheWorldMapClearsTheBanditCampAndMarchesHome()
         {
-            // The world map, and the road on which the bandit camp lies, are drawn from the campaign's id: this one
-            // puts the camp's road south, where the party leaves the village by the open fields.
-            StartVillage("expedition");
+            StartVillage();
             StockKits();
             // Three residents registered as reserves in the military panel (Manage, Combat) and mustered.
             session.Run("click Manage", "frames 15", "click Combat", "frames 15");
@@ -137,7 +135,7 @@ namespace TopDownActionRPG.Tests
             session.Run("click March to clear camp", "frames 2");
             BanditCampState camp = CampaignSession.State.worldMap.banditCamp;
             Assert.Equal(BanditClearingPhase.Departing, camp.clearing.phase);
-            WaitFor("Camp expedition marching", 1200);
+            WaitFor("Camp expedition marching", 1800);
             // A day's march: the next-day key twice brings the party to the camp; its notice opens the map there.
             session.Run("key T", "frames 30", "key T", "frames 30");
             WaitFor("Troops at camp", 300);
@@ -167,6 +165,61 @@ namespace TopDownActionRPG.Tests
         }
 
         [Fact]
+        public void APartyLostToTheLastManAtTheBanditCampLeavesTheVillageFreeToMarchAgain()
+        {
+            StartVillage();
+            StockKits("equipment_spear_basic");
+            session.Run("click Manage", "frames 15", "click Combat", "frames 15");
+            MarchOneSpearman();
+            WaitFor("Camp expedition marching", 1200);
+            session.Run("key T", "frames 30", "key T", "frames 30");
+            WaitFor("Troops at camp", 300);
+            session.Run("click Troops at camp", "frames 40", "click Enter camp battle", "frames 3");
+            WaitFor("Turn battle", 300);
+            session.Run("click Auto rounds", "click Speed");
+            WaitFor("No troops survived", 4000);
+            session.Run("click Return to village view", "frames 30");
+
+            // The lost expedition is over: a new spearman mustered in the military panel marches on the camp again.
+            Assert.Null(CampaignSession.State.pendingExpedition);
+            session.Run("click Manage", "frames 15", "click Combat", "frames 15");
+            MarchOneSpearman();
+            Assert.Equal(BanditClearingPhase.Departing, CampaignSession.State.worldMap.banditCamp.clearing.phase);
+            Assert.Equal(0, session.Exceptions);
+        }
+
+        // A soldier whose feet end a step just inside a tree's blocked cell (the walkability sample 0.06 above them
+        // in it, nothing touching him) walks on to the border, and the party departs.
+        [Fact]
+        public void ASoldierWhoseStepEndsOnTheEdgeOfATreesBlockedCellWalksOnToTheBorder()
+        {
+            StartVillage();
+            StockKits("equipment_spear_basic");
+            session.Run("click Manage", "frames 15", "click Combat", "frames 15");
+            MarchOneSpearman();
+            var grid = Find<DynamicNavigationGrid2D>();
+            Vector2 feet = new Vector2(55.01f, 22.93f);
+            Assert.True(grid.TryWorldToIndex(feet + Vector2.up * 0.06f, out int cell) && !grid.IsWalkable(cell));
+            Transform soldier = Find<SettlementMeleeController2D>().Director.Agents.Single(a => a.State.team == SettlementMeleeTeam.Garrison).Fighter.transform;
+            soldier.GetComponent<Rigidbody2D>().position = feet;
+            soldier.position = feet;
+            WaitFor("Camp expedition marching", 1200);
+            Assert.Equal(BanditClearingPhase.Outbound, CampaignSession.State.worldMap.banditCamp.clearing.phase);
+        }
+
+        // One resident registered as a spearman and mustered, then, at the fastest speed, sent from the bandit camp on
+        // the world map.
+        private void MarchOneSpearman()
+        {
+            session.Run("click Sword/shield (switch)", "frames 2", "click Add reserve", "frames 2", "click Muster troops", "frames 2");
+            GameSession.Click(session, GameObject.Find("Simulation Speed4").GetComponent<UnityEngine.UI.Button>());
+            session.Run("key M", "frames 40");
+            session.Run(Press("Bandit camp"), "frames 2");
+            WaitFor("1 ready · 0 collecting", 1200);
+            session.Run("click March to clear camp", "frames 2");
+        }
+
+        [Fact]
         public void AWonCampCountsOnceBringsItsVictoryLootHomeAndOpensTheNextCamp()
         {
             CampaignSession.Reset();
@@ -190,10 +243,9 @@ namespace TopDownActionRPG.Tests
             Assert.Equal(1, CampaignSession.State.expeditionVictories);
         }
 
-        private void StartVillage(string campaignId = null)
+        private void StartVillage()
         {
             session = new GameSession("SettlementSandbox");
-            if (campaignId != null) CampaignSession.State.campaignId = campaignId;
             session.Run("frames 5", "click Begin", "frames 2", "click End guide", "frames 60");
         }
 
@@ -240,10 +292,10 @@ namespace TopDownActionRPG.Tests
         }
 
         // The recruits' kits would come from a smithy, which takes research and days, so the store is given them.
-        private void StockKits()
+        private void StockKits(params string[] kits)
         {
             ItemInventory2D store = GameObject.Find("Player").GetComponent<ItemInventory2D>();
-            foreach (string kit in new[] { "equipment_sword_basic", "equipment_shield_iron" })
+            foreach (string kit in kits.Length > 0 ? kits : new[] { "equipment_sword_basic", "equipment_shield_iron" })
                 Assert.True(store.TryAdd(Resources.Load<ItemDefinition>("Items/" + kit), 3));
         }
 

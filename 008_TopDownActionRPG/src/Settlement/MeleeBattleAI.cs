@@ -282,7 +282,8 @@ namespace TopDownActionRPG.Settlement
             foreach (float angle in SteeringAngles)
             {
                 var candidate = RigidMeleeMotion.Rotate(direction, angle);
-                if (!world.ClearTerrain(a.Fighter.Feet, a.Fighter.Feet + candidate * travelDistance)) continue;
+                // A fighter whose feet ended a step on a blocked cell's edge checks from just ahead, so it can step out.
+                if (!world.ClearTerrain(a.Fighter.Feet + (world.Walkable(a.Fighter.Feet) ? Vector2.zero : candidate * 0.1f), a.Fighter.Feet + candidate * travelDistance)) continue;
                 if (!a.Navigation.CanMoveAlong(candidate, travelDistance)) continue;
                 if (!ClearPeers(a, candidate * travelDistance, out var clearance)) continue;
                 // Deviation from the desired heading dominates the cost. Clearance below 1.4 adds

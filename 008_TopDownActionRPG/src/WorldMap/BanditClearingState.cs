@@ -120,10 +120,11 @@ namespace TopDownActionRPG.WorldMap
                 }
             }
             // Built even with no survivors, because Normalize checks the return journey for
-            // Completed trips too.
+            // Unloading trips too; with no one to march home, the village unloads and completes
+            // the expedition at once.
             trip.returnJourney = Journey(trip.id + ":return", camp, now, true);
             trip.phase = trip.survivors > 0 ? BanditClearingPhase.Returning
-                : BanditClearingPhase.Completed;
+                : BanditClearingPhase.Unloading;
             return true;
         }
         public static void Normalize(Campaign.CampaignState state)
