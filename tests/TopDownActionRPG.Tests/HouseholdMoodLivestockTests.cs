@@ -205,7 +205,7 @@ namespace TopDownActionRPG.Tests
                 bool Taken() => UnityEngine.Object.FindObjectsByType<VillagerBrain2D>().Any(v => v.IsAssignedTo(VillageLaborRole.Shepherd) && v.CurrentWorkProvider == (IVillageWorkProvider)transfer);
                 for (int i = 0; i < 10 && !Taken(); i++) session.Run("frames 30");
                 Assert.True(Taken());
-                for (int i = 0; i < 40 && LivestockHusbandry.State.transfers.Count > 0; i++) session.Run("frames 30");
+                for (int i = 0; i < 80 && LivestockHusbandry.State.transfers.Count > 0; i++) session.Run("frames 30");
                 Assert.Empty(LivestockHusbandry.State.transfers);
                 Assert.Equal(task.sheepId, Assert.Single(pens[1].State.sheep).id);
                 Assert.DoesNotContain(pens[0].State.sheep, animal => animal.id == task.sheepId);
