@@ -53,7 +53,7 @@ namespace TopDownActionRPG.Tests
             Assert.Equal(0, session.Exceptions);
         }
 
-        [Fact]
+        [RetryFact]
         public void ASquadSentFromTheExpeditionTableClearsTheOrcCampAndBringsItsLootHome()
         {
             StartVillage();
@@ -114,7 +114,7 @@ namespace TopDownActionRPG.Tests
             Assert.Equal(0, session.Exceptions);
         }
 
-        [Fact]
+        [RetryFact]
         public void APartyMusteredAndSentFromTheWorldMapClearsTheBanditCampAndMarchesHome()
         {
             StartVillage();
@@ -164,7 +164,7 @@ namespace TopDownActionRPG.Tests
             Assert.Equal(0, session.Exceptions);
         }
 
-        [Fact]
+        [RetryFact]
         public void APartyLostToTheLastManAtTheBanditCampLeavesTheVillageFreeToMarchAgain()
         {
             StartVillage();

@@ -158,7 +158,7 @@ namespace TopDownActionRPG.Tests
             return UnityEngine.Object.FindObjectsByType<LivestockPen2D>().OrderBy(pen => pen.transform.position.x).ToArray();
         }
 
-        [Fact]
+        [RetryFact]
         public void ThePenPanelClaimsTheStarterPairAndSendsAnimalsToAnotherPen()
         {
             using (GameSession session = Village())

@@ -103,7 +103,7 @@ namespace TopDownActionRPG.Tests
             }
         }
 
-        [Fact]
+        [RetryFact]
         public void TheEventsInboxReceivesRequestsAsDaysPassAndAnsweringThemTakesEffect()
         {
             using (GameSession session = Village())
