@@ -17,8 +17,10 @@ using Xunit.Sdk;
 namespace TopDownActionRPG.Tests
 {
     // The village on the day the first caravan comes, as the player gets there: the guide's card answered, T
-    // pressed twice to day 3, when the independent traders reach the village edge and a household applies to
-    // settle, then the clock at four times the speed until the traders have walked in and opened their stall.
+    // pressed to day 2, the clock at a faster speed until the independent traders set out from their frontier house
+    // with the goods it consigns (a day skipped past their setting out would bring them without), T again to day 3,
+    // when they reach the village edge and a household applies to settle, then the clock until the traders have
+    // walked in and opened their stall.
     public sealed class CaravanDay : IDisposable
     {
         public GameSession Session { get; } = new GameSession("SettlementSandbox");
@@ -26,7 +28,9 @@ namespace TopDownActionRPG.Tests
         public CaravanDay()
         {
             Session.Run("frames 3", "click " + GameLocalization.Get("guide.start"), "frames 2", "click " + GameLocalization.Get("guide.dismiss"),
-                "frames 2", "key T", "frames 2", "key T", "frames 2", "key Digit3", "frames 1");
+                "frames 2", "key T", "frames 2", "key Digit3", "frames 1");
+            for (int i = 0; i < 300 && CampaignSession.State.worldMap.caravans.Count == 0; i++) Session.Run("frames 30");
+            Session.Run("key T", "frames 2");
             for (int i = 0; i < 90 && SettlementTrade.State.localVisit?.stage != CaravanVisitStage.Open; i++) Session.Run("frames 30");
         }
 
