@@ -169,7 +169,6 @@ namespace TopDownActionRPG.Tests
         {
             StartVillage();
             StockKits("equipment_spear_basic");
-            session.Run("click Manage", "frames 15", "click Combat", "frames 15");
             MarchOneSpearman();
             WaitFor("Camp expedition marching", 1200);
             session.Run("key T", "frames 30", "key T", "frames 30");
@@ -182,7 +181,6 @@ namespace TopDownActionRPG.Tests
 
             // The lost expedition is over: a new spearman mustered in the military panel marches on the camp again.
             Assert.Null(CampaignSession.State.pendingExpedition);
-            session.Run("click Manage", "frames 15", "click Combat", "frames 15");
             MarchOneSpearman();
             Assert.Equal(BanditClearingPhase.Departing, CampaignSession.State.worldMap.banditCamp.clearing.phase);
             Assert.Equal(0, session.Exceptions);
@@ -195,7 +193,6 @@ namespace TopDownActionRPG.Tests
         {
             StartVillage();
             StockKits("equipment_spear_basic");
-            session.Run("click Manage", "frames 15", "click Combat", "frames 15");
             MarchOneSpearman();
             var grid = Find<DynamicNavigationGrid2D>();
             Vector2 feet = new Vector2(55.01f, 22.93f);
@@ -207,11 +204,11 @@ namespace TopDownActionRPG.Tests
             Assert.Equal(BanditClearingPhase.Outbound, CampaignSession.State.worldMap.banditCamp.clearing.phase);
         }
 
-        // One resident registered as a spearman and mustered, then, at the fastest speed, sent from the bandit camp on
-        // the world map.
+        // One resident registered as a spearman in the military panel (Manage, Combat) and mustered, then, at the
+        // fastest speed, sent from the bandit camp on the world map.
         private void MarchOneSpearman()
         {
-            session.Run("click Sword/shield (switch)", "frames 2", "click Add reserve", "frames 2", "click Muster troops", "frames 2");
+            session.Run("click Manage", "frames 15", "click Combat", "frames 15", "click Sword/shield (switch)", "frames 2", "click Add reserve", "frames 2", "click Muster troops", "frames 2");
             GameSession.Click(session, GameObject.Find("Simulation Speed4").GetComponent<UnityEngine.UI.Button>());
             session.Run("key M", "frames 40");
             session.Run(Press("Bandit camp"), "frames 2");
