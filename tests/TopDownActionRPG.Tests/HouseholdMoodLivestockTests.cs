@@ -145,16 +145,22 @@ namespace TopDownActionRPG.Tests
             }
         }
 
-        // Two coop enclosures side by side west of the lord's cottage, as a village that built them holds them:
-        // fences, a gate on the north side of each, a coop inside, and room for a shepherd to lead a hen past it.
+        // Two coop enclosures as a village that built them holds them: fences, a gate in the north side of each and a
+        // coop inside. The second stands east of the first, so a shepherd leads a hen out through one gate and in at
+        // the other.
         private static LivestockPen2D[] Pastures()
         {
             var placement = Find<BuildingPlacementController2D>();
             void Put(string id, int x, int y) => Assert.True(placement.PlacementService.TryRestore(placement.FindDefinition(id), new Vector2Int(x, y), out _, out _));
-            for (int x = 18; x <= 34; x++) { Put("building_wooden_fence", x, 32); Put(x == 22 || x == 32 ? "building_pasture_gate" : "building_wooden_fence", x, 38); }
-            for (int y = 33; y <= 37; y++) { Put("building_wooden_fence", 18, y); Put("building_wooden_fence", 26, y); Put("building_wooden_fence", 34, y); }
-            Put("building_chicken_coop", 20, 34);
-            Put("building_chicken_coop", 28, 34);
+            void Pen(int west, int east, int south, int north, int gate)
+            {
+                for (int x = west; x <= east; x++) { Put("building_wooden_fence", x, south); Put(x == gate ? "building_pasture_gate" : "building_wooden_fence", x, north); }
+                for (int y = south + 1; y < north; y++) { Put("building_wooden_fence", west, y); Put("building_wooden_fence", east, y); }
+            }
+            Pen(32, 40, 34, 40, 36);
+            Put("building_chicken_coop", 33, 35);
+            Pen(47, 55, 32, 38, 51);
+            Put("building_chicken_coop", 48, 34);
             return UnityEngine.Object.FindObjectsByType<LivestockPen2D>().OrderBy(pen => pen.transform.position.x).ToArray();
         }
 
@@ -200,6 +206,9 @@ namespace TopDownActionRPG.Tests
                 GameSession.Click(session, hire);
                 Assert.Equal(1, Find<VillageWorkforceManager2D>().GetAssignedCount(VillageLaborRole.Shepherd));
                 Assert.Contains(GameLocalization.Format("sheep.staff", 1), Lines(session.Run("screen")));
+                // She grazes by the east fence, so the shepherd comes up west of her and she walks ahead of him into
+                // the gate, where he comes up behind her.
+                pens[0].Agent(task.sheepId).Place(new Vector2(39f, 37f));
                 session.Run("click " + T("research.close"), "frames 2", "key Digit3", "frames 1");
                 var transfer = pens[0].GetComponent<LivestockTransferWork2D>();
                 bool Taken() => UnityEngine.Object.FindObjectsByType<VillagerBrain2D>().Any(v => v.IsAssignedTo(VillageLaborRole.Shepherd) && v.CurrentWorkProvider == (IVillageWorkProvider)transfer);
@@ -209,6 +218,18 @@ namespace TopDownActionRPG.Tests
                 Assert.Empty(LivestockHusbandry.State.transfers);
                 Assert.Equal(task.sheepId, Assert.Single(pens[1].State.sheep).id);
                 Assert.DoesNotContain(pens[0].State.sheep, animal => animal.id == task.sheepId);
+
+                // Sent back from the second coop's panel, she is led home.
+                PanTo(session, pens[1].transform.position);
+                session.Run(Open(pens[1].transform.position + Vector3.up * 0.5f).Append("click " + T("transfer.title")).Append("frames 2").ToArray());
+                session.Run(PressLabel("[ ]"), "frames 2");
+                session.Run(PressLabel(T("transfer.confirm")), "frames 2");
+                session.Run(PressLabel(T("research.close")), "frames 2");
+                Assert.Equal(pens[1].State.buildingId, Assert.Single(LivestockHusbandry.State.transfers).sourceId);
+                for (int i = 0; i < 80 && LivestockHusbandry.State.transfers.Count > 0; i++) session.Run("frames 30");
+                Assert.Empty(LivestockHusbandry.State.transfers);
+                Assert.Contains(pens[0].State.sheep, animal => animal.id == task.sheepId);
+                Assert.Empty(pens[1].State.sheep);
                 Assert.Equal(0, session.Exceptions);
             }
         }

@@ -40,6 +40,7 @@ namespace TopDownActionRPG.Scenes
             body.freezeRotation = true;
             var collider = root.AddComponent<CapsuleCollider2D>();
             collider.size = new Vector2(0.4f, 0.3f);
+            collider.direction = CapsuleDirection2D.Horizontal;
             collider.offset = new Vector2(0f, 0.15f);
             var renderer = root.AddComponent<SpriteRenderer>();
             var motor = root.AddComponent<UnitMotor2D>();

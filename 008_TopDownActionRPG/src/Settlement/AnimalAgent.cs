@@ -87,7 +87,7 @@ namespace TopDownActionRPG.Settlement
         public readonly AnimalBehaviorState State;
         public int BoundFrame;
         public bool Held, Following, Dead;
-        public Vector2? FollowTarget, GuideDestination, LookTarget;
+        public Vector2? FollowTarget, FollowWaypoint, GuideDestination, LookTarget;
         // Livestock grazing sets this target. Following, fear and held
         // activity continue to ignore it.
         public Vector2? GrazingTarget; public bool GrazingManaged;
@@ -190,10 +190,11 @@ namespace TopDownActionRPG.Settlement
                 if (FollowTarget is Vector2 moving)
                 {
                     float owner = Vector2.Distance(moving, State.position);
-                    // A positive dot product means the animal already lies on the destination side
-                    // of the herder, so it is ahead on the way there.
+                    // A positive dot product means the animal already lies on the side of the herder
+                    // he walks toward next (his waypoint, else the destination), so it is ahead on
+                    // the way there.
                     bool takeGuide = GuideDestination is Vector2 announced &&
-                        Vector2.Dot(State.position - moving, announced - moving) > .05f;
+                        Vector2.Dot(State.position - moving, (FollowWaypoint ?? announced) - moving) > .05f;
                     // The herder hands over the destination only from within 1.5 units, and only
                     // if the animal is ahead or the herder is within 1.2 units of the destination.
                     bool guideDelivered = GuideDestination is Vector2 guideTarget &&

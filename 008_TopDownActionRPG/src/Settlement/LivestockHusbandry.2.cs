@@ -93,18 +93,18 @@ namespace TopDownActionRPG.Settlement
     public sealed class LivestockTransferWork2D : MonoBehaviour, IVillageWorkProvider, IStagedVillageWorkProvider, ITrackingVillageWorkProvider, ICompanionVillageWorkProvider, IAnimalWorkPresentation
     {
         private LivestockPen2D pen; private VillageWorkBoard2D board; private VillagerBrain2D worker; private LivestockTransferState active; private bool leading, returning; private Vector2 destination; private ProductionAccessMap access; private int navigationVersion=-1; private bool waiting; private float waitSince, retryAt;
-        public UnityEngine.Object Owner => this; public bool IsLeading => worker != null && leading && worker.IsExecutingWork && worker.CurrentWorkProvider == this; public LivestockTransferState Active => active; public Vector2 GuideDestination => destination; public Vector2 LeaderPosition => worker != null ? LivestockInteractionPose.Ground(worker) : active?.Position ?? Vector2.zero; public string InteractionKind => leading ? "lead" : "animal_greet"; public string TargetAnimalId => active?.sheepId; public Vector2? InteractionPosition => active?.Position;
+        public UnityEngine.Object Owner => this; public bool IsLeading => worker != null && leading && worker.IsExecutingWork && worker.CurrentWorkProvider == this; public LivestockTransferState Active => active; public Vector2 GuideDestination => destination; public Vector2 LeaderPosition => worker != null ? LivestockInteractionPose.Ground(worker) : active?.Position ?? Vector2.zero; public Vector2 LeaderWaypoint => worker != null ? worker.GetComponent<VillagerNavigationAgent2D>().NavigationWaypoint : destination; public string InteractionKind => leading ? "lead" : "animal_greet"; public string TargetAnimalId => active?.sheepId; public Vector2? InteractionPosition => active?.Position;
         /// <summary>
         /// The animal counts as held only while the worker walks to it, not while leading or on a
         /// meal break.
         /// </summary>
         public bool Holds(string id) => worker != null && worker.IsExecutingWork && !worker.IsOnMealBreak && !leading && active?.sheepId == id;
         /// <summary>
-        /// No waiting while the animal is ahead of the leader toward the destination. Waiting
+        /// No waiting while the animal is ahead of the leader toward his next waypoint. Waiting
         /// starts when the gap exceeds 2.4 and ends below 1.25, so it does not flicker. After 12 s
         /// the work is released and new offers are held back for 3 s through retryAt.
         /// </summary>
-        public bool WaitForCompanion(VillagerBrain2D person) { if(!leading || worker!=person || active==null) return false; if(Vector2.Dot(active.Position-LeaderPosition,destination-LeaderPosition)>0.05f) { waiting=false; return false; } var gap=Vector2.Distance(LeaderPosition,active.Position); if(!waiting && gap>2.4f){ waiting=true; waitSince=Time.time; } if(waiting && gap<1.25f) waiting=false; if(waiting && Time.time-waitSince>12f){ retryAt=Time.time+3f; Release(person); return true; } return waiting; }
+        public bool WaitForCompanion(VillagerBrain2D person) { if(!leading || worker!=person || active==null) return false; if(Vector2.Dot(active.Position-LeaderPosition,LeaderWaypoint-LeaderPosition)>0.05f) { waiting=false; return false; } var gap=Vector2.Distance(LeaderPosition,active.Position); if(!waiting && gap>2.4f){ waiting=true; waitSince=Time.time; } if(waiting && gap<1.25f) waiting=false; if(waiting && Time.time-waitSince>12f){ retryAt=Time.time+3f; Release(person); return true; } return waiting; }
         public static bool Queue(LivestockPen2D source, LivestockPen2D target, string[] ids)
         {
             if (ids == null || ids.Length == 0 || source == null || target == null || !source.Ready || !target.Ready || source == target) return false;

@@ -132,6 +132,7 @@ namespace TopDownActionRPG.Settlement
                 agent.FollowTarget = transfer == null || legacyTransfer == null || !legacyTransfer.IsLeading || legacyTransfer.Active != transfer
                     ? null : legacyTransfer.LeaderPosition;
                 agent.GuideDestination = agent.FollowTarget == null ? null : legacyTransfer.GuideDestination;
+                agent.FollowWaypoint = agent.FollowTarget == null ? null : legacyTransfer.LeaderWaypoint;
                 // The care hold applies only while the reserved worker is executing work on this
                 // animal, is not on a meal break, and the pen is not paused.
                 agent.Held = !State.paused && reserved != null && reserved.IsExecutingWork && reservedAnimal == saved.id && !reserved.IsOnMealBreak;

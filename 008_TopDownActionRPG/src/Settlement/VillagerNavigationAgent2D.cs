@@ -119,6 +119,7 @@ namespace TopDownActionRPG.Settlement
         private Vector2 BodyOffset => movementCollider != null ? (Vector2)movementCollider.bounds.center - (Vector2)transform.position : Vector2.zero;
         private Vector2 BodyPosition => (Vector2)transform.position + BodyOffset;
         internal Vector2 NavigationBodyOffset => BodyOffset;
+        internal Vector2 NavigationWaypoint => GetCurrentWaypoint() + BodyOffset;
         // Sprite and collider pivots may differ; road sampling follows the
         // visible feet rather than the collider centre.
         internal Vector2 RoadSamplingOffset => (presentationAnimator != null ? presentationAnimator.FootOffsetFromRoot : Vector2.zero) - BodyOffset;
