@@ -162,7 +162,7 @@ namespace TopDownActionRPG.Campaign
         /// Delegates with an empty building definition id and rotation 0.
         /// </summary>
         public PlacedBuildingState(string id, int anchorX, int anchorY)
-            : this(string.Empty, id, anchorX, anchorY, 0)
+            : this(id, string.Empty, anchorX, anchorY, 0)
         {
         }
 
