@@ -161,19 +161,19 @@ namespace TopDownActionRPG.Characters
 
         private void ResolveReferences()
         {
-            if (animator is null)
+            if (animator == null)
             {
                 animator = GetComponent<EightDirectionSpriteAnimator2D>();
             }
-            if (motor is null)
+            if (motor == null)
             {
                 motor = GetComponent<UnitMotor2D>();
             }
-            if (body is null)
+            if (body == null)
             {
                 body = GetComponent<Rigidbody2D>();
             }
-            if (actionCoordinator is null)
+            if (actionCoordinator == null)
             {
                 actionCoordinator = GetComponent<PlayerActionCoordinator2D>();
             }
