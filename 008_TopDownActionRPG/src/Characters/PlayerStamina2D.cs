@@ -35,7 +35,7 @@ namespace TopDownActionRPG.Characters
 
         private void OnEnable()
         {
-            if (dayCycle is null)
+            if (dayCycle == null)
             {
                 dayCycle = UnityEngine.Object.FindAnyObjectByType<FarmDayCycle2D>();
             }
