@@ -210,19 +210,19 @@ namespace TopDownActionRPG.Characters
 
         private void ResolveReferences()
         {
-            if (animator is null)
+            if (animator == null)
             {
                 animator = GetComponent<EightDirectionSpriteAnimator2D>();
             }
-            if (stamina is null)
+            if (stamina == null)
             {
                 stamina = GetComponent<PlayerStamina2D>();
             }
-            if (motor is null)
+            if (motor == null)
             {
                 motor = GetComponent<UnitMotor2D>();
             }
-            if (actionCoordinator is null)
+            if (actionCoordinator == null)
             {
                 actionCoordinator = GetComponent<PlayerActionCoordinator2D>();
             }
