@@ -494,7 +494,7 @@ namespace TopDownActionRPG.Combat.Commands
                 var membership = brain.GetComponent<CombatSquadMember2D>();
                 // Attaches a membership component on first sight, so later lookups on this unit
                 // find one.
-                if (membership is null)
+                if (membership == null)
                 {
                     membership = brain.gameObject.AddComponent<CombatSquadMember2D>();
                 }
@@ -891,11 +891,11 @@ namespace TopDownActionRPG.Combat.Commands
         {
             // Only fills empty references, from this GameObject or the main camera. It runs every
             // frame, so late-added components are picked up.
-            if (registry is null) registry = GetComponent<CombatUnitRegistry2D>();
-            if (director is null) director = GetComponent<TeamCombatDirector2D>();
-            if (navigationGrid is null) navigationGrid = GetComponent<DynamicNavigationGrid2D>();
-            if (worldCamera is null) worldCamera = Camera.main;
-            if (pixelPresentation is null)
+            if (registry == null) registry = GetComponent<CombatUnitRegistry2D>();
+            if (director == null) director = GetComponent<TeamCombatDirector2D>();
+            if (navigationGrid == null) navigationGrid = GetComponent<DynamicNavigationGrid2D>();
+            if (worldCamera == null) worldCamera = Camera.main;
+            if (pixelPresentation == null)
             {
                 pixelPresentation = worldCamera != null ? worldCamera.GetComponent<PixelPerfectPresentationCamera>() : null;
             }
@@ -904,11 +904,11 @@ namespace TopDownActionRPG.Combat.Commands
 
         private void EnsureRosterOverlay()
         {
-            if (rosterOverlay is null)
+            if (rosterOverlay == null)
             {
                 rosterOverlay = GetComponent<CombatSquadRosterOverlay2D>();
             }
-            if (rosterOverlay is null)
+            if (rosterOverlay == null)
             {
                 rosterOverlay = gameObject.AddComponent<CombatSquadRosterOverlay2D>();
             }
