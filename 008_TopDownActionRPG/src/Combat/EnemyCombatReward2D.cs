@@ -32,8 +32,8 @@ namespace TopDownActionRPG.Combat
             EnemyCombatRewardTier rewardTier)
         {
             if (unit == null) return null;
-            EnemyCombatReward2D reward = unit.GetComponent<EnemyCombatReward2D>()
-                ?? unit.AddComponent<EnemyCombatReward2D>();
+            EnemyCombatReward2D reward = unit.GetComponent<EnemyCombatReward2D>();
+            if (reward == null) reward = unit.AddComponent<EnemyCombatReward2D>();
             reward.Configure(rewardTier);
             return reward;
         }
