@@ -418,14 +418,14 @@ namespace TopDownActionRPG.Combat
 
         private void ResolveReferences()
         {
-            if (motor is null) motor = GetComponent<UnitMotor2D>();
-            if (facing is null) facing = GetComponent<UnitFacing2D>();
-            if (attackRunner is null) attackRunner = GetComponent<AttackRunner2D>();
-            if (defense is null) defense = GetComponent<UnitDefense2D>();
-            if (animator is null) animator = GetComponent<CombatSpriteAnimator2D>();
-            if (actionCoordinator is null) actionCoordinator = GetComponent<PlayerActionCoordinator2D>();
-            if (worldCamera is null) worldCamera = Camera.main;
-            if (pixelPresentation is null)
+            if (motor == null) motor = GetComponent<UnitMotor2D>();
+            if (facing == null) facing = GetComponent<UnitFacing2D>();
+            if (attackRunner == null) attackRunner = GetComponent<AttackRunner2D>();
+            if (defense == null) defense = GetComponent<UnitDefense2D>();
+            if (animator == null) animator = GetComponent<CombatSpriteAnimator2D>();
+            if (actionCoordinator == null) actionCoordinator = GetComponent<PlayerActionCoordinator2D>();
+            if (worldCamera == null) worldCamera = Camera.main;
+            if (pixelPresentation == null)
             {
                 pixelPresentation = worldCamera != null
                     ? worldCamera.GetComponent<PixelPerfectPresentationCamera>()
