@@ -470,13 +470,13 @@ namespace TopDownActionRPG.Combat
             Style = style;
             Team = team;
             Directional = topDown;
-            Rigidbody2D body = GetComponent<Rigidbody2D>() ?? gameObject.AddComponent<Rigidbody2D>();
+            Rigidbody2D body = GetComponent<Rigidbody2D>(); if (body == null) body = gameObject.AddComponent<Rigidbody2D>();
             body.gravityScale = 0f; body.freezeRotation = true; body.mass = 1f;
             body.interpolation = RigidbodyInterpolation2D.Interpolate;
             body.collisionDetectionMode = CollisionDetectionMode2D.Continuous;
-            Motor = GetComponent<UnitMotor2D>() ?? gameObject.AddComponent<UnitMotor2D>();
+            Motor = GetComponent<UnitMotor2D>(); if (Motor == null) Motor = gameObject.AddComponent<UnitMotor2D>();
             Motor.Configure(body, MoveSpeed);
-            Health = GetComponent<Health2D>() ?? gameObject.AddComponent<Health2D>();
+            Health = GetComponent<Health2D>(); if (Health == null) Health = gameObject.AddComponent<Health2D>();
             Health.Configure(100f);
             InitializeGeometry();
             // Team 0 faces right and every other team faces left.
