@@ -1002,10 +1002,10 @@ namespace TopDownActionRPG.Combat
 
         private void ResolveReferences()
         {
-            if (motor is null) motor = GetComponent<UnitMotor2D>();
-            if (facing is null) facing = GetComponent<UnitFacing2D>();
-            if (defense is null) defense = GetComponent<UnitDefense2D>();
-            if (attackRunner is null) attackRunner = GetComponent<AttackRunner2D>();
+            if (motor == null) motor = GetComponent<UnitMotor2D>();
+            if (facing == null) facing = GetComponent<UnitFacing2D>();
+            if (defense == null) defense = GetComponent<UnitDefense2D>();
+            if (attackRunner == null) attackRunner = GetComponent<AttackRunner2D>();
             if (target != null && targetDefense == null)
             {
                 targetDefense = target.GetComponent<UnitDefense2D>();
