@@ -616,8 +616,8 @@ namespace TopDownActionRPG.Combat
                     : Vector2.right;
                 // A prefab that already carries a role component has that component configured
                 // instead of gaining a second one.
-                CampEnemyRole2D roleMarker = instance.GetComponent<CampEnemyRole2D>() ??
-                                             instance.AddComponent<CampEnemyRole2D>();
+                CampEnemyRole2D roleMarker = instance.GetComponent<CampEnemyRole2D>();
+                if (roleMarker == null) roleMarker = instance.AddComponent<CampEnemyRole2D>();
                 roleMarker.Configure(role, position - patrolAxis * 1.5f,
                                      position + patrolAxis * 1.5f);
             }
@@ -625,9 +625,9 @@ namespace TopDownActionRPG.Combat
 
         GameObject SelectCampEnemyPrefab(CampEnemyRole role, int index)
         {
-            GameObject regularPrefab = regularCampEnemyPrefab ??
+            GameObject regularPrefab = regularCampEnemyPrefab != null ? regularCampEnemyPrefab :
                 enemyPrefabs?.FirstOrDefault(prefab => prefab != null);
-            GameObject guardPrefab = guardCampEnemyPrefab ??
+            GameObject guardPrefab = guardCampEnemyPrefab != null ? guardCampEnemyPrefab :
                 enemyPrefabs?.LastOrDefault(prefab => prefab != null) ??
                 regularPrefab;
             // A RiverOutpost chief uses the guard prefab instead of the boss prefab. Each choice
@@ -638,7 +638,7 @@ namespace TopDownActionRPG.Combat
                 bool riverOutpost = ExpeditionRunContext.ActiveCamp?.Tier ==
                     OrcCampTier.RiverOutpost;
                 if (riverOutpost) return guardPrefab ?? regularPrefab;
-                return bossCampEnemyPrefab ?? guardPrefab ?? regularPrefab;
+                return bossCampEnemyPrefab != null ? bossCampEnemyPrefab : guardPrefab ?? regularPrefab;
             }
             // && binds tighter than ||. Guards always get the guard prefab. Camp-activity enemies
             // get it only in a WarlordHold camp at indices 0, 3, 6 and so on. Every other role
