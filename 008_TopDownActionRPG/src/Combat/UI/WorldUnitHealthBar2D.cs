@@ -38,7 +38,7 @@ namespace TopDownActionRPG.Combat.UI
         {
             style = healthBarStyle;
 
-            if (health is null)
+            if (health == null)
             {
                 health = GetComponent<Health2D>();
             }
@@ -58,6 +58,7 @@ namespace TopDownActionRPG.Combat.UI
             {
                 // A dead unit's bar stays hidden whatever is requested.
                 visualRoot.gameObject.SetActive(visible && health != null && !health.IsDead);
+                Refresh();
             }
         }
 
@@ -67,12 +68,13 @@ namespace TopDownActionRPG.Combat.UI
             if (visualRoot != null)
             {
                 visualRoot.gameObject.SetActive(value && health != null && !health.IsDead);
+                Refresh();
             }
         }
 
         private void Awake()
         {
-            if (health is null)
+            if (health == null)
             {
                 health = GetComponent<Health2D>();
             }
@@ -161,7 +163,7 @@ namespace TopDownActionRPG.Combat.UI
 
         private void Subscribe()
         {
-            if (health is null)
+            if (health == null)
             {
                 health = GetComponent<Health2D>();
             }
