@@ -21,7 +21,7 @@ namespace TopDownActionRPG.Expedition
         {
             // Also searches inactive objects, because the table UI may start hidden. An assigned
             // reference is kept.
-            if (commandTableUI is null) commandTableUI = FindAnyObjectByType<SettlementCommandTableUI>(FindObjectsInactive.Include);
+            if (commandTableUI == null) commandTableUI = FindAnyObjectByType<SettlementCommandTableUI>(FindObjectsInactive.Include);
         }
 
         public void Configure(SettlementCommandTableUI tableUI)
