@@ -302,6 +302,7 @@ namespace TopDownActionRPG.Expedition.Generation
             existing.gameObject.SetActive(false);
             if (Application.isPlaying)
             {
+                existing.SetParent(null, false);
                 Destroy(existing.gameObject);
             }
             else
