@@ -109,7 +109,7 @@ namespace TopDownActionRPG.Farming
             // The static revision is bumped whenever a plot is enabled or disabled, or its tilled
             // state changes.
             SoilRevision++;
-            if (dayCycle is null)
+            if (dayCycle == null)
                 dayCycle = FarmSceneServices.DayCycle(this);
             SubscribeToDayCycle();
         }
@@ -577,12 +577,18 @@ namespace TopDownActionRPG.Farming
             if (inventory == null || availableCrops == null)
                 return null;
 
+            CropDefinition fallback = null;
             foreach (CropDefinition candidate in availableCrops)
             {
                 if (candidate != null && candidate.SeedItem != null && inventory.GetCount(candidate.SeedItem) > 0)
-                    return candidate;
+                {
+                    if (CanPlant(candidate, inventory))
+                        return candidate;
+                    if (fallback == null)
+                        fallback = candidate;
+                }
             }
-            return null;
+            return fallback;
         }
 
         private CropDefinition FirstValidCrop()
@@ -642,8 +648,8 @@ namespace TopDownActionRPG.Farming
 
         private void ResolveReferences()
         {
-            soilRenderer ??= transform.Find("Soil")?.GetComponent<SpriteRenderer>();
-            cropRenderer ??= transform.Find("Crop")?.GetComponent<SpriteRenderer>();
+            if (soilRenderer == null) soilRenderer = transform.Find("Soil")?.GetComponent<SpriteRenderer>();
+            if (cropRenderer == null) cropRenderer = transform.Find("Crop")?.GetComponent<SpriteRenderer>();
 
             if (soilRenderer != null)
             {
@@ -654,8 +660,10 @@ namespace TopDownActionRPG.Farming
             if (cropRenderer != null)
             {
                 cropRenderer.sortingLayerName = "Default";
-                cropSorter ??= cropRenderer.GetComponent<TopDownSpriteSorter>() ??
-                                cropRenderer.gameObject.AddComponent<TopDownSpriteSorter>();
+                if (cropSorter == null)
+                    cropSorter = cropRenderer.GetComponent<TopDownSpriteSorter>();
+                if (cropSorter == null)
+                    cropSorter = cropRenderer.gameObject.AddComponent<TopDownSpriteSorter>();
                 cropSorter.Configure(cropRenderer, transform);
             }
         }
