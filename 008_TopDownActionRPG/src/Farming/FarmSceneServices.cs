@@ -1,6 +1,7 @@
 using TopDownActionRPG.Combat;
 using TopDownActionRPG.Settlement;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace TopDownActionRPG.Farming
 {
@@ -32,8 +33,16 @@ namespace TopDownActionRPG.Farming
             // than the owner's, triggers a fresh search, which can return null. The owner must not
             // be null.
             if (cached == null || cached.gameObject.scene != owner.gameObject.scene)
-                cached = Object.FindAnyObjectByType<T>();
+                cached = FindInScene<T>(owner.gameObject.scene);
             return cached;
+        }
+
+        private static T FindInScene<T>(Scene scene) where T : Component
+        {
+            foreach (T candidate in Object.FindObjectsByType<T>())
+                if (candidate.gameObject.scene == scene)
+                    return candidate;
+            return null;
         }
     }
 }
