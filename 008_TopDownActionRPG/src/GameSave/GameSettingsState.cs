@@ -174,22 +174,24 @@ namespace TopDownActionRPG.GameSave
             // previous level.
             AudioListener.volume = muted ? 0f : masterVolume;
             if (persistPreferences)
-                SavePreferences();
+                SavePreferences(settings.fullscreen);
         }
 
         /// <summary>
-        /// Replaces only master volume and mute. Display, quality, vsync, toggles and language are
-        /// taken from the current state.
+        /// Replaces only master volume and mute, and the display mode when fullscreen is given, as
+        /// a change of Screen.fullScreen shows only after the frame. Quality, vsync, toggles and
+        /// language are taken from the current state.
         /// </summary>
         public static void ApplyCurrentRuntimeSettings(
             float configuredMasterVolume,
             bool configuredMute,
-            bool persistPreferences = true)
+            bool persistPreferences = true,
+            bool? fullscreen = null)
         {
             Apply(new GameSettingsSaveData
             {
                 initialized = true,
-                fullscreen = Screen.fullScreen,
+                fullscreen = fullscreen ?? Screen.fullScreen,
                 qualityLevel = QualitySettings.GetQualityLevel(),
                 vSyncCount = QualitySettings.vSyncCount > 0 ? 1 : 0,
                 masterVolume = configuredMasterVolume,
