@@ -53,7 +53,17 @@ namespace TopDownActionRPG.Localization
             if (!runtimeOwned && string.IsNullOrEmpty(localizationKey)
                 && source != lastTranslation)
             {
+                if (label == null)
+                {
+                    label = GetComponent<TMP_Text>();
+                }
+
                 GameLocalization.TryGetKeyForSource(source, out inferredKey);
+                if (label != null)
+                {
+                    // Keeps Refresh from inferring again from the label's current text.
+                    lastTranslation = label.text;
+                }
             }
 
             Refresh();
