@@ -13,7 +13,7 @@ public sealed class LootDropper2D:MonoBehaviour
     /// </summary>
     bool dropped;
     readonly List<LootRoll>rolls=new();
-    void Awake(){if(health is null)health=GetComponent<Health2D>();}
+    void Awake(){if(health==null)health=GetComponent<Health2D>();}
     void OnEnable(){if(health!=null)health.Died+=HandleDeath;}void OnDisable(){if(health!=null)health.Died-=HandleDeath;}
     /// <summary>
     /// Subscription happens in OnEnable, so a health given here is heard from the next enable. The
