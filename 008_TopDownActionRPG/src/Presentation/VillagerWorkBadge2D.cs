@@ -17,7 +17,7 @@ namespace TopDownActionRPG.Presentation
         {
             // The chatter controller is optional. LateUpdate treats a missing one as "never
             // speaking".
-            if (brain is null) brain = GetComponent<VillagerBrain2D>(); resident = GetComponent<VillageResident2D>(); chatter = FindAnyObjectByType<VillageChatterController2D>(); BuildView();
+            if (brain == null) brain = GetComponent<VillagerBrain2D>(); resident = GetComponent<VillageResident2D>(); chatter = FindAnyObjectByType<VillageChatterController2D>(); BuildView();
         }
         private void LateUpdate()
         {
