@@ -200,7 +200,11 @@ namespace TopDownActionRPG.Settlement
                 return null;
             }
             // An existing site component is reused, so restoring twice does not add a second one.
-            ConstructionSite2D site = building.GetComponent<ConstructionSite2D>() ?? building.gameObject.AddComponent<ConstructionSite2D>();
+            ConstructionSite2D site = building.GetComponent<ConstructionSite2D>();
+            if (site == null)
+            {
+                site = building.gameObject.AddComponent<ConstructionSite2D>();
+            }
             // Progress is clamped into 0..1, so a negative saved value starts from zero.
             site.Configure(building, Mathf.Clamp01(normalizedProgress), FindAnyObjectByType<VillageWorkBoard2D>(), paused, priority);
             return site;
