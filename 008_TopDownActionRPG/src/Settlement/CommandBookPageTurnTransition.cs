@@ -116,6 +116,7 @@ namespace TopDownActionRPG.Settlement
         private SideActiveState[] sideStates = Array.Empty<SideActiveState>();
         private bool isPlaying;
         private float currentProgress;
+        private int runVersion;
 
         public bool IsPlaying => isPlaying;
 
@@ -182,6 +183,7 @@ namespace TopDownActionRPG.Settlement
             // Clears any earlier run and restores its side states before the fields are
             // overwritten by TryResolvePageSides.
             CancelAndRestore();
+            var run = runVersion;
             if (!TryResolvePageSides(fromPageRoot, out fromLeft, out fromRight) ||
                 !TryResolvePageSides(toPageRoot, out toLeft, out toRight))
             {
@@ -211,6 +213,11 @@ namespace TopDownActionRPG.Settlement
                     forward,
                     geometry,
                     snapshots);
+            }
+
+            if (run != runVersion)
+            {
+                yield break;
             }
 
             // On this path the snapshots are released and onMidpoint is never invoked, so the
@@ -262,6 +269,10 @@ namespace TopDownActionRPG.Settlement
 
                     turningSheet.SetProgress(currentProgress);
                     yield return null;
+                    if (run != runVersion)
+                    {
+                        yield break;
+                    }
                 }
                 currentProgress = 1.0f;
                 turningSheet.SetProgress(1.0f);
@@ -277,8 +288,11 @@ namespace TopDownActionRPG.Settlement
             finally
             {
                 // The finally block restores sides and releases objects whenever the iterator
-                // finishes or is disposed.
-                CancelAndRestore();
+                // finishes or is disposed, unless a later run or cancel has already done so.
+                if (run == runVersion)
+                {
+                    CancelAndRestore();
+                }
             }
         }
 
@@ -306,6 +320,7 @@ namespace TopDownActionRPG.Settlement
             toRight = null;
             currentProgress = 0.0f;
             isPlaying = false;
+            runVersion++;
         }
 
         /// <summary>
