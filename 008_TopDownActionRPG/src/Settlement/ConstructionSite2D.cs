@@ -280,6 +280,11 @@ namespace TopDownActionRPG.Settlement
 
             // Restored or reported labor never lowers progress, and the result is clamped to 1.
             progress = Mathf.Clamp01(Mathf.Max(AccumulatedLaborMinutes, laborMinutes) / RequiredLaborMinutes);
+            if (IsComplete)
+            {
+                FinishConstruction();
+                return;
+            }
             ApplyVisualProgress();
         }
 
@@ -525,15 +530,15 @@ namespace TopDownActionRPG.Settlement
 
         private void ResolveReferences()
         {
-            if (building is null)
+            if (building == null)
             {
                 building = GetComponent<PlacedBuilding2D>();
             }
-            if (workBoard is null)
+            if (workBoard == null)
             {
                 workBoard = FindAnyObjectByType<VillageWorkBoard2D>();
             }
-            if (navigationGrid is null)
+            if (navigationGrid == null)
             {
                 navigationGrid = FindAnyObjectByType<DynamicNavigationGrid2D>();
             }
