@@ -151,10 +151,10 @@ namespace TopDownActionRPG.Settlement
 
         private void Awake()
         {
-            if (plot is null)
+            if (plot == null)
                 plot = GetComponent<FarmPlot2D>();
 
-            if (interactionPoint is null)
+            if (interactionPoint == null)
                 interactionPoint = GetComponentInChildren<VillageInteractionPoint2D>(true);
         }
 
@@ -554,15 +554,17 @@ namespace TopDownActionRPG.Settlement
 
         private void Register()
         {
-            if (plot is null)
+            if (plot == null)
                 plot = GetComponent<FarmPlot2D>();
 
-            if (interactionPoint is null)
+            if (interactionPoint == null)
                 interactionPoint = GetComponentInChildren<VillageInteractionPoint2D>(true);
 
             // Scene services are asked only for references not already set in the inspector.
-            workBoard ??= FarmSceneServices.WorkBoard(this);
-            navigationGrid ??= FarmSceneServices.Navigation(this);
+            if (workBoard == null)
+                workBoard = FarmSceneServices.WorkBoard(this);
+            if (navigationGrid == null)
+                navigationGrid = FarmSceneServices.Navigation(this);
 
             // The flag keeps Register idempotent across repeated enables. Registration is retried
             // on a later enable if no board could be found.
