@@ -100,7 +100,8 @@ namespace TopDownActionRPG.Settlement
             if (!state.settled && ReadyToSettle()) state.settled = true;
             // The invitation is placed only into an empty pending slot. While another group waits,
             // it is retried on later polls.
-            if (state.settled && !state.invitationIssued && SettlementImmigration.State?.pending == null)
+            if (state.settled && !state.invitationIssued && SettlementImmigration.State != null &&
+                SettlementImmigration.State.pending == null)
             {
                 // A waiting day of int.MaxValue, together with the tutorial flag, keeps this group
                 // from expiring.
