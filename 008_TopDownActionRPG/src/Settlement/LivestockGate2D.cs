@@ -27,7 +27,7 @@ namespace TopDownActionRPG.Settlement
         /// Folds any rotation into 0..180 degrees, so only angles between 45 and 135 count as
         /// vertical. For example, z = 270 gives |−90| = 90, which is vertical.
         /// </summary>
-        public bool Vertical => Mathf.Abs(Mathf.DeltaAngle(0f, transform.eulerAngles.z)) % 180f > 45f;
+        public bool Vertical => Mathf.Abs(Mathf.Abs(Mathf.DeltaAngle(0f, transform.eulerAngles.z)) - 90f) < 45f;
         /// <summary>
         /// Euler z is in [0, 360), so rotations of 180 and 270 are flipped and 0 and 90 are not.
         /// </summary>
