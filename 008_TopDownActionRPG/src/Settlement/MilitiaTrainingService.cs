@@ -66,9 +66,9 @@ namespace TopDownActionRPG.Settlement
                     }
                     if(ground!=null)break;
                 }
-                // When this resident finds no usable slot, dispatch stops for this call and the
-                // rest wait for a later frame.
-                if(ground==null)return;
+                // When this resident finds no usable slot, it is skipped for this call and the
+                // rest are still tried.
+                if(ground==null)continue;
                 string archetype=string.IsNullOrEmpty(resident.population.reserveArchetype)?"ally_soldier":resident.population.reserveArchetype;
                 var definition=manager.RecruitDefinitions.FirstOrDefault(d=>d.ArchetypeId==archetype);
                 // Written back after enlisting, so the resident keeps the same remaining training
