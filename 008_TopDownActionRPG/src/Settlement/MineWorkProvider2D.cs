@@ -95,6 +95,11 @@ namespace TopDownActionRPG.Settlement
 
         public void Configure(MiningDeposit2D miningDeposit, VillageWorkBoard2D board, DynamicNavigationGrid2D grid, VillageInteractionPoint2D target = null)
         {
+            if (registered && workBoard != null && workBoard != board)
+            {
+                workBoard.Unregister(this);
+                registered = false;
+            }
             deposit = miningDeposit;
             workBoard = board;
             navigationGrid = grid;
