@@ -126,7 +126,7 @@ public sealed class ProductionInspector2D : MonoBehaviour
         gameObject.SetActive(station != null);
         if (station == null) return;
         // Buildings without a definition fall back to frame level 1.
-        frame.SetStyle("orange", station.GetComponentInParent<PlacedBuilding2D>()?.Definition.MinimumBuilderLevel ?? 1);
+        frame.SetStyle("orange", station.GetComponentInParent<PlacedBuilding2D>()?.Definition?.MinimumBuilderLevel ?? 1);
         // Cards are rebuilt when the selection changes, or when the station's recipe list differs
         // from the cards by element or order.
         if (newSelection || !rows.Select(x => x.recipe).SequenceEqual(station.Recipes)) Rebuild();
