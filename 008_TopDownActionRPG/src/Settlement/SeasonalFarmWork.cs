@@ -466,17 +466,17 @@ namespace TopDownActionRPG.Settlement
             // Remainder fields are left untouched here, so the capacity carried by
             // CarryFractionalCapacity survives into the new day. The day is floored at 1.
             ledger.day = Mathf.Max(1, day);
-            ledger.farmPlotsPlanted = 0; ledger.farmPlotsWatered = 0; ledger.farmPlotsHarvested = 0;
+            ledger.farmPlotsTilled = 0; ledger.farmPlotsPlanted = 0; ledger.farmPlotsWatered = 0; ledger.farmPlotsHarvested = 0;
             ledger.treesChopped = 0; ledger.sawingShiftMinutes = 0f; ledger.treesPlanted = 0; ledger.stoneMiningActions = 0;
             ledger.smeltingActions = 0; ledger.forgingActions = 0;
         }
 
         private void ResolveReferences()
         {
-            if (dayCycle is null) dayCycle = UnityEngine.Object.FindAnyObjectByType<FarmDayCycle2D>();
-            if (workforce is null) workforce = UnityEngine.Object.FindAnyObjectByType<VillageWorkforceManager2D>();
-            if (workBoard is null) workBoard = UnityEngine.Object.FindAnyObjectByType<VillageWorkBoard2D>();
-            if (efficiency is null) efficiency = UnityEngine.Object.FindAnyObjectByType<VillageWorkEfficiencyService2D>();
+            if (dayCycle == null) dayCycle = UnityEngine.Object.FindAnyObjectByType<FarmDayCycle2D>();
+            if (workforce == null) workforce = UnityEngine.Object.FindAnyObjectByType<VillageWorkforceManager2D>();
+            if (workBoard == null) workBoard = UnityEngine.Object.FindAnyObjectByType<VillageWorkBoard2D>();
+            if (efficiency == null) efficiency = UnityEngine.Object.FindAnyObjectByType<VillageWorkEfficiencyService2D>();
         }
 
         private void Subscribe()
