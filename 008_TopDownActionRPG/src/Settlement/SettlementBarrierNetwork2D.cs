@@ -27,8 +27,9 @@ namespace TopDownActionRPG.Settlement
 
         public void Configure(BuildingPlacementService2D service, SettlementBuildGrid2D grid, DynamicNavigationGrid2D navigation)
         { Unsubscribe(); placementService = service; buildGrid = grid; navigationGrid = navigation; Subscribe(); }
-        private void OnEnable() => Subscribe();
-        private void Start() => RebuildRegistry();
+        private bool started;
+        private void OnEnable() { Subscribe(); if (started) RebuildRegistry(); }
+        private void Start() { started = true; RebuildRegistry(); }
         private void OnDisable() { Unsubscribe(); cells.Clear(); }
         private void RegisterPlacedBarrier(PlacedBuilding2D building)
         {
@@ -83,7 +84,7 @@ namespace TopDownActionRPG.Settlement
                     || !occupant.IsOperational
                     || occupant.Definition.BuildingId != "building_pasture_gate") continue;
                 var gate = occupant.GetComponent<LivestockGate2D>();
-                if (gate is not null && gate.ConnectsTo(-NeighbourOffsets[i])) gates |= 1 << i;
+                if (gate != null && gate.ConnectsTo(-NeighbourOffsets[i])) gates |= 1 << i;
             }
             barrier.ApplyMask(visual, navigationGrid, gates, buildGrid != null ? buildGrid.CellSize : 1f);
         }
@@ -95,10 +96,10 @@ namespace TopDownActionRPG.Settlement
                 && occupant.Definition.BuildingId == "building_pasture_gate")
             {
                 var sourceBuilding = source.GetComponent<PlacedBuilding2D>();
-                if (sourceBuilding is not null && sourceBuilding.IsRegistered)
+                if (sourceBuilding != null && sourceBuilding.IsRegistered)
                 {
                     var gate = occupant.GetComponent<LivestockGate2D>();
-                    return gate is not null && gate.ConnectsTo(source.GetComponent<PlacedBuilding2D>().Anchor - neighbour);
+                    return gate != null && gate.ConnectsTo(source.GetComponent<PlacedBuilding2D>().Anchor - neighbour);
                 }
             }
             return cells.TryGetValue(neighbour, out ConnectableBarrier2D b) && b != null;
