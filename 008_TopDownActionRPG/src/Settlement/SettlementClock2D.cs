@@ -127,7 +127,7 @@ namespace TopDownActionRPG.Settlement
         private void Initialize()
         {
             if (initialized) return;
-            if (dayCycle is null) dayCycle = GetComponent<FarmDayCycle2D>();
+            if (dayCycle == null) dayCycle = GetComponent<FarmDayCycle2D>();
             minuteOfDay = startingHour * 60f + startingMinute;
             lastReportedWholeMinute = Mathf.FloorToInt(minuteOfDay);
             initialized = true;
