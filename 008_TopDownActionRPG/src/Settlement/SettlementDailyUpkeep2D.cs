@@ -70,7 +70,7 @@ namespace TopDownActionRPG.Settlement
         {
             // Never consume fuel under a paused clock.
             if (!ready || Time.timeScale <= 0f || Time.unscaledTime < nextFuelCheck) return;
-            if (clock is null) clock = dayCycle != null ? dayCycle.GetComponent<SettlementClock2D>() : null;
+            if (clock == null) clock = dayCycle != null ? dayCycle.GetComponent<SettlementClock2D>() : null;
             if (clock != null && (!clock.TimePasses || clock.InternalTimeScale <= 0f)) return;
             // Heating is charged twice per real second, and only while both Unity's and the
             // clock's time run.
@@ -97,7 +97,7 @@ namespace TopDownActionRPG.Settlement
 
         private void Subscribe()
         {
-            if (dayCycle is null) dayCycle = FindAnyObjectByType<FarmDayCycle2D>();
+            if (dayCycle == null) dayCycle = FindAnyObjectByType<FarmDayCycle2D>();
             if (subscribed || dayCycle == null) return;
             dayCycle.DayAdvanced += HandleDayAdvanced;
             subscribed = true;
