@@ -97,7 +97,7 @@ namespace TopDownActionRPG.Settlement
         public static bool HasConstruction(PlacedBuilding2D building) => Construction(building) != null;
         public static void RegisterConstruction(PlacedBuilding2D building)
         {
-            if (!HasConstruction(building)) State.construction.Add(new FoundingConstructionState { siteId = building.InstanceId });
+            if (Active && building != null && !HasConstruction(building)) State.construction.Add(new FoundingConstructionState { siteId = building.InstanceId });
         }
         /// <summary>
         /// Need is the item's total cost minus everything delivered, floored at zero. For example,
