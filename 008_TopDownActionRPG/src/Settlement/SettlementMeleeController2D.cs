@@ -601,6 +601,15 @@ namespace TopDownActionRPG.Settlement
             CampaignSession.BeginChangeBatch();
             try
             {
+                if (State.active && State.commandOnly)
+                    foreach (var dropped in State.participants.Where(p => !units.Any(u => u.unitId == p.unitId)))
+                    {
+                        var released = CampaignSession.State.FindUnit(dropped.unitId);
+                        if (released == null) continue;
+                        released.inLocalCombat = false;
+                        released.villagePositionValid = true;
+                        released.villageX = dropped.combat.position.x; released.villageY = dropped.combat.position.y;
+                    }
                 CampaignSession.State.settlementMelee = pending;
                 foreach (var dispatched in units) dispatched.inLocalCombat = true;
                 CampaignBattleLedger.Begin(CampaignSession.State, pending.encounterId, units.Select(u => u.unitId), null, pending.awayBattle ? "expedition:" + CampaignSession.State.pendingExpedition.campId : "settlement");
