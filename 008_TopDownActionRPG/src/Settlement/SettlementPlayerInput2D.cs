@@ -98,7 +98,7 @@ namespace TopDownActionRPG.Settlement
             motor = unitMotor;
             animator = spriteAnimator;
             actionCoordinator = coordinator;
-            if (rollController is null)
+            if (rollController == null)
             {
                 rollController = GetComponent<PlayerRollController2D>();
             }
@@ -170,22 +170,22 @@ namespace TopDownActionRPG.Settlement
 
         private void ResolveReferences()
         {
-            if (motor is null)
+            if (motor == null)
             {
                 motor = GetComponent<UnitMotor2D>();
             }
 
-            if (animator is null)
+            if (animator == null)
             {
                 animator = GetComponent<EightDirectionSpriteAnimator2D>();
             }
 
-            if (actionCoordinator is null)
+            if (actionCoordinator == null)
             {
                 actionCoordinator = GetComponent<PlayerActionCoordinator2D>();
             }
 
-            if (rollController is null)
+            if (rollController == null)
             {
                 rollController = GetComponent<PlayerRollController2D>();
             }
