@@ -42,7 +42,7 @@ namespace TopDownActionRPG.Settlement
         public static int ReserveDays(SettlementState state, int day, bool currentAutumnHasHarvest = true)
         {
             int position = Elapsed(state, day) % 28,
-                winterDays = 16 - position;
+                winterDays = 28 - position;
             if (winterDays <= 0 || (At(state, day) == SettlementSeason.Autumn && !currentAutumnHasHarvest))
                 winterDays += 28;
             return winterDays + TransportBufferDays;
