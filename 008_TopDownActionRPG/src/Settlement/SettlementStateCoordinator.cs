@@ -163,8 +163,8 @@ namespace TopDownActionRPG.Settlement
         }
         void ResolveReferences()
         {
-            if(clock is null)clock=FindAnyObjectByType<SettlementClock2D>();
-            if(naturalTreeSpawner is null)naturalTreeSpawner=FindAnyObjectByType<NaturalTreeSpawner2D>();
+            if(clock==null)clock=FindAnyObjectByType<SettlementClock2D>();
+            if(naturalTreeSpawner==null)naturalTreeSpawner=FindAnyObjectByType<NaturalTreeSpawner2D>();
             if(player==null){var playerInput=FindAnyObjectByType<SettlementPlayerInput2D>();player=playerInput!=null?playerInput.transform:null;}
         }
         static List<FarmPlotState> CaptureFarmPlots(){
