@@ -579,10 +579,10 @@ namespace TopDownActionRPG.Settlement
 
         private void ResolveDependencies()
         {
-            workforce ??= FindAnyObjectByType<VillageWorkforceManager2D>();
-            inventory ??= FindAnyObjectByType<ItemInventory2D>();
-            housing ??= FindAnyObjectByType<VillageHousingManager2D>();
-            recruitDefinition ??= CampaignSession.GetDefaultRecruitDefinition();
+            if (workforce == null) workforce = FindAnyObjectByType<VillageWorkforceManager2D>();
+            if (inventory == null) inventory = FindAnyObjectByType<ItemInventory2D>();
+            if (housing == null) housing = FindAnyObjectByType<VillageHousingManager2D>();
+            if (recruitDefinition == null) recruitDefinition = CampaignSession.GetDefaultRecruitDefinition();
             IReadOnlyList<CampaignUnitArchetypeDefinition> allowed =
                 CampaignSession.GetRecruitDefinitions();
             // Runs on nearly every public call. Whenever the campaign supplies a non-empty recruit
