@@ -38,7 +38,7 @@ public static class VillageDailyRoutine {
     public static Vector2 Door(PlacedBuilding2D home)
     {
         var housing = home.GetComponent<Presentation.HousingAppearance2D>();
-        return housing is not null
+        return housing != null
             ? housing.Doorway
             : (Vector2)home.transform.position
               + (Vector2)(home.transform.rotation * (Vector3.down * (home.Definition.Footprint.y * 0.5f + 0.85f)));
