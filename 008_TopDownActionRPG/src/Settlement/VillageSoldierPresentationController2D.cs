@@ -82,8 +82,8 @@ namespace TopDownActionRPG.Settlement
             // for the next frame.
             synchronizationQueued = false;
             if (proxyPrefab == null) return;
-            if (proxyRoot is null) proxyRoot = transform;
-            if (navigationGrid is null)
+            if (proxyRoot == null) proxyRoot = transform;
+            if (navigationGrid == null)
                 navigationGrid = FindAnyObjectByType<DynamicNavigationGrid2D>();
 
             // Entries whose proxy was destroyed elsewhere are dropped, so the loop below creates a
