@@ -128,8 +128,7 @@ namespace TopDownActionRPG.Siege
             // Waits one frame, so loading starts after EnterCamp has returned. The autosave runs
             // only after the load has finished.
             yield return null;
-            yield return SceneManager.LoadSceneAsync("BanditCamp");
-            CampaignSaveController.RequestAutosave();
+            SceneManager.LoadSceneAsync("BanditCamp").completed += _ => CampaignSaveController.RequestAutosave();
         }
         public bool IsReady => ready; public BanditCampState Camp => CampaignSession.State.worldMap.banditCamp;
         /// <summary>

@@ -113,7 +113,7 @@ namespace UnityEngine.SceneManagement
             foreach ((string name, AsyncOperation operation) in loads)
             {
                 LoadNow(name);
-                operation.isDone = true;
+                operation.Complete();
             }
             return true;
         }

@@ -21,7 +21,15 @@ namespace UnityEngine
 
     public class AsyncOperation
     {
-        public bool isDone { get; internal set; }
+        public bool isDone { get; private set; }
+
+        public event Action<AsyncOperation> completed;
+
+        internal void Complete()
+        {
+            isDone = true;
+            completed?.Invoke(this);
+        }
     }
 
     // A running coroutine: it steps after Update each frame its yield instruction allows (null: the next frame;
