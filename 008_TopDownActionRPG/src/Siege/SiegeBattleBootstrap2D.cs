@@ -255,11 +255,11 @@ namespace TopDownActionRPG.Siege
                 // from the origin.
                 Vector2 position = origin + new Vector2((index % width) * 1.1f, (index / width) * 1.5f);
                 GameObject unit = SpawnCombatUnit(definition.CombatPrefab, position, parent, CombatFaction.Player, registry, paths, true);
-                CampaignBattleUnit2D bridge = unit.GetComponent<CampaignBattleUnit2D>() ??
-                    unit.AddComponent<CampaignBattleUnit2D>();
+                CampaignBattleUnit2D bridge = unit.GetComponent<CampaignBattleUnit2D>();
+                if (bridge == null) bridge = unit.AddComponent<CampaignBattleUnit2D>();
                 bridge.Configure(state, definition);
-                CombatSquadMember2D member = unit.GetComponent<CombatSquadMember2D>() ??
-                    unit.AddComponent<CombatSquadMember2D>();
+                CombatSquadMember2D member = unit.GetComponent<CombatSquadMember2D>();
+                if (member == null) member = unit.AddComponent<CombatSquadMember2D>();
                 member.Configure(squadId);
             }
         }
