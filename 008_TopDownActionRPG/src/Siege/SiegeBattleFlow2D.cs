@@ -97,6 +97,14 @@ namespace TopDownActionRPG.Siege
 
         private void Update()
         {
+            // The assault also ends in victory once no live assaulting enemy remains.
+            if (Phase == SiegeBattlePhase.AssaultingDefenses &&
+                FindObjectsByType<SiegeAssaultAgent2D>(FindObjectsInactive.Exclude)
+                    .All(agent => agent == null || !agent.IsAlive))
+            {
+                Finish(true);
+            }
+
             if (TopDownActionRPG.GameSave.CampaignPauseMenu.BlocksInput)
             {
                 return;
