@@ -85,6 +85,13 @@ namespace TopDownActionRPG.Story
         private void OnEnable()
         {
             GameLocalization.LanguageChanged += RefreshLine;
+            // A sequence interrupted by OnDisable resumes with its modal state and overlay.
+            if (IsPlaying && canvas != null)
+            {
+                AcquireModalState();
+                canvas.gameObject.SetActive(true);
+                RefreshLine();
+            }
         }
 
         private void OnDisable()
@@ -485,7 +492,12 @@ namespace TopDownActionRPG.Story
 
             var button = CreateButton(panel.transform);
             // Clicking Continue runs the same Advance as the keyboard shortcuts.
-            button.onClick.AddListener(Advance);
+            button.onClick.AddListener(() =>
+            {
+                // The button is deselected so a later Enter press advances only through Update.
+                if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(null);
+                Advance();
+            });
             continueLabel = CreateText("Continue Label", button.transform, 23f, FontStyles.Bold, new Color(.2f,.14f,.08f));
             continueLabel.alignment = TextAlignmentOptions.Center;
             Stretch(continueLabel.rectTransform);
