@@ -24,7 +24,7 @@ internal sealed class RegionalScript:IDisposable{
   // The tick function is resolved once and cached. The global object goes first as the `this`
   // argument.
   if(tickFunction==IntPtr.Zero)tickFunction=Evaluate("RegionHost.tick");
-  Check(JsIntToNumber(step,out var n));Check(JsGetGlobalObject(out var g));Check(JsCallFunction(tickFunction,new[]{g,n},2,out _));}
+  Check(JsIntToNumber(step,out var n));Check(JsGetGlobalObject(out var g));int status=JsCallFunction(tickFunction,new[]{g,n},2,out _);if(status!=0&&JsGetAndClearException(out var error)==0)throw new InvalidOperationException("Regional simulation: "+Text(error));Check(status);}
  /// <summary>
  /// The checked cast throws if the storage exceeds int range. The pixels are copied so they outlive
  /// the script value.
