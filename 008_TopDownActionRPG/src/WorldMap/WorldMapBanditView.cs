@@ -52,6 +52,13 @@ namespace TopDownActionRPG.WorldMap
         { view.Region?.Clear(); selected = true; Describe(); }
         public void ClearSelection()
         { selected = described = false; }
+        void ClearTrail()
+        {
+            if (root != null)
+                foreach (Transform child in root)
+                    if (child.name == "Bandit approach trail") Destroy(child.gameObject);
+            drawnRaid = null;
+        }
         void Act()
         {
             var raids = FindAnyObjectByType<SettlementBanditRaidController2D>();
@@ -163,10 +170,11 @@ namespace TopDownActionRPG.WorldMap
             }
             var raid = threat.raid;
             party.gameObject.SetActive(BanditThreatRules.Active(threat));
-            if (raid != null)
+            if (BanditThreatRules.Active(threat))
             {
                 if (drawnRaid != raid.id)
                 {
+                    ClearTrail();
                     // Only every 8th route point gets a dot: a 20-point route draws indices 0, 8
                     // and 16.
                     for (int p = 0; p < raid.journey.route.Count; p += 8)
@@ -190,6 +198,7 @@ namespace TopDownActionRPG.WorldMap
                 var journey = returning ? raid.returnJourney : raid.journey;
                 party.anchorMin = party.anchorMax = WorldArmyTravel.Position(journey, minute);
             }
+            else if (drawnRaid != null) ClearTrail();
             // While described or selected, the text is rewritten every frame so time-dependent
             // details stay current.
             if (described || selected)
