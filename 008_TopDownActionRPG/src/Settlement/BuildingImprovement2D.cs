@@ -53,7 +53,8 @@ namespace TopDownActionRPG.Settlement
             {
                 IsUpgrading = true;
                 paidCosts = Definition.costs.Select(x => new CampaignItemState(x.item.ItemId, x.quantity)).ToList();
-                ConstructionSite2D site = GetComponent<ConstructionSite2D>() ?? gameObject.AddComponent<ConstructionSite2D>();
+                ConstructionSite2D site = GetComponent<ConstructionSite2D>();
+                if (site == null) site = gameObject.AddComponent<ConstructionSite2D>();
                 site.Configure(Building, 0f, null, false, ConstructionWorkPriority.Normal);
                 site.Completed -= Complete; site.Completed += Complete;
                 Changed();
