@@ -920,15 +920,15 @@ namespace TopDownActionRPG.Settlement
 
         private void ResolveReferences()
         {
-            worldCamera ??= Camera.main;
+            if (worldCamera == null) worldCamera = Camera.main;
 
-            pixelPresentation ??= worldCamera != null ? worldCamera.GetComponent<PixelPerfectPresentationCamera>() : null;
+            if (pixelPresentation == null) pixelPresentation = worldCamera != null ? worldCamera.GetComponent<PixelPerfectPresentationCamera>() : null;
 
-            cameraFollow ??= worldCamera != null ? worldCamera.GetComponent<TopDownCameraFollow>() : null;
+            if (cameraFollow == null) cameraFollow = worldCamera != null ? worldCamera.GetComponent<TopDownCameraFollow>() : null;
 
-            playerInput ??= actionCoordinator != null ? actionCoordinator.GetComponent<SettlementPlayerInput2D>() : null;
+            if (playerInput == null) playerInput = actionCoordinator != null ? actionCoordinator.GetComponent<SettlementPlayerInput2D>() : null;
 
-            placementService ??= GetComponent<BuildingPlacementService2D>();
+            if (placementService == null) placementService = GetComponent<BuildingPlacementService2D>();
 
             if (placementService == null)
             {
@@ -943,7 +943,7 @@ namespace TopDownActionRPG.Settlement
                 placementService.Configure(settler, inventory, buildGrid, navigation, parent, placementDistance: 7f);
             }
 
-            placementPreview ??= GetComponent<BuildingPlacementPreview2D>();
+            if (placementPreview == null) placementPreview = GetComponent<BuildingPlacementPreview2D>();
 
             if (placementPreview == null)
             {
