@@ -639,7 +639,7 @@ namespace TopDownActionRPG.Settlement
         {
             // Looked up in the scene only while no manager is assigned. It stays null if the scene
             // has none.
-            companyManager ??= FindAnyObjectByType<VillageCompanyManager2D>();
+            if (companyManager == null) companyManager = FindAnyObjectByType<VillageCompanyManager2D>();
         }
 
         /// <summary>
