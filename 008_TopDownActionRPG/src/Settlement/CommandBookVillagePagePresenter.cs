@@ -268,9 +268,9 @@ namespace TopDownActionRPG.Settlement
 
         private void ResolveWorkforce()
         {
-            workforce ??= FindAnyObjectByType<VillageWorkforceManager2D>();
-            housing ??= FindAnyObjectByType<VillageHousingManager2D>();
-            population ??= FindAnyObjectByType<VillagePopulationManager2D>();
+            if (workforce == null) workforce = FindAnyObjectByType<VillageWorkforceManager2D>();
+            if (housing == null) housing = FindAnyObjectByType<VillageHousingManager2D>();
+            if (population == null) population = FindAnyObjectByType<VillagePopulationManager2D>();
         }
 
         private void Subscribe()
