@@ -221,6 +221,16 @@ namespace TopDownActionRPG.Tests
         }
 
         [Fact]
+        public void ABlueprintWhoseRestoredLaborIsAllDoneIsRaisedAndSavedAsBuilt()
+        {
+            Assert.True(placement.PlacementService.TryPlace(placement.FindDefinition("building_storehouse"), new Vector2Int(20, 16),
+                out PlacedBuilding2D storehouse, out _));
+            storehouse.ConstructionSite.RestoreWorkProgress(VillageWorkType.Build, 240f);
+            Assert.Equal(1f, CampaignSession.PlacedBuildings.Single(state => state.instanceId == storehouse.InstanceId).constructionProgress);
+            Assert.True(placement.PlacementService.TryRemove(storehouse, out _));
+        }
+
+        [Fact]
         public void ACottageUpgradeAddsABedAndHalvesItsHeatingAndACancelledOneIsRefunded()
         {
             PlacedBuilding2D cottage = UnityEngine.Object.FindObjectsByType<PlacedBuilding2D>(FindObjectsInactive.Exclude)
