@@ -103,7 +103,7 @@ namespace TopDownActionRPG.Settlement
                 }
                 collider.isTrigger = false;
                 Combat.NavigationObstacle2D obstacle = GetComponent<Combat.NavigationObstacle2D>();
-                if (obstacle is null) obstacle = gameObject.AddComponent<Combat.NavigationObstacle2D>();
+                if (obstacle == null) obstacle = gameObject.AddComponent<Combat.NavigationObstacle2D>();
                 obstacle.Configure(navigationGrid, collider.size);
             }
             Improvement?.ApplyPresentation();
