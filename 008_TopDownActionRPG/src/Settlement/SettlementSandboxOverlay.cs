@@ -121,7 +121,7 @@ namespace TopDownActionRPG.Settlement
 
             // The stamina reference is looked up lazily and retried each frame while it is
             // missing, so a player spawned later is still found.
-            if (stamina is null)
+            if (stamina == null)
             {
                 stamina = FindAnyObjectByType<PlayerStamina2D>();
             }
