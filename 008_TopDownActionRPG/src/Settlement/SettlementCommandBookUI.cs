@@ -1437,11 +1437,11 @@ namespace TopDownActionRPG.Settlement
         private void Awake()
         {
             PrepareRuntimeScreenFont();
-            expeditionService ??= FindAnyObjectByType<ExpeditionService>();
-            workforceManager ??= FindAnyObjectByType<VillageWorkforceManager2D>();
-            housingManager ??= FindAnyObjectByType<VillageHousingManager2D>();
-            populationManager ??= FindAnyObjectByType<VillagePopulationManager2D>();
-            companyManager ??= FindAnyObjectByType<VillageCompanyManager2D>();
+            if (expeditionService == null) expeditionService = FindAnyObjectByType<ExpeditionService>();
+            if (workforceManager == null) workforceManager = FindAnyObjectByType<VillageWorkforceManager2D>();
+            if (housingManager == null) housingManager = FindAnyObjectByType<VillageHousingManager2D>();
+            if (populationManager == null) populationManager = FindAnyObjectByType<VillagePopulationManager2D>();
+            if (companyManager == null) companyManager = FindAnyObjectByType<VillageCompanyManager2D>();
             // When the scene has no company manager, one is added next to the workforce manager.
             // The company page then always has a manager once a workforce manager exists.
             if (companyManager == null && workforceManager != null)
