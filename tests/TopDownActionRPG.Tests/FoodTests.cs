@@ -1,4 +1,6 @@
+using TopDownActionRPG.Campaign;
 using TopDownActionRPG.Food;
+using TopDownActionRPG.Settlement;
 using Xunit;
 
 namespace TopDownActionRPG.Tests
@@ -33,6 +35,14 @@ namespace TopDownActionRPG.Tests
             var none = FoodReserveForecast.Estimate(null, -1, 5, -3);
             Assert.Equal((0, 0, 0L), (none.FullDays, none.Horizon, none.Shortfall));
             Assert.Equal(3, FoodReserveForecast.Estimate(null, 0, -5, 3).FullDays);
+        }
+
+        [Fact]
+        public void FoodReserveLastsToTheEndOfTheYear()
+        {
+            // Seasons from day 1: the year opens with 28 days to go, winter (day 22) with 7, each plus the 2-day buffer.
+            var settlement = new SettlementState { seasonStartDay = 1 };
+            Assert.Equal((30, 9), (SettlementSeasons.ReserveDays(settlement, 1), SettlementSeasons.ReserveDays(settlement, 22)));
         }
 
         [Theory]
