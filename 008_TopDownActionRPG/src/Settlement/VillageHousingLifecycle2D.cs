@@ -216,11 +216,11 @@ namespace TopDownActionRPG.Settlement
 
         private void ResolveReferences()
         {
-            dayCycle   ??= FindAnyObjectByType<TopDownActionRPG.Farming.FarmDayCycle2D>();
-            clock      ??= FindAnyObjectByType<SettlementClock2D>();
-            housing    ??= FindAnyObjectByType<VillageHousingManager2D>();
-            population ??= FindAnyObjectByType<VillagePopulationManager2D>();
-            navigation ??= FindAnyObjectByType<TopDownActionRPG.Combat.DynamicNavigationGrid2D>();
+            if (dayCycle == null) dayCycle = FindAnyObjectByType<TopDownActionRPG.Farming.FarmDayCycle2D>();
+            if (clock == null) clock = FindAnyObjectByType<SettlementClock2D>();
+            if (housing == null) housing = FindAnyObjectByType<VillageHousingManager2D>();
+            if (population == null) population = FindAnyObjectByType<VillagePopulationManager2D>();
+            if (navigation == null) navigation = FindAnyObjectByType<TopDownActionRPG.Combat.DynamicNavigationGrid2D>();
         }
 
 
