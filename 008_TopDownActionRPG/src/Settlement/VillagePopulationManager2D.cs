@@ -363,7 +363,8 @@ namespace TopDownActionRPG.Settlement
 
             navigation.Configure(motor, navigationGrid, 0.22f);
             brain.Configure(profile.Definition, workBoard, clock, navigation, animator);
-            var resident = instance.GetComponent<VillageResident2D>() ?? instance.AddComponent<VillageResident2D>();
+            var resident = instance.GetComponent<VillageResident2D>();
+            if (resident == null) resident = instance.AddComponent<VillageResident2D>();
             resident.Configure(profile.Definition, profile.Prefab.GetComponent<VillagerSpriteAnimator2D>(), CampaignSession.AllocateRuntimeId("resident"));
             // If the workforce refuses the worker, the instance is discarded so no unregistered
             // actor stays in the scene.
