@@ -31,8 +31,8 @@ namespace TopDownActionRPG.Settlement
         }
         public bool TryBegin(int campIndex,ExpeditionCommandTable2D preferredTable=null)
         {
-            expeditionService??=Object.FindAnyObjectByType<ExpeditionService>();
-            soldierPresentation??=Object.FindAnyObjectByType<VillageSoldierPresentationController2D>();
+            if(expeditionService==null)expeditionService=Object.FindAnyObjectByType<ExpeditionService>();
+            if(soldierPresentation==null)soldierPresentation=Object.FindAnyObjectByType<VillageSoldierPresentationController2D>();
             string error=string.Empty;
             // Refuses to start while a sequence runs or when the camp can't be reserved. Only
             // non-blank errors are logged.
