@@ -150,8 +150,8 @@ namespace TopDownActionRPG.Settlement
                     _ => Color.white
                 };
             }
-            RealtimeSoldierRig2D appearance = GetComponent<RealtimeSoldierRig2D>()
-                ?? gameObject.AddComponent<RealtimeSoldierRig2D>();
+            RealtimeSoldierRig2D appearance = GetComponent<RealtimeSoldierRig2D>();
+            if (appearance == null) appearance = gameObject.AddComponent<RealtimeSoldierRig2D>();
             if (!appearance.Configure(state))
             {
                 Debug.LogError("Soldier appearance catalog is unavailable.", this);
