@@ -149,7 +149,7 @@ namespace TopDownActionRPG.Settlement
             stockpile = villageStockpile;
             distanceScoreWeight = Mathf.Max(0f, distanceWeight);
             // The lookup runs only when the field holds no reference at all.
-            if(dailySettlement is null) dailySettlement=FindAnyObjectByType<VillageDailyWorkSettlement2D>();
+            if(dailySettlement==null) dailySettlement=FindAnyObjectByType<VillageDailyWorkSettlement2D>();
         }
 
         public void Register(IVillageWorkProvider provider)
@@ -299,7 +299,7 @@ namespace TopDownActionRPG.Settlement
 
         public bool TryComplete(VillagerBrain2D worker, VillageWorkOffer offer)
         {
-            if (dailySettlement is null) dailySettlement = FindAnyObjectByType<VillageDailyWorkSettlement2D>();
+            if (dailySettlement == null) dailySettlement = FindAnyObjectByType<VillageDailyWorkSettlement2D>();
             // Eligibility, claim validity and the daily realtime gate are checked first, so the
             // provider is never asked to complete a refused claim.
             if (!VillageWorkEligibility.CanContribute(worker, offer.Position) ||
