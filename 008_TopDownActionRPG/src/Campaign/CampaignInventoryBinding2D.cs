@@ -69,7 +69,7 @@ namespace TopDownActionRPG.Campaign
             if(recovery!=null)Destroy(recovery);
             // An existing upkeep component is reused and reconfigured, so repeated scene loads
             // don't stack copies.
-            var upkeep=agro.GetComponent<SettlementDailyUpkeep2D>()??agro.gameObject.AddComponent<SettlementDailyUpkeep2D>();
+            var upkeep=agro.GetComponent<SettlementDailyUpkeep2D>();if(upkeep==null)upkeep=agro.gameObject.AddComponent<SettlementDailyUpkeep2D>();
             upkeep.Configure(agro,inventory,population.RecruitmentFood,workforce);
         }
 
@@ -102,7 +102,7 @@ namespace TopDownActionRPG.Campaign
 
         private void Bind()
         {
-            if(ReferenceEquals(inventory,null))inventory=GetComponent<ItemInventory2D>();
+            if(inventory==null)inventory=GetComponent<ItemInventory2D>();
             // The subscribed flag stops a second Bind, from OnEnable after Configure, from adding
             // the change handler twice.
             if(!configured||inventory==null||subscribed)return;
