@@ -25,9 +25,7 @@ namespace TopDownActionRPG.Buildings.Defense
 
         private void Awake()
         {
-            // The `is null` test checks only the C# reference; later `== null` checks also catch a
-            // destroyed Health2D.
-            if (health is null)
+            if (health == null)
             {
                 health = GetComponent<Health2D>();
             }
@@ -38,7 +36,7 @@ namespace TopDownActionRPG.Buildings.Defense
 
         public void Configure(float maximumHealth, bool destroyObjectAfterDestruction = true)
         {
-            if (health is null)
+            if (health == null)
             {
                 health = GetComponent<Health2D>();
             }
@@ -65,7 +63,7 @@ namespace TopDownActionRPG.Buildings.Defense
 
         public void RestoreNormalized(float normalizedHealth)
         {
-            if (health is null)
+            if (health == null)
             {
                 health = GetComponent<Health2D>();
             }
@@ -86,7 +84,7 @@ namespace TopDownActionRPG.Buildings.Defense
 
         public void RestoreFull()
         {
-            if (health is null)
+            if (health == null)
             {
                 health = GetComponent<Health2D>();
             }
@@ -162,7 +160,7 @@ namespace TopDownActionRPG.Buildings.Defense
 
         private void Subscribe()
         {
-            if (health is null)
+            if (health == null)
             {
                 health = GetComponent<Health2D>();
             }
