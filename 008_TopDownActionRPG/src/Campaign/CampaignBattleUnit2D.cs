@@ -28,7 +28,7 @@ namespace TopDownActionRPG.Campaign
         }
         public TopDownActionRPG.Expedition.ExpeditionUnitReport BuildReport()
         {
-            if (health is null) health = GetComponent<Health2D>();
+            if (health == null) health = GetComponent<Health2D>();
             bool alive = health != null && !health.IsDead;
             // A dead unit, or one without Health2D, reports zero health.
             float normalized = alive ? health.Normalized : 0f;
