@@ -27,8 +27,8 @@ namespace TopDownActionRPG.Campaign
 
         private void Subscribe()
         {
-            // Falls back to a day cycle on this object only when none was ever assigned.
-            if(ReferenceEquals(dayCycle,null))dayCycle=GetComponent<FarmDayCycle2D>();
+            // Falls back to a day cycle on this object when none is assigned.
+            if(dayCycle==null)dayCycle=GetComponent<FarmDayCycle2D>();
             if(dayCycle!=null)
             {
                 // Removing before adding keeps a single handler when Configure and OnEnable both
