@@ -39,10 +39,10 @@ namespace TopDownActionRPG.Interaction
 
         private void Awake()
         {
-            if (actorRoot is null)
+            if (actorRoot == null)
                 actorRoot = transform;
 
-            if (actionCoordinator is null)
+            if (actionCoordinator == null)
                 actionCoordinator = ActorTransform.GetComponent<PlayerActionCoordinator2D>();
 
             CreateInput();
