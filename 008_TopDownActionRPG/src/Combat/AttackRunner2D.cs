@@ -837,11 +837,11 @@ namespace TopDownActionRPG.Combat
         /// </summary>
         private void ResolveReferences()
         {
-            facing ??= GetComponent<UnitFacing2D>();
-            motor ??= GetComponent<UnitMotor2D>();
-            defense ??= GetComponent<UnitDefense2D>();
-            animator ??= GetComponent<CombatSpriteAnimator2D>();
-            attackOrigin ??= transform;
+            if (facing == null) facing = GetComponent<UnitFacing2D>();
+            if (motor == null) motor = GetComponent<UnitMotor2D>();
+            if (defense == null) defense = GetComponent<UnitDefense2D>();
+            if (animator == null) animator = GetComponent<CombatSpriteAnimator2D>();
+            if (attackOrigin == null) attackOrigin = transform;
         }
 
         /// <summary>
