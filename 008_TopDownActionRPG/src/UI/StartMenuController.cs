@@ -445,8 +445,8 @@ namespace TopDownActionRPG.UI
                 }
                 GameLanguage language = i == 0 ? GameLanguage.SimplifiedChinese : i == 1 ? GameLanguage.English : GameLanguage.Korean;
                 TMP_Text labelComponent = button.transform.Find("Label").GetComponent<TMP_Text>();
-                LocalizedTextBinding binding = labelComponent.GetComponent<LocalizedTextBinding>()
-                                              ?? labelComponent.gameObject.AddComponent<LocalizedTextBinding>();
+                LocalizedTextBinding binding = labelComponent.GetComponent<LocalizedTextBinding>();
+                if (binding == null) binding = labelComponent.gameObject.AddComponent<LocalizedTextBinding>();
                 // Each language is named in its own script, whatever language is active.
                 binding.SetRuntimeValue(language == GameLanguage.English ? "English"
                                      : language == GameLanguage.Korean ? "한국어" : "简体中文");
