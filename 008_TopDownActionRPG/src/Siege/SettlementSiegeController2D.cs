@@ -290,11 +290,11 @@ namespace TopDownActionRPG.Siege
                     deployment.Add(new SettlementEnemyDeployment { Wave = wave, Source = normalEnemyPrefab,
                         Style = i % 3 == 2 ? RigidWeaponStyle.Spear : RigidWeaponStyle.SwordShield });
                 for (int i = 0; i < elites; i++)
-                    deployment.Add(new SettlementEnemyDeployment { Wave = wave, Source = eliteEnemyPrefab ?? normalEnemyPrefab,
+                    deployment.Add(new SettlementEnemyDeployment { Wave = wave, Source = eliteEnemyPrefab != null ? eliteEnemyPrefab : normalEnemyPrefab,
                         Style = RigidWeaponStyle.SwordShield, Experience = 15 });
                 // El jefe único ocupa la última oleada del manifiesto.
                 if (wave == 3)
-                    deployment.Add(new SettlementEnemyDeployment { Wave = wave, Source = warlordPrefab ?? eliteEnemyPrefab,
+                    deployment.Add(new SettlementEnemyDeployment { Wave = wave, Source = warlordPrefab != null ? warlordPrefab : eliteEnemyPrefab,
                         Style = RigidWeaponStyle.TwoHandSword, Experience = 30 });
             }
             return deployment;
@@ -374,10 +374,10 @@ namespace TopDownActionRPG.Siege
         /// </summary>
         private void ResolveReferences()
         {
-            inventory ??= Object.FindAnyObjectByType<ItemInventory2D>();
-            clock ??= Object.FindAnyObjectByType<SettlementClock2D>();
-            dayCycle ??= Object.FindAnyObjectByType<FarmDayCycle2D>();
-            navigation ??= Object.FindAnyObjectByType<DynamicNavigationGrid2D>();
+            if (inventory == null) inventory = Object.FindAnyObjectByType<ItemInventory2D>();
+            if (clock == null) clock = Object.FindAnyObjectByType<SettlementClock2D>();
+            if (dayCycle == null) dayCycle = Object.FindAnyObjectByType<FarmDayCycle2D>();
+            if (navigation == null) navigation = Object.FindAnyObjectByType<DynamicNavigationGrid2D>();
             playerInput ??= Object.FindAnyObjectByType<SettlementPlayerInput2D>();
             soldierPresentation ??= Object.FindAnyObjectByType<VillageSoldierPresentationController2D>();
             housingLifecycle ??= Object.FindAnyObjectByType<VillageHousingLifecycle2D>();
@@ -393,8 +393,8 @@ namespace TopDownActionRPG.Siege
             Camera camera = Camera.main; if (camera == null) return;
             cameraFollow ??= camera.GetComponent<TopDownCameraFollow>();
             if (cameraFollow != null) cameraFollow.enabled = false;
-            tacticalCamera ??= camera.GetComponent<CombatTacticalCamera2D>();
-            tacticalCamera ??= camera.gameObject.AddComponent<CombatTacticalCamera2D>();
+            if (tacticalCamera == null) tacticalCamera = camera.GetComponent<CombatTacticalCamera2D>();
+            if (tacticalCamera == null) tacticalCamera = camera.gameObject.AddComponent<CombatTacticalCamera2D>();
             tacticalCamera.enabled = true;
             // Without a navigation grid these fixed 80 by 80 bounds starting at -0.5 are used.
             tacticalCamera.Configure(navigation != null ? navigation.WorldBounds : new Rect(-0.5f, -0.5f, 80f, 80f),
