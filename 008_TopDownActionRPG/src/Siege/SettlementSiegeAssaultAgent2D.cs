@@ -153,9 +153,9 @@ namespace TopDownActionRPG.Siege
 
         private void ResolveReferences()
         {
-            brain ??= GetComponent<SimpleMeleeBrain2D>();
-            defense ??= GetComponent<UnitDefense2D>();
-            attackRunner ??= GetComponent<AttackRunner2D>();
+            if (brain == null) brain = GetComponent<SimpleMeleeBrain2D>();
+            if (defense == null) defense = GetComponent<UnitDefense2D>();
+            if (attackRunner == null) attackRunner = GetComponent<AttackRunner2D>();
         }
     }
 }
