@@ -249,8 +249,8 @@ namespace TopDownActionRPG.Story
                 // at 3.5 seconds even when the game is paused, and the marker is destroyed either
                 // way.
                 exitMarker.transform.position = temporaryStoryOrc.transform.position + Vector3.left * 5.5f;
-                StoryApproachActor2D approach = temporaryStoryOrc.GetComponent<StoryApproachActor2D>()
-                                                ?? temporaryStoryOrc.AddComponent<StoryApproachActor2D>();
+                StoryApproachActor2D approach = temporaryStoryOrc.GetComponent<StoryApproachActor2D>();
+                if (approach == null) approach = temporaryStoryOrc.AddComponent<StoryApproachActor2D>();
                 approach.Configure(exitMarker.transform, 0.5f);
                 float exitDeadline = Time.unscaledTime + 3.5f;
                 while (temporaryStoryOrc != null && !approach.HasArrived && Time.unscaledTime < exitDeadline)
