@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using TopDownActionRPG.Campaign;
+using TopDownActionRPG.Combat;
 using TopDownActionRPG.Expedition.Generation;
 using TopDownActionRPG.Siege;
 using TopDownActionRPG.World;
@@ -65,6 +66,25 @@ namespace TopDownActionRPG.Tests
             Assert.Equal("SettlementSandbox", SceneManager.GetActiveScene().name);
             Assert.False(CampaignSession.State.siege.inProgress);
             Assert.Equal(1, CampaignSession.State.siege.victories + CampaignSession.State.siege.defeats);
+            Assert.Equal(0, session.Exceptions);
+        }
+
+        // The field battle is lost, then the defenders fell every assaulter before any breaches the village.
+        [Fact]
+        public void SiegePassAssaultFelledBeforeABreachIsAVictory()
+        {
+            using GameSession session = new GameSession("SiegePassSandbox");
+            SiegeBattleFlow2D flow = Object.FindAnyObjectByType<SiegeBattleFlow2D>();
+            void Fell(CombatFaction faction)
+            {
+                foreach (UnitDefense2D unit in Object.FindObjectsByType<UnitDefense2D>(FindObjectsInactive.Exclude).Where(u => u.Faction == faction))
+                    unit.Health.ApplyDamage(unit.Health.Maximum);
+                session.Run("frames 5");
+            }
+            Fell(CombatFaction.Player);
+            Assert.Equal(SiegeBattlePhase.AssaultingDefenses, flow.Phase);
+            Fell(CombatFaction.Enemy);
+            Assert.Equal(SiegeBattlePhase.Victory, flow.Phase);
             Assert.Equal(0, session.Exceptions);
         }
 
