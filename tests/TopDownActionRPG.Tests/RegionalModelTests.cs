@@ -128,6 +128,15 @@ namespace TopDownActionRPG.Tests
         }
 
         [Fact]
+        public void ATickThatThrowsOnceLeavesTheModelRunning()
+        {
+            using var js = new RegionalScript("var ticks = 0; var RegionHost = { tick: function (minutes) { if (ticks++ == 0) throw new Error('a bad day'); } };", 1);
+            Assert.Equal("Regional simulation: Error: a bad day", Assert.Throws<InvalidOperationException>(() => js.Tick(60)).Message);
+            js.Tick(60);
+            Assert.Equal("2", js.Run("ticks", true));
+        }
+
+        [Fact]
         public void MOpensTheWorldMapOnTheRegionalAtlasWithItsSeatsAndGateways()
         {
             StartVillage();
