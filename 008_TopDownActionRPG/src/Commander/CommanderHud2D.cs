@@ -980,7 +980,7 @@ namespace TopDownActionRPG.Commander
                     ? VillageHouseholds.FindMember(selectedResident.ResidentId)?.living.level ?? 1
                     : home?.HousingCapacity > 0
                         ? VillageHouseholds.FindHome(home.InstanceId)?.living.level ?? 1
-                        : home?.Definition.MinimumBuilderLevel ?? 1;
+                        : home?.Definition?.MinimumBuilderLevel ?? 1;
                 detailFrame.SetStyle(selectedResident != null || home?.HousingCapacity > 0
                     ? "pink" : "grey", stage);
                 title.color = body.color = SettlementPixelUi.Ink;
