@@ -21,7 +21,7 @@ namespace TopDownActionRPG.Expedition
 
         public void Configure(Sprite icon, Camera camera, Vector2 source)
         {
-            if (spriteRenderer is null) spriteRenderer = GetComponent<SpriteRenderer>();
+            if (spriteRenderer == null) spriteRenderer = GetComponent<SpriteRenderer>();
             spriteRenderer.sprite = icon;
             // The high sorting order draws the icon above sprites with a lower order in the same
             // layer.
