@@ -63,7 +63,7 @@ namespace TopDownActionRPG.Expedition
             tooltipController?.Configure(canvas, bodyFont);
         }
         private void Awake()
-        { if (expeditionService is null) expeditionService = FindAnyObjectByType<ExpeditionService>(); if (actionCoordinator is null) actionCoordinator = FindAnyObjectByType<PlayerActionCoordinator2D>(); if (sandboxOverlay is null) sandboxOverlay = FindAnyObjectByType<SettlementSandboxOverlay>();
+        { if (expeditionService == null) expeditionService = FindAnyObjectByType<ExpeditionService>(); if (actionCoordinator == null) actionCoordinator = FindAnyObjectByType<PlayerActionCoordinator2D>(); if (sandboxOverlay == null) sandboxOverlay = FindAnyObjectByType<SettlementSandboxOverlay>();
             // Any of these missing rebuilds the whole canvas from code. Other labels are not
             // checked here.
             if (visualRoot == null
@@ -218,7 +218,7 @@ namespace TopDownActionRPG.Expedition
             Set(siegeRulesLabel, GameLocalization.Get("expedition.siege_rules"));
             // This clamps the selection to the marker range. With no markers, the upper bound
             // becomes 0.
-            if (expeditionService is null) expeditionService = FindAnyObjectByType<ExpeditionService>(); selectedCamp = Mathf.Clamp(selectedCamp, 0, Mathf.Max(0, campAreas.Length - 1));
+            if (expeditionService == null) expeditionService = FindAnyObjectByType<ExpeditionService>(); selectedCamp = Mathf.Clamp(selectedCamp, 0, Mathf.Max(0, campAreas.Length - 1));
             // If there is no service, every camp reads as Locked. A missing camp shows the unknown
             // label.
             for (int i = 0; i < campLabels.Length; i++) { var camp = expeditionService?.GetCamp(i); var campStatus = expeditionService != null ? expeditionService.GetCampStatus(i) : CampProgressStatus.Locked; Set(campLabels[i], camp != null ? $"{camp.DisplayName}\n{FormatStatus(campStatus)}" : GameLocalization.Get("expedition.unknown_camp")); }
