@@ -69,10 +69,7 @@ namespace TopDownActionRPG.Expedition.Generation
                 return;
             }
 
-            // `is null` skips Unity's destroyed-object check, so only a never-assigned camera
-            // falls back to Camera.main. A destroyed camera reaches the next check and framing
-            // returns.
-            if (sceneCamera is null)
+            if (sceneCamera == null)
             {
                 sceneCamera = Camera.main;
             }
