@@ -246,19 +246,18 @@ namespace TopDownActionRPG.Farming
 
         private void ResolveReferences()
         {
-            bodyRenderer ??= GetComponent<SpriteRenderer>();
-            facing ??= GetComponent<UnitFacing2D>();
-            directionalAnimator ??= GetComponent<EightDirectionSpriteAnimator2D>();
-            motor ??= GetComponent<UnitMotor2D>();
-            actionCoordinator ??= GetComponent<PlayerActionCoordinator2D>();
+            if (bodyRenderer == null) bodyRenderer = GetComponent<SpriteRenderer>();
+            if (facing == null) facing = GetComponent<UnitFacing2D>();
+            if (directionalAnimator == null) directionalAnimator = GetComponent<EightDirectionSpriteAnimator2D>();
+            if (motor == null) motor = GetComponent<UnitMotor2D>();
+            if (actionCoordinator == null) actionCoordinator = GetComponent<PlayerActionCoordinator2D>();
 
-            // A plain reference check, so only an unassigned field triggers the child lookup.
-            if (overlayRoot is null)
+            if (overlayRoot == null)
             {
                 overlayRoot = transform.Find("ToolOverlay");
             }
 
-            if (overlayRenderer is null)
+            if (overlayRenderer == null)
             {
                 overlayRenderer = overlayRoot != null ? overlayRoot.GetComponent<SpriteRenderer>() : null;
             }
