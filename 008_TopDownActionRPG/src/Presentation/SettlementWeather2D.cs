@@ -277,7 +277,7 @@ namespace TopDownActionRPG.Presentation
                     else if (building != null && building.IsOperational)
                     {
                         HousingAppearance2D housing = building.GetComponent<HousingAppearance2D>();
-                        roof = housing is not null ? housing.SnowRoof : BuildingSnowRoof.Profile(sprite.sprite);
+                        roof = housing != null ? housing.SnowRoof : BuildingSnowRoof.Profile(sprite.sprite);
                         if (roof.w > 0) shape = 3;
                     }
                     else if (sprite.GetComponentInParent<MiningDeposit2D>() != null) shape = 2;
