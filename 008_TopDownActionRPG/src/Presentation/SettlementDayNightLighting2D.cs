@@ -51,7 +51,7 @@ namespace TopDownActionRPG.Presentation
         private void Awake()
         {
             // Searches the scene only when the inspector leaves the clock unset.
-            clock ??= FindAnyObjectByType<SettlementClock2D>();
+            if (clock == null) clock = FindAnyObjectByType<SettlementClock2D>();
             EnsureLight();
             Refresh();
         }
