@@ -62,7 +62,7 @@ namespace TopDownActionRPG.Presentation {
         }
         private void OnDisable() => Clear();
         private void Resolve() {
-            commander ??= FindAnyObjectByType<CommanderController2D>(); clock ??= FindAnyObjectByType<SettlementClock2D>(); dialogue ??= FindAnyObjectByType<StoryDialogueController2D>(); worldCamera ??= Camera.main;
+            if (commander == null) commander = FindAnyObjectByType<CommanderController2D>(); if (clock == null) clock = FindAnyObjectByType<SettlementClock2D>(); if (dialogue == null) dialogue = FindAnyObjectByType<StoryDialogueController2D>(); if (worldCamera == null) worldCamera = Camera.main;
             if (social != VillageSocialService2D.Active) { if (social != null) { social.Started -= OnSocialStarted; social.Completed -= OnSocialCompleted; } social = VillageSocialService2D.Active; if (social != null) { social.Started += OnSocialStarted; social.Completed += OnSocialCompleted; } }
             // Pads the pool to 8 by cloning the first bubble, matching the 8-speech cap in Show.
             // An empty array is left unchanged.
