@@ -36,7 +36,7 @@ namespace TopDownActionRPG.Presentation
                 // Default spout is left of centre near the top; a HousingAppearance2D chimney
                 // replaces it.
                 var origin = new Vector2(bounds.center.x - bounds.size.x * .16f, bounds.max.y - bounds.size.y * .12f);
-                if (building.GetComponent<HousingAppearance2D>() is {} housing) origin = housing.Chimney;
+                if (building.TryGetComponent(out HousingAppearance2D housing)) origin = housing.Chimney;
                 // A per-household, per-day phase from 0 to 9.99 keeps houses out of step; a hash
                 // ending in 345 gives 3.45.
                 var offset = HouseholdLunch.Hash(s.householdId, clock.CurrentDay, 47) % 1000 / 100f;
