@@ -53,6 +53,19 @@ namespace TopDownActionRPG.Tests
         }
 
         [Fact]
+        public void CampRebuiltTwiceInOneFrameKeepsOneCamp()
+        {
+            using GameSession session = new GameSession("CampGenerationSandbox");
+            session.Run("frames 2");
+            ProceduralCampEnvironment2D environment = Object.FindAnyObjectByType<ProceduralCampEnvironment2D>();
+            environment.SetArchetype(CampArchetype.Stockade);
+            environment.SetSeed(20);
+            session.Run("frames 2");
+            Assert.Single(environment.transform.Cast<Transform>(), child => child.name == "Generated Camp");
+            Assert.Equal(0, session.Exceptions);
+        }
+
+        [Fact]
         public void SiegePassPlaysToItsEndAndReturnsToTheVillage()
         {
             using GameSession session = new GameSession("SiegePassSandbox");
