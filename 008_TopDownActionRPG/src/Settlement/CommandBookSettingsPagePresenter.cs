@@ -239,8 +239,7 @@ namespace TopDownActionRPG.Settlement
                     if (ContainsPointer(categoryAreas[index], pointer, eventCamera)) { selectedCategory = index; SetStatus("settings.adjusting", GameLocalization.Get(CategoryKeys[index])); Refresh(); return true; }
             if (selectedCategory == 0 && ContainsPointer(fullscreenArea, pointer, eventCamera))
             {
-                Screen.fullScreen = !Screen.fullScreen;
-                SavePreferences("settings.updated", GameLocalization.Get("settings.fullscreen"));
+                SavePreferences("settings.updated", GameLocalization.Get("settings.fullscreen"), !Screen.fullScreen);
                 return true;
             }
             if (selectedCategory == 1 && ContainsPointer(qualityPreviousArea, pointer, eventCamera)) { ChangeQuality(-1); return true; }
@@ -338,11 +337,11 @@ namespace TopDownActionRPG.Settlement
         /// The listener gets 0 while muted, otherwise masterVolume.
         /// </summary>
         private void ApplyVolume() { AudioListener.volume = muted ? 0f : masterVolume; }
-        private void SavePreferences(string messageKey, string argument = null)
+        private void SavePreferences(string messageKey, string argument = null, bool? fullscreen = null)
         {
             // Local volume and mute are pushed to GameSettingsState and an autosave is requested.
             // The status is set before Refresh so the new message is drawn.
-            GameSettingsState.ApplyCurrentRuntimeSettings(masterVolume, muted, true);
+            GameSettingsState.ApplyCurrentRuntimeSettings(masterVolume, muted, true, fullscreen);
             CampaignSaveController.RequestAutosave(.75f);
             SetStatus(messageKey, argument);
             Refresh();
