@@ -55,38 +55,38 @@ namespace TopDownActionRPG.Localization
         {
             // Texts are passed in Chinese, English, Korean order, the same order as every Entry in
             // this file. Swapping two of them shows the wrong language and raises no error.
-            void Clear(string key, string zh, string en, string ko)
+            void Bandit(string key, string zh, string en, string ko)
             {
                 // The indexer is used instead of Add, so registering a key twice keeps the later
                 // text without throwing. Only this helper adds the "bandit." prefix, so
                 // "clear_begin" is stored as "bandit.clear_begin".
                 Entries["bandit." + key] = new Entry(zh, en, ko);
             }
-            Clear("clear_begin", "出征清剿营地", "March to clear camp", "야영지 토벌에 나서기");
-            Clear("clear_enter", "进入营地战斗", "Enter camp battle", "야영지 전투 시작");
-            Clear("clear_cancel", "取消出征", "Cancel departure", "출정 취소");
-            Clear("clear_return", "返回村庄视角", "Return to village view", "마을로 돌아가기");
-            Clear("cleared_label", "已清除的营地", "Cleared camp", "토벌한 야영지");
-            Clear("cleared", "林间营地已清除，本轮不再派出抢掠队，也不会立即重建。", "Camp cleared. No further raids or automatic rebuilding this cycle.", "야영지를 소탕했습니다. 이번 주기에는 이곳에서 습격대가 다시 출발하지 않으며 야영지도 바로 재건되지 않습니다.");
-            Clear("clear_muster", "先在战斗页集结部队，等待全部领装完成。", "Muster troops in Combat and wait for equipment collection.", "전투 화면에서 병력을 소집하고 모두 장비를 받아 올 때까지 기다리세요.");
-            Clear("clear_busy", "来袭或其他出征尚未结束，暂不能清剿。", "Finish the active raid or expedition before marching.", "현재 진행 중인 습격이나 원정이 끝나야 토벌에 나설 수 있습니다.");
+            Bandit("clear_begin", "出征清剿营地", "March to clear camp", "야영지 토벌에 나서기");
+            Bandit("clear_enter", "进入营地战斗", "Enter camp battle", "야영지 전투 시작");
+            Bandit("clear_cancel", "取消出征", "Cancel departure", "출정 취소");
+            Bandit("clear_return", "返回村庄视角", "Return to village view", "마을로 돌아가기");
+            Bandit("cleared_label", "已清除的营地", "Cleared camp", "토벌한 야영지");
+            Bandit("cleared", "林间营地已清除，本轮不再派出抢掠队，也不会立即重建。", "Camp cleared. No further raids or automatic rebuilding this cycle.", "야영지를 소탕했습니다. 이번 주기에는 이곳에서 습격대가 다시 출발하지 않으며 야영지도 바로 재건되지 않습니다.");
+            Bandit("clear_muster", "先在战斗页集结部队，等待全部领装完成。", "Muster troops in Combat and wait for equipment collection.", "전투 화면에서 병력을 소집하고 모두 장비를 받아 올 때까지 기다리세요.");
+            Bandit("clear_busy", "来袭或其他出征尚未结束，暂不能清剿。", "Finish the active raid or expedition before marching.", "현재 진행 중인 습격이나 원정이 끝나야 토벌에 나설 수 있습니다.");
             // "{1:00}" pads the minutes to two digits: arguments 2 and 5 give "ETA 2h 05m" and
             // "剩余2小时05分".
-            Clear("clear_eta", "剩余{0}小时{1:00}分", "ETA {0}h {1:00}m", "남은 시간 {0}시간 {1:00}분");
-            Clear("clear_result", "击败守军{0}人 · 追回物资{1}份", "Defenders defeated: {0} · Goods recovered: {1}", "수비병 {0}명 격파 · 물자 {1}개 회수");
-            Clear("clear_no_survivors", "部队无人幸存，战果已保存。无人携带的物资留在营地；返回村庄查看伤亡并重新安排生产。", "No troops survived; result saved. Unattended goods remain at the camp. Return to the village to review losses and reorganize work.", "살아 돌아온 병사가 없습니다. 전투 결과를 저장했습니다. 가져올 사람이 없는 물자는 야영지에 남습니다. 마을에서 피해를 확인하고 일손을 다시 배치하세요.");
+            Bandit("clear_eta", "剩余{0}小时{1:00}分", "ETA {0}h {1:00}m", "남은 시간 {0}시간 {1:00}분");
+            Bandit("clear_result", "击败守军{0}人 · 追回物资{1}份", "Defenders defeated: {0} · Goods recovered: {1}", "수비병 {0}명 격파 · 물자 {1}개 회수");
+            Bandit("clear_no_survivors", "部队无人幸存，战果已保存。无人携带的物资留在营地；返回村庄查看伤亡并重新安排生产。", "No troops survived; result saved. Unattended goods remain at the camp. Return to the village to review losses and reorganize work.", "살아 돌아온 병사가 없습니다. 전투 결과를 저장했습니다. 가져올 사람이 없는 물자는 야영지에 남습니다. 마을에서 피해를 확인하고 일손을 다시 배치하세요.");
             // The part after "clear_phase." is matched exactly and case-sensitively, so a lookup
             // for "departing" would not find "Departing".
-            Clear("clear_phase.Departing", "部队正在前往村庄边缘；通路受阻时可取消出征", "Troops walking to the border; cancel if the route is blocked", "부대가 마을 외곽으로 이동 중입니다. 길이 막히면 출정을 취소할 수 있습니다.");
-            Clear("clear_phase.Outbound", "清剿部队行军中", "Camp expedition marching", "토벌대가 야영지로 행군 중입니다");
-            Clear("clear_phase.Arrived", "部队已到营地，点击进入战斗", "Troops at camp; enter the battle", "토벌대가 도착했습니다. 눌러서 전투를 시작하세요");
-            Clear("clear_phase.Fighting", "营地战斗中", "Camp battle in progress", "야영지에서 전투 중입니다");
-            Clear("clear_phase.Returning", "清剿部队返村途中", "Camp expedition returning", "토벌대가 마을로 돌아오는 중입니다");
-            Clear("clear_phase.Unloading", "部队已返村，正在放下追回的物资", "Troops home; unloading recovered goods", "토벌대가 돌아와 회수한 물자를 내리는 중입니다");
-            Clear("clear_phase.Completed", "出征结束，民兵归还装备后复工", "Expedition complete; militia return equipment and resume work", "토벌을 마쳤습니다. 민병은 장비를 반납한 뒤 일터로 돌아갑니다");
-            Clear("clear_controls", "清剿林间营地 · 右键移动，F布阵；WASD移动视角，滚轮缩放。战斗期间村庄日历暂停。", "Clear the camp. RMB move, F formation; WASD camera, wheel zoom. Village calendar pauses during battle.", "숲속 야영지를 소탕하세요. 우클릭으로 이동하고 F로 진형을 짭니다. WASD로 시점을 옮기고 휠로 확대하거나 축소하세요. 전투 중에는 마을 시간이 멈춥니다.");
-            Clear("clear_victory", "营地已清除。战果已保存；返回村庄后可继续经营并等待部队返程。", "Camp cleared; result saved. Return to village view and await the troops' journey home.", "야영지를 소탕하고 전투 결과를 저장했습니다. 마을로 돌아가 부대를 기다리는 동안 마을 일을 계속할 수 있습니다.");
-            Clear("clear_withdrawn", "本次清剿结束，营地仍有守军。幸存者沿原路返村，可在恢复后再次出征。", "Expedition ended; defenders remain. Survivors return along the original route; retry after recovery.", "토벌을 마쳤지만 수비병이 남아 있습니다. 생존자들은 왔던 길로 돌아갑니다. 전력을 회복하면 다시 출정할 수 있습니다.");
+            Bandit("clear_phase.Departing", "部队正在前往村庄边缘；通路受阻时可取消出征", "Troops walking to the border; cancel if the route is blocked", "부대가 마을 외곽으로 이동 중입니다. 길이 막히면 출정을 취소할 수 있습니다.");
+            Bandit("clear_phase.Outbound", "清剿部队行军中", "Camp expedition marching", "토벌대가 야영지로 행군 중입니다");
+            Bandit("clear_phase.Arrived", "部队已到营地，点击进入战斗", "Troops at camp; enter the battle", "토벌대가 도착했습니다. 눌러서 전투를 시작하세요");
+            Bandit("clear_phase.Fighting", "营地战斗中", "Camp battle in progress", "야영지에서 전투 중입니다");
+            Bandit("clear_phase.Returning", "清剿部队返村途中", "Camp expedition returning", "토벌대가 마을로 돌아오는 중입니다");
+            Bandit("clear_phase.Unloading", "部队已返村，正在放下追回的物资", "Troops home; unloading recovered goods", "토벌대가 돌아와 회수한 물자를 내리는 중입니다");
+            Bandit("clear_phase.Completed", "出征结束，民兵归还装备后复工", "Expedition complete; militia return equipment and resume work", "토벌을 마쳤습니다. 민병은 장비를 반납한 뒤 일터로 돌아갑니다");
+            Bandit("clear_controls", "清剿林间营地 · 右键移动，F布阵；WASD移动视角，滚轮缩放。战斗期间村庄日历暂停。", "Clear the camp. RMB move, F formation; WASD camera, wheel zoom. Village calendar pauses during battle.", "숲속 야영지를 소탕하세요. 우클릭으로 이동하고 F로 진형을 짭니다. WASD로 시점을 옮기고 휠로 확대하거나 축소하세요. 전투 중에는 마을 시간이 멈춥니다.");
+            Bandit("clear_victory", "营地已清除。战果已保存；返回村庄后可继续经营并等待部队返程。", "Camp cleared; result saved. Return to village view and await the troops' journey home.", "야영지를 소탕하고 전투 결과를 저장했습니다. 마을로 돌아가 부대를 기다리는 동안 마을 일을 계속할 수 있습니다.");
+            Bandit("clear_withdrawn", "本次清剿结束，营地仍有守军。幸存者沿原路返村，可在恢复后再次出征。", "Expedition ended; defenders remain. Survivors return along the original route; retry after recovery.", "토벌을 마쳤지만 수비병이 남아 있습니다. 생존자들은 왔던 길로 돌아갑니다. 전력을 회복하면 다시 출정할 수 있습니다.");
             // From here on, keys are written out in full and get no prefix. The alert, troop and
             // world keys share this table under their own names.
             Entries["alert.begin"] = new Entry("全村警戒", "Village alert", "마을 경계");
