@@ -19,10 +19,10 @@ namespace TopDownActionRPG.Localization
             // three the body. S("welcome", ...) fills "opening.step.welcome.title" and
             // "opening.step.welcome.body".
             void S(string id, string zh, string en, string ko,
-                string z, string e, string k)
+                string bodyZh, string bodyEn, string bodyKo)
             {
                 E("step." + id + ".title", zh, en, ko);
-                E("step." + id + ".body", z, e, k);
+                E("step." + id + ".body", bodyZh, bodyEn, bodyKo);
             }
 
             // The 4x speed covers the same five buildings that opening_settle totals: the first
