@@ -158,15 +158,15 @@ namespace TopDownActionRPG.Localization
                 }
                 string sourcePlaceholders = PlaceholderSignature(entry.Chinese);
                 // The ranges are the Han ideograph block and the Hangul syllable block.
-                bool englishKorean = Regex.IsMatch(entry.English, @"[\u3400-\u9FFF\uAC00-\uD7A3]");
-                bool koreanChinese = Regex.IsMatch(entry.Korean, @"[\u3400-\u9FFF]");
-                bool chineseHangul = Regex.IsMatch(entry.Chinese, @"[\uAC00-\uD7A3]");
+                bool englishHasHanOrHangul = Regex.IsMatch(entry.English, @"[\u3400-\u9FFF\uAC00-\uD7A3]");
+                bool koreanHasHan = Regex.IsMatch(entry.Korean, @"[\u3400-\u9FFF]");
+                bool chineseHasHangul = Regex.IsMatch(entry.Chinese, @"[\uAC00-\uD7A3]");
                 // Korean identical to English counts as untranslated only if two lowercase Latin
                 // letters remain once markup tags are removed. Identical all-caps or numeric text
                 // passes.
                 bool copiedEnglish = entry.Korean == entry.English &&
                     Regex.IsMatch(Regex.Replace(entry.English, @"<[^>]+>", string.Empty), @"[a-z]{2}");
-                if (englishKorean || koreanChinese || chineseHangul || copiedEnglish)
+                if (englishHasHanOrHangul || koreanHasHan || chineseHasHangul || copiedEnglish)
                 {
                     error = "Unexpected language or untranslated text: " + pair.Key;
                     return false;
