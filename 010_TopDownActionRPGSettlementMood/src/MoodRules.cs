@@ -14,13 +14,13 @@ public static class MoodRules{
  /// </summary>
  public static double ConditionRate(MoodCondition c,MoodSettings s)=>(c.HasFlag(MoodCondition.Hungry)?s.hungryPerHour:0)+(c.HasFlag(MoodCondition.Thirsty)?s.thirstyPerHour:0)+(c.HasFlag(MoodCondition.Cold)?s.coldPerHour:0)+(c.HasFlag(MoodCondition.Homeless)?s.homelessPerHour:0)+(c.HasFlag(MoodCondition.Unclothed)&&!c.HasFlag(MoodCondition.Cold)?s.unclothedPerHour:0)+(c.HasFlag(MoodCondition.MissingComfort)?s.missingComfortPerHour:0);
  public static double WorkRate(MoodWork kind,MoodSettings s)=>kind switch{MoodWork.Heavy=>s.heavyWorkPerHour,MoodWork.Domestic=>s.domesticWorkPerHour,MoodWork.Carrying=>s.carryPerHour,_=>s.workPerHour};
- static double K(MoodSettings s)=>Math.Log(2)/Math.Max(.1,s.halfLifeHours)/60;
+ static double DecayRatePerMinute(MoodSettings s)=>Math.Log(2)/Math.Max(.1,s.halfLifeHours)/60;
  /// <summary>
  /// Mood decays exponentially toward baseline + hourlyRate/60/k. With a half-life of 6 hours and -3
  /// per hour that is about 50 - 26 = 24. The equilibrium itself may lie outside 0..100; only the
  /// result is clamped.
  /// </summary>
- static double Evolve(double value,double minutes,double hourlyRate,MoodSettings s){double k=K(s),equilibrium=Baseline(s)+hourlyRate/60/k;return Clamp(equilibrium+(value-equilibrium)*Math.Exp(-k*Math.Max(0,minutes)),0,100);}
+ static double Evolve(double value,double minutes,double hourlyRate,MoodSettings s){double k=DecayRatePerMinute(s),equilibrium=Baseline(s)+hourlyRate/60/k;return Clamp(equilibrium+(value-equilibrium)*Math.Exp(-k*Math.Max(0,minutes)),0,100);}
  /// <summary>
  /// The rest bonus applies only while Resting, not while Sleeping.
  /// </summary>
@@ -36,7 +36,7 @@ public static class MoodRules{
  /// so every sample lies inside a single band. The eight slots hold the start, up to six edges and
  /// the end.
  /// </summary>
- static double Integrate(ref double value,double minutes,double rate,MoodSettings s){if(minutes<=0)return 0;double k=K(s),equilibrium=Baseline(s)+rate/60/k,m=value;var points=new[]{0.0,20,40,60,80,100};var times=new double[8];int n=1;times[0]=0;foreach(double goal in points){if(Math.Abs(m-equilibrium)<1e-10)break;double raw=(goal-equilibrium)/(m-equilibrium);if(raw>0&&raw<1){double t=-Math.Log(raw)/k;if(t>1e-8&&t<minutes-1e-8)times[n++]=t;}}times[n++]=minutes;Array.Sort(times,0,n);double total=0;for(int i=1;i<n;i++)total+=(times[i]-times[i-1])*Efficiency(Evolve(m,(times[i]+times[i-1])*.5,rate,s),s);value=Evolve(m,minutes,rate,s);return total;}
+ static double Integrate(ref double value,double minutes,double rate,MoodSettings s){if(minutes<=0)return 0;double k=DecayRatePerMinute(s),equilibrium=Baseline(s)+rate/60/k,m=value;var points=new[]{0.0,20,40,60,80,100};var times=new double[8];int n=1;times[0]=0;foreach(double goal in points){if(Math.Abs(m-equilibrium)<1e-10)break;double raw=(goal-equilibrium)/(m-equilibrium);if(raw>0&&raw<1){double t=-Math.Log(raw)/k;if(t>1e-8&&t<minutes-1e-8)times[n++]=t;}}times[n++]=minutes;Array.Sort(times,0,n);double total=0;for(int i=1;i<n;i++)total+=(times[i]-times[i-1])*Efficiency(Evolve(m,(times[i]+times[i-1])*.5,rate,s),s);value=Evolve(m,minutes,rate,s);return total;}
  /// <summary>
  /// With commit false this only previews; state is untouched. Any span before lastSettledMinute is
  /// dropped. The first 360 continuous minutes use the work rate, and the rest also add overtime:
