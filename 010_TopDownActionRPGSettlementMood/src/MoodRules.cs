@@ -57,7 +57,7 @@ public static class MoodRules{
  /// The roll is compared to cumulative thresholds: for Normal, below .35 gives 1, below .75 gives
  /// 0, and anything else gives -1.
  /// </summary>
- public static int ConversationOutcome(double value,double roll){var bands=Band(value);var (alive,heated)=bands switch{MoodBand.Miserable=>(.1,.2),MoodBand.Low=>(.2,.3),MoodBand.Good=>(.65,.25),MoodBand.Excellent=>(.85,.1),_=>(.35,.4)};return roll<alive?1:roll<alive+heated?0:-1;}
+ public static int ConversationOutcome(double value,double roll){var band=Band(value);var (happyChance,neutralChance)=band switch{MoodBand.Miserable=>(.1,.2),MoodBand.Low=>(.2,.3),MoodBand.Good=>(.65,.25),MoodBand.Excellent=>(.85,.1),_=>(.35,.4)};return roll<happyChance?1:roll<happyChance+neutralChance?0:-1;}
  /// <summary>
  /// For duplicate resident ids the first entry is kept. A positive conditionRate is clamped to 0.
  /// </summary>
