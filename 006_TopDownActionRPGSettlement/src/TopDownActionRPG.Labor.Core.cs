@@ -1,6 +1,6 @@
 using System;
 
-#region Assets/Scripts/Settlement/Jobs/Core/DailyWorkBudget.cs
+#region DailyWorkBudget
 namespace TopDownActionRPG.Settlement
 {
     /// <summary>
@@ -48,7 +48,7 @@ namespace TopDownActionRPG.Settlement
 }
 #endregion
 
-#region Assets/Scripts/Settlement/SettlementResourceActions.cs
+#region ResourceWorkOrder
 namespace TopDownActionRPG.Settlement
 {
     /// <summary>资源工作命令。</summary>
@@ -56,7 +56,7 @@ namespace TopDownActionRPG.Settlement
 }
 #endregion
 
-#region Assets/Scripts/Settlement/LivingSettlement.cs
+#region Village labor roles and work types
 namespace TopDownActionRPG.Settlement
 {
     /// <summary>
