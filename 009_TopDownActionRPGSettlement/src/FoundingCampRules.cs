@@ -110,11 +110,10 @@ namespace TopDownActionRPG.Settlement
                 state.openingConstructionFinished = true;
                 return 1;
             }
-            string key = buildingId;
             // Only a building type still short of its opening quota gets the faster speed.
-            if ((key == "building_wooden_cottage" && homes < 3) ||
-                (key == "building_storehouse" && warehouses < 1) ||
-                (key == "building_well" && wells < 1)) return OpeningConstructionSpeed;
+            if ((buildingId == "building_wooden_cottage" && homes < 3) ||
+                (buildingId == "building_storehouse" && warehouses < 1) ||
+                (buildingId == "building_well" && wells < 1)) return OpeningConstructionSpeed;
             return 1;
         }
 
