@@ -134,12 +134,12 @@ namespace TopDownActionRPG.Settlement
         public static bool StableFood(FoundingCampState state, int day, int dailyFood)
         {
             // Looks at the two days before the given day, not the day itself.
-            var previous = state.days?.FirstOrDefault(d => d.day == day - 2);
-            var today = state.days?.FirstOrDefault(d => d.day == day - 1);
+            var dayBefore = state.days?.FirstOrDefault(d => d.day == day - 2);
+            var yesterday = state.days?.FirstOrDefault(d => d.day == day - 1);
             // Both days must be met and together reach two days' ration, e.g. 42 when dailyFood is
             // 21; the sum uses long so large deliveries cannot overflow.
-            return previous != null && previous.needsMet && today != null && today.needsMet &&
-                (long)previous.foodDelivered + today.foodDelivered >= 2L * dailyFood;
+            return dayBefore != null && dayBefore.needsMet && yesterday != null && yesterday.needsMet &&
+                (long)dayBefore.foodDelivered + yesterday.foodDelivered >= 2L * dailyFood;
         }
     }
 }
