@@ -4,6 +4,7 @@ using System.Linq;
 using TopDownActionRPG.Campaign;
 using TopDownActionRPG.Combat;
 using TopDownActionRPG.Expedition;
+using TopDownActionRPG.GameSave;
 using TopDownActionRPG.Items;
 using TopDownActionRPG.Settlement;
 using TopDownActionRPG.UI;
@@ -175,6 +176,9 @@ namespace TopDownActionRPG.Tests
             WaitFor("Troops at camp", 300);
             session.Run("click Troops at camp", "frames 40", "click Enter camp battle", "frames 3");
             WaitFor("Turn battle", 300);
+            // Entering the camp battle autosaves once the camp's scene has loaded.
+            session.Run("frames 60");
+            Assert.Equal("BanditCamp", CampaignSaveController.InspectSlot(CampaignSaveRepository.AutosaveSlot).Metadata.sceneName);
             session.Run("click Auto rounds", "click Speed");
             WaitFor("No troops survived", 4000);
             session.Run("click Return to village view", "frames 30");
