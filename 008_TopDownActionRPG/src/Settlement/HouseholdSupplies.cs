@@ -161,7 +161,7 @@ namespace TopDownActionRPG.Settlement
                 // unserved even if their own need would fit.
                 if (s.water <= 0) break;
                 if (available < needed) break;
-                bool hungered = false;
+                bool hadHeartyMeal = false;
                 // Soonest-to-spoil lots first; lots that never spoil last.
                 for (int meal = 0; meal < needed; meal++)
                 {
@@ -181,13 +181,13 @@ namespace TopDownActionRPG.Settlement
                     mode.meals.Add(receipt);
                     history.Add(receipt);
                     // A resident counts once toward hearty if any of their meals was hearty.
-                    hungered |= receipt.hearty;
+                    hadHeartyMeal |= receipt.hearty;
                 }
                 // A cask of water per resident (design/settlement/households.md
                 // "Household supplies").
                 s.water--;
                 moved++;
-                if (hungered) hearty++;
+                if (hadHeartyMeal) hearty++;
             }
             // Emptied lots are dropped only after every resident is served, so lot references in
             // the sort stay valid.
