@@ -26,11 +26,11 @@ public sealed class ProductionSimulation2D : MonoBehaviour
         foreach (var station in stations) station.InvalidateStaffingCache();
         var workforce = UnityEngine.Object.FindAnyObjectByType<VillageWorkforceManager2D>();
         var efficiency = UnityEngine.Object.FindAnyObjectByType<VillageWorkEfficiencyService2D>();
-        var wage = UnityEngine.Object.FindAnyObjectByType<VillageDailyWorkSettlement2D>();
+        var dailySettlement = UnityEngine.Object.FindAnyObjectByType<VillageDailyWorkSettlement2D>();
         var access = new ProductionAccessMap(UnityEngine.Object.FindAnyObjectByType<DynamicNavigationGrid2D>());
         var workers = workforce != null ? workforce.GetWorkersSnapshot().Where(x => workforce.CanWork(x)).OrderBy(x => x.GetComponent<VillageResident2D>()?.EnsureIdentity(), StringComparer.Ordinal).ToArray() : Array.Empty<VillagerBrain2D>();
         foreach (var worker in workers) worker.ResetForDayAdvance();
-        var seasonalWorked = SeasonalFarmWork.Advance(day, (float)ProductionWorkWindow.Overlap(from, duration, efficiency != null ? efficiency.WorkdayStartHour : 8, efficiency != null ? efficiency.WorkdayEndHour : 18), workers, workforce, efficiency, wage, access);
+        var seasonalWorked = SeasonalFarmWork.Advance(day, (float)ProductionWorkWindow.Overlap(from, duration, efficiency != null ? efficiency.WorkdayStartHour : 8, efficiency != null ? efficiency.WorkdayEndHour : 18), workers, workforce, efficiency, dailySettlement, access);
         var remaining = duration;
         while (remaining > 0f)
         {
@@ -55,9 +55,9 @@ public sealed class ProductionSimulation2D : MonoBehaviour
                     if (!workforce.TryGetAssignedRole(worker, out var role) || role != station.RequiredWorkerRole) continue;
                     if (!station.TryGetOffer(worker, worker.Definition, null, worker.transform.position, out var offer) || !access.CanReach(worker.transform.position, offer.Position)) continue;
                     var efficiencyMultiplier = 1f / Mathf.Max(0.01f, worker.Definition.Role.WorkDurationMultiplier) * (efficiency != null ? efficiency.SupplyMultiplier * Mathf.Max(0.1f, 1f + efficiency.GetTechnologyBonus(VillageWorkCategory.Production)) : 1f) * ProfessionCapability.Efficiency(worker) * CivilianToolDistributor2D.Multiplier(worker, offer.WorkType);
-                    var availableHours = wage != null ? wage.LimitProductionLabor(worker, offer.WorkType, hours * efficiencyMultiplier) : hours * efficiencyMultiplier;
+                    var availableHours = dailySettlement != null ? dailySettlement.LimitProductionLabor(worker, offer.WorkType, hours * efficiencyMultiplier) : hours * efficiencyMultiplier;
                     var used = station.Queue.AdvanceHead(ProductionProcessKind.ActiveWork, availableHours, WorkContributorKind.Villager, true, out _);
-                    wage?.RecordProductionLabor(worker, offer.WorkType, (float)used);
+                    dailySettlement?.RecordProductionLabor(worker, offer.WorkType, (float)used);
                     if (used <= 0d) continue;
                     usedWorkers.Add(worker);
                     allocated++;
