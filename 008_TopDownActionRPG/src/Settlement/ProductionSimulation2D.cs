@@ -51,7 +51,7 @@ public sealed class ProductionSimulation2D : MonoBehaviour
                     if (allocated >= station.MaxConcurrentWorkers) break;
                     if (worker == null || usedWorkers.Contains(worker)) continue;
                     var dailyUsed = ProductionWorkWindow.Overlap(from, current - from, start, end);
-                    if (seasonalWorked.TryGetValue(worker, out var requerida) && dailyUsed < requerida) continue;
+                    if (seasonalWorked.TryGetValue(worker, out var farmWorked) && dailyUsed < farmWorked) continue;
                     if (!workforce.TryGetAssignedRole(worker, out var role) || role != station.RequiredWorkerRole) continue;
                     if (!station.TryGetOffer(worker, worker.Definition, null, worker.transform.position, out var offer) || !access.CanReach(worker.transform.position, offer.Position)) continue;
                     var efficiencyMultiplier = 1f / Mathf.Max(0.01f, worker.Definition.Role.WorkDurationMultiplier) * (efficiency != null ? efficiency.SupplyMultiplier * Mathf.Max(0.1f, 1f + efficiency.GetTechnologyBonus(VillageWorkCategory.Production)) : 1f) * ProfessionCapability.Efficiency(worker) * CivilianToolDistributor2D.Multiplier(worker, offer.WorkType);
