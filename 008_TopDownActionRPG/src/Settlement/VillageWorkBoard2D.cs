@@ -48,12 +48,12 @@ namespace TopDownActionRPG.Settlement
             // A worker holds at most one pose. The old one is removed first so its cell set keeps
             // no stale entry.
             RemovePose(worker);reservedWorkPoses[worker]=position;
-            Vector2Int cell=PoseCell(position);if(!poseCells.TryGetValue(cell,out HashSet<VillagerBrain2D> votes)){votes=new HashSet<VillagerBrain2D>();poseCells.Add(cell,votes);}votes.Add(worker);
+            Vector2Int cell=PoseCell(position);if(!poseCells.TryGetValue(cell,out HashSet<VillagerBrain2D> occupants)){occupants=new HashSet<VillagerBrain2D>();poseCells.Add(cell,occupants);}occupants.Add(worker);
         }
         private void RemovePose(VillagerBrain2D worker)
         {
             // The cell comes from the old position, since that is where the worker was filed.
-            if(!reservedWorkPoses.Remove(worker,out Vector2 old)) return;if(poseCells.TryGetValue(PoseCell(old),out HashSet<VillagerBrain2D> votes)) votes.Remove(worker);
+            if(!reservedWorkPoses.Remove(worker,out Vector2 old)) return;if(poseCells.TryGetValue(PoseCell(old),out HashSet<VillagerBrain2D> occupants)) occupants.Remove(worker);
         }
         private const int ScanBudget=128;
         private readonly VillageWorkIndex workIndex=new();
@@ -174,8 +174,8 @@ namespace TopDownActionRPG.Settlement
             // poses exactly the spacing apart are allowed.
             for(int y=cell.y-1;y<=cell.y+1;y++)
                 for(int x=cell.x-1;x<=cell.x+1;x++)
-                    if(poseCells.TryGetValue(new Vector2Int(x,y),out HashSet<VillagerBrain2D> votes))
-                        foreach(VillagerBrain2D owner in votes)
+                    if(poseCells.TryGetValue(new Vector2Int(x,y),out HashSet<VillagerBrain2D> occupants))
+                        foreach(VillagerBrain2D owner in occupants)
                             if(owner!=worker&&reservedWorkPoses.TryGetValue(owner,out Vector2 reserved)
                                 &&(reserved-position).sqrMagnitude<minimumSqr) return false;
             return true;
