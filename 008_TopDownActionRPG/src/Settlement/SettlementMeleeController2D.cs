@@ -634,14 +634,14 @@ namespace TopDownActionRPG.Settlement
             var style = CampaignEquipmentService.HasRequiredEquipment(unit, "equipment_spear_basic") ? RigidWeaponStyle.Spear
                 : CampaignEquipmentService.HasShield(unit) ? RigidWeaponStyle.SwordShield : RigidWeaponStyle.TwoHandSword;
             var attacks = prefab != null ? prefab.GetComponent<AttackRunner2D>() : null;
-            int attackstate = definition?.GetUnlockedAttackIndices(unit.level).FirstOrDefault() ?? 0;
+            int attackIndex = definition?.GetUnlockedAttackIndices(unit.level).FirstOrDefault() ?? 0;
             return new SettlementMeleeParticipant
             {
                 id = unit.unitId, unitId = local ? "" : unit.unitId, visual = local ? unit : null,
                 team = team, style = style, order = SettlementMeleeOrder.Engage,
                 maximumHealth = prefab != null ? prefab.GetComponent<Health2D>()?.Maximum ?? 100 : 100,
                 speed = prefab != null ? prefab.GetComponent<UnitMotor2D>()?.MaximumSpeed ?? 2.35f : 2.35f,
-                damage = attacks != null && attacks.BaseDamage(attackstate) > 0 ? attacks.BaseDamage(attackstate) : RigidMeleeMotion.Damage(style),
+                damage = attacks != null && attacks.BaseDamage(attackIndex) > 0 ? attacks.BaseDamage(attackIndex) : RigidMeleeMotion.Damage(style),
                 armorMultiplier = CampaignEquipmentService.ResolveDamageTakenMultiplier(unit),
                 combat = new RigidMeleeSnapshot { position = point, health = local ? 1 : CampaignSession.GetDeploymentHealth(unit), facing = team == 0 ? 1 : -1, aim = team == 0 ? Vector2.right : Vector2.left, committedAim = team == 0 ? Vector2.right : Vector2.left, shieldEquipped = CampaignEquipmentService.HasShield(unit), deathAge = -1, attackWait = .25f }
             };
