@@ -59,7 +59,7 @@ namespace TopDownActionRPG.Settlement
             // When the controller already holds an active battle whose result it reports outward
             // and has turns, the encounter is treated as reattached: no new encounter starts, but
             // Resolved is still subscribed.
-            var participants = new List<SettlementMeleeParticipant>(); bool reattached = battle.State.active && battle.State.externalResultOwner && battle.State.turns != null; int natives = 0;
+            var participants = new List<SettlementMeleeParticipant>(); bool reattached = battle.State.active && battle.State.externalResultOwner && battle.State.turns != null; int sceneEnemyCount = 0;
             // Sorting by faction, then y, then x makes generated scene ids and the bow rotation
             // the same on every run.
             foreach (var brain in originals.OrderBy(u => u.Defense.Faction).ThenBy(u => u.transform.position.y).ThenBy(u => u.transform.position.x)) {
@@ -67,7 +67,7 @@ namespace TopDownActionRPG.Settlement
                 var unit = brain.GetComponent<CampaignBattleUnit2D>(); string id = unit != null ? unit.UnitId : $"scene_{team}_{participants.Count}";
                 // Enemies without a campaign unit get a bow on every third one counted, so the
                 // 3rd, 6th, and so on.
-                CampaignUnitState visual = unit != null ? CampaignSession.State.FindUnit(id) : SettlementMeleeController2D.DiagnosticVisual(id, team == 1 && natives++ % 3 == 2 ? RigidWeaponStyle.Spear : RigidWeaponStyle.SwordShield);
+                CampaignUnitState visual = unit != null ? CampaignSession.State.FindUnit(id) : SettlementMeleeController2D.DiagnosticVisual(id, team == 1 && sceneEnemyCount++ % 3 == 2 ? RigidWeaponStyle.Spear : RigidWeaponStyle.SwordShield);
                 var health = brain.GetComponent<Health2D>();
                 var motor = brain.GetComponent<UnitMotor2D>();
                 var runner = brain.GetComponent<AttackRunner2D>();
