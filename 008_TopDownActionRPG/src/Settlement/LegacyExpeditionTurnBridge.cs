@@ -60,12 +60,12 @@ namespace TopDownActionRPG.Settlement
             // and has turns, the encounter is treated as reattached: no new encounter starts, but
             // Resolved is still subscribed.
             var participants = new List<SettlementMeleeParticipant>(); bool reattached = battle.State.active && battle.State.externalResultOwner && battle.State.turns != null; int sceneEnemyCount = 0;
-            // Sorting by faction, then y, then x makes generated scene ids and the bow rotation
+            // Sorting by faction, then y, then x makes generated scene ids and the spear rotation
             // the same on every run.
             foreach (var brain in originals.OrderBy(u => u.Defense.Faction).ThenBy(u => u.transform.position.y).ThenBy(u => u.transform.position.x)) {
                 int team = brain.Defense.Faction == CombatFaction.Player ? 0 : 1;
                 var unit = brain.GetComponent<CampaignBattleUnit2D>(); string id = unit != null ? unit.UnitId : $"scene_{team}_{participants.Count}";
-                // Enemies without a campaign unit get a bow on every third one counted, so the
+                // Enemies without a campaign unit get a spear on every third one counted, so the
                 // 3rd, 6th, and so on.
                 CampaignUnitState visual = unit != null ? CampaignSession.State.FindUnit(id) : SettlementMeleeController2D.DiagnosticVisual(id, team == 1 && sceneEnemyCount++ % 3 == 2 ? RigidWeaponStyle.Spear : RigidWeaponStyle.SwordShield);
                 var health = brain.GetComponent<Health2D>();
