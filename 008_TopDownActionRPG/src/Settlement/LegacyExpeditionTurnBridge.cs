@@ -72,7 +72,7 @@ namespace TopDownActionRPG.Settlement
                 var motor = brain.GetComponent<UnitMotor2D>();
                 var runner = brain.GetComponent<AttackRunner2D>();
                 participants.Add(new SettlementMeleeParticipant { id = id, unitId = unit != null ? id : "", visual = unit != null ? null : visual, team = team,
-                    style = (RigidWeaponStyle)(CampaignEquipmentService.HasRequiredEquipment(visual, "equipment_spear_basic") ? 2 : CampaignEquipmentService.HasShield(visual) ? 0 : 1),
+                    style = CampaignEquipmentService.HasRequiredEquipment(visual, "equipment_spear_basic") ? RigidWeaponStyle.Spear : CampaignEquipmentService.HasShield(visual) ? RigidWeaponStyle.SwordShield : RigidWeaponStyle.TwoHandSword,
                     maximumHealth = health.Maximum, speed = motor.MaximumSpeed,
                     damage = Mathf.Max(1f, runner?.BaseDamage(0) ?? 15f), order = SettlementMeleeOrder.Engage,
                     armorMultiplier = unit != null ? CampaignEquipmentService.ResolveDamageTakenMultiplier(visual) : 1f,
