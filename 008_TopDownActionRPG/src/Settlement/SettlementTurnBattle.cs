@@ -223,11 +223,11 @@ namespace TopDownActionRPG.Settlement
                 // Participant damage is the base. Broad, hooked or narrow-great presets add their
                 // difference from the matching base preset. Base 10 with a preset 3 above its base
                 // gives 13, and the result is floored at 1.
-                int tuned = Mathf.RoundToInt(participant.damage);
-                if (armed == "sword_broad") tuned += preset.Damage - TurnArmory.Get("sword_narrow").Damage;
-                if (armed == "great_narrow") tuned += preset.Damage - TurnArmory.Get("great_broad").Damage;
-                if (armed == "axe_hook") tuned += preset.Damage - TurnArmory.Get("axe_broad").Damage;
-                TurnGear weapon = new TurnGear(armed, preset.Name, preset.Kind, Mathf.Max(1, tuned), preset.Speed, 0, 0, 0, 0);
+                int damage = Mathf.RoundToInt(participant.damage);
+                if (armed == "sword_broad") damage += preset.Damage - TurnArmory.Get("sword_narrow").Damage;
+                if (armed == "great_narrow") damage += preset.Damage - TurnArmory.Get("great_broad").Damage;
+                if (armed == "axe_hook") damage += preset.Damage - TurnArmory.Get("axe_broad").Damage;
+                TurnGear weapon = new TurnGear(armed, preset.Name, preset.Kind, Mathf.Max(1, damage), preset.Speed, 0, 0, 0, 0);
                 // Only one-handed weapons take a shield. Hash parity of the participant id picks
                 // the shape, so the same id always gets the same one.
                 TurnGear shield = CampaignEquipmentService.HasShield(unit) && !weapon.TwoHanded ?
