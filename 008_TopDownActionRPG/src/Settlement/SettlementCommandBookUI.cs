@@ -389,9 +389,9 @@ namespace TopDownActionRPG.Settlement
             AddText(recruitButton, "招募", 12, FontStyle.Bold, AccentDark, new Vector2(104, 28), Vector2.zero);
             var villagePage = page.Root.gameObject.AddComponent<CommandBookVillagePagePresenter>();
             villagePage.ConfigureIdentity(CommandBookPageId.Village, PageNames[2], page.Root.gameObject);
-            var management2 = AddPanel(page.Left, "Research Management", new Vector2(410, 40), new Vector2(0, -258), PaperShade, AccentDark, 2f);
-            var research2 = AddText(management2, GameLocalization.Get("research.title"), 12, FontStyle.Bold, Ink, new Vector2(380, 30), Vector2.zero);
-            villagePage.ConfigureResearch(management2, research2);
+            var researchPanel = AddPanel(page.Left, "Research Management", new Vector2(410, 40), new Vector2(0, -258), PaperShade, AccentDark, 2f);
+            var research2 = AddText(researchPanel, GameLocalization.Get("research.title"), 12, FontStyle.Bold, Ink, new Vector2(380, 30), Vector2.zero);
+            villagePage.ConfigureResearch(researchPanel, research2);
             villagePage.Configure(workforceManager, housingManager, summaryText, totalText, roles, counts, statuses, decreaseButtons, increaseButtons, manage, management, populationManager, foodCost, recruitmentStatus, recruitButton);
             for (var index = 0; index < roles.Length; index++)
             {
