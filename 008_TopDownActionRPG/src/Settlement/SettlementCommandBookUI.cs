@@ -390,8 +390,8 @@ namespace TopDownActionRPG.Settlement
             var villagePage = page.Root.gameObject.AddComponent<CommandBookVillagePagePresenter>();
             villagePage.ConfigureIdentity(CommandBookPageId.Village, PageNames[2], page.Root.gameObject);
             var researchPanel = AddPanel(page.Left, "Research Management", new Vector2(410, 40), new Vector2(0, -258), PaperShade, AccentDark, 2f);
-            var research2 = AddText(researchPanel, GameLocalization.Get("research.title"), 12, FontStyle.Bold, Ink, new Vector2(380, 30), Vector2.zero);
-            villagePage.ConfigureResearch(researchPanel, research2);
+            var researchTitle = AddText(researchPanel, GameLocalization.Get("research.title"), 12, FontStyle.Bold, Ink, new Vector2(380, 30), Vector2.zero);
+            villagePage.ConfigureResearch(researchPanel, researchTitle);
             villagePage.Configure(workforceManager, housingManager, summaryText, totalText, roles, counts, statuses, decreaseButtons, increaseButtons, manage, management, populationManager, foodCost, recruitmentStatus, recruitButton);
             for (var index = 0; index < roles.Length; index++)
             {
