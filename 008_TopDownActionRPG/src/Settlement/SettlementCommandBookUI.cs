@@ -1027,7 +1027,7 @@ namespace TopDownActionRPG.Settlement
             // The fill is anchored to the left edge, so its 68-unit width grows rightwards inside
             // the 82-unit track.
             var statusHolder = AddRect(card, "Status", new Vector2(82,8), new Vector2(0,-61));
-            ((Graphic)AddImage(statusHolder, "Status Background", null, PaperShade)).rectTransform.sizeDelta = statusHolder.sizeDelta;
+            AddImage(statusHolder, "Status Background", null, PaperShade).rectTransform.sizeDelta = statusHolder.sizeDelta;
             var status = AddImage(statusHolder, "Status Fill", null, statusColor);
             status.rectTransform.anchorMin = new Vector2(0, 0.5f);
             status.rectTransform.anchorMax = new Vector2(0, 0.5f);
@@ -1275,7 +1275,7 @@ namespace TopDownActionRPG.Settlement
             // gives a length of about 155 at about 72.7°.
             var line = AddRect(parent, "Line", new Vector2(delta.magnitude, thickness), (from + to) * 0.5f);
             line.localEulerAngles = new Vector3(0, 0, Mathf.Atan2(delta.y, delta.x) * Mathf.Rad2Deg);
-            ((Graphic)AddImage(line, "Line Fill", null, color)).rectTransform.sizeDelta = line.sizeDelta;
+            AddImage(line, "Line Fill", null, color).rectTransform.sizeDelta = line.sizeDelta;
         }
         /// <summary>True while the one page-flip sequence is still playing.</summary>
         public bool IsTransitioning => isTransitioning;
