@@ -880,7 +880,7 @@ namespace TopDownActionRPG.Settlement
         {
             // Index 5 is the settings page in PageNames, so only the settings page root draws this
             // tab highlighted.
-            var settingsIsActive = activePage == 5;
+            var settingsIsActive = activePage == (int)CommandBookPageId.Settings;
             AddPanel(
                 root,
                 "Settings Side Tab",
@@ -973,7 +973,7 @@ namespace TopDownActionRPG.Settlement
                 // The settings page shows tab artwork frame 0, and every other page shows frame
                 // pageIndex + 1. For example, page 2 (village) uses frame 3, and page 5 (settings)
                 // uses frame 0. The frame index must stay below ArtworkTabFrameCount.
-                var frameIndex = pageIndex == 5 ? 0 : pageIndex + 1;
+                var frameIndex = pageIndex == (int)CommandBookPageId.Settings ? 0 : pageIndex + 1;
                 binding.Configure((CommandBookPageId)pageIndex, PageNames[pageIndex], frameIndex, presenter, tabClickAreas[pageIndex]);
                 pageBindings[pageIndex] = binding;
             }
