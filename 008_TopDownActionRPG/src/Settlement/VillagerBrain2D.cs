@@ -1888,19 +1888,19 @@ namespace TopDownActionRPG.Settlement
                     .ResidentId;
                 lunchTripMinutes = 0f;
             }
-            VillagerBrain2D worker2
+            VillagerBrain2D lunchRecipient
                 = VillageLifeController2D.Active?.FindResident(meal.targetId);
             // Simulated travel-and-return minutes, not the real seconds this
             // method runs every frame.
             lunchTripMinutes += Mathf.Max(0f, clock.DeltaGameMinutesThisFrame);
             // A target that disappears, cannot receive, or takes over 90 game minutes to reach is
             // added to deferred, which excludes them from target selection above.
-            if (worker2 == null || !worker2.CanReceiveLunch
+            if (lunchRecipient == null || !lunchRecipient.CanReceiveLunch
                                 || lunchTripMinutes > 90f)
             {
-                if (worker2 != null && worker2.lunchVisitor == this)
+                if (lunchRecipient != null && lunchRecipient.lunchVisitor == this)
                 {
-                    worker2.CancelLunchVisit();
+                    lunchRecipient.CancelLunchVisit();
                 }
                 if (!meal.deferred.Contains(meal.targetId))
                 {
@@ -1920,11 +1920,11 @@ namespace TopDownActionRPG.Settlement
             // of that anchor are kept. The spot is chosen again when the path blocks or the target
             // has moved more than 4 units from it.
             if (!lunchDropReserved || navigation.IsPathBlocked
-                || ((Vector2)worker2.transform.position - lunchDropPoint).sqrMagnitude > 16f)
+                || ((Vector2)lunchRecipient.transform.position - lunchDropPoint).sqrMagnitude > 16f)
             {
                 ReleaseLunchDrop();
-                Vector2 anchor = worker2.CurrentWorkPosition
-                                 ?? (Vector2)worker2.transform.position;
+                Vector2 anchor = lunchRecipient.CurrentWorkPosition
+                                 ?? (Vector2)lunchRecipient.transform.position;
                 for (int attempt = 0; attempt < 12; attempt++)
                 {
                     float ring = attempt * Mathf.PI / 6f;
@@ -1956,24 +1956,24 @@ namespace TopDownActionRPG.Settlement
             // handover.
             if (Vector2.Distance(
                     transform.position,
-                    worker2.transform.position) < 3f
-                && !worker2.lunchWaiting)
+                    lunchRecipient.transform.position) < 3f
+                && !lunchRecipient.lunchWaiting)
             {
-                worker2.FlushEarnedLabor();
-                worker2.animator?.EndWork();
-                worker2.lunchVisitor = this;
-                worker2.lunchWaiting = true;
-                worker2.lunchWaitUntil = clock.MinuteOfDay + 25f;
+                lunchRecipient.FlushEarnedLabor();
+                lunchRecipient.animator?.EndWork();
+                lunchRecipient.lunchVisitor = this;
+                lunchRecipient.lunchWaiting = true;
+                lunchRecipient.lunchWaitUntil = clock.MinuteOfDay + 25f;
             }
             bool arrived = navigation.TickDestination(lunchDropPoint);
             ApplyNavigationMotion();
             animator?.EndWork();
             // The handover needs the cook at the drop spot, the target waiting, and the two within
             // 2.4 units of each other.
-            if (!arrived || !worker2.lunchWaiting
+            if (!arrived || !lunchRecipient.lunchWaiting
                          || Vector2.Distance(
                              transform.position,
-                             worker2.transform.position) > 2.4f)
+                             lunchRecipient.transform.position) > 2.4f)
             {
                 return true;
             }
@@ -1999,13 +1999,13 @@ namespace TopDownActionRPG.Settlement
             }
             // The dish lands 0.4 units from the target toward the cook, adjusted by the target's
             // navigation interaction point and foot offset.
-            Vector2 direction = transform.position - worker2.transform.position;
+            Vector2 direction = transform.position - lunchRecipient.transform.position;
             Vector2 face = direction.normalized;
             Vector2 dropPoint
-                = worker2.navigation.InteractionRootPoint(
-                      (Vector2)worker2.transform.position + face * 0.4f)
-                  + (Vector2)(worker2.animator != null
-                      ? worker2.animator.FootOffsetFromRoot
+                = lunchRecipient.navigation.InteractionRootPoint(
+                      (Vector2)lunchRecipient.transform.position + face * 0.4f)
+                  + (Vector2)(lunchRecipient.animator != null
+                      ? lunchRecipient.animator.FootOffsetFromRoot
                       : Vector2.zero);
             if (HouseholdLunch.OfferOnGround(
                     meal,
