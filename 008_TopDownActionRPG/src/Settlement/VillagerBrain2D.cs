@@ -2004,7 +2004,7 @@ namespace TopDownActionRPG.Settlement
             Vector2 dropPoint
                 = lunchRecipient.navigation.InteractionRootPoint(
                       (Vector2)lunchRecipient.transform.position + face * 0.4f)
-                  + (Vector2)(lunchRecipient.animator != null
+                  + (lunchRecipient.animator != null
                       ? lunchRecipient.animator.FootOffsetFromRoot
                       : Vector2.zero);
             if (HouseholdLunch.OfferOnGround(
