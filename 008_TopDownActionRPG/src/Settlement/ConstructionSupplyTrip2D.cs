@@ -92,9 +92,9 @@ namespace TopDownActionRPG.Settlement {
                     if (!p.TryDirectPickupPose(worker, out Vector2 dp, out Vector2 df)
                         || !board.IsWorkPoseAvailable(worker, dp)) continue;
                     int pileAmount = Mathf.Min(amount, p.Quantity);
-                    float cost2 = TripCost(dp, pileAmount);
-                    if (cost2 < bestCost && HaulRouting.CanReach(grid, workerPosition, dp)) {
-                        bestCost = cost2; trip = new Trip { pile = p, item = cost.item, amount = pileAmount }; position = dp; facing = df;
+                    float pileCost = TripCost(dp, pileAmount);
+                    if (pileCost < bestCost && HaulRouting.CanReach(grid, workerPosition, dp)) {
+                        bestCost = pileCost; trip = new Trip { pile = p, item = cost.item, amount = pileAmount }; position = dp; facing = df;
                     }
                 }
                 if (trip != null) return true;
