@@ -82,10 +82,10 @@ namespace TopDownActionRPG.Settlement {
                 // cheaper per unit and reachable.
                 if (take > 0 && logistics.HasOperationalStorehouse
                     && HaulRouting.Delivery(logistics, board, grid, worker, true, null,
-                        out Vector2 sp, out Vector2 sf)
-                    && HaulRouting.CanReach(grid, workerPosition, sp)) {
-                    bestCost = TripCost(sp, take);
-                    trip = new Trip { item = cost.item, amount = take }; position = sp; facing = sf;
+                        out Vector2 storePosition, out Vector2 storeFacing)
+                    && HaulRouting.CanReach(grid, workerPosition, storePosition)) {
+                    bestCost = TripCost(storePosition, take);
+                    trip = new Trip { item = cost.item, amount = take }; position = storePosition; facing = storeFacing;
                 }
                 foreach (GroundItemPile2D p in logistics.Piles) {
                     if (p == null || p.Item != cost.item || !p.CanMerge) continue;
