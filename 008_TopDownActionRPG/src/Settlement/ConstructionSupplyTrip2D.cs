@@ -89,12 +89,12 @@ namespace TopDownActionRPG.Settlement {
                 }
                 foreach (GroundItemPile2D p in logistics.Piles) {
                     if (p == null || p.Item != cost.item || !p.CanMerge) continue;
-                    if (!p.TryDirectPickupPose(worker, out Vector2 dp, out Vector2 df)
-                        || !board.IsWorkPoseAvailable(worker, dp)) continue;
+                    if (!p.TryDirectPickupPose(worker, out Vector2 pilePosition, out Vector2 pileFacing)
+                        || !board.IsWorkPoseAvailable(worker, pilePosition)) continue;
                     int pileAmount = Mathf.Min(amount, p.Quantity);
-                    float pileCost = TripCost(dp, pileAmount);
-                    if (pileCost < bestCost && HaulRouting.CanReach(grid, workerPosition, dp)) {
-                        bestCost = pileCost; trip = new Trip { pile = p, item = cost.item, amount = pileAmount }; position = dp; facing = df;
+                    float pileCost = TripCost(pilePosition, pileAmount);
+                    if (pileCost < bestCost && HaulRouting.CanReach(grid, workerPosition, pilePosition)) {
+                        bestCost = pileCost; trip = new Trip { pile = p, item = cost.item, amount = pileAmount }; position = pilePosition; facing = pileFacing;
                     }
                 }
                 if (trip != null) return true;
