@@ -148,10 +148,10 @@ namespace TopDownActionRPG.Settlement
                 if (owned.Contains(anchor) || grid.TryGetOccupant(anchor, out _) ||
                     !routes.CanReach(origin, goal) || WaterFootprint.Contains(goal)) continue;
                 var raw = new List<Vector2Int>();
-                for (var dy2 = -3; dy2 <= 3; dy2++)
-                for (var dx2 = -3; dx2 <= 3; dx2++)
+                for (var patchY = -3; patchY <= 3; patchY++)
+                for (var patchX = -3; patchX <= 3; patchX++)
                 {
-                    var cell = center + new Vector2Int(dx + dx2, dy + dy2);
+                    var cell = center + new Vector2Int(dx + patchX, dy + patchY);
                     var cellGoal = grid.GetPlacementCenter(cell, Vector2Int.one);
                     if (grid.WorldBounds.Contains(cellGoal) && !owned.Contains(cell) &&
                         !grid.TryGetOccupant(cell, out _) && nav.TryWorldToIndex(cellGoal, out var index) &&
