@@ -72,8 +72,8 @@ namespace TopDownActionRPG.Settlement
             // A refused muster shows the localized reason from the returned key; a successful one
             // clears any earlier message.
             var musterShell = SettlementPanelWidgets.Button(panel, font, new Vector2(116, 31), new Vector2(-465, 28), "", () => { if (controller.BeginMuster(out string key)) message = ""; else message = GameLocalization.Get(key); }, new Vector2(3, 2), new Color(.36f, .51f, .37f));
-            musterShell.name = "Muster troops"; var mt = musterShell.GetComponentInChildren<TextMeshProUGUI>(); musterButton = musterShell; musterShell.gameObject.SetActive(!controller.State.awayBattle);
-            mt.enableAutoSizing = true; mt.fontSizeMin = 10; mt.fontSizeMax = 14; captions.Add(mt, "troop.muster");
+            musterShell.name = "Muster troops"; var musterLabel = musterShell.GetComponentInChildren<TextMeshProUGUI>(); musterButton = musterShell; musterShell.gameObject.SetActive(!controller.State.awayBattle);
+            musterLabel.enableAutoSizing = true; musterLabel.fontSizeMin = 10; musterLabel.fontSizeMax = 14; captions.Add(musterLabel, "troop.muster");
             var alertShell = SettlementPanelWidgets.Button(panel, font, new Vector2(116, 31), new Vector2(465, 28), "", () => VillageHousingLifecycle2D.Active?.ToggleAlert(), new Vector2(3, 2), new Color(.36f, .51f, .37f));
             alertShell.name = "Village alert"; alertLabel = alertShell.GetComponentInChildren<TextMeshProUGUI>(); alertButton = alertShell; alertShell.gameObject.SetActive(!controller.State.awayBattle); alertLabel.enableAutoSizing = true; alertLabel.fontSizeMin = 10; alertLabel.fontSizeMax = 14;
             var locate = SettlementPanelWidgets.Button(panel, font, new Vector2(116, 24), new Vector2(465, -5), "", () => VillageHousingLifecycle2D.Active?.LocateUnsheltered(), new Vector2(3, 2), new Color(.36f, .51f, .37f));
