@@ -77,7 +77,7 @@ namespace TopDownActionRPG.Settlement
             var alertShell = SettlementPanelWidgets.Button(panel, font, new Vector2(116, 31), new Vector2(465, 28), "", () => VillageHousingLifecycle2D.Active?.ToggleAlert(), new Vector2(3, 2), new Color(.36f, .51f, .37f));
             alertShell.name = "Village alert"; alertLabel = alertShell.GetComponentInChildren<TextMeshProUGUI>(); alertButton = alertShell; alertShell.gameObject.SetActive(!controller.State.awayBattle); alertLabel.enableAutoSizing = true; alertLabel.fontSizeMin = 10; alertLabel.fontSizeMax = 14;
             var locate = SettlementPanelWidgets.Button(panel, font, new Vector2(116, 24), new Vector2(465, -5), "", () => VillageHousingLifecycle2D.Active?.LocateUnsheltered(), new Vector2(3, 2), new Color(.36f, .51f, .37f));
-            locate.name = "Locate unsheltered"; var ll = locate.GetComponentInChildren<TextMeshProUGUI>(); locate.gameObject.SetActive(!controller.State.awayBattle); ll.enableAutoSizing = true; ll.fontSizeMin = 9; ll.fontSizeMax = 12; captions.Add(ll, "alert.locate");
+            locate.name = "Locate unsheltered"; var locateLabel = locate.GetComponentInChildren<TextMeshProUGUI>(); locate.gameObject.SetActive(!controller.State.awayBattle); locateLabel.enableAutoSizing = true; locateLabel.fontSizeMin = 9; locateLabel.fontSizeMax = 12; captions.Add(locateLabel, "alert.locate");
             summary.color = new Color(.91f, .94f, .89f);
             // Each caption is stored with its key so the refresh in Update re-localizes it. Common
             // buttons stay visible in both modes; the rest join the realtime or turn list that
