@@ -170,26 +170,26 @@ namespace TopDownActionRPG.Settlement {
                                     Vector2.Distance(a.transform.position,
                                         b.transform.position) > 3.5f) continue;
                                 if (++count > 12) break;
-                                string ka = a.ResidentId, kb = b.ResidentId;
+                                string firstId = a.ResidentId, secondId = b.ResidentId;
                                 // Ordering the ids makes the key independent of which resident
                                 // found the other, so both directions of a pair share one Contact.
-                                if (string.CompareOrdinal(ka, kb) > 0) {
-                                    string tmp = ka;
-                                    ka = kb;
-                                    kb = tmp;
+                                if (string.CompareOrdinal(firstId, secondId) > 0) {
+                                    string tmp = firstId;
+                                    firstId = secondId;
+                                    secondId = tmp;
                                 }
-                                if (!contacts.TryGetValue((ka, kb), out Contact contact))
-                                    contacts[(ka, kb)] = contact = new Contact {
+                                if (!contacts.TryGetValue((firstId, secondId), out Contact contact))
+                                    contacts[(firstId, secondId)] = contact = new Contact {
                                         a = a,
                                         b = b,
                                         since = now,
-                                        next = now + 4 + Roll(ka + kb) * 6
+                                        next = now + 4 + Roll(firstId + secondId) * 6
                                     };
                                 // A gap of more than one second since the last sighting means the
                                 // pair drifted apart, so the proximity timer and delay restart.
                                 if (now - contact.seen > 1 && contact.seen > 0) {
                                     contact.since = now;
-                                    contact.next = now + 4 + Roll(ka + kb) * 4;
+                                    contact.next = now + 4 + Roll(firstId + secondId) * 4;
                                 }
                                 contact.seen = now;
                             }
