@@ -174,9 +174,7 @@ namespace TopDownActionRPG.Settlement {
                                 // Ordering the ids makes the key independent of which resident
                                 // found the other, so both directions of a pair share one Contact.
                                 if (string.CompareOrdinal(firstId, secondId) > 0) {
-                                    string tmp = firstId;
-                                    firstId = secondId;
-                                    secondId = tmp;
+                                    (firstId, secondId) = (secondId, firstId);
                                 }
                                 if (!contacts.TryGetValue((firstId, secondId), out Contact contact))
                                     contacts[(firstId, secondId)] = contact = new Contact {
