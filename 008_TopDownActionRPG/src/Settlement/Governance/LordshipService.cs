@@ -36,7 +36,7 @@ public static void SettleAid(int day,bool enoughBaseFood){var state=State;if(sta
 /// case is cancelled once either party dies or leaves their household. New cases are rolled at most
 /// once per day.
 /// </summary>
-public static void ObserveCourt(int day){var sm=Campaign.CampaignSession.State.settlementMelee;if(sm!=null&&sm.active&&!sm.commandOnly||Campaign.CampaignSession.State.siege?.inProgress==true)return;var s=State;var p=s.Pending;if(p!=null&&(!Present(p.partyA)||!Present(p.partyB))){p.cancelled=true;p.resolvedDay=day;s.lastResolvedDay=day;Changed();}if(s.Pending!=null||s.lastRollDay>=day)return;var citizens=CourtCitizens();var due=s.lastRollDay;if(LordshipRules.TryIssue(s,LordshipContent.Catalog,day,Campaign.CampaignSession.State.campaignId,citizens)!=null||s.lastRollDay!=due)Changed();}
+public static void ObserveCourt(int day){var melee=Campaign.CampaignSession.State.settlementMelee;if(melee!=null&&melee.active&&!melee.commandOnly||Campaign.CampaignSession.State.siege?.inProgress==true)return;var s=State;var p=s.Pending;if(p!=null&&(!Present(p.partyA)||!Present(p.partyB))){p.cancelled=true;p.resolvedDay=day;s.lastResolvedDay=day;Changed();}if(s.Pending!=null||s.lastRollDay>=day)return;var citizens=CourtCitizens();var due=s.lastRollDay;if(LordshipRules.TryIssue(s,LordshipContent.Catalog,day,Campaign.CampaignSession.State.campaignId,citizens)!=null||s.lastRollDay!=due)Changed();}
 /// <summary>
 /// The ordinal sort by id keeps the citizen order stable for TryIssue. The party name uses the
 /// household's 1-based position.
