@@ -69,7 +69,7 @@ public sealed class LordshipController2D:UnityEngine.MonoBehaviour{
  /// Reading State here triggers normalization after restore. The controller stays idle if there is
  /// no clock.
  /// </summary>
- System.Collections.IEnumerator Start(){var coordinator=Object.FindAnyObjectByType<SettlementStateCoordinator>();while(coordinator!=null&&!coordinator.HasRestored)yield return null;while(!Campaign.CampaignSession.State.villagePopulation.initialized)yield return null;clock=Object.FindAnyObjectByType<SettlementClock2D>();var state=LordshipService.State;ready=clock!=null;}
+ System.Collections.IEnumerator Start(){var coordinator=Object.FindAnyObjectByType<SettlementStateCoordinator>();while(coordinator!=null&&!coordinator.HasRestored)yield return null;while(!Campaign.CampaignSession.State.villagePopulation.initialized)yield return null;clock=Object.FindAnyObjectByType<SettlementClock2D>();_=LordshipService.State;ready=clock!=null;}
  /// <summary>
  /// Court checks run at most every half second of real time, and only while game time advances.
  /// </summary>
