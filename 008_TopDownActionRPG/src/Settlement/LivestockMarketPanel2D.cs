@@ -41,8 +41,8 @@ namespace TopDownActionRPG.Settlement
             SettlementTradeController2D trading = FindAnyObjectByType<SettlementTradeController2D>();
             if (IsOpen || commander == null || commander.IsModalOpen || commander.IsTactical || trading == null) return;
             FindAnyObjectByType<BuildingPlacementController2D>()?.ExitBuildMode();
-            GameObject ob = new GameObject("Livestock Market", typeof(RectTransform));
-            active = ob.AddComponent<LivestockMarketPanel2D>();
+            GameObject panelObject = new GameObject("Livestock Market", typeof(RectTransform));
+            active = panelObject.AddComponent<LivestockMarketPanel2D>();
             active.controller = trading;
             active.target = preferred;
             // A preferred pen also chooses the species, so Pens() includes it and Refresh keeps it
