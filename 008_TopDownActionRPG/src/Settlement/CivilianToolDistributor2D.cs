@@ -100,9 +100,9 @@ namespace TopDownActionRPG.Settlement
         public static int HouseholdLevel(VillagerBrain2D worker)
         {
             if (!CampaignSession.IsInitialized || worker == null) { return 1; }
-            VillageResident2D resid = worker.GetComponent<VillageResident2D>();
+            VillageResident2D resident = worker.GetComponent<VillageResident2D>();
             // Clamped to 1..4; a missing member or living level gives 1.
-            return Mathf.Clamp(VillageHouseholds.FindMember(resid?.ResidentId)?.living?.level ?? 1, 1, 4);
+            return Mathf.Clamp(VillageHouseholds.FindMember(resident?.ResidentId)?.living?.level ?? 1, 1, 4);
         }
         /// <summary>
         /// Highest grade each role can reach; unlisted roles reach 4.
