@@ -188,7 +188,7 @@ namespace TopDownActionRPG.Settlement
         /// Only before leading, and only once the animal has drifted 1.4 or more from the offer, is
         /// the approach pose re-resolved.
         /// </summary>
-        public bool TryRefreshWorkOffer(VillagerBrain2D person,VillageWorkOffer current,out VillageWorkOffer updated){updated=current;if(leading || worker!=person || active==null || Vector2.Distance(current.Position+LivestockInteractionPose.Offset(person),active.Position)<1.4f)return false;if(!LivestockInteractionPose.Resolve(pen,active.sheepId,person,person.transform.position,board,out var groundPose,out var workPose))return false;updated=Offer(groundPose);return true;}
+        public bool TryRefreshWorkOffer(VillagerBrain2D person,VillageWorkOffer current,out VillageWorkOffer updated){updated=current;if(leading || worker!=person || active==null || Vector2.Distance(current.Position+LivestockInteractionPose.Offset(person),active.Position)<1.4f)return false;if(!LivestockInteractionPose.Resolve(pen,active.sheepId,person,person.transform.position,board,out var groundPose,out _))return false;updated=Offer(groundPose);return true;}
     }
     [Serializable] public sealed class LivestockTransferState { public string sheepId, sourceId, targetId; public float x,y; public bool started, returning; public Vector2 Position { get=>new(x,y); set{x=value.x;y=value.y;} } }
     public static class LivestockTransfers
