@@ -151,15 +151,15 @@ namespace TopDownActionRPG.Settlement
             string faction = FactionRelations.ForVisit(visit);
             var manifest = catalog.Goods.Where(g => g.item != null)
                 .Select(g => new CampaignItemState(g.item.ItemId, FactionRelations.Stock(state, g, faction))).ToList();
-            var valor = manifest.Where(lot => lot.quantity > 0 && CampaignEquipmentService.WeaponArtKey(lot.itemId) != null)
+            var weaponLots = manifest.Where(lot => lot.quantity > 0 && CampaignEquipmentService.WeaponArtKey(lot.itemId) != null)
                 .OrderBy(lot => lot.itemId, StringComparer.Ordinal).ToArray();
-            if (valor.Length == 0) return manifest;
-            int extra = valor.Sum(lot => lot.quantity) - valor.Length;
-            foreach (var lot in valor) lot.quantity = 1;
+            if (weaponLots.Length == 0) return manifest;
+            int extra = weaponLots.Sum(lot => lot.quantity) - weaponLots.Length;
+            foreach (var lot in weaponLots) lot.quantity = 1;
             // Extras go two at a time to each lot in turn, starting at the visit's offset, and the
             // total is kept. Example: lots of 3 and 1 give extra 2. At visit 0 the lots end at 3
             // and 1, at visit 1 at 1 and 3.
-            for (int i = 0; i < extra; i++) valor[((long)visit + i / 2) % valor.Length].quantity++;
+            for (int i = 0; i < extra; i++) weaponLots[((long)visit + i / 2) % weaponLots.Length].quantity++;
             return manifest;
         }
 
