@@ -148,7 +148,7 @@ namespace TopDownActionRPG.Settlement
                 footprint.transform.SetParent(chunk, false);
                 // RectInt.center is in cell units from the grid origin. A 2x1 rectangle at (8, 8)
                 // centres at (9, 8.5).
-                footprint.transform.position = (Vector3)(Vector2)(grid.WorldOrigin + (Vector2)rectangle.center * grid.CellSize);
+                footprint.transform.position = grid.WorldOrigin + rectangle.center * grid.CellSize;
                 footprint.AddComponent<BoxCollider2D>().size = (Vector2)rectangle.size * grid.CellSize;
                 footprint.AddComponent<BuildPlacementBlocker2D>();
                 footprint.AddComponent<NavigationObstacle2D>().Configure(navigation, (Vector2)rectangle.size * grid.CellSize);
