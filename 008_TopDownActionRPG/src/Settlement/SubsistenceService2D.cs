@@ -28,7 +28,7 @@ namespace TopDownActionRPG.Settlement
             VillageStorehouse2D store = FindAnyObjectByType<VillageStorehouse2D>();
             // The anchor is the storehouse, or the founding camp while it is active, or else the
             // centre of the build area.
-            Vector2 anchor = store == null ? (SettlementFoundingCamp.Active ? SettlementFoundingCamp.Position : (Vector2)settlement.WorldBounds.center) : (Vector2)store.transform.position;
+            Vector2 anchor = store == null ? (SettlementFoundingCamp.Active ? SettlementFoundingCamp.Position : settlement.WorldBounds.center) : (Vector2)store.transform.position;
             HashSet<int> reachable = WildCropSourceService2D.Reachable(nav, anchor);
             List<Vector2> occupied = CampaignSession.State.wildCropSources.nodes.Select(
                 n => new Vector2(n.x, n.y)).ToList();
@@ -46,7 +46,7 @@ namespace TopDownActionRPG.Settlement
                 Vector2 target = anchor + new Vector2(Mathf.Cos(ringAngle), Mathf.Sin(ringAngle)) * (21f + i % 3 * 1.5f);
                 // Cells are sorted by distance to the target, with ties broken by cell index, so
                 // the same save always picks the same cell.
-                foreach (int cell in reachable.OrderBy(c => ((Vector2)nav.GetCellCenter(c) - target).sqrMagnitude).ThenBy(c => c))
+                foreach (int cell in reachable.OrderBy(c => (nav.GetCellCenter(c) - target).sqrMagnitude).ThenBy(c => c))
                 {
                     Vector2 location = nav.GetCellCenter(cell);
                     // If no reachable cell passes these checks, this ground is left out, and the
@@ -57,7 +57,7 @@ namespace TopDownActionRPG.Settlement
                         occupied.Any(v => Vector2.Distance(v, location) < 3f) ||
                         settlement.TryGetOccupantAtWorld(location, out _) ||
                         Physics2D.OverlapCircleAll(location, 0.8f)
-                            .Any(c => (UnityEngine.Object)c.GetComponentInParent<BuildPlacementBlocker2D>() != null || (UnityEngine.Object)c.GetComponentInParent<PlacedBuilding2D>() != null))
+                            .Any(c => c.GetComponentInParent<BuildPlacementBlocker2D>() != null || c.GetComponentInParent<PlacedBuilding2D>() != null))
                         continue;
                     state.grounds.Add(new HuntingGroundState { id = id, x = location.x, y = location.y });
                     // Each new ground is recorded so that later grounds also keep 3 units away
