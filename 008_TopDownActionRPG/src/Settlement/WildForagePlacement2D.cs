@@ -41,7 +41,7 @@ namespace TopDownActionRPG.Settlement
                 // Adds a 0.8 margin to the footprint. For example, a 2x2 footprint with cell size
                 // 1 tests a 2.8 x 2.8 rect.
                 var size = (Vector2)building.Definition.Footprint * grid.CellSize + Vector2.one * 0.8f;
-                if (new Rect((Vector2)grid.GetPlacementCenter(building.Anchor, building.Definition.Footprint) - size * .5f, size).Contains(point)) return true;
+                if (new Rect(grid.GetPlacementCenter(building.Anchor, building.Definition.Footprint) - size * .5f, size).Contains(point)) return true;
                 var solid = building.GetComponent<BoxCollider2D>();
                 // The probe takes the bounds' own z, so the 3D Contains check ignores depth.
                 if (solid != null && solid.enabled) { var bounds = solid.bounds; bounds.Expand(0.8f); if (bounds.Contains(new(point.x, point.y, bounds.center.z))) return true; }
