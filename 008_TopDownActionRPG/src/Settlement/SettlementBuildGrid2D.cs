@@ -227,7 +227,7 @@ namespace TopDownActionRPG.Settlement
             // The range is clamped to the grid. For a rect spanning x 2.5 to 4.2 with origin 2 and
             // cell size 1, cells 0 to 2 are checked.
             var min = Vector2Int.Max(Vector2Int.zero, Vector2Int.FloorToInt((worldRect.min - worldOrigin) / cellSize));
-            var max = Vector2Int.Min(gridSize, Vector2Int.CeilToInt(((Vector2)worldRect.max - worldOrigin) / cellSize));
+            var max = Vector2Int.Min(gridSize, Vector2Int.CeilToInt((worldRect.max - worldOrigin) / cellSize));
             for (var y = min.y; y < max.y; y++)
             {
                 for (var x = min.x; x < max.x; x++)
