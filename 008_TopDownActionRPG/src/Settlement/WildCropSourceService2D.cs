@@ -36,7 +36,7 @@ namespace TopDownActionRPG.Settlement
             var nav = FindAnyObjectByType<DynamicNavigationGrid2D>();
             var settlement = FindAnyObjectByType<SettlementBuildGrid2D>();
             var store = FindAnyObjectByType<VillageStorehouse2D>();
-            Vector2 anchor = store == null ? (SettlementFoundingCamp.Active ? SettlementFoundingCamp.Position : (Vector2)settlement.WorldBounds.center) : (Vector2)store.transform.position;
+            Vector2 anchor = store == null ? (SettlementFoundingCamp.Active ? SettlementFoundingCamp.Position : settlement.WorldBounds.center) : (Vector2)store.transform.position;
             HashSet<int> reachable = Reachable(nav, anchor);
             var placement = new WildForagePlacement2D(nav, settlement, reachable, state.nodes);
             // Saved locations are repaired before new patches are placed, so new patches are
