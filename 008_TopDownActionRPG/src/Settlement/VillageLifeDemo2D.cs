@@ -72,7 +72,7 @@ namespace TopDownActionRPG.Settlement
             var grid = placement.BuildGrid;
             var storehouse = Object.FindAnyObjectByType<VillageStorehouse2D>();
             // Without a storehouse, placement centers on the middle of the grid bounds.
-            var center = storehouse is not null ? (Vector2)storehouse.transform.position : (Vector2)grid.WorldBounds.center;
+            var center = storehouse is not null ? (Vector2)storehouse.transform.position : grid.WorldBounds.center;
             var farmZones = Object.FindAnyObjectByType<FarmZoneManager2D>();
             foreach (var zone in farmZones.Zones)
             {
