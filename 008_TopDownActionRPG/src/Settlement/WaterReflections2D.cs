@@ -128,7 +128,7 @@ namespace TopDownActionRPG.Settlement
             // With no water cells nothing is wanted, so the scan removes every mirror.
             if (field.Cells.Count == 0) return;
             var sorter = actor.GetComponent<TopDownSpriteSorter>();
-            Vector2 footprint = ((sorter != null ? sorter.SortPosition : (Vector3)actor.transform.position) - (Vector3)grid.WorldOrigin) / grid.CellSize;
+            Vector2 footprint = ((sorter != null ? sorter.SortPosition : actor.transform.position) - (Vector3)grid.WorldOrigin) / grid.CellSize;
             bool near = false;
             // Water is searched 5 cells to each side, 7 cells below and 1 cell above the actor's
             // cell. The break leaves only the inner loop, and the outer condition stops the rest.
