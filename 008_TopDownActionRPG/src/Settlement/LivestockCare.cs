@@ -72,7 +72,7 @@ namespace TopDownActionRPG.Settlement
             if (targets.Count == 0) return false;
             // Labor already spent on the same job carries over as credit, capped at one full job's
             // minutes.
-            float done = pen.job == job ? Mathf.Min((float)LivestockHusbandry.Minutes(job, pen), pen.labor) : 0f;
+            float done = pen.job == job ? Mathf.Min(LivestockHusbandry.Minutes(job, pen), pen.labor) : 0f;
             pen.care = new LivestockCareBatch { job = job, targets = targets,
                 minutesPerAnimal = (float)LivestockHusbandry.Minutes(job, pen) / targets.Count, legacyCredit = done };
             pen.job = job; pen.labor = 0f; return true;
