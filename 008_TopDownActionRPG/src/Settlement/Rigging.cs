@@ -298,8 +298,7 @@ namespace TopDownActionRPG.Settlement
         {
             // Clamps dt so a long frame hitch cannot jump animations or blends.
             dt = Mathf.Clamp(dt, 0f, 0.25f);
-            var previous = previousGround;
-            var step = positioned ? position - previous : Vector2.zero;
+            var step = positioned ? position - previousGround : Vector2.zero;
             previousGround = position;
             // A jump over 2 units is treated as a teleport and does not advance the gait.
             bool teleported = step.magnitude > 2f;
