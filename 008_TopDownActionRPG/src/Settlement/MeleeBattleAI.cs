@@ -435,8 +435,7 @@ namespace TopDownActionRPG.Settlement
         {
             var fighter = a.Fighter;
             if (fighter.Target == null) { Release(a); return; }
-            Claim current = null;
-            if (claims.TryGetValue(a, out current))
+            if (claims.TryGetValue(a, out Claim current))
             {
                 float distance = Vector2.Distance(fighter.Feet, a.Slot);
                 // Progress means getting at least 0.06 closer, or sitting within 0.18 of the slot
