@@ -600,9 +600,7 @@ namespace TopDownActionRPG.Settlement
         {
             if (worker == null || worker.Definition == null) return;
             var resident = worker.GetComponent<VillageResident2D>();
-            VillagerDefinition definition = null;
-            VillagerAnimationSet animations = null;
-            if (resident != null && resident.TryGetIdleProfile(out definition, out animations))
+            if (resident != null && resident.TryGetIdleProfile(out var definition, out var animations))
             {
                 idleDefinitions[worker] = definition;
                 idleAnimations[worker] = animations;
