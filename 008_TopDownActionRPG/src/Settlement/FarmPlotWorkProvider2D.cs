@@ -520,7 +520,7 @@ namespace TopDownActionRPG.Settlement
             // With no grid, every position counts as approachable. With a grid, the point must lie
             // inside it and have a walkable cell within the search radius.
             return navigationGrid == null ||
-                   navigationGrid.TryWorldToIndex(position, out var index) &&
+                   navigationGrid.TryWorldToIndex(position, out _) &&
                    navigationGrid.FindNearestWalkableIndex(position, approachSearchRadiusCells) >= 0;
         }
 
