@@ -406,7 +406,7 @@ namespace TopDownActionRPG.Settlement
                     out var collectionPosition, out var collectionFacing) ||
                 !HaulRouting.Delivery(logistics, workBoard,
                     navigationGrid, worker, false, null,
-                    out var deliveryPosition, out _))
+                    out _, out _))
                 return false;
             offer = new VillageWorkOffer(this, VillageWorkType.Haul,
                 collectionPosition, collectionFacing,
