@@ -145,16 +145,16 @@ namespace TopDownActionRPG.Settlement
 
         public bool CanPlay(GameObject fromPageRoot, GameObject toPageRoot)
         {
-            // The out variables shadow the fields of the same names, so CanPlay leaves the stored
-            // page sides untouched.
+            // The resolved sides are discarded, so CanPlay leaves the stored page sides
+            // untouched.
             var liveSourceReady = TryResolvePageSides(
                 fromPageRoot,
-                out var fromLeft,
-                out var fromRight);
+                out _,
+                out _);
             var liveTargetReady = TryResolvePageSides(
                 toPageRoot,
-                out var toLeft,
-                out var toRight);
+                out _,
+                out _);
             var rootCanvas = GetComponentInParent<Canvas>() != null;
             var ready = Application.isPlaying
                 && !isPlaying
