@@ -69,7 +69,7 @@ namespace TopDownActionRPG.Settlement
             // Inside winter, remaining counts today through the end of the season. Before winter
             // it is the full 7 days.
             int firstWinter = day + untilWinter,
-                remaining = untilWinter == 0 ? 7 - SettlementSeasons.DayInSeason(state, day) + 1 : 7;
+                remaining = untilWinter == 0 ? SettlementSeasons.DaysPerSeason - SettlementSeasons.DayInSeason(state, day) + 1 : SettlementSeasons.DaysPerSeason;
             double needed = 0;
             for (int offset = 0; offset < remaining; offset++)
             {
@@ -123,7 +123,7 @@ namespace TopDownActionRPG.Settlement
             // Saves migrated mid-winter get grace through the season's end. On winter day 3 that
             // is state.day + 4.
             if (SettlementSeasons.At(state, state.day) == SettlementSeason.Winter)
-                state.heating.graceUntilDay = state.day + 7 - SettlementSeasons.DayInSeason(state, state.day);
+                state.heating.graceUntilDay = state.day + SettlementSeasons.DaysPerSeason - SettlementSeasons.DayInSeason(state, state.day);
         }
         public static void Normalize(SettlementState state)
         {
@@ -132,7 +132,7 @@ namespace TopDownActionRPG.Settlement
             // Clamps loaded values so the ledger never points past the current day or exceeds
             // required.
             ledger.lastDay = Math.Clamp(ledger.lastDay, 0, state.day);
-            ledger.graceUntilDay = Math.Clamp(ledger.graceUntilDay, 0, state.day + 7);
+            ledger.graceUntilDay = Math.Clamp(ledger.graceUntilDay, 0, state.day + SettlementSeasons.DaysPerSeason);
             ledger.required = Math.Max(0, ledger.required);
             ledger.consumed = Math.Clamp(ledger.consumed, 0, ledger.required);
             ledger.unheatedDays = ledger.required > ledger.consumed ? Math.Clamp(ledger.unheatedDays, 0, 3) : 0;
