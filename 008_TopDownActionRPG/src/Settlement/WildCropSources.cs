@@ -29,7 +29,7 @@ namespace TopDownActionRPG.Settlement
         }
         public static void AdvanceForage(WildCropSourceState node, SettlementState calendar, int day)
         {
-            int season = SettlementSeasons.Elapsed(calendar, day) / 7;
+            int season = SettlementSeasons.Elapsed(calendar, day) / SettlementSeasons.DaysPerSeason;
             // The first call only records the current season, so a node never regrows on the tick
             // it is first seen.
             if (!node.seasonalForageInitialized) { node.seasonalForageInitialized = true; node.forageSeason = season; return; }
