@@ -472,7 +472,7 @@ namespace TopDownActionRPG.Settlement
 
             // Four is the squad cap. It applies only when adding, so a member can always be sent
             // home even if they cannot deploy.
-            if (!inCompany && CampaignSession.GetExpeditionSquad().Count >= 4)
+            if (!inCompany && CampaignSession.GetExpeditionSquad().Count >= CampaignSession.MaximumExpeditionSquadSize)
             {
                 reason = GameLocalization.Get("company.squad_full");
                 return false;
