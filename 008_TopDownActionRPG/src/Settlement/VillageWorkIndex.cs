@@ -83,7 +83,7 @@ namespace TopDownActionRPG.Settlement
         {
             result.Clear();
             Vector2Int worker = Cell(origin);
-            // SelfFetch is always in the mask, whatever the villager can perform.
+            // CollectSeeds is always in the mask, whatever the villager can perform.
             ulong mask = Mask(VillageWorkType.CollectSeeds);
             for (int i = 0; i < Types.Length; i++) if (villager.CanPerform(Types[i])) mask |= 1UL << i;
             if (assignedHauler) mask |= Mask(VillageWorkType.Haul);
