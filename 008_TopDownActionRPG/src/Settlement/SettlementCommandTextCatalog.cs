@@ -3,9 +3,10 @@ using TopDownActionRPG.Localization;
 namespace TopDownActionRPG.Settlement
 {
     /// <summary>
-    /// Command-book texts, looked up in the current language on every read. The Format entries
-    /// are string.Format patterns: JobOutput takes the worker count, the daily quota and its
-    /// unit; HaulerFormat the hauler count and the waiting piles; WorkingFormat the worker count.
+    /// Command-book texts, looked up in the current language on every read. Some entries are
+    /// string.Format patterns: TooltipJobOutput takes the worker count, the daily quota and its
+    /// unit; TooltipHaulerFormat the hauler count and the waiting piles; VillageWorkingFormat the
+    /// worker count.
     /// </summary>
     public static class SettlementCommandTextCatalog
     {
