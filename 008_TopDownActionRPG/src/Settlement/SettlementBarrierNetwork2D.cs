@@ -5,7 +5,7 @@ using TopDownActionRPG.Combat;
 
 namespace TopDownActionRPG.Settlement
 {
-    /// <summary>Aktualizuje połączenia sąsiadujących ogrodzeń oraz bram dla zwierząt.</summary>
+    /// <summary>Updates the connections of neighbouring fences and animal gates.</summary>
     [DefaultExecutionOrder(-55)][DisallowMultipleComponent]
     public sealed class SettlementBarrierNetwork2D : MonoBehaviour
     {
