@@ -14,13 +14,13 @@ namespace TopDownActionRPG.Presentation
             VillageResidentState resident = string.IsNullOrEmpty(unit?.residentId) ? null : VillagePopulation.Find(unit.residentId);
             // A reserved return profession takes precedence over the current labour role. With no
             // resident or an unknown role, the outfit is 0.
-            bool resign = System.Enum.TryParse(resident?.population?.returnProfessionReserved == true
+            bool hasKnownRole = System.Enum.TryParse(resident?.population?.returnProfessionReserved == true
                 ? resident.population.returnProfession : resident?.laborRole, out VillageLaborRole originalRole);
-            int outfit = resign ? RealtimeVillagerRig2D.OutfitFor(originalRole) : 0;
+            int outfit = hasKnownRole ? RealtimeVillagerRig2D.OutfitFor(originalRole) : 0;
             string seed = string.IsNullOrEmpty(unit?.residentId) ? unit?.unitId : unit.residentId;
             // A farmer wears the hat again while taking armour off at the depot.
             int hair = (unit?.depot is { Active: true } depotState && depotState.step >= MilitiaDepotStep.RemoveArmor
-                && !MilitiaDepotService.IsWorn(unit, CampaignEquipmentSlot.Armor)) && resign && originalRole == VillageLaborRole.Farmer && visuals.farmerHatIndex >= 0
+                && !MilitiaDepotService.IsWorn(unit, CampaignEquipmentSlot.Armor)) && hasKnownRole && originalRole == VillageLaborRole.Farmer && visuals.farmerHatIndex >= 0
                 ? visuals.farmerHatIndex : visuals.NaturalHairFor(seed);
             const string basic = "equipment_armor_basic", leather = "equipment_armor_leather";
             bool armor = CampaignEquipmentService.HasEquipped(unit, basic), leathered = CampaignEquipmentService.HasEquipped(unit, leather);
