@@ -285,8 +285,8 @@ namespace TopDownActionRPG.Combat.Turns
             }
             if(FindStep(unit,out Cell step)){Cell old=unit.Position;unit.LastStep=Direction(old,step);unit.Facing=unit.LastStep.Value;unit.Position=step;return new TurnEvent{Kind=TurnAction.Move,Actor=unit.Id,From=old,To=step,Text=$"{unit.Name}  {old} → {step}"}; }
             // The unit faces its current target, or else the nearest enemy.
-            unit.Guarding=true; TurnUnit plan=Find(unit.TargetId)??units.Where(u=>u.Alive&&u.Team!=unit.Team).OrderBy(u=>unit.Position.Distance(u.Position)).ThenBy(u=>u.Id).FirstOrDefault();
-            if(plan!=null)unit.Facing=Direction(unit.Position,plan.Position);
+            unit.Guarding=true; TurnUnit faced=Find(unit.TargetId)??units.Where(u=>u.Alive&&u.Team!=unit.Team).OrderBy(u=>unit.Position.Distance(u.Position)).ThenBy(u=>u.Id).FirstOrDefault();
+            if(faced!=null)unit.Facing=Direction(unit.Position,faced.Position);
             return new TurnEvent{Kind=TurnAction.Guard,Actor=unit.Id,From=unit.Position,To=unit.Position,Text=unit.Name+"  "+(unit.BlockedTurns>0?"等待前方让路":"守住阵线")};
         }
     }
