@@ -60,17 +60,17 @@ namespace TopDownActionRPG.Campaign
 
         static void EnsureDailyUpkeep()
         {
-            var agro=FindAnyObjectByType<FarmDayCycle2D>();
+            var dayCycle=FindAnyObjectByType<FarmDayCycle2D>();
             var inventory=FindAnyObjectByType<ItemInventory2D>();
             var population=FindAnyObjectByType<VillagePopulationManager2D>();
             var workforce=FindAnyObjectByType<VillageWorkforceManager2D>();
-            if(agro==null||inventory==null||population==null)return;
-            var recovery=agro.GetComponent<CampaignRosterRecovery2D>();
+            if(dayCycle==null||inventory==null||population==null)return;
+            var recovery=dayCycle.GetComponent<CampaignRosterRecovery2D>();
             if(recovery!=null)Destroy(recovery);
             // An existing upkeep component is reused and reconfigured, so repeated scene loads
             // don't stack copies.
-            var upkeep=agro.GetComponent<SettlementDailyUpkeep2D>();if(upkeep==null)upkeep=agro.gameObject.AddComponent<SettlementDailyUpkeep2D>();
-            upkeep.Configure(agro,inventory,population.RecruitmentFood,workforce);
+            var upkeep=dayCycle.GetComponent<SettlementDailyUpkeep2D>();if(upkeep==null)upkeep=dayCycle.gameObject.AddComponent<SettlementDailyUpkeep2D>();
+            upkeep.Configure(dayCycle,inventory,population.RecruitmentFood,workforce);
         }
 
         public void Configure(
