@@ -47,14 +47,14 @@ namespace TopDownActionRPG.Campaign
         {
             // Only scenes that contain an ExpeditionService are treated as settlement scenes.
             if (FindAnyObjectByType<ExpeditionService>() == null) return;
-            var inv=FindAnyObjectByType<ItemInventory2D>(); if(inv==null)return;
+            var inventory=FindAnyObjectByType<ItemInventory2D>(); if(inventory==null)return;
             // The inventory is already bound, so only the upkeep wiring is refreshed.
-            if(inv.GetComponent<CampaignInventoryBinding2D>()!=null){EnsureDailyUpkeep();return;}
-            var stock=inv.InitialItems.ToArray();
+            if(inventory.GetComponent<CampaignInventoryBinding2D>()!=null){EnsureDailyUpkeep();return;}
+            var stock=inventory.InitialItems.ToArray();
             // Null entries are dropped and duplicates removed, so the item list starts with each
             // item from the inventory's initial stack once.
             var items=stock.Where(s=>s.item).Select(s=>s.item).Distinct().ToArray();
-            inv.gameObject.AddComponent<CampaignInventoryBinding2D>().Configure(inv,stock,items);
+            inventory.gameObject.AddComponent<CampaignInventoryBinding2D>().Configure(inventory,stock,items);
             EnsureDailyUpkeep();
         }
 
