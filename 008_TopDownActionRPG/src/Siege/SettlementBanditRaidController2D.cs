@@ -92,8 +92,8 @@ namespace TopDownActionRPG.Siege
             // The expedition completes only after every recovered lot has been placed or
             // discarded.
             if (trip.recovered.Count > 0) return changed;
-            var trip2 = CampaignSession.State.pendingExpedition;
-            foreach (string unitId in trip2.squadUnitIds)
+            var expedition = CampaignSession.State.pendingExpedition;
+            foreach (string unitId in expedition.squadUnitIds)
             {
                 // Units return from local combat; military scouts are flagged to go back out once
                 // ready.
@@ -103,7 +103,7 @@ namespace TopDownActionRPG.Siege
                 if (resident?.population.service == ResidentServiceState.Militia) unit.returnWhenReady = true;
             }
             // The result is marked committed before the expedition is completed.
-            trip2.resultCommitted = true; CampaignSession.CompletePendingExpedition(); trip.phase = BanditClearingPhase.Completed;
+            expedition.resultCommitted = true; CampaignSession.CompletePendingExpedition(); trip.phase = BanditClearingPhase.Completed;
             FindAnyObjectByType<VillageSoldierPresentationController2D>()?.SynchronizeNow(); CampaignSession.RecordPopulationChanged();
             return true;
         }
