@@ -27,10 +27,10 @@ namespace TopDownActionRPG.Presentation
                 var cook = VillageLifeController2D.Active?.FindResident(s.domesticResidentId); if (!cook || !cook.IsPreparingLunch) continue;
                 // A null home id becomes "" because a Dictionary lookup throws on a null key.
                 if (!homes.TryGetValue(s.homeBuildingInstanceId ?? "", out var building)) continue;
-                if (!puffs.TryGetValue(s.householdId, out var sprs))
+                if (!puffs.TryGetValue(s.householdId, out var smokePuffs))
                 {
-                    sprs = new SpriteRenderer[4]; puffs[s.householdId] = sprs;
-                    for (var i = 0; i < sprs.Length; i++) { var go = new GameObject("Cooking smoke " + s.householdId + " " + i); go.transform.SetParent(transform, false); sprs[i] = go.AddComponent<SpriteRenderer>(); sprs[i].sprite = HouseholdMealArt.Smoke; sprs[i].sortingOrder = 200; }
+                    smokePuffs = new SpriteRenderer[4]; puffs[s.householdId] = smokePuffs;
+                    for (var i = 0; i < smokePuffs.Length; i++) { var go = new GameObject("Cooking smoke " + s.householdId + " " + i); go.transform.SetParent(transform, false); smokePuffs[i] = go.AddComponent<SpriteRenderer>(); smokePuffs[i].sprite = HouseholdMealArt.Smoke; smokePuffs[i].sortingOrder = 200; }
                 }
                 var renderer = building.GetComponentInChildren<SpriteRenderer>(); var bounds = renderer ? renderer.bounds : new Bounds(building.transform.position, new Vector3(3, 4));
                 // Default spout is left of centre near the top; a HousingAppearance2D chimney
@@ -40,15 +40,15 @@ namespace TopDownActionRPG.Presentation
                 // A per-household, per-day phase from 0 to 9.99 keeps houses out of step; a hash
                 // ending in 345 gives 3.45.
                 var offset = HouseholdLunch.Hash(s.householdId, clock.CurrentDay, 47) % 1000 / 100f;
-                for (var i = 0; i < sprs.Length; i++)
+                for (var i = 0; i < smokePuffs.Length; i++)
                 {
                     // Each puff repeats every 3.7 s, 0.8 s behind the previous one, and is hidden
                     // for the last 0.7 s.
                     var age = Mathf.Repeat(activeSeconds + offset + i * .8f, 3.7f);
-                    sprs[i].enabled = age < 3; sprs[i].transform.position = origin + new Vector2(Mathf.Sin(age * 1.3f + offset) * .12f, age * .28f);
-                    sprs[i].transform.localScale = Vector3.one * (.6f + age * .2f);
+                    smokePuffs[i].enabled = age < 3; smokePuffs[i].transform.position = origin + new Vector2(Mathf.Sin(age * 1.3f + offset) * .12f, age * .28f);
+                    smokePuffs[i].transform.localScale = Vector3.one * (.6f + age * .2f);
                     // Alpha follows half a sine wave, peaking at 0.3 at age 1.5 s.
-                    sprs[i].color = new Color(.77f, .76f, .71f, Mathf.Sin(Mathf.Clamp01(age / 3f) * Mathf.PI) * .3f);
+                    smokePuffs[i].color = new Color(.77f, .76f, .71f, Mathf.Sin(Mathf.Clamp01(age / 3f) * Mathf.PI) * .3f);
                 }
             }
         }
