@@ -60,7 +60,7 @@ public static class RequirementChecklistGUI { static Texture2D ring,check;
  /// captured once, and the 22 reserved units are always added to it, never stacked. The badge child
  /// fills the label and ignores raycasts.
  /// </summary>
- void Awake(){if(label!=null)return;label=GetComponent<TextMeshProUGUI>();originalMargin=label.margin;var go=new GameObject("Requirement Badges",typeof(RectTransform),typeof(CanvasRenderer));var rt=go.GetComponent<RectTransform>();rt.SetParent(transform,false);rt.anchorMin=Vector2.zero;rt.anchorMax=Vector2.one;rt.pivot=label.rectTransform.pivot;rt.offsetMin=rt.offsetMax=Vector2.zero;badges=go.AddComponent<RequirementBadgeGraphic>();badges.Label=label;badges.RightInset=originalMargin.z;badges.raycastTarget=false;}
+ void Awake(){if(label!=null)return;label=GetComponent<TextMeshProUGUI>();originalMargin=label.margin;var go=new GameObject("Requirement Badges",typeof(RectTransform),typeof(CanvasRenderer));var badgeRect=go.GetComponent<RectTransform>();badgeRect.SetParent(transform,false);badgeRect.anchorMin=Vector2.zero;badgeRect.anchorMax=Vector2.one;badgeRect.pivot=label.rectTransform.pivot;badgeRect.offsetMin=badgeRect.offsetMax=Vector2.zero;badges=go.AddComponent<RequirementBadgeGraphic>();badges.Label=label;badges.RightInset=originalMargin.z;badges.raycastTarget=false;}
  void OnEnable(){TMPro.TMPro_EventManager.TEXT_CHANGED_EVENT.Add(TextChanged);dirty=true;}
  void OnDisable(){TMPro.TMPro_EventManager.TEXT_CHANGED_EVENT.Remove(TextChanged);if(badges!=null)badges.canvasRenderer.Clear();}
  void OnDestroy(){if(badges!=null)Destroy(badges.gameObject);}
