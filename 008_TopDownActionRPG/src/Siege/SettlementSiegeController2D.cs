@@ -23,8 +23,8 @@ namespace TopDownActionRPG.Siege
     public enum SettlementSiegeControllerPhase { Idle, Preparation, Battle, Result }
 
     /// <summary>
-    /// Coordina el asedio de la colonia: preparación, tributo, defensa y
-    /// resultado, con prefabs y catálogo de unidades inyectables.
+    /// Coordinates the settlement's siege: preparation, tribute, defence and
+    /// result, with injectable prefabs and unit catalogue.
     /// </summary>
     [UnityEngine.DefaultExecutionOrder(-25)]
     [DisallowMultipleComponent]
@@ -135,8 +135,8 @@ namespace TopDownActionRPG.Siege
             var siege = CampaignSession.State.siege;
             // A missing siege state counts as not in progress.
             if (siege?.inProgress != true || !CampaignSession.IsSiegeDay(CampaignSession.Settlement.day)) yield break;
-            // Las historias pendientes se reproducen antes de preparar el asedio,
-            // salvo en sesiones de prueba automatizadas.
+            // Pending stories play before the siege is prepared,
+            // except in automated test sessions.
             if (!TopDownActionRPG.GameSave.CampaignSaveController.IsAutomatedTestSession)
             {
                 var story = Object.FindAnyObjectByType<TopDownActionRPG.Story.SettlementStoryDirector2D>();
@@ -150,7 +150,7 @@ namespace TopDownActionRPG.Siege
         {
             if (Phase != SettlementSiegeControllerPhase.Idle) return;
             ResolveReferences();
-            // El mapa del mundo se cierra antes de aislar la interacción de la colonia.
+            // The world map is closed before the settlement's interaction is isolated.
             Object.FindAnyObjectByType<TopDownActionRPG.WorldMap.WorldMapController2D>()?.CloseForBattle();
             SuspendSettlementInteraction();
             HidePlayerForSiege();
@@ -185,8 +185,8 @@ namespace TopDownActionRPG.Siege
                 reason = GameLocalization.Format("siege.tribute_need_food", TributeFood);
                 return false;
             }
-            // El consumo y el registro del tributo forman una unidad: si el
-            // registro falla, se reembolsan exactamente las unidades consumidas.
+            // Consuming and recording the tribute form one unit: if the
+            // recording fails, exactly the consumed units are refunded.
             if (!FoodInventoryService.TryConsume(inventory, available, foodItem,
                     out ItemAmount[] consumedFood))
             {
@@ -222,8 +222,8 @@ namespace TopDownActionRPG.Siege
             var targets = FindHousingTargets();
             if (targets.Count == 0)
             {
-                // Sin viviendas en pie no hay defensa: el asedio se registra como
-                // derrota sin deserciones ni bajas.
+                // With no standing homes there is no defence: the siege is recorded as a
+                // defeat with no desertions or casualties.
                 CampaignSession.CommitSiegeResult(false, 0, 0,
                     System.Array.Empty<ExpeditionUnitReport>(), 0);
                 resultVictory = false; resultWasFinal = false;
@@ -260,14 +260,14 @@ namespace TopDownActionRPG.Siege
             // The phase stays Preparation, so the modal remains and the defence can be tried
             // again.
             statusMessage = GameLocalization.Get(failureKey);
-            // Mientras las tropas se equipan el mundo sigue en marcha; cualquier
-            // otro fallo mantiene la decisión en pausa.
+            // While the troops equip, the world keeps running; any
+            // other failure keeps the decision paused.
             if (failureKey == "troop.equipping") { clock?.SetTimeScale(1f); ResumeWorldAfterDecision(); }
             else PauseWorldForDecision();
         }
 
-        /// <summary>Manifiesto local de enemigos por oleada, según el nivel del
-        /// asedio persistido.</summary>
+        /// <summary>Local manifest of enemies per wave, by the level of the
+        /// stored siege.</summary>
         private List<SettlementEnemyDeployment> BuildMeleeDeployment()
         {
             var siege = CampaignSession.State.siege;
@@ -292,7 +292,7 @@ namespace TopDownActionRPG.Siege
                 for (int i = 0; i < elites; i++)
                     deployment.Add(new SettlementEnemyDeployment { Wave = wave, Source = eliteEnemyPrefab != null ? eliteEnemyPrefab : normalEnemyPrefab,
                         Style = RigidWeaponStyle.SwordShield, Experience = 15 });
-                // El jefe único ocupa la última oleada del manifiesto.
+                // The single warlord takes the manifest's last wave.
                 if (wave == 3)
                     deployment.Add(new SettlementEnemyDeployment { Wave = wave, Source = warlordPrefab != null ? warlordPrefab : eliteEnemyPrefab,
                         Style = RigidWeaponStyle.TwoHandSword, Experience = 30 });
@@ -496,8 +496,8 @@ namespace TopDownActionRPG.Siege
         /// </summary>
         private void OnDisable() { dayCycle?.SetAdvanceBlocked(false); ResumeWorldAfterDecision(); RestorePlayerAfterSiege(); RestoreSettlementInteraction(); }
 
-        // Dibuja la decisión modal por encima de otras interfaces OnGUI, pero
-        // por debajo del menú de pausa; solo se cierra mediante su botón explícito.
+        // Draws the modal decision above other OnGUI interfaces, but
+        // below the pause menu; it closes only through its explicit button.
         private void OnGUI()
         {
             // Nothing is drawn while the pause menu takes input.
@@ -536,7 +536,7 @@ namespace TopDownActionRPG.Siege
                     canPay ? GameLocalization.Format("siege.tribute_explanation", available, TributeFood)
                     : GameLocalization.Get("siege.tribute_refused"), modalBodyStyle);
                 float buttonY = decisionPanelHeight - 78f;
-                // Si el tributo no se acepta, solo queda el botón de defensa.
+                // If the tribute is not accepted, only the defence button remains.
                 if (!canPay)
                 {
                     if (GUI.Button(new Rect(54f, buttonY, decisionPanelWidth - 108f, 52f), GameLocalization.Get("siege.begin_defense"), modalButtonStyle)) BeginBattle();
