@@ -790,7 +790,7 @@ namespace TopDownActionRPG.GameSave
                 {
                     o.remaining=Math.Max(1,o.remaining);
                     if(!Enum.IsDefined(typeof(ProductionOrderMode),o.mode))o.mode=ProductionOrderMode.Repeat;
-                    // A target stock applies only to StopAtStock orders and is limited to 1..9999.
+                    // A target stock applies only to MaintainStock orders and is limited to 1..9999.
                     // Other modes store 0.
                     o.targetStock=o.mode==ProductionOrderMode.MaintainStock?Math.Max(1,Math.Min(9999,o.targetStock)):0;
                     ProductionBatch b=o.batch;
