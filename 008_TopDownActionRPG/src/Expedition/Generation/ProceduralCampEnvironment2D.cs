@@ -449,7 +449,7 @@ namespace TopDownActionRPG.Expedition.Generation
                 marker.Kind == MarkerKind.Leader ||
                 marker.Kind == MarkerKind.LeaderRetainer))
             {
-                // EnemyRoaming has no own role and maps to CampActivity through the default arm.
+                // Idle has no own role and maps to CampActivity through the default arm.
                 CampEnemyRole role = marker.Kind switch
                 {
                     MarkerKind.Guard => CampEnemyRole.Guard,
