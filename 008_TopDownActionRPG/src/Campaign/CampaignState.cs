@@ -546,7 +546,7 @@ namespace TopDownActionRPG.Campaign
         public int lastSettledDay;
         public List<CampaignItemState> stockpile = new List<CampaignItemState>();
         public List<string> clearedCampIds = new List<string>();
-        // Pickup identities that have been claimed for this campaign. World ItemPickup instances are
+        // Pickup identities that have been claimed for this campaign. WorldPickup2D instances are
         // prefab- or scene-owned and keep their serialized active state, so this separate state set is
         // required to make a collected authored item stay gone after scene reloads.
         public List<string> collectedWorldPickupIds = new List<string>();
