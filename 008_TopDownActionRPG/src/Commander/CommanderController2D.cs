@@ -401,7 +401,7 @@ namespace TopDownActionRPG.Commander
             selected ??= source.GetComponentInParent<TopDownActionRPG.Settlement.WildCropSource2D>();
             selected ??= source.GetComponentInParent<HuntingGround2D>();
             var animalForSelection = source.GetComponentInParent<AnimalBody2D>();
-            selected ??= animalForSelection?.Owner is LivestockPen2D ? (Component)animalForSelection : animalForSelection?.Owner as Component;
+            selected ??= animalForSelection?.Owner is LivestockPen2D ? animalForSelection : animalForSelection?.Owner as Component;
             selected ??= source.GetComponentInParent<VillageGatheringPoint2D>();
             selected ??= source.GetComponentInParent<MiningDeposit2D>();
             selected ??= source.GetComponentInParent<GroundItemPile2D>();
