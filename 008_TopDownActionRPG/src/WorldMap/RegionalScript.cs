@@ -46,7 +46,7 @@ internal sealed class RegionalScript:IDisposable{
  /// Each run gets a new source-context key, which may wrap. A pending script exception is reported
  /// by its message; otherwise the raw status code is thrown.
  /// </summary>
- IntPtr Evaluate(string code){var sourceCode=code;var scriptSequence=unchecked(++sequence);int status=JsRunScript(sourceCode,(UIntPtr)scriptSequence,"RegionalModel",out var result);if(status!=0&&JsGetAndClearException(out var error)==0)throw new InvalidOperationException("Regional simulation: "+Text(error));Check(status);return result;}
+ IntPtr Evaluate(string code){var scriptSequence=unchecked(++sequence);int status=JsRunScript(code,(UIntPtr)scriptSequence,"RegionalModel",out var result);if(status!=0&&JsGetAndClearException(out var error)==0)throw new InvalidOperationException("Regional simulation: "+Text(error));Check(status);return result;}
  /// <summary>
  /// Null becomes an empty string. Queries read this global by the name regionalArgument.
  /// </summary>
