@@ -337,8 +337,7 @@ namespace TopDownActionRPG.Commander
             cropPickerEmpty = Label(cropPicker, new Vector2(236, 36), new Vector2(12, 48), 12f);
             foreach (var crop in CropCatalog.Load().Crops)
             {
-                CropDefinition chosen = crop;
-                var option = Button(cropPicker, new Vector2(236, 30), Vector2.zero, () => controller.ChooseFarmCrop(chosen), out var label);
+                var option = Button(cropPicker, new Vector2(236, 30), Vector2.zero, () => controller.ChooseFarmCrop(crop), out var label);
                 option.name = "Plan crop " + crop.CropId;
                 planningCrops.Add((crop, option, label));
             }
