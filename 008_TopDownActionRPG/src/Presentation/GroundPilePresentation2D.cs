@@ -122,10 +122,9 @@ namespace TopDownActionRPG.Presentation
                 pulse = Mathf.Max(0f, pulse - Time.deltaTime);
                 if (icon.enabled && !IsDropping)
                 {
-                    float local = Time.deltaTime;
                     // Frame-rate independent easing: half the gap closes in about 0.1 s (ln 2 /
                     // 7).
-                    offset = Vector2.Lerp(offset, separation, 1 - Mathf.Exp(-7 * local));
+                    offset = Vector2.Lerp(offset, separation, 1 - Mathf.Exp(-7 * Time.deltaTime));
                     icon.transform.position = transform.position + (Vector3)offset;
                     icon.transform.localRotation = Quaternion.identity;
                 }
