@@ -330,7 +330,7 @@ namespace TopDownActionRPG.Story
             // Brandt's brain is disabled so it does not override the gathering destination.
             // RestoreGatheredSpeakers turns it back on.
             if (gatheredBrandtBrain != null) gatheredBrandtBrain.enabled = false;
-            Vector2 brandtPosition = player.position, militiaPosition = player.position;
+            Vector2 brandtPosition, militiaPosition;
             float deadline = Time.unscaledTime + 7f;
             // A missing speaker counts as arrived, so the loop never waits for someone absent.
             bool brandtArrived = brandt == null;
