@@ -20,10 +20,9 @@ namespace TopDownActionRPG.Presentation {
         };
 
         public static string Pick(string group, string previous, System.Random random) {
-            // Unknown groups fall back to "idle". Count is read again below because a failed
-            // TryGetValue leaves it at 0.
-            if (!Groups.TryGetValue(group, out int count)) group = "idle";
-            count = Groups[group];
+            // Unknown groups fall back to "idle".
+            if (!Groups.TryGetValue(group, out _)) group = "idle";
+            int count = Groups[group];
             int selected = random.Next(count);
             string key = "chatter." + group + "." + selected;
             // Repeating the previous key is avoided by stepping to the next index. For example,
