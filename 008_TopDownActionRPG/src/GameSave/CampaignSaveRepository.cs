@@ -140,7 +140,7 @@ namespace TopDownActionRPG.GameSave {
                 || System.IO.File.Exists(GetPreviousPath(slot));
             // This runs a full load with migration, so valid is also true when only the backup
             // could be read. Snow cover falls back to 0 when nothing loads.
-            bool valid = TryLoad(slot, out CampaignSaveDocument document, out bool loadedBackup, out string error);
+            bool valid = TryLoad(slot, out CampaignSaveDocument document, out _, out string error);
             return new CampaignSaveSlotInfo(
                 slot, present, valid, document?.metadata, error,
                 document?.campaign?.weather?.snowCover ?? 0f);
