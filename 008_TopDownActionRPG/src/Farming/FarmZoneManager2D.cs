@@ -82,8 +82,8 @@ namespace TopDownActionRPG.Farming
 
         public int PlanField(Vector2 start, Vector2 end)
         {
-            int created; int merged;
-            PlanField(start, end, out created, out merged);
+            int created;
+            PlanField(start, end, out created, out _);
             return created;
         }
 
