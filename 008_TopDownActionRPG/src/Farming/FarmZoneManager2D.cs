@@ -136,15 +136,15 @@ namespace TopDownActionRPG.Farming
                     Vector2Int anchor = plan.Cells.Current;
                     // Blocked cells still count toward the per-slice cell limit but create
                     // nothing.
-                    if (!grid.CanPlace(farmDefinition, anchor, out string ignored)) { continue; }
+                    if (!grid.CanPlace(farmDefinition, anchor, out _)) { continue; }
                     // The zone is made only when the first placeable cell is found, so a drag over
                     // blocked ground creates no field.
                     if (plan.Zone == null) { plan.Zone = CreateZone(Campaign.CampaignSession.AllocateRuntimeId("field"), plan.Crop, false, Settlement.ConstructionWorkPriority.Normal); }
-                    if (!placement.TryRestore(farmDefinition, anchor, Campaign.CampaignSession.AllocateRuntimeId("farmcell"), 0, out Settlement.PlacedBuilding2D created, out ignored)) { continue; }
+                    if (!placement.TryRestore(farmDefinition, anchor, Campaign.CampaignSession.AllocateRuntimeId("farmcell"), 0, out Settlement.PlacedBuilding2D created, out _)) { continue; }
                     FarmPlot2D plot = created.GetComponent<FarmPlot2D>();
                     // A placed building without a FarmPlot2D is taken back out so the zone only
                     // ever holds plots.
-                    if (plot == null) { placement.TryRemove(created, out ignored); continue; }
+                    if (plot == null) { placement.TryRemove(created, out _); continue; }
                     plot.SetSoilPrepared(false);
                     plan.Zone.AddPlot(plot, created);
                     plan.Created++;
@@ -197,7 +197,7 @@ namespace TopDownActionRPG.Farming
                     // Plots with a standing crop stay and are counted. Only plots that are empty
                     // or hold residue are removed.
                     if (member.Plot != null && member.Plot.Crop != null && !member.Plot.HasResidue) { protectedCrops++; continue; }
-                    if (placement.TryRemove(member.Building, out string ignored))
+                    if (placement.TryRemove(member.Building, out _))
                     {
                         zone.RemoveMember(member);
                         removed++;
@@ -243,7 +243,7 @@ namespace TopDownActionRPG.Farming
                 {
                     if (members[i]?.Building != null)
                     {
-                        placement.TryRemove(members[i].Building, out string ignored);
+                        placement.TryRemove(members[i].Building, out _);
                     }
                 }
             }
