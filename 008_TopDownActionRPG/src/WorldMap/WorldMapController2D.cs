@@ -58,7 +58,7 @@ namespace TopDownActionRPG.WorldMap
             // Only two art seasons exist. The fourth week of every 28-day cycle paints season 3
             // and every other week paints 0. For example, day 22 gives 21 / 7 = 3 and so season 3,
             // while day 29 gives 28 / 7 % 4 = 0.
-            int season = (commander.Clock.CurrentDay - 1) / 7 % 4 == 3 ? 3 : 0;
+            int season = (commander.Clock.CurrentDay - 1) / SettlementSeasons.DaysPerSeason % 4 == 3 ? 3 : 0;
             // The field is cleared before the result is read, so a finished task is consumed once.
             // A result whose seed or season went stale is dropped, and a new paint starts below.
             if (painting != null && painting.IsCompleted)
