@@ -182,7 +182,7 @@ namespace TopDownActionRPG.Presentation
                 // wrap points accumulate exactly as intended once.
                 double sample = t + 0.5;
                 // Weather comes in 240-minute segments, so sample 479.5 falls in segment 1.
-                int s = (int)(sample / 240);
+                int s = (int)(sample / SettlementWeather.SegmentMinutes);
                 if (s != segment)
                 {
                     segment = s;
@@ -193,7 +193,7 @@ namespace TopDownActionRPG.Presentation
                     current ??= SettlementWeather.Generate(state.seed, s, calendar);
                     next ??= SettlementWeather.Generate(state.seed, s + 1, calendar);
                 }
-                double stepMinute = sample - s * 240.0;
+                double stepMinute = sample - s * (double)SettlementWeather.SegmentMinutes;
                 // The blend stays 0 for the first 210 minutes of a segment, then eases to the next
                 // frame over the last 30. At stepMinute 225.5, t = 0.517 and the blend is about
                 // 0.525.
