@@ -506,7 +506,7 @@ namespace TopDownActionRPG.GameSave
             }
             HashSet<string> deployable=state.roster.Where(unit=>unit.CanDeploy).Select(unit=>unit.unitId).ToHashSet(StringComparer.Ordinal);
             // The squad keeps only deployable units, in saved order, at most four.
-            state.expeditionSquadUnitIds=state.expeditionSquadUnitIds.Where(deployable.Contains).Distinct(StringComparer.Ordinal).Take(4).ToList();
+            state.expeditionSquadUnitIds=state.expeditionSquadUnitIds.Where(deployable.Contains).Distinct(StringComparer.Ordinal).Take(CampaignSession.MaximumExpeditionSquadSize).ToList();
         }
 
         private static void NormalizePopulation(CampaignState state)
