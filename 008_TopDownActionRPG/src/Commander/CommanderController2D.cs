@@ -638,10 +638,10 @@ namespace TopDownActionRPG.Commander
                 if (!string.IsNullOrEmpty(brain.CurrentWorkDisplayName))
                     status = Localization.GameLocalization.Format("resident.status.with_work",
                         status, brain.CurrentWorkDisplayName);
-                string home2 = string.IsNullOrWhiteSpace(person.HomeBuildingInstanceId)
+                string homeText = string.IsNullOrWhiteSpace(person.HomeBuildingInstanceId)
                     ? Localization.GameLocalization.Get("resident.home.none")
                     : Localization.GameLocalization.Get("resident.home.assigned");
-                return Localization.GameLocalization.Format("resident.details", role, status, home2)
+                return Localization.GameLocalization.Format("resident.details", role, status, homeText)
                     + (brain.Workforce != null && brain.Workforce.TryGetAssignedRole(
                         brain, out var selectedRole)
                         ? "\n" + ProfessionCapability.Title(
