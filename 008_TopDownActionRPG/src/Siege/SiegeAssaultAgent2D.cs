@@ -96,8 +96,8 @@ namespace TopDownActionRPG.Siege
             flow = battleFlow;
             structures = defensiveStructures;
             breachX = villageBreachX;
-            assaulting = IsAlive;
             breachReported = false;
+            assaulting = IsAlive;
             targetStructure = null;
             pendingDamageTarget = null;
             brain?.SetTarget(null);
