@@ -39,7 +39,7 @@ public static class WorldEventInbox {
             var state=FactionRelations.Find(trade,entry.factionId);
             // The checks run in order: a rewarded order counts as fulfilled even past its
             // deadline, and the deadline day itself is still valid. An accepted order that is no
-            // longer active becomes Abandoned. An offer that disappears becomes Superseded.
+            // longer active becomes Abandoned. An offer that disappears becomes Withdrawn.
             if(state?.rewardedOrders.Contains(entry.id)==true) entry.status=WorldEventStatus.Fulfilled;
             else if(day>entry.order.deadlineDay) entry.status=WorldEventStatus.Expired;
             else if(trade.activeOrder?.receiptId==entry.id) entry.status=WorldEventStatus.Accepted;
